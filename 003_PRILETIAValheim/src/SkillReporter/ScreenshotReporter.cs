@@ -21,6 +21,7 @@ public sealed class ScreenshotReporter : MonoBehaviour
 {
     ConfigEntry<bool>? _enabled;
     ConfigEntry<KeyboardShortcut>? _key;
+    ConfigEntry<string>? _uploadUrl;
     ManualLogSource? _logger;
     SagaPhotoSettings? _settings;
     ZRpc? _connection;
@@ -35,6 +36,7 @@ public sealed class ScreenshotReporter : MonoBehaviour
     {
         _enabled = config.Bind("SagaPhotos", "Enabled", false, "Enable manual screenshots for the public ZALNERO saga. Includes visible game UI/chat; never captures the desktop. No automatic screenshots.");
         _key = config.Bind("SagaPhotos", "ScreenshotKey", new KeyboardShortcut(KeyCode.F10), "Key for a public saga photo. Enable SagaPhotos first. Uploads only to https://valheim.priletia.example. Two-minute cooldown.");
+        _uploadUrl = config.Bind("SagaPhotos", "UploadUrl", "https://valheim.priletia.example/api/saga-photo.php", "Where saga photos are uploaded.");
         _logger = logger;
         _settings = gameObject.AddComponent<SagaPhotoSettings>();
         _settings.Initialize(config, _enabled, _key, logger);
@@ -127,13 +129,13 @@ public sealed class ScreenshotReporter : MonoBehaviour
         // applies after the quality-50 retry.
         if (bytes == null || bytes.Length > 1048576) { _busy = false; Notify("Billedet var for stort til sagaen."); yield break; }
         Notify("Billedet er taget. Sender til sagaen...");
-        Task<bool> upload = Upload(token, bytes);
+        Task<bool> upload = Upload(_uploadUrl!.Value, token, bytes);
         while (!upload.IsCompleted) yield return null;
         _busy = false;
         Notify(upload.Status == TaskStatus.RanToCompletion && upload.Result ? "Billede sendt til sagaen!" : "Billedet kunne ikke sendes. Prøv igen senere.");
     }
 
-    private static async Task<bool> Upload(string token, byte[] jpeg)
+    private static async Task<bool> Upload(string url, string token, byte[] jpeg)
     {
         using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         try
@@ -142,7 +144,7 @@ public sealed class ScreenshotReporter : MonoBehaviour
             // 60-second total limit.
             for (int attempt = 0; attempt < 15; attempt++)
             {
-                using var request = new HttpRequestMessage(HttpMethod.Post, "https://valheim.priletia.example/api/saga-photo.php");
+                using var request = new HttpRequestMessage(HttpMethod.Post, url);
                 request.Headers.Add("X-Saga-Token", token);
                 request.Content = new ByteArrayContent(jpeg);
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
