@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    public static partial class Chainloader
     {
         internal static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 

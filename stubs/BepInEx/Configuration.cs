@@ -10,7 +10,7 @@ using BepInEx.Bootstrap;
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+    public sealed partial class ConfigDefinition : IEquatable<ConfigDefinition>
     {
         public string Section { get; }
         public string Key { get; }
@@ -38,7 +38,7 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    public class ConfigDescription
+    public partial class ConfigDescription
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
@@ -52,7 +52,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public abstract class AcceptableValueBase
+    public abstract partial class AcceptableValueBase
     {
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
@@ -63,7 +63,7 @@ namespace BepInEx.Configuration
         public abstract string ToDescriptionString();
     }
 
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    public partial class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public T MinValue { get; }
         public T MaxValue { get; }
@@ -87,7 +87,7 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
     }
 
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    public partial class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public T[] AcceptableValues { get; }
 
@@ -103,13 +103,13 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => TomlTypeConverter.ConvertToString(v, typeof(T))));
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
+    public sealed partial class SettingChangedEventArgs : EventArgs
     {
         public ConfigEntryBase ChangedSetting { get; }
         public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
-    public abstract class ConfigEntryBase
+    public abstract partial class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
@@ -153,7 +153,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
 
@@ -192,7 +192,7 @@ namespace BepInEx.Configuration
         private T Clamp(T v) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(v) : v;
     }
 
-    public class ConfigFile
+    public partial class ConfigFile
     {
         private readonly object gate = new object();
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();

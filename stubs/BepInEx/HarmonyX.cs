@@ -2,7 +2,7 @@
 // HarmonyX; this build uses the served Lib.Harmony package).
 namespace HarmonyLib
 {
-    public static class HarmonyXExtensions
+    public static partial class HarmonyXExtensions
     {
         /// <summary>Removes every patch this Harmony instance applied.</summary>
         public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace BepInEx.Configuration
 {
-    public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
+    public partial struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     {
         public static readonly KeyboardShortcut Empty = new KeyboardShortcut(KeyCode.None);
 
@@ -63,7 +63,7 @@ namespace BepInEx.Configuration
     }
 
     /// <summary>Turns setting values into the text the config file holds and back, with the invariant culture.</summary>
-    public static class TomlTypeConverter
+    public static partial class TomlTypeConverter
     {
         private static readonly Type[] Numbers =
         {

@@ -6,7 +6,7 @@ namespace BepInEx.Logging
 {
     public enum LogLevel { Debug, Info, Warning, Error }
 
-    public class ManualLogSource
+    public partial class ManualLogSource
     {
         /// <summary>Stand-in hook, not BepInEx API: raised for every line any source logs, with the source name, the level and the text.</summary>
         public static event Action<string, LogLevel, string> Logged;

@@ -12,7 +12,7 @@ using BepInEx.Logging;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
-    public class BepInPlugin : Attribute
+    public partial class BepInPlugin : Attribute
     {
         public string GUID { get; }
         public string Name { get; }
@@ -30,7 +30,7 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
+    public partial class BepInDependency : Attribute
     {
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
@@ -47,7 +47,7 @@ namespace BepInEx
         internal bool Hard => (Flags & DependencyFlags.HardDependency) != 0;
     }
 
-    public class PluginInfo
+    public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
@@ -69,7 +69,7 @@ namespace BepInEx
     /// A plugin component. Its Config, Logger and Info are made in the constructor from the type's
     /// [BepInPlugin], so they are ready when Awake runs.
     /// </summary>
-    public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
+    public abstract partial class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
         /// <summary>The plugin's settings, in &lt;Paths.ConfigPath&gt;/&lt;GUID&gt;.cfg.</summary>
         public ConfigFile Config { get; }
@@ -97,7 +97,7 @@ namespace BepInEx
     }
 
     /// <summary>The BepInEx folders, under a root that the host picks.</summary>
-    public static class Paths
+    public static partial class Paths
     {
         private static string root;
 

@@ -7,7 +7,7 @@ using Jotunn.Managers;
 namespace Jotunn
 {
     [BepInPlugin(ModGuid, ModName, Version)]
-    public class Main : BaseUnityPlugin
+    public partial class Main : BaseUnityPlugin
     {
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";

@@ -18,7 +18,7 @@ using UnityEngine;
 namespace ServerBridge
 {
     [BepInPlugin("dk.priletia.valheim.serverbridge", "ServerBridge", "0.7.0")]
-    public sealed class Plugin : BaseUnityPlugin
+    public sealed partial class Plugin : BaseUnityPlugin
     {
         internal static Plugin Instance;
         private ConfigEntry<int> _uploadPort;
@@ -107,7 +107,7 @@ namespace ServerBridge
     }
 
     [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
-    internal static class ZNet_OnNewConnection_Patch
+    internal static partial class ZNet_OnNewConnection_Patch
     {
         private static void Postfix(ZNet __instance, ZNetPeer peer)
         {

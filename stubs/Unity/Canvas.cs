@@ -10,13 +10,13 @@ namespace UnityEngine
     public enum VerticalWrapMode { Truncate, Overflow }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    public sealed class Font : Object
+    public sealed partial class Font : Object
     {
         public Font() { }
         public Font(string name) { this.name = name; }
     }
 
-    public sealed class Canvas : Behaviour
+    public sealed partial class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
@@ -29,7 +29,7 @@ namespace UnityEngine
         public static void ForceUpdateCanvases() { }
     }
 
-    public sealed class CanvasGroup : Behaviour
+    public sealed partial class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
@@ -37,9 +37,9 @@ namespace UnityEngine
         public bool ignoreParentGroups { get; set; }
     }
 
-    public sealed class CanvasRenderer : Component { }
+    public sealed partial class CanvasRenderer : Component { }
 
-    public class RectOffset
+    public partial class RectOffset
     {
         public int left { get; set; }
         public int right { get; set; }

@@ -8,14 +8,14 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-    public abstract class UnityEventBase
+    public abstract partial class UnityEventBase
     {
         public abstract void RemoveAllListeners();
         /// <summary>Stand-in: the number of listeners added at run time.</summary>
         public abstract int ListenerCount { get; }
     }
 
-    public class UnityEvent : UnityEventBase
+    public partial class UnityEvent : UnityEventBase
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { if (call != null) listeners.Add(call); }
@@ -25,7 +25,7 @@ namespace UnityEngine.Events
         public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
     }
 
-    public class UnityEvent<T0> : UnityEventBase
+    public partial class UnityEvent<T0> : UnityEventBase
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { if (call != null) listeners.Add(call); }

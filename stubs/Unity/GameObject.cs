@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum Space { World, Self }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         private bool _activeSelf = true;
@@ -243,7 +243,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Scene
+    public partial struct Scene
     {
         public string name => "main";
         public bool IsValid() => true;
@@ -251,7 +251,7 @@ namespace UnityEngine
         public GameObject[] GetRootGameObjects() => Engine.AllGameObjects().Where(g => g.transform.parent == null).ToArray();
     }
 
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         internal Transform parentT;
         internal List<Transform> children = new List<Transform>();

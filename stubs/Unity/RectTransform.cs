@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's RectTransform: anchors, pivot and size, held as data (no layout pass).
 namespace UnityEngine
 {
-    public sealed class RectTransform : Transform
+    public sealed partial class RectTransform : Transform
     {
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);

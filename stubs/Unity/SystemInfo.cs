@@ -8,7 +8,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public static class SystemInfo
+    public static partial class SystemInfo
     {
         /// <summary>Settable stand-in control; a client with graphics by default.</summary>
         public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Vulkan;

@@ -13,7 +13,7 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
@@ -33,7 +33,7 @@ namespace UnityEngine
         }
     }
 
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
         public TextureFormat format { get; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
@@ -100,7 +100,7 @@ namespace UnityEngine
         }
     }
 
-    public class RenderTexture : Texture
+    public partial class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; pixels = new Color[width * height]; }
@@ -112,7 +112,7 @@ namespace UnityEngine
         public bool Create() => true;
     }
 
-    public static class Graphics
+    public static partial class Graphics
     {
         /// <summary>Copies the source into the destination, scaled bilinearly to its size.</summary>
         public static void Blit(Texture source, RenderTexture dest)
@@ -123,7 +123,7 @@ namespace UnityEngine
         }
     }
 
-    public static class ScreenCapture
+    public static partial class ScreenCapture
     {
         /// <summary>There is no renderer: the captured frame is blank (black), at the screen's size.</summary>
         public static Texture2D CaptureScreenshotAsTexture()
@@ -134,7 +134,7 @@ namespace UnityEngine
         }
     }
 
-    public static class ImageConversion
+    public static partial class ImageConversion
     {
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
@@ -162,7 +162,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Sprite : Object
+    public sealed partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }

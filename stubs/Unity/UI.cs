@@ -5,7 +5,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine.EventSystems
 {
-    public abstract class UIBehaviour : MonoBehaviour
+    public abstract partial class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
     }
@@ -15,7 +15,7 @@ namespace UnityEngine.UI
 {
     using UnityEngine.EventSystems;
 
-    public abstract class Graphic : UIBehaviour
+    public abstract partial class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
         public virtual bool raycastTarget { get; set; } = true;
@@ -24,12 +24,12 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>(true);
     }
 
-    public abstract class MaskableGraphic : Graphic
+    public abstract partial class MaskableGraphic : Graphic
     {
         public bool maskable { get; set; } = true;
     }
 
-    public class Text : MaskableGraphic
+    public partial class Text : MaskableGraphic
     {
         private string _text = "";
         public virtual string text { get => _text; set => _text = value ?? ""; }
@@ -47,7 +47,7 @@ namespace UnityEngine.UI
         public VerticalWrapMode verticalOverflow { get; set; }
     }
 
-    public class Image : MaskableGraphic
+    public partial class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
@@ -64,13 +64,13 @@ namespace UnityEngine.UI
         public int fillOrigin { get; set; }
     }
 
-    public class RawImage : MaskableGraphic
+    public partial class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
-    public struct ColorBlock
+    public partial struct ColorBlock
     {
         public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
@@ -91,7 +91,7 @@ namespace UnityEngine.UI
         };
     }
 
-    public class Selectable : UIBehaviour
+    public partial class Selectable : UIBehaviour
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public bool interactable { get; set; } = true;
@@ -111,13 +111,13 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Button : Selectable
+    public partial class Button : Selectable
     {
-        public class ButtonClickedEvent : UnityEvent { }
+        public partial class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
 
-    public class LayoutElement : UIBehaviour
+    public partial class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
         public float minWidth { get; set; } = -1f;
@@ -129,13 +129,13 @@ namespace UnityEngine.UI
         public int layoutPriority { get; set; } = 1;
     }
 
-    public abstract class LayoutGroup : UIBehaviour
+    public abstract partial class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
         public TextAnchor childAlignment { get; set; }
     }
 
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         public float spacing { get; set; }
         public bool childForceExpandWidth { get; set; } = true;
@@ -146,26 +146,26 @@ namespace UnityEngine.UI
         public bool childScaleHeight { get; set; }
     }
 
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public partial class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public partial class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
-    public class ContentSizeFitter : UIBehaviour
+    public partial class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
-    public class Shadow : UIBehaviour
+    public partial class Shadow : UIBehaviour
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
         public bool useGraphicAlpha { get; set; } = true;
     }
 
-    public class Outline : Shadow { }
+    public partial class Outline : Shadow { }
 
-    public static class LayoutRebuilder
+    public static partial class LayoutRebuilder
     {
         /// <summary>No layout pass runs in the stand-in, so there is nothing to rebuild.</summary>
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }

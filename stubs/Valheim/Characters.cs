@@ -6,11 +6,11 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class HitData
+public partial class HitData
 {
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-    public struct DamageTypes
+    public partial struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
@@ -32,7 +32,7 @@ public class HitData
     }
 }
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy, AshlandsMonsters }
 
@@ -92,13 +92,13 @@ public class Character : MonoBehaviour
     }
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory("Inventory", 8, 4);
     public Inventory GetInventory() => m_inventory;
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
@@ -147,7 +147,7 @@ public class Player : Humanoid
     }
 }
 
-public class Inventory
+public partial class Inventory
 {
     private readonly string m_name;
     private readonly int m_width, m_height;
@@ -156,13 +156,13 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 }
 
-public class Skills : MonoBehaviour
+public partial class Skills : MonoBehaviour
 {
     public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed = 11, Pickaxes, WoodCutting, Crossbows, Jump = 100, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride = 110, All = 999 }
 
-    public class SkillDef { public SkillType m_skill; public float m_increseStep = 1f; }
+    public partial class SkillDef { public SkillType m_skill; public float m_increseStep = 1f; }
 
-    public class Skill
+    public partial class Skill
     {
         public SkillDef m_info;
         public float m_level;
@@ -195,7 +195,7 @@ public class Skills : MonoBehaviour
     public void RaiseSkill(SkillType type, float factor = 1f) => GetSkill(type).Raise(factor);
 }
 
-public class Heightmap : MonoBehaviour
+public partial class Heightmap : MonoBehaviour
 {
     [Flags]
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
@@ -215,4 +215,4 @@ public class Heightmap : MonoBehaviour
     }
 }
 
-public class Ship : MonoBehaviour { }
+public partial class Ship : MonoBehaviour { }

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class PlayerProfile
+public partial class PlayerProfile
 {
     private readonly string m_playerName;
     public readonly Dictionary<string, float> m_itemCraftStats = new Dictionary<string, float>();
@@ -22,7 +22,7 @@ public class PlayerProfile
     }
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     private PlayerProfile m_playerProfile = new PlayerProfile("Stranger");
@@ -32,7 +32,7 @@ public class Game : MonoBehaviour
     public void SetProfile(PlayerProfile profile) => m_playerProfile = profile;
 }
 
-public class Localization
+public partial class Localization
 {
     private static Localization s_instance;
     public static Localization instance => s_instance ??= new Localization();
@@ -42,7 +42,7 @@ public class Localization
     public string Localize(string text) => text == null ? null : Regex.Replace(text, @"\$[A-Za-z0-9_]+", m => m_translations.TryGetValue(m.Value.Substring(1), out string w) ? w : m.Value);
 }
 
-public class MessageHud : MonoBehaviour
+public partial class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
     public static MessageHud instance;
@@ -57,7 +57,7 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-public class Menu : MonoBehaviour
+public partial class Menu : MonoBehaviour
 {
     public static Menu instance;
     public RectTransform menuEntriesParent;
@@ -92,7 +92,7 @@ public class Menu : MonoBehaviour
 /// A dedicated server has ZNet and the world; a client and a host also have a local player, the pause
 /// menu and the message HUD.
 /// </summary>
-public static class GameStart
+public static partial class GameStart
 {
     public enum Role { Server, Client, Host }
     private static GameObject s_menuRoot, s_gameRoot;

@@ -8,7 +8,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
@@ -40,14 +40,14 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject go) ? go : null;
 }
 
-public class Recipe : ScriptableObject
+public partial class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
 }
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
@@ -56,7 +56,7 @@ public class ItemDrop : MonoBehaviour
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject));
     }
 
-    public class ItemData
+    public partial class ItemData
     {
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
@@ -77,7 +77,7 @@ public class ItemDrop : MonoBehaviour
 
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hidden, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
 
-        public class SharedData
+        public partial class SharedData
         {
             public string m_name = "";
             public string m_description = "";
@@ -95,7 +95,7 @@ public class ItemDrop : MonoBehaviour
 }
 
 /// <summary>Stand-in: builds the vanilla prefabs named in content.json once, under an inactive root.</summary>
-public static class GameContent
+public static partial class GameContent
 {
     private static GameObject s_root;
     private static readonly List<GameObject> s_items = new List<GameObject>();

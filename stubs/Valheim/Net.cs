@@ -12,7 +12,7 @@ using System.Reflection;
 using System.Threading;
 using UnityEngine;
 
-public static class StringExtensionMethods
+public static partial class StringExtensionMethods
 {
     /// <summary>A hash that is the same in every process (FNV-1a, 32 bit).</summary>
     public static int GetStableHashCode(this string str)
@@ -26,7 +26,7 @@ public static class StringExtensionMethods
     }
 }
 
-public class ZPackage
+public partial class ZPackage
 {
     private MemoryStream m_stream = new MemoryStream();
     private BinaryWriter m_writer;
@@ -140,7 +140,7 @@ public class ZPackage
     }
 }
 
-public struct Vector2i : IEquatable<Vector2i>
+public partial struct Vector2i : IEquatable<Vector2i>
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
@@ -162,7 +162,7 @@ public interface ISocket
 }
 
 /// <summary>A framed TCP connection: each package goes as its length then its bytes; a reader thread queues what arrives.</summary>
-public class ZSocket : ISocket
+public partial class ZSocket : ISocket
 {
     private readonly TcpClient m_client;
     private readonly NetworkStream m_stream;
@@ -224,7 +224,7 @@ public class ZSocket : ISocket
     public string GetEndPointString() => m_client.Client.RemoteEndPoint?.ToString() ?? "closed";
 }
 
-public class ZRpc : IDisposable
+public partial class ZRpc : IDisposable
 {
     private readonly ISocket m_socket;
     private readonly Dictionary<int, (string name, Delegate handler)> m_functions = new Dictionary<int, (string, Delegate)>();
@@ -277,7 +277,7 @@ public class ZRpc : IDisposable
     }
 }
 
-public class ZNetPeer : IDisposable
+public partial class ZNetPeer : IDisposable
 {
     public ZRpc m_rpc;
     public ISocket m_socket;
@@ -298,7 +298,7 @@ public class ZNetPeer : IDisposable
     public void Dispose() => m_socket.Close();
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     /// <summary>Set before the ZNet object awakes, as the game's start menu does: the role and the loopback endpoint.</summary>

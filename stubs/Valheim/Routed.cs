@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
@@ -106,7 +106,7 @@ public class ZRoutedRpc
         catch (TargetInvocationException ex) { Debug.LogError("Routed RPC " + name + ": " + ex.InnerException); }
     }
 
-    public class RoutedRPCData
+    public partial class RoutedRPCData
     {
         public long m_msgID;
         public long m_senderPeerID;

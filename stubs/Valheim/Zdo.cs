@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public struct ZDOID : IEquatable<ZDOID>
+public partial struct ZDOID : IEquatable<ZDOID>
 {
     public static readonly ZDOID None = new ZDOID(0L, 0u);
     public long UserID { get; }
@@ -21,7 +21,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public override string ToString() => UserID + ":" + ID;
 }
 
-public class ZDO
+public partial class ZDO
 {
     public ZDOID m_uid;
     private int m_prefab;
@@ -90,7 +90,7 @@ public class ZDO
     public bool RemoveLong(int hash) => m_values.Remove(hash);
 }
 
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -112,7 +112,7 @@ public class ZDOMan
     public IEnumerable<ZDO> AllZDOs() => m_objectsByID.Values.ToArray();
 }
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     private ZDO m_zdo;
     public bool m_persistent = true;
@@ -157,7 +157,7 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
@@ -190,7 +190,7 @@ public class ZNetScene : MonoBehaviour
     }
 }
 
-public static class Utils
+public static partial class Utils
 {
     /// <summary>The prefab's name of an instance: the object's name without "(Clone)".</summary>
     public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace Jotunn.Managers
 {
-    public class GUIManager
+    public partial class GUIManager
     {
         private static GUIManager _instance;
         private static GameObject _root;

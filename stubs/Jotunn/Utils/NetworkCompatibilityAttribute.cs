@@ -8,7 +8,7 @@ namespace Jotunn.Utils
     public enum VersionStrictness { None, Major, Minor, Patch }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class NetworkCompatibilityAttribute : Attribute
+    public sealed partial class NetworkCompatibilityAttribute : Attribute
     {
         public CompatibilityLevel Level { get; }
         public VersionStrictness Strictness { get; }
