@@ -94,6 +94,8 @@ namespace Tests
             EnsureServer();
             GameStart.Start(GameStart.Role.Client, Port, player);
             Assert.True(Engine.RunUntil(() => ZNet.instance.GetServerPeer() != null, 20), "client did not connect");
+            // The plugins see the connection from their next Update on.
+            Engine.Run(2);
         }
 
         public void Dispose()

@@ -25,6 +25,7 @@ namespace Tests
         [Fact]
         public void StackMultiplierScalesStackablesOnceAndCountsLowValuesAsOne()
         {
+            GameStart.Stop();
             ObjectDB db = NewDatabase();
             Assert.Equal(50 * 4, Stack(db, "Wood"));
             Assert.Equal(999 * 4, Stack(db, "Coins"));

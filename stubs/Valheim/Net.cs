@@ -378,7 +378,7 @@ public partial class ZNet : MonoBehaviour
     {
         ZPackage pkg = new ZPackage();
         pkg.Write(m_uid);
-        pkg.Write(Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : (IsServer() ? "server" : "client"));
+        pkg.Write(Game.instance != null && !IsDedicated() ? Game.instance.GetPlayerProfile().GetName() : "server");
         pkg.Write(m_worldUID);
         pkg.Write(Application.version);
         rpc.Invoke("PeerInfo", pkg);
