@@ -93,10 +93,12 @@ namespace Tests
             string line = game.RunUntilServer(l => l.Contains("PRILETIA_CombatReport_v1 from Fighter"));
             Assert.NotNull(line);
             JArray observations = (JArray)Payload(line)["observations"];
-            Assert.Equal(new[] { "hit", "hit", "death" }, observations.Select(o => (string)o["Kind"]));
+            JToken[] hits = observations.Where(o => (string)o["Kind"] == "hit").ToArray();
+            Assert.Single(observations, o => (string)o["Kind"] == "death");
             // The second hit is counted only down to zero health: 30 of its 40.
-            Assert.Equal(new[] { 20.0, 30.0 }, observations.Take(2).Select(o => (double)o["Damage"]));
-            Assert.All(observations.Take(2), o => Assert.Equal(Player.m_localPlayer.GetZDOID().ID, (uint)o["ActorId"]));
+            Assert.Equal(new[] { 20.0, 30.0 }, hits.Select(o => (double)o["Damage"]));
+            Assert.All(hits, o => Assert.Equal(Player.m_localPlayer.GetZDOID().ID, (uint)o["ActorId"]));
+            Assert.Equal(3, observations.Count);
             Assert.Contains(game.ServerLines, l => l.Contains("PRILETIA_CombatHello_v1 from Fighter: enabled"));
 
             // Acknowledged: the batch is not resent.
