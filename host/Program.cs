@@ -37,7 +37,8 @@ internal static class Program
         // A dedicated server has no graphics device.
         if (role == GameStart.Role.Server) SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null;
 
-        foreach (PluginInfo info in Chainloader.LoadFrom(AppContext.BaseDirectory))
+        // The plugins in the build, and any dropped into <root>/plugins (as the mod loader's plugins folder).
+        foreach (PluginInfo info in Chainloader.LoadFrom(AppContext.BaseDirectory, Paths.PluginPath))
             Console.WriteLine("Loaded plugin " + info.Metadata.GUID + " " + info.Metadata.Version + " (" + info.Metadata.Name + ")");
 
         GameStart.Start(role, port, player, world);

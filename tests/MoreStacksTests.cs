@@ -21,6 +21,8 @@ namespace Tests
         }
 
         private static int Stack(ObjectDB db, string item) => db.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
+        /// <summary>The database's items that stack (the count the multiplier reports).</summary>
+        private static int Stackables(ObjectDB db) => db.m_items.Count(i => i.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize > 1);
 
         [Fact]
         public void StackMultiplierScalesStackablesOnceAndCountsLowValuesAsOne()
@@ -30,7 +32,7 @@ namespace Tests
             Assert.Equal(50 * 4, Stack(db, "Wood"));
             Assert.Equal(999 * 4, Stack(db, "Coins"));
             Assert.Equal(1, Stack(db, "SwordBronze"));
-            Assert.Contains(game.Logs, l => l == "MoreStacks: Stack size x4 applied to 8 item(s)");
+            Assert.Contains(game.Logs, l => l == "MoreStacks: Stack size x4 applied to " + Stackables(db) + " item(s)");
 
             db.CopyOtherDB(db);
             Assert.Equal(50 * 4, Stack(db, "Wood"));
@@ -46,7 +48,7 @@ namespace Tests
         {
             game.JoinServer("Stacker");
             Assert.True(Engine.RunUntil(() => Stack(ObjectDB.instance, "Wood") == 50 * 8, 20));
-            Assert.Contains(game.Logs, l => l == "MoreStacks: Stack size x8 applied to 8 item(s) (server value)");
+            Assert.Contains(game.Logs, l => l == "MoreStacks: Stack size x8 applied to " + Stackables(ObjectDB.instance) + " item(s) (server value)");
 
             GameStart.Stop();
             Assert.Equal(50 * 4, Stack(NewDatabase(), "Wood"));

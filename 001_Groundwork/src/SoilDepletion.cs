@@ -431,14 +431,14 @@ continue;
 
 map.WorldToVertexMask(zdo.GetPosition(), out int cellX, out int cellZ);
 Vector2i cellKey = new(cellX, cellZ);
-if (!cells.TryGetValue(cellKey, out bool center)) continue;
+if (!cells.TryGetValue(cellKey, out bool atCenter)) continue;
 
 GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
 if (!prefab) continue;
 // At the center, only a plant that needs cultivated ground spares the cell, so the ripe forage
 // itself does not. Elsewhere, any plant, planted object or cultivated pickable spares it.
-if ((prefab.TryGetComponent(out Plant plant) && (!center || plant.m_needCultivatedGround)) ||
-(!center && (zdo.GetBool(CultivationSystem.PlantedKey) || ScytheHarvestSystem.IsCultivatedPickablePrefab(prefab))))
+if ((prefab.TryGetComponent(out Plant plant) && (!atCenter || plant.m_needCultivatedGround)) ||
+(!atCenter && (zdo.GetBool(CultivationSystem.PlantedKey) || ScytheHarvestSystem.IsCultivatedPickablePrefab(prefab))))
 cells.Remove(cellKey);
 }
 }

@@ -434,7 +434,7 @@ internal static class ValheimCuisineCompat
             MethodInfo getSoil = AccessTools.DeclaredMethod(patch, "GetSoilOf", new[] { typeof(Component) });
             MethodInfo ignores = AccessTools.DeclaredMethod(soil, "IgnoresBiomeFor", new[] { typeof(string) });
             FieldInfo mask = AccessTools.DeclaredField(typeof(Plant), "m_biome");
-            MethodInfo target = AccessTools.DeclaredMethod(typeof(Plant), nameof(Plant.UpdateHealth), new[] { typeof(float) });
+            MethodInfo target = AccessTools.DeclaredMethod(typeof(Plant), nameof(Plant.UpdateHealth), new[] { typeof(double) });
             Patches patches = target == null ? null : Harmony.GetPatchInfo(target);
             if (patches == null || getSoil?.ReturnType != soil
                 || ignores?.ReturnType != typeof(bool) || mask == null)

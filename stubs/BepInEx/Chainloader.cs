@@ -81,15 +81,16 @@ namespace BepInEx.Bootstrap
         }
 
         /// <summary>
-        /// Stand-in helper for the host: loads every *.dll under the directory (and its
-        /// subdirectories) that references the BepInEx assembly, then LoadPlugins on them. A file
+        /// Stand-in helper for the host: loads every *.dll under the directories (and their
+        /// subdirectories) that references the BepInEx assembly, then LoadPlugins on them all in one
+        /// pass, so dependency order holds across directories. A missing directory is skipped; a file
         /// that cannot be read or loaded is skipped with a warning.
         /// </summary>
-        public static List<PluginInfo> LoadFrom(string directory)
+        public static List<PluginInfo> LoadFrom(params string[] directories)
         {
             List<Assembly> assemblies = new List<Assembly>();
             string self = typeof(Chainloader).Assembly.GetName().Name;
-            foreach (string path in Directory.GetFiles(directory, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
+            foreach (string path in directories.Where(Directory.Exists).SelectMany(d => Directory.GetFiles(d, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal)))
             {
                 try
                 {

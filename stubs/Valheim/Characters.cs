@@ -27,7 +27,7 @@ public partial class HitData
     public Character GetAttacker()
     {
         if (m_attacker.IsNone()) return null;
-        ZNetView view = ZNetScene.instance?.FindInstance(m_attacker);
+        ZNetView view = ZNetScene.instance?.FindInstance(ZDOMan.instance?.GetZDO(m_attacker));
         return view != null ? view.GetComponent<Character>() : null;
     }
 }
@@ -127,10 +127,10 @@ public partial class Player : Humanoid
     public void SetLocalPlayer() => m_localPlayer = this;
     public void SetPlayerName(string name) => m_playerName = name;
     public string GetPlayerName() => m_playerName;
-    public long GetPlayerID() => ZNet.instance != null ? ZNet.instance.GetUID() : 0;
+    public long GetPlayerID() => ZNet.GetUID();
     public override bool IsPlayer() => true;
     public Skills GetSkills() => m_skills;
-    public bool IsTeleporting() => m_teleporting;
+    public override bool IsTeleporting() => m_teleporting;
     public bool IsAttached() => m_attachPoint != null;
     public Ship GetStandingOnShip() => m_standingOnShip;
     public bool IsSwimming() => transform.position.y < m_waterLevel - 1.5f;

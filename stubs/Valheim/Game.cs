@@ -128,8 +128,12 @@ public static partial class GameStart
         s_gameRoot.SetActive(false);
         ZNetScene scene = s_gameRoot.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(GameContent.Items);
+        scene.m_prefabs.AddRange(GameContent.Prefabs);
         s_gameRoot.AddComponent<ObjectDB>();
         Game game = s_gameRoot.AddComponent<Game>();
+        game.m_playerPrefab = GameContent.PlayerPrefab;
+        s_gameRoot.AddComponent<ZoneSystem>().m_zonePrefab = GameContent.ZonePrefab;
+        s_gameRoot.AddComponent<ClutterSystem>();
         if (role != Role.Server)
         {
             s_gameRoot.AddComponent<MessageHud>();
@@ -144,8 +148,8 @@ public static partial class GameStart
         netGo.SetActive(false);
         ZNet net = netGo.AddComponent<ZNet>();
         netGo.SetActive(true);
-        new ZDOMan(net.GetUID());
-        new ZRoutedRpc(ZNet.m_isServer).SetUID(net.GetUID());
+        new ZDOMan(ZNet.GetUID());
+        new ZRoutedRpc(ZNet.m_isServer).SetUID(ZNet.GetUID());
 
         if (role != Role.Server)
         {

@@ -34,6 +34,7 @@ public partial class ObjectDB : MonoBehaviour
         m_itemByHash.Clear();
         foreach (GameObject item in m_items)
             if (item != null) m_itemByHash[item.name.GetStableHashCode()] = item;
+        RegisterData();
     }
 
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
@@ -125,5 +126,8 @@ public static partial class GameContent
             drop.m_itemData.m_dropPrefab = go;
             s_items.Add(go);
         }
+        LoadWorld(data);
     }
+
+    static partial void LoadWorld(JObject data);
 }

@@ -159,6 +159,7 @@ public interface ISocket
     ZPackage Recv();
     void Close();
     string GetEndPointString();
+    string GetHostName();
 }
 
 /// <summary>A framed TCP connection: each package goes as its length then its bytes; a reader thread queues what arrives.</summary>
@@ -221,6 +222,7 @@ public partial class ZSocket : ISocket
     }
     public ZPackage Recv() => m_received.TryDequeue(out ZPackage p) ? p : null;
     public void Close() { m_connected = false; try { m_client.Close(); } catch (Exception) { } }
+    public string GetHostName() => (m_client.Client.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString() ?? "closed";
     public string GetEndPointString() => m_client.Client.RemoteEndPoint?.ToString() ?? "closed";
 }
 
@@ -398,6 +400,7 @@ public partial class ZNet : MonoBehaviour
         }
         else m_worldUID = world;
         ZRoutedRpc.instance?.AddPeer(peer);
+        ZDOMan.instance?.AddPeer(peer);
     }
 
     private void RPC_Disconnect(ZRpc rpc) { ZNetPeer peer = GetPeer(rpc); if (peer != null) Disconnect(peer); }
@@ -406,6 +409,7 @@ public partial class ZNet : MonoBehaviour
     {
         if (!m_peers.Remove(peer)) return;
         ZRoutedRpc.instance?.RemovePeer(peer);
+        ZDOMan.instance?.RemovePeer(peer);
         peer.Dispose();
         Debug.Log("ZNet: peer " + peer.m_playerName + " left");
     }
@@ -419,7 +423,7 @@ public partial class ZNet : MonoBehaviour
     public int GetNrOfPlayers() => GetPeers().Count + (Player.m_localPlayer != null ? 1 : 0);
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_dedicated;
-    public long GetUID() => m_uid;
+    public static long GetUID() => instance != null ? instance.m_uid : 0;
     public long GetWorldUID() => m_worldUID;
     public string GetWorldName() => m_worldName;
     public bool IsConnected(long uid) => uid == m_uid || m_peers.Any(p => p.m_uid == uid);

@@ -21,7 +21,7 @@ public partial class ZRoutedRpc
 
     public ZRoutedRpc(bool server) { m_server = server; instance = this; }
     public void SetUID(long uid) => m_id = uid;
-    private long MyId => m_id != 0 ? m_id : ZNet.instance != null ? ZNet.instance.GetUID() : 0;
+    private long MyId => m_id != 0 ? m_id : ZNet.GetUID();
 
     public void AddPeer(ZNetPeer peer)
     {
@@ -88,7 +88,7 @@ public partial class ZRoutedRpc
         data.m_parameters.SetPos(0);
         if (!data.m_targetZDO.IsNone())
         {
-            ZNetView view = ZNetScene.instance?.FindInstance(data.m_targetZDO);
+            ZNetView view = ZNetScene.instance?.FindInstance(ZDOMan.instance?.GetZDO(data.m_targetZDO));
             view?.HandleRoutedRPC(data);
             return;
         }

@@ -97,7 +97,7 @@ public partial class ZDOMan
     private readonly long m_sessionID;
     private uint m_nextUid = 1;
 
-    public ZDOMan(long sessionID) { m_sessionID = sessionID; instance = this; }
+    public ZDOMan(long sessionID) { m_sessionID = sessionID; instance = this; Hook(); }
     public static long GetSessionID() => instance?.m_sessionID ?? 0;
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -108,7 +108,8 @@ public partial class ZDOMan
         return zdo;
     }
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
-    public void DestroyZDO(ZDO zdo) { if (zdo != null) m_objectsByID.Remove(zdo.m_uid); }
+    /// <summary>The owner's destroy: the ZDO goes with the next destroy batch (ZDOMan.Sync.cs).</summary>
+    public void DestroyZDO(ZDO zdo) { if (zdo != null && zdo.IsOwner() && !m_destroySendList.Contains(zdo.m_uid)) m_destroySendList.Add(zdo.m_uid); }
     public IEnumerable<ZDO> AllZDOs() => m_objectsByID.Values.ToArray();
 }
 
@@ -121,10 +122,14 @@ public partial class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        if (ZDOMan.instance == null) return;
-        string prefabName = Utils.GetPrefabName(gameObject);
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefabName.GetStableHashCode());
-        m_zdo.Persistent = m_persistent;
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        if (m_initZDO != null) { m_zdo = m_initZDO; m_initZDO = null; }
+        else
+        {
+            string prefabName = Utils.GetPrefabName(gameObject);
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefabName.GetStableHashCode());
+            m_zdo.Persistent = m_persistent;
+        }
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 
@@ -153,7 +158,6 @@ public partial class ZNetView : MonoBehaviour
     {
         if (m_zdo == null) return;
         ZNetScene.instance?.RemoveInstance(m_zdo);
-        ZDOMan.instance?.DestroyZDO(m_zdo);
     }
 }
 
@@ -171,7 +175,7 @@ public partial class ZNetScene : MonoBehaviour
         foreach (GameObject prefab in m_prefabs.Concat(m_nonNetViewPrefabs))
             if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
-    private void OnDestroy() { if (instance == this) instance = null; }
+    private void OnDestroy() { Shutdown(); if (instance == this) instance = null; }
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
@@ -180,12 +184,13 @@ public partial class ZNetScene : MonoBehaviour
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null;
-    public ZNetView FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
-    public GameObject FindInstance(ZDOID id, bool unused) => FindInstance(id)?.gameObject;
+    public GameObject FindInstance(ZDOID id) { ZNetView view = FindInstance(ZDOMan.instance?.GetZDO(id)); return view != null ? view.gameObject : null; }
+    public GameObject FindInstance(ZDOID id, bool unused) => FindInstance(id);
     public void Destroy(GameObject go)
     {
         ZNetView view = go.GetComponent<ZNetView>();
         if (view != null && view.GetZDO() != null && !view.IsOwner()) return;
+        if (view != null && view.GetZDO() != null) ZDOMan.instance?.DestroyZDO(view.GetZDO());
         UnityEngine.Object.Destroy(go);
     }
 }

@@ -21,7 +21,7 @@ internal static partial class AdminPanel
         var mode = !client
             ? Mode.Local
             : row.Mod.Ours
-                ? (ConfigSync.IsSynced(id) ? Mode.ServerAndMine : Mode.Local)
+                ? (ConfigSync.IsSynced(id) ? Mode.Dual : Mode.Local)
                 : Mode.ServerOnly;
         var type = entry.SettingType;
         var accept = entry.Description != null ? entry.Description.AcceptableValues : null;

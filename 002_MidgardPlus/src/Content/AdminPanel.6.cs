@@ -748,7 +748,7 @@ internal static partial class AdminPanel
             return;
         }
         // Only the three admin tabs show this line.
-        if (_tab != Tab.Tools && _tab != Tab.Items && _tab != Tab.Creatures)
+        if (_tab != Tab.Commands && _tab != Tab.Items && _tab != Tab.Creatures)
         {
             _status.text = "";
             return;

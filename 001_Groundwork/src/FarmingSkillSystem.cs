@@ -1,0 +1,140 @@
+using System;
+using HarmonyLib;
+using UnityEngine;
+
+namespace Groundwork;
+
+/// <summary>
+/// The farming side of forage and crops: which pickables are foraging targets, how long a picked
+/// forage still needs to respawn and a plant to grow, the fertilizer's growth credit, the seed roll
+/// around a harvest, and the suppression of range pickup.
+/// </summary>
+internal static class FarmingSkillSystem
+{
+    internal readonly struct PickableRespawnTiming
+    {
+        internal readonly bool HasPickedTime;
+        internal readonly float RemainingSeconds;
+        internal PickableRespawnTiming(bool hasPickedTime, float remainingSeconds)
+        {
+            HasPickedTime = hasPickedTime;
+            RemainingSeconds = remainingSeconds;
+        }
+    }
+
+    /// <summary>Ends one range-pickup suppression when disposed; disposing twice ends it once.</summary>
+    internal sealed class RangePickupSuppression : IDisposable
+    {
+        private bool disposed;
+        public void Dispose()
+        {
+            if (disposed) return;
+            disposed = true;
+            --suppressions;
+        }
+    }
+
+    private static int suppressions;
+
+    internal static bool RangePickupSuppressed => suppressions > 0;
+
+    internal static RangePickupSuppression SuppressRangePickup()
+    {
+        ++suppressions;
+        return new RangePickupSuppression();
+    }
+
+    /// <summary>
+    /// A respawning pickable that is not a farm crop, unless the growth YAML says otherwise for its
+    /// prefab.
+    /// </summary>
+    internal static bool IsForagingTarget(Pickable pickable)
+    {
+        if (!pickable) return false;
+        if (GrowthOverrideSystem.TryGetPickableFarming(Utils.GetPrefabName(pickable.gameObject), out PickableFarmingOverride farming) &&
+            farming.ForagingTarget.HasValue)
+            return farming.ForagingTarget.Value;
+        return pickable.m_respawnTimeMinutes > 0f && !ScytheHarvestSystem.IsCultivatedPickable(pickable);
+    }
+
+    /// <summary>Seconds a picked pickable respawns after: its respawn minutes, slowed by a stored Path of Valheiman rate.</summary>
+    private static double RespawnSeconds(Pickable pickable, ZDO zdo) =>
+        pickable.m_respawnTimeMinutes * 60.0 * (zdo != null ? PathOfValheimanCompatSystem.RespawnRate(zdo) : 1f);
+
+    /// <summary>
+    /// False for pickables that never respawn. For a prefab or an unnetworked pickable the timing has
+    /// no picked time and the whole respawn remains.
+    /// </summary>
+    internal static bool TryGetPickableRespawnTiming(Pickable pickable, out PickableRespawnTiming timing)
+    {
+        timing = default;
+        if (!pickable || !(pickable.m_respawnTimeMinutes > 0f)) return false;
+        ZNetView view = GameAccess.PickableView(pickable);
+        ZDO zdo = view && view.IsValid() ? view.GetZDO() : null;
+        double respawn = RespawnSeconds(pickable, zdo);
+        long picked = zdo?.GetLong(ZDOVars.s_pickedTime, 0L) ?? 0L;
+        if (picked <= 0L || ZNet.instance == null)
+        {
+            timing = new PickableRespawnTiming(false, (float)respawn);
+            return true;
+        }
+        double elapsed = (ZNet.instance.GetTime() - new DateTime(picked)).TotalSeconds;
+        timing = new PickableRespawnTiming(true, (float)Math.Max(0.0, respawn - elapsed));
+        return true;
+    }
+
+    internal static bool TryGetPlantRemainingGrowthSeconds(Plant plant, out float remaining)
+    {
+        remaining = 0f;
+        ZNetView view = plant ? GameAccess.PlantView(plant) : null;
+        if (!view || !view.IsValid()) return false;
+        remaining = (float)Math.Max(0.0, GameAccess.GrowTime(plant) - GameAccess.TimeSincePlanted(plant));
+        return true;
+    }
+
+    /// <summary>
+    /// Prepared before the fertilizer is paid and run only after: it moves the forage's picked time
+    /// or the plant's planting time back by the credited seconds, so the regrowth or growth is that
+    /// much further along.
+    /// </summary>
+    internal static Action PrepareFertilizerCredit(Component target, ZDO zdo, double credited, bool complete)
+    {
+        int key = target is Plant ? ZDOVars.s_plantTime : ZDOVars.s_pickedTime;
+        long before = zdo.GetLong(key, 0L);
+        long ticks = (long)(credited * TimeSpan.TicksPerSecond);
+        return () =>
+        {
+            // Stale if another change moved the time since the credit was prepared.
+            if (zdo.GetLong(key, 0L) != before) return;
+            zdo.Set(key, Math.Max(1L, before - ticks));
+        };
+    }
+
+    /// <summary>No grow time is configured in the growth YAML, so the game's grow time stays.</summary>
+    internal static void ApplyConfiguredPlantGrowTime(Plant plant, ref float growTime)
+    {
+    }
+
+    /// <summary>
+    /// Around a harvest: the seed is requested while the pickable is still unpicked, and rolled
+    /// once the pick went through, with the picker's farming level.
+    /// </summary>
+    [HarmonyPatch(typeof(Pickable), nameof(Pickable.Interact))]
+    private static class HarvestSeed
+    {
+        private static void Prefix(Pickable __instance, out int __state)
+        {
+            __state = 0;
+            ZNetView view = GameAccess.PickableView(__instance);
+            if (view && view.IsValid() && !__instance.GetPicked())
+                __state = CultivationSeedSystem.RequestedSeed(view);
+        }
+
+        private static void Postfix(Pickable __instance, Humanoid character, bool __result, int __state)
+        {
+            if (!__result || __state == 0) return;
+            float level = character is Player player ? player.GetSkills().GetSkillLevel(Skills.SkillType.Farming) : 0f;
+            CultivationSeedSystem.OnHarvest(__instance, __state, PathOfValheimanCompatSystem.IsPresent, level);
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace MidgardPlus.Api
+{
+    /// <summary>Events about legendary powers that add-ons hear, and the rules casts ask about.</summary>
+    public static class PowerApi
+    {
+        /// <summary>A power's trigger fired: the player, the item, the trigger ("swing", "block", ...), the creature involved and where.</summary>
+        public static event Action<Player, ItemDrop.ItemData, string, Character, Vector3> Triggered;
+
+        /// <summary>A held power was let go: its name and whether it had charged fully.</summary>
+        public static event Action<string, bool> Loosed;
+
+        internal static bool HasListeners => Triggered != null || Loosed != null;
+
+        /// <summary>How strongly a part of an item's power works for this player; 1 unless an add-on changes it.</summary>
+        public static float PartScale(Player player, ItemDrop.ItemData item, string part) => 1f;
+
+        /// <summary>Whether a cast may hit a creature: never its caster, other players only when the cast hits players.</summary>
+        public static bool CanHit(Player player, Character target, bool hitPlayers)
+        {
+            if (target == null || target == player) return false;
+            return !(target is Player) || hitPlayers;
+        }
+
+        public static void RaiseTriggered(Player player, ItemDrop.ItemData item, string trigger, Character other, Vector3 at)
+        {
+            Action<Player, ItemDrop.ItemData, string, Character, Vector3> listeners = Triggered;
+            if (listeners != null) MidgardApi.Post(() => listeners(player, item, trigger, other, at));
+        }
+
+        public static void RaiseLoosed(string name, bool done)
+        {
+            Action<string, bool> listeners = Loosed;
+            if (listeners != null) MidgardApi.Post(() => listeners(name, done));
+        }
+    }
+}

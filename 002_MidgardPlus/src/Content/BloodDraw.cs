@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public partial class BloodDraw
+    {
+        public string Ammo;
+        public bool Carrying(Player player) {  return default; }
+        public float Cost;
+        public static bool On;
+    }
+}

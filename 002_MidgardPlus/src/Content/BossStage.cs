@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public partial class BossStage
+    {
+        public void Died() {  }
+        public static int Guarded;
+        public bool Invulnerable;
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class CompanionKeep
+    {
+        public static void Keep(ZNetView nview, Character character) {  }
+        public static void Release(ZDO p0) {  }
+    }
+}

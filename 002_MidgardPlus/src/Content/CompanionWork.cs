@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class CompanionWork
+    {
+        public static Container FindChestWithRoom(Container bag, Vector3 position, object p2, long ownerId, Dictionary<int, float> skipUntil) {  return default; }
+        public static ItemDrop FindFetchTarget(Character character, Container bag, float reach, Dictionary<int, float> skipUntil, HashSet<string> wanted, Character threat) {  return default; }
+        public static Container FindMatchingChest(Container bag, Vector3 position, object p2, long ownerId, Dictionary<int, float> skipUntil) {  return default; }
+        public static bool HasStockable(Container bag) {  return default; }
+        public static bool StackOntoMatching;
+        public static int StockInto(Container bag, Container depositChest, long ownerId) {  return default; }
+        public static int StockMatching(Container bag, Container depositChest, long ownerId) {  return default; }
+        public static int StockWhere(Container bag, Container chest, long ownerId, object p3) {  return default; }
+        public static void TryGather(Character self, Container bag, float p2, object isProduce = default) {  }
+        public static void TryStock(Character character, Container bag, object value, long gardenOwner, bool p4 = default) {  }
+        public static void WantedNames(Container bag, Vector3 p1, object value, long ownerId, HashSet<string> wanted) {  }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class FloatRules
+    {
+        public static void Apply(ItemDrop instance) {  }
+        public static Synced<string> Floats;
+        public static Synced<string> Sinks;
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class LegendLibrary
+    {
+        public static string Describe(ItemDrop.ItemData item, Legend legend, out string gated) { gated = default; return default; }
+        public static T StateOf<T>(Legend legend, string name) {  return default; }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public partial class LegendPassive
+    {
+        public object Icon;
+        public SE_Stats Made;
+        public HitData.DamageModifier Modifier;
+        public HitData.DamageType Resist;
+        public object Speed;
+    }
+}

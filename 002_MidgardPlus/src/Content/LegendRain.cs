@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public partial class LegendRain
+    {
+        public float Chance;
+        public object Height;
+        public GameObject Made;
+        public float Radius;
+        public int Shafts;
+        public float Spread;
+    }
+}

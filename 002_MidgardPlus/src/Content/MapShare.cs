@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class MapShare
+    {
+        public static object KeepMine;
+        public static Synced<bool> Markers;
+        public static Synced<string> Mode;
+    }
+}

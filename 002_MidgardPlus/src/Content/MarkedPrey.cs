@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public partial class MarkedPrey
+    {
+        public float Bonus;
+        public float Lasts;
+        public string Look;
+        public int Most;
+        public string Sound;
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class MaterialSupport
+    {
+        public static Synced<string> Reach;
+        public static Synced<string> Strength;
+        public static bool TryMaterial(object entry, out object type) { type = default; return default; }
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public partial class MountKind
+    {
+        public object Animation;
+        public float Base;
+        public object BaseSaddle;
+        public float Carry;
+        public string Creature;
+        public string DescKey;
+        public float Forward;
+        public bool Grafted;
+        public float Grown;
+        public Vector3 Hitch;
+        public ItemDrop Item;
+        public float Jump;
+        public float JumpCost;
+        public GameObject Look;
+        public int MaxTier;
+        public float Middle;
+        public string NameKey;
+        public bool Pulls;
+        public RequirementConfig[] Recipe;
+        public float Regen;
+        public float RegenHungry;
+        public float Run;
+        public float RunDrain;
+        public float RunTurn;
+        public string Saddle;
+        public float Scale;
+        public float Seat;
+        public string SeatBone;
+        public float Size;
+        public bool Sized;
+        public float Stamina;
+        public object Station;
+        public int StationLevel;
+        public float SwimDrain;
+        public float Tallest;
+        public Color Tint;
+        public float Top;
+        public float Turn;
+        public float UseRange;
+        public float Walk;
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class PackDoors
+    {
+        public static Synced<bool> Lifts;
+        public static Synced<bool> Plates;
+        public static Synced<bool> PlateStrangers;
+        public static void Register() {  }
+        public static void Tick() { }
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class ShipKit
+    {
+        public static object BoostKeyEntry;
+        public static bool BoostOn;
+        public static float BoostPush(object p0) {  return default; }
+        public static int CoresAboard(ShipKitRig p0) {  return default; }
+        public static float CoreSeconds(float p0) {  return default; }
+        public static string CoreShared() {  return default; }
+        public static int ExtraRows(GameObject gameObject) {  return default; }
+        public static bool Feed(ShipKitRig rig, Player p1) {  return default; }
+        public static bool Has(int bits, int part) {  return default; }
+        public static string HoverText(ShipKitRig rig) {  return default; }
+        public static bool Interact(ShipKitRig rig, Humanoid user, bool hold, bool alt) {  return default; }
+        public static string MapCode(ZDO zdo, string name) {  return default; }
+        public static string MapLabel(string name) {  return default; }
+        public static bool On;
+        public static object OnRefused(ShipKitRig p0, long sender, ZPackage pkg) {  return default; }
+        public static object OnRpc(ShipKitRig p0, long sender, ZPackage pkg) {  return default; }
+        public static Texture PatternTexture(int p0) {  return default; }
+        public static void Refund(ShipKitRig p0) {  }
+        public static List<Renderer> SailRenderers(Ship ship) {  return default; }
+        public static float Strength() {  return default; }
+        public static object Tints;
+        public static void ToggleBoost(ShipKitRig p0, Player me) {  }
+    }
+}

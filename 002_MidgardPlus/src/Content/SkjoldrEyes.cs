@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public partial class SkjoldrEyes
+    {
+        public Renderer[] Glows;
+        public Light Lamp;
+        public Renderer Rim;
+        public float[] Sizes;
+        public Color Tone;
+    }
+}

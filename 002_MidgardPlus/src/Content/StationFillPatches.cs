@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class StationFillPatches
+    {
+        public static string Alias(string token) {  return default; }
+        public static string KindOf(ZNetView view) {  return default; }
+    }
+}

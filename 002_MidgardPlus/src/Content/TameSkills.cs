@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class TameSkills
+    {
+        public static string Admin(Player me, string[] args) {  return default; }
+        public static float CarryFactor(object body) {  return default; }
+        public static bool Eligible(Character hover) {  return default; }
+        public static object Factor(object sheet, int i) {  return default; }
+        public static string Label(Character character) {  return default; }
+        public static string NameOf(Character tame) {  return default; }
+        public static object Of(Character tame) {  return default; }
+        public static bool On;
+        public static string SkillName(int i) {  return default; }
+        public static object TraitTag(Character character) {  return default; }
+        public static ZDO Zdo(Character tame) {  return default; }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    public static partial class Village
+    {
+        public static float Bearing(object grips) {  return default; }
+        public static Vector3 Edge(object grips, bool p1) {  return default; }
+        public static void Hut(GameObject plan, Vector3 newHouse, float p2) {  }
+        public static void Init() {  }
+        public static object NearTheStart;
+        public static bool On;
+        public static object Rarity;
+        public static object Snaps(GameObject prefab) {  return default; }
+        public static int VillagerHash;
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Patches
+{
+    public static partial class BuildPatches
+    {
+        public static bool PlacingPiece;
+        public static void RefuseRemoval() {  }
+    }
+}

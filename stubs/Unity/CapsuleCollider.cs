@@ -1,0 +1,19 @@
+// Stand-in for the Unity engine's CapsuleCollider: CapsuleCollider, with the members the mods call.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public partial class CapsuleCollider : Collider { }
+}
+
+namespace UnityEngine
+{
+    public partial class CapsuleCollider
+    {
+        public Vector3 center;
+        public float direction;
+        public float height;
+        public float radius;
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for the Unity engine's UnityEngine.Collider: more of its members, as the mods call them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace UnityEngine
+{
+    public partial class Collider
+    {
+        public object attachedRigidbody;
+        public Bounds bounds;
+        public bool isTrigger;
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for the Unity engine's MaterialPropertyBlock: MaterialPropertyBlock, with the members the mods call.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public partial class MaterialPropertyBlock { }
+}
+
+namespace UnityEngine
+{
+    public partial class MaterialPropertyBlock
+    {
+        public void Clear() {  }
+        public void SetColor(int emission, Color p1) {  }
+        public void SetTexture(int mainTexId, Texture pattern) {  }
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for the Unity engine's MeshRenderer: MeshRenderer, with the members the mods call.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public partial class MeshRenderer : Renderer { }
+}
+
+namespace UnityEngine
+{
+    public partial class MeshRenderer
+    {
+        public object bounds;
+        public bool enabled;
+        public bool receiveShadows;
+        public object shadowCastingMode;
+        public Material sharedMaterial;
+        public object sharedMaterials;
+    }
+}

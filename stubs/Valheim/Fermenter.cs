@@ -1,0 +1,14 @@
+// Stand-in for the game's Fermenter: Fermenter, with the members the mods call.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Fermenter : MonoBehaviour { }
+
+public partial class Fermenter
+{
+    public static object GetHoverText;
+    public List<ItemConversion> m_conversion;
+    public double m_fermentationDuration;
+    public string m_name;
+}

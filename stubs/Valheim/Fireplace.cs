@@ -1,0 +1,16 @@
+// Stand-in for the game's Fireplace: Fireplace, with the members the mods call.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Fireplace : MonoBehaviour { }
+
+public partial class Fireplace
+{
+    public static object CheckUnderTerrain;
+    public float m_checkTerrainOffset;
+    public float m_coverCheckOffset;
+    public bool m_disableCoverCheck;
+    public int m_maxFuel;
+    public SmokeSpawner m_smokeSpawner;
+}

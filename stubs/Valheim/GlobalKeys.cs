@@ -1,0 +1,6 @@
+// Stand-in for the game's GlobalKeys: GlobalKeys, with the members the mods call.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum GlobalKeys { }

@@ -1,0 +1,26 @@
+// Stand-in for the game's HitData: more of its members, as the mods call them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class HitData
+{
+    public partial struct DamageTypes
+    {
+        public void Modify(float p0) {  }
+    }
+}
+
+public partial class HitData
+{
+    public void ApplyModifier(float taken) {  }
+    public bool m_blockable;
+    public bool m_dodgeable;
+    public Collider m_hitCollider;
+    public float m_pushForce;
+    public bool m_ranged;
+    public object m_skill;
+    public float m_skillRaiseAmount;
+    public float m_staggerMultiplier;
+    public int m_statusEffectHash;
+}

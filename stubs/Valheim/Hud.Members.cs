@@ -1,0 +1,16 @@
+// Stand-in for the game's Hud: more of its members, as the mods call them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Hud
+{
+    public static bool InRadial() {  return default; }
+    public static bool IsPieceSelectionVisible() {  return default; }
+    public static bool IsUserHidden() {  return default; }
+    public object m_hoverName;
+    public object m_rootObject;
+    public RectTransform m_staminaBar2Root;
+    public void StaminaBarEmptyFlash() {  }
+    public static object UpdateCrosshair;
+}

@@ -1,0 +1,20 @@
+// Stand-in for the game's Humanoid: more of its members, as the mods call them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Humanoid
+{
+    public Vector3 GetAimDir(Vector3 from) {  return default; }
+    public ItemDrop.ItemData GetCurrentWeapon() {  return default; }
+    public ZSyncAnimation GetZAnim() {  return default; }
+    public bool InAttack() {  return default; }
+    public bool IsSwimming() {  return default; }
+    public ItemDrop.ItemData LeftItem;
+    public object m_consumeItemEffects;
+    public object m_unarmedWeapon;
+    public void Message(MessageHud.MessageType center, object p1) {  }
+    public void SetLookDir(Vector3 normalized) {  }
+    public static bool StartAttack(object p0, bool p1) {  return default; }
+    public static object UpdateEquipment;
+}

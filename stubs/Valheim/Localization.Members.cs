@@ -1,0 +1,8 @@
+// Stand-in for the game's Localization: more of its members, as the mods call them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Localization
+{
+}

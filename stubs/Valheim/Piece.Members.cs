@@ -1,0 +1,24 @@
+// Stand-in for the game's Piece: more of its members, as the mods call them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Piece
+{
+    public partial class Requirement
+    {
+        public int m_extraAmountOnlyOneIngredient;
+        public bool m_upgraderResource;
+    }
+}
+
+public partial class Piece
+{
+    public static void GetAllComfortPiecesInRadius(Vector3 point, float p1, List<Piece> comfortPieces) {  }
+    public bool IsCreator() {  return default; }
+    public bool m_cultivatedGroundOnly;
+    public string m_dlc;
+    public object m_placeEffect;
+    public bool m_removePiece;
+    public bool m_repairPiece;
+}

@@ -1,0 +1,13 @@
+// Stand-in for the game's Recipe: more of its members, as the mods call them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Recipe
+{
+    public int GetAmount(int p0, out int quality, out ItemDrop.ItemData waybread, int p3) { quality = default; waybread = default; return default; }
+    public object m_craftingStation;
+    public int m_minStationLevel;
+    public bool m_requireOnlyOneIngredient;
+    public List<Piece.Requirement> m_resources;
+}

@@ -1,0 +1,28 @@
+// Stand-in for the game's Sadle: Sadle, with the members the mods call.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Sadle : MonoBehaviour { }
+
+public partial class Sadle
+{
+    public Character GetCharacter() {  return default; }
+    public object m_attachAnimation;
+    public Transform m_attachPoint;
+    public Vector3 m_detachOffset;
+    public object m_drownEffects;
+    public object m_hoverText;
+    public object m_maxStamina;
+    public object m_maxUseRange;
+    public object m_mountIcon;
+    public object m_runStaminaDrain;
+    public object m_staminaRegen;
+    public object m_staminaRegenHungry;
+    public object m_swimStaminaDrain;
+}
+
+public partial class Sadle
+{
+    public float GetStamina() {  return default; }
+}

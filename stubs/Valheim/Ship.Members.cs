@@ -1,0 +1,11 @@
+// Stand-in for the game's Ship: more of its members, as the mods call them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Ship
+{
+    public object GetSpeedSetting() {  return default; }
+    public object m_mastObject;
+    public float m_sailForceFactor;
+}

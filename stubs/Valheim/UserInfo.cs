@@ -1,0 +1,11 @@
+// Stand-in for the game's UserInfo: UserInfo, with the members the mods call.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class UserInfo { }
+
+public partial class UserInfo
+{
+    public static object GetLocalUser() {  return default; }
+}

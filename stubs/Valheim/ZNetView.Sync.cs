@@ -1,0 +1,32 @@
+// Stand-in for the game's ZNetView creation controls: a view made while init is disabled gets no ZDO
+// (placement ghosts), a view made for a ZDO that arrived from another peer takes that ZDO, and the
+// owner's Destroy destroys the object with its ZDO.
+using System;
+using UnityEngine;
+
+public partial class ZNetView : MonoBehaviour
+{
+    public static bool m_forceDisableInit;
+    internal static ZDO m_initZDO;
+
+    public void Destroy() => ZNetScene.instance?.Destroy(gameObject);
+}
+
+public partial class ZNetScene : MonoBehaviour
+{
+    /// <summary>Leaves the world: the instances are forgotten (their objects go with the scene).</summary>
+    public void Shutdown() => m_instances.Clear();
+
+    internal System.Collections.Generic.IEnumerable<ZNetView> Instances() => new System.Collections.Generic.List<ZNetView>(m_instances.Values);
+
+    /// <summary>Makes the object of a ZDO that arrived from another peer; false for an unknown prefab.</summary>
+    internal bool CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null || prefab.GetComponent<ZNetView>() == null) return false;
+        ZNetView.m_initZDO = zdo;
+        try { UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
+        finally { ZNetView.m_initZDO = null; }
+        return true;
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for the game's ZoneSystem: more of its members, as the mods call them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class ZoneSystem
+{
+    public void GenerateLocations() {  }
+    public float GetGroundHeight(Vector3 at, out float ground) { ground = default; return default; }
+    public bool GetLocationIcon(string p0, out Vector3 where) { where = default; return default; }
+    public bool GetSolidHeight(Vector3 at, out object solid) { solid = default; return default; }
+    public bool IsZoneLoaded(Vector3 centre) {  return default; }
+    public bool LocationsGenerated;
+    public List<KeyValuePair<Vector2s, ZoneSystem.LocationInstance>> m_locationInstances;
+    public List<ZoneSystem.ZoneLocation> m_locations;
+    public float m_waterLevel;
+}
+
+public partial class ZoneSystem
+{
+    public partial class ZoneLocation
+    {
+        public object m_exteriorRadius;
+        public float m_maxAltitude;
+        public float m_maxDistance;
+        public float m_maxTerrainDelta;
+        public float m_minAltitude;
+        public float m_minDistance;
+        public float m_minTerrainDelta;
+    }
+}
