@@ -29,7 +29,7 @@ internal static class Program
                 case "--world": world = value; i++; break;
                 case "--frames": frames = int.Parse(value); i++; break;
                 case "--root": root = value; i++; break;
-                default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
+                default: System.Console.Error.WriteLine("unknown argument " + args[i]); return 2;
             }
         }
 
@@ -39,14 +39,14 @@ internal static class Program
 
         // The plugins in the build, and any dropped into <root>/plugins (as the mod loader's plugins folder).
         foreach (PluginInfo info in Chainloader.LoadFrom(AppContext.BaseDirectory, Paths.PluginPath))
-            Console.WriteLine("Loaded plugin " + info.Metadata.GUID + " " + info.Metadata.Version + " (" + info.Metadata.Name + ")");
+            System.Console.WriteLine("Loaded plugin " + info.Metadata.GUID + " " + info.Metadata.Version + " (" + info.Metadata.Name + ")");
 
         GameStart.Start(role, port, player, world);
-        Console.WriteLine("Started as " + role.ToString().ToLowerInvariant() + " on 127.0.0.1:" + port);
+        System.Console.WriteLine("Started as " + role.ToString().ToLowerInvariant() + " on 127.0.0.1:" + port);
 
         bool stop = false;
-        Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop = true; };
-        new Thread(() => { string line; while ((line = Console.ReadLine()) != null) if (line.Trim() == "quit") { stop = true; break; } }) { IsBackground = true }.Start();
+        System.Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop = true; };
+        new Thread(() => { string line; while ((line = System.Console.ReadLine()) != null) if (line.Trim() == "quit") { stop = true; break; } }) { IsBackground = true }.Start();
 
         Stopwatch clock = Stopwatch.StartNew();
         for (int frame = 0; !stop && !Application.Quitting && (frames < 0 || frame < frames); frame++)
@@ -59,7 +59,7 @@ internal static class Program
 
         GameStart.Stop();
         Engine.Frame();
-        Console.WriteLine("Stopped");
+        System.Console.WriteLine("Stopped");
         return 0;
     }
 }

@@ -606,7 +606,7 @@ internal static class CuisineCells
 			return;
 		}
 
-		Heightmap heightmap = ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>();
+		Heightmap heightmap = ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>(true);
 		int width = heightmap.m_width;
 		int pitch = width + 1;
 		float scale = heightmap.m_scale;
@@ -769,7 +769,7 @@ internal static class CuisineCells
 			return;
 		}
 
-		Heightmap? prototype = ZoneSystem.instance?.m_zonePrefab?.GetComponentInChildren<Heightmap>();
+		Heightmap? prototype = ZoneSystem.instance?.m_zonePrefab?.GetComponentInChildren<Heightmap>(true);
 		// Cells are used only if the terrain grid fits the packet format (width below 256, grid
 		// spanning exactly one zone) and every soil's cultivator op clears paint and paints
 		// Cultivate. At depends on that paint to tell where soil still lies.

@@ -191,7 +191,7 @@ internal static class CultivationSystem
         private static void Postfix(ObjectDB __instance) => OnContentLoaded(__instance, ZNetScene.instance);
     }
 
-    [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.CopyOtherDB))]
+    [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.CopyOtherDB), new[] { typeof(ObjectDB) })]
     private static class DatabaseCopied
     {
         private static void Postfix(ObjectDB __instance) => OnContentLoaded(__instance, ZNetScene.instance);
@@ -207,7 +207,7 @@ internal static class CultivationSystem
     /// A forage placed by the local player: marked planted and persistent, started on its first
     /// regrowth, and tracked for the seed refund.
     /// </summary>
-    [HarmonyPatch(typeof(Piece), nameof(Piece.SetCreator))]
+    [HarmonyPatch(typeof(Piece), nameof(Piece.SetCreator), new[] { typeof(long) })]
     private static class Planted
     {
         private static bool Prepare() => !PlantEverythingCompatSystem.IsActive;

@@ -106,7 +106,16 @@ internal static class FarmingSkillSystem
         {
             // Stale if another change moved the time since the credit was prepared.
             if (zdo.GetLong(key, 0L) != before) return;
-            zdo.Set(key, Math.Max(1L, before - ticks));
+            long moved = before - ticks;
+            // A complete credit is due now: at least the whole grow or respawn time (and a tick) back,
+            // whatever the rounding of the remaining seconds it was measured from.
+            if (complete && ZNet.instance != null)
+            {
+                double span = target is Plant plant ? GameAccess.GrowTime(plant)
+                    : target is Pickable pickable ? RespawnSeconds(pickable, zdo) : 0.0;
+                moved = Math.Min(moved, ZNet.instance.GetTime().Ticks - (long)(span * TimeSpan.TicksPerSecond) - 1L);
+            }
+            zdo.Set(key, Math.Max(1L, moved));
         };
     }
 
@@ -119,7 +128,7 @@ internal static class FarmingSkillSystem
     /// Around a harvest: the seed is requested while the pickable is still unpicked, and rolled
     /// once the pick went through, with the picker's farming level.
     /// </summary>
-    [HarmonyPatch(typeof(Pickable), nameof(Pickable.Interact))]
+    [HarmonyPatch(typeof(Pickable), nameof(Pickable.Interact), new[] { typeof(Humanoid), typeof(bool), typeof(bool) })]
     private static class HarvestSeed
     {
         private static void Prefix(Pickable __instance, out int __state)

@@ -158,7 +158,7 @@ internal sealed class GroundworkSettings
                 "Fertilizer items in hotbar slots 1-8 advance growth or regrowth of the aimed plant or forage."));
             ReturnForageSeed = Synced(sync, config.Bind("Farming", "ReturnForageSeed", GroundworkPlugin.Toggle.On,
                 "A forage planted for one seed gives the seed back when it is uprooted."));
-            DepleteSoilOnMaturity = Synced(sync, config.Bind("Farming", "DepleteSoilOnMaturity", GroundworkPlugin.SoilDepletionMode.Off,
+            DepleteSoilOnMaturity = Synced(sync, config.Bind("Farming", "DepleteSoilOnMaturity", GroundworkPlugin.SoilDepletionMode.On,
                 "A crop that matures turns its cultivated ground back to untilled: one vertex (On) or 3x3 (ThreeByThree)."));
         }
     }

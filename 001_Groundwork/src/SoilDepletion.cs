@@ -258,7 +258,7 @@ source.GetLong(ZDOVars.s_pickedTime) != cycle || !CultivationSystem.RequiresSoil
 GameObject zonePrefab = ZNetScene.instance.GetPrefab(terrain.GetPrefab());
 if (!zonePrefab || !zonePrefab.TryGetComponent(out TerrainComp _)) return;
 
-Heightmap prefabMap = ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>();
+Heightmap prefabMap = ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>(true);
 Vector3 displacement = terrain.GetPosition() - source.GetPosition();
 // Half a zone plus one vertex, plus the neighbour ring. For example, width 64, scale 1 and radius
 // 1 give 65 * 0.5 + 1 = 33.5.
@@ -314,7 +314,7 @@ return x >= -radius && x <= map.m_width + radius && z >= -radius && z <= map.m_w
 private static void Queue(Vector3 position, int radius)
 {
 Heightmap reference = Heightmap.FindHeightmap(position);
-if (!reference && ZoneSystem.instance) reference = ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>();
+if (!reference && ZoneSystem.instance) reference = ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>(true);
 if (!reference) return;
 
 FindMaps(position, reference.m_scale, radius);

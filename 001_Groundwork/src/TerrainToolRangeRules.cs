@@ -267,3 +267,10 @@ internal static class TerrainToolRangeSystem
         lastStroke = null;
     }
 }
+
+/// <summary>The HUD's piece info shows the alternative cost cards of the selected terrain piece.</summary>
+[HarmonyLib.HarmonyPatch(typeof(Hud), nameof(Hud.UpdatePieceInfo), new[] { typeof(Player), typeof(Piece) })]
+internal static class TerrainCostHudPieceInfoPatch
+{
+    private static void Postfix(Hud __instance, Piece piece) => TerrainCostHud.Show(__instance, piece);
+}

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus
 {
-    public static partial class DoorAssist
+    internal static partial class DoorAssist
     {
         public static void Tick() { }
     }

@@ -195,7 +195,7 @@ namespace MidgardPlus
             Try(Patches.VitalsPatches.Init, "vitals");
             Try(Patches.DurabilityPatches.Init, "durability");
             Try(Content.PilotSieges.Register, "siege test commands");
-            Try(Content.VillageCommand.RegisterCommand, "village command");
+            Try(Content.VillageLife.RegisterCommand, "village command");
         }
 
         private static void Try(Action start, string what)
@@ -225,7 +225,7 @@ namespace MidgardPlus
             _rpcsRegistered = true;
             ZRoutedRpc.instance.Register<ZPackage>(ConfigSync.RpcName, OnConfigPackage);
             Try(Content.GuildWards.RegisterRpcs, "guild wards");
-            Try(Content.VillageCommand.RegisterRpcs, "village command");
+            Try(Content.VillageLife.RegisterRpcs, "village command");
         }
 
         /// <summary>A package of settings from the server; the host never applies its own broadcast.</summary>

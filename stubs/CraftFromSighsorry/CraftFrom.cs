@@ -53,26 +53,28 @@ namespace CraftFrom
         }
     }
 
-    /// <summary>The containers within range, gathered once per placement update.</summary>
+    /// <summary>The containers within range: gathered once for a whole placement update, and fresh for each call outside one.</summary>
     internal static class Containers
     {
         private static Player cachedFor;
         private static List<Container> cached;
 
-        internal static void Gather(Player player)
+        internal static List<Container> Gather(Player player)
         {
             float range = CraftFromPlugin.Range?.Value ?? 20f;
             Vector3 at = player.transform.position;
-            cached = UnityEngine.Object.FindObjectsOfType<Container>()
+            return UnityEngine.Object.FindObjectsOfType<Container>()
                 .Where(c => Vector3.Distance(c.transform.position, at) <= range)
                 .OrderBy(c => Vector3.Distance(c.transform.position, at)).ToList();
-            cachedFor = player;
         }
+
+        internal static void BeginPlacement(Player player) { cachedFor = player; cached = Gather(player); }
+        internal static void EndPlacement() { cachedFor = null; cached = null; }
 
         internal static IEnumerable<Inventory> Of(Player player)
         {
-            if (cachedFor != player || cached == null) Gather(player);
-            return cached.Where(c => c != null).Select(c => c.GetInventory()).Where(i => i != null);
+            List<Container> containers = cachedFor == player && cached != null ? cached : Gather(player);
+            return containers.Where(c => c != null).Select(c => c.GetInventory()).Where(i => i != null);
         }
 
         internal static long Count(Player player, string name) => Of(player).Sum(i => (long)i.CountItems(name, -1, true));
@@ -95,8 +97,10 @@ namespace CraftFrom
     {
         private static void Prefix(Player __instance)
         {
-            if (__instance == Player.m_localPlayer) Containers.Gather(__instance);
+            if (__instance == Player.m_localPlayer) Containers.BeginPlacement(__instance);
         }
+
+        private static void Finalizer() => Containers.EndPlacement();
     }
 
     [HarmonyPatch(typeof(Player), nameof(Player.HaveRequirements), new[] { typeof(Piece), typeof(Player.RequirementMode) })]

@@ -34,9 +34,9 @@ namespace ServerSync
             {
                 patched = true;
                 Harmony harmony = new Harmony("ServerSync");
-                harmony.Patch(AccessTools.DeclaredMethod(typeof(ZRoutedRpc), nameof(ZRoutedRpc.AddPeer)),
+                harmony.Patch(AccessTools.DeclaredMethod(typeof(ZRoutedRpc), nameof(ZRoutedRpc.AddPeer), new[] { typeof(ZNetPeer) }),
                     postfix: new HarmonyMethod(typeof(ConfigSync), nameof(OnAddPeer)));
-                harmony.Patch(AccessTools.DeclaredMethod(typeof(ZRoutedRpc), nameof(ZRoutedRpc.RemovePeer)),
+                harmony.Patch(AccessTools.DeclaredMethod(typeof(ZRoutedRpc), nameof(ZRoutedRpc.RemovePeer), new[] { typeof(ZNetPeer) }),
                     prefix: new HarmonyMethod(typeof(ConfigSync), nameof(OnRemovePeer)));
             }
         }

@@ -12,10 +12,26 @@ namespace UnityEngine
     public partial class Animator
     {
         public bool applyRootMotion;
-        public object cullingMode;
-        public object parameters;
-        public object runtimeAnimatorController;
+        public UnityEngine.AnimatorCullingMode cullingMode;
+        public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
+        public RuntimeAnimatorController runtimeAnimatorController;
         public void SetBool(string name, bool v) {  }
         public void SetTrigger(string name) {  }
+    }
+}
+
+namespace UnityEngine
+{
+    public partial class AnimatorControllerParameter
+    {
+        public string name;
+        public AnimatorControllerParameterType type;
+    }
+}
+
+namespace UnityEngine
+{
+    public partial class RuntimeAnimatorController : Object
+    {
     }
 }

@@ -12,7 +12,7 @@ namespace UnityEngine
     public partial class CapsuleCollider
     {
         public Vector3 center;
-        public float direction;
+        public int direction = 1;
         public float height;
         public float radius;
     }

@@ -122,9 +122,22 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         private static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
         {
-            if (!includeInactive && !go.activeInHierarchy) return;
+            if (!includeInactive && !go.activeInHierarchy && !IsActivePrefabPart(go)) return;
             list.AddRange(go.GetComponents<T>());
             foreach (Transform child in go.transform.children) Collect(child.gameObject, includeInactive, list);
+        }
+        /// <summary>
+        /// Stand-in: a prefab is kept out of the world under an inactive, DontDestroyOnLoad root; a
+        /// search in it judges activity from the prefab down, as Unity does for prefab assets.
+        /// </summary>
+        private static bool IsActivePrefabPart(GameObject go)
+        {
+            for (Transform t = go.transform; t != null; t = t.parentT)
+            {
+                if (t.parentT == null) return !t.gameObject.activeSelf && t.gameObject.dontDestroy && t != go.transform;
+                if (!t.gameObject.activeSelf) return false;
+            }
+            return false;
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
@@ -214,8 +227,8 @@ namespace UnityEngine
             return go;
         }
 
-        // Lists and arrays of the copy are copied too, so a clone never shares a mutable collection
-        // with its original (as Unity's serialised copy does).
+        // Lists, arrays, dictionaries and sets of the copy are copied too, so a clone never shares a
+        // mutable collection with its original (as Unity's serialised copy does).
         private static void CopyCollections(Component copy)
         {
             for (Type t = copy.GetType(); t != null && t != typeof(Component); t = t.BaseType)
@@ -226,6 +239,9 @@ namespace UnityEngine
                     if (v is Array a && f.FieldType.IsArray) f.SetValue(copy, a.Clone());
                     else if (v is IList list && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
                         f.SetValue(copy, Activator.CreateInstance(v.GetType(), list));
+                    else if (v != null && v.GetType().IsGenericType
+                             && (v.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>) || v.GetType().GetGenericTypeDefinition() == typeof(HashSet<>)))
+                        f.SetValue(copy, Activator.CreateInstance(v.GetType(), v, v.GetType().GetProperty("Comparer").GetValue(v)));
                 }
         }
 

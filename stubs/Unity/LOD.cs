@@ -11,6 +11,6 @@ namespace UnityEngine
 {
     public partial struct LOD
     {
-        public List<Renderer> renderers;
+        public Renderer[] renderers;
     }
 }

@@ -11,6 +11,6 @@ namespace UnityEngine
 {
     public partial class LODGroup
     {
-        public LOD[] GetLODs() {  return default; }
+        public LOD[] GetLODs() { return new LOD[0]; }
     }
 }

@@ -4,5 +4,5 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum LightShadows { }
+    public enum LightShadows { None, Hard, Soft }
 }

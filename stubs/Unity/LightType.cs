@@ -4,5 +4,5 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum LightType { }
+    public enum LightType { Spot, Directional, Point, Area }
 }

@@ -12,7 +12,7 @@ namespace UnityEngine
     public partial class MaterialPropertyBlock
     {
         public void Clear() {  }
-        public void SetColor(int emission, Color p1) {  }
+        public void SetColor(int nameId, Color value) => SetColor(Shader.NameOfID(nameId), value);
         public void SetTexture(int mainTexId, Texture pattern) {  }
     }
 }

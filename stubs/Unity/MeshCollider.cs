@@ -11,6 +11,6 @@ namespace UnityEngine
 {
     public partial class MeshCollider
     {
-        public object sharedMesh;
+        public Mesh sharedMesh;
     }
 }

@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public partial class MeshRenderer
     {
-        public object bounds;
+        public Bounds bounds;
         public bool enabled;
         public bool receiveShadows;
         public object shadowCastingMode;

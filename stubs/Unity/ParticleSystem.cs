@@ -11,9 +11,44 @@ namespace UnityEngine
 {
     public partial class ParticleSystem
     {
-        public object emission;
-        public object main;
+        public UnityEngine.ParticleSystem.EmissionModule emission;
+        public UnityEngine.ParticleSystem.MainModule main;
         public void Play(bool p0) {  }
         public void Stop(bool p0, object stopEmitting) {  }
+    }
+}
+
+namespace UnityEngine
+{
+    public partial class ParticleSystem
+    {
+        public partial class MainModule { }
+        public partial class EmissionModule { }
+    }
+}
+
+namespace UnityEngine
+{
+    public partial class ParticleSystem
+    {
+        public partial class EmissionModule
+        {
+            public bool enabled;
+            public float rateOverDistanceMultiplier;
+            public float rateOverTimeMultiplier;
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    public partial class ParticleSystem
+    {
+        public partial class MainModule
+        {
+            public bool loop;
+            public float maxParticles;
+            public float startSizeMultiplier;
+        }
     }
 }

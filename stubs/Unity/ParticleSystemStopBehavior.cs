@@ -4,5 +4,5 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemStopBehavior { }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 }

@@ -13,5 +13,6 @@ namespace UnityEngine
     {
         public Vector3 position;
         public Quaternion rotation;
+        public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
     }
 }

@@ -4,5 +4,5 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 }

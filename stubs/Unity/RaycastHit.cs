@@ -13,5 +13,7 @@ namespace UnityEngine
     {
         public Collider collider;
         public Vector3 point;
+        public Vector3 normal;
+        public float distance;
     }
 }

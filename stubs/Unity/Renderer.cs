@@ -19,6 +19,6 @@ namespace UnityEngine
         public bool isVisible;
         public void SetPropertyBlock(MaterialPropertyBlock block, int slot = default) {  }
         public Material sharedMaterial;
-        public Material[] sharedMaterials;
+        public Material[] sharedMaterials = new Material[0];
     }
 }

@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public static partial class Resources
     {
-        public static Font[] FindObjectsOfTypeAll<T>() {  return default; }
+        public static Font[] FindObjectsOfTypeAll<T>() { return new Font[0]; }
         public static Font GetBuiltinResource<T>(string builtinName) {  return default; }
     }
 }

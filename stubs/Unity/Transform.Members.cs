@@ -1,13 +1,9 @@
-// Stand-in for the Unity engine's UnityEngine.Transform: more of its members, as the mods call them.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-
+// Stand-in for the Unity engine's Transform matrices: local-to-world and its inverse, from position, rotation and scale.
 namespace UnityEngine
 {
     public partial class Transform
     {
-        public Matrix4x4 localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix;
+        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     }
 }

@@ -31,5 +31,5 @@ public partial class Aoe
     public float m_ttl;
     public bool m_useAttackSettings;
     public bool m_useTriggers;
-    public void Setup(Player player, Vector3 zero, float p2, HitData hit, ItemDrop.ItemData item, object p5) {  }
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) {  }
 }

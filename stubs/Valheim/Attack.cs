@@ -7,18 +7,18 @@ public partial class Attack { }
 
 public partial class Attack
 {
-    public static object DoMeleeAttack;
     public float GetAttackEitr(Player player, ItemDrop.ItemData weapon) {  return default; }
     public float m_attackEitr;
     public GameObject m_attackProjectile;
     public float m_attackStamina;
-    public object m_drawVelocityCurve;
+    public AnimationCurve m_drawVelocityCurve;
     public bool m_isHomeItem;
     public float m_projectileAccuracy;
     public float m_projectileAccuracyMin;
     public float m_projectileVel;
     public float m_projectileVelMin;
-    public int m_resetChainIfHit;
+    public DestructibleType m_resetChainIfHit;
+    public Attack Clone() => (Attack)MemberwiseClone();
     public GameObject m_spawnOnTrigger;
     public float m_staminaReturnPerMissingHP;
 }

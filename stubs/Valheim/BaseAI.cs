@@ -7,9 +7,9 @@ public partial class BaseAI : MonoBehaviour { }
 
 public partial class BaseAI
 {
-    public object GetTimeSinceSpawned() {  return default; }
+    public TimeSpan GetTimeSinceSpawned() {  return default; }
     public bool IsAggravatable() {  return default; }
     public bool IsAlerted() {  return default; }
-    public static bool IsEnemy(Character self, Character target) {  return default; }
+    public static bool IsEnemy(Character a, Character b) => a != null && b != null && a != b && a.GetFaction() != b.GetFaction();
     public void StopMoving() {  }
 }

@@ -5,8 +5,7 @@ using UnityEngine;
 
 public partial class Character
 {
-    public static object AddStaggerDamage;
-    public static List<Character> GetAllCharacters() {  return default; }
+    public static List<Character> GetAllCharacters() => new List<Character>(UnityEngine.Object.FindObjectsOfType<Character>());
     public BaseAI GetBaseAI() {  return default; }
     public Vector3 GetCenterPoint() {  return default; }
     public Vector3 GetEyePoint() {  return default; }
@@ -27,24 +26,22 @@ public partial class Character
     public string m_group;
     public object m_jumpForce;
     public float m_jumpForceForward;
-    public object m_onDeath;
+    public Action m_onDeath;
     public float m_runSpeed;
     public float m_runTurnSpeed;
     public float m_speed;
     public bool m_tolerateFire;
     public float m_turnSpeed;
     public float m_walkSpeed;
-    public void Message(MessageHud.MessageType p0, string text, int p2 = default, object p3 = default, bool p4 = default) {  }
+    public void Message(MessageHud.MessageType p0, string text, int p2 = default, object p3 = default, bool p4 = default) { if (this == Player.m_localPlayer) MessageHud.instance?.ShowMessage(p0, text, p2); }
     public void RaiseSkill(Skills.SkillType farming, float p1) {  }
-    public static object RPC_Damage;
     public void SetLevel(object stars) {  }
     public void SetMaxHealth(float p0) {  }
-    public static object SetupMaxHealth;
     public void SetWalk(bool p0) {  }
 }
 
 public partial class Character
 {
-    public object GetVelocity() {  return default; }
+    public Vector3 GetVelocity() {  return default; }
     public void Jump(bool p0) {  }
 }

@@ -7,7 +7,7 @@ public partial class CircleProjector : MonoBehaviour { }
 
 public partial class CircleProjector
 {
-    public object m_mask;
-    public float m_nrOfSegments;
+    public LayerMask m_mask;
+    public int m_nrOfSegments = 20;
     public float m_radius;
 }

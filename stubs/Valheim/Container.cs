@@ -7,19 +7,16 @@ public partial class Container : MonoBehaviour { }
 
 public partial class Container
 {
-    public static object Awake;
-    public static object GetHoverName;
-    public static object GetHoverText;
-    public Inventory GetInventory() {  return default; }
+    public Inventory GetInventory() => m_inventory ??= new Inventory(m_name, m_width > 0 ? m_width : 6, m_height > 0 ? m_height : 4);
     public bool IsInUse() {  return default; }
     public bool IsOwner() {  return default; }
     public bool m_checkGuardStone;
     public GameObject m_destroyedLootPrefab;
     public int m_height;
     public string m_name;
-    public object m_privacy;
+    public Container.PrivacySetting m_privacy;
     public ZNetView m_rootObjectOverride;
     public object m_wagon;
     public int m_width;
-    public static object PrivacySetting;
+    public enum PrivacySetting { Private, Group, Public }
 }

@@ -7,11 +7,11 @@ public partial class CookingStation : MonoBehaviour { }
 
 public partial class CookingStation
 {
-    public List<ItemConversion> m_conversion;
-    public object m_fuelItem;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public ItemDrop m_fuelItem;
     public float m_maxFuel;
     public string m_name;
     public bool m_requireFire;
-    public object m_slots;
+    public string[] m_slots = new string[0];
     public bool m_useFuel;
 }

@@ -11,7 +11,7 @@ public partial class CraftingStation
     public int GetLevel(bool p0) {  return default; }
     public static bool HaveBuildStationInRange(object name, Vector3 position) {  return default; }
     public bool InUseDistance(Player localPlayer) {  return default; }
-    public object m_craftItemDoneEffects;
+    public EffectList m_craftItemDoneEffects;
     public bool m_craftRequireFire;
     public string m_name;
     public bool m_upgrader;

@@ -7,5 +7,10 @@ public partial class DLCMan : MonoBehaviour { }
 
 public partial class DLCMan
 {
-    public static object instance;
+    public static DLCMan instance;
+}
+
+public partial class DLCMan
+{
+    public bool IsDLCInstalled(string dlc) {  return default; }
 }

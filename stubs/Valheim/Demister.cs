@@ -7,6 +7,6 @@ public partial class Demister : MonoBehaviour { }
 
 public partial class Demister
 {
-    public static List<Demister> GetDemisters() {  return default; }
+    public static List<Demister> GetDemisters() { return new List<Demister>(); }
     public ParticleSystemForceField m_forceField;
 }

@@ -8,6 +8,6 @@ public partial class Destructible : MonoBehaviour { }
 public partial class Destructible
 {
     public void Damage(HitData p0) {  }
-    public object m_damages;
+    public HitData.DamageModifiers m_damages;
     public GameObject m_spawnWhenDestroyed;
 }

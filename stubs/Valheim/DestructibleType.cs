@@ -3,4 +3,5 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum DestructibleType { }
+[Flags]
+public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }

@@ -7,5 +7,5 @@ public partial class DropTable { }
 
 public partial class DropTable
 {
-    public List<DropTable.DropData> m_drops;
+    public List<DropTable.DropData> m_drops = new List<DropTable.DropData>();
 }

@@ -8,5 +8,5 @@ public partial class EffectArea : MonoBehaviour { }
 public partial class EffectArea
 {
     public static object IsPointInsideArea(Vector3 position, object heat) {  return default; }
-    public static object Type;
+    [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
 }

@@ -9,12 +9,13 @@ public partial class EnvMan
 {
     public static EnvMan instance;
     public static bool IsNight() {  return default; }
-    public long m_dayLengthSec;
+    public long m_dayLengthSec = 1200;
 }
 
 public partial class EnvMan
 {
-    public object GetDay(double target = default) {  return default; }
+    public int GetDay(double time) => (int)Math.Floor(time / Math.Max(1L, m_dayLengthSec));
+    public int GetDay() => GetDay(ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0);
     public string m_debugEnv;
     public float m_debugTime;
     public bool m_debugTimeOfDay;

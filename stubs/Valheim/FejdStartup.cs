@@ -7,7 +7,7 @@ public partial class FejdStartup : MonoBehaviour { }
 
 public partial class FejdStartup
 {
-    public object m_characterSelectScreen;
-    public object m_loading;
-    public object m_mainMenu;
+    public GameObject m_characterSelectScreen;
+    public GameObject m_loading;
+    public GameObject m_mainMenu;
 }

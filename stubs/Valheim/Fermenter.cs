@@ -7,8 +7,7 @@ public partial class Fermenter : MonoBehaviour { }
 
 public partial class Fermenter
 {
-    public static object GetHoverText;
-    public List<ItemConversion> m_conversion;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public double m_fermentationDuration;
     public string m_name;
 }

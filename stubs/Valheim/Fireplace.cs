@@ -7,7 +7,6 @@ public partial class Fireplace : MonoBehaviour { }
 
 public partial class Fireplace
 {
-    public static object CheckUnderTerrain;
     public float m_checkTerrainOffset;
     public float m_coverCheckOffset;
     public bool m_disableCoverCheck;

@@ -9,5 +9,4 @@ public partial class Game
     public static float m_durabilityRate;
     public static float m_moveStaminaRate;
     public static float m_saveInterval;
-    public static object Start;
 }

@@ -137,6 +137,7 @@ public static partial class GameStart
         if (role != Role.Server)
         {
             s_gameRoot.AddComponent<MessageHud>();
+            s_gameRoot.AddComponent<Hud>();
             s_gameRoot.AddComponent<Menu>();
         }
         s_gameRoot.SetActive(true);

@@ -8,6 +8,5 @@ public partial class GameCamera : MonoBehaviour { }
 public partial class GameCamera
 {
     public static bool InFreeFly() {  return default; }
-    public static object instance;
-    public static object LateUpdate;
+    public static GameCamera instance;
 }

@@ -89,6 +89,7 @@ public static partial class GameContent
                 settings.m_paintCleared = (bool?)opRow["paintCleared"] ?? false;
                 settings.m_paintType = Enum.Parse<TerrainModifier.PaintType>((string)opRow["paintType"] ?? "Dirt");
                 settings.m_paintRadius = (float?)opRow["paintRadius"] ?? 0f;
+                settings.m_paintStrength = (float?)opRow["paintStrength"] ?? 1f;
             }
             pieces[go.name] = go;
         }

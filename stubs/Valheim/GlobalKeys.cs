@@ -3,4 +3,4 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum GlobalKeys { }
+public enum GlobalKeys { NoCraftCost, NoWorkbench, NoBuildCost, AllPiecesUnlocked, NoBossPortals, WorldLevel, PlayerDamage, EnemyDamage }

@@ -18,6 +18,7 @@ public partial class Heightmap : MonoBehaviour
     private void Awake()
     {
         s_heightmaps.Add(this);
+        TerrainComp.AttachTo(this);
         Regenerate();
     }
 

@@ -5,6 +5,8 @@ using UnityEngine;
 
 public partial class HitData
 {
+    public HitData() { }
+    public HitData(float damage) { m_damage.m_damage = damage; }
     public partial struct DamageTypes
     {
         public void Modify(float p0) {  }

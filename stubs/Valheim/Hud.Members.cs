@@ -8,9 +8,8 @@ public partial class Hud
     public static bool InRadial() {  return default; }
     public static bool IsPieceSelectionVisible() {  return default; }
     public static bool IsUserHidden() {  return default; }
-    public object m_hoverName;
-    public object m_rootObject;
+    public TMPro.TMP_Text m_hoverName;
+    public GameObject m_rootObject;
     public RectTransform m_staminaBar2Root;
     public void StaminaBarEmptyFlash() {  }
-    public static object UpdateCrosshair;
 }

@@ -13,7 +13,7 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public GameObject GetHoverObject() => m_hovering;
 
-    public virtual bool EquipItem(ItemDrop.ItemData item)
+    public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !m_inventory.ContainsItem(item) || !item.IsEquipable()) return false;
         if (m_rightItem != null) m_rightItem.m_equipped = false;

@@ -11,10 +11,9 @@ public partial class Humanoid
     public bool InAttack() {  return default; }
     public bool IsSwimming() {  return default; }
     public ItemDrop.ItemData LeftItem;
-    public object m_consumeItemEffects;
+    public EffectList m_consumeItemEffects;
     public object m_unarmedWeapon;
     public void Message(MessageHud.MessageType center, object p1) {  }
     public void SetLookDir(Vector3 normalized) {  }
-    public static bool StartAttack(object p0, bool p1) {  return default; }
-    public static object UpdateEquipment;
+    public bool StartAttack(Character target, bool secondaryAttack) {  return default; }
 }

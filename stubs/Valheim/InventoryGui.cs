@@ -7,14 +7,8 @@ public partial class InventoryGui : MonoBehaviour { }
 
 public partial class InventoryGui
 {
-    public static object Awake;
-    public static object Hide;
     public static InventoryGui instance;
     public static bool IsVisible() {  return default; }
-    public object m_containerName;
+    public TMPro.TMP_Text m_containerName;
     public object m_multiCraftAmount;
-    public static object OnRepairPressed;
-    public static object Show;
-    public static object UpdateContainer;
-    public static object UpdateRepair;
 }

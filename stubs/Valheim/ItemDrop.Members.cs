@@ -9,11 +9,11 @@ public partial class ItemDrop
     {
         public partial class SharedData
         {
-            public bool m_aiAttackInterval;
+            public float m_aiAttackInterval;
             public object m_aiAttackMaxAngle;
             public float m_aiAttackRange;
             public object m_aiInvertAngleCheck;
-            public object m_aiTargetType;
+            public ItemDrop.ItemData.AiTarget m_aiTargetType;
             public string m_ammoType;
             public float m_armor;
             public ItemDrop.ItemData.ItemType m_attachOverride;
@@ -34,7 +34,7 @@ public partial class ItemDrop
 {
     public partial class ItemData
     {
-        public static object AiTarget;
+        public enum AiTarget { Enemy, FriendHurt, Friend }
         public float GetBaseBlockPower(int quality) {  return default; }
         public HitData.DamageTypes GetDamage() {  return default; }
         public float GetMaxDurability() {  return default; }
@@ -51,5 +51,6 @@ public partial class ItemDrop
     public static void DropItem(ItemDrop.ItemData stack, int coins, Vector3 p2, Quaternion identity) {  }
     public bool IsPiece() {  return default; }
     public static void OnCreateNew(ItemDrop drop, bool p1 = default) => CheatUtils.MarkNew(drop, p1);
+    public static void OnCreateNew(GameObject go) { ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null; if (drop != null) OnCreateNew(drop); }
     public static void SaveToZDO(ItemDrop.ItemData itemData, ZDO p1) {  }
 }

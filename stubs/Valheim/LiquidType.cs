@@ -3,4 +3,4 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum LiquidType { }
+public enum LiquidType { Water, Tar, Lava, All = 10 }

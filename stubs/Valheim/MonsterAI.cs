@@ -9,13 +9,12 @@ public partial class MonsterAI
 {
     public bool CanSeeTarget(Character target) {  return default; }
     public bool CanUseAttack(ItemDrop.ItemData weapon) {  return default; }
-    public static object FindClosestConsumableItem;
     public GameObject GetFollowTarget() {  return default; }
     public Character GetTargetCreature() {  return default; }
     public bool IsAlerted() {  return default; }
     public bool IsLookingAt(Vector3 position, object aiAttackMaxAngle, object aiInvertAngleCheck) {  return default; }
     public float m_alertRange;
-    public List<ItemDrop> m_consumeItems;
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public bool m_fleeIfHurtWhenTargetCantBeReached;
     public float m_fleeIfLowHealth;
     public float m_hearRange;

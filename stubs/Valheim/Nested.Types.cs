@@ -70,3 +70,11 @@ public partial struct SimulationDistance
     public bool m_includeFar;
     public SimulationDistance(int near, int far, bool includeFar) { m_near = near; m_far = far; m_includeFar = includeFar; }
 }
+
+public partial class HitData
+{
+    public partial struct DamageModifiers
+    {
+        public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+    }
+}

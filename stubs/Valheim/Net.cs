@@ -358,7 +358,7 @@ public partial class ZNet : MonoBehaviour
         catch (Exception) { }
     }
 
-    private void Update()
+    public void Update()
     {
         while (m_accepted.TryDequeue(out TcpClient client))
             OnNewConnection(new ZNetPeer(new ZSocket(client), false));

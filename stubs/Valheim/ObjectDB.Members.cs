@@ -5,6 +5,6 @@ using UnityEngine;
 
 public partial class ObjectDB
 {
-    public object m_StatusEffects;
-    public object m_terrainOps;
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
 }

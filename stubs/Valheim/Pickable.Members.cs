@@ -7,6 +7,5 @@ public partial class Pickable
 {
     public bool CanBePicked() {  return default; }
     public string GetHoverName() {  return default; }
-    public static object GetHoverText;
     public string m_overrideName;
 }

@@ -17,8 +17,16 @@ public partial class Piece
     public static void GetAllComfortPiecesInRadius(Vector3 point, float p1, List<Piece> comfortPieces) {  }
     public bool IsCreator() {  return default; }
     public bool m_cultivatedGroundOnly;
+    public string m_description = "";
+    public PieceCategory m_category;
     public string m_dlc;
-    public object m_placeEffect;
+    public EffectList m_placeEffect;
     public bool m_removePiece;
     public bool m_repairPiece;
+}
+
+public static partial class PieceExtensions
+{
+    /// <summary>The creator with the platform user beside the player id (the stand-in keeps the player id).</summary>
+    public static void SetCreator(this Piece piece, long uid, Splatform.PlatformUserID platformUser) => piece.SetCreator(uid);
 }

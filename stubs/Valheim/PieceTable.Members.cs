@@ -5,7 +5,14 @@ using UnityEngine;
 
 public partial class PieceTable
 {
-    public bool GetPieceIndex(Piece target, out Vector2Int index, out object category) { index = default; category = default; return default; }
+    public bool GetPieceIndex(Piece target, out Vector2Int index, out Piece.PieceCategory category)
+    {
+        int at = target == null ? -1 : m_pieces.FindIndex(p => p != null && p.name == Utils.GetPrefabName(target.gameObject));
+        index = new Vector2Int(at, 0);
+        category = at >= 0 && m_pieces[at].GetComponent<Piece>() is Piece piece ? piece.m_category : Piece.PieceCategory.Misc;
+        return at >= 0;
+    }
+    public void SetSelected(Vector2Int index) => SetSelected(index.x);
     public void SetCategory(object category) {  }
     public void UpdateAvailable(HashSet<string> p0, Player player, bool p2, bool p3) {  }
 }

@@ -5,7 +5,6 @@ using UnityEngine;
 
 public partial class Plant
 {
-    public static object GetHoverText;
     public float m_growRadius;
     public float m_growRadiusVines;
 }

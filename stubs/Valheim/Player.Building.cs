@@ -23,9 +23,12 @@ public partial class Player : Humanoid
     private int m_removeRayMask = LayerMask.GetMask("piece", "piece_nonsolid", "Default_small");
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
 
-    private void Update()
+    public void Update()
     {
         if (this != m_localPlayer) return;
+        // The player's ZDO names the player, so other peers can tell whose character it is.
+        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) != GetPlayerID())
+            m_nview.GetZDO().Set(ZDOVars.s_playerID, GetPlayerID());
         UpdateHover();
         for (int i = 0; i < 8; i++)
             if (Input.GetKeyDown(KeyCode.Alpha1 + i)) UseHotbarItem(i + 1);
@@ -56,7 +59,7 @@ public partial class Player : Humanoid
         }
     }
 
-    public override bool EquipItem(ItemDrop.ItemData item)
+    public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (!base.EquipItem(item)) return false;
         SetPlaceMode(item.m_shared.m_buildPieces);

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class PrivateArea
 {
-    public object m_activateEffect;
-    public object m_deactivateEffect;
+    public EffectList m_activateEffect;
+    public EffectList m_deactivateEffect;
     public Character.Faction m_ownerFaction;
 }

@@ -17,7 +17,7 @@ public partial class PrivateArea : MonoBehaviour
 
     private bool IsEnabled() => m_enabledByDefault;
     private bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
-    private bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
+    public bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
     public void AddPermitted(long playerID) { if (!m_permitted.Contains(playerID)) m_permitted.Add(playerID); }
 
     /// <summary>True where the local player may act: outside every enabled ward, or in one they made or are permitted in.</summary>

@@ -7,6 +7,7 @@ public partial class Projectile : MonoBehaviour { }
 
 public partial class Projectile
 {
+    private Vector3 m_vel;
     public float m_aoe;
     public bool m_aoeSkipWearNTear;
     public float m_attackForce;
@@ -27,12 +28,12 @@ public partial class Projectile
     public object m_onHit;
     public bool m_onlyStopOnTerrain;
     public float m_raiseSkillAmount;
-    public List<GameObject> m_randomSpawnOnHit;
+    public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
     public float m_rayRadius;
     public bool m_respawnItemOnHit;
     public object m_skill;
     public object m_spawnItem;
-    public object m_spawnOnHit;
+    public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance;
     public EffectList m_spawnOnHitEffects;
     public bool m_spawnOnTtl;
@@ -40,5 +41,4 @@ public partial class Projectile
     public bool m_stayAfterHitDynamic;
     public bool m_stayAfterHitStatic;
     public float m_ttl;
-    public static object OnHit;
 }

@@ -15,6 +15,6 @@ public partial class RandEventSystem
 
 public partial class RandEventSystem
 {
-    public object GetActiveEvent() {  return default; }
+    public RandomEvent GetActiveEvent() {  return default; }
     public void ResetRandomEvent() {  }
 }

@@ -6,8 +6,13 @@ using UnityEngine;
 public partial class Recipe
 {
     public int GetAmount(int p0, out int quality, out ItemDrop.ItemData waybread, int p3) { quality = default; waybread = default; return default; }
-    public object m_craftingStation;
+    public CraftingStation m_craftingStation;
     public int m_minStationLevel;
     public bool m_requireOnlyOneIngredient;
-    public List<Piece.Requirement> m_resources;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
+
+
+public partial class Recipe
+{
 }

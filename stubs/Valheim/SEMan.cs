@@ -7,8 +7,12 @@ public partial class SEMan { }
 
 public partial class SEMan
 {
-    public static object AddStatusEffect;
-    public static object ModifyEitrRegen;
-    public static object ModifyHealthRegen;
+    public void ModifyHealthRegen(ref float regenMultiplier) { }
     public static object s_statusEffectWet;
+}
+
+public partial class SEMan
+{
+    public void ModifyAttackStaminaUsage(float cost, ref float cost1, bool p2) {  }
+    public void ModifySwimStaminaUsage(float drain, ref float drain1, bool p2) {  }
 }

@@ -7,9 +7,6 @@ public partial class SE_Rested : SE_Stats { }
 
 public partial class SE_Rested
 {
-    public static object CalculateComfortLevel;
-    public static object GetNearbyComfortPieces;
     public float m_baseTTL;
     public float m_TTLPerComfortLevel;
-    public static object UpdateTTL;
 }

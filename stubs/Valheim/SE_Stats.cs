@@ -8,7 +8,7 @@ public partial class SE_Stats : StatusEffect { }
 public partial class SE_Stats
 {
     public object m_icon;
-    public List<HitData.DamageModPair> m_mods;
+    public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
     public object m_name;
     public object m_speedModifier;
     public object m_tooltip;

@@ -13,7 +13,7 @@ public partial class Sadle
     public Vector3 m_detachOffset;
     public object m_drownEffects;
     public object m_hoverText;
-    public object m_maxStamina;
+    public float m_maxStamina;
     public object m_maxUseRange;
     public object m_mountIcon;
     public object m_runStaminaDrain;

@@ -6,6 +6,6 @@ using UnityEngine;
 public partial class Ship
 {
     public object GetSpeedSetting() {  return default; }
-    public object m_mastObject;
+    public GameObject m_mastObject;
     public float m_sailForceFactor;
 }

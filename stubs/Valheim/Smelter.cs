@@ -7,5 +7,5 @@ public partial class Smelter : MonoBehaviour { }
 
 public partial class Smelter
 {
-    public List<ItemConversion> m_conversion;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
 }

@@ -7,5 +7,4 @@ public partial class Smoke : MonoBehaviour { }
 
 public partial class Smoke
 {
-    public static object Awake;
 }

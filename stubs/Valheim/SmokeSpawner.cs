@@ -7,7 +7,7 @@ public partial class SmokeSpawner : MonoBehaviour { }
 
 public partial class SmokeSpawner
 {
-    public static bool IsBlocked() {  return default; }
+    public bool IsBlocked() {  return default; }
     public float m_testRadius;
-    public static object Spawn;
+    public void Spawn(float time) { }
 }

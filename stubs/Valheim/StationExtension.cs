@@ -7,6 +7,5 @@ public partial class StationExtension : MonoBehaviour { }
 
 public partial class StationExtension
 {
-    public static object Awake;
     public float m_maxStationDistance;
 }

@@ -7,5 +7,9 @@ public partial class Talker : MonoBehaviour { }
 
 public partial class Talker
 {
-    public static object Type;
+}
+
+public partial class Talker
+{
+    public enum Type { Whisper, Normal, Shout }
 }

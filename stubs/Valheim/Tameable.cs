@@ -8,18 +8,22 @@ public partial class Tameable : MonoBehaviour { }
 public partial class Tameable
 {
     public string GetHoverName() {  return default; }
-    public static object GetHoverText;
     public bool IsHungry() {  return default; }
     public bool IsTamed() {  return default; }
     public float m_dropItemVel;
     public Vector3 m_dropSaddleOffset;
     public double m_fedDuration;
     public Sadle m_saddle;
-    public object m_saddleItem;
+    public ItemDrop m_saddleItem;
     public float m_tamingTime;
 }
 
 public partial class Tameable
 {
     public void Command(Player player, bool p1) {  }
+}
+
+public partial class Tameable
+{
+    public EffectList m_tamedEffect;
 }

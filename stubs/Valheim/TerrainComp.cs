@@ -52,6 +52,13 @@ public partial class TerrainComp : MonoBehaviour
     }
 
     internal Heightmap GetHeightmap() => m_hmap;
+    /// <summary>A compiler that arrived before its zone's ground takes the ground once it is made.</summary>
+    internal static void AttachTo(Heightmap map)
+    {
+        foreach (TerrainComp compiler in s_instances)
+            if (compiler != null && compiler.m_hmap == null && compiler.m_nview != null && compiler.m_nview.GetZDO() != null && map.IsPointInside(compiler.transform.position))
+                compiler.Attach(map);
+    }
     internal void Attach(Heightmap map) { if (m_hmap == null) { m_hmap = map; Initialize(); m_lastDataRevision = uint.MaxValue; CheckLoad(); } }
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     internal bool IsModified(int x, int y, out Color color)
@@ -62,10 +69,12 @@ public partial class TerrainComp : MonoBehaviour
     }
 
     /// <summary>Sends the stroke to the compiler's owner.</summary>
-    public void ApplyOperation(TerrainOp op)
+    public void ApplyOperation(TerrainOp modifier)
     {
+        TerrainOp op = modifier;
         ZPackage pkg = new ZPackage();
         pkg.Write(op.transform.position);
+        op.m_settings.m_prefabHash = Utils.GetPrefabName(op.gameObject).GetStableHashCode();
         op.m_settings.Serialize(pkg);
         m_nview.InvokeRPC("ApplyOperation", pkg);
     }
@@ -119,12 +128,23 @@ public partial class TerrainComp : MonoBehaviour
                 float weight = Mathf.Pow(1f - Mathf.Clamp01(distance), settings.m_paintExp) * settings.m_paintStrength;
                 int index = y * (m_width + 1) + x;
                 Color color = m_modifiedPaint[index] ? m_paintMask[index] : m_hmap.GetBasePaint();
-                float modifyTerrainValue(float value, float goal) => value + (goal - value) * Mathf.Clamp01(weight);
-                color.r = modifyTerrainValue(color.r, target.r);
-                color.g = modifyTerrainValue(color.g, target.g);
-                color.b = modifyTerrainValue(color.b, target.b);
+                // The paint moves the colour channels and keeps the vertex's alpha.
+                float alpha = color.a;
+                modifyTerrainValue(weight, 0, target.r);
+                modifyTerrainValue(weight, 1, target.g);
+                modifyTerrainValue(weight, 2, target.b);
+                color.a = alpha;
                 m_paintMask[index] = color;
                 m_modifiedPaint[index] = true;
+
+                // Moves one channel of the vertex's colour toward the goal by the weight (0..1).
+                void modifyTerrainValue(float amount, int channel, float goal)
+                {
+                    float w = Mathf.Clamp01(amount);
+                    if (channel == 0) color.r += (goal - color.r) * w;
+                    else if (channel == 1) color.g += (goal - color.g) * w;
+                    else color.b += (goal - color.b) * w;
+                }
             }
     }
 

@@ -48,6 +48,7 @@ public partial class TerrainOp : MonoBehaviour
 
         public void Serialize(ZPackage pkg)
         {
+            pkg.Write(m_prefabHash);
             pkg.Write(m_level); pkg.Write(m_levelRadius);
             pkg.Write(m_raise); pkg.Write(m_raiseRadius); pkg.Write(m_raiseDelta);
             pkg.Write(m_smooth); pkg.Write(m_smoothRadius);
@@ -58,6 +59,7 @@ public partial class TerrainOp : MonoBehaviour
 
         public void Deserialize(ZPackage pkg)
         {
+            m_prefabHash = pkg.ReadInt();
             m_level = pkg.ReadBool(); m_levelRadius = pkg.ReadSingle();
             m_raise = pkg.ReadBool(); m_raiseRadius = pkg.ReadSingle(); m_raiseDelta = pkg.ReadSingle();
             m_smooth = pkg.ReadBool(); m_smoothRadius = pkg.ReadSingle();

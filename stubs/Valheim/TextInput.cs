@@ -7,6 +7,11 @@ public partial class TextInput : MonoBehaviour { }
 
 public partial class TextInput
 {
-    public static object instance;
+    public static TextInput instance;
     public static bool IsVisible() {  return default; }
+}
+
+public partial class TextInput
+{
+    public void RequestText(TextReceiver receiver, string topic, int charLimit) {  }
 }

@@ -7,5 +7,10 @@ public partial class UserInfo { }
 
 public partial class UserInfo
 {
-    public static object GetLocalUser() {  return default; }
+    public static UserInfo GetLocalUser() {  return default; }
+}
+
+public partial class UserInfo
+{
+    public Splatform.PlatformUserID UserId;
 }

@@ -5,8 +5,7 @@ using UnityEngine;
 
 public partial class WearNTear
 {
-    public static object Awake;
-    public static object GetAllInstances() {  return default; }
+    public static List<WearNTear> GetAllInstances() { return new List<WearNTear>(); }
     public float GetHealthPercentage() {  return default; }
     public bool IsWet() {  return default; }
     public GameObject m_broken;

@@ -7,7 +7,8 @@ public partial class WorldGenerator { }
 
 public partial class WorldGenerator
 {
-    public int GetBiome(Vector3 position) {  return default; }
+    public Heightmap.Biome GetBiome(Vector3 position) => Heightmap.FindBiome(position);
+    public Heightmap.Biome GetBiome(float x, float z) => Heightmap.FindBiome(new Vector3(x, 0f, z));
     public float GetHeight(float x, float z) {  return default; }
     public int GetSeed() {  return default; }
     public static WorldGenerator instance;
@@ -15,5 +16,5 @@ public partial class WorldGenerator
 
 public partial class WorldGenerator
 {
-    public void GetTerrainDelta(Vector3 pos, object exteriorRadius, out float delta, out Vector3 normal) { delta = default; normal = default; }
+    public void GetTerrainDelta(Vector3 center, float radius, out float delta, out Vector3 slopeDirection) { delta = 0f; slopeDirection = Vector3.zero; }
 }

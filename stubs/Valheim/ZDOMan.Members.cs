@@ -5,7 +5,5 @@ using UnityEngine;
 
 public partial class ZDOMan
 {
-    public void FindSectorObjects(Vector2s p0, SimulationDistance anyPrefab, List<ZDO> nearSector, object p3) {  }
-    public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> found, ref int index) {  return default; }
-    public object GetPortalList() {  return default; }
+    public List<ZDO> GetPortalList() { List<ZDO> found = new List<ZDO>(); int index = 0; while (!GetAllZDOsWithPrefabIterative("portal_wood", found, ref index)) { } return found; }
 }

@@ -14,6 +14,7 @@ public partial class ZInput
     {
         ["Attack"] = KeyCode.Mouse0,
         ["Remove"] = KeyCode.Mouse2,
+        ["BuildMenu"] = KeyCode.Mouse1,
         ["Use"] = KeyCode.E,
     };
 

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class ZNet
 {
-    public List<ZDO> GetAllCharacterZDOS() {  return default; }
+    public List<ZDO> GetAllCharacterZDOS() { return new List<ZDO>(); }
     public void Kick(object p0) {  }
     public ZDOID LocalPlayerCharacterID;
     public void SaveWorldAndPlayerProfiles() {  }

@@ -5,5 +5,4 @@ using UnityEngine;
 
 public partial class ZNetScene
 {
-    public static object RemoveObjects;
 }

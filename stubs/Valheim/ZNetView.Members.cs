@@ -6,5 +6,4 @@ using UnityEngine;
 public partial class ZNetView
 {
     public static string Everybody;
-    public static object ResetZDO;
 }

@@ -14,8 +14,13 @@ public partial class ZNetView : MonoBehaviour
 
 public partial class ZNetScene : MonoBehaviour
 {
-    /// <summary>Leaves the world: the instances are forgotten (their objects go with the scene).</summary>
-    public void Shutdown() => m_instances.Clear();
+    /// <summary>Leaves the world: every networked object of the scene is destroyed.</summary>
+    public void Shutdown()
+    {
+        foreach (ZNetView view in new System.Collections.Generic.List<ZNetView>(m_instances.Values))
+            if (view != null) UnityEngine.Object.DestroyImmediate(view.gameObject);
+        m_instances.Clear();
+    }
 
     internal System.Collections.Generic.IEnumerable<ZNetView> Instances() => new System.Collections.Generic.List<ZNetView>(m_instances.Values);
 

@@ -6,13 +6,15 @@ using UnityEngine;
 public partial class ZoneSystem
 {
     public void GenerateLocations() {  }
-    public float GetGroundHeight(Vector3 at, out float ground) { ground = default; return default; }
+    public float GetGroundHeight(Vector3 at) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(at.x, at.z) : 0f;
+    public bool GetGroundHeight(Vector3 at, out float ground) { ground = GetGroundHeight(at); return true; }
+    public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
     public bool GetLocationIcon(string p0, out Vector3 where) { where = default; return default; }
-    public bool GetSolidHeight(Vector3 at, out object solid) { solid = default; return default; }
+    public bool GetSolidHeight(Vector3 at, out float solid) { solid = GetGroundHeight(at); return true; }
     public bool IsZoneLoaded(Vector3 centre) {  return default; }
     public bool LocationsGenerated;
-    public List<KeyValuePair<Vector2s, ZoneSystem.LocationInstance>> m_locationInstances;
-    public List<ZoneSystem.ZoneLocation> m_locations;
+    public Dictionary<Vector2s, ZoneSystem.LocationInstance> m_locationInstances = new Dictionary<Vector2s, ZoneSystem.LocationInstance>();
+    public List<ZoneSystem.ZoneLocation> m_locations = new List<ZoneSystem.ZoneLocation>();
     public float m_waterLevel;
 }
 
@@ -20,7 +22,7 @@ public partial class ZoneSystem
 {
     public partial class ZoneLocation
     {
-        public object m_exteriorRadius;
+        public float m_exteriorRadius;
         public float m_maxAltitude;
         public float m_maxDistance;
         public float m_maxTerrainDelta;

@@ -1,5 +1,6 @@
 // Stand-in for the game's ZoneSystem: the world in zones of 64 m; a zone's ground (the zone prefab
-// with its heightmap) is made around every player in the scene; global keys.
+// with its heightmap) is made around every player in the scene and, on the server, around every
+// peer's character; global keys.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -36,13 +37,22 @@ public partial class ZoneSystem : MonoBehaviour
     {
         if (m_zonePrefab == null) return;
         foreach (Player player in Player.s_players)
-        {
-            if (player == null) continue;
-            Vector2s center = GetZone(player.transform.position);
-            for (int y = center.y - m_activeArea; y <= center.y + m_activeArea; y++)
-                for (int x = center.x - m_activeArea; x <= center.x + m_activeArea; x++)
-                    CreateZone(new Vector2s((short)x, (short)y));
-        }
+            if (player != null) CreateZonesAround(player.transform.position);
+        // The server keeps the ground around every peer's character too.
+        if (ZNet.instance != null && ZNet.instance.IsServer() && ZDOMan.instance != null)
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+            {
+                ZDO character = ZDOMan.instance.GetZDO(peer.m_characterID);
+                if (character != null) CreateZonesAround(character.GetPosition());
+            }
+    }
+
+    private void CreateZonesAround(Vector3 point)
+    {
+        Vector2s center = GetZone(point);
+        for (int y = center.y - m_activeArea; y <= center.y + m_activeArea; y++)
+            for (int x = center.x - m_activeArea; x <= center.x + m_activeArea; x++)
+                CreateZone(new Vector2s((short)x, (short)y));
     }
 
     /// <summary>Makes the zone's ground if it is not there yet.</summary>

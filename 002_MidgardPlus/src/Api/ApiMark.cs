@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Api
 {
-    public partial class ApiMark
+    public partial class ApiMark : MonoBehaviour
     {
         public Player Caster;
         public object HitPlayers;

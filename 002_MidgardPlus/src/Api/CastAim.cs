@@ -8,12 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Api
 {
-    public static partial class CastAim
+    public enum CastAim
     {
-        public static object Aim;
-        public static object Attacker;
-        public static object Self;
-        public static object Sky;
-        public static object Target;
+        Aim, Target, Self, Attacker, Sky
     }
 }

@@ -8,10 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Api
 {
-    public static partial class CastKind
+    public enum CastKind
     {
-        public static object Area;
-        public static object Shot;
-        public static object Show;
+        Shot, Area, Show
     }
 }

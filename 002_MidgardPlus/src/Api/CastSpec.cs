@@ -11,15 +11,15 @@ namespace MidgardPlus.Api
     public partial class CastSpec
     {
         public float Ahead;
-        public object Aim;
-        public float Count;
+        public MidgardPlus.Api.CastAim Aim;
+        public int Count;
         public float Damage;
         public float Delay;
         public object Element;
         public float Height;
         public bool HitPlayers;
         public object Id;
-        public object Kind;
+        public MidgardPlus.Api.CastKind Kind;
         public string Look;
         public string Prefab;
         public float Push;

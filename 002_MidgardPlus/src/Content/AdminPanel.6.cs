@@ -92,9 +92,9 @@ internal static partial class AdminPanel
         Sized(Label(row, name ?? "", 20, Gold, TextAnchor.MiddleCenter, true), width: 0f, flexible: 1f);
     }
 
-    private static void FixedButton(Transform row, string text, float width, bool active, UnityEngine.Events.UnityAction action)
+    private static void FixedButton(Transform row, string text, float width, bool active = false, UnityEngine.Events.UnityAction onPress = null)
     {
-        var button = MakeButton(row, text, active, action);
+        var button = MakeButton(row, text, active, onPress);
         Sized(button, width: width, height: 36f);
 
         // Some words are wider than the column they sit in. Say what the player asked for and
@@ -911,7 +911,7 @@ internal static partial class AdminPanel
         return image;
     }
 
-    private static Text Label(Transform parent, string text, int size, Color color, TextAnchor align, bool heading)
+    private static Text Label(Transform parent, string text, int size, Color color, TextAnchor align = TextAnchor.MiddleLeft, bool heading = false)
     {
         var shell = NewRect("Text", parent);
         var label = shell.gameObject.AddComponent<Text>();

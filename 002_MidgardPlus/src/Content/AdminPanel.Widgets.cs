@@ -11,86 +11,86 @@ namespace MidgardPlus.Content
     // completed with the admin panel's own work; here they hold their values and build nothing.
     internal static partial class AdminPanel
     {
-        public static bool AdminAvailable;
-        public static float BoardCellWidth = 120f;
-        public static Font BodyFont;
-        public static Font HeadFont;
-        public static Sprite Hairline;
-        public static Sprite RingSprite;
-        public static Sprite Round;
-        public static float ModsWidth = 260f;
-        public static bool Narrow;
+        internal static bool AdminAvailable;
+        internal static float BoardCellWidth = 120f;
+        internal static Font BodyFont;
+        internal static Font HeadFont;
+        internal static Sprite Hairline;
+        internal static Sprite RingSprite;
+        internal static Sprite Round;
+        internal static float ModsWidth = 260f;
+        internal static bool Narrow;
 
         private static bool _open;
 
-        public static bool IsOpen() => _open;
+        internal static bool IsOpen() => _open;
 
-        public static void Open(Tab tab)
+        private static void Open(Tab tab)
         {
             _open = true;
             _tab = tab;
         }
 
-        public static void Close() => _open = false;
+        internal static void Close() => _open = false;
 
         /// <summary>The panel's per-frame work, run from the plugin's tick list.</summary>
-        public static void Tick()
+        internal static void Tick()
         {
         }
 
-        public static void LoadoutTick() { }
-        public static bool Allowed() => AdminAvailable;
-        public static bool Typing() => false;
-        public static bool Filtering() => false;
-        public static bool InView(SettingRow row) => true;
-        public static void Hold() { }
-        public static void MoreButton() { }
-        public static void FillCommandList() { }
-        public static void FillLoadout() { }
-        public static void ShowEverything() { }
-        public static void Expanding(bool cutDown, string label) { }
-        public static void PlayersArrived(string notice, bool loud) { }
-        public static void RememberVanilla(ObjectDB db) { }
-        public static void RememberVanillaPrefabs(ZNetScene scene) { }
-        public static void RunOurs(string text) { }
-        public static void PickLegend(RectTransform parent, string run) { }
-        public static void Sections(List<SettingRow> rows, bool connected, bool admin) { }
-        public static void ViewChips(List<SettingRow> rows) { }
-        public static void KnowOurRows(List<ModConfig> mods, Dictionary<ModConfig, List<SettingRow>> rows) { }
-        public static void NoteBuilt(SettingRow row, RectTransform card) { }
-        public static void PushDetail(AboutText about) { }
-        public static bool SwitchedOn(SettingRow row) => false;
-        public static bool Same(string shown, string fallback) => string.Equals(shown, fallback, StringComparison.Ordinal);
-        public static string VanillaOf(SettingRow row) => null;
-        public static string LinkDescription(SettingRow row, string text, string heading, List<AboutLink> links) => text;
-        public static AboutText Wrap(string text, List<AboutLink> links) => null;
-        public static List<string> OverriddenNow() => new List<string>(ConfigSync.OverriddenKeys);
-        public static string OverrideAbout(string id) => null;
-        public static string FilterName(string filter) => filter;
-        public static List<ItemInfo> Items() => new List<ItemInfo>();
-        public static Sprite TrophyIcon(GameObject prefab) => null;
-        public static RectTransform FullScroll() => null;
+        internal static void LoadoutTick() { }
+        internal static bool Allowed() => AdminAvailable;
+        internal static bool Typing() => false;
+        internal static bool Filtering() => false;
+        private static bool InView(SettingRow row) => true;
+        internal static void Hold() { }
+        internal static void MoreButton() { }
+        internal static void FillCommandList() { }
+        internal static void FillLoadout() { }
+        internal static void ShowEverything() { }
+        internal static void Expanding(bool cutDown, string label) { }
+        internal static void PlayersArrived(string notice, bool loud) { }
+        internal static void RememberVanilla(ObjectDB db) { }
+        internal static void RememberVanillaPrefabs(ZNetScene scene) { }
+        internal static void RunOurs(string text) { }
+        internal static void PickLegend(RectTransform parent, string run) { }
+        private static void Sections(List<SettingRow> rows, bool connected, bool admin) { }
+        private static void ViewChips(List<SettingRow> rows) { }
+        private static void KnowOurRows(List<ModConfig> mods, Dictionary<ModConfig, List<SettingRow>> rows) { }
+        private static void NoteBuilt(SettingRow row, RectTransform card) { }
+        private static void PushDetail(AboutText about) { }
+        private static bool SwitchedOn(SettingRow row) => false;
+        internal static bool Same(string shown, string fallback) => string.Equals(shown, fallback, StringComparison.Ordinal);
+        private static string VanillaOf(SettingRow row) => null;
+        private static string LinkDescription(SettingRow row, string text, string heading, List<AboutLink> links) => text;
+        private static AboutText Wrap(string text, List<AboutLink> links) => null;
+        internal static List<string> OverriddenNow() => new List<string>(ConfigSync.OverriddenKeys);
+        internal static string OverrideAbout(string id) => null;
+        internal static string FilterName(string filter) => filter;
+        private static List<ItemInfo> Items() => new List<ItemInfo>();
+        internal static Sprite TrophyIcon(GameObject prefab) => null;
+        internal static RectTransform FullScroll() => null;
 
-        public static int ParseInt(string text, int fallback) =>
+        internal static int ParseInt(string text, int fallback) =>
             int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int n) ? n : fallback;
 
-        public static RectTransform Row(RectTransform parent, float height) => null;
-        public static RectTransform CardRow(RectTransform parent, float height) => null;
-        public static RectTransform MakeScroll(RectTransform parent, out ScrollRect scroll) { scroll = null; return null; }
-        public static Button MakeButton(Transform parent, string label, bool lit, UnityAction onClick = null, bool wide = false) => null;
-        public static Button Chip(RectTransform parent, string label, bool lit, float width) => null;
-        public static Button IconRow(RectTransform parent, string label, string prefab, Sprite icon, bool lit, UnityAction onClick, float height) => null;
-        public static InputField CreateInputField(RectTransform parent, string placeholder, InputField.ContentType type, string text, Action onChanged = null) => null;
-        public static Slider MakeSlider(RectTransform parent, float minimum, float maximum, bool whole, float start) => null;
-        public static void Note(RectTransform parent, string text) { }
-        public static void Header(RectTransform parent, string text) { }
-        public static void Spacer(RectTransform parent) { }
-        public static void GuideCard(Transform parent, string title, string body) { }
-        public static void FitLabel(RectTransform bar, string text, float width) { }
-        public static void Clear(RectTransform parent) { }
-        public static void Squeeze(Button button, float width) { }
-        public static void SetText(Button button, string text) { }
-        public static void SetActive(Button button, bool lit) { }
+        internal static RectTransform Row(Transform parent, float height) => null;
+        internal static RectTransform CardRow(RectTransform parent, float height) => null;
+        internal static RectTransform MakeScroll(RectTransform parent, out ScrollRect scroll) { scroll = null; return null; }
+        internal static Button MakeButton(Transform parent, string label, bool lit, UnityAction onClick = null, bool wide = false) => null;
+        internal static Button Chip(RectTransform parent, string label, bool lit, float width) => null;
+        internal static Button IconRow(RectTransform parent, string label, string prefab, Sprite icon, bool lit, UnityAction onClick, float height) => null;
+        internal static InputField CreateInputField(RectTransform parent, string placeholder, InputField.ContentType type, string text, Action onChanged = null) => null;
+        internal static Slider MakeSlider(RectTransform parent, float minimum, float maximum, bool whole, float start) => null;
+        internal static void Note(RectTransform parent, string text) { }
+        internal static void Header(RectTransform parent, string text) { }
+        internal static void Spacer(RectTransform parent) { }
+        internal static void GuideCard(Transform parent, string title, string body) { }
+        internal static void FitLabel(RectTransform bar, string text, float width) { }
+        internal static void Clear(RectTransform parent) { }
+        internal static void Squeeze(Component target, float width) { }
+        internal static void SetText(Button button, string text) { }
+        internal static void SetActive(Button button, bool lit) { }
 
         private sealed partial class DigDrag
         {
@@ -106,8 +106,11 @@ namespace MidgardPlus.Content
 
         private sealed partial class DescribeBox
         {
-            public void Later(Action action) { }
             public string Visible(string text) => text;
         }
+
+        internal static void Later(Action action) { }
+        internal static void ShowTab() { }
+        internal static void JumpToSetting(string guid, string key) { }
     }
 }

@@ -8,19 +8,19 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class AdminTools
+    internal static partial class AdminTools
     {
         public static bool CheatsForRemoteAdmin() {  return default; }
         public static void Execute(string text, object panel) {  }
-        public static bool FromTerminal(Terminal instance, string text) {  return default; }
+        public static bool FromTerminal(Terminal instance, string text) {  return true; }
         public static bool MapClicked(Minimap instance) {  return default; }
         public static void MapFogTouched() {  }
         public static bool MapModifierHeld() {  return default; }
-        public static object RecentlySpawned;
+        public static List<string> RecentlySpawned = new List<string>();
         public static void Record(string p0, string message = default) {  }
         public static void RegisterConsole() {  }
         public static void RunInTerminal(string text) {  }
-        public static object Source;
+        public enum Source { Panel, Console }
         public static int Spawn(GameObject prefab, int amount, int level, bool tamed = default, int p4 = default, int p5 = default) {  return default; }
     }
 }

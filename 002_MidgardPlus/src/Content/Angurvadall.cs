@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Angurvadall
+    internal static partial class Angurvadall
     {
         public static void Tick() {  }
     }

@@ -8,8 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class AngurvadallLooks
+    internal static partial class AngurvadallLooks
     {
-        public static object DefaultRamp;
+        public static Color[] DefaultRamp = new Color[0];
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Art
+    internal static partial class Art
     {
         public static Sprite Sprite(string prefabName) {  return default; }
     }

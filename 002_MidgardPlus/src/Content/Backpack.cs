@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Backpack
+    internal static partial class Backpack
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class BeamRule
+    internal partial class BeamRule
     {
     }
 }

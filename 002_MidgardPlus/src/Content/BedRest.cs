@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class BedRest
+    internal static partial class BedRest
     {
         public static Synced<bool> SleepWithoutSpawn;
         public static Synced<bool> UnclaimedOnly;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Biflindi
+    internal static partial class Biflindi
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class BloodDraw
+    internal partial class BloodDraw
     {
         public string Ammo;
         public bool Carrying(Player player) {  return default; }

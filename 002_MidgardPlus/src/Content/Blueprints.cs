@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Blueprints
+    internal static partial class Blueprints
     {
         public static bool Placing;
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class BokosVeinTearer
+    internal static partial class BokosVeinTearer
     {
         public static bool Quiet;
         public static void Tick() {  }

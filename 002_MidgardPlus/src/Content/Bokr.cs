@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Bokr
+    internal static partial class Bokr
     {
         public static void Register() {  }
     }

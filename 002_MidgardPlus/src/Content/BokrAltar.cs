@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class BokrAltar
+    internal static partial class BokrAltar
     {
         public static void Register() {  }
     }

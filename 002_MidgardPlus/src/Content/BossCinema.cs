@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class BossCinema
+    internal partial class BossCinema
     {
         public void Death(BossProfile profile, ZDOID boss, Vector3 at) {  }
         public static BossCinema Instance;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class BossFx
+    internal static partial class BossFx
     {
         public static bool NoScreen() {  return default; }
     }

@@ -8,8 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class BossGates
+    internal static partial class BossGates
     {
-        public static object Entries(string text) {  return default; }
+        public static List<string> Entries(string text) { return new List<string>(); }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class BossHugin
+    internal static partial class BossHugin
     {
         public static bool Show(Player player, string p1, string p2, object p3, object p4) {  return default; }
     }

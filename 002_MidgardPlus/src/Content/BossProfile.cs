@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class BossProfile
+    internal partial class BossProfile
     {
         public int Id;
         public bool Live() {  return default; }

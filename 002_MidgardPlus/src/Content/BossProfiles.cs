@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class BossProfiles
+    internal static partial class BossProfiles
     {
         public static BossProfile ForPrefab(string p0) {  return default; }
         public static BossProfile Get(string p0) {  return default; }

@@ -8,10 +8,11 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class BossStage
+    internal partial class BossStage : MonoBehaviour
     {
         public void Died() {  }
         public static int Guarded;
         public bool Invulnerable;
+        public BossProfile Profile;
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class BuildGuard
+    internal static partial class BuildGuard
     {
         public static Synced<bool> BoatsUnhurt;
         public static Synced<bool> BoatsWaterproof;

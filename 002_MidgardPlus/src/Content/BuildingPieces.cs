@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class BuildingPieces
+    internal static partial class BuildingPieces
     {
         public static void Register() {  }
     }

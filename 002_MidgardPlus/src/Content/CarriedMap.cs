@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CarriedMap
+    internal static partial class CarriedMap
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ChannelBeam
+    internal static partial class ChannelBeam
     {
         public static bool Busy;
     }

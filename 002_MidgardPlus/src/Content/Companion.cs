@@ -8,11 +8,11 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Companion
+    internal static partial class Companion
     {
-        public static object BlockMask;
+        public static int BlockMask;
         public static UnityEngine.Quaternion FacingFrom(Vector3 side, Transform transform) {  return default; }
-        public static object GroundMask;
+        public static int GroundMask;
         public static void Register() {  }
         public static Vector3 SafeGround(Vector3 at) {  return default; }
         public static Vector3 SpotBeside(Transform transform, int p1) {  return default; }

@@ -8,10 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class CompanionBarracksPiece
+    internal partial class CompanionBarracksPiece : MonoBehaviour
     {
         public ZDOID Id;
         public bool Standing;
-        public object transform;
     }
 }

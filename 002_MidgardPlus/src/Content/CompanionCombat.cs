@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionCombat
+    internal static partial class CompanionCombat
     {
         public static void ClearUnshowable(Container bag, Humanoid humanoid) {  }
         public static void EnsureUsable(Character character, Humanoid humanoid, float p2) {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionDismiss
+    internal static partial class CompanionDismiss
     {
         public static bool BelongsTo(ZDO p0, Player owner) {  return default; }
         public static void LeaveBehind(Character character, Container bag, Humanoid humanoid) {  }

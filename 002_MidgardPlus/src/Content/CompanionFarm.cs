@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionFarm
+    internal static partial class CompanionFarm
     {
         public static bool IsFieldCrop(Pickable pickable) {  return default; }
         public static bool IsProduce(ItemDrop.ItemData item) {  return default; }

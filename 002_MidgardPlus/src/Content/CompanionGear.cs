@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionGear
+    internal static partial class CompanionGear
     {
         public static bool BagReady(Container bag) {  return default; }
         public static void DropAll(Container bag, Humanoid humanoid, Vector3 position) {  }

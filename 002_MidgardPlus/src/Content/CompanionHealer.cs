@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionHealer
+    internal static partial class CompanionHealer
     {
         public static string LastLook;
         public static int TryHeal(Character character, object value, object value2, object value3) {  return default; }

@@ -614,7 +614,7 @@ internal static class CompanionJobs
 
     // Takes up to the wanted amount of a shared item out of the pantry and reports
     // how much it got: from its own bag first or from the chests in reach first.
-    internal static int PantryTake(Container bag, Vector3 at, string sharedName, int wanted, bool bagFirst)
+    internal static int PantryTake(Container bag, Vector3 at, string sharedName, int wanted, bool bagFirst = true)
     {
         if (wanted <= 0 || string.IsNullOrEmpty(sharedName)) return 0;
         Inventory self = bag != null ? bag.GetInventory() : null;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionKeep
+    internal static partial class CompanionKeep
     {
         public static void Keep(ZNetView nview, Character character) {  }
         public static void Release(ZDO p0) {  }

@@ -8,11 +8,11 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionLabour
+    internal static partial class CompanionLabour
     {
         public static string Describe(object labour) {  return default; }
         public static float DistanceTo(object labour, Vector3 position) {  return default; }
-        public static object Find(Character character, Humanoid humanoid, Container bag, Vector3 centre, float limit, object p5, HashSet<string> wanted, Character threat, out string labourRefusal) { labourRefusal = default; return default; }
+        public static MidgardPlus.Content.CompanionLabour.Job Find(Character character, Humanoid humanoid, Container bag, Vector3 centre, float limit, object p5, HashSet<string> wanted, Character threat, out string labourRefusal) { labourRefusal = default; return default; }
         public static CraftingStation FindMender(Container bag, Humanoid humanoid, Vector3 position, object p3, long ownerId) {  return default; }
         public static void GiveUpOn(object target, float unreachableSeconds) {  }
         public static bool HasBrokenTool(Container bag, Humanoid humanoid) {  return default; }
@@ -21,5 +21,10 @@ namespace MidgardPlus.Content
         public static bool NeedsMending(Container bag, Humanoid humanoid) {  return default; }
         public static bool Swing(Character character, Humanoid humanoid, Container bag, object labour, out ItemDrop.ItemData broken) { broken = default; return default; }
         public static object Tool(Container bag, Humanoid humanoid, object skillType) {  return default; }
+        internal partial class Job
+        {
+            public bool Mine;
+            public Component Target;
+        }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionLevels
+    internal static partial class CompanionLevels
     {
         public static void Celebrate(Character character, int level) {  }
         public static void Dress(Character character, Humanoid humanoid, Container bag, Role role) {  }

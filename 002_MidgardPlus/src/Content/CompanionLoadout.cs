@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionLoadout
+    internal static partial class CompanionLoadout
     {
         public static bool Fits(ItemDrop.ItemData it) {  return default; }
         public static char Mode(Character loutBody) {  return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionRole
+    internal static partial class CompanionRole
     {
         public static Role Read(ZNetView nview) {  return default; }
     }

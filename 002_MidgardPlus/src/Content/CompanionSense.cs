@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionSense
+    internal static partial class CompanionSense
     {
         public static object A(string p0) {  return default; }
         public static bool Hazard(Vector3 position) {  return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionStyler
+    internal static partial class CompanionStyler
     {
         public static string CleanName(object p0) {  return default; }
         public static bool IsOpen;

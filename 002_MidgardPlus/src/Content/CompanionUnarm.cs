@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionUnarm
+    internal static partial class CompanionUnarm
     {
         public static char State(Character loutBody) {  return default; }
     }

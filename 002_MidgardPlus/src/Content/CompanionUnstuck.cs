@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class CompanionUnstuck
+    internal partial class CompanionUnstuck
     {
         public static bool On;
         public void Steer(Character character, MonsterAI ai) {  }

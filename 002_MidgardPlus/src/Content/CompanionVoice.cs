@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CompanionVoice
+    internal static partial class CompanionVoice
     {
         public static void Battle(Character self) {  }
         public static void Remark(Character character, object p1) {  }

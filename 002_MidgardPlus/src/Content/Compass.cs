@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Compass
+    internal static partial class Compass
     {
         public static void RemoveMarker(string markerId) {  }
         public static void SetMarker(string markerId, Vector3 where, object p2, Color p3, bool p4) {  }

@@ -8,8 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Contributors
+    internal static partial class Contributors
     {
-        public static object All;
+        public static List<Contributor> All = new List<Contributor>();
+        internal sealed class Contributor { public string Name; }
     }
 }

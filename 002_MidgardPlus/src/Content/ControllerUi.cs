@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ControllerUi
+    internal static partial class ControllerUi
     {
         public static object Announce(string p0, bool interrupt) {  return default; }
         public static bool CancelPressed() {  return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CraftSearch
+    internal static partial class CraftSearch
     {
         public static void Closed() {  }
         public static void Ensure(InventoryGui instance) {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CraftingCarts
+    internal static partial class CraftingCarts
     {
         public static Container HoldFor(Player localPlayer) {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class CreatureMover
+    internal static partial class CreatureMover
     {
         public static bool Move(Character character, Vector3 spot, Quaternion rotation) {  return default; }
     }

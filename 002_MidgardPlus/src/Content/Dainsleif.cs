@@ -8,10 +8,11 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Dainsleif
+    internal static partial class Dainsleif
     {
         public static object Bite(float dmg) {  return default; }
         public static void Show(string cast, Vector3 muzzle) {  }
         public static void Tick() {  }
+        public static void Wound(Player player, Character hitOne, int many) {  }
     }
 }

@@ -8,8 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class DainsleifLooks
+    internal static partial class DainsleifLooks
     {
         public static void CutLine(GameObject made, Color haloColour, float width, float length) {  }
+        public static void Slit(Vector3 point, Vector3 aim, Color tone, float p3) {  }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Daylight
+    internal static partial class Daylight
     {
         public static Synced<int> NightPercent;
         public static Synced<bool> SeasonsChangeDaylight;

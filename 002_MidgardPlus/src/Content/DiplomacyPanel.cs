@@ -8,9 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class DiplomacyPanel
+    internal static partial class DiplomacyPanel
     {
-        public static object Colours;
+        public static Color[] Colours = new Color[0];
         public static void Open(int p0) {  }
     }
 }

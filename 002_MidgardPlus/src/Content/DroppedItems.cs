@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class DroppedItems
+    internal static partial class DroppedItems
     {
         public static Synced<bool> IntoChests;
         public static Synced<bool> SafePlaces;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class DualWield
+    internal static partial class DualWield
     {
         public static void AfterAttack(bool result) {  }
         public static void BeforeAttack(Humanoid instance, bool secondaryAttack) {  }
@@ -17,7 +17,7 @@ namespace MidgardPlus.Content
         public static Humanoid ForcedFor;
         public static ItemDrop.ItemData ForcedWeapon;
         public static bool FromQueue;
-        public static List<ItemDrop.ItemData> HoldBackOffHands(Player instance) {  return default; }
+        public static List<ItemDrop.ItemData> HoldBackOffHands(Player instance) { return new List<ItemDrop.ItemData>(); }
         public static bool Loading;
         public static void NoteToggle(Player instance, ItemDrop.ItemData item) {  }
         public static void Restore() {  }

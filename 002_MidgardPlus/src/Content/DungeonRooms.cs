@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class DungeonRooms
+    internal static partial class DungeonRooms
     {
         public static Synced<int> AshlandsForts;
         public static Synced<int> BurialChambers;

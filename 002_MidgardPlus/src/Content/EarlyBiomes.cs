@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class EarlyBiomes
+    internal static partial class EarlyBiomes
     {
         public static Synced<bool> Enabled;
         public static Synced<int> Radius;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class EnchantPanel
+    internal static partial class EnchantPanel
     {
         public static void Drop() {  }
         public static bool Lingering;

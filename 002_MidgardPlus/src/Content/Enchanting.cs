@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Enchanting
+    internal static partial class Enchanting
     {
         public static bool On;
         public static void Register() {  }

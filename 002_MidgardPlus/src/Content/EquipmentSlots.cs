@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class EquipmentSlots
+    internal static partial class EquipmentSlots
     {
         public static void SwapIntoAmmoSlot(Player player, ItemDrop.ItemData next, object p2) {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Excavation
+    internal static partial class Excavation
     {
         public static void Listen(TerrainComp instance) {  }
         public static void Tick() { }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ExtraSnapPoints
+    internal static partial class ExtraSnapPoints
     {
         public static void Apply(object p0) {  }
     }

@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class FactionBook
+    internal static partial class FactionBook
     {
         public static bool Active(int faction) {  return default; }
         public static bool AtWar(int faction, int defenders) {  return default; }
         public static bool FriendTo(int p0, int p1) {  return default; }
-        public static object Groups;
+        public static string[] Groups = new string[0];
         public static bool Grows(int p0) {  return default; }
         public static bool IsNew(int other) {  return default; }
         public static bool MoreOn;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class FactionMarkers
+    internal static partial class FactionMarkers
     {
         public static int FamePoints;
         public static int HearthguardReputation;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class FactionSeats
+    internal static partial class FactionSeats
     {
         public static string SeatLine(int f) {  return default; }
     }

@@ -8,11 +8,11 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Factions
+    internal static partial class Factions
     {
         public static void EndGarrison(Vector3 site) {  }
         public static int FactionOf(Character a) {  return default; }
-        public static object FameEnabled;
+        public static Synced<bool> FameEnabled;
         public static void Garrison(Vector3 site, int p1, int p2, int p3, bool champion, List<ZDOID> foes, object p6) {  }
         public static bool IsCreature(ZDOID p0) {  return default; }
         public static bool IsFriendlyToHearthguard(Player person) {  return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class FarmingSkill
+    internal static partial class FarmingSkill
     {
         public static float ReachBonus(float p0) {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Features
+    internal static partial class Features
     {
         public static void TrackChest(CustomPiece piece) {  }
         public static void TrackFeeder(CustomPiece piece) {  }

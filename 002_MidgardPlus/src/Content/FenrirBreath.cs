@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class FenrirBreath
+    internal partial class FenrirBreath
     {
         public float AngleOf(ItemDrop.ItemData item) {  return default; }
         public string Blast;
@@ -18,7 +18,7 @@ namespace MidgardPlus.Content
         public object Burn;
         public string End;
         public float Every;
-        public float Eyes;
+        public Color Eyes;
         public Color Flame;
         public UnityEngine.Color Fur;
         public float Glow;

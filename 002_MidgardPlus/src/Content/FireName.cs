@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class FireName
+    internal partial class FireName
     {
         public float Ahead;
         public float Cooldown;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Flashbang
+    internal static partial class Flashbang
     {
         public static bool IsFlashbang(Projectile instance) {  return default; }
         public static void Landed(Vector3 hitPoint) {  }

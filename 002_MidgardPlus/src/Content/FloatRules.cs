@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class FloatRules
+    internal static partial class FloatRules
     {
         public static void Apply(ItemDrop instance) {  }
         public static Synced<string> Floats;

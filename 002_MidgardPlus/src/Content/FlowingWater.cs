@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class FlowingWater
+    internal static partial class FlowingWater
     {
         public static void Register() {  }
         public static void Tick() { }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class FocusRunes
+    internal static partial class FocusRunes
     {
         public static void Register() {  }
     }

@@ -8,9 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class FxLevel
+    public enum FxLevel
     {
-        public static object Light;
-        public static object Tame;
+        Light, Tame
     }
 }

@@ -8,10 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class FxNear
+    public enum FxNear
     {
-        public static object Ground;
-        public static object Hand;
-        public static object Push;
+        Ground, Hand, Push
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class GameAccess
+    internal static partial class GameAccess
     {
         public static bool ByLocal(HitData hit, Player player) {  return default; }
     }

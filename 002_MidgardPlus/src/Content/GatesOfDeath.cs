@@ -8,25 +8,25 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class GatesOfDeath
+    internal partial class GatesOfDeath
     {
         public object Burst;
         public object Charge;
-        public object Cooldown;
+        public float Cooldown;
         public string Describe(ItemDrop.ItemData item) {  return default; }
         public string Forge(Legend legend) {  return default; }
-        public object Gain;
+        public float Gain;
         public object Gate;
-        public object Hold;
-        public object Lasts;
+        public float Hold;
+        public float Lasts;
         public object Made;
-        public object Push;
-        public object Radius;
-        public object Range;
-        public object Share;
+        public float Push;
+        public float Radius;
+        public float Range;
+        public float Share;
         public object Sound;
         public object Source;
-        public object Speed;
-        public object Stamina;
+        public float Speed;
+        public float Stamina;
     }
 }

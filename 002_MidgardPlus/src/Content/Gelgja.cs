@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Gelgja
+    internal static partial class Gelgja
     {
         public static Character Rise(object made, Player player, Vector3 at, Vector3 facing, object health) {  return default; }
     }

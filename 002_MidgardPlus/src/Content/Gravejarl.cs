@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Gravejarl
+    internal static partial class Gravejarl
     {
         public static readonly string BundleFile = "midgardplus_gravejarl.bundle";
         public static void Register() {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class GravejarlAltar
+    internal static partial class GravejarlAltar
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class GroupPanel
+    internal static partial class GroupPanel
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Guilds
+    internal static partial class Guilds
     {
         public static bool BlocksHit(Character instance, HitData hit) {  return default; }
         public static bool InGuild(long playerId, long guild) {  return default; }

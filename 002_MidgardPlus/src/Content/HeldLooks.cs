@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class HeldLooks
+    internal static partial class HeldLooks
     {
         public static bool Aura(Transform transform) {  return default; }
         public static int Version;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Herbalism
+    internal static partial class Herbalism
     {
         public static void Register() {  }
     }

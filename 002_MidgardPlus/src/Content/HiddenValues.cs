@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class HiddenValues
+    internal static partial class HiddenValues
     {
         public static bool IsSecret(string key, string hint, string current) {  return default; }
         public static string Mask(string p0) {  return default; }

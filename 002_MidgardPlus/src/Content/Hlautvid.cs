@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Hlautvid
+    internal static partial class Hlautvid
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Hnikarr
+    internal static partial class Hnikarr
     {
         public static void Tick() {  }
     }

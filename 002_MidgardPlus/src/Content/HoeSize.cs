@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class HoeSize
+    internal static partial class HoeSize
     {
         public static void EatWheel(ref float result) {  }
-        public static bool Receive(TerrainComp instance, ZPackage pkg) {  return default; }
+        public static bool Receive(TerrainComp instance, ZPackage pkg) {  return true; }
         public static void Scale(TerrainOp instance) {  }
-        public static bool Send(TerrainComp instance, TerrainOp modifier) {  return default; }
+        public static bool Send(TerrainComp instance, TerrainOp modifier) {  return true; }
         public static void SizeTheMarker(CircleProjector instance) {  }
         public static void Tick() {  }
     }

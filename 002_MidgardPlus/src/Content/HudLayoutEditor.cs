@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class HudLayoutEditor
+    internal static partial class HudLayoutEditor
     {
         public static bool IsOpen;
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class InventoryTools
+    internal static partial class InventoryTools
     {
         public static void ClaimOwnership(Container from) {  }
         public static int Put(object p0, Inventory inventory, ItemDrop.ItemData item) {  return default; }

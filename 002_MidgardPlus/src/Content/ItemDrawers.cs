@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ItemDrawers
+    internal static partial class ItemDrawers
     {
         public static bool Accepts(Container container, ItemDrop.ItemData item) {  return default; }
         public static bool IsDrawer(Container container) {  return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ItemTuning
+    internal static partial class ItemTuning
     {
         public static Synced<string> StackByKind;
         public static Synced<string> WeightByKind;

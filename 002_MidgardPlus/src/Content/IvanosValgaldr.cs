@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class IvanosValgaldr
+    internal static partial class IvanosValgaldr
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class JarlPowers
+    internal static partial class JarlPowers
     {
         public static Vector3 Flat(Vector3 p0, Vector3 forward) {  return default; }
         public static HitData.DamageTypes Of(object fire, object p1) {  return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class JarlsBench
+    internal static partial class JarlsBench
     {
         public static void Register() {  }
     }

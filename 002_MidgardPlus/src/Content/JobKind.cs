@@ -8,10 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class JobKind
+    public enum JobKind
     {
-        public static JobKind Cook;
-        public static int Gardener;
-        public static int None;
+        None, Gardener, Cook
     }
 }

@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class JobState
+    internal partial class JobState
     {
         public Component Anchor;
         public int AnchorMisses;
         public Vector3 At;
-        public void Begin(JobStep store, Container home, string p2) {  }
+        public void Begin(JobStep step, Component target, string name) {  }
         public bool Bound;
         public float Closest;
         public void EndStep() {  }
@@ -23,14 +23,14 @@ namespace MidgardPlus.Content
         public float NextFlush;
         public float ProgressAt;
         public void Reset() {  }
-        public void Rest(Container chest, float p1) {  }
+        public void Rest(Component target, float seconds) {  }
         public float RestUntil;
-        public object SavedNeed;
-        public bool Skipped(Pickable pickable) {  return default; }
+        public string SavedNeed;
+        public bool Skipped(Component target) {  return default; }
         public JobStep Step;
         public float StepStarted;
-        public object Tally;
-        public Pickable Target;
+        public Dictionary<string, int> Tally = new Dictionary<string, int>();
+        public Component Target;
         public string TargetName;
         public int Turn;
     }

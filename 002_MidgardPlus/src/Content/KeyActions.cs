@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class KeyActions
+    internal static partial class KeyActions
     {
         public static bool Typing() {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Laevateinn
+    internal static partial class Laevateinn
     {
         public static void Tick() {  }
     }

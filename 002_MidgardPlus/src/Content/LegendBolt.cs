@@ -8,14 +8,14 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class LegendBolt
+    internal partial class LegendBolt
     {
         public HitData.DamageType Element;
         public GameObject Made;
         public float Radius;
         public float Range;
         public float Share;
-        public object Source;
+        public string Source;
         public float Speed;
     }
 }

@@ -8,9 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LegendDefinitions
+    internal static partial class LegendDefinitions
     {
         public static object Bite(string element, object element1) {  return default; }
-        public static object Str(Dictionary<string, object> p, string p1, object look) {  return default; }
+        public static string Str(Dictionary<string, object> p, string p1, object look) {  return default; }
     }
 }

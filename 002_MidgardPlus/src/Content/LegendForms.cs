@@ -8,13 +8,13 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LegendForms
+    internal static partial class LegendForms
     {
         public static LegendSlash Cutting(Legend legend) {  return default; }
         public static bool Greater;
         public static bool Setup(Legend legend, ItemDrop.ItemData.SharedData shared) {  return default; }
         public static void Tick() { }
-        public static object Turned;
-        public static object TurnKey;
+        public static event System.Action<Player, Legend, ItemDrop.ItemData> Turned;
+        public static ConfigEntry<KeyboardShortcut> TurnKey;
     }
 }

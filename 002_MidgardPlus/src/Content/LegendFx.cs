@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LegendFx
+    internal static partial class LegendFx
     {
         public static bool Allow() {  return default; }
         public static float Big(float p0, float p1) {  return default; }
@@ -19,8 +19,9 @@ namespace MidgardPlus.Content
         public static object Level;
         public static bool Loud;
         public static int Many(int p0, int p1) {  return default; }
-        public static object NameOf(GameObject gameObject) {  return default; }
-        public static GameObject Show(string blast, Vector3 ground, Quaternion p2, float p3, float p4, object ground5) {  return default; }
+        public static string NameOf(GameObject gameObject) {  return default; }
+        public static GameObject Show(string prefab, Vector3 at, Quaternion rotation, float size, float life, FxNear near) {  return default; }
+        public static GameObject Show(GameObject prefab, Vector3 at, Quaternion rotation, float size, float life, FxNear near) {  return default; }
         public static GameObject Steady(string flourishLook, Vector3 position, Quaternion identity, float p3, float p4, object ground) {  return default; }
         public static void Tick() {  }
     }

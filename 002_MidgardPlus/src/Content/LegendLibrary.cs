@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LegendLibrary
+    internal static partial class LegendLibrary
     {
         public static string Describe(ItemDrop.ItemData item, Legend legend, out string gated) { gated = default; return default; }
         public static T StateOf<T>(Legend legend, string name) {  return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class LegendPassive
+    internal partial class LegendPassive
     {
         public object Icon;
         public SE_Stats Made;

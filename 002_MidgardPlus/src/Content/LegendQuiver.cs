@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class LegendQuiver
+    internal partial class LegendQuiver
     {
         public UnityEngine.Color Body;
         public float Drop;
@@ -16,10 +16,10 @@ namespace MidgardPlus.Content
         public float Long;
         public GameObject Made;
         public float Radius;
-        public object Source;
+        public string Source;
         public float Speed;
         public float Thin;
         public UnityEngine.Color Tint;
-        public object Trails;
+        public string[] Trails = new string[0];
     }
 }

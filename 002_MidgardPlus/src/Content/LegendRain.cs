@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class LegendRain
+    internal partial class LegendRain
     {
         public float Chance;
         public object Height;

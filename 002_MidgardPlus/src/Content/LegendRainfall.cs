@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class LegendRainfall
+    internal partial class LegendRainfall : MonoBehaviour
     {
         public static HitData.DamageTypes Bite;
         public void Call(int many, float wide, Player player, HitData.DamageTypes p3, float p4) {  }

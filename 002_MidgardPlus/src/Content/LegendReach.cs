@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class LegendReach
+    internal partial class LegendReach : MonoBehaviour
     {
         public float Arm;
         public float Blast;

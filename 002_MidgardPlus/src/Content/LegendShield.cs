@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class LegendShield
+    internal partial class LegendShield
     {
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LegendSound
+    internal static partial class LegendSound
     {
         public static void Tune(object p0) {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LegendTest
+    internal static partial class LegendTest
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LegendThrow
+    internal static partial class LegendThrow
     {
         public static bool Arm(ItemDrop.ItemData.SharedData shared, Legend legend) {  return default; }
         public static void Describe(ItemDrop.ItemData item, Legend legend, StringBuilder text, float total) {  }

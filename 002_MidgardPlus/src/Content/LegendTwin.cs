@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class LegendTwin
+    internal partial class LegendTwin
     {
     }
 }

@@ -8,14 +8,14 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class LegendWave
+    internal partial class LegendWave
     {
         public HitData.DamageType Element;
-        public object Looks;
+        public string[] Looks = new string[0];
         public GameObject Made;
         public float Radius;
         public float Share;
-        public object Source;
+        public string Source;
         public float Spread;
         public float Stamina;
     }

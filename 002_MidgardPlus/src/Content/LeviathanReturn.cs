@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LeviathanReturn
+    internal static partial class LeviathanReturn
     {
         public static Synced<bool> Enabled;
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LootMultipliers
+    internal static partial class LootMultipliers
     {
         public static Synced<float> AnimalLoot;
         public static Synced<float> BossLoot;

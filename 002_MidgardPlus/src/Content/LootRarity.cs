@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LootRarity
+    internal static partial class LootRarity
     {
         public static bool On;
     }

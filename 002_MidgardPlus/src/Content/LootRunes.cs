@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LootRunes
+    internal static partial class LootRunes
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Lore
+    internal static partial class Lore
     {
         public static void Init() {  }
     }

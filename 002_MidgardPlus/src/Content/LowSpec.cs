@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class LowSpec
+    internal static partial class LowSpec
     {
         public static bool Lighter;
         public static void Tick() { }

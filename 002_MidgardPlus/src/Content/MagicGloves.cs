@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MagicGloves
+    internal static partial class MagicGloves
     {
         public static bool Quiet;
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MapShare
+    internal static partial class MapShare
     {
         public static object KeepMine;
         public static Synced<bool> Markers;

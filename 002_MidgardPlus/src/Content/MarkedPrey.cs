@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class MarkedPrey
+    internal partial class MarkedPrey
     {
         public float Bonus;
         public float Lasts;

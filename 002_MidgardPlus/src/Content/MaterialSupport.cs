@@ -8,10 +8,10 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MaterialSupport
+    internal static partial class MaterialSupport
     {
         public static Synced<string> Reach;
         public static Synced<string> Strength;
-        public static bool TryMaterial(object entry, out object type) { type = default; return default; }
+        public static bool TryMaterial(string entry, out WearNTear.MaterialType type) { type = default; return default; }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MidgardSkills
+    internal static partial class MidgardSkills
     {
         public static bool Active;
         public static int Breathing;

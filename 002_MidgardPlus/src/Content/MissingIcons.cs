@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MissingIcons
+    internal static partial class MissingIcons
     {
         public static bool IsCreatureWeapon(GameObject prefab) {  return default; }
     }

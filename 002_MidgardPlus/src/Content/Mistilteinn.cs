@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Mistilteinn
+    internal static partial class Mistilteinn
     {
         public static void Tick() {  }
     }

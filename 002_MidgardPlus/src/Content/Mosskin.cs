@@ -8,9 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Mosskin
+    internal static partial class Mosskin
     {
-        public static object BodyScale;
+        public static float BodyScale = 1f;
         public static bool On;
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MosskinAltar
+    internal static partial class MosskinAltar
     {
         public static void Register() {  }
     }

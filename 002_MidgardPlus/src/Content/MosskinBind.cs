@@ -8,9 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MosskinBind
+    internal static partial class MosskinBind
     {
-        public static object FitScale;
+        public static float FitScale = 1f;
         public static bool Retarget(GameObject gameObject, GameObject gameObject1, out string note) { note = default; return default; }
         public static object Spread_(GameObject gameObject) {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MosskinDeath
+    internal static partial class MosskinDeath
     {
         public static void Dress(Humanoid instance, Ragdoll ragdoll) {  }
         public static bool IsMosskin(Humanoid instance) {  return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class MosskinTrees
+    internal partial class MosskinTrees
     {
         public static void Attach(GameObject gameObject, GameObject gameObject1) {  }
     }

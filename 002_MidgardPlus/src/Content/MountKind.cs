@@ -8,11 +8,11 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class MountKind
+    internal partial class MountKind
     {
         public object Animation;
         public float Base;
-        public object BaseSaddle;
+        public string BaseSaddle;
         public float Carry;
         public string Creature;
         public string DescKey;
@@ -28,7 +28,7 @@ namespace MidgardPlus.Content
         public float Middle;
         public string NameKey;
         public bool Pulls;
-        public RequirementConfig[] Recipe;
+        public RequirementConfig[] Recipe = new RequirementConfig[0];
         public float Regen;
         public float RegenHungry;
         public float Run;
@@ -41,7 +41,7 @@ namespace MidgardPlus.Content
         public float Size;
         public bool Sized;
         public float Stamina;
-        public object Station;
+        public string Station;
         public int StationLevel;
         public float SwimDrain;
         public float Tallest;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MountSize
+    internal static partial class MountSize
     {
         public static void Cheer(Rideable rideable) {  }
         public static string Describe(Rideable rideable) {  return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MountsBySize
+    internal static partial class MountsBySize
     {
         public static MountKind KindOf(string name) {  return default; }
         public static MountKind Offer(Tameable tame, bool saddled) {  return default; }

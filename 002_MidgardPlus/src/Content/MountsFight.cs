@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MountsFight
+    internal static partial class MountsFight
     {
         public static bool On(Player player) {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class MultiplayerTweaks
+    internal static partial class MultiplayerTweaks
     {
         public static Synced<string> Arrival;
         public static Synced<string> Pings;

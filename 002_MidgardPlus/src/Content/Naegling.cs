@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Naegling
+    internal static partial class Naegling
     {
         public static void Tick() {  }
     }

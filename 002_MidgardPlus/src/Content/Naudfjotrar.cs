@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Naudfjotrar
+    internal static partial class Naudfjotrar
     {
         public static void Tick() {  }
     }

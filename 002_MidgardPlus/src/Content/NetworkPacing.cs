@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class NetworkPacing
+    internal static partial class NetworkPacing
     {
         public static ConfigEntry<int> QueueKilobytes;
         public static ConfigEntry<int> UpdateRatePercent;

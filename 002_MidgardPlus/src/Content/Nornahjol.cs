@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Nornahjol
+    internal static partial class Nornahjol
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Oaths
+    internal static partial class Oaths
     {
         public static string Name(int attackers) {  return default; }
         public static int Of(Player person) {  return default; }
@@ -16,5 +16,7 @@ namespace MidgardPlus.Content
         public static Action<long, ZPackage> OnAsk;
         public static Action<long, ZPackage> OnResult;
         public static int RecordOf(long sender) {  return default; }
+        public static int RecordOf(ZDOID character) {  return default; }
+        public static int RecordOf(string personKey) {  return default; }
     }
 }

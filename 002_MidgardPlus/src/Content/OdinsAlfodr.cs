@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class OdinsAlfodr
+    internal static partial class OdinsAlfodr
     {
         public static void Killed(Player player, Character instance) {  }
         public static void Tick() {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class OdinsGungnirGifts
+    internal static partial class OdinsGungnirGifts
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class OdinsGungnirName
+    internal static partial class OdinsGungnirName
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class OdinsRavenPair
+    internal static partial class OdinsRavenPair
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class OdinsTwinBlades
+    internal static partial class OdinsTwinBlades
     {
         public static void Ail(Character character, object burn) {  }
         public static void Around(Player player, Vector3 p1, float blast, List<Character> near) {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PackCollectors
+    internal static partial class PackCollectors
     {
         public static void Register() {  }
         public static void Tick() { }

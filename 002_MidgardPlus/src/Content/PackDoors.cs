@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PackDoors
+    internal static partial class PackDoors
     {
         public static Synced<bool> Lifts;
         public static Synced<bool> Plates;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PackHearth
+    internal static partial class PackHearth
     {
         public static void Register() {  }
         public static void Tick() { }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PackMap
+    internal static partial class PackMap
     {
         public static void Register() {  }
         public static void Tick() { }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PackSkills
+    internal static partial class PackSkills
     {
         public static void Register() {  }
         public static void Tick() { }

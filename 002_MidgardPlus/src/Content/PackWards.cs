@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PackWards
+    internal static partial class PackWards
     {
         public static void Register() {  }
         public static void Tick() { }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PackWorld
+    internal static partial class PackWorld
     {
         public static void Register() {  }
         public static void Tick() { }

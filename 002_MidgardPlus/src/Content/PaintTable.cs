@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PaintTable
+    internal static partial class PaintTable
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Parties
+    internal static partial class Parties
     {
         public static string ExcludedKey;
         public static bool Identify(long sender, out long playerId, out object p2, out object p3) { playerId = default; p2 = default; p3 = default; return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PetPacks
+    internal static partial class PetPacks
     {
         public static void Register() {  }
     }

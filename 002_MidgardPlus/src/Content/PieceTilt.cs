@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PieceTilt
+    internal static partial class PieceTilt
     {
         public static void Adopt(Quaternion rotation) {  }
     }

@@ -8,8 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PilotLoot
+    internal static partial class PilotLoot
     {
-        public static object Dummy(string p0, float p1) {  return default; }
+        public static Character Dummy(string prefab, float distance) {  return default; }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PilotMore
+    internal static partial class PilotMore
     {
         public static void Cmd(string p0) {  }
     }

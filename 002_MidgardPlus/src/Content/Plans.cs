@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Plans
+    internal static partial class Plans
     {
         public static bool Active;
         public static bool Allowed;
         public static void Complete(Piece plan) {  }
-        public static bool IsPlan(Piece piece) {  return default; }
+        public static bool IsPlan(Component piece) {  return default; }
         public static void Mark(Piece made) {  }
         public static void Tick() { }
     }

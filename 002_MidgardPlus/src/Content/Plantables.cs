@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Plantables
+    internal static partial class Plantables
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Planting
+    internal static partial class Planting
     {
         public static GameObject SaplingFor(GameObject gameObject) {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class PlayerCap
+    internal static partial class PlayerCap
     {
         public static ConfigEntry<int> MostPlayers;
     }

@@ -8,12 +8,13 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ProximityVoice
+    internal static partial class ProximityVoice
     {
-        public static object DeviceShown(string p0) {  return default; }
+        public static string DeviceShown(string p0) {  return default; }
         public static void PlaceMarks() {  }
         public static void RegisterRpcs() {  }
         public static void Reset() {  }
         public static void Tick() {  }
+        public static string Cycle(string p0) {  return default; }
     }
 }

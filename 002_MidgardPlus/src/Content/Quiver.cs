@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Quiver
+    internal static partial class Quiver
     {
         public static int Kinds(Player player, ItemDrop.ItemData weapon) {  return default; }
         public static bool On;

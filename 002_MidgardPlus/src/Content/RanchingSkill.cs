@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class RanchingSkill
+    internal static partial class RanchingSkill
     {
         public static int BreedingExtra(Vector3 position) {  return default; }
     }

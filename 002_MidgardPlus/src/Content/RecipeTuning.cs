@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class RecipeTuning
+    internal static partial class RecipeTuning
     {
         public static Synced<string> RecipeChanges;
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Recipes
+    internal static partial class Recipes
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class RedCloak
+    internal static partial class RedCloak
     {
         public static void Register() {  }
     }

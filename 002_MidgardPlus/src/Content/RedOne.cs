@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class RedOne
+    internal static partial class RedOne
     {
         public static readonly string BundleFile = "midgardplus_redone.bundle";
         public static void Register() {  }

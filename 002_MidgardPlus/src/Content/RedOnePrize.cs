@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class RedOnePrize
+    internal static partial class RedOnePrize
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class RedOneShrine
+    internal static partial class RedOneShrine
     {
         public static void Register() {  }
     }

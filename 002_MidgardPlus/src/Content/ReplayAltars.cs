@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ReplayAltars
+    internal static partial class ReplayAltars
     {
         public static void Init() {  }
     }

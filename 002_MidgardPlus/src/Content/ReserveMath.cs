@@ -8,9 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ReserveMath
+    internal static partial class ReserveMath
     {
-        public static List<KeyValuePair<string, int>> Parse(string raw, List<string> unread) {  return default; }
+        public static Dictionary<string, int> Parse(string raw, List<string> unread) { return new Dictionary<string, int>(); }
         public static string Squash(string name) {  return default; }
     }
 }

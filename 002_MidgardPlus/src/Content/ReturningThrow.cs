@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ReturningThrow
+    internal static partial class ReturningThrow
     {
         public static ItemDrop.ItemData Flying(Player player) {  return default; }
         public static bool Striking;

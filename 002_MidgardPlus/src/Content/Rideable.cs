@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class Rideable
+    internal partial class Rideable
     {
         public float BaseStamina;
         public Character Body;

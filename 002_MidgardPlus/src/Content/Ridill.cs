@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Ridill
+    internal static partial class Ridill
     {
         public static void Tick() {  }
     }

@@ -8,12 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class Role
+    public enum Role
     {
-        public static Role Builder;
-        public static Role Gardener;
-        public static Role Gatherer;
-        public static Role Healer;
-        public static Role Warrior;
+        Warrior, Gatherer, Builder, Gardener, Healer
     }
 }

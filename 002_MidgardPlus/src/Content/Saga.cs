@@ -8,8 +8,13 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Saga
+    internal static partial class Saga
     {
-        public static List<> Stones;
+        public static List<Stone> Stones = new List<Stone>();
+        internal partial class Stone
+        {
+            public Heightmap.Biome Biome;
+            public string Prefab;
+        }
     }
 }

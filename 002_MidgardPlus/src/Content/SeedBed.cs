@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SeedBed
+    internal static partial class SeedBed
     {
         public static void Register() {  }
         public static bool Under(Vector3 spot, out object p1, out object p2) { p1 = default; p2 = default; return default; }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SettingActions
+    internal static partial class SettingActions
     {
         public static bool ServerAllows(string section, string key) {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class SettingLinkSpan
+    internal partial class SettingLinkSpan
     {
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SettingWords
+    internal static partial class SettingWords
     {
         public static string About(string key, string raw) {  return default; }
         public static string Choice(string value) {  return default; }

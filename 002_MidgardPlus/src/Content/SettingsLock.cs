@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SettingsLock
+    internal static partial class SettingsLock
     {
         public static void Follow(ConfigFile file) {  }
         public static bool Write(ConfigFile file) {  return default; }

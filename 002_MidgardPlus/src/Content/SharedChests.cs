@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SharedChests
+    internal static partial class SharedChests
     {
         public static bool InUseAnywhere(Container container) {  return default; }
         public static void Tick() { }

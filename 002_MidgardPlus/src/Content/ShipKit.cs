@@ -8,9 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ShipKit
+    internal static partial class ShipKit
     {
-        public static object BoostKeyEntry;
+        public static ConfigEntry<KeyboardShortcut> BoostKeyEntry;
         public static bool BoostOn;
         public static float BoostPush(object p0) {  return default; }
         public static int CoresAboard(ShipKitRig p0) {  return default; }
@@ -28,9 +28,9 @@ namespace MidgardPlus.Content
         public static object OnRpc(ShipKitRig p0, long sender, ZPackage pkg) {  return default; }
         public static Texture PatternTexture(int p0) {  return default; }
         public static void Refund(ShipKitRig p0) {  }
-        public static List<Renderer> SailRenderers(Ship ship) {  return default; }
+        public static List<Renderer> SailRenderers(Ship ship) { return new List<Renderer>(); }
         public static float Strength() {  return default; }
-        public static object Tints;
+        public static Color[] Tints = new Color[0];
         public static void ToggleBoost(ShipKitRig p0, Player me) {  }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SiegeLoot
+    internal static partial class SiegeLoot
     {
         public static bool Chest(Vector3 chestAt, int lootTier, int p2) {  return default; }
         public static bool Rare(Vector3 chestAt, int lootTier, int p2, int p3) {  return default; }

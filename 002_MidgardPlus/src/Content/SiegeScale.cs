@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SiegeScale
+    internal static partial class SiegeScale
     {
         public static object TributesLeft(object p0, int ulf) {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SiegeShrine
+    internal static partial class SiegeShrine
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SiegeWatch
+    internal static partial class SiegeWatch
     {
         public static string Clock(float p0) {  return default; }
         public static bool IsRaider(object p0) {  return default; }

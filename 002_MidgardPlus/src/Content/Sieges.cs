@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Sieges
+    internal static partial class Sieges
     {
         public static int BossesBeaten() {  return default; }
         public static bool On;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SignSnapPoints
+    internal static partial class SignSnapPoints
     {
         public static void AfterGhost(Player instance) {  }
         public static object Apply() {  return default; }

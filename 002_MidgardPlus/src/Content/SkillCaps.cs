@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class SkillCaps
+    internal static partial class SkillCaps
     {
         public static Synced<string> CapsByBoss;
     }

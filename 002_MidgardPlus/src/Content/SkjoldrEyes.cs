@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class SkjoldrEyes
+    internal partial class SkjoldrEyes : MonoBehaviour
     {
-        public Renderer[] Glows;
+        public Renderer[] Glows = new Renderer[0];
         public Light Lamp;
         public Renderer Rim;
-        public float[] Sizes;
+        public float[] Sizes = new float[0];
         public Color Tone;
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Skofnung
+    internal static partial class Skofnung
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class StarLevels
+    internal static partial class StarLevels
     {
         public static Synced<bool> FollowBosses;
         public static Synced<int> MostStars;

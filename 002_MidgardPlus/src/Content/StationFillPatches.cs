@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class StationFillPatches
+    internal static partial class StationFillPatches
     {
         public static string Alias(string token) {  return default; }
         public static string KindOf(ZNetView view) {  return default; }

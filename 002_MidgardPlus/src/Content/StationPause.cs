@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class StationPause
+    internal static partial class StationPause
     {
         public static bool Paused(ZNetView view) {  return default; }
     }

@@ -8,8 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class StationRegistry
+    internal static partial class StationRegistry
     {
-        public static List<Smelter> Smelters() {  return default; }
+        public static List<Smelter> Smelters() { return new List<Smelter>(); }
     }
 }

@@ -287,7 +287,7 @@ namespace MidgardPlus.Content
         /// A stack's own barrel first, then the ordinary labelled chests, then any
         /// other barrel that takes it; nothing at all rather than the wrong chest.
         /// </summary>
-        internal static Container HomeFor(ItemDrop.ItemData item, List<Container> chests, Container except)
+        internal static Container HomeFor(ItemDrop.ItemData item, List<Container> chests, Container except = null)
         {
             if (item?.m_shared == null) return null;
             FoodBarrels.Kind wanted = FoodBarrels.BestFor(item);

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class StormgrinderPowers
+    internal static partial class StormgrinderPowers
     {
         public static int Striking;
     }

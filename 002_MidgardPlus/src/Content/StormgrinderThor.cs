@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class StormgrinderThor
+    internal static partial class StormgrinderThor
     {
         public static void Tick() {  }
     }

@@ -8,10 +8,11 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Supporters
+    internal static partial class Supporters
     {
-        public static object All;
+        public static List<Supporter> All = new List<Supporter>();
+        internal sealed class Supporter { public string Name; }
         public static bool On;
-        public static void Run(IEnumerator p0) {  }
+        public static void Run(System.Collections.IEnumerator routine) {  }
     }
 }

@@ -8,10 +8,10 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TameAny
+    internal static partial class TameAny
     {
         public static bool On;
-        public static object Ready(Character creature, out object tame) { tame = default; return default; }
-        public static object Refusal;
+        public static Refusal Ready(Character creature, out Tameable tame) { tame = null; return Refusal.Off; }
+        internal enum Refusal { Granted, Off, Kept, Shy, Reshaped, Named }
     }
 }

@@ -8,11 +8,13 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class TamePreview
+    internal partial class TamePreview
     {
+        private readonly UnityEngine.UI.RawImage _image;
+        public TamePreview(UnityEngine.UI.RawImage image) { _image = image; }
         public void Drop() {  }
         public void Show(Character tame, object traits) {  }
         public void Tick() {  }
-        public static object TraitColours;
+        public static Color[] TraitColours = new Color[0];
     }
 }

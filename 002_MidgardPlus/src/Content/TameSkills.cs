@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TameSkills
+    internal static partial class TameSkills
     {
         public static string Admin(Player me, string[] args) {  return default; }
         public static float CarryFactor(object body) {  return default; }
@@ -16,10 +16,16 @@ namespace MidgardPlus.Content
         public static object Factor(object sheet, int i) {  return default; }
         public static string Label(Character character) {  return default; }
         public static string NameOf(Character tame) {  return default; }
-        public static object Of(Character tame) {  return default; }
+        public static MidgardPlus.Content.TameSkills.Sheet Of(Character tame) {  return default; }
         public static bool On;
         public static string SkillName(int i) {  return default; }
         public static object TraitTag(Character character) {  return default; }
         public static ZDO Zdo(Character tame) {  return default; }
+        internal partial class Sheet
+        {
+            public int Generation;
+            public float[] Skill = new float[0];
+            public int Traits;
+        }
     }
 }

@@ -8,11 +8,11 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TameSkillsMath
+    internal static partial class TameSkillsMath
     {
         public static float Clamp(object p0, float p1, float p2) {  return default; }
         public static object Percent(object p0) {  return default; }
         public static int Points(float p0) {  return default; }
-        public static object TraitList;
+        public static int[] TraitList = new int[0];
     }
 }

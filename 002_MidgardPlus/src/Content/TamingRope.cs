@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TamingRope
+    internal static partial class TamingRope
     {
         public static void Apply() {  }
         public static void Register() {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TargetSnapPoints
+    internal static partial class TargetSnapPoints
     {
         public static void AfterGhost(Player instance) {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Thogn
+    internal static partial class Thogn
     {
         public static readonly string BundleFile = "midgardplus_thogn.bundle";
         public static void Register() {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ThognAltar
+    internal static partial class ThognAltar
     {
         public static void Register() {  }
     }

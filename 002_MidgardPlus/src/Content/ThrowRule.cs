@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class ThrowRule
+    internal partial class ThrowRule
     {
         public float Range;
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Thrudhendr
+    internal static partial class Thrudhendr
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Thrymludr
+    internal static partial class Thrymludr
     {
         public static bool Quiet;
         public static void Tick() {  }

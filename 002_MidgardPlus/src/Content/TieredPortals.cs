@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TieredPortals
+    internal static partial class TieredPortals
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TombLock
+    internal static partial class TombLock
     {
         public static Synced<int> Minutes;
         public static Synced<bool> OnlyGive;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TordafensSkollHati
+    internal static partial class TordafensSkollHati
     {
         public static void Killed(Player player, Character instance) {  }
         public static void Tick() {  }

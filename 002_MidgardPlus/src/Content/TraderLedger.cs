@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TraderLedger
+    internal static partial class TraderLedger
     {
         public static Synced<string> BossLocks;
         public static Synced<int> BuybackMinutes;

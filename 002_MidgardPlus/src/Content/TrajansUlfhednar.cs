@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TrajansUlfhednar
+    internal static partial class TrajansUlfhednar
     {
         public static void Killed(Player player, Character instance) {  }
         public static void Tick() {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TravelStone
+    internal static partial class TravelStone
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class TreeReplantPatches
+    internal static partial class TreeReplantPatches
     {
         public static Synced<bool> FollowSeasons;
         public static Synced<int> KeepClear;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Tyrfing
+    internal static partial class Tyrfing
     {
         public static void Tick() {  }
     }

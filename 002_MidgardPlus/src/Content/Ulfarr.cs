@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Ulfarr
+    internal static partial class Ulfarr
     {
         public static readonly string BundleFile = "midgardplus_ulfarr.bundle";
         public static void Register() {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class UlfarrAltar
+    internal static partial class UlfarrAltar
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Vegtamr
+    internal static partial class Vegtamr
     {
         public static void Tick() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class VehicleLooks
+    internal static partial class VehicleLooks
     {
         public static void CopyLooks(GameObject source, Transform transform, float p2) {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Vehicles
+    internal static partial class Vehicles
     {
         public static void Register() {  }
     }

@@ -8,13 +8,18 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Vetr
+    internal static partial class Vetr
     {
-        public static List<> All;
+        public static Keepsake[] All = new Keepsake[0];
         public static bool Complete(HashSet<string> seen) {  return default; }
         public static bool On;
         public static void Register() {  }
         public static bool SeasonOn;
-        public static HashSet<string> Seen(Player localPlayer) {  return default; }
+        public static HashSet<string> Seen(Player localPlayer) { return new HashSet<string>(); }
+        internal partial class Keepsake
+        {
+            public string Short;
+            public object Token;
+        }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class VikingBody
+    internal static partial class VikingBody
     {
         public static bool IsViking(Humanoid instance) {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class VillageBanner
+    internal static partial class VillageBanner
     {
         public static bool Hanging(int prefab) {  return default; }
     }

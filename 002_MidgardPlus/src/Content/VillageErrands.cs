@@ -8,8 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class VillageErrands
+    internal static partial class VillageErrands
     {
-        public static void RaidHeld(Place place, HashSet<ZDOID> fighters) {  }
+        public static void RaidHeld(VillageLife.Place place, HashSet<ZDOID> fighters) {  }
     }
 }

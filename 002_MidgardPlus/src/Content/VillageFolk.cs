@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class VillageFolk
+    internal static partial class VillageFolk
     {
         public static void Register() {  }
     }

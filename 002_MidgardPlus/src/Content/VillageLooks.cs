@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class VillageLooks
+    internal static partial class VillageLooks
     {
-        public static void Apply(Place place, Vector3 origin, float yaw, List<ZDO> dressed, List<ZDO> walls) {  }
-        public static void Gate(Place place, bool p1) {  }
-        public static uint SeedOf(Place place) {  return default; }
-        public static bool Stale(Place place) {  return default; }
-        public static string Swap(Place place, string prefab, int p2) {  return default; }
+        public static void Apply(VillageLife.Place place, Vector3 origin, float yaw, List<ZDO> dressed, List<ZDO> walls) {  }
+        public static void Gate(VillageLife.Place place, bool p1) {  }
+        public static uint SeedOf(VillageLife.Place place) {  return default; }
+        public static bool Stale(VillageLife.Place place) {  return default; }
+        public static string Swap(VillageLife.Place place, string prefab, int p2) {  return default; }
     }
 }

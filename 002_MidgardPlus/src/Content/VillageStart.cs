@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class VillageStart
+    internal static partial class VillageStart
     {
         public static bool Offered;
         public static bool Place(ZoneSystem zones) {  return default; }

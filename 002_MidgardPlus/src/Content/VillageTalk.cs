@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class VillageTalk
+    internal static partial class VillageTalk
     {
         public static bool On;
     }

@@ -8,11 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class VillageTier
+    public enum VillageTier
     {
-        public static int Hamlet;
-        public static int Stronghold;
-        public static int Town;
-        public static int Village;
+        Hamlet, Village, Town, Stronghold
     }
 }

@@ -363,7 +363,7 @@ namespace MidgardPlus.Content
             }
             // The mark is written on each piece so the dressing of a village can be found again
             // later.
-            return VillageLife.Place3(name, at - turn * about, turn, zdo => zdo.Set("MP_VillageDress", mark));
+            return VillageLife.PlacePiece(name, at - turn * about, turn, zdo => zdo.Set("MP_VillageDress", mark));
         }
 
         // The height of a plain timber pole: its grips run the length of the piece, so the gap between the highest

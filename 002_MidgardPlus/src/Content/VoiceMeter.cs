@@ -8,7 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class VoiceMeter
+    internal partial class VoiceMeter : MonoBehaviour
     {
+        public RectTransform Level;
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Vordr
+    internal static partial class Vordr
     {
         public static readonly string BundleFile = "midgardplus_vordr.bundle";
         public static void Register() {  }

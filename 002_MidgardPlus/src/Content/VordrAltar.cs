@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class VordrAltar
+    internal static partial class VordrAltar
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class WardGuard
+    internal static partial class WardGuard
     {
         public static Synced<bool> Crops;
         public static Synced<float> MonsterDamage;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Waterfall
+    internal static partial class Waterfall
     {
         public static void Register() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class WeltetiaWayfinder
+    internal static partial class WeltetiaWayfinder
     {
         public static bool Quiet;
         public static void Tick() {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class Whetstones
+    internal static partial class Whetstones
     {
         public static void Register() {  }
     }

@@ -8,9 +8,9 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class WishboneFinder
+    internal static partial class WishboneFinder
     {
-        public static List<Component> Known;
+        public static List<Component> Known = new List<Component>();
         public static void Tick() { }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class WorldFinds
+    internal static partial class WorldFinds
     {
         public static void Init() {  }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class WorldGrid
+    internal static partial class WorldGrid
     {
         public static void AfterGhost(Player instance) {  }
         public static void Tick() { }

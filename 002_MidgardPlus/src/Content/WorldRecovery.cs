@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class WorldRecovery
+    internal static partial class WorldRecovery
     {
         public static Synced<string> PlaceDays;
         public static Synced<bool> TellPlayers;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class WorldShape
+    internal static partial class WorldShape
     {
         public static void Forget() {  }
         public static float Layout;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class WorldShapeMath
+    internal static partial class WorldShapeMath
     {
         public static bool GameTakes(float delta, object minTerrainDelta, object maxTerrainDelta) {  return default; }
         public static float Scaled(float minFromMiddle, float scale) {  return default; }

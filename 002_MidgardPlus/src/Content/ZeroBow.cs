@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ZeroBow
+    internal static partial class ZeroBow
     {
         public static bool Quiet;
         public static void Tick() {  }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public static partial class ZeroTwinAxes
+    internal static partial class ZeroTwinAxes
     {
         public static void Tick() {  }
     }

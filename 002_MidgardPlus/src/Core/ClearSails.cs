@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Core
 {
-    public static partial class ClearSails
+    internal static partial class ClearSails
     {
         public static float Strength() {  return default; }
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Patches
 {
-    public static partial class BuildPatches
+    internal static partial class BuildPatches
     {
         public static bool PlacingPiece;
         public static void RefuseRemoval() {  }

@@ -64,7 +64,7 @@ namespace MidgardPlus.Patches {
         }
 
         /// <summary>How much longer, or shorter, one animal takes, from its prefab, the grown prefab and its language name.</summary>
-        internal static float AnimalMultiplier(Synced<string> setting, string settingName, GameObject animal, GameObject grown) {
+        internal static float AnimalMultiplier(Synced<string> setting, string settingName, GameObject animal, GameObject grown = null) {
             if (animal == null) return 1f;
             return PerType.Cached(setting, settingName, animal, grown, AnimalNames);
         }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MidgardPlus.Patches
 {
-    public static partial class ProductionPatches
+    internal static partial class ProductionPatches
     {
         public static double FermenterDuration(Fermenter instance) {  return default; }
     }

@@ -1,23 +1,18 @@
-// Stand-in for Jotunn's Jotunn.Configs.ItemConfig: ItemConfig, with the members the mods call.
+// Stand-in for Jotunn's Jotunn.Configs.ItemConfig: the recipe of a custom item.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace Jotunn.Configs
 {
-    public partial class ItemConfig { }
-}
-
-namespace Jotunn.Configs
-{
     public partial class ItemConfig
     {
-        public int Amount;
-        public object CraftingStation;
-        public object Description;
+        public string Name;
+        public string Description;
+        public string CraftingStation;
+        public int MinStationLevel = 1;
+        public int Amount = 1;
         public Sprite[] Icons;
-        public int MinStationLevel;
-        public object Name;
-        public RequirementConfig[] Requirements;
+        public RequirementConfig[] Requirements = Array.Empty<RequirementConfig>();
     }
 }

@@ -1,18 +1,21 @@
-// Stand-in for Jotunn's Jotunn.Configs.PieceTables: PieceTables, with the members the mods call.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-
-namespace Jotunn.Configs
-{
-    public static partial class PieceTables { }
-}
-
+// Stand-in for Jotunn's Jotunn.Configs name lists: the vanilla piece tables (by tool), piece categories and crafting stations.
 namespace Jotunn.Configs
 {
     public static partial class PieceTables
     {
-        public static object Hammer;
-        public static object Hoe;
+        public const string Hammer = "_HammerPieceTable";
+        public const string Hoe = "_HoePieceTable";
+    }
+
+    public static partial class PieceCategories
+    {
+        public const string Misc = "Misc";
+        public const string Furniture = "Furniture";
+    }
+
+    public static partial class CraftingStations
+    {
+        public const string Workbench = "piece_workbench";
+        public const string Forge = "forge";
     }
 }

@@ -1,9 +1,13 @@
-// Stand-in for Jotunn's Jotunn.Entities.ConsoleCommand: ConsoleCommand, with the members the mods call.
+// Stand-in for Jotunn's Jotunn.Entities.ConsoleCommand: a console command a mod adds, by name, with its help line.
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace Jotunn.Entities
 {
-    public abstract partial class ConsoleCommand { }
+    public abstract partial class ConsoleCommand
+    {
+        public abstract string Name { get; }
+        public virtual string Help => "";
+        public abstract void Run(string[] args);
+    }
 }

@@ -12,10 +12,10 @@ namespace UnityEngine.EventSystems
 {
     public partial class PointerEventData
     {
-        public object button;
+        public UnityEngine.EventSystems.PointerEventData.InputButton button;
         public int clickCount;
-        public float delta;
-        public static object InputButton;
+        public Vector2 delta;
+        public enum InputButton { Left, Right, Middle }
         public object position;
         public object pressEventCamera;
         public void Use() {  }

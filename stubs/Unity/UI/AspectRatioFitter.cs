@@ -13,7 +13,7 @@ namespace UnityEngine.UI
     public partial class AspectRatioFitter
     {
         public object aspectMode;
-        public static object AspectMode;
+        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
         public float aspectRatio;
     }
 }

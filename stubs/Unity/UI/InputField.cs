@@ -13,11 +13,26 @@ namespace UnityEngine.UI
     public partial class InputField
     {
         public int characterLimit;
-        public static object ContentType;
         public void DeactivateInputField() {  }
         public bool isFocused;
         public void MoveTextEnd(bool p0) {  }
-        public object onValueChanged;
+        public UnityEngine.Events.UnityEvent<string> onValueChanged;
         public string text;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public partial class InputField
+    {
+        public UnityEngine.Events.UnityEvent<string> onEndEdit;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public partial class InputField
+    {
+        public enum ContentType { Standard, IntegerNumber, DecimalNumber, Password }
     }
 }

@@ -12,11 +12,11 @@ namespace UnityEngine.UI
 {
     public partial class ScrollRect
     {
-        public object content;
+        public RectTransform content;
         public bool inertia;
         public float scrollSensitivity;
         public void StopMovement() {  }
         public float verticalNormalizedPosition;
-        public object viewport;
+        public RectTransform viewport;
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine.UI
 {
     public partial class Text
     {
-        public object GetGenerationSettings(Vector2 size) {  return default; }
+        public TextGenerationSettings GetGenerationSettings(Vector2 size) => new TextGenerationSettings { fontSize = fontSize, generationExtents = size };
         public float pixelsPerUnit;
     }
 }

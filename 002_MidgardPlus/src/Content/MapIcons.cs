@@ -8,10 +8,8 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    public partial class SyncedList
+    internal static partial class MapIcons
     {
-        public void Add(string account) {  }
-        public int Count() {  return default; }
-        public int GetList() {  return default; }
+        public static void Tick() { }
     }
 }

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    internal static partial class HearthFires
+    {
+        public static Synced<bool> AnyWood;
+        public static Synced<bool> NeedLighting;
+        public static Synced<bool> RefillCandles;
+    }
+}

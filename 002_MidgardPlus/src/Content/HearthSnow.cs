@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    internal static partial class HearthSnow
+    {
+        public static ConfigEntry<string> Snow;
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    internal static partial class HearthStands
+    {
+        public static Synced<bool> Swap;
+        public static ConfigEntry<KeyboardShortcut> SwapKey;
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace MidgardPlus.Content
+{
+    internal static partial class HiddenPieces
+    {
+        public static Synced<bool> MoreOn;
+        public static Synced<bool> NeedFinding;
+        public static Synced<string> PieceList;
+    }
+}

@@ -1,0 +1,73 @@
+// Stand-in for the Unity engine's Physics queries: with no simulation, an overlap finds the enabled colliders of the
+// masked layers whose object stands within reach; colliders have no surfaces, so a ray meets nothing.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static partial class Physics
+    {
+        private static IEnumerable<Collider> Within(Vector3 at, float radius, int mask) =>
+            Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0
+                && Vector3.Distance(c.transform.position, at) <= radius);
+
+        public static List<Collider> OverlapSphere(Vector3 at, float radius, int mask, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal) =>
+            Within(at, radius, mask).ToList();
+
+        public static int OverlapSphereNonAlloc(Vector3 at, float radius, Collider[] hits, int mask, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
+        {
+            int n = 0;
+            foreach (Collider c in Within(at, radius, mask))
+            {
+                if (n >= hits.Length) break;
+                hits[n++] = c;
+            }
+            return n;
+        }
+
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 extents, Collider[] hits, Quaternion rotation, int mask, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
+        {
+            int n = 0;
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                if (n >= hits.Length) break;
+                if (!c.enabled || (mask & (1 << c.gameObject.layer)) == 0) continue;
+                Vector3 d = c.transform.position - center;
+                if (Mathf.Abs(d.x) <= extents.x && Mathf.Abs(d.y) <= extents.y && Mathf.Abs(d.z) <= extents.z) hits[n++] = c;
+            }
+            return n;
+        }
+
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int mask, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal) =>
+            Object.FindObjectsOfType<Collider>().Any(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0
+                && DistanceToSegment(c.transform.position, start, end) <= radius);
+
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int mask) => Raycast(origin, direction, out _, maxDistance, mask);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int mask = ~0)
+        {
+            hit = default;
+            return false;
+        }
+
+        public static List<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int mask) =>
+            Raycast(origin, direction, out RaycastHit hit, maxDistance, mask) ? new List<RaycastHit> { hit } : new List<RaycastHit>();
+
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] hits, float maxDistance, int mask)
+        {
+            if (hits.Length == 0 || !Raycast(origin, direction, out RaycastHit hit, maxDistance, mask)) return 0;
+            hits[0] = hit;
+            return 1;
+        }
+
+        private static float DistanceToSegment(Vector3 p, Vector3 a, Vector3 b)
+        {
+            Vector3 ab = b - a;
+            float t = ab.sqrMagnitude < 1e-8f ? 0f : Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude);
+            return Vector3.Distance(p, a + ab * t);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the game's CircleProjector: the methods the mods hook with Harmony, with the parameter names the patches inject.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class CircleProjector
+{
+    public void Update() { }
+}

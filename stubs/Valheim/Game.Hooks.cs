@@ -1,0 +1,10 @@
+// Stand-in for the game's Game: the methods the mods hook with Harmony, with the parameter names the patches inject.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Game
+{
+    public void Start() { }
+    public void UpdateWorldRates() { }
+}

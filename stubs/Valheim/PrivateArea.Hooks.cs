@@ -1,0 +1,9 @@
+// Stand-in for the game's PrivateArea: the methods the mods hook with Harmony, with the parameter names the patches inject.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class PrivateArea
+{
+    public string GetHoverText() => default;
+}

@@ -1,0 +1,22 @@
+// Stand-in for the game's ZNet world start: on its first frame a server loads its world. The stand-in
+// keeps no world saves, so a world starts without objects; loading it only marks it loaded.
+using System;
+using UnityEngine;
+
+public partial class ZNet : MonoBehaviour
+{
+    private bool m_worldLoaded;
+
+    private void Start()
+    {
+        if (m_isServer) ServerLoadWorld();
+    }
+
+    public void ServerLoadWorld()
+    {
+        m_loadError = false;
+        m_worldLoaded = true;
+    }
+
+    public bool IsWorldLoaded() => m_worldLoaded;
+}
