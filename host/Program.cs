@@ -6,6 +6,7 @@
 //                                [--world NAME] [--frames N] [--root DIR]
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -33,7 +34,7 @@ internal static class Program
             }
         }
 
-        if (root != null) Paths.SetRoot(root);
+        if (root != null) { Paths.SetRoot(root); Application.persistentDataPath = Path.Combine(Path.GetFullPath(root), "save"); }
         // A dedicated server has no graphics device.
         if (role == GameStart.Role.Server) SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null;
 

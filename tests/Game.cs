@@ -29,6 +29,8 @@ namespace Tests
         public readonly ConcurrentQueue<string> ServerLines = new ConcurrentQueue<string>();
         public readonly ConcurrentQueue<string> Logs = new ConcurrentQueue<string>();
         private Process server;
+        /// <summary>The one player on the dedicated server's admin list.</summary>
+        public const string ServerAdmin = "ServerAdmin";
 
         public Game()
         {
@@ -54,6 +56,9 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(root, "config"));
             File.WriteAllText(Path.Combine(root, "config", "obvoria.morestacks.cfg"), "[General]\nMultiplier = 8\n");
             File.WriteAllText(Path.Combine(root, "config", "dk.priletia.valheim.serverbridge.cfg"), "[Upload]\nPort = " + UploadPort + "\n");
+            // The server's admin list (its save folder): the player called ServerAdmin.
+            Directory.CreateDirectory(Path.Combine(root, "save"));
+            File.WriteAllText(Path.Combine(root, "save", "adminlist.txt"), "// admins\n" + UserInfo.IdFor(ServerAdmin) + "\n");
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false,

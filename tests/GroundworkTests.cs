@@ -263,6 +263,11 @@ namespace Tests
             Key(KeyCode.Mouse0);
             Assert.True(map.GetPaintMask(edge).g > 0f);
             Assert.Equal(2f, cultivate.GetComponent<TerrainOp>().m_settings.m_paintRadius);
+            // The brushes go back to their own size for the tests after this one.
+            Key(KeyCode.KeypadMinus);
+            Key(KeyCode.KeypadMinus);
+            Assert.Equal(2f, TerrainToolRangeSystem.CurrentRadius(cultivate));
+            Assert.True(TerrainToolRangeSystem.Load(TerrainToolRangeSystem.DefaultYaml, "terraintools.yml"));
             GameStart.Stop();
         }
 
@@ -406,6 +411,54 @@ namespace Tests
             Assert.True(Engine.RunUntil(() => !map.IsCultivated(front), 10), "the server did not deplete the soil");
             Assert.True(map.IsCultivated(front + Vector3.forward));
             GameStart.Stop();
+        }
+
+        [Fact]
+        public void ForageAClientUprootsGivesItsSeedBackFromTheServer()
+        {
+            Vector3 spot = new Vector3(-100f, 0f, 100f), front = spot + Vector3.forward * 2f;
+            game.JoinServer("Weeder");
+            Player player = Player.m_localPlayer;
+            player.transform.position = spot;
+            Engine.Run(3);
+            Hotbar(player, "GW_SeedRaspberry", 1, 1);
+            Select(player, "Cultivator", "Pickable_Raspberry");
+            Key(KeyCode.Mouse0);
+            Assert.NotNull(Near<Pickable>("Pickable_Raspberry", front));
+            Engine.RunUntil(() => false, 1);
+            Key(KeyCode.Mouse2);
+            Assert.Null(Near<Pickable>("Pickable_Raspberry", front));
+            ItemDrop refund = null;
+            Assert.True(Engine.RunUntil(() => (refund = UnityEngine.Object.FindObjectsOfType<ItemDrop>()
+                .FirstOrDefault(d => Utils.GetPrefabName(d.gameObject) == "GW_SeedRaspberry" && Vector3.Distance(d.transform.position, front) < 1f)) != null, 10),
+                "the server gave no seed back");
+            Assert.False(refund.GetComponent<ZNetView>().IsOwner());
+            GameStart.Stop();
+        }
+
+        [Fact]
+        public void TheServersFarmingSettingsRuleTheClientWhileItIsJoined()
+        {
+            var multiplier = GroundworkPlugin.Settings.Farming.SeedChanceMultiplier;
+            multiplier.Value = 5f;
+            int changes = 0;
+            EventHandler counted = (s, e) => changes++;
+            multiplier.SettingChanged += counted;
+            try
+            {
+                game.JoinServer("Steward");
+                Assert.True(Engine.RunUntil(() => multiplier.Value == 2f, 10), "the server's value did not arrive");
+                Assert.False(GroundworkPlugin.ConfigSync.IsSourceOfTruth);
+                Assert.Equal(1, changes);
+                GameStart.Stop();
+                Assert.Equal(5f, multiplier.Value);
+                Assert.True(GroundworkPlugin.ConfigSync.IsSourceOfTruth);
+            }
+            finally
+            {
+                multiplier.SettingChanged -= counted;
+                multiplier.Value = 2f;
+            }
         }
 
         [Fact]

@@ -134,6 +134,10 @@ namespace Tests
         [Fact]
         public void SettingsPanelTogglesRebindsAndSaves()
         {
+            // MidgardPlus opens its admin panel on F7 too; a player with both mods moves that key.
+            ConfigEntry<BepInEx.Configuration.KeyboardShortcut> adminKey = Chainloader.PluginInfos["midgardplus"].Instance.Config
+                .Bind("1 - Quality of Life", "Admin panel key", new BepInEx.Configuration.KeyboardShortcut(KeyCode.F7), "");
+            adminKey.Value = BepInEx.Configuration.KeyboardShortcut.Empty;
             GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Host");
             Engine.Run(2);
             Transform entries = Menu.instance.menuEntriesParent;
@@ -183,6 +187,7 @@ namespace Tests
             Assert.False(GUIManager.IsInputBlocked);
             enabled.Value = was;
             key.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F10);
+            adminKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F7);
             GameStart.Stop();
         }
 

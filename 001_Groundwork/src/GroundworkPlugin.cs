@@ -139,7 +139,7 @@ internal sealed class GroundworkSettings
     internal GroundworkSettings(ConfigFile config, ConfigSync sync)
     {
         Farming = new FarmingSettings(config, sync);
-        Tools = new ToolSettings(config, sync);
+        Tools = new ToolSettings(config);
     }
 
     internal sealed class FarmingSettings
@@ -169,7 +169,7 @@ internal sealed class GroundworkSettings
         internal readonly ConfigEntry<KeyboardShortcut> IncreaseRange;
         internal readonly ConfigEntry<KeyboardShortcut> DecreaseRange;
 
-        internal ToolSettings(ConfigFile config, ConfigSync sync)
+        internal ToolSettings(ConfigFile config)
         {
             CropHoverHints = config.Bind("Tools", "CropHoverHints", CropHoverHintMode.On,
                 "Show the remaining growth when hovering a crop.");

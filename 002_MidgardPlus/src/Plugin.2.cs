@@ -264,6 +264,7 @@ public partial class Plugin
         Content.FameHud.Tick,
         Content.BuildCamera.Tick,
         Content.CompanionVoice.Tick,
+        Content.Mounts.Tick,
         Content.Plans.Tick,
         Content.PlanHands.Tick,
         Content.InventoryRows.Tick,
@@ -314,7 +315,12 @@ public partial class Plugin
         Content.PackSkills.Tick,
         Content.PackHearth.Tick,
         Content.QuickBar.Tick,
-        Content.WorldPregen.Tick
+        Content.WorldPregen.Tick,
+        Content.VillageLife.ServerTick,
+        Content.VillageLife.ClientTick,
+        Content.VillageMarker.Tick,
+        Content.SettlementSiege.ServerTick,
+        Content.SettlementSiege.KeyTick
     };
 
     private static readonly Action StepAsideCheck = StepAside.Check;

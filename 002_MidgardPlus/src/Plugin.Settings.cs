@@ -133,9 +133,9 @@ namespace MidgardPlus
             AdminPanelRemoteMods = Bind(SecQoL, "Admin panel remote mods", "", "Admin panel remote mods. This is a server setting.");
             AdminPanelSteamIds = Bind(SecQoL, "Admin panel Steam IDs", "", "Admin panel Steam IDs. This is a server setting.");
             AmmoSwitchKey = Config.Bind("9 - Crafting and inventory", "Ammo switch key", new KeyboardShortcut(KeyCode.None), "Ammo switch key. Empty turns the key off.");
-            AnimalFoodAttractionRange = Range(SecQoL, "Animal food attraction range", 10f, 0f, 100f, "Animal food attraction range. This is a server setting.");
+            AnimalFoodAttractionRange = Range(SecQoL, "Animal food attraction range", 1f, 0f, 100f, "Animal food attraction range. This is a server setting.");
             AnimalGrowUpTimes = Bind(SecQoL, "Animal grow up times", "", "Animal grow up times. This is a server setting.");
-            AreaRepairRadius = Range("9 - Crafting and inventory", "Area repair radius", 10f, 0f, 100f, "Area repair radius. This is a server setting.");
+            AreaRepairRadius = Range("9 - Crafting and inventory", "Area repair radius", 0f, 0f, 100f, "Area repair radius. This is a server setting.");
             AxeCombosOnTrees = Bind(SecCombat, "Axe combos on trees", false, "Axe combos on trees. This is a server setting.");
             BaseEitrBonus = Range(SecPlayer, "Base eitr bonus", 0f, 0f, 200f, "Base eitr bonus. This is a server setting.");
             BaseHealthBonus = Range(SecPlayer, "Base health bonus", 0f, 0f, 200f, "Base health bonus. This is a server setting.");
@@ -249,7 +249,7 @@ namespace MidgardPlus
             WeaponsInWater = Bind(SecPlayer, "Weapons in water", false, "Weapons in water. This is a server setting.");
             WetEffect = Bind(SecPlayer, "Wet effect", "", "Wet effect. This is a server setting.");
             WorkbenchExtensionRangeMultiplier = Range(SecBuild, "Workbench extension range multiplier", 1f, 0f, 10f, "Workbench extension range multiplier. This is a server setting.");
-            WorldSaveIntervalMinutes = Range(SecWorld, "World save interval minutes", 0, 0, 120, "World save interval minutes. This is a server setting.");
+            WorldSaveIntervalMinutes = Range(SecWorld, "World save interval minutes", 30, 1, 120, "World save interval minutes. This is a server setting.");
             EnchantRerollKey = Config.Bind(SecWorld, "Enchant reroll key", new KeyboardShortcut(KeyCode.R), "Enchant reroll key. Press it over an item at the enchanting table to roll its enchantment again.");
             EnchantRaiseKey = Config.Bind(SecWorld, "Enchant raise key", new KeyboardShortcut(KeyCode.R, KeyCode.LeftShift), "Enchant raise key. Press it over an item at the enchanting table to raise its enchantment.");
         }
@@ -257,6 +257,8 @@ namespace MidgardPlus
         /// <summary>Binds the settings held by the feature classes themselves.</summary>
         private void BindFeatures()
         {
+            Content.ChatWindow.Enabled = Own(Config.Bind(SecQoL, "Better chat window", false, "Better chat window. Shouts stand out in bold gold and whispers in violet italics, every line carries the time it was said, and the window fades out gently instead of vanishing. Your own option; it follows the server while the server controls player options."), false);
+            Content.ChatWindow.FadeSeconds = Config.Bind(SecQoL, "Chat fade seconds", 10f, new ConfigDescription("Chat fade seconds. How long the chat window stays after the last line before it fades out, over its last 2 seconds. Needs Better chat window.", new AcceptableValueRange<float>(3f, 120f)));
         }
     }
 }

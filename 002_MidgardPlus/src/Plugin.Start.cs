@@ -32,7 +32,7 @@ namespace MidgardPlus
         internal static ConfigEntry<KeyboardShortcut> EnchantRaiseKey;
 
         private static Harmony _harmony;
-        private static bool _rpcsRegistered;
+        private static ZRoutedRpc _rpcsFor;
         private static bool _ownSave;
 
         /// <summary>A log line only with "Detailed log" on.</summary>
@@ -97,6 +97,13 @@ namespace MidgardPlus
             BindPackBuildGuard();
             BindCore();
             BindFeatures();
+            BindLegends();
+            BindMisc();
+            BindWorld();
+            BindAdmin();
+            BindCompanions();
+            BindPatches();
+            BindBossBalance();
             if (hadFile)
             {
                 List<string> moved = ConfigSync.StartMissingAtVanilla(onDisk);
@@ -194,6 +201,7 @@ namespace MidgardPlus
             Try(Patches.WorldPatches.Init, "world saves and day length");
             Try(Patches.VitalsPatches.Init, "vitals");
             Try(Patches.DurabilityPatches.Init, "durability");
+            Try(Patches.GroundToolPatches.Init, "square ground tools");
             Try(Content.PilotSieges.Register, "siege test commands");
             Try(Content.VillageLife.RegisterCommand, "village command");
         }
@@ -213,19 +221,16 @@ namespace MidgardPlus
         /// <summary>The RPCs, once the routed RPC system of a session exists; again for each new session.</summary>
         private static void RegisterRpcs()
         {
-            if (ZRoutedRpc.instance == null)
-            {
-                _rpcsRegistered = false;
-                return;
-            }
-            if (_rpcsRegistered)
+            if (ZRoutedRpc.instance == null || ZRoutedRpc.instance == _rpcsFor)
             {
                 return;
             }
-            _rpcsRegistered = true;
+            _rpcsFor = ZRoutedRpc.instance;
             ZRoutedRpc.instance.Register<ZPackage>(ConfigSync.RpcName, OnConfigPackage);
             Try(Content.GuildWards.RegisterRpcs, "guild wards");
+            Try(RegisterMiscRpcs, "map markers");
             Try(Content.VillageLife.RegisterRpcs, "village command");
+            Try(Content.AdminPanel.RegisterRpcs, "admin panel");
         }
 
         /// <summary>A package of settings from the server; the host never applies its own broadcast.</summary>

@@ -13,6 +13,8 @@ namespace UnityEngine
     {
         public Vector3 center;
         public bool isTrigger;
-        public Vector3 size;
+        public Vector3 size = Vector3.one;
+        /// <summary>The box in the world (turning is left out: an upright box).</summary>
+        public override Bounds bounds => new Bounds(transform.position + Vector3.Scale(center, transform.lossyScale), Vector3.Scale(size, transform.lossyScale));
     }
 }

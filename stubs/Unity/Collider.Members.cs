@@ -8,7 +8,8 @@ namespace UnityEngine
     public partial class Collider
     {
         public object attachedRigidbody;
-        public Bounds bounds;
+        /// <summary>The world box the collider fills: a point at its object for a plain collider.</summary>
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public bool isTrigger;
     }
 }

@@ -228,14 +228,23 @@ namespace UnityEngine
         }
 
         // Lists, arrays, dictionaries and sets of the copy are copied too, so a clone never shares a
-        // mutable collection with its original (as Unity's serialised copy does).
-        private static void CopyCollections(Component copy)
+        // mutable collection with its original (as Unity's serialised copy does); so are the plain
+        // [Serializable] class objects it holds, member by member.
+        private static void CopyCollections(object copy, int depth = 0)
         {
-            for (Type t = copy.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+            for (Type t = copy.GetType(); t != null && t != typeof(Component) && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly && f.FieldType.IsValueType) continue;
                     object v = f.GetValue(copy);
+                    if (v != null && depth < 4 && !(v is Object) && !v.GetType().IsValueType && v.GetType().IsSerializable && !(v is string)
+                        && !(v is Array) && !(v is IList) && !(v is Delegate) && !v.GetType().IsGenericType)
+                    {
+                        object deep = MemberwiseCopy(v);
+                        CopyCollections(deep, depth + 1);
+                        f.SetValue(copy, deep);
+                        continue;
+                    }
                     if (v is Array a && f.FieldType.IsArray) f.SetValue(copy, a.Clone());
                     else if (v is IList list && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
                         f.SetValue(copy, Activator.CreateInstance(v.GetType(), list));
@@ -244,6 +253,10 @@ namespace UnityEngine
                         f.SetValue(copy, Activator.CreateInstance(v.GetType(), v, v.GetType().GetProperty("Comparer").GetValue(v)));
                 }
         }
+
+        private static readonly MethodInfo MemberwiseCloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private static object MemberwiseCopy(object v) => MemberwiseCloneMethod.Invoke(v, null);
 
         private static void Remap(Component c, Dictionary<object, object> map)
         {

@@ -1,5 +1,8 @@
-// Stand-in for the Unity engine's Material properties: a material made from a shader (or copied from
-// another) holds its named floats and textures; the main texture is "_MainTex".
+// Stand-in for the Unity engine's rendering surface the code calls: a Material made from a shader (or
+// copied from another) holds its named floats and textures (the main texture is "_MainTex"); a
+// MaterialPropertyBlock holds what is set on it; Shader finds the built-in shaders by name and, with
+// no graphics device, supports none; Renderer's sorting order, LODGroup's enabled flag, Bounds.Expand,
+// Sprite.Create with a mesh type, and Object.FindObjectsByType.
 using System;
 using System.Collections.Generic;
 

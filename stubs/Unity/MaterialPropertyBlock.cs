@@ -11,8 +11,8 @@ namespace UnityEngine
 {
     public partial class MaterialPropertyBlock
     {
-        public void Clear() {  }
+        public void Clear() => values.Clear();
         public void SetColor(int nameId, Color value) => SetColor(Shader.NameOfID(nameId), value);
-        public void SetTexture(int mainTexId, Texture pattern) {  }
+        public void SetTexture(int mainTexId, Texture pattern) => SetTexture(Shader.NameOfID(mainTexId), pattern);
     }
 }

@@ -11,8 +11,8 @@ namespace UnityEngine
 {
     public partial class ParticleSystem
     {
-        public UnityEngine.ParticleSystem.EmissionModule emission;
-        public UnityEngine.ParticleSystem.MainModule main;
+        public UnityEngine.ParticleSystem.EmissionModule emission = new UnityEngine.ParticleSystem.EmissionModule();
+        public UnityEngine.ParticleSystem.MainModule main = new UnityEngine.ParticleSystem.MainModule();
         public void Play(bool p0) {  }
         public void Stop(bool p0, object stopEmitting) {  }
     }

@@ -33,8 +33,10 @@ namespace UnityEngine
             {
                 if (n >= hits.Length) break;
                 if (!c.enabled || (mask & (1 << c.gameObject.layer)) == 0) continue;
-                Vector3 d = c.transform.position - center;
-                if (Mathf.Abs(d.x) <= extents.x && Mathf.Abs(d.y) <= extents.y && Mathf.Abs(d.z) <= extents.z) hits[n++] = c;
+                // The box meets the collider's own box (a point for a collider with no size).
+                Bounds b = c.bounds;
+                Vector3 d = b.center - center, e = b.extents;
+                if (Mathf.Abs(d.x) <= extents.x + e.x && Mathf.Abs(d.y) <= extents.y + e.y && Mathf.Abs(d.z) <= extents.z + e.z) hits[n++] = c;
             }
             return n;
         }

@@ -14,10 +14,17 @@ namespace UnityEngine
         public Bounds bounds;
         public bool enabled;
         public bool forceRenderingOff;
-        public void GetPropertyBlock(MaterialPropertyBlock block, int slot = default) {  }
+        /// <summary>Fills the block with what was last set on this renderer (nothing, if none was).</summary>
+        public void GetPropertyBlock(MaterialPropertyBlock block, int slot = default) => block?.CopyFrom(propertyBlock);
         public void GetSharedMaterials(List<Material> mats) {  }
         public bool isVisible;
-        public void SetPropertyBlock(MaterialPropertyBlock block, int slot = default) {  }
+        /// <summary>Keeps a copy of the block's values for drawing; null takes them all away.</summary>
+        public void SetPropertyBlock(MaterialPropertyBlock block, int slot = default)
+        {
+            propertyBlock = block == null ? null : new MaterialPropertyBlock();
+            propertyBlock?.CopyFrom(block);
+        }
+        private MaterialPropertyBlock propertyBlock;
         public Material sharedMaterial;
         public Material[] sharedMaterials = new Material[0];
     }

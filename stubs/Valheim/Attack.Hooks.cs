@@ -5,5 +5,9 @@ using UnityEngine;
 
 public partial class Attack
 {
-    public void DoMeleeAttack() { }
+    /// <summary>The melee hit lands on what m_lastHitType names; a type in the reset mask ends the chain.</summary>
+    public void DoMeleeAttack()
+    {
+        if (m_lastHitType != DestructibleType.None && (m_resetChainIfHit & m_lastHitType) != 0) m_chainContinues = false;
+    }
 }

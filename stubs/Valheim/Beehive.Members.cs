@@ -5,5 +5,12 @@ using UnityEngine;
 
 public partial class Beehive
 {
-    public void Interact(Humanoid picker, bool p1, bool p2) {  }
+    /// <summary>Use: the owner empties the hive of its honey; false when there is none.</summary>
+    public bool Interact(Humanoid picker, bool p1, bool p2)
+    {
+        if (p1 || m_nview == null || !m_nview.IsValid() || GetHoneyLevel() <= 0) return false;
+        if (!m_nview.IsOwner()) m_nview.ClaimOwnership();
+        RPC_Extract(ZNet.GetUID());
+        return true;
+    }
 }

@@ -5,8 +5,20 @@ using UnityEngine;
 
 public partial class Character
 {
-    public void SetupMaxHealth() { }
-    public void RPC_Damage(HitData hit) { }
+    private float m_baseHealth = -1f;
+
+    /// <summary>Max health from the prefab's own health (the stand-in has no levels); a creature at full health stays full.</summary>
+    public void SetupMaxHealth()
+    {
+        if (m_baseHealth < 0f) m_baseHealth = m_health;
+        bool full = GetHealth() >= GetMaxHealth();
+        SetMaxHealth(m_baseHealth);
+        if (full) SetHealth(GetMaxHealth());
+    }
+
+    /// <summary>A hit arriving at the owner: applied.</summary>
+    public void RPC_Damage(long sender, HitData hit) => ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
     public bool AddStaggerDamage() => default;
-    public string GetHoverText() => default;
+    /// <summary>Creatures have no hover text of their own (a tame one's comes from Tameable).</summary>
+    public string GetHoverText() => "";
 }

@@ -6,23 +6,22 @@ using UnityEngine;
 public partial class Character
 {
     public static List<Character> GetAllCharacters() => new List<Character>(UnityEngine.Object.FindObjectsOfType<Character>());
-    public BaseAI GetBaseAI() {  return default; }
-    public Vector3 GetCenterPoint() {  return default; }
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public Vector3 GetEyePoint() {  return default; }
-    public float GetHealthPercentage() {  return default; }
-    public int GetLevel() {  return default; }
-    public float GetRadius() {  return default; }
-    public float GetRandomSkillFactor(object skillType) {  return default; }
+    public float GetHealthPercentage() => GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;
+    public int GetLevel() => m_level;
+    /// <summary>How much of a blow the character's skill lets through: a creature's is whole.</summary>
+    public virtual float GetRandomSkillFactor(Skills.SkillType skillType) => 1f;
     public Vector3 GetTopPoint() {  return default; }
     public ZSyncAnimation GetZAnim() {  return default; }
-    public void Heal(float p0, bool p1) {  }
+    public void Heal(float p0, bool p1) { if (!IsDead()) SetHealth(Mathf.Min(GetHealth() + p0, GetMaxHealth())); }
     public bool InAttack() {  return default; }
     public bool InDodge() {  return default; }
-    public bool InGodMode() {  return default; }
+    public virtual bool InGodMode() => false;
     public bool InPlaceMode() {  return default; }
     public bool IsCrouching() {  return default; }
     public bool IsOnGround() {  return default; }
-    public bool IsSwimming() {  return default; }
+    public bool IsSwimming() => m_swimTimer < 0.5f;
     public string m_group;
     public object m_jumpForce;
     public float m_jumpForceForward;
@@ -35,8 +34,8 @@ public partial class Character
     public float m_walkSpeed;
     public void Message(MessageHud.MessageType p0, string text, int p2 = default, object p3 = default, bool p4 = default) { if (this == Player.m_localPlayer) MessageHud.instance?.ShowMessage(p0, text, p2); }
     public void RaiseSkill(Skills.SkillType farming, float p1) {  }
-    public void SetLevel(object stars) {  }
-    public void SetMaxHealth(float p0) {  }
+    public void SetLevel(int level) => m_level = level;
+    public void SetMaxHealth(float p0) { m_health = p0; if (GetHealth() > p0) SetHealth(p0); }
     public void SetWalk(bool p0) {  }
 }
 

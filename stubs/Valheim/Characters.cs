@@ -70,7 +70,7 @@ public partial class Character : MonoBehaviour
     public void Damage(HitData hit)
     {
         if (m_dead) return;
-        ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+        RPC_Damage(ZNet.GetUID(), hit);
     }
 
     protected void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod)
@@ -88,6 +88,7 @@ public partial class Character : MonoBehaviour
 
     protected virtual void OnDeath()
     {
+        m_onDeath?.Invoke();
         if (m_nview != null && m_nview.GetZDO() != null) ZNetScene.instance?.Destroy(gameObject);
     }
 }
@@ -107,7 +108,6 @@ public partial class Player : Humanoid
     public bool m_teleporting;
     public Transform m_attachPoint;
     public Ship m_standingOnShip;
-    public float m_waterLevel = 30f;
 
     protected override void Awake()
     {
@@ -127,7 +127,8 @@ public partial class Player : Humanoid
     public void SetLocalPlayer() => m_localPlayer = this;
     public void SetPlayerName(string name) => m_playerName = name;
     public string GetPlayerName() => m_playerName;
-    public long GetPlayerID() => ZNet.GetUID();
+    /// <summary>The local player's id is its session's; another player's is what its ZDO holds.</summary>
+    public long GetPlayerID() => this != m_localPlayer && m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) != 0L ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : ZNet.GetUID();
     public override bool IsPlayer() => true;
     public Skills GetSkills() => m_skills;
     public override bool IsTeleporting() => m_teleporting;

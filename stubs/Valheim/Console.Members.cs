@@ -5,5 +5,5 @@ using UnityEngine;
 
 public partial class Console
 {
-    public void Print(string p0) {  }
+    public void Print(string text) => AddString(text);
 }

@@ -5,8 +5,12 @@ using UnityEngine;
 
 public partial class Container
 {
-    public void Awake() { }
-    public string GetHoverText() => default;
-    public string GetHoverName() => default;
+    public void Awake()
+    {
+        m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponent<ZNetView>();
+        GetInventory();
+    }
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
+    public string GetHoverName() => Localization.instance.Localize(m_name);
     public void AddDefaultItems() { }
 }

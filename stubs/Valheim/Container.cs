@@ -8,8 +8,9 @@ public partial class Container : MonoBehaviour { }
 public partial class Container
 {
     public Inventory GetInventory() => m_inventory ??= new Inventory(m_name, m_width > 0 ? m_width : 6, m_height > 0 ? m_height : 4);
-    public bool IsInUse() {  return default; }
-    public bool IsOwner() {  return default; }
+    /// <summary>Open in this game's inventory window.</summary>
+    public bool IsInUse() => InventoryGui.instance != null && InventoryGui.IsVisible() && InventoryGui.instance.IsContainerOpen(this);
+    public bool IsOwner() { ZNetView view = GetComponent<ZNetView>(); return view != null && view.IsOwner(); }
     public bool m_checkGuardStone;
     public GameObject m_destroyedLootPrefab;
     public int m_height;

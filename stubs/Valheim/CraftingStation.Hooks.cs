@@ -5,5 +5,5 @@ using UnityEngine;
 
 public partial class CraftingStation
 {
-    public string GetHoverText() => default;
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
 }

@@ -7,10 +7,19 @@ public partial class CraftingStation : MonoBehaviour { }
 
 public partial class CraftingStation
 {
-    public object GetExtentionCount(bool p0) {  return default; }
-    public int GetLevel(bool p0) {  return default; }
+    /// <summary>The extensions in reach of the station (each one counts once).</summary>
+    public int GetExtentionCount(bool checkExtensions = true)
+    {
+        int count = 0;
+        foreach (StationExtension e in UnityEngine.Object.FindObjectsOfType<StationExtension>())
+            if (Vector3.Distance(e.transform.position, transform.position) <= e.m_maxStationDistance) count++;
+        return count;
+    }
+    /// <summary>1, plus one for each extension in reach.</summary>
+    public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? GetExtentionCount(true) : 0);
     public static bool HaveBuildStationInRange(object name, Vector3 position) {  return default; }
-    public bool InUseDistance(Player localPlayer) {  return default; }
+    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
+    public float m_useDistance = 2f;
     public EffectList m_craftItemDoneEffects;
     public bool m_craftRequireFire;
     public string m_name;

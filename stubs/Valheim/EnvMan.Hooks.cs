@@ -5,5 +5,6 @@ using UnityEngine;
 
 public partial class EnvMan
 {
-    public void Awake() { }
+    public void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
 }

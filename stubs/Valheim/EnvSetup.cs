@@ -1,6 +1,9 @@
-// Stand-in for the game's EnvSetup: EnvSetup, with the members the mods call.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
+// Stand-in for the game's EnvSetup: one weather the world can have, with its name and wind range.
 
-public partial class EnvSetup { }
+public partial class EnvSetup
+{
+    public string m_name = "";
+    public float m_windMin;
+    public float m_windMax = 1f;
+    public bool m_isWet;
+}

@@ -5,5 +5,9 @@ using UnityEngine;
 
 public partial class Fermenter
 {
-    public string GetHoverText() => default;
+    public string GetHoverText()
+    {
+        bool full = m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_content, 0) != 0;
+        return Localization.instance.Localize(m_name + (full ? " ( $piece_fermenter_fermenting )" : " ( $piece_container_empty )"));
+    }
 }

@@ -10,6 +10,6 @@ public partial class Fireplace
     public float m_checkTerrainOffset;
     public float m_coverCheckOffset;
     public bool m_disableCoverCheck;
-    public int m_maxFuel;
+    public float m_maxFuel = 10f;
     public SmokeSpawner m_smokeSpawner;
 }

@@ -5,6 +5,7 @@ using UnityEngine;
 
 public partial class Game
 {
-    public void Start() { }
-    public void UpdateWorldRates() { }
+    public void Start() => UpdateWorldRates();
+    /// <summary>The world's rates (the stand-in's world has no modifiers, so each is 1).</summary>
+    public void UpdateWorldRates() { m_durabilityRate = 1f; }
 }

@@ -6,7 +6,7 @@ using UnityEngine;
 public partial class Game
 {
     public bool IsShuttingDown() {  return default; }
-    public static float m_durabilityRate;
+    public static float m_durabilityRate = 1f;
     public static float m_moveStaminaRate;
-    public static float m_saveInterval;
+    public static float m_saveInterval = 1800f;
 }

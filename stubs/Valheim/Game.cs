@@ -89,8 +89,8 @@ public partial class Menu : MonoBehaviour
 
 /// <summary>
 /// Stand-in's own entry (not the game's API): starts the game in a role, as the start menu does.
-/// A dedicated server has ZNet and the world; a client and a host also have a local player, the pause
-/// menu and the message HUD.
+/// A dedicated server has ZNet and the world; a client and a host also have a local player (a client's spawns
+/// once it has joined: Game.Spawn.cs), the pause menu and the message HUD.
 /// </summary>
 public static partial class GameStart
 {
@@ -134,11 +134,21 @@ public static partial class GameStart
         game.m_playerPrefab = GameContent.PlayerPrefab;
         s_gameRoot.AddComponent<ZoneSystem>().m_zonePrefab = GameContent.ZonePrefab;
         s_gameRoot.AddComponent<ClutterSystem>();
+        s_gameRoot.AddComponent<EnvMan>();
+        s_gameRoot.AddComponent<RandEventSystem>();
         if (role != Role.Server)
         {
             s_gameRoot.AddComponent<MessageHud>();
             s_gameRoot.AddComponent<Hud>();
             s_gameRoot.AddComponent<Menu>();
+            s_gameRoot.AddComponent<Console>();
+            s_gameRoot.AddComponent<Minimap>();
+            s_gameRoot.AddComponent<StoreGui>();
+            s_gameRoot.AddComponent<TextInput>();
+            s_gameRoot.AddComponent<InventoryGui>();
+            s_gameRoot.AddComponent<Chat>();
+            new GameObject("_GameCamera", typeof(Camera)) { tag = "MainCamera" }.transform.SetParent(s_gameRoot.transform, false);
+            s_gameRoot.transform.Find("_GameCamera").gameObject.AddComponent<GameCamera>();
         }
         s_gameRoot.SetActive(true);
         game.SetProfile(new PlayerProfile(playerName));
@@ -150,6 +160,7 @@ public static partial class GameStart
         ZNet net = netGo.AddComponent<ZNet>();
         netGo.SetActive(true);
         new ZDOMan(ZNet.GetUID());
+        WorldGenerator.instance = new WorldGenerator();
         new ZRoutedRpc(ZNet.m_isServer).SetUID(ZNet.GetUID());
 
         if (role != Role.Server)
@@ -157,9 +168,12 @@ public static partial class GameStart
             GameObject playerGo = new GameObject("Player");
             playerGo.transform.SetParent(s_gameRoot.transform, false);
             playerGo.AddComponent<ZNetView>();
+            Player.AddBody(playerGo);
             Player player = playerGo.AddComponent<Player>();
             player.SetPlayerName(playerName);
             player.SetLocalPlayer();
+            if (role == Role.Client) game.SpawnOnJoin();
+            else player.OnSpawned();
         }
     }
 
@@ -172,5 +186,6 @@ public static partial class GameStart
         s_gameRoot = null;
         ZDOMan.instance = null;
         ZRoutedRpc.instance = null;
+        WorldGenerator.instance = null;
     }
 }

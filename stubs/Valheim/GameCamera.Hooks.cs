@@ -6,5 +6,13 @@ using UnityEngine;
 public partial class GameCamera
 {
     public void UpdateCamera() { }
-    public void LateUpdate() { }
+    /// <summary>The camera follows the local player: behind and above, looking the way the player faces.</summary>
+    public void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        transform.rotation = player.transform.rotation;
+        transform.position = player.transform.position + Vector3.up * 2f - player.transform.forward * 4f;
+        KeepAboveWater();
+    }
 }

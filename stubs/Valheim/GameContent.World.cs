@@ -48,7 +48,8 @@ public static partial class GameContent
             pickable.m_itemPrefab = Item((string)row["item"]);
             pickable.m_amount = (int?)row["amount"] ?? 1;
             pickable.m_respawnTimeMinutes = (float?)row["respawnMinutes"] ?? 0f;
-            pickable.m_hideWhenPicked = visual;
+            // What grows back hides its crop when picked; a one-off crop has nothing left to hide.
+            if (pickable.m_respawnTimeMinutes > 0f) pickable.m_hideWhenPicked = visual;
             s_prefabs.Add(go);
         }
         Dictionary<string, GameObject> pieces = new Dictionary<string, GameObject>();
@@ -96,7 +97,7 @@ public static partial class GameContent
         foreach (JProperty table in (data["pieceTables"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
         {
             GameObject tool = Item(table.Name);
-            GameObject holder = Prefab(table.Name + "_PieceTable", "Default");
+            GameObject holder = Prefab("_" + table.Name + "PieceTable", "Default");
             PieceTable pieceTable = holder.AddComponent<PieceTable>();
             pieceTable.m_pieces.AddRange(table.Value.Select(p => pieces[(string)p]));
             ItemDrop.ItemData.SharedData shared = tool.GetComponent<ItemDrop>().m_itemData.m_shared;
@@ -118,5 +119,21 @@ public static partial class GameContent
         s_playerPrefab = Prefab("Player", "character");
         s_playerPrefab.AddComponent<ZNetView>().m_persistent = false;
         s_playerPrefab.AddComponent<Player>();
+        LoadCreatures(data);
+        LoadBuildings(data);
+        LoadPlaced(data);
+        LoadFood(data);
+        LoadItemParts(data);
+        LoadWeapons(data);
     }
+
+    static partial void LoadWeapons(JObject data);
+
+    static partial void LoadFood(JObject data);
+    static partial void LoadItemParts(JObject data);
+
+    static partial void LoadPlaced(JObject data);
+
+    static partial void LoadCreatures(JObject data);
+    static partial void LoadBuildings(JObject data);
 }

@@ -9,13 +9,17 @@ public partial class HitData
     public HitData(float damage) { m_damage.m_damage = damage; }
     public partial struct DamageTypes
     {
-        public void Modify(float p0) {  }
+        public void Modify(float p0)
+        {
+            m_damage *= p0; m_blunt *= p0; m_slash *= p0; m_pierce *= p0; m_chop *= p0; m_pickaxe *= p0;
+            m_fire *= p0; m_frost *= p0; m_lightning *= p0; m_poison *= p0; m_spirit *= p0;
+        }
     }
 }
 
 public partial class HitData
 {
-    public void ApplyModifier(float taken) {  }
+    public void ApplyModifier(float taken) => m_damage.Modify(taken);
     public bool m_blockable;
     public bool m_dodgeable;
     public Collider m_hitCollider;

@@ -3,4 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial interface Hoverable { }
+public partial interface Hoverable
+{
+    string GetHoverText();
+}

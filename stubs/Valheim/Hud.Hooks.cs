@@ -5,5 +5,11 @@ using UnityEngine;
 
 public partial class Hud
 {
-    public void UpdateCrosshair(Player player) { }
+    /// <summary>The crosshair's hover text: what the hovered object says of itself.</summary>
+    public void UpdateCrosshair(Player player, float bowDrawPercentage = 0f)
+    {
+        GameObject hover = player != null ? player.GetHoverObject() : null;
+        Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+        m_hoverName.text = hoverable != null ? hoverable.GetHoverText() : "";
+    }
 }

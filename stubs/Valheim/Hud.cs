@@ -22,8 +22,10 @@ public partial class Hud : MonoBehaviour
         instance = this;
         if (m_requirementItems.Length > 0) return;
         RectTransform root = Panel("HudRoot", transform);
+        m_rootObject = root.gameObject;
         RectTransform info = Panel("PieceInfo", root);
         m_pieceDescription = Label("Description", info);
+        m_hoverName = Label("HoverName", root);
         RectTransform row = Panel("Requirements", info);
         row.sizeDelta = new Vector2(400f, 60f);
         m_requirementItems = new GameObject[6];
@@ -64,6 +66,7 @@ public partial class Hud : MonoBehaviour
     private void Update()
     {
         Player player = Player.m_localPlayer;
+        if (player != null) UpdateCrosshair(player, 0f);
         if (player == null || !player.InPlaceMode()) return;
         if (ZInput.GetButtonDown("BuildMenu")) m_buildUi.OpenBuildMenu();
         UpdatePieceInfo(player, player.GetSelectedPiece());

@@ -15,7 +15,25 @@ public partial class Humanoid : Character
 
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
+        if (item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && m_inventory.ContainsItem(item))
+        {
+            // Ammo goes to the ammo slot.
+            if (m_ammoItem != null) m_ammoItem.m_equipped = false;
+            m_ammoItem = item;
+            item.m_equipped = true;
+            return true;
+        }
         if (item == null || !m_inventory.ContainsItem(item) || !item.IsEquipable()) return false;
+        // A hand item is not taken out while swimming.
+        if (IsSwimming() && !IsOnGround() && item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool) return false;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield)
+        {
+            // A shield goes to the left hand.
+            if (m_leftItem != null) m_leftItem.m_equipped = false;
+            m_leftItem = item;
+            item.m_equipped = true;
+            return true;
+        }
         if (m_rightItem != null) m_rightItem.m_equipped = false;
         m_rightItem = item;
         item.m_equipped = true;
@@ -24,6 +42,12 @@ public partial class Humanoid : Character
 
     public virtual void UnequipItem(ItemDrop.ItemData item)
     {
+        if (item != null && item == m_leftItem)
+        {
+            item.m_equipped = false;
+            m_leftItem = null;
+            return;
+        }
         if (item == null || m_rightItem != item) return;
         item.m_equipped = false;
         m_rightItem = null;

@@ -6,11 +6,18 @@ using UnityEngine;
 public partial class Humanoid
 {
     public bool BlockAttack(HitData p0, Character attacker) => default;
-    public void EquipBestWeapon(Character targetCreature, StaticTarget targetStatic) { }
+    public void EquipBestWeapon(Character targetCreature, StaticTarget targetStatic) => EquipBestFor(targetCreature);
     public void OnRagdollCreated(Ragdoll ragdoll) { }
-    public void CustomFixedUpdate() { }
+    public void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        if (m_currentAttack != null) m_currentAttack.Update(fixedDeltaTime);
+    }
     public void Start() { }
-    public void UpdateEquipment() { }
+    /// <summary>While swimming the hand item is put away (it stays in the bag).</summary>
+    public void UpdateEquipment()
+    {
+        if (IsSwimming() && !IsOnGround() && m_rightItem != null) UnequipItem(m_rightItem);
+    }
     public void SetupAnimationState() { }
     public void ShowHandItems(bool onlyRightHand, bool animation) { }
 }

@@ -6,14 +6,10 @@ using UnityEngine;
 public partial class Humanoid
 {
     public Vector3 GetAimDir(Vector3 from) {  return default; }
-    public ItemDrop.ItemData GetCurrentWeapon() {  return default; }
     public ZSyncAnimation GetZAnim() {  return default; }
     public bool InAttack() {  return default; }
-    public bool IsSwimming() {  return default; }
-    public ItemDrop.ItemData LeftItem;
     public EffectList m_consumeItemEffects;
     public object m_unarmedWeapon;
     public void Message(MessageHud.MessageType center, object p1) {  }
     public void SetLookDir(Vector3 normalized) {  }
-    public bool StartAttack(Character target, bool secondaryAttack) {  return default; }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's Inventory as a bag: items sit in grid slots (first free slot, row by row);
+// Stand-in for the game's Inventory as a bag: items sit in grid slots (the free slot FindEmptySlot gives);
 // adding stacks onto matching stacks, counting and removing by item name, and the item at a slot.
 using System;
 using System.Collections.Generic;
@@ -65,10 +65,8 @@ public partial class Inventory
 
     private Vector2i? FreeSlot()
     {
-        for (int y = 0; y < m_height; y++)
-            for (int x = 0; x < m_width; x++)
-                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
-        return null;
+        Vector2i slot = FindEmptySlot(false);
+        return slot.x >= 0 ? slot : (Vector2i?)null;
     }
 
     /// <summary>Takes amount off the item's stack; the item leaves the bag when its stack is used up.</summary>

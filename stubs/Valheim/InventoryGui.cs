@@ -8,7 +8,7 @@ public partial class InventoryGui : MonoBehaviour { }
 public partial class InventoryGui
 {
     public static InventoryGui instance;
-    public static bool IsVisible() {  return default; }
+    public static bool IsVisible() => instance != null && instance.m_visible;
     public TMPro.TMP_Text m_containerName;
-    public object m_multiCraftAmount;
+    public int m_multiCraftAmount = 10;
 }

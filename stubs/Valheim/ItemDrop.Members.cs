@@ -10,9 +10,9 @@ public partial class ItemDrop
         public partial class SharedData
         {
             public float m_aiAttackInterval;
-            public object m_aiAttackMaxAngle;
+            public float m_aiAttackMaxAngle;
             public float m_aiAttackRange;
-            public object m_aiInvertAngleCheck;
+            public bool m_aiInvertAngleCheck;
             public ItemDrop.ItemData.AiTarget m_aiTargetType;
             public string m_ammoType;
             public float m_armor;
@@ -35,21 +35,23 @@ public partial class ItemDrop
     public partial class ItemData
     {
         public enum AiTarget { Enemy, FriendHurt, Friend }
-        public float GetBaseBlockPower(int quality) {  return default; }
-        public HitData.DamageTypes GetDamage() {  return default; }
-        public float GetMaxDurability() {  return default; }
-        public float GetWeight() {  return default; }
+        public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
+        public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
+        public float GetMaxDurability() => m_shared.m_maxDurability + Math.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
+        public float GetWeight() => m_shared.m_weight * m_stack;
         public bool HavePrimaryAttack() {  return default; }
-        public bool IsWeapon() {  return default; }
+        public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Bow or ItemType.Torch;
         public float m_lastAttackTime;
     }
 }
 
 public partial class ItemDrop
 {
-    public bool CanPickup(bool p0) {  return default; }
+    /// <summary>A live drop may be picked up; with the pickup delay, only once it has lain half a second.</summary>
+    public bool CanPickup(bool p0 = true) { ZNetView view = GetComponent<ZNetView>(); return view != null && view.IsValid() && (!p0 || GetTimeSinceSpawned() > 0.5); }
     public static void DropItem(ItemDrop.ItemData stack, int coins, Vector3 p2, Quaternion identity) {  }
-    public bool IsPiece() {  return default; }
+    /// <summary>A drop that is part of a built piece.</summary>
+    public bool IsPiece() => GetComponent<Piece>() != null;
     public static void OnCreateNew(ItemDrop drop, bool p1 = default) => CheatUtils.MarkNew(drop, p1);
     public static void OnCreateNew(GameObject go) { ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null; if (drop != null) OnCreateNew(drop); }
     public static void SaveToZDO(ItemDrop.ItemData itemData, ZDO p1) {  }

@@ -55,6 +55,9 @@ public partial class ItemDrop : MonoBehaviour
     private void Awake()
     {
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        // Every item of a kind shares its prefab's shared data.
+        ItemDrop prefab = m_itemData.m_dropPrefab != null && m_itemData.m_dropPrefab != gameObject ? m_itemData.m_dropPrefab.GetComponent<ItemDrop>() : null;
+        if (prefab != null) m_itemData.m_shared = prefab.m_itemData.m_shared;
     }
 
     public partial class ItemData
@@ -88,6 +91,7 @@ public partial class ItemDrop : MonoBehaviour
             public int m_maxQuality = 1;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
+            public float m_durabilityPerLevel = 50f;
             public bool m_teleportable = true;
             public int m_value;
             public Sprite[] m_icons = Array.Empty<Sprite>();
@@ -127,7 +131,9 @@ public static partial class GameContent
             s_items.Add(go);
         }
         LoadWorld(data);
+        LoadCombat(data);
     }
 
     static partial void LoadWorld(JObject data);
+    static partial void LoadCombat(JObject data);
 }

@@ -5,7 +5,8 @@ using UnityEngine;
 
 public partial class Minimap
 {
-    public void Update() { }
+    /// <summary>Each frame the land round the local player is explored.</summary>
+    public void Update() { if (Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius); }
     public void OnMapLeftClick() { }
     public void OnMapDblClick() { }
     public void Reset() { }

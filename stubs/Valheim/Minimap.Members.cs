@@ -5,9 +5,8 @@ using UnityEngine;
 
 public partial class Minimap
 {
-    public Minimap.PinData AddPin(Vector3 position, object type, string p2, bool p3, bool p4, long p5 = default, object p6 = default) {  return default; }
-    public void ExploreAll() {  }
-    public static bool IsOpen() {  return default; }
+    /// <summary>The large map is up.</summary>
+    public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
     public Minimap.MapMode m_mode;
     public RectTransform m_pinNameRootLarge;
     public UnityEngine.UI.Image m_selectedIcon0;
@@ -18,7 +17,6 @@ public partial class Minimap
     public UnityEngine.UI.Image m_selectedIconBoss;
     public UnityEngine.UI.Image m_selectedIconDeath;
     public enum MapMode { None, Small, Large }
-    public void RemovePin(object pin) {  }
 }
 
 public partial class Minimap

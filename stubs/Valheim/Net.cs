@@ -222,7 +222,7 @@ public partial class ZSocket : ISocket
     }
     public ZPackage Recv() => m_received.TryDequeue(out ZPackage p) ? p : null;
     public void Close() { m_connected = false; try { m_client.Close(); } catch (Exception) { } }
-    public string GetHostName() => (m_client.Client.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString() ?? "closed";
+    public string GetHostName() => m_announcedHost ?? (m_client.Client.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString() ?? "closed";
     public string GetEndPointString() => m_client.Client.RemoteEndPoint?.ToString() ?? "closed";
 }
 
@@ -317,7 +317,8 @@ public partial class ZNet : MonoBehaviour
     private long m_worldUID;
     private bool m_dedicated;
     private bool m_shutdown;
-    public List<string> m_adminList = new List<string>();
+    public SyncedList m_adminList = new SyncedList(ListPath("adminlist.txt"), "List admin players ID  ONE per line");
+    public SyncedList m_bannedList = new SyncedList(ListPath("bannedlist.txt"), "List banned players ID  ONE per line");
 
     private void Awake()
     {
@@ -374,6 +375,7 @@ public partial class ZNet : MonoBehaviour
         m_peers.Add(peer);
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
         peer.m_rpc.Register("Disconnect", RPC_Disconnect);
+        peer.m_rpc.Register<ZPackage>("AdminList", RPC_AdminList);
     }
 
     private void SendPeerInfo(ZRpc rpc)
@@ -383,6 +385,7 @@ public partial class ZNet : MonoBehaviour
         pkg.Write(Game.instance != null && !IsDedicated() ? Game.instance.GetPlayerProfile().GetName() : "server");
         pkg.Write(m_worldUID);
         pkg.Write(Application.version);
+        pkg.Write(UserInfo.GetLocalUser().UserId.ToString());
         rpc.Invoke("PeerInfo", pkg);
     }
 
@@ -393,14 +396,24 @@ public partial class ZNet : MonoBehaviour
         peer.m_uid = pkg.ReadLong();
         peer.m_playerName = pkg.ReadString();
         long world = pkg.ReadLong();
+        pkg.ReadString();
+        if (pkg.GetPos() < pkg.Size() && peer.m_socket is ZSocket socket) socket.m_announcedHost = pkg.ReadString();
         if (IsServer())
         {
+            if (m_bannedList.Contains(peer.m_socket.GetHostName()))
+            {
+                Debug.Log("ZNet: banned peer " + peer.m_socket.GetHostName() + " turned away");
+                rpc.Invoke("Disconnect");
+                Disconnect(peer);
+                return;
+            }
             SendPeerInfo(rpc);
             Debug.Log("ZNet: peer " + peer.m_playerName + " (" + peer.m_uid + ") joined");
         }
         else m_worldUID = world;
         ZRoutedRpc.instance?.AddPeer(peer);
         ZDOMan.instance?.AddPeer(peer);
+        if (IsServer()) SendAdminList(peer);
     }
 
     private void RPC_Disconnect(ZRpc rpc) { ZNetPeer peer = GetPeer(rpc); if (peer != null) Disconnect(peer); }
@@ -428,9 +441,9 @@ public partial class ZNet : MonoBehaviour
     public string GetWorldName() => m_worldName;
     public bool IsConnected(long uid) => uid == m_uid || m_peers.Any(p => p.m_uid == uid);
     public static bool IsSinglePlayer => m_isServer && !m_openServer;
-    public bool ListContainsId(List<string> list, string id) => list.Contains(id);
-    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
-    public bool LocalPlayerIsAdminOrHost() => IsServer() || m_adminList.Contains(m_uid.ToString());
+    public bool ListContainsId(SyncedList list, string id) => list.Contains(id) || (id != null && id.StartsWith("Steam_") && list.Contains(id.Substring(6)));
+    public bool IsAdmin(string hostName) => ListContainsId(m_adminList, hostName);
+    public bool LocalPlayerIsAdminOrHost() => IsServer() || ListContainsId(m_adminList, UserInfo.GetLocalUser().UserId.ToString());
 
     public void Shutdown()
     {

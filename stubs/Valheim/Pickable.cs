@@ -29,6 +29,7 @@ public partial class Pickable : MonoBehaviour
         m_nview.Register("RPC_Pick", RPC_Pick);
         m_picked = m_nview.GetZDO().GetBool(ZDOVars.s_picked, m_defaultPicked);
         m_pickedTime = m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime, 0L);
+        m_enabled = GetEnabled;
         SetVisible(!m_picked);
         if (m_respawnTimeMinutes > 0f) InvokeRepeating("UpdateRespawn", 5f, 5f);
     }
@@ -45,14 +46,14 @@ public partial class Pickable : MonoBehaviour
 
     public void UpdateRespawn()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || !m_picked || !(m_respawnTimeMinutes > 0f)) return;
-        DateTime picked = new DateTime(m_pickedTime);
-        if ((ZNet.instance.GetTime() - picked).TotalMinutes > m_respawnTimeMinutes) SetPicked(false);
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (ShouldRespawn()) SetPicked(false);
     }
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (m_nview == null || !m_nview.IsValid() || repeat || m_picked) return false;
+        m_pickedLocal = true;
         m_nview.InvokeRPC("RPC_Pick");
         return true;
     }

@@ -14,8 +14,15 @@ public partial class Piece
 
 public partial class Piece
 {
-    public static void GetAllComfortPiecesInRadius(Vector3 point, float p1, List<Piece> comfortPieces) {  }
-    public bool IsCreator() {  return default; }
+    /// <summary>The pieces with comfort within the radius of the point.</summary>
+    public static void GetAllComfortPiecesInRadius(Vector3 point, float radius, List<Piece> comfortPieces)
+    {
+        foreach (Piece piece in UnityEngine.Object.FindObjectsOfType<Piece>())
+            if (piece.m_comfort > 0 && Vector3.Distance(piece.transform.position, point) <= radius) comfortPieces.Add(piece);
+    }
+    public int m_comfort;
+    /// <summary>The local player built it.</summary>
+    public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
     public bool m_cultivatedGroundOnly;
     public string m_description = "";
     public PieceCategory m_category;

@@ -34,7 +34,7 @@ public partial class Player : Humanoid
             if (Input.GetKeyDown(KeyCode.Alpha1 + i)) UseHotbarItem(i + 1);
         if (InPlaceMode()) UpdatePlacement(true, Time.deltaTime);
         else if (ZInput.GetButtonDown("Use") && m_hovering != null)
-            m_hovering.GetComponentInParent<Pickable>()?.Interact(this, false, false);
+            Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
     }
 
     public override bool InCutscene() => m_inCutscene;
@@ -52,11 +52,7 @@ public partial class Player : Humanoid
     {
         ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
         if (item == null) return;
-        if (item.IsEquipable())
-        {
-            if (m_rightItem == item) UnequipItem(item);
-            else EquipItem(item);
-        }
+        UseItem(m_inventory, item, false);
     }
 
     public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)

@@ -7,17 +7,63 @@ public partial class Player
 {
     public void OnSpawned() { }
     public void SetControls(bool secondaryAttack, bool secondaryAttackHold) { }
-    public void UseEitr(float v) { }
-    public void FixedUpdate() { }
-    public bool CanConsumeItem() => default;
+    public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
+    public void FixedUpdate() { UpdateCrouch(); UpdateMotion(Time.fixedDeltaTime); }
+    /// <summary>Consumables can be eaten (the stand-in keeps no per-food limits).</summary>
+    public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false) => item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable;
     public void ToggleEquipped(ItemDrop.ItemData item) { }
     public void UpdateActionQueue() { }
     public void EquipInventoryItems() { }
-    public void Repair(ItemDrop.ItemData toolItem) { }
-    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount) => default;
+    /// <summary>The repair tool on the hovered piece: a damaged one is mended for the build stamina, in reach of its ward.</summary>
+    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece = null)
+    {
+        Piece hovered = GetHoveringPiece();
+        WearNTear wear = hovered != null ? hovered.GetComponent<WearNTear>() : null;
+        if (wear == null || !PrivateArea.CheckAccess(hovered.transform.position)) return;
+        if (!wear.Repair())
+        {
+            Message(MessageHud.MessageType.TopLeft, hovered.m_name + " $msg_doesnotneedrepair");
+            return;
+        }
+        UseStamina(GetBuildStamina());
+        if (toolItem != null && toolItem.m_shared.m_useDurability) toolItem.m_durability -= toolItem.m_shared.m_useDurabilityDrain;
+        Message(MessageHud.MessageType.TopLeft, hovered.m_name + " $msg_repaired");
+    }
+    /// <summary>Whether the bag holds each requirement of the recipe for that many crafts at that quality.</summary>
+    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount)
+    {
+        foreach (Piece.Requirement req in piece.m_resources ?? new Piece.Requirement[0])
+        {
+            if (req?.m_resItem == null) continue;
+            if (GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(qualityLevel) * amount) return false;
+        }
+        return true;
+    }
     public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, int amount, int extraAmount, int craftMultiplier) => default;
-    public void UpdateFood(float dt, bool forceUpdate) { }
+    /// <summary>The foods set the maximums; every 10 s their regen heals, scaled by the status effects.</summary>
+    public void UpdateFood(float dt, bool forceUpdate)
+    {
+        GetTotalFoodValue(out float hp, out float stamina, out float eitr);
+        m_health = m_baseHP + hp;
+        m_maxStamina = m_baseStamina + stamina;
+        m_maxEitr = eitr;
+        m_foodRegenTimer += dt;
+        if (m_foodRegenTimer < 10f) return;
+        m_foodRegenTimer = 0f;
+        float regen = 0f;
+        foreach (Food food in m_foods) regen += food.m_item.m_shared.m_foodRegen;
+        if (regen <= 0f) return;
+        float multiplier = 1f;
+        GetSEMan().ModifyHealthRegen(ref multiplier);
+        Heal(regen * multiplier, true);
+    }
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr) { hp = 0f; stamina = 0f; eitr = 0f; foreach (Food food in GetFoods()) { hp += food.m_health; stamina += food.m_stamina; eitr += food.m_eitr; } }
-    public void SetSleeping(bool sleep) { }
-    public void DamageArmorDurability() { }
+    public void SetSleeping(bool sleep) => m_sleeping = sleep;
+    /// <summary>A hit wears each equipped item that has durability by the hit's damage.</summary>
+    public void DamageArmorDurability(HitData hit)
+    {
+        float loss = hit.GetTotalDamage();
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+            if (item.m_equipped && item.m_shared.m_useDurability) item.m_durability = Mathf.Max(0f, item.m_durability - loss);
+    }
 }

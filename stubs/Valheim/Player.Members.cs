@@ -14,20 +14,14 @@ public partial class Player
     {
         if (recipe == null) return false;
         if (NoCostCheat()) return true;
-        foreach (Piece.Requirement req in recipe.m_resources ?? new Piece.Requirement[0])
-        {
-            if (req?.m_resItem == null) continue;
-            if (GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(qualityLevel) * amount) return false;
-        }
-        return true;
+        return HaveRequirementItems(recipe, discover, qualityLevel, amount);
     }
-    public void AddEitr(object p0) {  }
+    public void AddEitr(float v) => m_eitr = Mathf.Min(GetMaxEitr(), m_eitr + v);
     public void ClearFood() {  }
     public Vector3 GetAimDir(Vector3 p0) {  return default; }
     public static List<Player> GetAllPlayers() => new List<Player>(UnityEngine.Object.FindObjectsOfType<Player>());
-    public ItemDrop.ItemData GetAmmoItem() {  return default; }
+    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public float GetAttackDrawPercentage() {  return default; }
-    public Vector3 GetCenterPoint() {  return default; }
     public static Player GetClosestPlayer(Vector3 position, float maxRange)
     {
         Player best = null;
@@ -39,33 +33,33 @@ public partial class Player
         }
         return best;
     }
-    public CapsuleCollider GetCollider() {  return default; }
-    public Ship GetControlledShip() {  return default; }
-    public CraftingStation GetCurrentCraftingStation() {  return default; }
-    public ItemDrop.ItemData GetCurrentWeapon() {  return default; }
+    public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
+    public Ship GetControlledShip() => m_controlledShip;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public object GetDoodadController() {  return default; }
-    public float GetEitr() {  return default; }
+    public float GetEitr() => m_eitr;
     public float GetEquipmentAttackStaminaModifier() {  return default; }
     public float GetEquipmentHomeItemModifier() {  return default; }
     public float GetEquipmentSwimStaminaModifier() {  return default; }
-    public List<Player.Food> GetFoods() { return new List<Player.Food>(); }
+    public List<Player.Food> GetFoods() => m_foods;
     public Vector3 GetHeadPoint() {  return default; }
-    public Piece GetHoveringPiece() {  return default; }
+    /// <summary>In build mode, the piece the player looks at.</summary>
+    public Piece GetHoveringPiece() => InPlaceMode() && m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
     public Vector3 GetLookDir() {  return default; }
     public float GetMaxCarryWeight() {  return default; }
-    public object GetMaxEitr() {  return default; }
-    public float GetMaxStamina() {  return default; }
-    public float GetRandomSkillFactor(object skillType) {  return default; }
-    public SEMan GetSEMan() {  return default; }
+    public float GetMaxEitr() => m_maxEitr;
+    public float GetMaxStamina() => m_maxStamina;
+    /// <summary>How much of a blow the player's skill lets through: from 0.4 untrained up to whole at the top level.</summary>
+    public override float GetRandomSkillFactor(Skills.SkillType skillType) => Mathf.Lerp(0.4f, 1f, m_skills != null ? m_skills.GetSkillFactor(skillType) : 0f);
+    public SEMan GetSEMan() => m_seman ??= new SEMan(this);
     public float GetSkillFactor(object skillType) {  return default; }
-    public VisEquipment GetVisEquipment() {  return default; }
-    public bool HaveEitr(object cost) {  return default; }
+    public bool HaveEitr(float cost = 0f) => m_eitr >= cost;
     public bool HaveSeenTutorial(string p0) {  return default; }
-    public void Heal(float pending, bool p1) {  }
+    public void Heal(float hp, bool showText) => SetHealth(Mathf.Min(GetMaxHealth(), GetHealth() + hp));
     public bool InAttack() {  return default; }
     public bool InBed() {  return default; }
-    public bool InGhostMode() {  return default; }
-    public bool InGodMode() {  return default; }
+    public bool InGhostMode() => m_ghostMode;
+    public override bool InGodMode() => m_godMode;
     public bool InIntro() {  return default; }
     public bool IsBlocking() {  return default; }
     public bool IsCrouching() {  return default; }
@@ -76,7 +70,6 @@ public partial class Player
     public bool IsRiding() {  return default; }
     public bool IsRunning() {  return default; }
     public bool IsStaggering() {  return default; }
-    public ItemDrop.ItemData LeftItem;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public Transform m_eye;
     public float m_maxPlaceDistance;
@@ -86,14 +79,13 @@ public partial class Player
     public float m_swimStaminaDrainMinSkill;
     public bool PlacementCostDisabled;
     public void RaiseSkill(object packhorse, float p1) {  }
-    public ItemDrop.ItemData RightItem;
-    public void SetGhostMode(object p0) {  }
-    public void SetGodMode(object p0) {  }
-    public void ToggleDebugFly() {  }
-    public void ToggleNoPlacementCost() {  }
+    public void SetGhostMode(bool ghost) => m_ghostMode = ghost;
+    public void SetGodMode(bool god) => m_godMode = god;
+    public void ToggleDebugFly() => m_debugFly = !m_debugFly;
+    public void ToggleNoPlacementCost() => m_noPlacementCost = !m_noPlacementCost;
 }
 
 public partial class Player
 {
-    public void TeleportTo(Vector3 to, Quaternion rotation, bool p2) {  }
+    public void TeleportTo(Vector3 to, Quaternion rotation, bool p2) { transform.position = to; transform.rotation = rotation; }
 }

@@ -5,5 +5,6 @@ using UnityEngine;
 
 public partial class PrivateArea
 {
-    public string GetHoverText() => default;
+    /// <summary>The ward's name and whether it is on.</summary>
+    public string GetHoverText() => Localization.instance.Localize((m_piece != null ? m_piece.m_name : "$piece_guardstone") + (IsEnabled() ? " ( $piece_guardstone_active )" : " ( $piece_guardstone_inactive )"));
 }

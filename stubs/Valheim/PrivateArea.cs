@@ -11,11 +11,13 @@ public partial class PrivateArea : MonoBehaviour
     public bool m_enabledByDefault = true;
     private readonly List<long> m_permitted = new List<long>();
     private Piece m_piece;
+    private ZNetView m_nview;
 
-    private void Awake() { m_piece = GetComponent<Piece>(); m_allAreas.Add(this); }
+    private void Awake() { m_nview = GetComponent<ZNetView>(); m_piece = GetComponent<Piece>(); m_allAreas.Add(this); }
     private void OnDestroy() => m_allAreas.Remove(this);
 
-    private bool IsEnabled() => m_enabledByDefault;
+    /// <summary>On or off as its ZDO holds it (its default until switched).</summary>
+    private bool IsEnabled() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool(ZDOVars.s_enabled, m_enabledByDefault) : m_enabledByDefault;
     private bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
     public bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
     public void AddPermitted(long playerID) { if (!m_permitted.Contains(playerID)) m_permitted.Add(playerID); }

@@ -5,7 +5,13 @@ using UnityEngine;
 
 public partial class Recipe
 {
-    public int GetAmount(int p0, out int quality, out ItemDrop.ItemData waybread, int p3) { quality = default; waybread = default; return default; }
+    /// <summary>How many one craft makes; quality is the level crafted; the single ingredient is left empty (the stand-in has no one-of recipes picked).</summary>
+    public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
+    {
+        need = quality;
+        singleReqItem = null;
+        return m_amount * craftMultiplier;
+    }
     public CraftingStation m_craftingStation;
     public int m_minStationLevel;
     public bool m_requireOnlyOneIngredient;

@@ -1,14 +1,21 @@
-// Stand-in for the game's SEMan: SEMan, with the members the mods call.
-using System;
+// Stand-in for the game's SEMan: a character's status effects, which scale its regen.
 using System.Collections.Generic;
-using UnityEngine;
-
-public partial class SEMan { }
 
 public partial class SEMan
 {
-    public void ModifyHealthRegen(ref float regenMultiplier) { }
-    public static object s_statusEffectWet;
+    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
+    private readonly Character m_character;
+    private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
+
+    public SEMan(Character character) { m_character = character; }
+
+    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
+    public bool HaveStatusEffect(int nameHash) => m_statusEffects.Exists(e => e.NameHash() == nameHash);
+
+    public void ModifyHealthRegen(ref float regenMultiplier)
+    {
+        foreach (StatusEffect effect in m_statusEffects) effect.ModifyHealthRegen(ref regenMultiplier);
+    }
 }
 
 public partial class SEMan

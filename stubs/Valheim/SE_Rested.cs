@@ -9,4 +9,5 @@ public partial class SE_Rested
 {
     public float m_baseTTL;
     public float m_TTLPerComfortLevel;
+    public float m_ttl;
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class SE_Stats
 {
-    public void ModifySpeed() { }
-    public void ModifyStaminaRegen() { }
-    public void ModifyRunStaminaDrain() { }
+    public void ModifySpeed(float baseSpeed, ref float speed) => speed += baseSpeed * Convert.ToSingle(m_speedModifier ?? 0f);
+    public void ModifyStaminaRegen(ref float staminaRegen) => staminaRegen *= m_staminaRegenMultiplier;
+    public void ModifyRunStaminaDrain(float baseDrain, ref float drain) => drain += baseDrain * m_runStaminaDrainModifier;
 }

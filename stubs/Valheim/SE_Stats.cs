@@ -1,4 +1,4 @@
-// Stand-in for the game's SE_Stats: SE_Stats, with the members the mods call.
+// Stand-in for the game's SE_Stats: a status effect that changes speed, stamina regen and run drain.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -11,5 +11,11 @@ public partial class SE_Stats
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
     public object m_name;
     public object m_speedModifier;
+    public float m_staminaRegenMultiplier = 1f;
+    public float m_runStaminaDrainModifier;
+    public float m_healthRegenMultiplier = 1f;
+    public float m_eitrRegenMultiplier = 1f;
     public object m_tooltip;
+    public override void ModifyHealthRegen(ref float regenMultiplier) => regenMultiplier *= m_healthRegenMultiplier;
+    public override void ModifyEitrRegen(ref float eitrMultiplier) => eitrMultiplier *= m_eitrRegenMultiplier;
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class Ship
 {
-    public object GetSpeedSetting() {  return default; }
+    public Speed GetSpeedSetting() => m_speed;
     public GameObject m_mastObject;
     public float m_sailForceFactor;
 }

@@ -5,5 +5,6 @@ using UnityEngine;
 
 public partial class SmokeRenderer
 {
-    public void LateUpdate() { }
+    /// <summary>Draws the smoke balls at their size (the stand-in draws nothing, it keeps the size it drew with).</summary>
+    public void LateUpdate() => m_drawnBallSize = m_smokeBallSize;
 }

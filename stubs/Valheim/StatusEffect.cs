@@ -8,5 +8,7 @@ public partial class StatusEffect : ScriptableObject { }
 public partial class StatusEffect
 {
     public Character m_character;
-    public object NameHash() {  return default; }
+    public int NameHash() => name.GetStableHashCode();
+    public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
+    public virtual void ModifyEitrRegen(ref float eitrMultiplier) { }
 }

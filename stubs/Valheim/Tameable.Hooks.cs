@@ -5,6 +5,17 @@ using UnityEngine;
 
 public partial class Tameable
 {
-    public string GetHoverText() => default;
-    public void DecreaseRemainingTime(float time) { }
+    /// <summary>The creature's name, then whether it is tame or how it feels about being tamed.</summary>
+    public string GetHoverText()
+    {
+        if (m_character == null) return "";
+        return Localization.instance.Localize(m_character.m_name + "\n" + (m_character.IsTamed() ? "( $hud_tame )" : "( $hud_wild )"));
+    }
+    public void DecreaseRemainingTime(float time)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        float left = Mathf.Max(0f, GetRemainingTime() - time);
+        m_nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, left);
+        if (left <= 0f) Tame();
+    }
 }

@@ -9,7 +9,7 @@ public partial class Tameable
 {
     public string GetHoverName() {  return default; }
     public bool IsHungry() {  return default; }
-    public bool IsTamed() {  return default; }
+    public bool IsTamed() => m_character != null && m_character.IsTamed();
     public float m_dropItemVel;
     public Vector3 m_dropSaddleOffset;
     public double m_fedDuration;

@@ -123,7 +123,7 @@ public partial class TerrainComp : MonoBehaviour
         for (int y = Math.Max(0, cy - reach); y <= Math.Min(m_width, cy + reach); y++)
             for (int x = Math.Max(0, cx - reach); x <= Math.Min(m_width, cx + reach); x++)
             {
-                float distance = Mathf.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy)) / scaled;
+                float distance = Vector2.Distance(new Vector2(x, y), new Vector2(cx, cy)) / scaled;
                 if (distance > 1f) continue;
                 float weight = Mathf.Pow(1f - Mathf.Clamp01(distance), settings.m_paintExp) * settings.m_paintStrength;
                 int index = y * (m_width + 1) + x;

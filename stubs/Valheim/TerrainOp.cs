@@ -55,6 +55,7 @@ public partial class TerrainOp : MonoBehaviour
             pkg.Write(m_paintCleared); pkg.Write(m_paintHeightCheck); pkg.Write((int)m_paintType);
             pkg.Write(m_paintRadius); pkg.Write(m_paintExp); pkg.Write(m_paintStrength);
             pkg.Write(m_halfOffset); pkg.Write(m_sides); pkg.Write(m_rotation);
+            pkg.Write(m_levelOffset); pkg.Write(m_smoothPower); pkg.Write(m_square);
         }
 
         public void Deserialize(ZPackage pkg)
@@ -66,6 +67,7 @@ public partial class TerrainOp : MonoBehaviour
             m_paintCleared = pkg.ReadBool(); m_paintHeightCheck = pkg.ReadBool(); m_paintType = (TerrainModifier.PaintType)pkg.ReadInt();
             m_paintRadius = pkg.ReadSingle(); m_paintExp = pkg.ReadSingle(); m_paintStrength = pkg.ReadSingle();
             m_halfOffset = pkg.ReadBool(); m_sides = pkg.ReadBool(); m_rotation = pkg.ReadBool();
+            m_levelOffset = pkg.ReadSingle(); m_smoothPower = pkg.ReadSingle(); m_square = pkg.ReadBool();
         }
     }
 }

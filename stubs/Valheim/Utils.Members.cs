@@ -5,7 +5,8 @@ using UnityEngine;
 
 public static partial class Utils
 {
-    public static Camera GetMainCamera() {  return default; }
-    public static object LengthXZ(Vector3 position) {  return default; }
+    /// <summary>The camera tagged MainCamera (the game camera's).</summary>
+    public static Camera GetMainCamera() => GameObject.FindWithTag("MainCamera")?.GetComponent<Camera>();
+    public static float LengthXZ(Vector3 position) => Mathf.Sqrt(position.x * position.x + position.z * position.z);
     public static Vector3 WorldToScreenPointScaled(Camera camera, object p1) {  return default; }
 }

@@ -5,5 +5,10 @@ using UnityEngine;
 
 public partial class WearNTear
 {
-    public void Awake() { }
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_piece = GetComponent<Piece>();
+        s_allInstances.Add(this);
+    }
 }

@@ -5,9 +5,10 @@ using UnityEngine;
 
 public partial class WearNTear
 {
-    public static List<WearNTear> GetAllInstances() { return new List<WearNTear>(); }
-    public float GetHealthPercentage() {  return default; }
-    public bool IsWet() {  return default; }
+    public static List<WearNTear> GetAllInstances() => s_allInstances;
+    public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 1f;
+    /// <summary>Rain falls on the piece (the stand-in's pieces have nothing over them).</summary>
+    public bool IsWet() => EnvMan.instance != null && EnvMan.instance.IsWet();
     public GameObject m_broken;
     public WearNTear.MaterialType m_materialType;
     public GameObject m_new;
@@ -17,5 +18,11 @@ public partial class WearNTear
     public Renderer m_snowWorn;
     public bool m_supports;
     public GameObject m_worn;
-    public bool Repair() {  return default; }
+    /// <summary>Mends a damaged piece to full health; false when it had nothing to mend.</summary>
+    public bool Repair()
+    {
+        if (m_nview == null || !m_nview.IsValid() || GetHealth() >= m_health) return false;
+        m_nview.GetZDO().Set(ZDOVars.s_health, m_health);
+        return true;
+    }
 }

@@ -1,5 +1,6 @@
-// Stand-in for the game's ZDOExtraData: finds the ZDOs that hold a value under a key hash, by the
-// value's type.
+// Stand-in for the game's ZDOExtraData (finds the ZDOs that hold a value under a key hash, by the
+// value's type), a ZDO's network flags and zone, ZNetView's object type, ZNetPeer's player id, and
+// ObjectDB's lookup of a tool piece's terrain stroke.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -11,6 +11,7 @@ public static partial class ZDOVars
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_haveSaddleHash = "HaveSaddle".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
     public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
     public static readonly int s_patrol = "patrol".GetStableHashCode();
     public static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();

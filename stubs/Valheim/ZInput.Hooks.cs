@@ -5,5 +5,6 @@ using UnityEngine;
 
 public partial class ZInput
 {
-    public static float Internal_GetMouseScrollWheel() => default;
+    /// <summary>The mouse wheel's turn this frame.</summary>
+    public static float Internal_GetMouseScrollWheel() => Input.mouseScrollDelta.y;
 }

@@ -16,6 +16,12 @@ public partial class ZInput
         ["Remove"] = KeyCode.Mouse2,
         ["BuildMenu"] = KeyCode.Mouse1,
         ["Use"] = KeyCode.E,
+        ["AltPlace"] = KeyCode.LeftShift,
+        ["Crouch"] = KeyCode.LeftControl,
+        ["Forward"] = KeyCode.W,
+        ["Backward"] = KeyCode.S,
+        ["Left"] = KeyCode.A,
+        ["Right"] = KeyCode.D,
     };
 
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);

@@ -8,5 +8,7 @@ public partial class ZNet : MonoBehaviour
     public static bool m_loadError;
 
     public DateTime GetTime() => DateTime.UtcNow;
-    public double GetTimeSeconds() => (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
+    /// <summary>How far SetNetTime moved the world's clock from this machine's.</summary>
+    private double m_timeOffset;
+    public double GetTimeSeconds() => (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds + m_timeOffset;
 }

@@ -5,5 +5,14 @@ using UnityEngine;
 
 public partial class ZNetScene
 {
-    public void RemoveObjects() { }
+    /// <summary>Destroys the objects whose world entries are gone.</summary>
+    public void RemoveObjects()
+    {
+        foreach (KeyValuePair<ZDO, ZNetView> entry in new List<KeyValuePair<ZDO, ZNetView>>(m_instances))
+        {
+            if (entry.Value.GetZDO().IsValid()) continue;
+            m_instances.Remove(entry.Key);
+            UnityEngine.Object.Destroy(entry.Value.gameObject);
+        }
+    }
 }

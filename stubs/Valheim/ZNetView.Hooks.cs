@@ -5,5 +5,10 @@ using UnityEngine;
 
 public partial class ZNetView
 {
-    public void ResetZDO() { }
+    /// <summary>Lets go of the view's world entry.</summary>
+    public void ResetZDO()
+    {
+        ZNetScene.instance?.RemoveInstance(m_zdo);
+        m_zdo = null;
+    }
 }

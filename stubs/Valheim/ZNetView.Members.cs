@@ -5,5 +5,5 @@ using UnityEngine;
 
 public partial class ZNetView
 {
-    public static string Everybody;
+    public static long Everybody = ZRoutedRpc.Everybody;
 }

@@ -5,17 +5,16 @@ using UnityEngine;
 
 public partial class ZoneSystem
 {
-    public void GenerateLocations() {  }
     public float GetGroundHeight(Vector3 at) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(at.x, at.z) : 0f;
     public bool GetGroundHeight(Vector3 at, out float ground) { ground = GetGroundHeight(at); return true; }
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
-    public bool GetLocationIcon(string p0, out Vector3 where) { where = default; return default; }
     public bool GetSolidHeight(Vector3 at, out float solid) { solid = GetGroundHeight(at); return true; }
-    public bool IsZoneLoaded(Vector3 centre) {  return default; }
+    public bool IsZoneLoaded(Vector3 centre) => m_zones.TryGetValue(GetZone(centre), out GameObject ground) && ground != null;
     public bool LocationsGenerated;
     public Dictionary<Vector2s, ZoneSystem.LocationInstance> m_locationInstances = new Dictionary<Vector2s, ZoneSystem.LocationInstance>();
     public List<ZoneSystem.ZoneLocation> m_locations = new List<ZoneSystem.ZoneLocation>();
-    public float m_waterLevel;
+    /// <summary>The sea: the stand-in's land lies flat at 0, ten metres above it.</summary>
+    public float m_waterLevel = -10f;
 }
 
 public partial class ZoneSystem

@@ -36,6 +36,7 @@ public partial class ZoneSystem : MonoBehaviour
     private void Update()
     {
         if (m_zonePrefab == null) return;
+        GenerateLocationsIfNeeded();
         foreach (Player player in Player.s_players)
             if (player != null) CreateZonesAround(player.transform.position);
         // The server keeps the ground around every peer's character too.
@@ -63,5 +64,7 @@ public partial class ZoneSystem : MonoBehaviour
         ground.name = "Zone " + zone;
         ground.transform.SetParent(transform, true);
         m_zones[zone] = ground;
+        m_generatedZones.Add(zone);
+        PlaceLocations(zone);
     }
 }

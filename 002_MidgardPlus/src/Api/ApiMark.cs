@@ -1,19 +1,14 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
 using UnityEngine;
 
 namespace MidgardPlus.Api
 {
+    /// <summary>Marks what an add-on's cast made: whose it is, whether it may hit players, the skill it raises, its stagger and the status it gives on a hit.</summary>
     public partial class ApiMark : MonoBehaviour
     {
         public Player Caster;
-        public object HitPlayers;
-        public object Skill;
-        public object Stagger;
+        public bool HitPlayers;
+        public Skills.SkillType Skill;
+        public float Stagger = 1f;
         public int Status;
     }
 }

@@ -15,10 +15,10 @@ namespace MidgardPlus.Api
         public int Count;
         public float Damage;
         public float Delay;
-        public object Element;
+        public HitData.DamageType Element = HitData.DamageType.Lightning;
         public float Height;
         public bool HitPlayers;
-        public object Id;
+        public string Id = "";
         public MidgardPlus.Api.CastKind Kind;
         public string Look;
         public string Prefab;

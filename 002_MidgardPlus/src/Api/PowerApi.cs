@@ -15,6 +15,19 @@ namespace MidgardPlus.Api
 
         internal static bool HasListeners => Triggered != null || Loosed != null;
 
+        /// <summary>
+        /// Fires a cast of the add-on's own for the player (a shot, an area or a show, with its damage), free of any
+        /// legendary; what came of it. A delayed cast reports fired at once.
+        /// </summary>
+        public static CastResult Cast(Player player, CastSpec spec, Character target, Vector3 point)
+        {
+            if (player == null || spec == null)
+            {
+                return new CastResult { Problem = "no player or no cast" };
+            }
+            return Content.LegendCasts.Free(player, spec, target, point);
+        }
+
         /// <summary>How strongly a part of an item's power works for this player; 1 unless an add-on changes it.</summary>
         public static float PartScale(Player player, ItemDrop.ItemData item, string part) => 1f;
 

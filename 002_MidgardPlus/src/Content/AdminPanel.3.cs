@@ -391,9 +391,10 @@ internal static partial class AdminPanel
     private static List<ModConfig> CachedMods()
     {
         int plugins = Chainloader.PluginInfos.Count;
-        // The cache is kept only while nothing is marked stale and the plugin count hasn't moved.
-        // A plugin loading later forces a full rebuild.
-        if (!_rowsStale && _modsCache != null && plugins == _rowsPlugins)
+        // The cache is kept only while nothing is marked stale and neither the plugin count nor the
+        // key count has moved. A plugin loading later, or a key another mod binds later, forces a
+        // full rebuild.
+        if (!_rowsStale && _modsCache != null && plugins == _rowsPlugins && RowKeys() == _rowsKeys)
         {
             return _modsCache;
         }

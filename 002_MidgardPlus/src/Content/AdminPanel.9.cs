@@ -206,7 +206,7 @@ namespace MidgardPlus.Content
         }
 
 
-        private sealed partial class DigDrag : MonoBehaviour, IDragHandler
+        private sealed class DigDrag : MonoBehaviour, IDragHandler
         {
             public RectTransform Target;
 
@@ -265,7 +265,7 @@ namespace MidgardPlus.Content
             public string Value;
         }
 
-        private sealed partial class Resize : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
+        private sealed class Resize : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
         {
             public RectTransform Target;
             public Image Grip;
@@ -418,7 +418,7 @@ namespace MidgardPlus.Content
             }
         }
 
-        private sealed partial class DescribeBox : MonoBehaviour, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
+        private sealed class DescribeBox : MonoBehaviour, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
         {
             public Text Label;
             public ScrollRect Scroll;

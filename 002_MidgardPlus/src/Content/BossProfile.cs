@@ -10,7 +10,7 @@ namespace MidgardPlus.Content
 {
     internal partial class BossProfile
     {
-        public int Id;
+        public string Id;
         public bool Live() {  return default; }
     }
 }

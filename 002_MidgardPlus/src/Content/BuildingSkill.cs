@@ -8,8 +8,13 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
+    /// <summary>The Building skill's bonuses as other features read them.</summary>
     internal static partial class BuildingSkill
     {
-        public static float RepairReach() {  return default; }
+        /// <summary>
+        /// How far area repair reaches, as a multiplier on its radius. The skill's bonuses are not
+        /// in this code, so the reach is the radius as set.
+        /// </summary>
+        public static float RepairReach() { return 1f; }
     }
 }

@@ -10,39 +10,17 @@ namespace MidgardPlus.Content
 {
     internal static partial class CompanionBarracks
     {
-        public static void Order(ZDOID house, Row row, int order, string arg) {  }
-        public static void Ask(ZDOID barrHouseId) {  }
-        public static object Facing(string arg) {  return default; }
-        public static bool On;
-        public static void Register() {  }
-        public static void ReportGone(ZDO p0, Character character, bool p2) {  }
-        public static Vector3 SpotNear(Vector3 at, object p1) {  return default; }
-        internal partial class Row
+        /// <summary>The way a barracks faces, from its yaw in degrees as sent with an order; straight ahead when none is given.</summary>
+        public static Quaternion Facing(string arg)
         {
-            public Vector3 At;
-            public object Day;
-            public string Follow;
-            public int Gear;
-            public float Health;
-            public bool Home;
-            public ZDOID Id;
-            public int Job;
-            public object Level;
-            public float Max;
-            public string Name;
-            public float Role;
-            public int State;
-            public string Uid;
-            public int Weapons;
+            return float.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float yaw)
+                ? Quaternion.Euler(0f, yaw, 0f) : Quaternion.identity;
         }
-        internal partial class Listing
+        public static void Register() {  }
+        /// <summary>A spot on the ground 2 m before the barracks, the way it faces.</summary>
+        public static Vector3 SpotNear(Vector3 at, Quaternion facing)
         {
-            public object Cap;
-            public int Houses;
-            public bool Needed;
-            public object Owned;
-            public bool Ready;
-            public List<CompanionBarracks.Row> Rows = new List<CompanionBarracks.Row>();
+            return Companion.SafeGround(at + facing * Vector3.forward * 2f);
         }
     }
 }

@@ -63,6 +63,7 @@ internal static class CompanionJobs
             RegisterPiece(BoardPrefab, "jobs_board_name", "jobs_board_desc", PieceCategories.Furniture, 1.5f, 8,
                 isBoard: true);
             ApplyPieces();
+            ConfigSync.Changed += ApplyPieces;
         }
         catch (Exception e)
         {

@@ -1,16 +1,22 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using UnityEngine;
-
 namespace MidgardPlus.Content
 {
+    /// <summary>A living companion's ZDO is kept with the world; on its death it is let go.</summary>
     internal static partial class CompanionKeep
     {
-        public static void Keep(ZNetView nview, Character character) {  }
-        public static void Release(ZDO p0) {  }
+        public static void Keep(ZNetView nview, Character character)
+        {
+            if (nview != null && nview.IsValid() && character != null && !character.IsDead())
+            {
+                nview.GetZDO().Persistent = true;
+            }
+        }
+
+        public static void Release(ZDO zdo)
+        {
+            if (zdo != null)
+            {
+                zdo.Persistent = false;
+            }
+        }
     }
 }

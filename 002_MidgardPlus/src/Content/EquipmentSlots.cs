@@ -10,6 +10,10 @@ namespace MidgardPlus.Content
 {
     internal static partial class EquipmentSlots
     {
-        public static void SwapIntoAmmoSlot(Player player, ItemDrop.ItemData next, object p2) {  }
+        /// <summary>
+        /// Moves the next ammo into the equipment slots' ammo cell in place of the current one. The extra
+        /// equipment slots are not in this code, so the ammo stays where it lies in the bag.
+        /// </summary>
+        public static void SwapIntoAmmoSlot(Player player, ItemDrop.ItemData next, ItemDrop.ItemData current) {  }
     }
 }

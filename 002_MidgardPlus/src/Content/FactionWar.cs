@@ -22,8 +22,17 @@ namespace MidgardPlus.Content
         public static void RegisterRpcs(ZRoutedRpc rpc) {  }
         public static bool SeatName(Vector3 centre, out string seat) { seat = default; return default; }
         public static void ServerTick() {  }
-        public static void Taken(VillageLife.Place place, int defenders, int attackers, bool p3) {  }
+        /// <summary>A village changes hands: the attackers hold it from now, starting again from nought.</summary>
+        public static void Taken(VillageLife.Place place, int defenders, int attackers, bool p3)
+        {
+            if (place == null || !FactionBook.Valid(attackers))
+            {
+                return;
+            }
+            VillageLife.SetClan(place, attackers);
+        }
         public static void WriteList(ZPackage list, int count, object p2) {  }
-        public static object WriteWar(VillageLife.Place place) {  return default; }
+        /// <summary>The war's fields of a village for its save line, each after a bar; none while the war is not kept.</summary>
+        public static string WriteWar(VillageLife.Place place) { return ""; }
     }
 }

@@ -1,15 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using UnityEngine;
-
 namespace MidgardPlus.Content
 {
+    /// <summary>How many of the legendaries' effects this computer shows ("My legendary effects").</summary>
     public enum FxLevel
     {
-        Light, Tame
+        Light, Tame, Full
     }
 }

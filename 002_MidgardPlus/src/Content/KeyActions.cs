@@ -1,15 +1,13 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
 using UnityEngine;
 
 namespace MidgardPlus.Content
 {
     internal static partial class KeyActions
     {
-        public static bool Typing() {  return default; }
+        /// <summary>The player is typing: the chat, the console or a text box has the keys.</summary>
+        public static bool Typing()
+        {
+            return (Chat.instance != null && Chat.instance.HasFocus()) || global::Console.IsVisible() || TextInput.IsVisible();
+        }
     }
 }

@@ -10,7 +10,19 @@ namespace MidgardPlus.Content
 {
     internal static partial class LegendForms
     {
-        public static LegendSlash Cutting(Legend legend) {  return default; }
+        /// <summary>The crescent the legend cuts in its present form: the greater form's own while it is taken, else its plain one.</summary>
+        public static LegendSlash Cutting(Legend legend)
+        {
+            if (legend == null)
+            {
+                return null;
+            }
+            if (Greater && legend.Form != null && legend.Form.Slash != null && legend.Form.Slash.Made != null)
+            {
+                return legend.Form.Slash;
+            }
+            return legend.Slash;
+        }
         public static bool Greater;
         public static bool Setup(Legend legend, ItemDrop.ItemData.SharedData shared) {  return default; }
         public static void Tick() { }

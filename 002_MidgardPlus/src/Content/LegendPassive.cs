@@ -10,10 +10,10 @@ namespace MidgardPlus.Content
 {
     internal partial class LegendPassive
     {
-        public object Icon;
+        public string Icon;
         public SE_Stats Made;
         public HitData.DamageModifier Modifier;
         public HitData.DamageType Resist;
-        public object Speed;
+        public float Speed;
     }
 }

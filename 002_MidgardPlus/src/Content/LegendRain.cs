@@ -11,7 +11,7 @@ namespace MidgardPlus.Content
     internal partial class LegendRain
     {
         public float Chance;
-        public object Height;
+        public float Height = 24f;
         public GameObject Made;
         public float Radius;
         public int Shafts;

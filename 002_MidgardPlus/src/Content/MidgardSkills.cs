@@ -12,7 +12,13 @@ namespace MidgardPlus.Content
     {
         public static bool Active;
         public static int Breathing;
-        public static float BreathMultiplier() {  return default; }
+        /// <summary>How much longer a breath lasts: 1 without the Breathing skill, up to twice as long at its top level.</summary>
+        public static float BreathMultiplier()
+        {
+            Player player = Player.m_localPlayer;
+            if (!Active || Breathing == 0 || player == null) return 1f;
+            return 1f + player.GetSkills().GetSkillFactor((Skills.SkillType)Breathing);
+        }
         public static float Factor(object packhorse) {  return default; }
         public static Skills.SkillType Packhorse;
         public static void Tick() { }

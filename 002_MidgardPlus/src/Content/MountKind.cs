@@ -10,9 +10,11 @@ namespace MidgardPlus.Content
 {
     internal partial class MountKind
     {
-        public object Animation;
+        /// <summary>The rider's pose on the saddle; null leaves the saddle's own.</summary>
+        public string Animation;
         public float Base;
-        public string BaseSaddle;
+        /// <summary>The game's own saddle a grafted saddle is shaped from.</summary>
+        public string BaseSaddle = "SaddleLox";
         public float Carry;
         public string Creature;
         public string DescKey;

@@ -148,6 +148,7 @@ namespace MidgardPlus.Content
 			LookForRidingMods();
 			_registered = true;
 			Apply();
+			ConfigSync.Changed += Apply;
 			Plugin.Log.LogInfo("Mounts are ready: wolves and boars take a MidgardPlus saddle, lox and asksvin keep the game's own. They ride while Mounts is on.");
 		}
 

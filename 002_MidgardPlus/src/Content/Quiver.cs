@@ -10,7 +10,27 @@ namespace MidgardPlus.Content
 {
     internal static partial class Quiver
     {
-        public static int Kinds(Player player, ItemDrop.ItemData weapon) {  return default; }
+        /// <summary>
+        /// The kinds of ammo for the weapon in the quiver's order, one stack of each. The quiver bar itself is
+        /// not in this code (On stays false), so its order is the bag's: row by row.
+        /// </summary>
+        public static List<ItemDrop.ItemData> Kinds(Player player, ItemDrop.ItemData weapon)
+        {
+            var kinds = new List<ItemDrop.ItemData>();
+            Inventory bag = player != null ? player.GetInventory() : null;
+            string wanted = weapon?.m_shared?.m_ammoType;
+            if (bag == null || string.IsNullOrEmpty(wanted)) return kinds;
+            var seen = new HashSet<string>(StringComparer.Ordinal);
+            var stacks = new List<ItemDrop.ItemData>(bag.GetAllItems());
+            stacks.Sort((a, b) => a.m_gridPos.y != b.m_gridPos.y ? a.m_gridPos.y.CompareTo(b.m_gridPos.y) : a.m_gridPos.x.CompareTo(b.m_gridPos.x));
+            foreach (ItemDrop.ItemData item in stacks)
+            {
+                if (item?.m_shared == null || item.m_stack <= 0 || item.m_shared.m_ammoType != wanted) continue;
+                if (item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Ammo) continue;
+                if (seen.Add(item.m_shared.m_name)) kinds.Add(item);
+            }
+            return kinds;
+        }
         public static bool On;
     }
 }

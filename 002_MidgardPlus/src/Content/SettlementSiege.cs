@@ -45,6 +45,8 @@ namespace MidgardPlus.Content
         internal static Synced<int> AshenShare;
         internal static Synced<bool> Raids;
         internal static Synced<int> RaidChance;
+        /// <summary>The key that sounds the war horn at the village the player stands in.</summary>
+        internal static BepInEx.Configuration.ConfigEntry<BepInEx.Configuration.KeyboardShortcut> HornKey;
 
         /// <summary>Server only. At most one at a time, because every siege uses the game's single current random event.</summary>
         private static Run _run;
@@ -119,6 +121,19 @@ namespace MidgardPlus.Content
         }
 
         // --- the assault a player calls for ------------------------------------
+
+        /// <summary>Every frame on a machine with a player: the horn key, pressed outside any menu, sounds the horn.</summary>
+        internal static void KeyTick()
+        {
+            if (HornKey == null || Player.m_localPlayer == null || !AssaultsOn || Ui.Busy())
+            {
+                return;
+            }
+            if (Shortcuts.Down(HornKey.Value))
+            {
+                Call();
+            }
+        }
 
         /// <summary>Sounds the horn from the client that pressed the key. The RPC goes to the server, or is answered at once on the server itself.</summary>
         internal static void Call()

@@ -10,7 +10,8 @@ namespace MidgardPlus.Content
 {
     internal static partial class SharedChests
     {
-        public static bool InUseAnywhere(Container container) {  return default; }
+        /// <summary>Open for anyone: the stand-in game has one inventory window, so this is whether it has the chest open.</summary>
+        public static bool InUseAnywhere(Container container) => container != null && container.IsInUse();
         public static void Tick() { }
     }
 }

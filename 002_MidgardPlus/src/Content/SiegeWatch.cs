@@ -10,7 +10,13 @@ namespace MidgardPlus.Content
 {
     internal static partial class SiegeWatch
     {
-        public static string Clock(float p0) {  return default; }
+        /// <summary>Time left as minutes and seconds, like 4:05; hours first past an hour, like 1:02:30.</summary>
+        public static string Clock(float seconds)
+        {
+            int total = Mathf.Max(0, Mathf.CeilToInt(seconds));
+            int h = total / 3600, m = total / 60 % 60, s = total % 60;
+            return h > 0 ? h + ":" + m.ToString("00") + ":" + s.ToString("00") : m + ":" + s.ToString("00");
+        }
         public static bool IsRaider(object p0) {  return default; }
     }
 }

@@ -10,6 +10,12 @@ namespace MidgardPlus.Content
 {
     internal static partial class VillageBanner
     {
-        public static bool Hanging(int prefab) {  return default; }
+        private static readonly int Banner = "piece_banner01".GetStableHashCode();
+
+        /// <summary>Whether the prefab is a hanging banner, the kind a village puts up and sets back on the ground.</summary>
+        public static bool Hanging(int prefab)
+        {
+            return prefab == Banner;
+        }
     }
 }

@@ -346,6 +346,7 @@ internal static class VillageLife
             rpc.Register<ZPackage>(ListAskRpc, OnListAsk);
             rpc.Register<ZPackage>(ListRpc, OnList);
             rpc.Register<ZPackage>(CommandRpc, OnCommand);
+            rpc.Register<ZPackage>(VillageTrade.Rpc, VillageTrade.OnTraded);
             rpc.Register<ZPackage>("MidgardPlus_OathAsk", Oaths.OnAsk);
             rpc.Register<ZPackage>("MidgardPlus_OathResult", Oaths.OnResult);
             rpc.Register<ZPackage>("MidgardPlus_SettlementCall", SettlementSiege.OnCall);

@@ -75,6 +75,12 @@ namespace MidgardPlus.Content
             // Shutdown clears this state so the next world starts clean.
             VillageSite.Reset();
             VillageTiers.Reset();
+            VillageLife.Reset();
+            VillageMarker.Reset();
+            VillageLore.Reset();
+            SettlementSiege.Reset();
+            Oaths.Reset();
+            MosskinMusic.Forget();
         }
 
         [HarmonyPrefix]

@@ -53,8 +53,8 @@ namespace MidgardPlus.Patches
                 || Recipe(__instance) == null) return;
             _recipe = Recipe(__instance);
             _station = player.GetCurrentCraftingStation();
-            // The game's own press is the first craft, so one fewer is queued.
-            _left = wanted - 1;
+            // The game's own press is the first craft; each finished turn counts down, that one too.
+            _left = wanted;
             _made = 0;
         }
 

@@ -13,6 +13,9 @@ namespace MidgardPlus.Patches {
     /// </summary>
     [HarmonyPatch]
     internal static class GroundToolPatches {
+        /// <summary>A changed square setting reshapes the tools at once.</summary>
+        internal static void Init() => ConfigSync.Changed += GroundTools.ApplySquare;
+
         /// <summary>
         /// Adds the Reset ground operation to the game's terrain tools, both
         /// when the ObjectDB wakes and after it copies another one.
@@ -32,6 +35,8 @@ namespace MidgardPlus.Patches {
         private static void AddSafely(ObjectDB db) {
             try {
                 GroundTools.AddToObjectDB(db);
+                // The tools are in the database now, so their shape can follow the square setting.
+                GroundTools.ApplySquare();
             } catch (System.Exception ex) {
                 Plugin.Log.LogError("Could not add Reset ground to the game's terrain tools, so it is off this session. " +
                     "Other mods still load. " + ex);

@@ -8,8 +8,16 @@ using UnityEngine;
 
 namespace MidgardPlus.Patches
 {
+    /// <summary>How long production takes, as the timers read it.</summary>
     internal static partial class ProductionPatches
     {
-        public static double FermenterDuration(Fermenter instance) {  return default; }
+        /// <summary>
+        /// The fermenter's duration in seconds. Nothing in this code changes how long a barrel works,
+        /// so it is the game's own.
+        /// </summary>
+        public static double FermenterDuration(Fermenter instance)
+        {
+            return instance != null ? instance.m_fermentationDuration : 0.0;
+        }
     }
 }

@@ -17,6 +17,20 @@ namespace MidgardPlus.Patches
             if (__instance != null) Waterproofing.Register(__instance);
         }
 
+        private static readonly AccessTools.FieldRef<WearNTear, float> RainTimer = SafeAccess.FieldRef<WearNTear, float>("m_rainTimer");
+
+        /// <summary>
+        /// Before a piece's wear is worked out: when Waterproofing holds this round of rain back, the
+        /// rain clock starts again now, so the round passes without wear.
+        /// </summary>
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(WearNTear), "UpdateWear")]
+        private static void HoldTheRain(WearNTear __instance, float time)
+        {
+            if (__instance == null || RainTimer == null) return;
+            if (Waterproofing.HoldRain(__instance, time, RainTimer(__instance))) RainTimer(__instance) = time;
+        }
+
         [HarmonyPostfix]
         [HarmonyPatch(typeof(Hud), nameof(Hud.UpdateCrosshair))]
         [HarmonyPriority(Priority.Low)]

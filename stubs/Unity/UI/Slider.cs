@@ -29,6 +29,6 @@ namespace UnityEngine.UI
 {
     public partial class Slider
     {
-        public void SetValueWithoutNotify(float value) {  }
+        public void SetValueWithoutNotify(float value) { float v = Mathf.Clamp(value, minValue, maxValue); _value = wholeNumbers ? Mathf.Round(v) : v; }
     }
 }

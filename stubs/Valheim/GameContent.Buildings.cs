@@ -1,0 +1,24 @@
+// Stand-in for the game's building piece prefabs named in content.json ("buildings"): a networked piece on the piece
+// layer with a box, its hammer name, and a fireplace (its most fuel) or a door where the row says so. Their looks are
+// blank.
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+
+public static partial class GameContent
+{
+    static partial void LoadBuildings(JObject data)
+    {
+        foreach (JObject row in data["buildings"]?.Cast<JObject>() ?? Enumerable.Empty<JObject>())
+        {
+            GameObject go = Prefab((string)row["name"], "piece");
+            go.AddComponent<ZNetView>().m_persistent = true;
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<Piece>().m_name = (string)row["m_name"] ?? go.name;
+            if (row["maxFuel"] != null) go.AddComponent<Fireplace>().m_maxFuel = (float)row["maxFuel"];
+            if ((bool?)row["door"] == true) go.AddComponent<Door>();
+            s_prefabs.Add(go);
+        }
+    }
+}

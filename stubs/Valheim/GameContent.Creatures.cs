@@ -1,0 +1,30 @@
+// Stand-in for the game's creature prefabs named in content.json ("creatures"): a networked body on the character
+// layer with a capsule, a Character (a Humanoid where the row says so) with its name, faction, health and speeds, and
+// the MonsterAI that moves it, with its alert and view ranges.
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+
+public static partial class GameContent
+{
+    static partial void LoadCreatures(JObject data)
+    {
+        foreach (JObject row in data["creatures"]?.Cast<JObject>() ?? Enumerable.Empty<JObject>())
+        {
+            GameObject go = Prefab((string)row["name"], "character");
+            go.AddComponent<ZNetView>().m_persistent = true;
+            go.AddComponent<CapsuleCollider>();
+            Character body = (bool?)row["humanoid"] == true ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+            body.m_name = (string)row["m_name"];
+            body.m_faction = Enum.Parse<Character.Faction>((string)row["faction"]);
+            body.m_health = (float)row["health"];
+            body.m_speed = body.m_walkSpeed = (float)row["speed"];
+            body.m_runSpeed = (float)row["runSpeed"];
+            MonsterAI ai = go.AddComponent<MonsterAI>();
+            ai.m_alertRange = (float)row["alertRange"];
+            ai.m_viewRange = (float)row["viewRange"];
+            s_prefabs.Add(go);
+        }
+    }
+}
