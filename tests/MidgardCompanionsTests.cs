@@ -9,10 +9,25 @@ namespace Tests
 {
     /// <summary>MidgardPlus companions, run from its start as the host loads it: a host with a local player blows a horn.</summary>
     [Collection("game")]
-    public class MidgardCompanionsTests
+    public class MidgardCompanionsTests : System.IDisposable
     {
         private readonly Game game;
         public MidgardCompanionsTests(Game game) { this.game = game; }
+
+        /// <summary>The settings these tests change go back to their defaults after each one.</summary>
+        public void Dispose()
+        {
+            foreach (ConfigEntryBase entry in new ConfigEntryBase[]
+            {
+                Plugin.CompanionsEnabled.Entry, Plugin.CompanionRecallDistance.Entry, Plugin.CompanionRetreatHealth.Entry, Plugin.GuardRadius.Entry,
+                Plugin.GuardLeash.Entry, Plugin.HealerCompanion.Entry, Plugin.HealerHealAmount.Entry, Plugin.HealerHealSeconds.Entry,
+                Plugin.SmallerCrouchBody.Entry, Plugin.CrouchHeight.Entry, Plugin.GathererChestRange.Entry, Plugin.GathererReach.Entry,
+                Plugin.CompanionJobs.Entry, Plugin.CompanionCombatLog.Entry, Plugin.MountsEnabled.Entry, Plugin.MountWhistleKey,
+                CompanionLevels.Enabled.Entry, CompanionUnstuck.Setting.Entry,
+            })
+                entry.BoxedValue = entry.DefaultValue;
+            GameStart.Stop();
+        }
 
         private static Player StartHost(string name)
         {

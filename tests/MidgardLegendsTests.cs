@@ -551,5 +551,32 @@ namespace Tests
             }
             finally { GameStart.Stop(); }
         }
+        [Fact]
+        public void TurningTheCrescentBladeCutsACircleOfFireAtAStaminaCost()
+        {
+            Host();
+            try
+            {
+                Wield("nightgods_edge");
+                Player me = Player.m_localPlayer;
+                Character foe = Spawn("Greydwarf", me.transform.position + Vector3.forward * 3f);
+                Character far = Spawn("Greydwarf", me.transform.position + Vector3.forward * 12f);
+                float stamina = me.GetStamina();
+                Input.Tap(KeyCode.F);
+                Engine.Run(2);
+                Assert.True(LegendForms.Greater);
+                Assert.Equal(stamina - 18f, me.GetStamina(), 2);
+                Assert.True(foe.GetHealth() < foe.GetMaxHealth());
+                Assert.Equal(far.GetMaxHealth(), far.GetHealth());
+                // Turned back inside the cooldown: the form changes, the circle does not come again.
+                float left = foe.GetHealth();
+                Input.Tap(KeyCode.F);
+                Engine.Run(2);
+                Assert.False(LegendForms.Greater);
+                Assert.Equal(left, foe.GetHealth());
+                Assert.Equal(stamina - 18f, me.GetStamina(), 2);
+            }
+            finally { GameStart.Stop(); }
+        }
     }
 }

@@ -1210,6 +1210,33 @@ namespace Tests
         }
 
         [Fact]
+        public void WithFactionsOnTheFactionRulesDecideWhoFightsWhom()
+        {
+            StartHost("Watcher");
+            Character Fighter(string prefab, string group, Vector3 at, Character.Faction side = Character.Faction.ForestMonsters)
+            {
+                Character c = Spawn<Character>(prefab, at);
+                c.m_group = group;
+                c.m_faction = side;
+                return c;
+            }
+            Character guard = Fighter("Hearthguard", FactionBook.Groups[1], new Vector3(0f, 0f, 140f));
+            Character wolf = Fighter("Ulfhednar", FactionBook.Groups[3], new Vector3(2f, 0f, 140f));
+            Character brother = Fighter("Ulfhednar", FactionBook.Groups[3], new Vector3(4f, 0f, 140f));
+            Character villager = Fighter("MP_Villager", "MidgardPlusHearthguard", new Vector3(6f, 0f, 140f), Character.Faction.Dverger);
+            Assert.False(BaseAI.IsEnemy(guard, wolf));
+            Assert.True(BaseAI.IsEnemy(wolf, villager));
+            With(Factions.Enabled, true, () =>
+            {
+                Assert.True(BaseAI.IsEnemy(guard, wolf));
+                Assert.False(BaseAI.IsEnemy(wolf, brother));
+                Assert.False(BaseAI.IsEnemy(wolf, villager));
+                Assert.False(BaseAI.IsEnemy(villager, wolf));
+            });
+            Stop();
+        }
+
+        [Fact]
         public void DayLengthAndSaveIntervalFollowTheSettingsAndZeroOrThirtyGiveTheGamesOwn()
         {
             // At the game's start the saplings are mapped for companion farming: the carrot's sapling and seed.

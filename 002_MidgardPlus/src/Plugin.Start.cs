@@ -103,7 +103,9 @@ namespace MidgardPlus
             BindAdmin();
             BindCompanions();
             BindPatches();
+            BindPatches2();
             BindBossBalance();
+            BindWorld2();
             if (hadFile)
             {
                 List<string> moved = ConfigSync.StartMissingAtVanilla(onDisk);

@@ -15,8 +15,12 @@ namespace UnityEngine
         public UnityEngine.AnimatorCullingMode cullingMode;
         public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
         public RuntimeAnimatorController runtimeAnimatorController;
-        public void SetBool(string name, bool v) {  }
-        public void SetTrigger(string name) {  }
+        private readonly Dictionary<string, bool> values = new Dictionary<string, bool>();
+        public void SetBool(string name, bool v) => values[name] = v;
+        /// <summary>A trigger stays set until a transition (here: ResetTrigger) uses it; GetBool reads it.</summary>
+        public void SetTrigger(string name) => values[name] = true;
+        public void ResetTrigger(string name) => values[name] = false;
+        public bool GetBool(string name) => values.TryGetValue(name, out bool v) && v;
     }
 }
 

@@ -7,6 +7,5 @@ namespace UnityEngine
 {
     public partial class GameObject
     {
-        public static GameObject CreatePrimitive(object sphere) {  return default; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's Physics queries: with no simulation, an overlap finds the enabled colliders of the
-// masked layers whose object stands within reach; colliders have no surfaces, so a ray meets nothing.
+// masked layers whose object stands within reach; a ray meets the colliders' boxes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,10 +49,49 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int mask) => Raycast(origin, direction, out _, maxDistance, mask);
 
+        /// <summary>
+        /// The nearest enabled collider of the masked layers whose box the ray enters within reach; a collider with
+        /// no size, or one whose box holds the ray's start, is not met.
+        /// </summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int mask = ~0)
         {
             hit = default;
-            return false;
+            if (direction.sqrMagnitude < 1e-12f) return false;
+            Vector3 dir = direction.normalized;
+            float best = maxDistance;
+            Collider found = null;
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                if (!c.enabled || (mask & (1 << c.gameObject.layer)) == 0) continue;
+                Bounds b = c.bounds;
+                if (b.size == Vector3.zero || b.Contains(origin)) continue;
+                if (Enters(origin, dir, b, out float distance) && distance <= best) { best = distance; found = c; }
+            }
+            if (found == null) return false;
+            hit = new RaycastHit { point = origin + dir * best, distance = best, collider = found };
+            return true;
+        }
+
+        /// <summary>Where a ray from outside a box first meets it (the slab test).</summary>
+        private static bool Enters(Vector3 origin, Vector3 dir, Bounds b, out float distance)
+        {
+            float near = 0f, far = float.MaxValue;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                float o = origin[axis], d = dir[axis], min = b.min[axis], max = b.max[axis];
+                if (Mathf.Abs(d) < 1e-9f)
+                {
+                    if (o < min || o > max) { distance = 0f; return false; }
+                    continue;
+                }
+                float t1 = (min - o) / d, t2 = (max - o) / d;
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                near = Mathf.Max(near, t1);
+                far = Mathf.Min(far, t2);
+                if (near > far) { distance = 0f; return false; }
+            }
+            distance = near;
+            return true;
         }
 
         public static List<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int mask) =>

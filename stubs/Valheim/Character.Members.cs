@@ -7,20 +7,21 @@ public partial class Character
 {
     public static List<Character> GetAllCharacters() => new List<Character>(UnityEngine.Object.FindObjectsOfType<Character>());
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
-    public Vector3 GetEyePoint() {  return default; }
+    /// <summary>The eye: a player's eye transform where it has one, else 1.6 m above the feet.</summary>
+    public Vector3 GetEyePoint() => this is Player player && player.m_eye != null ? player.m_eye.position : transform.position + Vector3.up * 1.6f;
     public float GetHealthPercentage() => GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;
     public int GetLevel() => m_level;
     /// <summary>How much of a blow the character's skill lets through: a creature's is whole.</summary>
     public virtual float GetRandomSkillFactor(Skills.SkillType skillType) => 1f;
     public Vector3 GetTopPoint() {  return default; }
-    public ZSyncAnimation GetZAnim() {  return default; }
+    public ZSyncAnimation GetZAnim() => GetComponent<ZSyncAnimation>();
     public void Heal(float p0, bool p1) { if (!IsDead()) SetHealth(Mathf.Min(GetHealth() + p0, GetMaxHealth())); }
-    public bool InAttack() {  return default; }
+    public virtual bool InAttack() => false;
     public bool InDodge() {  return default; }
     public virtual bool InGodMode() => false;
-    public bool InPlaceMode() {  return default; }
+    public virtual bool InPlaceMode() => false;
     public bool IsCrouching() {  return default; }
-    public bool IsOnGround() {  return default; }
+    public bool IsOnGround() => !IsSwimming();
     public bool IsSwimming() => m_swimTimer < 0.5f;
     public string m_group;
     public object m_jumpForce;
@@ -41,6 +42,6 @@ public partial class Character
 
 public partial class Character
 {
-    public Vector3 GetVelocity() {  return default; }
+    public Vector3 GetVelocity() => m_currentVel;
     public void Jump(bool p0) {  }
 }

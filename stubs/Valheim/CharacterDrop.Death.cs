@@ -1,4 +1,4 @@
-// Stand-in for the game's CharacterDrop at a death: it listens for its character's death and makes its drop list then.
+// Stand-in for the game's CharacterDrop at a death: it listens for its character's death and drops what its drop list rolls then.
 using UnityEngine;
 
 public partial class CharacterDrop
@@ -13,6 +13,6 @@ public partial class CharacterDrop
 
     private void OnDeath()
     {
-        GenerateDropList();
+        DropItems(GenerateDropList(), m_character.GetCenterPoint(), 0.5f);
     }
 }

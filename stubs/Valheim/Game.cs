@@ -129,6 +129,10 @@ public static partial class GameStart
         ZNetScene scene = s_gameRoot.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(GameContent.Items);
         scene.m_prefabs.AddRange(GameContent.Prefabs);
+        // The tools' terrain strokes are prefabs too, without a ZNetView.
+        foreach (GameObject tool in GameContent.Items)
+            foreach (GameObject piece in tool.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces?.m_pieces ?? new List<GameObject>())
+                if (piece != null && piece.GetComponent<TerrainOp>() != null && !scene.m_nonNetViewPrefabs.Contains(piece)) scene.m_nonNetViewPrefabs.Add(piece);
         s_gameRoot.AddComponent<ObjectDB>();
         Game game = s_gameRoot.AddComponent<Game>();
         game.m_playerPrefab = GameContent.PlayerPrefab;
@@ -143,10 +147,12 @@ public static partial class GameStart
             s_gameRoot.AddComponent<Menu>();
             s_gameRoot.AddComponent<Console>();
             s_gameRoot.AddComponent<Minimap>();
+            s_gameRoot.AddComponent<Tutorial>();
             s_gameRoot.AddComponent<StoreGui>();
             s_gameRoot.AddComponent<TextInput>();
             s_gameRoot.AddComponent<InventoryGui>();
             s_gameRoot.AddComponent<Chat>();
+            s_gameRoot.AddComponent<MusicMan>();
             new GameObject("_GameCamera", typeof(Camera)) { tag = "MainCamera" }.transform.SetParent(s_gameRoot.transform, false);
             s_gameRoot.transform.Find("_GameCamera").gameObject.AddComponent<GameCamera>();
         }

@@ -14,5 +14,6 @@ public partial class GameCamera
         transform.rotation = player.transform.rotation;
         transform.position = player.transform.position + Vector3.up * 2f - player.transform.forward * 4f;
         KeepAboveWater();
+        UpdateCamera();
     }
 }

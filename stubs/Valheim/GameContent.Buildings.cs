@@ -1,5 +1,5 @@
 // Stand-in for the game's building piece prefabs named in content.json ("buildings"): a networked piece on the piece
-// layer with a box, its hammer name, and a fireplace (its most fuel) or a door where the row says so. Their looks are
+// layer with a box, its hammer name, and a fireplace (its most fuel), a door or a smelter where the row says so. Their looks are
 // blank.
 using System;
 using System.Linq;
@@ -18,6 +18,7 @@ public static partial class GameContent
             go.AddComponent<Piece>().m_name = (string)row["m_name"] ?? go.name;
             if (row["maxFuel"] != null) go.AddComponent<Fireplace>().m_maxFuel = (float)row["maxFuel"];
             if ((bool?)row["door"] == true) go.AddComponent<Door>();
+            if (row["conversions"] != null) AddSmelter(go, row);
             s_prefabs.Add(go);
         }
     }

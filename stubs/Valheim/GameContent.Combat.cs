@@ -78,6 +78,7 @@ public static partial class GameContent
         {
             m_attackStamina = (float?)row["stamina"] ?? 0f,
             m_bowDraw = (bool?)row["bowDraw"] ?? false,
+            m_drawAnimationState = (string)row["drawAnimationState"],
             m_attackProjectile = projectile != null ? s_prefabs.First(p => p.name == projectile) : null,
             m_projectileVel = (float?)row["projectileVel"] ?? 0f,
             m_projectileVelMin = (float?)row["projectileVelMin"] ?? 0f,

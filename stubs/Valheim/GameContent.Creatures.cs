@@ -1,6 +1,6 @@
 // Stand-in for the game's creature prefabs named in content.json ("creatures"): a networked body on the character
 // layer with a capsule, a Character (a Humanoid where the row says so) with its name, faction, health and speeds, and
-// the MonsterAI that moves it, with its alert and view ranges.
+// the MonsterAI that moves it, with its alert and view ranges; a Tameable where the row has one (saddle drop offset and speed); the animator parameters its body has.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -24,6 +24,21 @@ public static partial class GameContent
             MonsterAI ai = go.AddComponent<MonsterAI>();
             ai.m_alertRange = (float)row["alertRange"];
             ai.m_viewRange = (float)row["viewRange"];
+            if (row["animator"] is JObject animator)
+            {
+                ZSyncAnimation anim = go.AddComponent<ZSyncAnimation>();
+                foreach (string name in animator["bools"]?.Values<string>() ?? Enumerable.Empty<string>())
+                    anim.m_parameters[name] = AnimatorControllerParameterType.Bool;
+            }
+            if (row["tameable"] is JObject tame)
+            {
+                Tameable tameable = go.AddComponent<Tameable>();
+                JArray offset = (JArray)tame["saddleOffset"];
+                tameable.m_dropSaddleOffset = new Vector3((float)offset[0], (float)offset[1], (float)offset[2]);
+                tameable.m_dropItemVel = (float)tame["dropItemVel"];
+            }
+            if (row["drops"] is JArray drops) AddDrops(go, drops);
+            Parts(go.transform, row["children"] as JArray, null);
             s_prefabs.Add(go);
         }
     }

@@ -73,6 +73,7 @@ public static partial class GameContent
                 plant.m_name = piece.m_name;
                 plant.m_grownPrefabs = plantRow["grown"].Select(g => s_prefabs.First(p => p.name == (string)g)).ToArray();
                 plant.m_needCultivatedGround = (bool?)plantRow["needCultivatedGround"] ?? false;
+                plant.m_growRadius = (float?)plantRow["growRadius"] ?? 0f;
                 plant.m_growTime = (float)plantRow["growTime"];
                 plant.m_growTimeMax = (float)plantRow["growTimeMax"];
                 plant.m_biome = Enum.Parse<Heightmap.Biome>((string)plantRow["biome"]);
@@ -87,6 +88,9 @@ public static partial class GameContent
                 settings.m_raise = (bool?)opRow["raise"] ?? false;
                 settings.m_raiseRadius = (float?)opRow["raiseRadius"] ?? 0f;
                 settings.m_raiseDelta = (float?)opRow["raiseDelta"] ?? 0f;
+                settings.m_smooth = (bool?)opRow["smooth"] ?? false;
+                settings.m_smoothRadius = (float?)opRow["smoothRadius"] ?? 0f;
+                settings.m_smoothPower = (float?)opRow["smoothPower"] ?? 0f;
                 settings.m_paintCleared = (bool?)opRow["paintCleared"] ?? false;
                 settings.m_paintType = Enum.Parse<TerrainModifier.PaintType>((string)opRow["paintType"] ?? "Dirt");
                 settings.m_paintRadius = (float?)opRow["paintRadius"] ?? 0f;
@@ -125,9 +129,11 @@ public static partial class GameContent
         LoadFood(data);
         LoadItemParts(data);
         LoadWeapons(data);
+        LoadShips(data);
     }
 
     static partial void LoadWeapons(JObject data);
+    static partial void LoadShips(JObject data);
 
     static partial void LoadFood(JObject data);
     static partial void LoadItemParts(JObject data);

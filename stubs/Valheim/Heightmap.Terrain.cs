@@ -57,7 +57,12 @@ public partial class Heightmap : MonoBehaviour
 
     public Vector3 VertexMaskToWorld(int x, int y) => Origin + new Vector3(x * m_scale, 0f, y * m_scale);
 
-    public float GetHeight(int x, int y) => 0f;
+    /// <summary>A vertex's height over the flat base: what the zone's terrain compiler changed there.</summary>
+    public float GetHeight(int x, int y)
+    {
+        TerrainComp compiler = TerrainComp.FindTerrainCompiler(transform.position);
+        return compiler != null && compiler.GetHeightmap() == this ? compiler.GetHeightDelta(x, y) : 0f;
+    }
 
     internal Color GetBasePaint() => new Color(0f, 0f, 0f, 1f);
 

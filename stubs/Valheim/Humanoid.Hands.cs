@@ -24,6 +24,7 @@ public partial class Humanoid
         Attack attack = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
         if (attack == null) return false;
         m_currentAttack = attack.Clone();
+        m_currentAttack.Start(this, weapon);
         weapon.m_lastAttackTime = Time.time;
         return true;
     }

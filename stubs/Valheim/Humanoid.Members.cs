@@ -6,8 +6,8 @@ using UnityEngine;
 public partial class Humanoid
 {
     public Vector3 GetAimDir(Vector3 from) {  return default; }
-    public ZSyncAnimation GetZAnim() {  return default; }
-    public bool InAttack() {  return default; }
+    public ZSyncAnimation GetZAnim() => GetComponent<ZSyncAnimation>();
+    public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
     public EffectList m_consumeItemEffects;
     public object m_unarmedWeapon;
     public void Message(MessageHud.MessageType center, object p1) {  }

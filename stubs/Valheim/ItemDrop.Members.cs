@@ -49,7 +49,16 @@ public partial class ItemDrop
 {
     /// <summary>A live drop may be picked up; with the pickup delay, only once it has lain half a second.</summary>
     public bool CanPickup(bool p0 = true) { ZNetView view = GetComponent<ZNetView>(); return view != null && view.IsValid() && (!p0 || GetTimeSinceSpawned() > 0.5); }
-    public static void DropItem(ItemDrop.ItemData stack, int coins, Vector3 p2, Quaternion identity) {  }
+    /// <summary>Lays a stack of the item (its drop prefab, the given amount) in the world at the place.</summary>
+    public static ItemDrop DropItem(ItemDrop.ItemData stack, int coins, Vector3 p2, Quaternion identity)
+    {
+        if (stack?.m_dropPrefab == null) return null;
+        ItemDrop drop = UnityEngine.Object.Instantiate(stack.m_dropPrefab, p2, identity).GetComponent<ItemDrop>();
+        if (drop == null) return null;
+        drop.m_itemData = stack.Clone();
+        drop.m_itemData.m_stack = coins;
+        return drop;
+    }
     /// <summary>A drop that is part of a built piece.</summary>
     public bool IsPiece() => GetComponent<Piece>() != null;
     public static void OnCreateNew(ItemDrop drop, bool p1 = default) => CheatUtils.MarkNew(drop, p1);

@@ -7,6 +7,6 @@ public partial class Minimap : MonoBehaviour
 {
     public static Minimap instance;
     public GameObject m_largeRoot;
-    private void Awake() => instance = this;
+    private void Awake() { instance = this; BuildLargeMap(); }
     private void OnDestroy() { if (instance == this) instance = null; }
 }

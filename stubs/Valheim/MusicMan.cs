@@ -34,5 +34,10 @@ public partial class MusicMan
 public partial class MusicMan
 {
     public List<MusicMan.NamedMusic> m_music = new List<MusicMan.NamedMusic>();
-    public void TriggerMusic(string name) {  }
+    /// <summary>Plays the named music: the enabled entry of that name becomes the current one; an unknown name plays nothing.</summary>
+    public void TriggerMusic(string name)
+    {
+        MusicMan.NamedMusic found = m_music.Find(m => m != null && m.m_enabled && m.m_name == name);
+        if (found != null) m_currentMusic = found;
+    }
 }

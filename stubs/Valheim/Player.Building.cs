@@ -74,7 +74,7 @@ public partial class Player : Humanoid
         SetupPlacementGhost();
     }
 
-    public bool InPlaceMode() => m_buildPieces != null;
+    public override bool InPlaceMode() => m_buildPieces != null;
     public PieceTable GetBuildTool() => m_buildPieces;
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
     /// <summary>Stand-in control: selects a piece of the tool's table, as the build menu does.</summary>
@@ -108,6 +108,7 @@ public partial class Player : Humanoid
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
         if (m_placementGhost != null) m_placementGhost.transform.SetPositionAndRotation(PlacementPoint(), transform.rotation);
+        JudgePlacement();
     }
 
     public void UpdatePlacement(bool takeInput, float dt)
@@ -124,6 +125,11 @@ public partial class Player : Humanoid
     public bool TryPlacePiece(Piece piece)
     {
         UpdatePlacementGhost(false);
+        if (m_placementGhost != null && m_placementStatus != PlacementStatus.Valid)
+        {
+            Message(MessageHud.MessageType.Center, m_placementStatus == PlacementStatus.MoreSpace ? "$msg_needspace" : "$msg_invalidplacement");
+            return false;
+        }
         if (!HaveRequirements(piece, RequirementMode.CanBuild))
         {
             Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
@@ -136,7 +142,9 @@ public partial class Player : Humanoid
             return false;
         }
         ItemDrop.ItemData tool = m_rightItem;
-        if (!PlacePiece(piece, PlacementPoint(), transform.rotation, true, false)) return false;
+        // The piece goes where the ghost stands (patches may have moved it after the game posed it).
+        Vector3 at = m_placementGhost != null ? m_placementGhost.transform.position : PlacementPoint();
+        if (!PlacePiece(piece, at, transform.rotation, true, false)) return false;
         if (!NoCostCheat()) ConsumeResources(piece.m_resources, 0, -1, 1);
         UseStamina(stamina);
         if (tool != null && tool.m_shared.m_useDurability) tool.m_durability -= GetPlaceDurability(tool);

@@ -1,5 +1,5 @@
 // Stand-in for the game's Player body and crouching: the player's upright capsule (1.85 m tall, 0.4 m radius, feet
-// at the transform), and the crouch key ("Crouch") toggling m_crouchToggled each fixed step, as the controls do.
+// at the transform) and its rigid body, and the crouch key ("Crouch") toggling m_crouchToggled each fixed step, as the controls do.
 using System;
 using UnityEngine;
 

@@ -8,12 +8,27 @@ public partial class Player
     public void OnSpawned() { }
     public void SetControls(bool secondaryAttack, bool secondaryAttackHold) { }
     public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
-    public void FixedUpdate() { UpdateCrouch(); UpdateMotion(Time.fixedDeltaTime); }
+    public void FixedUpdate() { UpdateCrouch(); UpdateMotion(Time.fixedDeltaTime); UpdateDraw(Time.fixedDeltaTime); }
     /// <summary>Consumables can be eaten (the stand-in keeps no per-food limits).</summary>
     public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false) => item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable;
-    public void ToggleEquipped(ItemDrop.ItemData item) { }
+    /// <summary>An equipped item is taken out of the hand, any other is equipped.</summary>
+    public void ToggleEquipped(ItemDrop.ItemData item)
+    {
+        if (item == null || !item.IsEquipable()) return;
+        if (item.m_equipped) UnequipItem(item);
+        else EquipItem(item);
+    }
     public void UpdateActionQueue() { }
-    public void EquipInventoryItems() { }
+    /// <summary>After loading, the items saved as equipped are equipped again.</summary>
+    public void EquipInventoryItems()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+        {
+            if (!item.m_equipped) continue;
+            item.m_equipped = false;
+            EquipItem(item, false);
+        }
+    }
     /// <summary>The repair tool on the hovered piece: a damaged one is mended for the build stamina, in reach of its ward.</summary>
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece = null)
     {

@@ -21,7 +21,6 @@ public partial class Player
     public Vector3 GetAimDir(Vector3 p0) {  return default; }
     public static List<Player> GetAllPlayers() => new List<Player>(UnityEngine.Object.FindObjectsOfType<Player>());
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
-    public float GetAttackDrawPercentage() {  return default; }
     public static Player GetClosestPlayer(Vector3 position, float maxRange)
     {
         Player best = null;
@@ -36,7 +35,7 @@ public partial class Player
     public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
     public Ship GetControlledShip() => m_controlledShip;
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
-    public object GetDoodadController() {  return default; }
+    public object GetDoodadController() => m_doodadController;
     public float GetEitr() => m_eitr;
     public float GetEquipmentAttackStaminaModifier() {  return default; }
     public float GetEquipmentHomeItemModifier() {  return default; }
@@ -46,7 +45,7 @@ public partial class Player
     /// <summary>In build mode, the piece the player looks at.</summary>
     public Piece GetHoveringPiece() => InPlaceMode() && m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
     public Vector3 GetLookDir() {  return default; }
-    public float GetMaxCarryWeight() {  return default; }
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
     public float GetMaxEitr() => m_maxEitr;
     public float GetMaxStamina() => m_maxStamina;
     /// <summary>How much of a blow the player's skill lets through: from 0.4 untrained up to whole at the top level.</summary>
@@ -54,7 +53,6 @@ public partial class Player
     public SEMan GetSEMan() => m_seman ??= new SEMan(this);
     public float GetSkillFactor(object skillType) {  return default; }
     public bool HaveEitr(float cost = 0f) => m_eitr >= cost;
-    public bool HaveSeenTutorial(string p0) {  return default; }
     public void Heal(float hp, bool showText) => SetHealth(Mathf.Min(GetMaxHealth(), GetHealth() + hp));
     public bool InAttack() {  return default; }
     public bool InBed() {  return default; }
@@ -67,12 +65,12 @@ public partial class Player
     public bool IsFlying() {  return default; }
     public bool IsOnGround() {  return default; }
     public bool IsRecipeKnown(string item) {  return default; }
-    public bool IsRiding() {  return default; }
+    public bool IsRiding() => m_doodadController is Sadle;
     public bool IsRunning() {  return default; }
     public bool IsStaggering() {  return default; }
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public Transform m_eye;
-    public float m_maxPlaceDistance;
+    public float m_maxPlaceDistance = 5f;
     public float m_swimDepth;
     public float m_swimSpeed;
     public float m_swimStaminaDrainMaxSkill;

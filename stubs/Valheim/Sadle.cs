@@ -7,7 +7,7 @@ public partial class Sadle : MonoBehaviour { }
 
 public partial class Sadle
 {
-    public Character GetCharacter() {  return default; }
+    public Character GetCharacter() => GetComponentInParent<Character>();
     public object m_attachAnimation;
     public Transform m_attachPoint;
     public Vector3 m_detachOffset;
@@ -24,5 +24,5 @@ public partial class Sadle
 
 public partial class Sadle
 {
-    public float GetStamina() {  return default; }
+    public float GetStamina() => m_stamina < 0f ? m_maxStamina : m_stamina;
 }

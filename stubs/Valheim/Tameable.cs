@@ -7,7 +7,7 @@ public partial class Tameable : MonoBehaviour { }
 
 public partial class Tameable
 {
-    public string GetHoverName() {  return default; }
+    public string GetHoverName() => m_character != null ? m_character.GetHoverName() : "";
     public bool IsHungry() {  return default; }
     public bool IsTamed() => m_character != null && m_character.IsTamed();
     public float m_dropItemVel;
@@ -20,7 +20,16 @@ public partial class Tameable
 
 public partial class Tameable
 {
-    public void Command(Player player, bool p1) {  }
+    public void Command(Player player, bool p1)
+    {
+        // A tame following anyone is told to stay; one that stays is told to follow this player.
+        MonsterAI ai = GetComponent<MonsterAI>();
+        if (ai == null || m_nview == null || !m_nview.IsValid()) return;
+        bool follow = ai.GetFollowTarget() == null;
+        ai.SetFollowTarget(follow ? player.gameObject : null);
+        m_nview.GetZDO().Set(ZDOVars.s_follow, follow ? player.GetPlayerName() : "");
+        if (p1) player.Message(MessageHud.MessageType.Center, GetHoverName() + (follow ? " $hud_tamefollow" : " $hud_tamestay"));
+    }
 }
 
 public partial class Tameable

@@ -5,5 +5,4 @@ using UnityEngine;
 
 public partial class TerrainComp
 {
-    public void SmoothTerrain(bool square) { }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's TerrainComp: a zone's terrain compiler. It is a networked object over one
 // heightmap; its owner applies terrain operations to the paint mask (one colour per vertex, with a
-// flag for each vertex an operation touched), saves them in its ZDO, and every peer loads them from
+// flag for each vertex an operation touched) and to the heights, saves them in its ZDO, and every peer loads them from
 // there into the heightmap.
 using System;
 using System.Collections.Generic;
@@ -42,6 +42,7 @@ public partial class TerrainComp : MonoBehaviour
         int size = (m_width + 1) * (m_width + 1);
         m_modifiedPaint = new bool[size];
         m_paintMask = new Color[size];
+        InitializeHeights(size);
     }
 
     public static TerrainComp FindTerrainCompiler(Vector3 point)
@@ -102,6 +103,9 @@ public partial class TerrainComp : MonoBehaviour
 
     public void InternalDoOperation(Vector3 pos, TerrainOp.Settings modifier)
     {
+        if (modifier.m_level) LevelTerrain(pos, modifier.m_levelRadius, modifier.m_square, modifier.m_levelOffset);
+        if (modifier.m_raise && modifier.m_raiseDelta != 0f) RaiseTerrain(pos, modifier.m_raiseRadius, modifier.m_raiseDelta, modifier.m_square);
+        if (modifier.m_smooth) SmoothTerrain(pos, modifier.m_smoothRadius, modifier.m_square, modifier.m_smoothPower);
         if (modifier.m_paintCleared) PaintCleared(pos, modifier.m_paintRadius, modifier.m_paintType, modifier.m_paintHeightCheck, modifier);
     }
 
@@ -161,6 +165,7 @@ public partial class TerrainComp : MonoBehaviour
         byte[] data = zdo.GetByteArray(s_dataKey);
         if (m_modifiedPaint == null) Initialize();
         Array.Clear(m_modifiedPaint, 0, m_modifiedPaint.Length);
+        if (data == null) ReadHeights(null);
         if (data != null)
         {
             using BinaryReader reader = new BinaryReader(new MemoryStream(data));
@@ -174,6 +179,7 @@ public partial class TerrainComp : MonoBehaviour
                 m_modifiedPaint[index] = true;
                 m_paintMask[index] = color;
             }
+            ReadHeights(reader);
         }
         m_hmap?.Poke(0, true);
     }
@@ -195,6 +201,7 @@ public partial class TerrainComp : MonoBehaviour
                 Color c = m_paintMask[i];
                 writer.Write(c.r); writer.Write(c.g); writer.Write(c.b); writer.Write(c.a);
             }
+            WriteHeights(writer);
         }
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(s_dataKey, stream.ToArray());

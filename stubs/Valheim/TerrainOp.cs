@@ -26,6 +26,7 @@ public partial class TerrainOp : MonoBehaviour
 
     public float GetRadius() => Mathf.Max(Mathf.Max(m_settings.m_levelRadius, m_settings.m_raiseRadius), Mathf.Max(m_settings.m_smoothRadius, m_settings.m_paintRadius));
 
+    [Serializable]
     public partial class Settings
     {
         public bool m_level;

@@ -22,6 +22,8 @@ public partial class ZInput
         ["Backward"] = KeyCode.S,
         ["Left"] = KeyCode.A,
         ["Right"] = KeyCode.D,
+        ["Jump"] = KeyCode.Space,
+        ["Run"] = KeyCode.LeftShift,
     };
 
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);

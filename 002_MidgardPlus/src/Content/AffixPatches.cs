@@ -10,6 +10,20 @@ namespace MidgardPlus.Content
     [HarmonyPatch]
     internal static class AffixPatches
     {
+        /// <summary>With better loot on, a creature with a trait drops more of everything.</summary>
+        [HarmonyPatch(typeof(CharacterDrop), "GenerateDropList")]
+        [HarmonyPostfix]
+        private static void TraitsDropMore(CharacterDrop __instance, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<GameObject, int>> __result)
+        {
+            if (!Affixes.On || __instance == null || __result == null) { return; }
+            float factor = Affixes.LootFactor(Affixes.Of(__instance.GetComponent<Character>()));
+            if (factor <= 1f) { return; }
+            for (int i = 0; i < __result.Count; i++)
+            {
+                __result[i] = new System.Collections.Generic.KeyValuePair<GameObject, int>(__result[i].Key, Mathf.Max(__result[i].Value, Mathf.RoundToInt(__result[i].Value * factor)));
+            }
+        }
+
         /// <summary>A Hardy creature's owner raises its max health.</summary>
         [HarmonyPatch(typeof(Character), nameof(Character.SetupMaxHealth))]
         [HarmonyPostfix]

@@ -10,6 +10,7 @@ namespace MidgardPlus.Content
 {
     internal static partial class BossFx
     {
-        public static bool NoScreen() {  return default; }
+        /// <summary>True where nobody watches: a dedicated server.</summary>
+        public static bool NoScreen() => ZNet.instance != null && ZNet.instance.IsDedicated();
     }
 }

@@ -134,6 +134,8 @@ namespace MidgardPlus.Content
                 RepairAt = "forge",
                 Drops = new[] { new LegendDrop("Morgen", false, 3f) },
                 Slash = new LegendSlash("bow_projectile_carapace", HitData.DamageType.Spirit, 0.4f, 30f, 3f, 1.2f, new Vector3(0f, 0f, 0f)),
+                Form = new LegendForm("MP_LegendModel_NightgodsEdge_Greater", "SwordIron", 1.25f, 1.2f,
+                    new LegendSlash("bow_projectile_carapace", HitData.DamageType.Spirit, 0.55f, 34f, 4f, 1.4f, new Vector3(0f, 0f, 0f))),
                 Grow = new LegendGrow { Kills = 240 },
             };
             LegendLibrary.Attach(legend, FullMoonClass.Key, P("chain", 4, "gap", 2.5f, "crescents", 8, "share", 0.35f), problems);
@@ -184,6 +186,7 @@ namespace MidgardPlus.Content
                 Id = "animus_skjoldr",
                 Prefab = "MP_Legend_AnimusSkjoldr",
                 Base = "ShieldBronzeBuckler",
+                Model = Content.AnimusSkjoldr.Model,
                 NameEnglish = "Animus Skjoldr",
                 Element = HitData.DamageType.Frost,
                 Tier = new LegendTier("Swamp", 0f, 0f, 300f, 60f),

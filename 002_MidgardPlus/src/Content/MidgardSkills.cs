@@ -19,7 +19,13 @@ namespace MidgardPlus.Content
             if (!Active || Breathing == 0 || player == null) return 1f;
             return 1f + player.GetSkills().GetSkillFactor((Skills.SkillType)Breathing);
         }
-        public static float Factor(object packhorse) {  return default; }
+        /// <summary>The local player's level in one of these skills as a share of its top level; 0 while they are off.</summary>
+        public static float Factor(object packhorse)
+        {
+            Player player = Player.m_localPlayer;
+            if (!Active || player == null || packhorse is not Skills.SkillType skill || skill == Skills.SkillType.None) return 0f;
+            return player.GetSkills().GetSkillFactor(skill);
+        }
         public static Skills.SkillType Packhorse;
         public static void Tick() { }
     }

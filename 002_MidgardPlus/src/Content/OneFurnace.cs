@@ -221,5 +221,12 @@ namespace MidgardPlus.Content
             OneFurnace.Forget();
             OneFurnace.Follow(__instance);
         }
+
+        /// <summary>The blast furnace works the time that passed at its own speed.</summary>
+        [HarmonyPostfix, HarmonyPatch(typeof(Smelter), "GetDeltaTime")]
+        private static void FurnaceSpeed(Smelter __instance, ref double __result)
+        {
+            __result *= OneFurnace.SpeedFor(__instance);
+        }
     }
 }

@@ -165,6 +165,7 @@ namespace MidgardPlus.Content
             {
                 shared.m_icons = new[] { icon };
             }
+            Shape(made, legend);
             legend.Made = made;
             ByShared[shared] = legend;
             ByPrefab[legend.Prefab] = legend;
@@ -254,6 +255,31 @@ namespace MidgardPlus.Content
             }
             return sprite;
         }
+
+        /// <summary>
+        /// Puts a legend's own model from its bundle on the item, turned by its <see cref="Legend.ModelTurn"/>.
+        /// The bundle is not shipped, so the model is a blank placeholder mesh of its own name.
+        /// </summary>
+        private static void Shape(GameObject made, Legend legend)
+        {
+            if (string.IsNullOrEmpty(legend.Model))
+            {
+                return;
+            }
+            string key = (legend.ModelBundle ?? "") + "/" + legend.Model;
+            if (!Models.TryGetValue(key, out Mesh mesh))
+            {
+                mesh = new Mesh { name = legend.Model, isReadable = true };
+                Models[key] = mesh;
+            }
+            GameObject model = new GameObject(legend.Model);
+            model.transform.SetParent(made.transform, false);
+            model.transform.localRotation = Quaternion.Euler(legend.ModelTurn);
+            model.AddComponent<MeshFilter>().sharedMesh = mesh;
+            model.AddComponent<MeshRenderer>();
+        }
+
+        private static readonly Dictionary<string, Mesh> Models = new Dictionary<string, Mesh>();
 
         /// <summary>A line for the log, said once for each key.</summary>
         public static void Tell(string key, string text)

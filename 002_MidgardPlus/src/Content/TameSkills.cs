@@ -11,7 +11,12 @@ namespace MidgardPlus.Content
     internal static partial class TameSkills
     {
         public static string Admin(Player me, string[] args) {  return default; }
-        public static float CarryFactor(object body) {  return default; }
+        /// <summary>How much more a tame carries for its skills; 1 while tame skills are off or the tame has none.</summary>
+        public static float CarryFactor(object body)
+        {
+            if (!On || body is not Character tame || Of(tame) == null) return 1f;
+            return 1f;
+        }
         public static bool Eligible(Character hover) {  return default; }
         public static object Factor(object sheet, int i) {  return default; }
         public static string Label(Character character) {  return default; }

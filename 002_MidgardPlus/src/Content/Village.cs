@@ -125,6 +125,10 @@ namespace MidgardPlus.Content
                 {
                     made.AddComponent<Piece>().m_name = "$piece_banner01";
                 }
+                if (name == VillagerName)
+                {
+                    made.AddComponent<VillageTalk.Folk>();
+                }
             }
             else
             {

@@ -1,0 +1,272 @@
+using System.Linq;
+using BepInEx.Configuration;
+using MidgardPlus;
+using MidgardPlus.Content;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>MidgardPlus mounts, run from its start as the host loads it: a host whose player tames, saddles and rides a wolf.</summary>
+    [Collection("game")]
+    public class MidgardCompanions2Tests : System.IDisposable
+    {
+        private readonly Game game;
+        public MidgardCompanions2Tests(Game game) { this.game = game; }
+
+        public void Dispose()
+        {
+            foreach (ConfigEntryBase entry in new ConfigEntryBase[] { Plugin.MountsEnabled.Entry, Plugin.MountWhistleKey, Plugin.CompanionsEnabled.Entry })
+                entry.BoxedValue = entry.DefaultValue;
+            GameStart.Stop();
+        }
+
+        private static Player StartHost(string name)
+        {
+            GameStart.Start(GameStart.Role.Host, Game.FreePort(), name);
+            Engine.Run(3);
+            Plugin.MountsEnabled.Entry.Value = true;
+            Engine.Run(2);
+            return Player.m_localPlayer;
+        }
+
+        private static Tameable TameWolf(Player player, Vector3 offset)
+        {
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), player.transform.position + offset, Quaternion.identity);
+            Engine.Run(1);
+            Tameable tame = go.GetComponent<Tameable>();
+            tame.Tame();
+            return tame;
+        }
+
+        private static ItemDrop.ItemData Saddle(Player player, int quality)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab("MP_SaddleWolf");
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_quality = quality;
+            Assert.True(player.GetInventory().AddItem(item));
+            return player.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == item.m_shared.m_name);
+        }
+
+        private static ItemDrop.ItemData Stack(string name, int amount)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_stack = amount;
+            return item;
+        }
+
+        /// <summary>Blows the companion horn from hotbar slot 1 and returns the companion that came.</summary>
+        private static CompanionBehaviour Blow(Player player)
+        {
+            Plugin.CompanionsEnabled.Entry.Value = true;
+            Engine.Run(2);
+            Assert.True(player.GetInventory().AddItem(Stack("MP_CompanionHorn", 1), new Vector2i(0, 0)));
+            CompanionBehaviour[] before = Object.FindObjectsOfType<CompanionBehaviour>();
+            Input.Tap(KeyCode.Alpha1);
+            Engine.Run(2);
+            return Object.FindObjectsOfType<CompanionBehaviour>().First(c => !before.Contains(c));
+        }
+
+        [Fact]
+        public void ACompanionRaisesItsShieldAgainstASwingInReachAndHoldsItsBowDrawnOnATarget()
+        {
+            Player player = StartHost("Shieldbearer");
+            CompanionBehaviour companion = Blow(player);
+            Humanoid hands = (Humanoid)companion.Body;
+            MonsterAI ai = hands.GetComponent<MonsterAI>();
+            Inventory bag = hands.GetInventory();
+            bag.AddItem(Stack("ShieldBronzeBuckler", 1));
+            ItemDrop.ItemData shield = bag.GetAllItems().Last(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield);
+            Assert.True(hands.EquipItem(shield));
+            Assert.Same(shield, hands.LeftItem);
+            var blocking = HarmonyLib.Traverse.Create(hands).Field<bool>("m_blocking");
+
+            Humanoid foe = (Humanoid)Spawn("Greydwarf", hands.transform.position + new Vector3(0f, 0f, 3f));
+            foe.GetInventory().AddItem(Stack("SwordIron", 1));
+            Assert.True(foe.EquipItem(foe.GetInventory().GetAllItems().Single()));
+            Assert.True(CompanionFight.Engage(hands, ai, foe, "test"));
+            Engine.Run(5);
+            Assert.False(blocking.Value, "no shield up while the foe is not swinging");
+
+            Assert.True(foe.StartAttack(null, false));
+            Engine.RunSeconds(0.3f);
+            Assert.True(blocking.Value);
+            // Out of 5 m a swing does not hold it up.
+            foe.transform.position = hands.transform.position + new Vector3(0f, 0f, 12f);
+            Assert.True(CompanionFight.Engage(hands, ai, foe, "test"));
+            foe.StartAttack(null, false);
+            Assert.True(foe.InAttack());
+            Engine.RunSeconds(0.3f);
+            Assert.False(blocking.Value);
+
+            // A bow in hand holds its draw while there is a target, and lets go once the target is gone.
+            bag.AddItem(Stack("BowFineWood", 1));
+            bag.AddItem(Stack("ArrowWood", 20));
+            Assert.True(hands.EquipItem(bag.GetAllItems().Last(i => i.m_shared.m_name == "$item_bow_finewood")));
+            Assert.True(CompanionFight.Engage(hands, ai, foe, "test"));
+            Engine.RunSeconds(0.3f);
+            ZSyncAnimation anim = hands.GetZAnim();
+            Assert.True(anim.GetBool("bow_aim"));
+            Object.Destroy(foe.gameObject);
+            Engine.RunSeconds(0.3f);
+            Assert.False(anim.GetBool("bow_aim"));
+        }
+
+        private static Character Spawn(string prefab, Vector3 at)
+        {
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+            return go.GetComponent<Character>();
+        }
+
+        private static string LastMessage() => MessageHud.instance.m_shown.Last().text;
+
+        [Fact]
+        public void AWolfTakesAMidgardSaddleWhoseQualityIsItsTierAndDropsItAtThatTier()
+        {
+            Player player = StartHost("Saddler");
+            Tameable tame = TameWolf(player, new Vector3(2f, 0f, 0f));
+            Sadle sadle = tame.m_saddle;
+            Assert.NotNull(sadle);
+            Assert.Equal("MP_Saddle", sadle.gameObject.name);
+            Assert.False(sadle.gameObject.activeSelf);
+            Assert.Contains("Takes a Wolf saddle", tame.GetHoverText());
+
+            // With Mounts off the saddle is refused, and a saddled wolf cannot be mounted.
+            Plugin.MountsEnabled.Entry.Value = false;
+            Engine.Run(2);
+            ItemDrop.ItemData item = Saddle(player, 3);
+            Assert.True(tame.UseItem(player, item));
+            Assert.Equal(1, player.GetInventory().CountItems(item.m_shared.m_name));
+            Plugin.MountsEnabled.Entry.Value = true;
+            Engine.Run(2);
+
+            Assert.True(tame.UseItem(player, item));
+            Engine.Run(2);
+            ZDO zdo = tame.GetComponent<ZNetView>().GetZDO();
+            Assert.Equal(3, zdo.GetInt("MP_MountTier", 0));
+            Assert.True(sadle.gameObject.activeSelf);
+            Assert.Equal(0, player.GetInventory().CountItems(item.m_shared.m_name));
+            Assert.Contains("Riding level 0/5, saddle tier 3/4", tame.GetHoverText());
+
+            Plugin.MountsEnabled.Entry.Value = false;
+            Engine.Run(2);
+            Assert.False(sadle.Interact(player, false, false));
+            Assert.Null(player.GetDoodadController());
+            Plugin.MountsEnabled.Entry.Value = true;
+            Engine.Run(2);
+
+            // Taken off (alt use), the saddle drops as a tier 3 item and the tier goes back to 1.
+            Assert.True(tame.Interact(player, false, true));
+            Engine.Run(2);
+            Assert.Equal(1, zdo.GetInt("MP_MountTier", 0));
+            Assert.False(sadle.gameObject.activeSelf);
+            ItemDrop dropped = Object.FindObjectsOfType<ItemDrop>().Single(d => Utils.GetPrefabName(d.gameObject) == "MP_SaddleWolf");
+            Assert.Equal(3, dropped.m_itemData.m_quality);
+        }
+
+        [Fact]
+        public void ARiddenWolfRunsByTierJumpsAndCarriesLevelsWithRidingAndIsRestoredAfter()
+        {
+            Player player = StartHost("Rider");
+            Tameable tame = TameWolf(player, new Vector3(2f, 0f, 0f));
+            Character body = tame.GetComponent<Character>();
+            Assert.True(tame.UseItem(player, Saddle(player, 3)));
+            Engine.Run(2);
+            Sadle sadle = tame.m_saddle;
+            float carry = player.GetMaxCarryWeight();
+
+            Assert.True(sadle.Interact(player, false, false));
+            Assert.Same(sadle, player.GetDoodadController());
+            Engine.RunSeconds(0.6f);
+            // Tier 3: speed x1.12 over the wolf saddle's 4.5 walk and 9 run; stamina 150 x1.4.
+            Assert.Equal(4.5f * 1.12f, body.m_speed, 3);
+            Assert.Equal(9f * 1.12f, body.m_runSpeed, 3);
+            Assert.Equal(150f * 1.4f, sadle.m_maxStamina, 3);
+            Assert.Equal(player.GetPlayerID(), tame.GetComponent<ZNetView>().GetZDO().GetLong("MP_MountRider", 0L));
+            Assert.Contains(MessageHud.instance.m_shown, m => m.text == "Space jumps, $button_mouse0 bites, E gets off." || m.text.Contains("gets off"));
+
+            // Riding carries 60 more, and the jump costs the saddle 12 stamina.
+            Assert.Equal(carry + 60f, player.GetMaxCarryWeight(), 3);
+            float stamina = sadle.GetStamina();
+            Input.Tap(KeyCode.Space);
+            Engine.Run(2);
+            Assert.Equal(stamina - 12f, sadle.GetStamina(), 3);
+
+            // Ten ridden minutes, moving, bring the first riding level.
+            ZDO zdo = tame.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("MP_MountRide", 599.8f);
+            Vector3 from = body.transform.position;
+            Input.Press(KeyCode.W);
+            Engine.RunSeconds(1f);
+            Input.Release(KeyCode.W);
+            Assert.True(Vector3.Distance(from, body.transform.position) > 2f);
+            Assert.True(zdo.GetFloat("MP_MountRide", 0f) > 600f);
+            Assert.Contains(MessageHud.instance.m_shown, m => m.text == "$enemy_wolf reached riding level 1.");
+            Assert.Equal(4.5f * 1.12f * 1.03f, body.m_speed, 3);
+
+            // Off the saddle, the wolf's own pace and the player's own load come back.
+            Assert.True(sadle.Interact(player, false, false));
+            Engine.RunSeconds(0.6f);
+            Assert.Equal(2f, body.m_speed, 3);
+            Assert.Equal(8f, body.m_runSpeed, 3);
+            Assert.Equal(carry, player.GetMaxCarryWeight(), 3);
+        }
+
+        [Fact]
+        public void TheWhistleCallsOnlyTheMountsYouLastRodeWithinReach()
+        {
+            Player player = StartHost("Whistler2");
+            Plugin.MountWhistleKey.Value = new KeyboardShortcut(KeyCode.J);
+            Tameable ridden = TameWolf(player, new Vector3(2f, 0f, 0f));
+            Tameable other = TameWolf(player, new Vector3(-2f, 0f, 0f));
+            Assert.True(ridden.UseItem(player, Saddle(player, 1)));
+            Assert.True(other.UseItem(player, Saddle(player, 1)));
+            Engine.Run(2);
+            Assert.True(ridden.m_saddle.Interact(player, false, false));
+            Engine.RunSeconds(0.6f);
+            Assert.True(ridden.m_saddle.Interact(player, false, false));
+            Engine.Run(2);
+
+            player.transform.position += new Vector3(60f, 0f, 0f);
+            Input.Tap(KeyCode.J);
+            Engine.Run(3);
+            Assert.Equal("$enemy_wolf comes to your whistle.", LastMessage());
+            Assert.Same(player.gameObject, ridden.GetComponent<MonsterAI>().GetFollowTarget());
+            Assert.Null(other.GetComponent<MonsterAI>().GetFollowTarget());
+            Assert.Equal("Whistler2", ridden.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_follow, ""));
+
+            // Beyond 150 m nothing hears it.
+            player.transform.position += new Vector3(200f, 0f, 0f);
+            Input.Tap(KeyCode.J);
+            Engine.Run(3);
+            Assert.Equal("None of your mounts is within 150 m.", LastMessage());
+        }
+
+        [Fact]
+        public void ATameAnotherModAlreadySaddledIsLeftAlone()
+        {
+            Player player = StartHost("Aside");
+            GameObject go = new GameObject("Wolf");
+            go.SetActive(false);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<Character>().m_name = "$enemy_wolf";
+            go.AddComponent<MonsterAI>();
+            Tameable tame = go.AddComponent<Tameable>();
+            GameObject seat = new GameObject("OtherModSaddle");
+            seat.transform.SetParent(go.transform, false);
+            Sadle theirs = seat.AddComponent<Sadle>();
+            tame.m_saddle = theirs;
+            go.transform.position = player.transform.position + new Vector3(3f, 0f, 0f);
+            go.SetActive(true);
+            Engine.Run(2);
+
+            Assert.Same(theirs, tame.m_saddle);
+            Assert.Null(tame.GetComponentsInChildren<Sadle>(true).FirstOrDefault(s => s.gameObject.name == "MP_Saddle"));
+            Assert.Contains(game.Logs, l => l.Contains("Wolf already has a saddle from another mod, so MidgardPlus leaves its riding alone."));
+        }
+    }
+}

@@ -1,0 +1,176 @@
+using System.Linq;
+using MidgardPlus;
+using MidgardPlus.Content;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>002 MidgardPlus, issue 10 (the rest): storm, rumours, skjoldr, fire name and chain, run from the plugin's start.</summary>
+    [Collection("game")]
+    public class MidgardLegends2Tests
+    {
+        private readonly Game game;
+        public MidgardLegends2Tests(Game game) { this.game = game; }
+
+        private static void Host(string player = "Legend2")
+        {
+            GameStart.Start(GameStart.Role.Host, Game.FreePort(), player);
+            Engine.Run(3);
+        }
+
+        private static bool Said(string part) => MessageHud.instance.m_shown.Any(m => m.text.Contains(part));
+
+        private static string Console(string line)
+        {
+            int before = MessageHud.instance.m_shown.Count;
+            global::Console.instance.TryRunCommand(line);
+            Engine.Run(1);
+            return string.Join("\n", MessageHud.instance.m_shown.Skip(before).Select(m => m.text));
+        }
+
+        private static ItemDrop.ItemData Wield(string id)
+        {
+            Player me = Player.m_localPlayer;
+            Assert.Contains("Given:", Console("midgardplus legend " + id));
+            ItemDrop.ItemData item = me.GetInventory().GetAllItems().Last(i => SupporterLegendaries.Of(i)?.Id == id);
+            Assert.True(me.EquipItem(item));
+            return item;
+        }
+
+        /// <summary>Holds the attack button (the bow's draw) for that long, then lets go.</summary>
+        private static void Draw(float seconds)
+        {
+            Input.Press(KeyCode.Mouse0);
+            Engine.RunSeconds(seconds);
+            Input.Release(KeyCode.Mouse0);
+            Engine.Run(2);
+        }
+
+        [Fact]
+        public void HoldingAFullDrawOnAFullBarCallsTheStormOnceTheFinisherIsOpen()
+        {
+            Host();
+            try
+            {
+                Wield("sweatys_talon");
+                const string called = "The storm is called!";
+                int before = LegendRainfall.Fallen;
+
+                // Dormant: the bar is full and the draw held, but the finisher's stage is closed.
+                Console("midgardplus legend fill");
+                Draw(2.5f);
+                Assert.False(Said(called));
+
+                Console("midgardplus legend grow 100");
+                // A draw let go before it was held full for long enough calls nothing.
+                Draw(1.5f);
+                Assert.False(Said(called));
+                Assert.True(LegendCharge.Held > 0);
+
+                Draw(2.5f);
+                Assert.True(Said(called));
+                Assert.Equal(0, LegendCharge.Held);
+                Engine.RunSeconds(2f);
+                Assert.True(LegendRainfall.Fallen > before);
+            }
+            finally { Input.Release(KeyCode.Mouse0); Engine.Run(1); LegendCharge.Spend(); GameStart.Stop(); }
+        }
+
+        [Fact]
+        public void HuginTellsWhereALegendSleepsOnceAfterStandingInItsLandAndPinsIt()
+        {
+            Host();
+            try
+            {
+                Player me = Player.m_localPlayer;
+                Legend fang = SupporterLegendaries.Find("ulfrinns_fang")[0];
+                LegendHome home = LegendRumours.Home(fang);
+                Assert.NotNull(home);
+                // The home is the world's own: asked again, the same place.
+                Assert.Equal(home.At, LegendRumours.Home(fang).At);
+                Assert.Equal(home.Land, WorldGenerator.instance.GetBiome(home.At));
+
+                me.transform.position = home.At;
+                Engine.RunSeconds(6f);
+                // Not yet settled in the land: nothing said.
+                Assert.False(me.HaveSeenTutorial("mp_rumour_ulfrinns_fang"));
+                Engine.RunSeconds(12f);
+                Tutorial.TutorialText told = Assert.Single(Tutorial.instance.m_shown, t => t.m_name == "mp_rumour_ulfrinns_fang");
+                Assert.StartsWith("They say Ulfrinn's Fang sleeps", told.m_text);
+                Assert.Equal("A rumour of Ulfrinn's Fang", told.m_topic);
+                Assert.True(me.HaveSeenTutorial("mp_rumour_ulfrinns_fang"));
+                Minimap.PinData pin = Assert.Single(Minimap.instance.GetAllPins(), p => p.m_name == "Ulfrinn's Fang?");
+                Assert.True(pin.m_save);
+                Assert.Equal(Minimap.PinType.Boss, pin.m_type);
+
+                // Told once: standing on says nothing more.
+                Engine.RunSeconds(100f);
+                Assert.Single(Tutorial.instance.m_shown, t => t.m_name == "mp_rumour_ulfrinns_fang");
+            }
+            finally { GameStart.Stop(); }
+        }
+
+        [Fact]
+        public void SkjoldrWolfEyesAreReadFromItsModelAndBrightenWithGrowthTheRimFromThreeQuarters()
+        {
+            Host();
+            try
+            {
+                // The shipped model is a blank placeholder: no eyes in it, so none are set, and it says so.
+                Assert.Contains(game.Logs, l => l.Contains("MP_Legend_AnimusSkjoldr found no wolf eyes in its model"));
+
+                // A model of the wolf: two eyes mapped into the eye patch, a plate whose red marks one rim triangle.
+                var mesh = new Mesh { name = AnimusSkjoldr.Model + "_mine", isReadable = true };
+                mesh.vertices = new[]
+                {
+                    new Vector3(-0.31f, 0.5f, 0f), new Vector3(-0.29f, 0.5f, 0f), new Vector3(-0.3f, 0.52f, 0f),
+                    new Vector3(0.29f, 0.5f, 0f), new Vector3(0.31f, 0.5f, 0f), new Vector3(0.3f, 0.52f, 0f),
+                    new Vector3(-1f, -1f, 0f), new Vector3(1f, -1f, 0f), new Vector3(0f, 1f, 0f), new Vector3(0f, -1.2f, 0f),
+                };
+                Vector2 eye = new Vector2(0.53f, 0.78f), plate = new Vector2(0.1f, 0.1f);
+                mesh.uv = new[] { eye, eye, eye, eye, eye, eye, plate, plate, plate, plate };
+                mesh.colors = Enumerable.Repeat(Color.black, 10).ToArray();
+                mesh.colors[6] = mesh.colors[7] = mesh.colors[8] = Color.red;
+                mesh.triangles = new[] { 6, 7, 8, 9, 3, 0 };
+                mesh.RecalculateBounds();
+
+                ItemDrop.ItemData shield = Wield("animus_skjoldr");
+                Player me = Player.m_localPlayer;
+                GameObject model = new GameObject("skjoldr");
+                model.transform.SetParent(me.transform, false);
+                model.AddComponent<MeshFilter>().sharedMesh = mesh;
+                AnimusSkjoldr.Dress(SupporterLegendaries.Of(shield), model);
+
+                SkjoldrEyes eyes = model.GetComponentInChildren<SkjoldrEyes>();
+                Assert.Equal(2, eyes.Glows.Length);
+                Assert.Equal(-0.3f, eyes.Glows[0].transform.localPosition.x, 3);
+                Assert.Equal(0.3f, eyes.Glows[1].transform.localPosition.x, 3);
+                Assert.Equal(3, eyes.Rim.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+
+                // Dormant and ungrown: dull eyes, no lamp, no rim.
+                Engine.Run(2);
+                float dull = eyes.Glows[0].transform.localScale.x;
+                Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.DullSize, dull, 4);
+                Assert.Equal(0f, eyes.Lamp.intensity);
+                Assert.False(eyes.Rim.enabled);
+
+                Assert.Same(shield, AnimusSkjoldr.Carried(me));
+                // The console verbs work on the weapon in hand; a shield is woken and grown through the same code.
+                Assert.True(LegendWaking.Wake(me, shield));
+                LegendGrowth.Set(shield, 0.6f);
+                Engine.Run(2);
+                Assert.True(eyes.Glows[0].transform.localScale.x > dull);
+                Assert.True(eyes.Lamp.intensity > 0f);
+                Assert.False(eyes.Rim.enabled);
+
+                LegendGrowth.Set(shield, 1f);
+                Engine.Run(2);
+                Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.BrightSize, eyes.Glows[0].transform.localScale.x, 4);
+                Assert.Equal(AnimusSkjoldr.BrightLamp, eyes.Lamp.intensity, 3);
+                Assert.True(eyes.Rim.enabled);
+            }
+            finally { GameStart.Stop(); }
+        }
+    }
+}
