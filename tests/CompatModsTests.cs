@@ -4,10 +4,7 @@
 // DLL in its <root>/plugins, beside the CompatDriver plugin that plays the scenario and prints
 // "RESULT key=value" lines.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -15,8 +12,6 @@ namespace Tests
 {
     public sealed class CompatModsTests
     {
-        private static readonly string Mods = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "mods"));
-
         /// <summary>The warnings 001 logs when it turns an integration with one of these mods off.</summary>
         private static readonly string[] IntegrationOff =
         {
@@ -29,68 +24,19 @@ namespace Tests
             "Could not remove the inactive PoV seed hook",
         };
 
-        private sealed class Run
-        {
-            public readonly List<string> Lines;
-            public readonly Dictionary<string, string> Results = new Dictionary<string, string>();
-            public Run(List<string> lines)
-            {
-                Lines = lines;
-                foreach (string line in lines.Where(l => l.StartsWith("RESULT ")))
-                {
-                    int eq = line.IndexOf('=');
-                    Results[line.Substring(7, eq - 7)] = line.Substring(eq + 1);
-                }
-            }
-            public string this[string key] => Results.TryGetValue(key, out string v) ? v : throw new KeyNotFoundException(key + " not reported:\n" + string.Join("\n", Lines));
-            public bool Has(string text) => Lines.Any(l => l.Contains(text));
-            public IEnumerable<string> Off => Lines.Where(l => IntegrationOff.Any(l.Contains));
-        }
+        private static IEnumerable<string> Off(ScenarioRun run) => run.Lines.Where(l => IntegrationOff.Any(l.Contains));
 
         /// <summary>Runs a host with the mods (and the driver) in its plugins folder until the scenario is done.</summary>
         /// <summary>Files are written under the child's BepInEx config folder first, by their relative path.</summary>
-        private static Run Host(string scenario, string[] mods, params (string file, string text)[] configs)
+        private static ScenarioRun Host(string scenario, string[] mods, params (string file, string text)[] configs)
         {
-            string root = Path.Combine(Path.GetTempPath(), "compat-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "plugins"));
-            Directory.CreateDirectory(Path.Combine(root, "config"));
+            string root = ChildHost.NewRoot("compat", mods.Append("CompatDriver"), configs);
             try
             {
-                foreach (string mod in mods.Append("CompatDriver"))
-                    File.Copy(Path.Combine(Mods, mod + ".dll"), Path.Combine(root, "plugins", mod + ".dll"));
-                // 003's server side listens for saga photos; each child gets its own port.
-                File.WriteAllText(Path.Combine(root, "config", "dk.priletia.valheim.serverbridge.cfg"), "[Upload]\nPort = " + Game.FreePort() + "\n");
-                foreach ((string file, string text) in configs)
-                {
-                    string path = Path.Combine(root, "config", file);
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    File.WriteAllText(path, text);
-                }
-                ProcessStartInfo start = new ProcessStartInfo("dotnet")
-                {
-                    RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false,
-                };
-                foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "host.dll"), "--role", "host", "--port", Game.FreePort().ToString(),
-                             "--root", root, "--frames", "20000" })
-                    start.ArgumentList.Add(a);
-                start.Environment["COMPAT_SCENARIO"] = scenario;
-                var lines = new ConcurrentQueue<string>();
-                using Process process = Process.Start(start);
-                process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
-                process.ErrorDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                if (!process.WaitForExit(120000)) process.Kill(true);
-                process.WaitForExit();
-                var run = new Run(lines.ToList());
-                Assert.True(run.Has("SCENARIO DONE"), "the scenario did not finish:\n" + string.Join("\n", run.Lines));
-                Assert.False(run.Results.ContainsKey("error"), "the scenario failed:\n" + string.Join("\n", run.Lines));
-                return run;
+                using ChildHost host = ChildHost.Start("host", root, Game.FreePort(), null, ("COMPAT_SCENARIO", scenario));
+                return host.Finish();
             }
-            finally
-            {
-                try { Directory.Delete(root, true); } catch (Exception) { }
-            }
+            finally { ChildHost.Delete(root); }
         }
 
         [Fact]
@@ -98,17 +44,17 @@ namespace Tests
         {
             foreach (string mod in new[] { "Plantations", "CraftFrom", "CraftFromSighsorry", "AzuCraftyBoxes", "PathOfValheiman" })
             {
-                Run run = Host("", new[] { mod });
+                ScenarioRun run = Host("", new[] { mod });
                 Assert.True(run.Has("Loaded plugin groundwork"), string.Join("\n", run.Lines));
-                Assert.Empty(run.Off);
+                Assert.Empty(Off(run));
             }
         }
 
         [Fact]
         public void All_five_stand_ins_together_keep_every_integration_on()
         {
-            Run run = Host("pov", new[] { "Plantations", "CraftFrom", "CraftFromSighsorry", "AzuCraftyBoxes", "PathOfValheiman" });
-            Assert.Empty(run.Off);
+            ScenarioRun run = Host("pov", new[] { "Plantations", "CraftFrom", "CraftFromSighsorry", "AzuCraftyBoxes", "PathOfValheiman" });
+            Assert.Empty(Off(run));
             Assert.True(run.Has("CraftFrom material contract 1 active for Groundwork planting."));
             Assert.True(run.Has("Path of Valheiman 1.0.0 compatibility active after callback checks"));
             Assert.Equal("0", run["cuttings.raspberry"]);
@@ -117,8 +63,8 @@ namespace Tests
         [Fact]
         public void Without_the_mods_Groundwork_stays_quiet_and_its_own_pieces_stand()
         {
-            Run run = Host("plantations-seed", Array.Empty<string>());
-            Assert.Empty(run.Off);
+            ScenarioRun run = Host("plantations-seed", Array.Empty<string>());
+            Assert.Empty(Off(run));
             Assert.False(run.Has("compatibility active"));
             Assert.False(run.Has("CraftFrom material contract"));
             Assert.Equal("GW_SeedRaspberryx1", run["raspberry.cost"]);
@@ -128,8 +74,8 @@ namespace Tests
         [Fact]
         public void Plantations_seed_replaces_Groundworks_while_its_drop_is_on()
         {
-            Run run = Host("plantations-seed", new[] { "Plantations" });
-            Assert.Empty(run.Off);
+            ScenarioRun run = Host("plantations-seed", new[] { "Plantations" });
+            Assert.Empty(Off(run));
             Assert.Equal("GW_SeedRaspberryx1", run["raspberry.cost"]);
             Assert.Equal("GW_SeedBlueberryx1", run["blueberry.cost"]);
             // Its setting flips: the seed providers are invalidated and the raspberry piece now costs its seed.
@@ -144,7 +90,7 @@ namespace Tests
         [Fact]
         public void Plantations_drop_on_from_the_start_is_read_at_bind()
         {
-            Run run = Host("plantations-seed", new[] { "Plantations" },
+            ScenarioRun run = Host("plantations-seed", new[] { "Plantations" },
                 ("radamanto.Plantations.cfg", "[Seeds]\nRaspberryVanillaSeedDrop = true\n"));
             Assert.Equal("PL_SeedRaspberryx1", run["raspberry.cost"]);
         }
@@ -153,8 +99,8 @@ namespace Tests
         [Fact]
         public void CraftFrom_counts_and_charges_planting_through_its_contract()
         {
-            Run run = Host("craftfrom-planting", new[] { "CraftFrom" });
-            Assert.Empty(run.Off);
+            ScenarioRun run = Host("craftfrom-planting", new[] { "CraftFrom" });
+            Assert.Empty(Off(run));
             Assert.True(run.Has("CraftFrom material contract 1 active for Groundwork planting."));
             Assert.Equal("True", run["transpiler.have"]);
             Assert.Equal("True", run["transpiler.place"]);
@@ -179,7 +125,7 @@ namespace Tests
         [Fact]
         public void Without_CraftFrom_the_planting_transpilers_are_not_installed()
         {
-            Run run = Host("craftfrom-planting", Array.Empty<string>());
+            ScenarioRun run = Host("craftfrom-planting", Array.Empty<string>());
             Assert.Equal("False", run["transpiler.have"]);
             Assert.Equal("False", run["active"]);
             Assert.Equal("0", run["available"]);
@@ -191,8 +137,8 @@ namespace Tests
         [Fact]
         public void CraftFrom_sighsorry_stock_counts_in_terrain_quotes()
         {
-            Run run = Host("terrain-cost", new[] { "CraftFromSighsorry" });
-            Assert.Empty(run.Off);
+            ScenarioRun run = Host("terrain-cost", new[] { "CraftFromSighsorry" });
+            Assert.Empty(Off(run));
             Assert.Equal(("True", "6", "4"), (run["near.affordable"], run["near.stock"], run["near.needed"]));
             // A chest out of range does not count.
             Assert.Equal(("False", "1", "4"), (run["far.affordable"], run["far.stock"], run["far.needed"]));
@@ -205,8 +151,8 @@ namespace Tests
         [Fact]
         public void AzuCraftyBoxes_stock_counts_in_terrain_quotes_by_its_rules()
         {
-            Run run = Host("terrain-cost", new[] { "AzuCraftyBoxes" });
-            Assert.Empty(run.Off);
+            ScenarioRun run = Host("terrain-cost", new[] { "AzuCraftyBoxes" });
+            Assert.Empty(Off(run));
             Assert.Equal(("True", "6", "4"), (run["near.affordable"], run["near.stock"], run["near.needed"]));
             Assert.Equal(("False", "1"), (run["far.affordable"], run["far.stock"]));
             Assert.Equal(("True", "7"), (run["bag2.affordable"], run["bag2.stock"]));
@@ -218,8 +164,8 @@ namespace Tests
         [Fact]
         public void With_both_stock_providers_sighsorrys_CraftFrom_answers()
         {
-            Run run = Host("terrain-cost", new[] { "CraftFromSighsorry", "AzuCraftyBoxes" });
-            Assert.Empty(run.Off);
+            ScenarioRun run = Host("terrain-cost", new[] { "CraftFromSighsorry", "AzuCraftyBoxes" });
+            Assert.Empty(Off(run));
             // AzuCraftyBoxes' prevent switch and exclusion do not apply: its stock is not asked.
             Assert.Equal(("True", "7"), (run["prevented.affordable"], run["prevented.stock"]));
             Assert.Equal(("True", "7"), (run["excluded.affordable"], run["excluded.stock"]));
@@ -233,8 +179,8 @@ namespace Tests
         [InlineData("AzuCraftyBoxes")]
         public void Terrain_alternatives_choose_the_row_the_containers_cover(string mod)
         {
-            Run run = Host("terrain-alt", new[] { mod }, ("Groundwork/terraintools.yml", AlternativeRaise));
-            Assert.Empty(run.Off);
+            ScenarioRun run = Host("terrain-alt", new[] { mod }, ("Groundwork/terraintools.yml", AlternativeRaise));
+            Assert.Empty(Off(run));
             Assert.Equal("True", run["have"]);
             Assert.StartsWith("Stonex", run["bill"]);
             Assert.Equal("True", run["chest.paid"]);
@@ -245,7 +191,7 @@ namespace Tests
         [Fact]
         public void Without_a_stock_provider_terrain_quotes_use_the_bag()
         {
-            Run run = Host("terrain-cost", Array.Empty<string>());
+            ScenarioRun run = Host("terrain-cost", Array.Empty<string>());
             Assert.Equal(("False", "1", "4"), (run["near.affordable"], run["near.stock"], run["near.needed"]));
             Assert.Equal(("False", "2"), (run["bag2.affordable"], run["bag2.stock"]));
             run = Host("terrain-alt", Array.Empty<string>(), ("Groundwork/terraintools.yml", AlternativeRaise));
@@ -256,9 +202,9 @@ namespace Tests
         [Fact]
         public void Path_of_Valheiman_discount_lowers_terrain_quotes()
         {
-            Run run = Host("terrain-cost", new[] { "PathOfValheiman" },
+            ScenarioRun run = Host("terrain-cost", new[] { "PathOfValheiman" },
                 ("treextr.pathofvalheiman.cfg", "[Tree]\nBuildDiscount = 0.5\n"));
-            Assert.Empty(run.Off);
+            Assert.Empty(Off(run));
             // 4 Stone at half price is 2: one in the bag is short, two are enough; the bill itself is untouched.
             Assert.Equal(("False", "1", "2"), (run["near.affordable"], run["near.stock"], run["near.needed"]));
             Assert.Equal(("True", "2", "2"), (run["bag2.affordable"], run["bag2.stock"], run["bag2.needed"]));
@@ -269,8 +215,8 @@ namespace Tests
         [Fact]
         public void Path_of_Valheiman_yields_seeds_planting_growth_and_hives_to_Groundwork()
         {
-            Run run = Host("pov", new[] { "PathOfValheiman" });
-            Assert.Empty(run.Off);
+            ScenarioRun run = Host("pov", new[] { "PathOfValheiman" });
+            Assert.Empty(Off(run));
             Assert.True(run.Has("Path of Valheiman 1.0.0 compatibility active after callback checks"), string.Join("\n", run.Lines));
             Assert.Equal(("True", "True", "True"), (run["gw.active"], run["gw.coordinate"], run["gw.uses_cultivation"]));
             // pov-seed-handoff: Groundwork's seed drop claims the raspberry, so PoV gives no cutting; the carrot is PoV's.

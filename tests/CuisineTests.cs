@@ -4,9 +4,7 @@
 // lines. Marker soils are what a client with Cuisine uses under a server without it; cell soils are
 // what a server with Cuisine picks for this world's terrain.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -15,8 +13,6 @@ namespace Tests
 {
     public sealed class CuisineTests
     {
-        private static readonly string Mods = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "mods"));
-
         /// <summary>The warnings 001 logs when it turns (part of) the Cuisine integration off.</summary>
         private static readonly string[] IntegrationOff =
         {
@@ -37,148 +33,61 @@ namespace Tests
             "is not buildable",
         };
 
-        /// <summary>A child host process and the lines it printed.</summary>
-        private sealed class Child : IDisposable
+        /// <summary>A new child root with the Cuisine stand-in and the driver in its plugins folder, as asked.</summary>
+        private static string NewRoot(bool cuisine, bool driver, params (string file, string text)[] configs)
         {
-            public readonly string Root;
-            public readonly int Port;
-            private readonly Process process;
-            private readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
-
-            private Child(string root, int port, Process process) { Root = root; Port = port; this.process = process; }
-
-            public static string NewRoot(bool cuisine, bool driver, params (string file, string text)[] configs)
-            {
-                string root = Path.Combine(Path.GetTempPath(), "cuisine-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(Path.Combine(root, "plugins"));
-                Directory.CreateDirectory(Path.Combine(root, "config", "Groundwork"));
-                if (cuisine) File.Copy(Path.Combine(Mods, "ValheimCuisine.dll"), Path.Combine(root, "plugins", "ValheimCuisine.dll"));
-                if (driver) File.Copy(Path.Combine(Mods, "CuisineDriver.dll"), Path.Combine(root, "plugins", "CuisineDriver.dll"));
-                // The ServerBridge stand-in of a host or server listens on its own free port.
-                File.WriteAllText(Path.Combine(root, "config", "dk.priletia.valheim.serverbridge.cfg"), "[Upload]\nPort = " + Game.FreePort() + "\n");
-                foreach ((string file, string text) in configs) File.WriteAllText(Path.Combine(root, "config", file), text);
-                return root;
-            }
-
-            public static Child Start(string role, string root, int port, string scenario = null, string player = null)
-            {
-                ProcessStartInfo start = new ProcessStartInfo("dotnet")
-                {
-                    RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false,
-                };
-                foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "host.dll"), "--role", role, "--port", port.ToString(), "--root", root, "--frames", "20000" })
-                    start.ArgumentList.Add(a);
-                if (player != null) { start.ArgumentList.Add("--player"); start.ArgumentList.Add(player); }
-                if (scenario != null) start.Environment["CUISINE_SCENARIO"] = scenario;
-                Child child = new Child(root, port, Process.Start(start));
-                child.process.OutputDataReceived += (s, e) => { if (e.Data != null) child.lines.Enqueue(e.Data); };
-                child.process.ErrorDataReceived += (s, e) => { if (e.Data != null) child.lines.Enqueue(e.Data); };
-                child.process.BeginOutputReadLine();
-                child.process.BeginErrorReadLine();
-                return child;
-            }
-
-            public List<string> Lines => lines.ToList();
-
-            public bool WaitFor(string text, double seconds)
-            {
-                DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-                while (DateTime.UtcNow < end && !process.HasExited)
-                {
-                    if (lines.Any(l => l.Contains(text))) return true;
-                    System.Threading.Thread.Sleep(20);
-                }
-                return lines.Any(l => l.Contains(text));
-            }
-
-            /// <summary>Waits for the driver's scenario to end (it quits the process) and reads its results.</summary>
-            public Run Finish(double seconds = 120)
-            {
-                if (!process.WaitForExit((int)(seconds * 1000))) process.Kill(true);
-                process.WaitForExit();
-                Run run = new Run(Lines);
-                Assert.True(run.Has("SCENARIO DONE"), "the scenario did not finish:\n" + string.Join("\n", run.Lines));
-                Assert.False(run.Results.ContainsKey("error"), "the scenario failed:\n" + string.Join("\n", run.Lines));
-                return run;
-            }
-
-            public void Dispose()
-            {
-                try
-                {
-                    if (!process.HasExited) { process.StandardInput.WriteLine("quit"); if (!process.WaitForExit(5000)) process.Kill(true); }
-                }
-                catch (Exception) { }
-                process.Dispose();
-            }
+            string root = ChildHost.NewRoot("cuisine", (cuisine ? new[] { "ValheimCuisine" } : new string[0]).Concat(driver ? new[] { "CuisineDriver" } : new string[0]), configs);
+            Directory.CreateDirectory(Path.Combine(root, "config", "Groundwork"));
+            return root;
         }
 
-        private sealed class Run
-        {
-            public readonly List<string> Lines;
-            public readonly Dictionary<string, string> Results = new Dictionary<string, string>();
-            public Run(List<string> lines)
-            {
-                Lines = lines;
-                foreach (string line in lines.Where(l => l.StartsWith("RESULT ")))
-                {
-                    int eq = line.IndexOf('=');
-                    Results[line.Substring(7, eq - 7)] = line.Substring(eq + 1);
-                }
-            }
-            public string this[string key] => Results.TryGetValue(key, out string v) ? v : throw new KeyNotFoundException(key + " not reported:\n" + string.Join("\n", Lines));
-            public bool Has(string text) => Lines.Any(l => l.Contains(text));
-        }
+        private static ChildHost Start(string role, string root, int port, string scenario = null, string player = null) =>
+            ChildHost.Start(role, root, port, player, scenario != null ? new[] { ("CUISINE_SCENARIO", scenario) } : new (string, string)[0]);
 
         private static IEnumerable<string> Off(IEnumerable<string> lines) => lines.Where(l => l.Contains("Warning") && IntegrationOff.Any(l.Contains));
 
-        private static void Delete(params string[] roots)
-        {
-            foreach (string root in roots) try { Directory.Delete(root, true); } catch (Exception) { }
-        }
-
         /// <summary>A dedicated server (without Cuisine) and a client with Cuisine and the driver: the client keeps marker soils.</summary>
-        private static Run MarkerClient(string scenario, params (string file, string text)[] serverConfigs)
+        private static ScenarioRun MarkerClient(string scenario, params (string file, string text)[] serverConfigs)
         {
-            string serverRoot = Child.NewRoot(false, false, serverConfigs), clientRoot = Child.NewRoot(true, true);
+            string serverRoot = NewRoot(false, false, serverConfigs), clientRoot = NewRoot(true, true);
             int port = Game.FreePort();
             try
             {
-                using Child server = Child.Start("server", serverRoot, port);
+                using ChildHost server = Start("server", serverRoot, port);
                 Assert.True(server.WaitFor("Started as server", 30), string.Join("\n", server.Lines));
-                using Child client = Child.Start("client", clientRoot, port, scenario, "Tiller");
-                Run run = client.Finish();
+                using ChildHost client = Start("client", clientRoot, port, scenario, "Tiller");
+                ScenarioRun run = client.Finish();
                 Assert.Empty(Off(run.Lines.Concat(server.Lines)));
                 return run;
             }
-            finally { Delete(serverRoot, clientRoot); }
+            finally { ChildHost.Delete(serverRoot, clientRoot); }
         }
 
         /// <summary>A host (server and player in one) with Cuisine and the driver: the world picks cell soils.</summary>
-        private static Run CellHost(string scenario)
+        private static ScenarioRun CellHost(string scenario)
         {
-            string root = Child.NewRoot(true, true);
+            string root = NewRoot(true, true);
             try
             {
-                using Child host = Child.Start("host", root, Game.FreePort(), scenario, "Grower");
-                Run run = host.Finish();
+                using ChildHost host = Start("host", root, Game.FreePort(), scenario, "Grower");
+                ScenarioRun run = host.Finish();
                 Assert.Empty(Off(run.Lines));
                 return run;
             }
-            finally { Delete(root); }
+            finally { ChildHost.Delete(root); }
         }
 
         /// <summary>Job 4, cuisine-soil-costs.</summary>
         [Fact]
         public void Server_writes_reads_and_syncs_soil_costs_and_world_end_restores_Cuisines_own()
         {
-            string serverRoot = Child.NewRoot(true, false), clientRoot = Child.NewRoot(true, true);
+            string serverRoot = NewRoot(true, false), clientRoot = NewRoot(true, true);
             string file = Path.Combine(serverRoot, "config", "Groundwork", "groundwork.valheimcuisine.yml");
             int port = Game.FreePort();
             try
             {
                 // Missing: the server writes it from the template and Cuisine's live costs.
-                using (Child first = Child.Start("server", serverRoot, port))
+                using (ChildHost first = Start("server", serverRoot, port))
                 {
                     Assert.True(first.WaitFor("Started as server", 30), string.Join("\n", first.Lines));
                     for (int i = 0; i < 100 && !File.Exists(file); i++) System.Threading.Thread.Sleep(100);
@@ -194,10 +103,10 @@ namespace Tests
                     .Replace("  VC_Soil_Fertilized:\n    cost:\n      RottenMeat: 1\n", "  VC_Soil_Fertilized:\n    cost:\n      Stone: 3\n")
                     .Replace("      Pukeberries: 2\n    range: {enabled: true, min: 1, max: 8}", "      Pukeberries: 2\n    range: {enabled: true, min: 2, max: 6}")
                     .Replace("      Resin: 2\n      Stone: 1\n    range: {enabled: true, min: 1, max: 8}", "      Resin: 2\n      Stone: 1\n    range: {enabled: false}"));
-                using Child server = Child.Start("server", serverRoot, port);
+                using ChildHost server = Start("server", serverRoot, port);
                 Assert.True(server.WaitFor("Started as server", 30), string.Join("\n", server.Lines));
-                using Child client = Child.Start("client", clientRoot, port, "costs", "Tiller");
-                Run run = client.Finish();
+                using ChildHost client = Start("client", clientRoot, port, "costs", "Tiller");
+                ScenarioRun run = client.Finish();
                 Assert.Empty(Off(run.Lines.Concat(server.Lines)));
                 Assert.Equal("Stonex3", run["cost.fertilized"]);
                 Assert.Equal("Woodx2+RottenMeatx1", run["cost.peat"]);
@@ -213,14 +122,14 @@ namespace Tests
                 Assert.Equal("RottenMeatx1", run["ended.cost.fertilized"]);
                 Assert.Equal("Pukeberriesx2", run["ended.cost.spore"]);
             }
-            finally { Delete(serverRoot, clientRoot); }
+            finally { ChildHost.Delete(serverRoot, clientRoot); }
         }
 
         /// <summary>Job 5, cuisine-brush.</summary>
         [Fact]
         public void Soil_marker_takes_the_centre_and_radius_of_the_stroke()
         {
-            Run run = MarkerClient("brush");
+            ScenarioRun run = MarkerClient("brush");
             Assert.Equal("False", run["cells.active"]);
             // No server file to reshape it: the brush stays at Cuisine's 3 m.
             Assert.Equal("3", run["brush.radius"]);
@@ -235,11 +144,11 @@ namespace Tests
 
             // A world whose terrain does not fit cell soils keeps markers (001 says so, once); there the
             // host's file lets the brush widen, and the marker follows the widened stroke.
-            string root = Child.NewRoot(true, true);
+            string root = NewRoot(true, true);
             try
             {
-                using Child host = Child.Start("host", root, Game.FreePort(), "brush-wide", "Grower");
-                Run wide = host.Finish();
+                using ChildHost host = Start("host", root, Game.FreePort(), "brush-wide", "Grower");
+                ScenarioRun wide = host.Finish();
                 Assert.Equal(new[] { "[Warning:Groundwork] Keeping Cuisine marker soils for this world's terrain or cultivator prefabs." },
                     Off(wide.Lines).ToArray());
                 Assert.Equal("False", wide["cells.active"]);
@@ -248,14 +157,14 @@ namespace Tests
                 Assert.Equal("4", wide["marker.radius"]);
                 Assert.Equal("VC_Soil_Fertilized", wide["soil.3.5"]);
             }
-            finally { Delete(root); }
+            finally { ChildHost.Delete(root); }
         }
 
         /// <summary>Job 5, cuisine-soil-depletion.</summary>
         [Fact]
         public void Crop_maturing_on_soil_paints_it_spent_and_keeps_its_marker_until_retilled()
         {
-            Run run = MarkerClient("depletion", ("groundwork.cfg", "[Farming]\nDepleteSoilOnMaturity = On\n"));
+            ScenarioRun run = MarkerClient("depletion", ("groundwork.cfg", "[Farming]\nDepleteSoilOnMaturity = On\n"));
             Assert.Equal("2", run["markers.placed"]);
             Assert.Equal("1", run["plant.soil"]);
             Assert.Equal("True", run["grown"]);
@@ -274,7 +183,7 @@ namespace Tests
         [Fact]
         public void Planting_predicates_answer_from_the_soil_and_stay_open_without_Cuisine()
         {
-            Run run = CellHost("predicates");
+            ScenarioRun run = CellHost("predicates");
             Assert.Equal("True", run["installed"]);
             Assert.Equal("True", run["planting.available"]);
             Assert.Equal("True", run["owns.primordial"]);
@@ -289,11 +198,11 @@ namespace Tests
             Assert.Equal("False", run["ignores.toadstool.plain"]);
             Assert.Equal("5", run["plant.soil"]);
 
-            string root = Child.NewRoot(false, true);
+            string root = NewRoot(false, true);
             try
             {
-                using Child host = Child.Start("host", root, Game.FreePort(), "predicates", "Grower");
-                Run without = host.Finish();
+                using ChildHost host = Start("host", root, Game.FreePort(), "predicates", "Grower");
+                ScenarioRun without = host.Finish();
                 Assert.False(without.Lines.Any(l => l.Contains("Warning") && l.Contains("Cuisine")), string.Join("\n", without.Lines));
                 Assert.Equal("False", without["installed"]);
                 Assert.Equal("True", without["planting.available"]);
@@ -302,22 +211,22 @@ namespace Tests
                 Assert.Equal("True", without["accepts.toadstool.plain"]);
                 Assert.Equal("False", without["ignores.toadstool.plain"]);
             }
-            finally { Delete(root); }
+            finally { ChildHost.Delete(root); }
         }
 
         /// <summary>Job 6, cuisine-cells.</summary>
         [Fact]
         public void Cell_soils_are_chosen_synced_stored_per_vertex_and_legacy_markers_imported_once()
         {
-            string hostRoot = Child.NewRoot(true, true), clientRoot = Child.NewRoot(true, true);
+            string hostRoot = NewRoot(true, true), clientRoot = NewRoot(true, true);
             int port = Game.FreePort();
             try
             {
-                using Child host = Child.Start("host", hostRoot, port, "cells", "Grower");
+                using ChildHost host = Start("host", hostRoot, port, "cells", "Grower");
                 Assert.True(host.WaitFor("RESULT waiting.for.client", 60), string.Join("\n", host.Lines));
-                using Child client = Child.Start("client", clientRoot, port, "cells-client", "Visitor");
-                Run seen = client.Finish();
-                Run run = host.Finish();
+                using ChildHost client = Start("client", clientRoot, port, "cells-client", "Visitor");
+                ScenarioRun seen = client.Finish();
+                ScenarioRun run = host.Finish();
                 Assert.Empty(Off(run.Lines.Concat(seen.Lines)));
                 Assert.Equal("True", run["cells.active"]);
                 // Two saved markers (Primordial 2 m, Peat 1.5 m) became cells on one tile, once.
@@ -343,14 +252,14 @@ namespace Tests
                 Assert.Equal("VC_Soil_GoldenLoam", seen["soil.host.2"]);
                 Assert.Equal("none", seen["soil.host.centre"]);
             }
-            finally { Delete(hostRoot, clientRoot); }
+            finally { ChildHost.Delete(hostRoot, clientRoot); }
         }
 
         /// <summary>Job 7, cuisine-cell-overlay.</summary>
         [Fact]
         public void Cell_overlay_has_a_mesh_per_soil_kind_rebuilt_from_the_cells()
         {
-            Run run = CellHost("cell-overlay");
+            ScenarioRun run = CellHost("cell-overlay");
             Assert.Equal("2", run["layers"]);
             Assert.NotEqual("0", run["layer3.vertices"]);
             Assert.NotEqual("0", run["layer3.triangles"]);
@@ -364,7 +273,7 @@ namespace Tests
         [Fact]
         public void Marker_overlay_is_fitted_to_the_cultivated_terrain_and_refitted()
         {
-            Run run = MarkerClient("marker-overlay");
+            ScenarioRun run = MarkerClient("marker-overlay");
             Assert.Equal("True", run["overlay"]);
             Assert.Equal("VC_SoilDisc", run["overlay.mesh"]);
             // Cuisine's stock disc has 33 vertices; the fitted one follows the cultivated cells.

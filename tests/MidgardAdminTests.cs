@@ -202,6 +202,31 @@ namespace Tests
                 List<string> shown = Texts();
                 Assert.Contains("Hover stats top items", shown);
                 Assert.DoesNotContain("Detailed log", shown);
+                Click("Only changed");
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
+        public void MicrophonePickerShowsTheLiveLevelAndLetsTheDeviceGoOnClosing()
+        {
+            Host();
+            try
+            {
+                OpenPanel();
+                Click("Game settings");
+                Click("Settings");
+                Type("Search every mod's settings", "Voice microphone device");
+                RectTransform level = Panel.GetComponentsInChildren<VoiceMeter>().Single().Level;
+                Assert.True(Microphone.IsRecording(""));
+                Microphone.Hear("", Enumerable.Range(0, 800).Select(i => i % 2 == 0 ? 0.5f : -0.25f).ToArray());
+                Engine.Run(1);
+                Assert.Equal(0.5f, level.anchorMax.x, 3);
+                Engine.Run(1);
+                Assert.Equal(0f, level.anchorMax.x);
+                Input.Tap(KeyCode.F7);
+                Engine.Run(1);
+                Assert.False(Microphone.IsRecording(""));
             }
             finally { Leave(); }
         }
@@ -435,6 +460,29 @@ namespace Tests
         }
 
         [Fact]
+        public void AClientsKillReachesTheServersBoardAndComesBackOnTheTab()
+        {
+            game.JoinServer("Runa");
+            try
+            {
+                Player me = Player.m_localPlayer;
+                Character greyling = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), me.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+                Made.Add(greyling.gameObject);
+                HitData hit = new HitData(10000f);
+                hit.SetAttacker(me);
+                greyling.Damage(hit);
+                Engine.RunSeconds(0.5f);
+                OpenPanel();
+                Click("Server");
+                Click("Leaderboard");
+                Assert.True(Engine.RunUntil(() => Panel.GetComponentsInChildren<Text>().Any(t => t.text.Contains(".  Runa")), 10), All());
+                Text name = Panel.GetComponentsInChildren<Text>().First(t => t.text.Contains(".  Runa"));
+                Assert.Equal("1", name.transform.parent.GetComponentsInChildren<Text>().Select(t => t.text).ToList()[1]);
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
         public void FactionsTabShowsTheStandingOrThatFactionsAreOff()
         {
             Host();
@@ -480,6 +528,39 @@ namespace Tests
                 Assert.False(ZNet.instance.m_adminList.Contains("Steam_123456"));
             }
             finally { Leave(); }
+        }
+
+        [Fact]
+        public void TheHostKicksAPlayerWhoJoinedIt()
+        {
+            int port = Game.FreePort();
+            GameStart.Start(GameStart.Role.Host, port, "Keeper");
+            Engine.Run(3);
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "host.dll"), "--role", "client", "--port", port.ToString(), "--player", "Visitor", "--root", Path.Combine(game.Root, "visitor") })
+                start.ArgumentList.Add(a);
+            var visitor = System.Diagnostics.Process.Start(start);
+            visitor.OutputDataReceived += (s, e) => { };
+            visitor.BeginOutputReadLine();
+            try
+            {
+                Assert.True(Engine.RunUntil(() => ZNet.instance.GetPeers().Any(p => p.m_playerName == "Visitor"), 30));
+                OpenPanel();
+                Click("Admin");
+                Click("Players");
+                Assert.Contains("Online (1)", Texts());
+                GameObject row = Panel.GetComponentsInChildren<Text>().First(t => t.text.StartsWith("Visitor")).transform.parent.gameObject;
+                Click("Kick", row);
+                Assert.True(ZNet.instance.GetPeers().Any(p => p.m_playerName == "Visitor"));
+                Click("Kick", row);
+                Assert.True(Said("Visitor (" + UserInfo.IdFor("Visitor") + ") was kicked."), LastMessage());
+                Assert.True(Engine.RunUntil(() => !ZNet.instance.GetPeers().Any(p => p.m_playerName == "Visitor"), 10));
+            }
+            finally
+            {
+                if (!visitor.HasExited) visitor.Kill();
+                Leave();
+            }
         }
 
         [Fact]
@@ -643,6 +724,108 @@ namespace Tests
                 Click("Players");
                 Assert.True(Engine.RunUntil(() => Said("Only the server's admins see the player lists."), 10), LastMessage());
                 Assert.NotNull(game.RunUntilServer(l => l.Contains("asked for the admin player list without being an admin"), 10));
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
+        public void CommandSearchKeyOpensALineReadyToTypeAndThePaletteFindsWhatItHolds()
+        {
+            Host();
+            try
+            {
+                AdminPanel.SearchKey.Value = new KeyboardShortcut(KeyCode.F8);
+                Input.Tap(KeyCode.F8);
+                Engine.Run(1);
+                InputField line = Field("Type a command, such as god or spawn Wood 10");
+                Assert.True(line != null && line.isFocused);
+                line.text = "skip";
+                Engine.RunSeconds(0.5f);
+                Assert.Contains("Buttons that match (3)", Texts());
+                Click("skiptime");
+                Assert.Equal("skiptime ", line.text);
+                line.text = "god";
+                Engine.RunSeconds(0.5f);
+                Assert.Contains("Run or Enter: God mode", Texts());
+                line.text = "fly high";
+                Engine.RunSeconds(0.5f);
+                Assert.Contains("Buttons that match (0)", Texts());
+                // Closed by its button: F7 would also open the other mod's window that the key opens.
+                line.DeactivateInputField();
+                Click("Close");
+                Assert.Null(Panel);
+            }
+            finally { AdminPanel.SearchKey.Value = new KeyboardShortcut(KeyCode.None); Leave(); }
+        }
+
+        private static GameObject PresetRow(string name) =>
+            Panel.GetComponentsInChildren<Text>().First(t => t.text.StartsWith(name + "\n")).transform.parent.gameObject;
+
+        [Fact]
+        public void PresetsKeepASetPutItBackAndUndoIt()
+        {
+            Host();
+            try
+            {
+                Set(Plugin.AdminChangeLog, true);
+                int before = Plugin.HoverStatsTopItems.Value;
+                OpenPanel();
+                Click("Game settings");
+                Click("Presets");
+                Click("Save these settings");
+                Assert.True(Said("Give the set a name of up to 60 letters."), LastMessage());
+                Type("Name for a set of these settings", "Evening");
+                Click("Save these settings");
+                Set(Plugin.HoverStatsTopItems, before + 3);
+                Click("Apply here", PresetRow("Evening"));
+                Assert.Equal(before, Plugin.HoverStatsTopItems.Value);
+                Assert.True(Said("Preset Evening: 1 settings changed."), LastMessage());
+                Assert.Contains(File.ReadAllLines(AuditFile), l => l.Contains("Hover stats top items") && l.EndsWith("| local preset: Evening"));
+                Click("Undo (1)");
+                Assert.Equal(before + 3, Plugin.HoverStatsTopItems.Value);
+                Set(Plugin.HoverStatsTopItems, before);
+            }
+            finally { Leave(); }
+        }
+
+        [Fact]
+        public void AnAdminPutsAPresetBackOnTheServerWhileOthersAreRefused()
+        {
+            game.JoinServer(Game.ServerAdmin);
+            try
+            {
+                // The server's settings are in force (its devcommands switch among them) before the set is saved.
+                Assert.True(Engine.RunUntil(() => Console.instance.IsCheatsEnabled(), 10));
+                bool was = Plugin.AdminChangeLog.Value;
+                OpenPanel();
+                Click("Game settings");
+                Click("Presets");
+                Type("Name for a set of these settings", "Server evening");
+                Click("Save these settings");
+                // The server's change log flipped from the settings tab, then the set puts it back.
+                Click("Settings");
+                Type("Search every mod's settings", "Admin change log");
+                GameObject card = Card("Admin change log");
+                Click(was ? "On" : "Off", card);
+                Click("Change on server", card);
+                Assert.True(Engine.RunUntil(() => Plugin.AdminChangeLog.Value != was, 10), LastMessage());
+                Type("Search every mod's settings", "");
+                Click("Presets");
+                Click("Change on server", PresetRow("Server evening"));
+                Assert.True(Engine.RunUntil(() => Said("Server: Preset Server evening: 1 settings changed."), 10), LastMessage());
+                Assert.True(Engine.RunUntil(() => Plugin.AdminChangeLog.Value == was, 10));
+                Leave();
+
+                // Someone not on the server's admin list is turned away.
+                game.JoinServer("Bystander");
+                ZPackage ask = new ZPackage();
+                ask.Write("Sneaky");
+                ask.Write(1);
+                foreach (string word in new[] { "1 - Quality of Life", "Admin change log", was ? "false" : "true" }) ask.Write(word);
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.instance.GetServerPeer().m_uid, AdminPanel.PresetRpc, ask);
+                Assert.True(Engine.RunUntil(() => Said("Server: Only a server admin may change that setting."), 10), LastMessage());
+                Assert.NotNull(game.RunUntilServer(l => l.Contains("tried the preset Sneaky"), 10));
+                Assert.Equal(was, Plugin.AdminChangeLog.Value);
             }
             finally { Leave(); }
         }

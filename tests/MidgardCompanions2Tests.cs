@@ -16,7 +16,8 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (ConfigEntryBase entry in new ConfigEntryBase[] { Plugin.MountsEnabled.Entry, Plugin.MountWhistleKey, Plugin.CompanionsEnabled.Entry })
+            foreach (ConfigEntryBase entry in new ConfigEntryBase[] { Plugin.MountsEnabled.Entry, Plugin.MountWhistleKey, Plugin.CompanionsEnabled.Entry, TameSkills.Enabled.Entry, TameWindow.Key, Plugin.CompanionCombatLog.Entry,
+                MountSize.Setting.Entry, MountSize.Growth.Entry, MountsBySize.Setting.Entry, MountsBySize.MinSize.Entry })
                 entry.BoxedValue = entry.DefaultValue;
             GameStart.Stop();
         }
@@ -113,6 +114,34 @@ namespace Tests
             Object.Destroy(foe.gameObject);
             Engine.RunSeconds(0.3f);
             Assert.False(anim.GetBool("bow_aim"));
+        }
+
+        [Fact]
+        public void TheCombatLogTellsTargetWeaponWhyNotSwingingSwingsAndHits()
+        {
+            Player player = StartHost("Chronicler");
+            Plugin.CompanionCombatLog.Entry.Value = true;
+            CompanionBehaviour companion = Blow(player);
+            Humanoid hands = (Humanoid)companion.Body;
+            hands.GetInventory().AddItem(Stack("SwordIron", 1));
+            Assert.True(hands.EquipItem(hands.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == "$item_sword_iron")));
+            Character foe = Spawn("Greyling", hands.transform.position + new Vector3(0f, 0f, 20f));
+            foe.m_speed = foe.m_runSpeed = 0f;
+            Assert.True(CompanionFight.Engage(hands, hands.GetComponent<MonsterAI>(), foe, "test"));
+            Engine.RunSeconds(4f);
+            string name = Localization.instance.Localize(companion.Body.m_name);
+            Assert.Contains(game.Logs, l => l.Contains("Companion combat: " + name + " has a target: $enemy_greyling"));
+            Assert.Contains(game.Logs, l => l.Contains("Companion combat: " + name + " picks $item_sword_iron (melee, reach"));
+            Assert.Contains(game.Logs, l => l.Contains("Companion combat: " + name + " is not swinging at $enemy_greyling: "));
+
+            // The swing the game starts and the hit it lands are logged too.
+            Assert.True(hands.StartAttack(foe, false));
+            HitData hit = new HitData();
+            hit.m_damage.m_slash = 12f;
+            hit.SetAttacker(hands);
+            foe.Damage(hit);
+            Assert.Contains(game.Logs, l => l.Contains("Companion combat: " + name + " swings $item_sword_iron, animation '"));
+            Assert.Contains(game.Logs, l => l.Contains("Companion combat: " + name + " hit $enemy_greyling for 12."));
         }
 
         private static Character Spawn(string prefab, Vector3 at)
@@ -216,6 +245,63 @@ namespace Tests
         }
 
         [Fact]
+        public void WithMountSizeASaddledWolfStandsBiggerAndGrowsWithItsRidingLevel()
+        {
+            Player player = StartHost("Groom");
+            Tameable tame = TameWolf(player, new Vector3(2f, 0f, 0f));
+            float own = tame.transform.localScale.y;
+            Assert.True(tame.UseItem(player, Saddle(player, 1)));
+            Engine.RunSeconds(0.6f);
+            Assert.Equal(own, tame.transform.localScale.y, 3);
+
+            MountSize.Setting.Entry.BoxedValue = true;
+            Engine.RunSeconds(0.6f);
+            Assert.Equal(own * 1.5f, tame.transform.localScale.y, 3);
+
+            // With growth, the first riding level adds a fifth of the way to the wolf's grown 2.2.
+            MountSize.Growth.Entry.BoxedValue = true;
+            tame.GetComponent<ZNetView>().GetZDO().Set("MP_MountRide", 600f);
+            Engine.RunSeconds(0.6f);
+            Assert.Equal(own * 1.64f, tame.transform.localScale.y, 3);
+
+            // Mounts off: its own size again.
+            Plugin.MountsEnabled.Entry.Value = false;
+            Engine.RunSeconds(0.6f);
+            Assert.Equal(own, tame.transform.localScale.y, 3);
+        }
+
+        /// <summary>A tame of a kind with no saddle of its own, made as a size mod would breed it.</summary>
+        private static Tameable Beast(Player player, float tall)
+        {
+            GameObject go = new GameObject("Bear");
+            go.SetActive(false);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<CapsuleCollider>().height = tall;
+            go.AddComponent<Character>().m_name = "$enemy_bear";
+            go.AddComponent<MonsterAI>();
+            Tameable tame = go.AddComponent<Tameable>();
+            go.transform.position = player.transform.position + new Vector3(3f, 0f, 0f);
+            go.SetActive(true);
+            Engine.Run(2);
+            return tame;
+        }
+
+        [Fact]
+        public void RideAnyTameBigEnoughSaddlesOnlyTamesAsTallAsTheMinimum()
+        {
+            Player player = StartHost("Beastmaster");
+            Assert.Null(Beast(player, 2f).m_saddle);
+
+            MountsBySize.Setting.Entry.BoxedValue = true;
+            MountsBySize.MinSize.Entry.BoxedValue = 1.8f;
+            Engine.Run(2);
+            Tameable big = Beast(player, 2f);
+            Assert.Equal("MP_Saddle", big.m_saddle?.gameObject.name);
+            Assert.Equal("MP_SaddleWolf", big.m_saddleItem.name);
+            Assert.Null(Beast(player, 1.5f).m_saddle);
+        }
+
+        [Fact]
         public void TheWhistleCallsOnlyTheMountsYouLastRodeWithinReach()
         {
             Player player = StartHost("Whistler2");
@@ -243,6 +329,60 @@ namespace Tests
             Input.Tap(KeyCode.J);
             Engine.Run(3);
             Assert.Equal("None of your mounts is within 150 m.", LastMessage());
+        }
+
+        [Fact]
+        public void ATameRollsSkillsWhenTamedAndItsWindowOpensAndClosesOnTheKey()
+        {
+            Player player = StartHost("Tamer");
+            TameWindow.Key.Value = new KeyboardShortcut(KeyCode.K);
+            Input.Tap(KeyCode.K);
+            Engine.Run(2);
+            Assert.Equal("Tame skills are turned off in this world.", LastMessage());
+
+            TameSkills.Enabled.Entry.BoxedValue = true;
+            Engine.Run(2);
+            Input.Tap(KeyCode.K);
+            Engine.Run(2);
+            Assert.Equal("Point at a tame, or ride one, to see its skills.", LastMessage());
+
+            Tameable tame = TameWolf(player, new Vector3(0f, 0f, 2f));
+            Engine.Run(2);
+            string[] skills = tame.GetComponent<ZNetView>().GetZDO().GetString("MP_TameSkills", "").Split(';');
+            Assert.Equal(5, skills.Length);
+            Assert.All(skills, s => Assert.InRange(float.Parse(s, System.Globalization.CultureInfo.InvariantCulture), 0f, 25f));
+            Assert.Same(tame.gameObject, player.GetHoverObject());
+            Input.Tap(KeyCode.K);
+            Engine.Run(2);
+            Assert.True(TameWindow.IsOpen);
+            string[] texts = Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text).ToArray();
+            Assert.Contains("$enemy_wolf", texts);
+            Assert.Contains("Strength", texts);
+            Assert.Contains(((int)float.Parse(skills[1], System.Globalization.CultureInfo.InvariantCulture)).ToString(), texts);
+            Assert.Contains(texts, t => t.StartsWith("Tamed from the wild, bloodline "));
+
+            // Walked off beyond 15 m, the window closes on its own.
+            player.transform.position += new Vector3(0f, 0f, -20f);
+            Engine.Run(2);
+            Assert.False(TameWindow.IsOpen);
+        }
+
+        /// <summary>Plugins load once per process, so the run with a riding mod is a child host with its DLL in its plugins folder.</summary>
+        [Fact]
+        public void ARidingModAmongThePluginsIsFoundAndItsCartHitchingNoted()
+        {
+            string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "riding-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, "plugins"));
+            System.IO.File.Copy(System.IO.Path.Combine(System.AppContext.BaseDirectory, "..", "mods", "BeastsOfBurden.dll"), System.IO.Path.Combine(root, "plugins", "BeastsOfBurden.dll"));
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            foreach (string a in new[] { System.IO.Path.Combine(System.AppContext.BaseDirectory, "host.dll"), "--role", "host", "--port", Game.FreePort().ToString(), "--root", root, "--frames", "30" })
+                start.ArgumentList.Add(a);
+            using var process = System.Diagnostics.Process.Start(start);
+            string output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(60000));
+            try { System.IO.Directory.Delete(root, true); } catch (System.Exception) { }
+            Assert.Contains("Riding mod found: BeastsOfBurden 1.0.0. MidgardPlus steps aside", output);
+            Assert.Contains("BeastsOfBurden 1.0.0 hitches carts to tames", output);
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace Tests
                 Plugin.GuardLeash.Entry, Plugin.HealerCompanion.Entry, Plugin.HealerHealAmount.Entry, Plugin.HealerHealSeconds.Entry,
                 Plugin.SmallerCrouchBody.Entry, Plugin.CrouchHeight.Entry, Plugin.GathererChestRange.Entry, Plugin.GathererReach.Entry,
                 Plugin.CompanionJobs.Entry, Plugin.CompanionCombatLog.Entry, Plugin.MountsEnabled.Entry, Plugin.MountWhistleKey,
-                CompanionLevels.Enabled.Entry, CompanionUnstuck.Setting.Entry,
+                CompanionLevels.Enabled.Entry, CompanionUnstuck.Setting.Entry, CompanionGear.Setting.Entry,
             })
                 entry.BoxedValue = entry.DefaultValue;
             GameStart.Stop();
@@ -367,6 +367,39 @@ namespace Tests
         }
 
         [Fact]
+        public void AWeaponInItsBagGoesInHandIsKeptInItsZdoAndDropsWithItAndItEatsFromItsBag()
+        {
+            Player player = StartHost("Outfitter");
+            CompanionBehaviour companion = Blow(player);
+            Humanoid hands = (Humanoid)companion.Body;
+            Inventory bag = hands.GetComponent<Container>().GetInventory();
+            bag.AddItem(Stack("SwordIron", 1));
+            Engine.Run(250);
+            Assert.Equal(1, bag.CountItems("$item_sword_iron"));
+
+            CompanionGear.Setting.Entry.BoxedValue = true;
+            Engine.Run(250);
+            Assert.Equal(0, bag.CountItems("$item_sword_iron"));
+            Assert.Equal("$item_sword_iron", hands.GetCurrentWeapon()?.m_shared.m_name);
+            Assert.StartsWith("SwordIron:1:", companion.Zdo.GetString("MP_Worn", ""));
+
+            // Its bag feeds it, the best food first.
+            bag.AddItem(Stack("Raspberry", 1));
+            bag.AddItem(Stack("Blueberries", 1));
+            Engine.Run(250);
+            Assert.Equal(0, bag.CountItems("$item_blueberries"));
+            Assert.StartsWith("$item_blueberries|", companion.Zdo.GetString(CompanionFeeder.FedKey, ""));
+
+            Vector3 at = hands.transform.position;
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = 1000f;
+            hands.Damage(hit);
+            Engine.Run(5);
+            Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.m_itemData.m_shared.m_name == "$item_sword_iron" && Vector3.Distance(d.transform.position, at) < 2f);
+            GameStart.Stop();
+        }
+
+        [Fact]
         public void CrouchingShrinksTheBodyAndStandingWaitsForHeadroom()
         {
             Player player = StartHost("Sneak");
@@ -610,6 +643,29 @@ namespace Tests
         }
 
         [Fact]
+        public void GathererChopsATreeInReachWithTheAxeInItsBagWhichWears()
+        {
+            Player player = StartHost("Woodward");
+            CompanionBehaviour gatherer = Blow(player, "MP_GathererHorn");
+            Inventory bag = gatherer.Body.GetComponent<Container>().GetInventory();
+            bag.AddItem(Stack("AxeBronze", 1));
+            ItemDrop.ItemData axe = bag.GetAllItems().Single();
+            float durability = axe.m_durability;
+            GameObject go = new GameObject("Beech");
+            go.SetActive(false);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<TreeBase>().m_health = 80f;
+            go.transform.position = player.transform.position + new Vector3(6f, 0f, 0f);
+            go.SetActive(true);
+            Engine.Run(600);
+            Assert.True(go == null);
+            Assert.Equal(durability - 2f, axe.m_durability, 3);
+            Assert.Contains(game.Logs, l => l.Contains("Gatherer ") && l.Contains(" is chopping Beech "));
+            GameStart.Stop();
+        }
+
+        [Fact]
         public void GardenerPicksRipeFieldCropsStoresThemAndSowsAgain()
         {
             Player player = StartHost("Farmer");
@@ -744,6 +800,40 @@ namespace Tests
             string log = companion.Zdo.GetString("MP_JobLog", "");
             Assert.Contains("jobs_log_picked", log);
             Assert.Contains("jobs_log_planted", log);
+            Plugin.CompanionJobs.Entry.Value = false;
+            GameStart.Stop();
+        }
+
+        [Fact]
+        public void CookAtAnOvenFuelsItLoadsTheDoughAndStoresTheBread()
+        {
+            Player player = StartHost("Baker");
+            Plugin.CompanionJobs.Entry.Value = true;
+            Engine.Run(3);
+            CompanionBehaviour companion = Blow(player);
+            player.GetInventory().AddItem(Stack("Wood", 10));
+            player.GetInventory().AddItem(Stack("Stone", 15));
+            player.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            Container chest = Build<Container>(player, "piece_chest_wood");
+            player.transform.rotation = Quaternion.identity;
+            CookingStation oven = Build<CookingStation>(player, "piece_oven");
+            chest.GetInventory().AddItem(Stack("BreadDough", 2));
+            chest.GetInventory().AddItem(Stack("Wood", 5));
+            Engine.Run(2);
+            Assert.Contains("to cook here", oven.GetHoverText());
+
+            Input.Tap(KeyCode.E);
+            Engine.Run(3);
+            Assert.Equal((int)JobKind.Cook, companion.Zdo.GetInt("MP_Job", 0));
+            Assert.Contains(MessageHud.instance.m_shown, m => m.text.EndsWith("cooks here now."));
+
+            Engine.Run(1800);
+            Assert.Equal(2, chest.GetInventory().CountItems("$item_bread"));
+            Assert.Equal(0, chest.GetInventory().CountItems("$item_breaddough"));
+            Assert.Equal(0, chest.GetInventory().CountItems("$item_wood"));
+            Assert.True(oven.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > 0f);
+            Engine.Run(1500);
+            Assert.Contains("jobs_log_cooked", companion.Zdo.GetString("MP_JobLog", ""));
             Plugin.CompanionJobs.Entry.Value = false;
             GameStart.Stop();
         }

@@ -205,6 +205,44 @@ namespace Tests
         }
 
         [Fact]
+        public void APieceTheServerSwitchesOnOrOffIsRelearnedIntoTheBuildMenuAlsoAfterLeavingAServer()
+        {
+            // Leaving a server reverts its settings: the rebuild that starts then goes with the leaving player.
+            game.JoinServer("Leaver");
+            Assert.True(Engine.RunUntil(() => ConfigSync.RemoteSession, 20));
+            GameStart.Stop();
+            GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Learner");
+            Player me = Player.m_localPlayer;
+            try
+            {
+                Engine.Run(3);
+                me.m_waterLevel = -100f;
+                foreach ((string name, int amount, int column) in new[] { ("Hammer", 1, 0), ("Iron", 2, 1), ("Wood", 10, 2) })
+                {
+                    GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
+                    ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                    item.m_dropPrefab = prefab;
+                    item.m_stack = amount;
+                    Assert.True(me.GetInventory().AddItem(item, new Vector2i(column, 0)));
+                    if (name == "Hammer") Assert.True(me.EquipItem(item));
+                }
+                PieceTable table = me.GetBuildTool();
+                Features.ReinforcedChest.Entry.Value = true;
+                Assert.True(Engine.RunUntil(() => table.m_availablePieces.Any(p => p.name == "MP_ChestReinforced"), 5));
+                Assert.Contains(table.m_availablePieces, p => p.name == "piece_chest_wood");
+
+                Features.ReinforcedChest.Entry.Value = false;
+                Assert.True(Engine.RunUntil(() => table.m_availablePieces.All(p => p.name != "MP_ChestReinforced"), 5));
+                Assert.Contains(table.m_availablePieces, p => p.name == "piece_chest_wood");
+            }
+            finally
+            {
+                Features.ReinforcedChest.Entry.Value = false;
+                GameStart.Stop();
+            }
+        }
+
+        [Fact]
         public void DiscordFeedWaitsOutRateLimitsAndStaysOffForALinkThatIsNotDiscords()
         {
             using DiscordWebhook.Receiver receiver = new DiscordWebhook.Receiver(Game.FreePort());

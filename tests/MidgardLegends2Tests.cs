@@ -1,12 +1,17 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using MidgardPlus;
 using MidgardPlus.Content;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 10 (the rest): storm, rumours, skjoldr, fire name and chain, run from the plugin's start.</summary>
+    /// <summary>002 MidgardPlus, issue 10 (the rest): storm, rumours, skjoldr, fire name, chain and the give to a player elsewhere, run from the plugin's start.</summary>
     [Collection("game")]
     public class MidgardLegends2Tests
     {
@@ -169,6 +174,109 @@ namespace Tests
                 Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.BrightSize, eyes.Glows[0].transform.localScale.x, 4);
                 Assert.Equal(AnimusSkjoldr.BrightLamp, eyes.Lamp.intensity, 3);
                 Assert.True(eyes.Rim.enabled);
+            }
+            finally { GameStart.Stop(); }
+        }
+
+        [Fact]
+        public void CrouchedTheFormKeyWritesTheNameInFireRunesThenRests()
+        {
+            Host();
+            try
+            {
+                Wield("trajans_hrodvitnir");
+                Input.Tap(KeyCode.LeftControl);
+                Engine.Run(2);
+                Input.Press(KeyCode.F);
+                Engine.RunSeconds(1.5f);
+                Input.Release(KeyCode.F);
+                Engine.Run(2);
+                Assert.True(Said("Your name is written in fire."));
+                // HRODVITNIR in runes, ᚺᚱᛟᛞᚹᛁᛏᚾᛁᚱ: 29 strokes, each an iron piece of 8 corners with an ember.
+                GameObject name = GameObject.Find("MP_Hrodvitnir_Name");
+                Assert.Equal(29 * 8, name.transform.Find("MP_Hrodvitnir_Iron").GetComponent<MeshFilter>().sharedMesh.vertexCount);
+                Assert.Equal(2 + 29, name.transform.childCount);
+
+                // Held again at once: the name still smoulders.
+                Input.Press(KeyCode.F);
+                Engine.RunSeconds(1.5f);
+                Input.Release(KeyCode.F);
+                Assert.True(Said("Your name still smoulders"));
+            }
+            finally { Input.Release(KeyCode.F); GameStart.Stop(); }
+        }
+
+        [Fact]
+        public void TheRisenWolfIsChainedToItsCallerUntilItIsGone()
+        {
+            Host();
+            try
+            {
+                LegendWaking.StartDormant.Entry.Value = false;
+                Wield("trajans_hrodvitnir");
+                Player me = Player.m_localPlayer;
+                Engine.Run(2);
+                Console("midgardplus legend fill");
+                Input.Press(KeyCode.F);
+                Engine.RunSeconds(1f);
+                Input.Release(KeyCode.F);
+                LegendChain chain = Assert.Single(Object.FindObjectsOfType<LegendChain>());
+                Character wolf = chain.To;
+                Assert.StartsWith("MP_Legend_TrajansHrodvitnir_Wolf", wolf.name);
+                Assert.Same(me, chain.From);
+                Engine.Run(1);
+                Assert.Equal(wolf.transform.position, chain.ToAt);
+                // The wolf goes after its eight seconds, and the chain with it.
+                Engine.RunSeconds(8f);
+                Assert.False(TrajansHrodvitnir.Breathing);
+                Engine.Run(2);
+                Assert.Empty(Object.FindObjectsOfType<LegendChain>());
+            }
+            finally { LegendWaking.StartDormant.Entry.Value = true; GameStart.Stop(); }
+        }
+
+        [Fact]
+        public void LegendNamingAPlayerOnAnotherMachineSendsItThroughTheServerToTheirFeet()
+        {
+            int port = Game.FreePort();
+            GameStart.Start(GameStart.Role.Host, port, "Giver");
+            Engine.Run(3);
+            ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "host.dll"), "--role", "client", "--port", port.ToString(), "--player", "Bob", "--root", Path.Combine(game.Root, "bob") })
+                start.ArgumentList.Add(a);
+            using Process bob = Process.Start(start);
+            bob.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+            bob.BeginOutputReadLine();
+            try
+            {
+                Assert.True(Engine.RunUntil(() => ZNet.instance.GetPeers().Any(p => p.m_playerName == "Bob" && !p.m_characterID.IsNone()), 30), "Bob did not join");
+                Assert.Contains("Sent Ulfrinn's Fang to Bob.", Console("midgardplus legend bob"));
+                Engine.RunUntil(() => lines.Any(l => l.Contains("MP_Legend_UlfrinnsFang fell where it was won")), 20);
+                Assert.Contains(lines, l => l.Contains("MP_Legend_UlfrinnsFang fell where it was won"));
+                Assert.DoesNotContain(Player.m_localPlayer.GetInventory().GetAllItems(), i => SupporterLegendaries.Of(i) != null);
+            }
+            finally
+            {
+                bob.StandardInput.WriteLine("quit");
+                if (!bob.WaitForExit(5000)) bob.Kill();
+                GameStart.Stop();
+            }
+        }
+
+        [Fact]
+        public void AClientAsksTheServerToGiveAndOnlyAnAdminIsHeard()
+        {
+            try
+            {
+                game.JoinServer("Stranger2");
+                Assert.Contains("Asked the server to give Nobody a legendary.", Console("midgardplus legend Nobody"));
+                Assert.NotNull(game.RunUntilServer(l => l.Contains("(Stranger2) asked to give Nobody a legendary without being an admin.")));
+                GameStart.Stop();
+
+                game.JoinServer(Game.ServerAdmin);
+                Console("midgardplus legend Nobody");
+                Assert.NotNull(game.RunUntilServer(l => l.Contains("ServerAdmin gave: No legendary called Nobody.")));
             }
             finally { GameStart.Stop(); }
         }

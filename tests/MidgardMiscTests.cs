@@ -751,5 +751,57 @@ namespace Tests
             }
             finally { Set(Plugin.SquareGroundTools, false); GroundTools.Offset = 0f; Plugin.GroundHigherKey.Value = NoKey; Plugin.GroundLowerKey.Value = NoKey; Leave(); }
         }
+
+        /// <summary>Clicks the station queue page's button with this caption (the last one, when rows share it).</summary>
+        private static void Click(string caption)
+        {
+            UnityEngine.UI.Button button = Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<UnityEngine.UI.Button>().Last(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == caption);
+            button.onClick.Invoke();
+            Engine.Run(1);
+        }
+
+        [Fact]
+        public void StationQueueKeyOpensTheQueueOfTheStationInSightAndItsButtonsWriteThePlan()
+        {
+            Host();
+            Player me = Player.m_localPlayer;
+            Set(StationQueue.Queues, true);
+            StationQueue.Key.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.J);
+            try
+            {
+                GameObject smelter = Object.Instantiate(Prefab("smelter"), new Vector3(0, 0, 2), Quaternion.identity);
+                Made.Add(smelter);
+                ZDO zdo = smelter.GetComponent<ZNetView>().GetZDO();
+                Engine.Run(1);
+                Input.Tap(KeyCode.J); Engine.Run(2);
+                Assert.True(StationQueuePanel.IsOpen);
+
+                Click("Add");
+                Click(">");
+                Input.Press(KeyCode.LeftShift); Engine.Run(1); Click("+"); Input.Release(KeyCode.LeftShift);
+                Click("Add");
+                Assert.Equal("0|CopperOre:10,TinOre:20", zdo.GetString("MP_StationQueue", ""));
+                Click("Up");
+                Click("Repeat: off");
+                Click("Paused: off");
+                Assert.Equal("1|TinOre:20,CopperOre:10", zdo.GetString("MP_StationQueue", ""));
+                Assert.True(zdo.GetBool("MP_StationPaused", false));
+                for (int i = 0; i < 7; i++) Click("Add");
+                Assert.Equal("A queue holds 8 lines at most.", LastMessage());
+                Click("Clear");
+                Assert.Equal("", zdo.GetString("MP_StationQueue", ""));
+                Assert.Equal("Queue cleared", LastMessage());
+
+                // Inside someone else's ward the queue stays as it is; a step away shuts the page.
+                Ward(new Vector3(0, 0, 4), 4242L);
+                Click("Add");
+                Assert.Equal("$msg_privatezone", LastMessage());
+                Assert.Equal("", zdo.GetString("MP_StationQueue", ""));
+                me.transform.position = new Vector3(0, 0, -6);
+                Engine.Run(2);
+                Assert.False(StationQueuePanel.IsOpen);
+            }
+            finally { Set(StationQueue.Queues, false); StationQueue.Key.Value = NoKey; Leave(); }
+        }
     }
 }

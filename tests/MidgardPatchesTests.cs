@@ -583,7 +583,9 @@ namespace Tests
             Character far = Spawn<Character>("Neck", new Vector3(230f, 0f, 0f));
             Projectile Bomb()
             {
-                Projectile p = Spawn<Projectile>(MidgardPlus.Content.Flashbang.ProjectileName, new Vector3(200f, 0f, 1f));
+                // The flashbang item is registered from the game's bomb; its throw makes this projectile.
+                GameObject thrown = ObjectDB.instance.GetItemPrefab("MP_Flashbang").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile;
+                Projectile p = UnityEngine.Object.Instantiate(thrown, new Vector3(200f, 0f, 1f), Quaternion.identity).GetComponent<Projectile>();
                 p.m_damage = new HitData.DamageTypes { m_blunt = 50f };
                 p.m_aoe = 5f;
                 return p;
@@ -644,6 +646,21 @@ namespace Tests
                 Assert.False(fire.IsBlocked());
             });
             UnityEngine.Object.DestroyImmediate(roof);
+
+            // A stair just above the cover check blocks a fire, unless smoke passes open pieces.
+            GameObject stair = new GameObject("wood_stair");
+            stair.transform.position = at + Vector3.up * 0.6f;
+            stair.layer = LayerMask.NameToLayer("piece");
+            stair.AddComponent<BoxCollider>().size = new Vector3(2f, 0.1f, 2f);
+            stair.AddComponent<Piece>();
+            fire.m_coverCheckOffset = 0.5f;
+            With(Plugin.FireNeedsOpenSpace, 0.5f, () =>
+            {
+                fire.CheckUnderTerrain();
+                Assert.True(fire.IsBlocked());
+                With(Plugin.SmokePassesOpenPieces, true, () => { fire.CheckUnderTerrain(); Assert.False(fire.IsBlocked()); });
+            });
+            UnityEngine.Object.DestroyImmediate(stair);
 
             // Smoke size: half-size puffs and balls; none at 0, and a spawner is never choked then.
             GameObject puff = new GameObject("smoke");
@@ -1233,6 +1250,54 @@ namespace Tests
                 Assert.False(BaseAI.IsEnemy(wolf, villager));
                 Assert.False(BaseAI.IsEnemy(villager, wolf));
             });
+            Stop();
+        }
+
+        [Fact]
+        public void AStrikeTurnsTheHearthguardOnThePlayerUntilForgiven()
+        {
+            Player player = StartHost("Striker");
+            Character guard = Spawn<Character>("Hearthguard", new Vector3(0f, 0f, 150f));
+            guard.m_group = FactionBook.Groups[1];
+            HitData Hit(float slash)
+            {
+                HitData hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = slash } };
+                hit.SetAttacker(player);
+                return hit;
+            }
+            With(Factions.Enabled, true, () =>
+            {
+                Assert.False(BaseAI.IsEnemy(guard, player));
+                // A hit that does no damage is not held against the player; a real one is.
+                guard.Damage(Hit(0f));
+                Assert.False(BaseAI.IsEnemy(guard, player));
+                guard.Damage(Hit(5f));
+                Assert.True(BaseAI.IsEnemy(guard, player));
+                Assert.True(BaseAI.IsEnemy(player, guard));
+                // Forgiven once the forgive minutes have passed (none here).
+                With(Factions.ForgiveMinutes, 0f, () => Assert.False(BaseAI.IsEnemy(guard, player)));
+            });
+            Stop();
+        }
+
+        [Fact]
+        public void AGarrisonFighterRejoinsItsSideWhenItComesBackFromTheServer()
+        {
+            game.JoinServer("Warden");
+            List<ZDOID> foes = new List<ZDOID>();
+            Factions.Garrison(new Vector3(40f, 0f, 40f), 3, 1, 0, false, foes, null);
+            ZDOID fighter = Assert.Single(foes);
+            Engine.Run(3);
+            Stop();
+            // Back in the world, the fighter is made again from what the server kept, and fights for its side.
+            game.JoinServer("Warden");
+            Character back = null;
+            Assert.True(Engine.RunUntil(() => (back = UnityEngine.Object.FindObjectsOfType<Character>().FirstOrDefault(c => c.GetZDOID() == fighter)) != null, 20));
+            Assert.Equal(FactionBook.Groups[3], back.m_group);
+            // Taken out of the server's world again, so no later test meets it.
+            back.GetComponent<ZNetView>().ClaimOwnership();
+            back.GetComponent<ZNetView>().Destroy();
+            Engine.Run(3);
             Stop();
         }
 

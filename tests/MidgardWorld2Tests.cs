@@ -302,6 +302,9 @@ namespace Tests
                 Assert.Equal(2, stage.Stage);
                 Assert.True(stage.Invulnerable);
                 Assert.Equal(new[] { "intro mosskin", "stage 2 mosskin", "super 2 mosskin" }, BossCinema.Instance.Played);
+                // The Mosskin roars as his stage opens, to the music of his frenzy.
+                Assert.True(boss.transform.Find("MosskinBody").GetComponent<Animator>().GetBool("Roar"));
+                Assert.Equal("MP_Mosskin_Frenzy", MusicMan.instance.m_currentMusic?.m_name);
                 float health = boss.GetHealth();
                 boss.Damage(Blow(100f));
                 Assert.Equal(health, boss.GetHealth());
@@ -519,6 +522,43 @@ namespace Tests
                     Assert.Null(MusicMan.instance.m_currentMusic);
                 }
                 finally { Set(MosskinMusic.Enabled, true); }
+            }
+        }
+
+        [Fact]
+        public void TheTestPilotsTreatySuitePassesAndAfterARestartItsCheckFindsTheTreatiesKept()
+        {
+            Set(Factions.Enabled, true);
+            Set(FactionBook.More, true);
+            Set(Diplomacy.Enabled, true);
+            string world = "Pilot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string Fly(string suite)
+            {
+                GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester", world);
+                Assert.True(Engine.RunUntil(() => Player.m_localPlayer != null, 20));
+                global::Console.instance.TryRunCommand("pilot " + suite);
+                Assert.True(Engine.RunUntil(() => TestPilot.Instance == null, 120, 0));
+                return game.Logs.Last(l => l.Contains("Test pilot diplomacy, "));
+            }
+            try
+            {
+                string treaties = Fly("diplomacy");
+                Assert.Contains("tribute limit, trade, pact, betrayal: passed", treaties);
+                Assert.Contains("gifts_left=2 -> 0", treaties);
+                Assert.Contains("buy_scale=1 -> 0.85", treaties);
+                Assert.Contains("wolf_enemy=True -> False", treaties);
+                Assert.Contains("kill_standing=15 -> -10", treaties);
+
+                GameStart.Stop();
+                string check = Fly("diplocheck");
+                Assert.Contains("treaties survive a restart: passed", check);
+            }
+            finally
+            {
+                GameStart.Stop();
+                Set(Factions.Enabled, false);
+                Set(FactionBook.More, false);
+                Set(Diplomacy.Enabled, false);
             }
         }
     }

@@ -309,10 +309,12 @@ namespace Tests
                 Set(Sieges.Enabled, true);
                 Set(SettlementSiege.Assaults, true);
                 Set(SettlementSiege.AshenShare, 100);
+                Set(Factions.Enabled, true);
+                Set(Factions.FameEnabled, true);
                 float frame = Engine.FrameSeconds;
                 try
                 {
-                    Host();
+                    string world = Host();
                     Vector3 plain = Sites("MP_Village").OrderBy(p => Utils.LengthXZ(p.m_position)).First().m_position;
                     GoTo(plain + new Vector3(3f, 0f, 0f));
                     Run("villages list");
@@ -337,12 +339,15 @@ namespace Tests
                     Assert.Contains(Run("villages list"), l => l.StartsWith(Mathf.RoundToInt(plain.x) + ", ") && l.Contains(", the Hearthguard, level 0"));
                     Container chest = UnityEngine.Object.FindObjectsOfType<Container>().Single(c => Utils.DistanceXZ(c.transform.position, plain) < 10f);
                     Assert.Equal(10, chest.GetInventory().CountItems("$item_coins"));
+                    // The fighter's fame (3 at a level 0 village) and reputation with the Hearthguard are kept for the world.
+                    Assert.Equal("Tester|3|5|0|0|0|0|0", File.ReadAllText(Path.Combine(Paths.ConfigPath, "midgardplus-fame-" + world + ".txt")).Trim());
                 }
                 finally
                 {
                     Engine.FrameSeconds = frame;
                     Set(Oaths.Enabled, false);
                     Set(Sieges.Enabled, false);
+                    Set(Factions.FameEnabled, false);
                 }
             }
         }
@@ -389,7 +394,8 @@ namespace Tests
             using (new Villages())
             {
                 Set(VillageTiers.Enabled, true);
-                Host();
+                // A world of a fixed name: the spot beside its nearest village lies in the same land every run.
+                Host("Tiers");
                 Vector3 centre = Sites("MP_Village").OrderBy(p => Utils.LengthXZ(p.m_position)).First().m_position;
                 GoTo(centre + new Vector3(4f, 0f, 0f));
                 List<string> lines = Run("villages tiers");
@@ -491,6 +497,40 @@ namespace Tests
                 finally
                 {
                     Engine.FrameSeconds = frame;
+                }
+            }
+        }
+
+        [Fact]
+        public void AFactionThreateningAVillageSendsItsRidersAndTheThreatIsKeptUntilResolved()
+        {
+            using (new Villages())
+            {
+                Set(Factions.Enabled, true);
+                Set(FactionWar.Enabled, true);
+                Set(SettlementSiege.RaidChance, 100);
+                try
+                {
+                    string world = Host();
+                    Vector3 plain = Sites("MP_Village").OrderBy(p => Utils.LengthXZ(p.m_position)).First().m_position;
+                    GoTo(plain + new Vector3(3f, 0f, 0f));
+                    string[] Saved() => File.ReadAllLines(RecordFile(world)).Single(l => l.StartsWith("v|" + Mathf.RoundToInt(plain.x) + "|" + Mathf.RoundToInt(plain.z) + "|")).Split('|');
+
+                    Assert.Equal("villages threat done: the village is held by the Hearthguard at level 0.", Run("villages threat ashen").Single());
+                    Assert.Equal(new[] { "2", EnvMan.instance.GetDay().ToString() }, Saved().Skip(10));
+                    // With border raids off, the threat alone sends the Ashen Host's riders.
+                    Assert.True(Engine.RunUntil(() => RandEventSystem.instance.GetCurrentRandomEvent()?.m_name == SettlementSiege.RaidName, 20), "no riders came");
+                    Assert.Contains(game.Logs, l => l.Contains("set out against the village at " + Mathf.RoundToInt(plain.x)));
+
+                    Assert.Equal("villages resolve done: the village is held by the Hearthguard at level 0.", Run("villages resolve").Single());
+                    Assert.Equal(new[] { "0", "-1" }, Saved().Skip(10));
+                    // A side cannot threaten its own village.
+                    Assert.Empty(Run("villages threat hearthguard"));
+                }
+                finally
+                {
+                    Set(FactionWar.Enabled, false);
+                    Set(SettlementSiege.RaidChance, 10);
                 }
             }
         }

@@ -297,6 +297,7 @@ public partial class Plugin
         Content.WishboneFinder.Tick,
         Content.AmmoReadout.Tick,
         Content.ClockHud.Tick,
+        Content.Lanterns.Tick,
         Content.BeehiveRange.Tick,
         Content.LowSpec.Tick,
         Content.HuntingGlow.Tick,

@@ -21,9 +21,12 @@ namespace MidgardPlus
             Lanterns.BrightReach = Range(SecBuild, "Bright lantern reach", 3f, 1f, 6f, "How many times the dvergr lantern's reach the bright lanterns light. This is a server setting.");
             Lanterns.WispRadius = Range(SecBuild, "Wisp radius", 1f, 1f, 4f, "How many times wider every wisp clears the mist, a quarter more once the Queen is dead. 1 is the game's own. This is a server setting.");
 
-            OrePins.Enabled = Own(Config.Bind(SecQoL, "Ore pins", false, "Pins each ore rock the wishbone has found on your map, named after its ore. Your own option; it follows the server while the server controls player options."), false);
-            OrePins.Reach = Own(Config.Bind(SecQoL, "Ore pins reach", 40f, new ConfigDescription("How far round you, in metres, found ore rocks get a pin. Your own option; it follows the server while the server controls player options.", new AcceptableValueRange<float>(5f, 200f))), 40f);
-            OrePins.Labels = Own(Config.Bind(SecQoL, "Ore pin names", "", "Your own names for ores on the pins, like CopperOre=Copper, TinOre=Tin. Empty uses the game's names. Your own option; it follows the server while the server controls player options."), "");
+            OrePins.Enabled = Own(Config.Bind(SecQoL, "Mark ore on your map", false, "Pins each ore rock the wishbone has found on your map, named after its ore. Your own option; it follows the server while the server controls player options."), false);
+            OrePins.Reach = Own(Config.Bind(SecQoL, "Ore mark range", 40f, new ConfigDescription("How far round you, in metres, found ore rocks get a pin. Your own option; it follows the server while the server controls player options.", new AcceptableValueRange<float>(5f, 200f))), 40f);
+            OrePins.Labels = Own(Config.Bind(SecQoL, "Your own ore names", "", "Your own names for ores on the pins, like CopperOre=Copper, TinOre=Tin. Empty uses the game's names. Your own option; it follows the server while the server controls player options."), "");
+
+            WishboneFinder.Finds = Bind(SecWorld, "Wishbone finds", false, "The wishbone, while you wear it, also finds the ore rocks round you, for Mark ore on your map. This is a server setting.");
+            WishboneFinder.Reach = Range(SecWorld, "Wishbone reach", 50f, 10f, 200f, "How far round you, in metres, the wishbone finds ore rocks. This is a server setting.");
 
             Harvest.Bulk = Bind(SecCraft, "Bulk harvest", false, "The alternate use key on a ripe plant or a beehive picks every other ripe one round it too. This is a server setting.");
             Harvest.Radius = Range(SecCraft, "Bulk harvest reach", 5f, 1f, 20f, "How far round the plant you pick, in metres, bulk harvest reaches, before the farming bonus. This is a server setting.");
@@ -59,6 +62,8 @@ namespace MidgardPlus
 
             StationRules.Ranges = Bind(SecCraft, "Station chest range", "", "How far each kind of station reaches for chests, like kiln:15, smelter:20. Empty keeps one range for all. This is a server setting.");
             StationRules.Keeps = Bind(SecCraft, "Station keeps in chests", "", "How many of an item stations leave in the chests, like Wood:50, Coal:20. This is a server setting.");
+            StationQueue.Queues = Bind(SecCraft, "Station queues", false, "A key on a smelter, kiln or other station opens its queue: what it takes in, in what order and how much. This is a server setting.");
+            StationQueue.Key = Config.Bind(SecCraft, "Station queue key", new KeyboardShortcut(KeyCode.None), "Station queue key. Opens the queue of the station you look at. Empty turns the key off.");
             StationRules.MostMade = Bind(SecCraft, "Station max production", "", "The most each kind of station makes, like kiln:100. 0 or empty is no cap. This is a server setting.");
         }
 

@@ -8,7 +8,7 @@ namespace MidgardPlus
     {
         /// <summary>
         /// Binds the settings of the Patches slice's own classes that nothing else binds: what floats,
-        /// and the container sizes.
+        /// the container sizes and how long the Hearthguard hold a strike.
         /// </summary>
         private void BindPatches()
         {
@@ -44,6 +44,7 @@ namespace MidgardPlus
             HoeSize.RadiusMultiplier = Range(SecBuild, "Hoe radius multiplier", 1f, 0.5f, 4f, "How wide the hoe's and the cultivator's strokes are: 2 is twice as wide. This is a server setting.");
             HoeSize.Scroll = Bind(SecBuild, "Scroll to size the hoe and cultivator", false, "With a hoe or cultivator stroke in hand, the mouse wheel makes it larger or smaller, a quarter at a time, from half to four times its size. This is a server setting.");
             HoeSize.SizeKey = Config.Bind(SecBuild, "Hoe and cultivator size key", new KeyboardShortcut(KeyCode.LeftAlt), "Hold it while turning the wheel to size the stroke. Empty lets the wheel size it on its own.");
+            Factions.ForgiveMinutes = Range(SecWorld, "Hearthguard forgive minutes", 10f, 0f, 120f, "How long the Hearthguard turn on a player who struck one of them, in minutes. This is a server setting.");
             CraftingCarts.Enabled = Bind("10 - Sailing", "Crafting carts", false, "While you pull a cart, crafting and building take what they need from its load as well as from your bag. This is a server setting.");
             CraftSearch.Enabled = Bind(SecQoL, "Crafting search", false, "A search box over the recipe list at every station: type part of an item's name and only the recipes that make it are listed. This is a server setting.");
             FloatRules.Everything = Bind(SecWorld, "Everything floats", false, "Every item you drop floats on water, so nothing is lost at sea. Items that sink still sink. Read when an item is dropped. This is a server setting.");

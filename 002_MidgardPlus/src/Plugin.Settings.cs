@@ -144,7 +144,7 @@ namespace MidgardPlus
             BreedingTimes = Bind(SecQoL, "Breeding times", "", "Breeding times. This is a server setting.");
             BuilderPlansEnabled = Bind(SecBuild, "Builder plans", false, "Builder plans. This is a server setting.");
             BuilderWorkRange = Range("0 - Features", "Builder work range", 10f, 0f, 100f, "Builder work range. This is a server setting.");
-            BuildingsDecayInRain = Bind(SecBuild, "Buildings decay in the rain", false, "Buildings decay in the rain. This is a server setting.");
+            BuildingsDecayInRain = Bind(SecBuild, "Buildings decay in the rain", true, "Buildings decay in the rain. This is a server setting.", true);
             BushRegrowTimes = Bind(SecCraft, "Bush regrow times", "", "Bush regrow times. This is a server setting.");
             ChestSearchRange = Range("8 - Containers", "Chest search range", 10f, 0f, 100f, "Chest search range. This is a server setting.");
             ChestSnapPointsEnabled = Bind("8 - Containers", "Chest snap points", false, "Chest snap points. This is a server setting.");

@@ -17,7 +17,6 @@ namespace UnityEngine
         public bool receiveShadows;
         public void SetPositions(Vector3[] points) {  }
         public object shadowCastingMode;
-        public Material sharedMaterial;
         public Color startColor;
         public bool useWorldSpace;
         public float widthMultiplier;

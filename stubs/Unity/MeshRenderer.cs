@@ -11,11 +11,7 @@ namespace UnityEngine
 {
     public partial class MeshRenderer
     {
-        public Bounds bounds;
-        public bool enabled;
         public bool receiveShadows;
         public object shadowCastingMode;
-        public Material sharedMaterial;
-        public object sharedMaterials;
     }
 }

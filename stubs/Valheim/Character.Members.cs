@@ -20,7 +20,7 @@ public partial class Character
     public bool InDodge() {  return default; }
     public virtual bool InGodMode() => false;
     public virtual bool InPlaceMode() => false;
-    public bool IsCrouching() {  return default; }
+    public virtual bool IsCrouching() => false;
     public bool IsOnGround() => !IsSwimming();
     public bool IsSwimming() => m_swimTimer < 0.5f;
     public string m_group;

@@ -5,5 +5,5 @@ using UnityEngine;
 
 public partial class Demister
 {
-    public void OnEnable() { }
+    public void OnEnable() { if (!m_instances.Contains(this)) m_instances.Add(this); }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's Demister: Demister, with the members the mods call.
+// Stand-in for the game's Demister: Demister, with the members the mods call; the enabled ones are listed.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -7,6 +7,9 @@ public partial class Demister : MonoBehaviour { }
 
 public partial class Demister
 {
-    public static List<Demister> GetDemisters() { return new List<Demister>(); }
+    private static readonly List<Demister> m_instances = new List<Demister>();
+    /// <summary>The demisters enabled in the world.</summary>
+    public static List<Demister> GetDemisters() => m_instances;
+    private void OnDisable() => m_instances.Remove(this);
     public ParticleSystemForceField m_forceField;
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's item prefabs' named parts: an empty child (a blank look) for each name in an item row's
-// "children", as the code finds them by name (a saddle's "attach").
+// "children", as the code finds them by name (a saddle's "attach"); a child written as a row is built with its own
+// parts, lights and field (GameContent.ItemLooks.cs).
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -15,6 +16,7 @@ public static partial class GameContent
             GameObject item = Item((string)row["name"]);
             foreach (JToken child in children)
             {
+                if (child is JObject look) { ItemLook(item.transform, look); continue; }
                 GameObject part = new GameObject((string)child);
                 part.transform.SetParent(item.transform, false);
             }

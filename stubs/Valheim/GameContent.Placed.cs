@@ -30,6 +30,7 @@ public static partial class GameContent
                 container.m_height = (int)size["height"];
             }
             if ((bool?)row["craftingStation"] == true) go.AddComponent<CraftingStation>().m_name = piece.m_name;
+            if (row["cooking"] is JObject cooking) AddCookingStation(go, piece.m_name, cooking);
             s_prefabs.Add(go);
             Item("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces?.m_pieces.Add(go);
         }

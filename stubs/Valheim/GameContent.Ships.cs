@@ -1,7 +1,7 @@
 // Stand-in for the game's longship prefab named in content.json ("ships") and the fittings built with child parts
 // ("fittings"): a networked body on the vehicle layer with its mass, health, Ship (its sail force, the mast it names)
 // and a hold (a child Container of the given size); under it the named child parts, each with a blank renderer
-// (a material of its own), a box, a light or a particle system where the row says so, and inactive where it says so.
+// (a material of its own), a box, a light (with the row's range and intensity) or a particle system where the row says so, and inactive where it says so.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -51,7 +51,12 @@ public static partial class GameContent
             part.transform.SetParent(parent, false);
             if ((bool?)row["renderer"] == true) ((Renderer)part.AddComponent<MeshRenderer>()).sharedMaterial = new Material(Shader.Find("Standard"));
             if ((bool?)row["collider"] == true) part.AddComponent<BoxCollider>();
-            if ((bool?)row["light"] == true) part.AddComponent<Light>();
+            if ((bool?)row["light"] == true)
+            {
+                Light light = part.AddComponent<Light>();
+                light.range = (float?)row["range"] ?? 0f;
+                light.intensity = (float?)row["intensity"] ?? 0f;
+            }
             if ((bool?)row["particles"] == true) part.AddComponent<ParticleSystem>();
             if ((bool?)row["mast"] == true && ship != null) ship.m_mastObject = part;
             Parts(part.transform, row["children"] as JArray, ship);

@@ -10,6 +10,5 @@ public partial class Humanoid
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
     public EffectList m_consumeItemEffects;
     public object m_unarmedWeapon;
-    public void Message(MessageHud.MessageType center, object p1) {  }
     public void SetLookDir(Vector3 normalized) {  }
 }

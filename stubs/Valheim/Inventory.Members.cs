@@ -1,11 +1,12 @@
 // Stand-in for the game's Inventory: more of its members, as the mods call them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public partial class Inventory
 {
-    /// <summary>A new stack of the named item prefab: added when it fits, else null.</summary>
+    /// <summary>A new stack of the named item prefab: added when it fits, else null; the stack in the bag that took it is returned.</summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, bool isNew = false)
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
@@ -16,7 +17,11 @@ public partial class Inventory
         item.m_stack = Mathf.Min(stack, item.m_shared.m_maxStackSize);
         item.m_quality = quality;
         item.m_variant = variant;
-        return AddItem(item) ? item : null;
+        int count = m_inventory.Count;
+        int[] stacks = m_inventory.Select(i => i.m_stack).ToArray();
+        if (!AddItem(item)) return null;
+        // The last new stack, else the last one it went onto.
+        return m_inventory.Count > count ? m_inventory[m_inventory.Count - 1] : m_inventory.Where((i, n) => i.m_stack != stacks[n]).LastOrDefault();
     }
     public bool CanAddItem(GameObject gameObject, int yield = -1)
     {

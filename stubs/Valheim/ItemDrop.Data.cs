@@ -17,7 +17,7 @@ public partial class ItemDrop : MonoBehaviour
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Math.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
 
         public bool IsEquipable() => m_shared.m_itemType is ItemType.Tool or ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon
-            or ItemType.TwoHandedWeaponLeft or ItemType.Bow or ItemType.Shield or ItemType.Torch;
+            or ItemType.TwoHandedWeaponLeft or ItemType.Bow or ItemType.Shield or ItemType.Torch or ItemType.Trinket;
 
         /// <summary>The item's name and description, then its weight and stack.</summary>
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool appending)

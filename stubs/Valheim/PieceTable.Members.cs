@@ -14,5 +14,4 @@ public partial class PieceTable
     }
     public void SetSelected(Vector2Int index) => SetSelected(index.x);
     public void SetCategory(object category) {  }
-    public void UpdateAvailable(HashSet<string> p0, Player player, bool p2, bool p3) {  }
 }

@@ -60,11 +60,11 @@ public partial class Player
     public override bool InGodMode() => m_godMode;
     public bool InIntro() {  return default; }
     public bool IsBlocking() {  return default; }
-    public bool IsCrouching() {  return default; }
+    public override bool IsCrouching() => m_crouchToggled;
     public bool IsEncumbered() {  return default; }
     public bool IsFlying() {  return default; }
     public bool IsOnGround() {  return default; }
-    public bool IsRecipeKnown(string item) {  return default; }
+    public bool IsRecipeKnown(string item) => m_knownRecipes.Contains(item);
     public bool IsRiding() => m_doodadController is Sadle;
     public bool IsRunning() {  return default; }
     public bool IsStaggering() {  return default; }

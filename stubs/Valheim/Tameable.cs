@@ -1,4 +1,4 @@
-// Stand-in for the game's Tameable: Tameable, with the members the mods call.
+// Stand-in for the game's Tameable: Tameable, with the members the mods call; hunger from the last feeding in its ZDO.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -8,7 +8,12 @@ public partial class Tameable : MonoBehaviour { }
 public partial class Tameable
 {
     public string GetHoverName() => m_character != null ? m_character.GetHoverName() : "";
-    public bool IsHungry() {  return default; }
+    /// <summary>Hungry when its last feeding (kept in its ZDO) is further back than it stays fed, or it was never fed.</summary>
+    public bool IsHungry()
+    {
+        long fed = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_tameLastFeeding, 0L) : 0L;
+        return fed == 0L || (ZNet.instance.GetTime() - new DateTime(fed)).TotalSeconds > m_fedDuration;
+    }
     public bool IsTamed() => m_character != null && m_character.IsTamed();
     public float m_dropItemVel;
     public Vector3 m_dropSaddleOffset;

@@ -11,7 +11,7 @@ namespace MidgardPlus.Content;
 
 // The panel's frame: opening on its key, the window with its top sections and their tabs, the
 // size it keeps, the deferred refresh, the key capture poll, and the tabs the navigation names
-// that had no builder of their own (Commands, Players, Guide, and the notes for Items and Presets).
+// that had no builder of their own (Commands, Players, Guide, and the note for Items).
 internal static partial class AdminPanel
 {
     internal static ConfigEntry<KeyboardShortcut> PanelKey;
@@ -39,6 +39,7 @@ internal static partial class AdminPanel
         ZRoutedRpc.instance.Register<ZPackage>(SetResultRpc, OnSetResult);
         ZRoutedRpc.instance.Register<ZPackage>(AuditRequestRpc, OnAuditRequest);
         ZRoutedRpc.instance.Register<ZPackage>(AuditResultRpc, OnAuditResult);
+        ZRoutedRpc.instance.Register<ZPackage>(PresetRpc, OnPresetRequest);
         ZRoutedRpc.instance.Register<ZPackage>(AdminPlayers.RequestRpc, AdminPlayers.OnRequest);
         ZRoutedRpc.instance.Register<ZPackage>(AdminPlayers.ResultRpc, AdminPlayers.OnResult);
         Leaderboard.RegisterRpcs();
@@ -69,7 +70,11 @@ internal static partial class AdminPanel
         if (_panel == null)
         {
             if (!typing && PanelKey != null && PanelKey.Value.IsDown()) Open(_tab);
-            else if (!typing && SearchKey != null && SearchKey.Value.IsDown()) Open(Tab.Commands);
+            else if (!typing && SearchKey != null && SearchKey.Value.IsDown())
+            {
+                _paletteFocus = true;
+                Open(Tab.Commands);
+            }
             return;
         }
         if (!typing && ((PanelKey != null && PanelKey.Value.IsDown()) || (_picker == null && ControllerUi.CancelPressed())))
@@ -251,10 +256,7 @@ internal static partial class AdminPanel
                 FillSupporters(GUIManager.Instance);
                 break;
             case Tab.Settings: BuildSettings(GUIManager.Instance); break;
-            case Tab.Presets:
-                _content = FullScroll();
-                Note(_content, Loc.T("panel_presets_none"));
-                break;
+            case Tab.Presets: BuildPresets(); break;
             case Tab.Mods:
                 _content = FullScroll();
                 FillMods(GUIManager.Instance);
@@ -352,7 +354,13 @@ internal static partial class AdminPanel
         var bar = TopBar(38f);
         var line = CreateInputField(bar, Loc.T("panel_command_hint"), InputField.ContentType.Standard, _commandLine);
         Sized(line, 0f, 38f, 1f);
-        line.onValueChanged.AddListener(value => _commandLine = value ?? "");
+        line.onValueChanged.AddListener(value =>
+        {
+            _commandLine = value ?? "";
+            Later(FillCommandList);
+        });
+        if (_paletteFocus) line.ActivateInputField();
+        _paletteFocus = false;
         line.onEndEdit.AddListener(value => { if (!string.IsNullOrWhiteSpace(value) && UnityEngine.Input.GetKeyDown(KeyCode.Return)) Run(value.Trim()); });
         _commandField = line;
         Sized(MakeButton(bar, Loc.T("panel_run"), true, () =>
@@ -371,6 +379,7 @@ internal static partial class AdminPanel
     {
         if (_content == null || _tab != Tab.Commands) return;
         Clear(_content);
+        FillPalette();
         foreach (var group in Groups)
         {
             Header(_content, Loc.T(group.Key));

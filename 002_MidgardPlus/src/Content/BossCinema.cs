@@ -55,6 +55,13 @@ namespace MidgardPlus.Content
         public void Stage(BossProfile profile, ZDOID boss, Vector3 at, int stage)
         {
             Play("stage " + stage, profile, Loc.T("boss_stage_" + stage, profile.Name()), at, 2f);
+            // The Mosskin roars as each of his rage stages opens, to the music of his frenzy.
+            MosskinLife mosskin = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(boss)?.GetComponent<MosskinLife>() : null;
+            if (mosskin != null)
+            {
+                mosskin.Bellow();
+                MosskinMusic.Frenzy();
+            }
         }
 
         public void Strikes(BossProfile profile, ZDOID boss, Vector3 at, int stage, bool super, ZPackage pkg)

@@ -10,6 +10,13 @@ namespace MidgardPlus.Content
 {
     internal static partial class BossGates
     {
-        public static List<string> Entries(string text) { return new List<string>(); }
+        /// <summary>The entries of a comma list, trimmed, the empty ones left out.</summary>
+        public static List<string> Entries(string text)
+        {
+            List<string> entries = new List<string>();
+            foreach (string part in (text ?? "").Split(','))
+                if (part.Trim().Length > 0) entries.Add(part.Trim());
+            return entries;
+        }
     }
 }

@@ -16,6 +16,12 @@ namespace MidgardPlus.Content
         public static Synced<bool> CartsWaterproof;
         public static Synced<bool> FiresOnWood;
         public static Synced<string> Pieces;
-        public static bool SparesWetWear(WearNTear wear) {  return default; }
+        /// <summary>A boat or a cart that its "take no water damage" setting keeps from wearing down while wet.</summary>
+        public static bool SparesWetWear(WearNTear wear)
+        {
+            if (wear == null) return false;
+            if (BoatsWaterproof != null && BoatsWaterproof.Value && wear.GetComponent<Ship>() != null) return true;
+            return CartsWaterproof != null && CartsWaterproof.Value && wear.GetComponent<Vagon>() != null;
+        }
     }
 }

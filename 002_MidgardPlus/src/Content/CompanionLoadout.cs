@@ -8,10 +8,13 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
+    /// <summary>"Companion gear": what a companion wears and what a player carries that would fit it.</summary>
     internal static partial class CompanionLoadout
     {
-        public static bool Fits(ItemDrop.ItemData it) {  return default; }
+        /// <summary>An item a companion could take in hand: a weapon or a shield.</summary>
+        public static bool Fits(ItemDrop.ItemData it) { return CompanionGear.Wearable(it); }
         public static char Mode(Character loutBody) {  return default; }
+
         public static bool NoWeapons(Character character) {  return default; }
         public static bool On;
     }

@@ -14,7 +14,8 @@ internal static class CustomContent
     private static bool _registered;
     private static bool _ready;
     private static bool _toldRelearn;
-    private static bool _relearning;
+    // The player a rebuild waits on; one that left the world, its coroutine gone with it, blocks no later rebuild.
+    private static Player _relearning;
 
     internal static void Init()
     {
@@ -125,11 +126,11 @@ internal static class CustomContent
     private static void Relearn()
     {
         Player player = Player.m_localPlayer;
-        if (_relearning || player == null || LearnPieces == null || ShowPieces == null)
+        if (_relearning == player || player == null || LearnPieces == null || ShowPieces == null)
         {
             return;
         }
-        _relearning = true;
+        _relearning = player;
         try
         {
             // The work is deferred to a coroutine, so many changes arriving together lead to a
@@ -138,7 +139,7 @@ internal static class CustomContent
         }
         catch (Exception ex)
         {
-            _relearning = false;
+            _relearning = null;
             Told(ex);
         }
     }
@@ -153,7 +154,7 @@ internal static class CustomContent
         }
         // The flag clears before the checks, so a rebuild that is skipped does not block the next
         // one.
-        _relearning = false;
+        _relearning = null;
         if (player == null || player != Player.m_localPlayer || ObjectDB.instance == null || Game.instance == null || ZoneSystem.instance == null)
         {
             yield break;

@@ -17,7 +17,10 @@ namespace MidgardPlus.Content
     {
         internal const int Count = 5;
 
-        public static bool MoreOn;
+        /// <summary>"More factions".</summary>
+        internal static Synced<bool> More;
+
+        public static bool MoreOn => More is { Value: true };
 
         /// <summary>Character.m_group of each faction's fighters, by number.</summary>
         public static string[] Groups = { "", "MP_Hearthguard", "MP_AshenHost", "MP_Ulfhednar", "MP_Saekonungar", "MP_Faction5" };

@@ -83,6 +83,7 @@ namespace MidgardPlus.Content
                     continue;
                 }
                 fighter.m_group = FactionBook.Valid(side) ? FactionBook.Groups[side] : "";
+                view.GetZDO().Set(SideKey, side);
                 int level = 1 + Mathf.Clamp(strength / 2 + (lead ? 1 : 0), 0, 2);
                 if (level > fighter.GetLevel())
                 {
@@ -95,16 +96,62 @@ namespace MidgardPlus.Content
             }
         }
         public static bool IsCreature(ZDOID p0) {  return default; }
-        public static bool IsFriendlyToHearthguard(Player person) {  return default; }
-        public static bool IsHearthguard(Character a) {  return default; }
+        /// <summary>
+        /// Friendly unless the player struck a Hearthguard within the forgive minutes, or is sworn to a side the
+        /// Hearthguard are at war with.
+        /// </summary>
+        public static bool IsFriendlyToHearthguard(Player person)
+        {
+            ZNetView view = person != null ? person.GetComponent<ZNetView>() : null;
+            long struck = view != null && view.IsValid() ? view.GetZDO().GetLong(StruckKey, 0L) : 0L;
+            float forgive = ForgiveMinutes != null ? ForgiveMinutes.Value : 10f;
+            if (struck != 0L && ZNet.instance != null && (ZNet.instance.GetTime().Ticks - struck) < TimeSpan.FromMinutes(forgive).Ticks)
+            {
+                return false;
+            }
+            return !FactionBook.Refuses(1, Oaths.Of(person));
+        }
+
+        /// <summary>A Hearthguard fighter, or one of their villagers.</summary>
+        public static bool IsHearthguard(Character a)
+        {
+            return a != null && (FactionOf(a) == 1 || a.m_group == "MidgardPlusHearthguard");
+        }
         /// <summary>"NPC factions": the factions' fighters in the world.</summary>
         internal static Synced<bool> Enabled;
+        /// <summary>"Hearthguard forgive minutes": how long the Hearthguard hold a strike against a player.</summary>
+        internal static Synced<float> ForgiveMinutes;
+
+        /// <summary>A fighter's ZDO: the side it was put on the ground for, so it rejoins it when it wakes again.</summary>
+        private const string SideKey = "MP_FactionSide";
+        /// <summary>A player's ZDO: when they last struck a Hearthguard (network time ticks).</summary>
+        private const string StruckKey = "MP_HearthguardStruck";
 
         public static bool On => Enabled is { Value: true };
         public static void RearmFighter(Humanoid instance) {  }
-        public static void Rejoin(Character instance) {  }
-        public static void ReportStruck(Player striker, Character instance) {  }
-        public static void Reset() {  }
+        /// <summary>A fighter waking again (loaded, or made on another peer) takes back the group of its side.</summary>
+        public static void Rejoin(Character instance)
+        {
+            ZNetView view = instance.GetComponent<ZNetView>();
+            int side = view != null && view.IsValid() ? view.GetZDO().GetInt(SideKey, 0) : 0;
+            if (FactionBook.Valid(side))
+            {
+                instance.m_group = FactionBook.Groups[side];
+            }
+        }
+
+        /// <summary>A player who struck a Hearthguard is remembered on their own ZDO, so every peer's Hearthguard know.</summary>
+        public static void ReportStruck(Player striker, Character instance)
+        {
+            ZNetView view = striker.GetComponent<ZNetView>();
+            if (IsHearthguard(instance) && view != null && view.IsValid() && view.IsOwner() && ZNet.instance != null)
+            {
+                view.GetZDO().Set(StruckKey, ZNet.instance.GetTime().Ticks);
+            }
+        }
+
+        /// <summary>Leaving the world: the garrisons of this session are forgotten.</summary>
+        public static void Reset() => Garrisons.Clear();
         /// <summary>How many of the fighters are still in the world and alive.</summary>
         public static int StillStanding(List<ZDOID> foes)
         {

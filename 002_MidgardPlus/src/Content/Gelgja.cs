@@ -2,7 +2,10 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
-    /// <summary>Gelgja, the binding: raises a power's bound creature (a wolf of fire...) beside its caller.</summary>
+    /// <summary>
+    /// Gelgja, the binding: raises a power's bound creature (a wolf of fire...) beside its caller,
+    /// chained to the caller until either is gone.
+    /// </summary>
     internal static partial class Gelgja
     {
         /// <summary>The creature risen at the spot, facing along the direction, with that much health; null when it cannot rise.</summary>
@@ -24,6 +27,9 @@ namespace MidgardPlus.Content
             }
             character.m_health = health;
             character.SetHealth(health);
+            // The chain follows the creature and ends with it, so it is given no time of its own.
+            LegendChain chain = LegendChain.Link(player, player.GetCenterPoint(), character, character.GetCenterPoint(), float.PositiveInfinity, Color.white, 0.06f);
+            chain.Follow = body.transform;
             return character;
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 namespace MidgardPlus.Content
@@ -10,9 +11,12 @@ namespace MidgardPlus.Content
     /// The admin's "midgardplus legend ..." verbs: give a legendary (or all of them), fill the held
     /// one's bar, grow or wake it, and say where one drops. Each returns the line to show.
     /// </summary>
+    [HarmonyPatch]
     internal static class LegendCommand
     {
         internal const string Verb = "legend";
+        /// <summary>A client admin's "legend NAME" for a player elsewhere, asked of the server.</summary>
+        internal const string SendCall = "MP_LegendSend";
 
         /// <summary>Runs one "midgardplus legend ..." line.</summary>
         internal static string Run(string line)
@@ -65,7 +69,7 @@ namespace MidgardPlus.Content
 
         /// <summary>
         /// "legend NAME": the legendary of that name; a name of a player here (or none) gives them
-        /// one they do not own yet.
+        /// one they do not own yet, a player elsewhere gets one through the server.
         /// </summary>
         private static string GiveNamed(Player me, string name)
         {
@@ -76,10 +80,92 @@ namespace MidgardPlus.Content
             }
             if (name.Length > 0 && (me == null || !string.Equals(me.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase)))
             {
-                return Loc.T("legend_where_missing", name);
+                return Elsewhere(name) ?? Loc.T("legend_where_missing", name);
             }
             Legend unowned = SupporterLegendaries.All.FirstOrDefault(l => !Owns(me, l));
             return unowned == null ? Loc.T("legend_give_none") : Give(me, new List<Legend> { unowned });
+        }
+
+        /// <summary>
+        /// A player on another machine is given through the server, as loot is (a give is believed
+        /// only from the server): the server sends it, a client asks the server. Null when no such
+        /// player is known.
+        /// </summary>
+        private static string Elsewhere(string name)
+        {
+            ZNet net = ZNet.instance;
+            if (net == null || ZRoutedRpc.instance == null)
+            {
+                return null;
+            }
+            if (net.IsServer())
+            {
+                return SendTo(Peer(name));
+            }
+            ZNetPeer server = net.GetServerPeer();
+            if (server == null)
+            {
+                return null;
+            }
+            ZPackage package = new ZPackage();
+            package.Write(name);
+            ZRoutedRpc.instance.InvokeRoutedRPC(server.m_uid, SendCall, package);
+            return Loc.T("legend_send_asked", name);
+        }
+
+        /// <summary>
+        /// The server sends the player a legendary over the loot's give call; it falls at their feet.
+        /// The server cannot see their bag, so it is the first legendary.
+        /// </summary>
+        private static string SendTo(ZNetPeer peer)
+        {
+            Legend legend = SupporterLegendaries.All.FirstOrDefault(l => l.Made != null);
+            if (peer == null || legend == null)
+            {
+                return peer == null ? null : Loc.T("legend_give_none");
+            }
+            ZDO body = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
+            ZPackage give = new ZPackage();
+            give.Write(legend.Prefab);
+            give.Write(legend.Id);
+            give.Write(false);
+            give.Write(body != null ? body.GetPosition() : peer.m_refPos);
+            give.Write(ZDOID.None);
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, LegendFinds.GiveCall, give);
+            return Loc.T("legend_sent", SupporterLegendaries.NameOf(legend), peer.m_playerName);
+        }
+
+        private static ZNetPeer Peer(string name)
+        {
+            return ZNet.instance.GetPeers().FirstOrDefault(p => string.Equals(p.m_playerName, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(Game), "Start")]
+        private static void RegisterRpc()
+        {
+            ZRoutedRpc.instance?.Register<ZPackage>(SendCall, Asked);
+        }
+
+        /// <summary>On the server: a client admin's give for a player here.</summary>
+        private static void Asked(long sender, ZPackage package)
+        {
+            ZNetPeer peer = ZNet.instance != null && ZNet.instance.IsServer() ? ZNet.instance.GetPeer(sender) : null;
+            if (peer == null || package == null)
+            {
+                return;
+            }
+            string name = package.ReadString();
+            if (!AdminPanel.IsAdmin(sender) || !AdminLock.PeerAllowed(peer.m_socket.GetHostName()))
+            {
+                Plugin.Log.LogWarning("Peer " + sender + " (" + peer.m_playerName + ") asked to give " + name + " a legendary without being an admin.");
+                return;
+            }
+            Player me = Player.m_localPlayer;
+            string said = me != null && string.Equals(me.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase)
+                ? GiveNamed(me, "")
+                : SendTo(Peer(name));
+            Plugin.Log.LogInfo("Supporter legendaries: " + peer.m_playerName + " gave: " + (said ?? Loc.T("legend_where_missing", name)));
         }
 
         private static bool Owns(Player me, Legend legend)

@@ -76,7 +76,7 @@ namespace MidgardPlus.Content
 				Mounts.Jump(__instance);
 			}
 
-			if (ZInput.GetButtonDown("Attack"))
+			if (ZInput.GetButtonDown("Attack") && !MountsFight.On(__instance))
 			{
 				Mounts.Strike(__instance, true);
 			}

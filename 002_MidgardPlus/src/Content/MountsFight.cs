@@ -8,8 +8,11 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
+    /// <summary>"Fight from the saddle": the rider's attack key is his own, and the mount does not bite for it.</summary>
     internal static partial class MountsFight
     {
-        public static bool On(Player player) {  return default; }
+        internal static Synced<bool> Setting;
+
+        public static bool On(Player player) { return player != null && Setting != null && Setting.Value; }
     }
 }

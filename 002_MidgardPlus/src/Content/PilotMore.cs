@@ -1,15 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using UnityEngine;
-
 namespace MidgardPlus.Content
 {
     internal static partial class PilotMore
     {
-        public static void Cmd(string p0) {  }
+        /// <summary>Runs a console line as the pilot's player would type it.</summary>
+        public static void Cmd(string line) => global::Console.instance?.TryRunCommand(line, false, true);
     }
 }

@@ -10,6 +10,7 @@ namespace MidgardPlus.Content
 {
     internal static partial class SiegeScale
     {
-        public static object TributesLeft(object p0, int ulf) {  return default; }
+        /// <summary>The tributes the person may still pay the faction today (the treaties' daily limit).</summary>
+        public static int TributesLeft(string personKey, int faction) => Diplomacy.GiftsLeft(personKey, faction);
     }
 }

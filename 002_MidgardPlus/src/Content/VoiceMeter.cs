@@ -8,8 +8,60 @@ using UnityEngine;
 
 namespace MidgardPlus.Content
 {
+    /// <summary>
+    /// The live level of the microphone the voice settings name, beside its picker: the loudest
+    /// sample picked up since the last frame sets how far the bar reaches. It reads the voice chat's
+    /// own recording of that device, or records it itself while shown.
+    /// </summary>
     internal partial class VoiceMeter : MonoBehaviour
     {
         public RectTransform Level;
+        private AudioClip _clip;
+        private string _device;
+        private bool _own;
+        private int _readAt;
+
+        private void Update()
+        {
+            string device = ProximityVoice.Device != null ? ProximityVoice.Device.Value ?? "" : "";
+            AudioClip voice = ProximityVoice.Recording(device);
+            if (voice != null && voice != _clip)
+            {
+                _clip = voice;
+                _own = false;
+                _device = device;
+                _readAt = Microphone.GetPosition(device);
+            }
+            else if (_clip == null || _device != device || !_own && voice == null)
+            {
+                Stop();
+                _clip = Microphone.Start(device, true, 1, ProximityVoice.Rate);
+                _own = _clip != null;
+                _device = device;
+                _readAt = 0;
+            }
+            if (_clip == null || Level == null) return;
+            int now = Microphone.GetPosition(device);
+            int count = (now - _readAt + _clip.samples) % _clip.samples;
+            float peak = 0f;
+            if (count > 0)
+            {
+                float[] samples = new float[count];
+                _clip.GetData(samples, _readAt);
+                _readAt = now;
+                foreach (float s in samples) peak = Mathf.Max(peak, Mathf.Abs(s));
+            }
+            Level.anchorMax = new Vector2(Mathf.Clamp01(peak), 1f);
+        }
+
+        private void OnDestroy() => Stop();
+
+        // A recording the meter started ends with it, unless the voice chat has taken the device since.
+        private void Stop()
+        {
+            if (_own && ProximityVoice.Recording(_device) == null) Microphone.End(_device);
+            _clip = null;
+            _own = false;
+        }
     }
 }
