@@ -370,7 +370,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RainSparesTheNamedPiecesAndMaterialsAndWearsTheRestAtItsShare()
+        public void RainSparesTheNamedPiecesMaterialsAndFiresAndWearsTheRestAtItsShare()
         {
             Host();
             WearNTear Built(string name, WearNTear.MaterialType material, Vector3 at)
@@ -395,18 +395,26 @@ namespace Tests
                 WearNTear wall = Built("wood_wall", WearNTear.MaterialType.Wood, new Vector3(10, 0, 0));
                 WearNTear roof = Built("wood_wall_roof", WearNTear.MaterialType.Wood, new Vector3(12, 0, 0));
                 WearNTear stone = Built("stone_wall_1x1", WearNTear.MaterialType.Stone, new Vector3(14, 0, 0));
+                WearNTear warm = Built("wood_wall", WearNTear.MaterialType.Wood, new Vector3(30, 0, 0));
+                GameObject fire = new GameObject("fire_heat");
+                Made.Add(fire);
+                fire.transform.position = new Vector3(31, 0, 0);
+                fire.AddComponent<SphereCollider>().radius = 3f;
+                fire.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
+                Waterproofing.FiresKeepRainOff.Entry.Value = true;
                 EnvMan.instance.m_debugEnv = "Rain";
                 Engine.RunSeconds(130f);
                 // Two minutes of rain: at half the share one of the two rounds wears the open wall.
                 Assert.Equal(0.95f, wall.GetHealthPercentage(), 3);
                 Assert.Equal(1f, roof.GetHealthPercentage());
                 Assert.Equal(1f, stone.GetHealthPercentage());
+                Assert.Equal(1f, warm.GetHealthPercentage());
 
                 Set(Plugin.BuildingsDecayInRain, false);
                 Engine.RunSeconds(65f);
                 Assert.Equal(0.95f, wall.GetHealthPercentage(), 3);
             }
-            finally { EnvMan.instance.m_debugEnv = was; Waterproofing.RainSpares.Entry.Value = ""; Set(Plugin.RainWearMultiplier, 1f); Set(Plugin.BuildingsDecayInRain, true); Leave(); }
+            finally { EnvMan.instance.m_debugEnv = was; Waterproofing.RainSpares.Entry.Value = ""; Waterproofing.FiresKeepRainOff.Entry.Value = false; Set(Plugin.RainWearMultiplier, 1f); Set(Plugin.BuildingsDecayInRain, true); Leave(); }
         }
 
         [Fact]

@@ -777,6 +777,7 @@ namespace Tests
                 Assert.True(StationQueuePanel.IsOpen);
 
                 Click("Add");
+                Assert.Contains(Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<UnityEngine.UI.Text>(), t => t.text == "Now: $item_copperore, 0 of 10");
                 Click(">");
                 Input.Press(KeyCode.LeftShift); Engine.Run(1); Click("+"); Input.Release(KeyCode.LeftShift);
                 Click("Add");
