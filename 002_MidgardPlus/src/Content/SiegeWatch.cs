@@ -17,6 +17,7 @@ namespace MidgardPlus.Content
             int h = total / 3600, m = total / 60 % 60, s = total % 60;
             return h > 0 ? h + ":" + m.ToString("00") + ":" + s.ToString("00") : m + ":" + s.ToString("00");
         }
-        public static bool IsRaider(object p0) {  return default; }
+        /// <summary>Whether a ZDO is a creature that came with a siege's raiders.</summary>
+        public static bool IsRaider(ZDO zdo) => zdo != null && zdo.GetBool(Sieges.RaiderKey);
     }
 }

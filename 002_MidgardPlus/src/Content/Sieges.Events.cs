@@ -7,7 +7,7 @@ namespace MidgardPlus.Content
     /// <summary>
     /// The two settlement sieges as random events of the game: registered with each world's event system, and followed
     /// through it, so the siege's run starts when the event starts, is watched while it runs, and ends when its timer
-    /// runs out (natural) or it is reset.
+    /// runs out (natural) or it is reset. A raid on a base is registered too, and its raiders leave when it ends.
     /// </summary>
     [HarmonyPatch]
     internal static class SiegeEvents
@@ -18,7 +18,7 @@ namespace MidgardPlus.Content
         [HarmonyPatch(typeof(RandEventSystem), "Awake")]
         private static void AddEvents(RandEventSystem __instance)
         {
-            foreach (string name in new[] { SettlementSiege.AssaultName, SettlementSiege.RaidName })
+            foreach (string name in new[] { SettlementSiege.AssaultName, SettlementSiege.RaidName, Sieges.RaidName })
             {
                 if (__instance.m_events.Exists(e => e != null && e.m_name == name))
                 {
@@ -58,6 +58,10 @@ namespace MidgardPlus.Content
             if (current != null && SettlementSiege.IsOurs(current.m_name) && ZNet.instance != null && ZNet.instance.IsServer())
             {
                 SettlementSiege.Ended(!_resetting);
+            }
+            else if (current != null && current.m_name == Sieges.RaidName && ZNet.instance != null && ZNet.instance.IsServer())
+            {
+                Sieges.RaidEnded();
             }
         }
 
