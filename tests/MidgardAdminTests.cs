@@ -120,6 +120,14 @@ namespace Tests
             Click("Run");
         }
 
+        /// <summary>The greylings in the world, marked to be cleared when the test leaves.</summary>
+        private static List<Character> Greylings()
+        {
+            List<Character> greylings = Character.GetAllCharacters().Where(c => c.name.StartsWith("Greyling")).ToList();
+            Made.AddRange(greylings.Select(g => g.gameObject));
+            return greylings;
+        }
+
         private static string AuditFile => Path.Combine(Paths.BepInExRootPath, "midgardplus-admin-changes.log");
 
         [Fact]
@@ -325,8 +333,7 @@ namespace Tests
                 Field("1").text = "2";
                 Panel.GetComponentsInChildren<InputField>().Where(f => f.placeholder is Text t && t.text == "1").Last().text = "3";
                 Click("Spawn");
-                List<Character> greylings = Character.GetAllCharacters().Where(c => c.name.StartsWith("Greyling")).ToList();
-                Made.AddRange(greylings.Select(g => g.gameObject));
+                List<Character> greylings = Greylings();
                 Assert.Equal(2, greylings.Count);
                 Assert.All(greylings, g => Assert.Equal(3, g.GetLevel()));
                 Assert.True(Said("Spawned 2 Greyling at 2 stars."), LastMessage());
@@ -344,8 +351,7 @@ namespace Tests
                 Player me = Player.m_localPlayer;
                 OpenPanel();
                 Run("spawn Greyling 2");
-                List<Character> greylings = Character.GetAllCharacters().Where(c => c.name.StartsWith("Greyling")).ToList();
-                Made.AddRange(greylings.Select(g => g.gameObject));
+                List<Character> greylings = Greylings();
                 Assert.Equal(2, greylings.Count);
                 Click("Admin");
                 Click("Count creatures");
@@ -434,8 +440,7 @@ namespace Tests
                 Player me = Player.m_localPlayer;
                 OpenPanel();
                 Run("spawn Greyling 2");
-                List<Character> greylings = Character.GetAllCharacters().Where(c => c.name.StartsWith("Greyling")).ToList();
-                Made.AddRange(greylings.Select(g => g.gameObject));
+                List<Character> greylings = Greylings();
                 foreach (Character g in greylings)
                 {
                     HitData hit = new HitData(10000f);

@@ -2,9 +2,7 @@
 // file, the "server sets N settings differently" notice on a client's spawn, and diving under water through the
 // swim step, the camera and the fog, and the Discord feed's rate limits and wrong links.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -17,61 +15,13 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("game")]
-    public class MidgardCore2Tests
+    public partial class MidgardCoreTests
     {
-        private readonly Game game;
-        public MidgardCore2Tests(Game game) { this.game = game; }
-
-        /// <summary>The host program in a child process, its MidgardPlus config file written before it starts.</summary>
-        private sealed class Child : IDisposable
-        {
-            public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
-            public readonly string Root = Path.Combine(Path.GetTempPath(), "midgard2-tests-" + Guid.NewGuid().ToString("N"));
-            private readonly Process process;
-
-            public Child(int port, string config, int frames = -1)
-            {
-                Directory.CreateDirectory(Path.Combine(Root, "config"));
-                File.WriteAllText(Path.Combine(Root, "config", "midgardplus.cfg"), config);
-                ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
-                List<string> args = new List<string> { Path.Combine(AppContext.BaseDirectory, "host.dll"), "--role", "server", "--port", port.ToString(), "--root", Root };
-                if (frames > 0) { args.Add("--frames"); args.Add(frames.ToString()); }
-                foreach (string a in args) start.ArgumentList.Add(a);
-                process = Process.Start(start);
-                process.OutputDataReceived += (s, e) => { if (e.Data != null) Lines.Enqueue(e.Data); };
-                process.ErrorDataReceived += (s, e) => { if (e.Data != null) Lines.Enqueue(e.Data); };
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-            }
-
-            public string ConfigText => File.ReadAllText(Path.Combine(Root, "config", "midgardplus.cfg"));
-
-            public bool WaitFor(Func<string, bool> match, double seconds)
-            {
-                DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-                while (DateTime.UtcNow < end)
-                {
-                    if (Lines.Any(match)) return true;
-                    System.Threading.Thread.Sleep(20);
-                }
-                return false;
-            }
-
-            public bool WaitForExit(int ms) => process.WaitForExit(ms);
-
-            public void Dispose()
-            {
-                if (!process.HasExited) { process.StandardInput.WriteLine("quit"); if (!process.WaitForExit(5000)) process.Kill(); }
-                try { Directory.Delete(Root, true); } catch (Exception) { }
-            }
-        }
-
         [Fact]
         public void BossSettingsStillAtTheirEarlierDefaultMoveToTheNewOne()
         {
             // An earlier version's file: two boss settings still at the old defaults, one changed by its owner.
-            using Child server = new Child(Game.FreePort(), "[0 - Features]\nMosskin health = 1800\nRed One wolf health = 600\nVordr damage = 95\n", frames: 20);
+            using Child server = new Child("server", Game.FreePort(), "[0 - Features]\nMosskin health = 1800\nRed One wolf health = 600\nVordr damage = 95\n", frames: 20);
             Assert.True(server.WaitForExit(60000));
             string file = server.ConfigText;
             Assert.Contains("Mosskin health = 5000", file);
@@ -89,7 +39,7 @@ namespace Tests
         {
             // A fresh install takes the defaults: the cinematic intro is on.
             Assert.True(BossDirector.Intro.Entry.Value);
-            using Child server = new Child(Game.FreePort(), "[0 - Features]\nCinematic boss fights = true\n\n[6 - World]\nVillage near the start = false\n", frames: 20);
+            using Child server = new Child("server", Game.FreePort(), "[0 - Features]\nCinematic boss fights = true\n\n[6 - World]\nVillage near the start = false\n", frames: 20);
             Assert.True(server.WaitForExit(60000));
             string file = server.ConfigText;
             // Missing from the old file: at the game's own way (off), not at the default (on).
@@ -110,7 +60,7 @@ namespace Tests
         {
             GameStart.Stop();
             int port = Game.FreePort();
-            using Child server = new Child(port, "[2 - Player]\nUnderwater diving = true\nDiving breath seconds = 60\n");
+            using Child server = new Child("server", port, "[2 - Player]\nUnderwater diving = true\nDiving breath seconds = 60\n");
             Assert.True(server.WaitFor(l => l.StartsWith("Started as server"), 30), string.Join("\n", server.Lines));
             GameStart.Start(GameStart.Role.Client, port, "Newcomer");
             try

@@ -20,7 +20,7 @@ using Xunit;
 namespace Tests
 {
     [Collection("game")]
-    public class MidgardCoreTests
+    public partial class MidgardCoreTests
     {
         private readonly Game game;
         public MidgardCoreTests(Game game) { this.game = game; }
@@ -48,6 +48,8 @@ namespace Tests
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
             }
+
+            public string ConfigText => File.ReadAllText(Path.Combine(Root, "config", "midgardplus.cfg"));
 
             public bool WaitFor(Func<string, bool> match, double seconds)
             {

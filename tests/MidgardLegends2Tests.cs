@@ -12,37 +12,8 @@ using Object = UnityEngine.Object;
 namespace Tests
 {
     /// <summary>002 MidgardPlus, issue 10 (the rest): storm, rumours, skjoldr, fire name, chain and the give to a player elsewhere, run from the plugin's start.</summary>
-    [Collection("game")]
-    public class MidgardLegends2Tests
+    public partial class MidgardLegendsTests
     {
-        private readonly Game game;
-        public MidgardLegends2Tests(Game game) { this.game = game; }
-
-        private static void Host(string player = "Legend2")
-        {
-            GameStart.Start(GameStart.Role.Host, Game.FreePort(), player);
-            Engine.Run(3);
-        }
-
-        private static bool Said(string part) => MessageHud.instance.m_shown.Any(m => m.text.Contains(part));
-
-        private static string Console(string line)
-        {
-            int before = MessageHud.instance.m_shown.Count;
-            global::Console.instance.TryRunCommand(line);
-            Engine.Run(1);
-            return string.Join("\n", MessageHud.instance.m_shown.Skip(before).Select(m => m.text));
-        }
-
-        private static ItemDrop.ItemData Wield(string id)
-        {
-            Player me = Player.m_localPlayer;
-            Assert.Contains("Given:", Console("midgardplus legend " + id));
-            ItemDrop.ItemData item = me.GetInventory().GetAllItems().Last(i => SupporterLegendaries.Of(i)?.Id == id);
-            Assert.True(me.EquipItem(item));
-            return item;
-        }
-
         /// <summary>Holds the attack button (the bow's draw) for that long, then lets go.</summary>
         private static void Draw(float seconds)
         {
@@ -55,7 +26,7 @@ namespace Tests
         [Fact]
         public void HoldingAFullDrawOnAFullBarCallsTheStormOnceTheFinisherIsOpen()
         {
-            Host();
+            Host("Legend2");
             try
             {
                 Wield("sweatys_talon");
@@ -85,7 +56,7 @@ namespace Tests
         [Fact]
         public void HuginTellsWhereALegendSleepsOnceAfterStandingInItsLandAndPinsIt()
         {
-            Host();
+            Host("Legend2");
             try
             {
                 Player me = Player.m_localPlayer;
@@ -119,7 +90,7 @@ namespace Tests
         [Fact]
         public void SkjoldrWolfEyesAreReadFromItsModelAndBrightenWithGrowthTheRimFromThreeQuarters()
         {
-            Host();
+            Host("Legend2");
             try
             {
                 // The shipped model is a blank placeholder: no eyes in it, so none are set, and it says so.
@@ -181,7 +152,7 @@ namespace Tests
         [Fact]
         public void CrouchedTheFormKeyWritesTheNameInFireRunesThenRests()
         {
-            Host();
+            Host("Legend2");
             try
             {
                 Wield("trajans_hrodvitnir");
@@ -209,7 +180,7 @@ namespace Tests
         [Fact]
         public void TheRisenWolfIsChainedToItsCallerUntilItIsGone()
         {
-            Host();
+            Host("Legend2");
             try
             {
                 LegendWaking.StartDormant.Entry.Value = false;

@@ -8,7 +8,7 @@ namespace Tests
 {
     /// <summary>002 MidgardPlus, issue 10: the supporter legendaries and their powers, run from the plugin's start.</summary>
     [Collection("game")]
-    public class MidgardLegendsTests
+    public partial class MidgardLegendsTests
     {
         private readonly Game game;
         public MidgardLegendsTests(Game game) { this.game = game; }

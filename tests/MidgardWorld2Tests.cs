@@ -12,18 +12,11 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("game")]
-    public class MidgardWorld2Tests
+    public partial class MidgardWorldTests
     {
-        private readonly Game game;
-        public MidgardWorld2Tests(Game game) { this.game = game; }
-
-        private static void Set<T>(Synced<T> setting, T value) => setting.Entry.Value = value;
-
-        private static void Host() =>
+        /// <summary>A host of a world of its own name, not waiting for its locations.</summary>
+        private static void QuickHost() =>
             GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester", "World" + Guid.NewGuid().ToString("N").Substring(0, 8));
-
-        private static string LastMessage() => MessageHud.instance.m_shown.Count > 0 ? MessageHud.instance.m_shown[^1].text : null;
 
         /// <summary>A longship of the game's prefab, afloat near the player, and the rig the mod gave it.</summary>
         private static ShipKitRig Longship()
@@ -48,7 +41,7 @@ namespace Tests
                 Set(ShipKit.Enabled, true);
                 Set(ShipKit.BoostEnabled, boost);
                 Set(ShipKit.CostPercent, 100);
-                Host();
+                QuickHost();
             }
 
             public void Dispose()
@@ -258,7 +251,7 @@ namespace Tests
             {
                 Set(global::MidgardPlus.Content.Mosskin.Enabled, true);
                 Set(BossDirector.Enabled, true);
-                Host();
+                QuickHost();
                 Engine.Run(3);
             }
 
@@ -410,7 +403,7 @@ namespace Tests
         {
             try
             {
-                Host();
+                QuickHost();
                 Engine.Run(3);
                 Player me = Player.m_localPlayer;
                 Inventory bag = me.GetInventory();
@@ -443,8 +436,7 @@ namespace Tests
             Set(VillageTalk.Enabled, true);
             try
             {
-                GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester", "World" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                Assert.True(Engine.RunUntil(() => ZoneSystem.instance != null && ZoneSystem.instance.LocationsGenerated, 20));
+                Host();
                 Vector3 start = ZoneSystem.instance.m_locationInstances.Values.Single(i => i.m_location.m_prefabName == "MP_VillageStart").m_position;
                 Vector3 plain = ZoneSystem.instance.m_locationInstances.Values.Where(i => i.m_location.m_prefabName == "MP_Village")
                     .OrderBy(i => Utils.DistanceXZ(i.m_position, start)).First().m_position;
@@ -515,7 +507,7 @@ namespace Tests
                 Set(MosskinMusic.Enabled, false);
                 try
                 {
-                    Host();
+                    QuickHost();
                     Engine.Run(3);
                     Mosskin(20f);
                     Engine.RunSeconds(1.6f);

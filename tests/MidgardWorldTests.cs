@@ -16,7 +16,7 @@ using Xunit;
 namespace Tests
 {
     [Collection("game")]
-    public class MidgardWorldTests
+    public partial class MidgardWorldTests
     {
         private readonly Game game;
         public MidgardWorldTests(Game game) { this.game = game; }
