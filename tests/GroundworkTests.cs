@@ -41,7 +41,7 @@ namespace Tests
         private static void Key(KeyCode key, int frames = 2) { Input.Tap(key); Engine.Run(frames); }
 
         private static T Near<T>(string prefab, Vector3 at) where T : Component =>
-            UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(c => Utils.GetPrefabName(c.gameObject) == prefab && Vector3.Distance(c.transform.position, at) < 0.5f);
+            UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(c => Utils.GetPrefabName(c.gameObject) == prefab && Vector3.Distance(c.transform.position, at) < 0.5f && c.GetComponent<ZNetView>()?.GetZDO() != null);
 
         private static int Count(Player player, string item) => player.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
 

@@ -197,7 +197,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ARiddenWolfRunsByTierJumpsAndCarriesLevelsWithRidingAndIsRestoredAfter()
+        public void ARiddenWolfRunsByTierBitesJumpsAndCarriesLevelsWithRidingAndIsRestoredAfter()
         {
             Player player = StartHost("Rider");
             Tameable tame = TameWolf(player, new Vector3(2f, 0f, 0f));
@@ -223,6 +223,14 @@ namespace Tests
             Input.Tap(KeyCode.Space);
             Engine.Run(2);
             Assert.Equal(stamina - 12f, sadle.GetStamina(), 3);
+            // The attack key bites with the wolf's weapon for 6 stamina (the stand-in wolf has no teeth: it is given a sword).
+            Humanoid beast = (Humanoid)body;
+            beast.GetInventory().AddItem(Stack("SwordIron", 1));
+            Input.Tap(KeyCode.Mouse0);
+            Engine.Run(1);
+            Assert.True(beast.InAttack());
+            Assert.Equal("$item_sword_iron", beast.GetCurrentWeapon().m_shared.m_name);
+            Assert.Equal(stamina - 18f, sadle.GetStamina(), 3);
 
             // Ten ridden minutes, moving, bring the first riding level.
             ZDO zdo = tame.GetComponent<ZNetView>().GetZDO();

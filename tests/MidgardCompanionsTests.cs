@@ -839,6 +839,45 @@ namespace Tests
         }
 
         [Fact]
+        public void CookFillsAFermenterFromTheChestAndTapsItWhenReady()
+        {
+            Player player = StartHost("Brewer");
+            Plugin.CompanionJobs.Entry.Value = true;
+            Engine.Run(3);
+            CompanionBehaviour companion = Blow(player);
+            player.GetInventory().AddItem(Stack("Wood", 10));
+            player.GetInventory().AddItem(Stack("Stone", 15));
+            player.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            Container chest = Build<Container>(player, "piece_chest_wood");
+            player.transform.rotation = Quaternion.identity;
+            CookingStation oven = Build<CookingStation>(player, "piece_oven");
+            // The content has no fermenter piece: one is set beside the oven, turning a raspberry into two blueberries.
+            GameObject go = new GameObject("fermenter") { layer = LayerMask.NameToLayer("piece") };
+            go.transform.position = oven.transform.position + new Vector3(2f, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<Piece>().SetCreator(player.GetPlayerID());
+            Fermenter barrel = go.AddComponent<Fermenter>();
+            barrel.m_name = "$piece_fermenter";
+            barrel.m_fermentationDuration = 1.0;
+            barrel.m_conversion.Add(new Fermenter.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("Raspberry").GetComponent<ItemDrop>(), m_to = ObjectDB.instance.GetItemPrefab("Blueberries").GetComponent<ItemDrop>(), m_producedItems = 2 });
+            chest.GetInventory().AddItem(Stack("Raspberry", 1));
+            Engine.Run(2);
+
+            Input.Tap(KeyCode.E);
+            Engine.Run(3);
+            Assert.Equal((int)JobKind.Cook, companion.Zdo.GetInt("MP_Job", 0));
+            ZDO vat = go.GetComponent<ZNetView>().GetZDO();
+            Assert.True(Engine.RunUntil(() => vat.GetInt(ZDOVars.s_content, 0) != 0));
+            Assert.Equal("Raspberry".GetStableHashCode(), vat.GetInt(ZDOVars.s_content, 0));
+            Assert.Equal(0, chest.GetInventory().CountItems("$item_raspberries"));
+            Assert.True(Engine.RunUntil(() => chest.GetInventory().CountItems("$item_blueberries") == 2));
+            Assert.Equal(0, vat.GetInt(ZDOVars.s_content, 0));
+            Plugin.CompanionJobs.Entry.Value = false;
+            GameStart.Stop();
+        }
+
+        [Fact]
         public void CompanionKeepsItsBowInCloseWhileItHasArrows()
         {
             Player player = StartHost("Archer");

@@ -11,32 +11,8 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("game")]
-    public class MidgardPatches2Tests
+    public partial class MidgardPatchesTests
     {
-        private readonly Game game;
-        public MidgardPatches2Tests(Game game) { this.game = game; }
-
-        private static Player StartHost(string name)
-        {
-            GameStart.Start(GameStart.Role.Host, Game.FreePort(), name);
-            Engine.Run(3);
-            return Player.m_localPlayer;
-        }
-
-        private static void Stop()
-        {
-            GameStart.Stop();
-            foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>()) UnityEngine.Object.DestroyImmediate(view.gameObject);
-            Engine.Run(1);
-        }
-
-        private static void Settle()
-        {
-            Engine.Run(1);
-            for (int i = 0; i < 100 && ConfigSync.Pumping; i++) Engine.Run(1);
-        }
-
         private static void Set<T>(Synced<T> setting, T value, List<Action> undo)
         {
             T was = setting.Entry.Value;
@@ -44,23 +20,12 @@ namespace Tests
             undo.Add(() => setting.Entry.Value = was);
         }
 
-        private static ItemDrop.ItemData Item(string name)
+        /// <summary>An item of its own (see Item), given an attack if it has none.</summary>
+        private static ItemDrop.ItemData Armed(string name)
         {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
-            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(item.m_shared, null);
+            ItemDrop.ItemData item = Item(name);
             if (item.m_shared.m_attack == null) item.m_shared.m_attack = new Attack { m_attackStamina = 10f };
             return item;
-        }
-
-        private static ItemDrop.ItemData Give(Player player, ItemDrop.ItemData item)
-        {
-            Inventory bag = player.GetInventory();
-            for (int y = 0; y < bag.GetHeight(); y++)
-                for (int x = 0; x < bag.GetWidth(); x++)
-                    if (bag.GetItemAt(x, y) == null) { Assert.True(bag.AddItem(item, new Vector2i(x, y))); return item; }
-            throw new InvalidOperationException("the bag is full");
         }
 
         private static ItemDrop.ItemData SwungWith(Humanoid who) =>
@@ -73,9 +38,9 @@ namespace Tests
             List<Action> undo = new List<Action>();
             try
             {
-                ItemDrop.ItemData right = Give(player, Item("SwordBronze"));
-                ItemDrop.ItemData left = Give(player, Item("SwordIron"));
-                ItemDrop.ItemData great = Give(player, Item("SwordIron"));
+                ItemDrop.ItemData right = Give(player, Armed("SwordBronze"));
+                ItemDrop.ItemData left = Give(player, Armed("SwordIron"));
+                ItemDrop.ItemData great = Give(player, Armed("SwordIron"));
                 great.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
 
                 // Off: the key changes nothing, the second sword replaces the first.
@@ -147,8 +112,8 @@ namespace Tests
             KeyboardShortcut higherWas = Plugin.GroundHigherKey.Value;
             try
             {
-                ItemDrop.ItemData hoe = Give(player, Item("Hoe"));
-                Give(player, Item("Stone")).m_stack = 10;
+                ItemDrop.ItemData hoe = Give(player, Armed("Hoe"));
+                Give(player, Armed("Stone")).m_stack = 10;
                 Assert.True(player.EquipItem(hoe));
                 PieceTable table = player.GetBuildTool();
                 Vector3 Stroke() => player.transform.position + player.transform.forward * player.m_placeDistance;
@@ -203,16 +168,10 @@ namespace Tests
             List<Action> undo = new List<Action>();
             try
             {
-                Assert.True(player.EquipItem(Give(player, Item("Cultivator"))));
-                Give(player, Item("CarrotSeeds")).m_stack = 10;
+                Assert.True(player.EquipItem(Give(player, Armed("Cultivator"))));
+                Give(player, Armed("CarrotSeeds")).m_stack = 10;
                 PieceTable table = player.GetBuildTool();
                 player.SetSelectedPiece(table.m_pieces.FindIndex(p => p.name == "sapling_carrot"));
-                // The game shows the ghost while building; the stand-in keeps it hidden, so it is shown here (inert).
-                GameObject ghost = (GameObject)HarmonyLib.AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(player);
-                foreach (Collider collider in ghost.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
-                ZNetView.m_forceDisableInit = true;
-                ghost.SetActive(true);
-                ZNetView.m_forceDisableInit = false;
                 Engine.Run(1);
                 Vector3 spot = player.transform.position + player.transform.forward * player.m_placeDistance;
 
@@ -253,7 +212,7 @@ namespace Tests
             KeyboardShortcut keyWas = WorldGrid.Key.Value;
             try
             {
-                Assert.True(player.EquipItem(Give(player, Item("Hoe"))));
+                Assert.True(player.EquipItem(Give(player, Armed("Hoe"))));
                 PieceTable table = player.GetBuildTool();
                 player.SetSelectedPiece(table.m_pieces.FindIndex(p => p.name == "path"));
                 player.transform.position = new Vector3(0.3f, 0f, 0.4f);

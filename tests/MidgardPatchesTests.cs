@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     [Collection("game")]
-    public class MidgardPatchesTests
+    public partial class MidgardPatchesTests
     {
         private readonly Game game;
         public MidgardPatchesTests(Game game) { this.game = game; }

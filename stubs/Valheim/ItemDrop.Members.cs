@@ -39,7 +39,7 @@ public partial class ItemDrop
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
         public float GetMaxDurability() => m_shared.m_maxDurability + Math.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
         public float GetWeight() => m_shared.m_weight * m_stack;
-        public bool HavePrimaryAttack() {  return default; }
+        public bool HavePrimaryAttack() => m_shared.m_attack != null;
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Bow or ItemType.Torch;
         public float m_lastAttackTime;
     }

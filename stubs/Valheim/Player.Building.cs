@@ -82,7 +82,7 @@ public partial class Player : Humanoid
     /// <summary>Stand-in control: selects a piece of the tool's table, as the build menu does.</summary>
     public void SetSelectedPiece(int index) { if (m_buildPieces == null) return; m_buildPieces.SetSelected(index); SetupPlacementGhost(); }
 
-    /// <summary>Makes the ghost of the selected piece: an inert copy (no ZDO, no terrain stroke).</summary>
+    /// <summary>Makes the ghost of the selected piece: a shown, inert copy (no ZDO, no terrain stroke, colliders off).</summary>
     public void SetupPlacementGhost()
     {
         if (m_placementGhost != null) UnityEngine.Object.Destroy(m_placementGhost);
@@ -96,7 +96,7 @@ public partial class Player : Humanoid
         {
             m_placementGhost = UnityEngine.Object.Instantiate(piece.gameObject, PlacementPoint(), transform.rotation);
             m_placementGhost.name = piece.gameObject.name;
-            m_placementGhost.SetActive(false);
+            foreach (Collider collider in m_placementGhost.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
         }
         finally
         {

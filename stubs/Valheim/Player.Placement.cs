@@ -1,6 +1,6 @@
 // Stand-in for the game's Player placement status: the ghost of the selected piece is judged each update
 // (its spot taken as valid; patches may narrow it); a piece is placed only where the status is Valid, and
-// the ghost is marked valid or not. The ghost itself stays hidden (inactive) in the stand-in.
+// the ghost is marked valid or not.
 using UnityEngine;
 
 public partial class Player

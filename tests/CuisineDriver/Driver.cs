@@ -279,7 +279,7 @@ namespace CuisineDriver
             Report("markers.placed", Markers().Count);
             yield return Select("Cultivator", "sapling_carrot");
             yield return Place(a);
-            Plant plant = UnityEngine.Object.FindObjectsOfType<Plant>().FirstOrDefault(p => Vector3.Distance(p.transform.position, a) < 0.01f);
+            Plant plant = UnityEngine.Object.FindObjectsOfType<Plant>().FirstOrDefault(p => Vector3.Distance(p.transform.position, a) < 0.01f && p.GetComponent<ZNetView>().GetZDO() != null);
             Report("plant", plant != null);
             if (plant == null) yield break;
             Report("plant.soil", plant.GetComponent<ZNetView>().GetZDO().GetInt("VC_SoilIndex".GetStableHashCode()));
@@ -334,7 +334,7 @@ namespace CuisineDriver
             // A crop planted on the soil records it.
             yield return Select("Cultivator", "sapling_carrot");
             yield return Place(spore + new Vector3(1f, 0f, 0f));
-            Plant plant = UnityEngine.Object.FindObjectsOfType<Plant>().FirstOrDefault(p => Vector3.Distance(p.transform.position, spore + new Vector3(1f, 0f, 0f)) < 0.01f);
+            Plant plant = UnityEngine.Object.FindObjectsOfType<Plant>().FirstOrDefault(p => Vector3.Distance(p.transform.position, spore + new Vector3(1f, 0f, 0f)) < 0.01f && p.GetComponent<ZNetView>().GetZDO() != null);
             Report("plant.soil", plant?.GetComponent<ZNetView>().GetZDO().GetInt("VC_SoilIndex".GetStableHashCode()));
         }
 
