@@ -3,8 +3,8 @@ using HarmonyLib;
 namespace MidgardPlus.Content
 {
     /// <summary>
-    /// A kitchen takes a cook the way a Garden sign takes a gardener: use on a cooking station or a
-    /// cauldron gives the companion following you the job there, or sends yours working there back to
+    /// A kitchen takes a cook the way a Garden sign takes a gardener: use on a cooking station, a
+    /// fermenter or a cauldron gives the companion following you the job there, or sends yours working there back to
     /// you; the vanilla use is skipped when it did. The hover tells who works there and how to set it.
     /// </summary>
     [HarmonyPatch]
@@ -13,6 +13,13 @@ namespace MidgardPlus.Content
         [HarmonyPrefix]
         [HarmonyPatch(typeof(CookingStation), nameof(CookingStation.Interact))]
         private static bool CookUse(CookingStation __instance, Humanoid user, bool hold, ref bool __result)
+        {
+            return Use(__instance, user, hold, ref __result);
+        }
+
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(Fermenter), nameof(Fermenter.Interact))]
+        private static bool VatUse(Fermenter __instance, Humanoid user, bool hold, ref bool __result)
         {
             return Use(__instance, user, hold, ref __result);
         }
@@ -34,6 +41,13 @@ namespace MidgardPlus.Content
         [HarmonyPostfix]
         [HarmonyPatch(typeof(CookingStation), nameof(CookingStation.GetHoverText))]
         private static void CookHover(CookingStation __instance, ref string __result)
+        {
+            __result += CompanionJobs.HoverLines(JobKind.Cook, __instance, Player.m_localPlayer);
+        }
+
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(Fermenter), nameof(Fermenter.GetHoverText))]
+        private static void VatHover(Fermenter __instance, ref string __result)
         {
             __result += CompanionJobs.HoverLines(JobKind.Cook, __instance, Player.m_localPlayer);
         }
