@@ -8,21 +8,10 @@ using Xunit;
 namespace Tests
 {
     /// <summary>MidgardPlus mounts, run from its start as the host loads it: a host whose player tames, saddles and rides a wolf.</summary>
-    [Collection("game")]
-    public class MidgardCompanions2Tests : System.IDisposable
+    public partial class MidgardCompanionsTests
     {
-        private readonly Game game;
-        public MidgardCompanions2Tests(Game game) { this.game = game; }
-
-        public void Dispose()
-        {
-            foreach (ConfigEntryBase entry in new ConfigEntryBase[] { Plugin.MountsEnabled.Entry, Plugin.MountWhistleKey, Plugin.CompanionsEnabled.Entry, TameSkills.Enabled.Entry, TameWindow.Key, Plugin.CompanionCombatLog.Entry,
-                MountSize.Setting.Entry, MountSize.Growth.Entry, MountsBySize.Setting.Entry, MountsBySize.MinSize.Entry })
-                entry.BoxedValue = entry.DefaultValue;
-            GameStart.Stop();
-        }
-
-        private static Player StartHost(string name)
+        /// <summary>A host whose world has mounts on.</summary>
+        private static Player StartMountHost(string name)
         {
             GameStart.Start(GameStart.Role.Host, Game.FreePort(), name);
             Engine.Run(3);
@@ -50,17 +39,8 @@ namespace Tests
             return player.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == item.m_shared.m_name);
         }
 
-        private static ItemDrop.ItemData Stack(string name, int amount)
-        {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
-            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_stack = amount;
-            return item;
-        }
-
-        /// <summary>Blows the companion horn from hotbar slot 1 and returns the companion that came.</summary>
-        private static CompanionBehaviour Blow(Player player)
+        /// <summary>Turns companions on, blows a new companion horn from hotbar slot 1 and returns the companion that came.</summary>
+        private static CompanionBehaviour SwitchOnAndBlow(Player player)
         {
             Plugin.CompanionsEnabled.Entry.Value = true;
             Engine.Run(2);
@@ -74,8 +54,8 @@ namespace Tests
         [Fact]
         public void ACompanionRaisesItsShieldAgainstASwingInReachAndHoldsItsBowDrawnOnATarget()
         {
-            Player player = StartHost("Shieldbearer");
-            CompanionBehaviour companion = Blow(player);
+            Player player = StartMountHost("Shieldbearer");
+            CompanionBehaviour companion = SwitchOnAndBlow(player);
             Humanoid hands = (Humanoid)companion.Body;
             MonsterAI ai = hands.GetComponent<MonsterAI>();
             Inventory bag = hands.GetInventory();
@@ -119,9 +99,9 @@ namespace Tests
         [Fact]
         public void TheCombatLogTellsTargetWeaponWhyNotSwingingSwingsAndHits()
         {
-            Player player = StartHost("Chronicler");
+            Player player = StartMountHost("Chronicler");
             Plugin.CompanionCombatLog.Entry.Value = true;
-            CompanionBehaviour companion = Blow(player);
+            CompanionBehaviour companion = SwitchOnAndBlow(player);
             Humanoid hands = (Humanoid)companion.Body;
             hands.GetInventory().AddItem(Stack("SwordIron", 1));
             Assert.True(hands.EquipItem(hands.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == "$item_sword_iron")));
@@ -144,18 +124,12 @@ namespace Tests
             Assert.Contains(game.Logs, l => l.Contains("Companion combat: " + name + " hit $enemy_greyling for 12."));
         }
 
-        private static Character Spawn(string prefab, Vector3 at)
-        {
-            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-            return go.GetComponent<Character>();
-        }
-
         private static string LastMessage() => MessageHud.instance.m_shown.Last().text;
 
         [Fact]
         public void AWolfTakesAMidgardSaddleWhoseQualityIsItsTierAndDropsItAtThatTier()
         {
-            Player player = StartHost("Saddler");
+            Player player = StartMountHost("Saddler");
             Tameable tame = TameWolf(player, new Vector3(2f, 0f, 0f));
             Sadle sadle = tame.m_saddle;
             Assert.NotNull(sadle);
@@ -199,7 +173,7 @@ namespace Tests
         [Fact]
         public void ARiddenWolfRunsByTierBitesJumpsAndCarriesLevelsWithRidingAndIsRestoredAfter()
         {
-            Player player = StartHost("Rider");
+            Player player = StartMountHost("Rider");
             Tameable tame = TameWolf(player, new Vector3(2f, 0f, 0f));
             Character body = tame.GetComponent<Character>();
             Assert.True(tame.UseItem(player, Saddle(player, 3)));
@@ -255,7 +229,7 @@ namespace Tests
         [Fact]
         public void WithMountSizeASaddledWolfStandsBiggerAndGrowsWithItsRidingLevel()
         {
-            Player player = StartHost("Groom");
+            Player player = StartMountHost("Groom");
             Tameable tame = TameWolf(player, new Vector3(2f, 0f, 0f));
             float own = tame.transform.localScale.y;
             Assert.True(tame.UseItem(player, Saddle(player, 1)));
@@ -297,7 +271,7 @@ namespace Tests
         [Fact]
         public void RideAnyTameBigEnoughSaddlesOnlyTamesAsTallAsTheMinimum()
         {
-            Player player = StartHost("Beastmaster");
+            Player player = StartMountHost("Beastmaster");
             Assert.Null(Beast(player, 2f).m_saddle);
 
             MountsBySize.Setting.Entry.BoxedValue = true;
@@ -312,7 +286,7 @@ namespace Tests
         [Fact]
         public void TheWhistleCallsOnlyTheMountsYouLastRodeWithinReach()
         {
-            Player player = StartHost("Whistler2");
+            Player player = StartMountHost("Whistler2");
             Plugin.MountWhistleKey.Value = new KeyboardShortcut(KeyCode.J);
             Tameable ridden = TameWolf(player, new Vector3(2f, 0f, 0f));
             Tameable other = TameWolf(player, new Vector3(-2f, 0f, 0f));
@@ -342,7 +316,7 @@ namespace Tests
         [Fact]
         public void ATameRollsSkillsWhenTamedAndItsWindowOpensAndClosesOnTheKey()
         {
-            Player player = StartHost("Tamer");
+            Player player = StartMountHost("Tamer");
             TameWindow.Key.Value = new KeyboardShortcut(KeyCode.K);
             Input.Tap(KeyCode.K);
             Engine.Run(2);
@@ -396,7 +370,7 @@ namespace Tests
         [Fact]
         public void ATameAnotherModAlreadySaddledIsLeftAlone()
         {
-            Player player = StartHost("Aside");
+            Player player = StartMountHost("Aside");
             GameObject go = new GameObject("Wolf");
             go.SetActive(false);
             go.AddComponent<ZNetView>();

@@ -9,7 +9,7 @@ namespace Tests
 {
     /// <summary>MidgardPlus companions, run from its start as the host loads it: a host with a local player blows a horn.</summary>
     [Collection("game")]
-    public class MidgardCompanionsTests : System.IDisposable
+    public partial class MidgardCompanionsTests : System.IDisposable
     {
         private readonly Game game;
         public MidgardCompanionsTests(Game game) { this.game = game; }
@@ -24,6 +24,7 @@ namespace Tests
                 Plugin.SmallerCrouchBody.Entry, Plugin.CrouchHeight.Entry, Plugin.GathererChestRange.Entry, Plugin.GathererReach.Entry,
                 Plugin.CompanionJobs.Entry, Plugin.CompanionCombatLog.Entry, Plugin.MountsEnabled.Entry, Plugin.MountWhistleKey,
                 CompanionLevels.Enabled.Entry, CompanionUnstuck.Setting.Entry, CompanionGear.Setting.Entry,
+                TameSkills.Enabled.Entry, TameWindow.Key, MountSize.Setting.Entry, MountSize.Growth.Entry, MountsBySize.Setting.Entry, MountsBySize.MinSize.Entry,
             })
                 entry.BoxedValue = entry.DefaultValue;
             GameStart.Stop();
@@ -616,7 +617,8 @@ namespace Tests
         public void GathererFetchesWhatLiesAboutAndTakesAFullBagToAChest()
         {
             Player player = StartHost("Hoarder");
-            Plugin.GathererChestRange.Entry.Value = 3f;
+            // Its once-a-second work finds it about 3 m off the chest when it gets there: a chest range under that leaves the filling to the trip.
+            Plugin.GathererChestRange.Entry.Value = 2.5f;
             Plugin.GathererReach.Entry.Value = 10f;
             CompanionBehaviour gatherer = Blow(player, "MP_GathererHorn");
             player.GetInventory().AddItem(Stack("Wood", 10));
@@ -804,10 +806,10 @@ namespace Tests
             GameStart.Stop();
         }
 
-        [Fact]
-        public void CookAtAnOvenFuelsItLoadsTheDoughAndStoresTheBread()
+        /// <summary>A host whose companion may take jobs: a chest built behind the player, an oven in front.</summary>
+        private static (Player, CompanionBehaviour, Container, CookingStation) Kitchen(string name)
         {
-            Player player = StartHost("Baker");
+            Player player = StartHost(name);
             Plugin.CompanionJobs.Entry.Value = true;
             Engine.Run(3);
             CompanionBehaviour companion = Blow(player);
@@ -817,6 +819,13 @@ namespace Tests
             Container chest = Build<Container>(player, "piece_chest_wood");
             player.transform.rotation = Quaternion.identity;
             CookingStation oven = Build<CookingStation>(player, "piece_oven");
+            return (player, companion, chest, oven);
+        }
+
+        [Fact]
+        public void CookAtAnOvenFuelsItLoadsTheDoughAndStoresTheBread()
+        {
+            (_, CompanionBehaviour companion, Container chest, CookingStation oven) = Kitchen("Baker");
             chest.GetInventory().AddItem(Stack("BreadDough", 2));
             chest.GetInventory().AddItem(Stack("Wood", 5));
             Engine.Run(2);
@@ -841,16 +850,7 @@ namespace Tests
         [Fact]
         public void CookFillsAFermenterFromTheChestAndTapsItWhenReady()
         {
-            Player player = StartHost("Brewer");
-            Plugin.CompanionJobs.Entry.Value = true;
-            Engine.Run(3);
-            CompanionBehaviour companion = Blow(player);
-            player.GetInventory().AddItem(Stack("Wood", 10));
-            player.GetInventory().AddItem(Stack("Stone", 15));
-            player.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
-            Container chest = Build<Container>(player, "piece_chest_wood");
-            player.transform.rotation = Quaternion.identity;
-            CookingStation oven = Build<CookingStation>(player, "piece_oven");
+            (Player player, CompanionBehaviour companion, Container chest, CookingStation oven) = Kitchen("Brewer");
             // The content has no fermenter piece: one is set beside the oven, turning a raspberry into two blueberries.
             GameObject go = new GameObject("fermenter") { layer = LayerMask.NameToLayer("piece") };
             go.transform.position = oven.transform.position + new Vector3(2f, 0f, 0f);

@@ -8,44 +8,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>002 MidgardPlus, issue 7 (the rest): hammer copy, map pin names, chest snap points, run from the plugin's start.</summary>
-    [Collection("game")]
-    public class MidgardMisc2Tests
+    public partial class MidgardMiscTests
     {
-        private readonly Game game;
-        public MidgardMisc2Tests(Game game) { this.game = game; }
-
-        private static void Host()
-        {
-            GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester");
-            Engine.Run(3);
-        }
-
-        private static void Set<T>(Synced<T> setting, T value) => setting.Entry.Value = value;
-
-        private static readonly BepInEx.Configuration.KeyboardShortcut NoKey = new BepInEx.Configuration.KeyboardShortcut(KeyCode.None);
-
-        private static readonly System.Collections.Generic.List<GameObject> Made = new System.Collections.Generic.List<GameObject>();
-
-        private static void Leave()
-        {
-            foreach (GameObject go in Made) if (go != null) Object.DestroyImmediate(go);
-            Made.Clear();
-            GameStart.Stop();
-        }
-
-        private static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
-
-        private static string LastMessage() => MessageHud.instance.m_shown.Count > 0 ? MessageHud.instance.m_shown[^1].text : null;
-
-        private static void Equip(Player me, string tool)
-        {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(tool);
-            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            Assert.True(me.GetInventory().AddItem(item, new Vector2i(0, 0)));
-            Assert.True(me.EquipItem(item));
-        }
-
         [Fact]
         public void HammerCopyKeyPicksTheAimedPieceAndItsTurnWithinPlacingReach()
         {
@@ -375,16 +339,11 @@ namespace Tests
             Host();
             WearNTear Built(string name, WearNTear.MaterialType material, Vector3 at)
             {
-                GameObject go = new GameObject(name);
-                Made.Add(go);
-                go.SetActive(false);
-                go.transform.position = at;
-                go.AddComponent<ZNetView>();
-                go.AddComponent<Piece>().m_name = "$piece_" + name;
-                go.AddComponent<BoxCollider>();
-                WearNTear wear = go.AddComponent<WearNTear>();
+                Piece piece = Unbuilt(name, at);
+                piece.m_name = "$piece_" + name;
+                WearNTear wear = piece.gameObject.AddComponent<WearNTear>();
                 wear.m_materialType = material;
-                go.SetActive(true);
+                piece.gameObject.SetActive(true);
                 return wear;
             }
             string was = EnvMan.instance.m_debugEnv;
@@ -496,7 +455,14 @@ namespace Tests
                 Engine.RunSeconds(4f);
                 Assert.Equal(before + 2, pins.Count);
             }
-            finally { Set(WishboneFinder.Finds, false); OrePins.Enabled.Value = false; OrePins.Labels.Value = ""; WishboneFinder.Known.Clear(); Leave(); }
+            finally
+            {
+                Set(WishboneFinder.Finds, false); OrePins.Enabled.Value = false; OrePins.Labels.Value = ""; WishboneFinder.Known.Clear();
+                // The two words go again: later tests read the ores' own $ names.
+                var words = (Dictionary<string, string>)typeof(Localization).GetField("m_translations", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Localization.instance);
+                words.Remove("item_tinore"); words.Remove("item_copperore");
+                Leave();
+            }
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace Tests
 {
     /// <summary>002 MidgardPlus, issue 7: chests, storage, map, labels, lanterns, ground tools, traits, run from the plugin's start.</summary>
     [Collection("game")]
-    public class MidgardMiscTests
+    public partial class MidgardMiscTests
     {
         private readonly Game game;
         public MidgardMiscTests(Game game) { this.game = game; }
@@ -110,8 +110,8 @@ namespace Tests
             finally { Set(Affixes.Enabled, false); Set(Affixes.Chance, 10); foreach (var w in new[] { Affixes.ShieldedWeight, Affixes.HardyWeight, Affixes.EnragedWeight, Affixes.ReflectiveWeight }) Set(w, 25); Leave(); }
         }
 
-        /// <summary>A built chest (5 x 2) with a collider, at a place, by a builder (0: not built by a player).</summary>
-        private static Container Chest(Vector3 at, long builder, string name = "piece_chest_wood")
+        /// <summary>A built piece's object at a place, not yet awake: its ZNetView, Piece and collider; the caller adds its part and wakes it.</summary>
+        private static Piece Unbuilt(string name, Vector3 at)
         {
             GameObject go = new GameObject(name);
             Made.Add(go);
@@ -120,6 +120,14 @@ namespace Tests
             go.AddComponent<ZNetView>();
             Piece piece = go.AddComponent<Piece>();
             go.AddComponent<BoxCollider>();
+            return piece;
+        }
+
+        /// <summary>A built chest (5 x 2) with a collider, at a place, by a builder (0: not built by a player).</summary>
+        private static Container Chest(Vector3 at, long builder, string name = "piece_chest_wood")
+        {
+            Piece piece = Unbuilt(name, at);
+            GameObject go = piece.gameObject;
             Container chest = go.AddComponent<Container>();
             chest.m_name = "$piece_chestwood";
             chest.m_width = 5;
@@ -134,6 +142,15 @@ namespace Tests
         private static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
 
         private static string LastMessage() => MessageHud.instance.m_shown.Count > 0 ? MessageHud.instance.m_shown[^1].text : null;
+
+        private static void Equip(Player me, string tool)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(tool);
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            Assert.True(me.GetInventory().AddItem(item, new Vector2i(0, 0)));
+            Assert.True(me.EquipItem(item));
+        }
 
         [Fact]
         public void ChestsFillFromTheTopRowWhileTheSettingIsOnButTheBagDoesNot()
@@ -348,16 +365,10 @@ namespace Tests
         /// <summary>A built piece with its health, at a place.</summary>
         private static WearNTear BuiltPiece(string name, Vector3 at)
         {
-            GameObject go = new GameObject(name);
-            Made.Add(go);
-            go.SetActive(false);
-            go.transform.position = at;
-            go.AddComponent<ZNetView>();
-            Piece piece = go.AddComponent<Piece>();
+            Piece piece = Unbuilt(name, at);
             piece.m_name = "$piece_woodwall";
-            go.AddComponent<BoxCollider>();
-            WearNTear wear = go.AddComponent<WearNTear>();
-            go.SetActive(true);
+            WearNTear wear = piece.gameObject.AddComponent<WearNTear>();
+            piece.gameObject.SetActive(true);
             piece.SetCreator(Player.m_localPlayer.GetPlayerID());
             return wear;
         }
@@ -379,11 +390,7 @@ namespace Tests
                 Assert.Equal("Take out the hammer to waterproof a piece.", LastMessage());
 
                 me.m_waterLevel = -100f;
-                GameObject hoe = ObjectDB.instance.GetItemPrefab("Hoe");
-                ItemDrop.ItemData tool = hoe.GetComponent<ItemDrop>().m_itemData.Clone();
-                tool.m_dropPrefab = hoe;
-                Assert.True(me.GetInventory().AddItem(tool, new Vector2i(0, 0)));
-                Assert.True(me.EquipItem(tool));
+                Equip(me, "Hoe");
                 Assert.True(me.InPlaceMode());
                 Engine.Run(150);
                 Input.Tap(KeyCode.K); Engine.Run(2);
@@ -569,10 +576,7 @@ namespace Tests
                 Assert.Equal(new[] { "$item_iron" }, chestPiece.GetComponent<Piece>().m_resources.Select(r => r.m_resItem.m_itemData.m_shared.m_name));
 
                 me.m_waterLevel = -100f;
-                ItemDrop.ItemData hammer = hammerPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                hammer.m_dropPrefab = hammerPrefab;
-                Assert.True(me.GetInventory().AddItem(hammer, new Vector2i(0, 0)));
-                Assert.True(me.EquipItem(hammer));
+                Equip(me, "Hammer");
                 me.SetSelectedPiece(table.m_pieces.IndexOf(chestPiece));
                 me.GetInventory().AddItem(Prefab("Iron"), 6);
                 Input.Tap(KeyCode.Mouse0); Engine.Run(2);
@@ -592,17 +596,11 @@ namespace Tests
         /// <summary>A player's ward, switched on, by a builder.</summary>
         private static PrivateArea Ward(Vector3 at, long builder)
         {
-            GameObject go = new GameObject("guard_stone");
-            Made.Add(go);
-            go.SetActive(false);
-            go.transform.position = at;
-            go.AddComponent<ZNetView>();
-            Piece piece = go.AddComponent<Piece>();
+            Piece piece = Unbuilt("guard_stone", at);
             piece.m_name = "$piece_guardstone";
-            go.AddComponent<BoxCollider>();
-            PrivateArea ward = go.AddComponent<PrivateArea>();
+            PrivateArea ward = piece.gameObject.AddComponent<PrivateArea>();
             ward.m_ownerFaction = Character.Faction.Players;
-            go.SetActive(true);
+            piece.gameObject.SetActive(true);
             piece.SetCreator(builder);
             return ward;
         }
@@ -726,11 +724,7 @@ namespace Tests
                 Engine.Run(2);
                 Assert.False(raise.m_settings.m_square);
 
-                GameObject hoePrefab = ObjectDB.instance.GetItemPrefab("Hoe");
-                ItemDrop.ItemData hoe = hoePrefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                hoe.m_dropPrefab = hoePrefab;
-                Assert.True(me.GetInventory().AddItem(hoe, new Vector2i(0, 0)));
-                Assert.True(me.EquipItem(hoe));
+                Equip(me, "Hoe");
                 me.SetSelectedPiece(hoeTable.m_pieces.FindIndex(p => p.name == "raise"));
                 for (int i = 0; i < 3; i++) { Input.Tap(KeyCode.PageUp); Engine.Run(2); }
                 Assert.Equal("Ground tools work 0.75 m higher", LastMessage());
