@@ -93,6 +93,7 @@ namespace Tests
             Player player = Player.m_localPlayer;
             // A swimmer in the sea: the surface at 0 (the world's water), floating at its swim depth; its eye in its head.
             WaterLevel.SetValue(player, 0f);
+            ZoneSystem.instance.m_waterLevel = 0f;
             player.m_swimDepth = 1.6f;
             player.m_swimSpeed = 2f;
             player.transform.position = new Vector3(0f, -1.6f, 0f);

@@ -429,6 +429,8 @@ namespace Tests
         {
             GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Diver");
             Player player = Player.m_localPlayer;
+            // Deep in the sea (its surface at -10).
+            player.transform.position = new Vector3(0f, -20f, 0f);
             GameObject hud = new GameObject("hud");
             hud.AddComponent<Hud>();
             Plugin.UnderwaterDiving.Entry.Value = true;

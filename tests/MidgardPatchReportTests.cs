@@ -20,6 +20,7 @@ namespace Tests
                 Assert.True(server.WaitFor("Day length set to 1200s (the game's own).", 60), string.Join("\n", server.Lines));
                 string failure = Assert.Single(server.Lines, l => l.Contains("Could not hook"));
                 Assert.StartsWith("[Warning:MidgardPlus] Could not hook companions keeping the bow in hand into the game: ", failure);
+                Assert.EndsWith("is held by the hook breaker.", failure);
                 Assert.Contains("[Info:MidgardPlus] MidgardPlus 1.54.2 loaded, but some parts could not hook into the game: companions keeping the bow in hand", server.Lines);
             }
             finally { ChildHost.Delete(root); }

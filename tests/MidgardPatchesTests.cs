@@ -266,6 +266,8 @@ namespace Tests
         public void InDeepWaterEatingIsRefusedAndWeaponsComeOutOnlyWithTheSwitch()
         {
             Player player = StartHost("Swimmer");
+            // In deep water: the sea's surface is at -10.
+            player.transform.position = new Vector3(0f, -12f, 0f);
             ItemDrop.ItemData sword = Give(player, Item("SwordBronze"));
             ItemDrop.ItemData berry = Item("Raspberry");
             berry.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;

@@ -152,6 +152,8 @@ namespace Tests
                 try
                 {
                     ShipKitRig rig = Longship();
+                    // Afloat on the sea (its surface at -10).
+                    rig.transform.position = new Vector3(6f, -10f, 6f);
                     Player me = Player.m_localPlayer;
                     me.m_controlledShip = rig.Ship;
                     Input.Tap(KeyCode.B);

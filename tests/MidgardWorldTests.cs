@@ -358,7 +358,7 @@ namespace Tests
             using (new Villages())
             {
                 Set(VillageTiers.Enabled, true);
-                Host();
+                Host("Sizes");
                 Assert.Contains(game.Logs, l => l.Contains("Village tiers on: new land gets hamlets, villages, towns and strongholds by danger (20, 30, 12 and 6 to place)."));
                 foreach ((string name, VillageTier tier) in new[] { ("MP_VillageHamlet", VillageTier.Hamlet), ("MP_Village", VillageTier.Village), ("MP_VillageTown", VillageTier.Town), ("MP_VillageStronghold", VillageTier.Stronghold) })
                 {

@@ -190,7 +190,7 @@ namespace MidgardPlus
                 {
                     string plain = PartPlainNames.TryGetValue(type.Name, out string p) ? p : type.Name;
                     PatchFailures.Add(plain);
-                    Log.LogWarning("Could not hook " + plain + " into the game: " + (ex.InnerException ?? ex).Message);
+                    Log.LogWarning("Could not hook " + plain + " into the game: " + ex.GetBaseException().Message);
                 }
             }
         }

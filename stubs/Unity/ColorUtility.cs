@@ -11,6 +11,6 @@ namespace UnityEngine
 {
     public static partial class ColorUtility
     {
-        public static object ToHtmlStringRGB(Color colour) {  return default; }
+        public static object ToHtmlStringRGB(Color colour) { Color32 c = colour; return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2"); }
     }
 }

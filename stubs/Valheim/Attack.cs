@@ -7,7 +7,7 @@ public partial class Attack { }
 
 public partial class Attack
 {
-    public float GetAttackEitr(Player player, ItemDrop.ItemData weapon) {  return default; }
+    public float GetAttackEitr(Player player, ItemDrop.ItemData weapon) => m_attackEitr;
     public float m_attackEitr;
     public GameObject m_attackProjectile;
     public float m_attackStamina;

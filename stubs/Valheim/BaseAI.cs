@@ -19,7 +19,12 @@ public partial class BaseAI
         m_nview = GetComponent<ZNetView>();
     }
 
-    public TimeSpan GetTimeSinceSpawned() {  return default; }
+    /// <summary>The time since the creature was spawned, from the spawn time in its ZDO (none kept: none passed).</summary>
+    public TimeSpan GetTimeSinceSpawned()
+    {
+        long spawned = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime, 0L) : 0L;
+        return spawned == 0L || ZNet.instance == null ? TimeSpan.Zero : ZNet.instance.GetTime() - new DateTime(spawned);
+    }
     public bool IsAggravatable() {  return default; }
     public bool IsAlerted() => m_alerted;
     public static bool IsEnemy(Character a, Character b) => a != null && b != null && a != b && a.GetFaction() != b.GetFaction();

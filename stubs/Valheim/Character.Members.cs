@@ -13,7 +13,8 @@ public partial class Character
     public int GetLevel() => m_level;
     /// <summary>How much of a blow the character's skill lets through: a creature's is whole.</summary>
     public virtual float GetRandomSkillFactor(Skills.SkillType skillType) => 1f;
-    public Vector3 GetTopPoint() {  return default; }
+    /// <summary>The top of its head: the top of its capsule where it has one, else two metres above the feet.</summary>
+    public Vector3 GetTopPoint() { CapsuleCollider capsule = GetComponent<CapsuleCollider>(); return transform.position + Vector3.up * (capsule != null && capsule.height > 0f ? capsule.center.y + capsule.height / 2f : 2f); }
     public ZSyncAnimation GetZAnim() => GetComponent<ZSyncAnimation>();
     public void Heal(float p0, bool p1) { if (!IsDead()) SetHealth(Mathf.Min(GetHealth() + p0, GetMaxHealth())); }
     public virtual bool InAttack() => false;

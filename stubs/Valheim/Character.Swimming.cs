@@ -4,7 +4,7 @@ using UnityEngine;
 
 public partial class Character
 {
-    public float m_waterLevel = 30f;
+    public float m_waterLevel = -10f;
     private float m_tarLevel = -10000f;
     private Rigidbody m_body;
     private Vector3 m_moveDir;

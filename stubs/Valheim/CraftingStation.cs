@@ -17,7 +17,15 @@ public partial class CraftingStation
     }
     /// <summary>1, plus one for each extension in reach.</summary>
     public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? GetExtentionCount(true) : 0);
-    public static bool HaveBuildStationInRange(object name, Vector3 position) {  return default; }
+    /// <summary>Whether a station of that name stands within build range of the position.</summary>
+    public static bool HaveBuildStationInRange(object name, Vector3 position)
+    {
+        foreach (CraftingStation station in UnityEngine.Object.FindObjectsOfType<CraftingStation>())
+            if (Equals(station.m_name, name) && Vector3.Distance(station.transform.position, position) <= BuildRange) return true;
+        return false;
+    }
+    /// <summary>How far from a station its pieces can be built (the stand-in's stations share one range).</summary>
+    private const float BuildRange = 20f;
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
     public float m_useDistance = 2f;
     public EffectList m_craftItemDoneEffects;

@@ -7,5 +7,5 @@ public partial class Fish : MonoBehaviour { }
 
 public partial class Fish
 {
-    public bool IsOutOfWater() {  return default; }
+    public bool IsOutOfWater() => transform.position.y > Floating.GetLiquidLevel(transform.position);
 }

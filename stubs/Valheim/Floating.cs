@@ -7,6 +7,9 @@ public partial class Floating : MonoBehaviour { }
 
 public partial class Floating
 {
-    public static float GetLiquidLevel(Vector3 p0, float p1 = default, object water = default) {  return default; }
-    public static float GetWaterLevel(Vector3 centre, ref WaterVolume water) {  return default; }
+    /// <summary>The water's surface: the stand-in's world has one water, the sea (ZoneSystem.m_waterLevel), with no waves.</summary>
+    public static float GetLiquidLevel(Vector3 p0, float p1 = default, object water = default) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : SeaLevel;
+    public static float GetWaterLevel(Vector3 centre, ref WaterVolume water) => GetLiquidLevel(centre);
+    /// <summary>The sea's level where no zone system holds it (ZoneSystem.m_waterLevel's own).</summary>
+    private const float SeaLevel = -10f;
 }

@@ -6,7 +6,8 @@ using UnityEngine;
 public partial class Hud
 {
     public static bool InRadial() {  return default; }
-    public static bool IsPieceSelectionVisible() {  return default; }
+    /// <summary>Whether the build menu is open.</summary>
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi != null && instance.m_buildUi.gameObject.activeSelf;
     public static bool IsUserHidden() {  return default; }
     public TMPro.TMP_Text m_hoverName;
     public GameObject m_rootObject;

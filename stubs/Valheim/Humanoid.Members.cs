@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class Humanoid
 {
-    public Vector3 GetAimDir(Vector3 from) {  return default; }
+    public Vector3 GetAimDir(Vector3 from) => transform.forward;
     public ZSyncAnimation GetZAnim() => GetComponent<ZSyncAnimation>();
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
     public EffectList m_consumeItemEffects;

@@ -18,7 +18,7 @@ public partial class Player
     }
     public void AddEitr(float v) => m_eitr = Mathf.Min(GetMaxEitr(), m_eitr + v);
     public void ClearFood() {  }
-    public Vector3 GetAimDir(Vector3 p0) {  return default; }
+    public Vector3 GetAimDir(Vector3 p0) => GetLookDir();
     public static List<Player> GetAllPlayers() => new List<Player>(UnityEngine.Object.FindObjectsOfType<Player>());
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public static Player GetClosestPlayer(Vector3 position, float maxRange)
@@ -41,17 +41,18 @@ public partial class Player
     public float GetEquipmentHomeItemModifier() {  return default; }
     public float GetEquipmentSwimStaminaModifier() {  return default; }
     public List<Player.Food> GetFoods() => m_foods;
-    public Vector3 GetHeadPoint() {  return default; }
+    public Vector3 GetHeadPoint() => GetEyePoint();
     /// <summary>In build mode, the piece the player looks at.</summary>
     public Piece GetHoveringPiece() => InPlaceMode() && m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
-    public Vector3 GetLookDir() {  return default; }
+    /// <summary>Where the player looks: the way it faces (the camera looks the same way).</summary>
+    public Vector3 GetLookDir() => transform.forward;
     public float GetMaxCarryWeight() => m_maxCarryWeight;
     public float GetMaxEitr() => m_maxEitr;
     public float GetMaxStamina() => m_maxStamina;
     /// <summary>How much of a blow the player's skill lets through: from 0.4 untrained up to whole at the top level.</summary>
     public override float GetRandomSkillFactor(Skills.SkillType skillType) => Mathf.Lerp(0.4f, 1f, m_skills != null ? m_skills.GetSkillFactor(skillType) : 0f);
     public SEMan GetSEMan() => m_seman ??= new SEMan(this);
-    public float GetSkillFactor(object skillType) {  return default; }
+    public float GetSkillFactor(object skillType) => m_skills != null ? m_skills.GetSkillFactor((Skills.SkillType)skillType) : 0f;
     public bool HaveEitr(float cost = 0f) => m_eitr >= cost;
     public void Heal(float hp, bool showText) => SetHealth(Mathf.Min(GetMaxHealth(), GetHealth() + hp));
     public bool InAttack() {  return default; }
@@ -61,9 +62,9 @@ public partial class Player
     public bool InIntro() {  return default; }
     public bool IsBlocking() {  return default; }
     public override bool IsCrouching() => m_crouchToggled;
-    public bool IsEncumbered() {  return default; }
-    public bool IsFlying() {  return default; }
-    public bool IsOnGround() {  return default; }
+    public bool IsEncumbered() => GetInventory().GetTotalWeight() > GetMaxCarryWeight();
+    public bool IsFlying() => m_debugFly;
+    public bool IsOnGround() => !IsSwimming() && !m_debugFly;
     public bool IsRecipeKnown(string item) => m_knownRecipes.Contains(item);
     public bool IsRiding() => m_doodadController is Sadle;
     public bool IsRunning() {  return default; }

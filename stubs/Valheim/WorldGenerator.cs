@@ -11,7 +11,8 @@ public partial class WorldGenerator
     public Heightmap.Biome GetBiome(float x, float z) => Heightmap.FindBiome(new Vector3(x, 0f, z));
     /// <summary>The land's height: the stand-in's land is flat, at 0.</summary>
     public float GetHeight(float x, float z) => 0f;
-    public int GetSeed() {  return default; }
+    /// <summary>The world's seed: the stand-in's worlds are seeded from their name.</summary>
+    public int GetSeed() => (ZNet.m_worldName ?? "").GetStableHashCode();
     public static WorldGenerator instance;
 }
 

@@ -5,5 +5,5 @@ using UnityEngine;
 
 public partial class ZDO
 {
-    public bool IsNone() {  return default; }
+    public bool IsNone() => m_uid.IsNone();
 }

@@ -5,5 +5,5 @@ using UnityEngine;
 
 public partial class ZInput
 {
-    public static bool GetKeyDown(KeyCode escape) {  return default; }
+    public static bool GetKeyDown(KeyCode escape) => Input.GetKeyDown(escape);
 }
