@@ -50,29 +50,37 @@ namespace Tests
         private static ScenarioRun MarkerClient(string scenario, params (string file, string text)[] serverConfigs)
         {
             string serverRoot = NewRoot(false, false, serverConfigs), clientRoot = NewRoot(true, true);
-            int port = Game.FreePort();
-            try
-            {
-                using ChildHost server = Start("server", serverRoot, port);
-                Assert.True(server.WaitFor("Started as server", 30), string.Join("\n", server.Lines));
-                using ChildHost client = Start("client", clientRoot, port, scenario, "Tiller");
-                ScenarioRun run = client.Finish();
-                Assert.Empty(Off(run.Lines.Concat(server.Lines)));
-                return run;
-            }
+            try { return ServerAndClient(serverRoot, clientRoot, Game.FreePort(), scenario); }
             finally { ChildHost.Delete(serverRoot, clientRoot); }
+        }
+
+        /// <summary>A dedicated server and a client of it playing the scenario; neither turns the integration off.</summary>
+        private static ScenarioRun ServerAndClient(string serverRoot, string clientRoot, int port, string scenario)
+        {
+            using ChildHost server = Start("server", serverRoot, port);
+            Assert.True(server.WaitFor("Started as server", 30), string.Join("\n", server.Lines));
+            using ChildHost client = Start("client", clientRoot, port, scenario, "Tiller");
+            ScenarioRun run = client.Finish();
+            Assert.Empty(Off(run.Lines.Concat(server.Lines)));
+            return run;
         }
 
         /// <summary>A host (server and player in one) with Cuisine and the driver: the world picks cell soils.</summary>
         private static ScenarioRun CellHost(string scenario)
         {
-            string root = NewRoot(true, true);
+            ScenarioRun run = Host(true, scenario);
+            Assert.Empty(Off(run.Lines));
+            return run;
+        }
+
+        /// <summary>A host with the driver, and with Cuisine as asked, playing the scenario.</summary>
+        private static ScenarioRun Host(bool cuisine, string scenario)
+        {
+            string root = NewRoot(cuisine, true);
             try
             {
                 using ChildHost host = Start("host", root, Game.FreePort(), scenario, "Grower");
-                ScenarioRun run = host.Finish();
-                Assert.Empty(Off(run.Lines));
-                return run;
+                return host.Finish();
             }
             finally { ChildHost.Delete(root); }
         }
@@ -103,11 +111,7 @@ namespace Tests
                     .Replace("  VC_Soil_Fertilized:\n    cost:\n      RottenMeat: 1\n", "  VC_Soil_Fertilized:\n    cost:\n      Stone: 3\n")
                     .Replace("      Pukeberries: 2\n    range: {enabled: true, min: 1, max: 8}", "      Pukeberries: 2\n    range: {enabled: true, min: 2, max: 6}")
                     .Replace("      Resin: 2\n      Stone: 1\n    range: {enabled: true, min: 1, max: 8}", "      Resin: 2\n      Stone: 1\n    range: {enabled: false}"));
-                using ChildHost server = Start("server", serverRoot, port);
-                Assert.True(server.WaitFor("Started as server", 30), string.Join("\n", server.Lines));
-                using ChildHost client = Start("client", clientRoot, port, "costs", "Tiller");
-                ScenarioRun run = client.Finish();
-                Assert.Empty(Off(run.Lines.Concat(server.Lines)));
+                ScenarioRun run = ServerAndClient(serverRoot, clientRoot, port, "costs");
                 Assert.Equal("Stonex3", run["cost.fertilized"]);
                 Assert.Equal("Woodx2+RottenMeatx1", run["cost.peat"]);
                 Assert.Equal("Pukeberriesx2", run["cost.spore"]);
@@ -144,20 +148,14 @@ namespace Tests
 
             // A world whose terrain does not fit cell soils keeps markers (001 says so, once); there the
             // host's file lets the brush widen, and the marker follows the widened stroke.
-            string root = NewRoot(true, true);
-            try
-            {
-                using ChildHost host = Start("host", root, Game.FreePort(), "brush-wide", "Grower");
-                ScenarioRun wide = host.Finish();
-                Assert.Equal(new[] { "[Warning:Groundwork] Keeping Cuisine marker soils for this world's terrain or cultivator prefabs." },
-                    Off(wide.Lines).ToArray());
-                Assert.Equal("False", wide["cells.active"]);
-                Assert.Equal("4", wide["brush.radius"]);
-                Assert.Equal("1", wide["markers"]);
-                Assert.Equal("4", wide["marker.radius"]);
-                Assert.Equal("VC_Soil_Fertilized", wide["soil.3.5"]);
-            }
-            finally { ChildHost.Delete(root); }
+            ScenarioRun wide = Host(true, "brush-wide");
+            Assert.Equal(new[] { "[Warning:Groundwork] Keeping Cuisine marker soils for this world's terrain or cultivator prefabs." },
+                Off(wide.Lines).ToArray());
+            Assert.Equal("False", wide["cells.active"]);
+            Assert.Equal("4", wide["brush.radius"]);
+            Assert.Equal("1", wide["markers"]);
+            Assert.Equal("4", wide["marker.radius"]);
+            Assert.Equal("VC_Soil_Fertilized", wide["soil.3.5"]);
         }
 
         /// <summary>Job 5, cuisine-soil-depletion.</summary>
@@ -198,20 +196,14 @@ namespace Tests
             Assert.Equal("False", run["ignores.toadstool.plain"]);
             Assert.Equal("5", run["plant.soil"]);
 
-            string root = NewRoot(false, true);
-            try
-            {
-                using ChildHost host = Start("host", root, Game.FreePort(), "predicates", "Grower");
-                ScenarioRun without = host.Finish();
-                Assert.False(without.Lines.Any(l => l.Contains("Warning") && l.Contains("Cuisine")), string.Join("\n", without.Lines));
-                Assert.Equal("False", without["installed"]);
-                Assert.Equal("True", without["planting.available"]);
-                Assert.Equal("False", without["owns.primordial"]);
-                Assert.Equal("False", without["controlled.toadstool"]);
-                Assert.Equal("True", without["accepts.toadstool.plain"]);
-                Assert.Equal("False", without["ignores.toadstool.plain"]);
-            }
-            finally { ChildHost.Delete(root); }
+            ScenarioRun without = Host(false, "predicates");
+            Assert.False(without.Lines.Any(l => l.Contains("Warning") && l.Contains("Cuisine")), string.Join("\n", without.Lines));
+            Assert.Equal("False", without["installed"]);
+            Assert.Equal("True", without["planting.available"]);
+            Assert.Equal("False", without["owns.primordial"]);
+            Assert.Equal("False", without["controlled.toadstool"]);
+            Assert.Equal("True", without["accepts.toadstool.plain"]);
+            Assert.Equal("False", without["ignores.toadstool.plain"]);
         }
 
         /// <summary>Job 6, cuisine-cells.</summary>

@@ -60,14 +60,23 @@ namespace Tests
 
         private static readonly Vector3 Front = new Vector3(0f, 0f, 2f);
 
-        /// <summary>The cultivator plants a raspberry in front of the player for one seed.</summary>
-        private static Pickable PlantRaspberry(Player player)
+        /// <summary>The cultivator plants a raspberry in front of the player (at that point) for one seed.</summary>
+        private static Pickable PlantRaspberry(Player player, Vector3 at)
         {
             Select(player, "Cultivator", "Pickable_Raspberry");
             Key(KeyCode.Mouse0);
-            Pickable planted = Near<Pickable>("Pickable_Raspberry", Front);
+            Pickable planted = Near<Pickable>("Pickable_Raspberry", at);
             Assert.NotNull(planted);
             return planted;
+        }
+
+        /// <summary>Joins the test server as that player and stands them at the spot.</summary>
+        private Player JoinAt(string name, Vector3 spot)
+        {
+            game.JoinServer(name);
+            Player player = Player.m_localPlayer;
+            player.transform.position = spot;
+            return player;
         }
 
         [Fact]
@@ -80,7 +89,7 @@ namespace Tests
                 Assert.Contains(table.m_pieces, p => p.name == forage);
             Assert.Equal("GW_SeedRaspberry", table.m_pieces.First(p => p.name == "Pickable_Raspberry").GetComponent<Piece>().m_resources.Single().m_resItem.name);
 
-            Pickable planted = PlantRaspberry(player);
+            Pickable planted = PlantRaspberry(player, Front);
             ZDO zdo = planted.GetComponent<ZNetView>().GetZDO();
             Assert.True(zdo.GetBool("Groundwork.Cultivation.Planted".GetStableHashCode()));
             Assert.True(zdo.Persistent);
@@ -147,7 +156,7 @@ namespace Tests
             Assert.Contains("Fertilizer · 16m 40s per item", ItemDrop.ItemData.GetTooltip(fertilizer, 1, false, 0f, -1, false));
             Assert.DoesNotContain("Fertilizer", ItemDrop.ItemData.GetTooltip(fertilizer, 1, false, 0f, -1, true));
 
-            Pickable planted = PlantRaspberry(player);
+            Pickable planted = PlantRaspberry(player, Front);
             ZDO zdo = planted.GetComponent<ZNetView>().GetZDO();
             // 1500 s of regrowth remain: two items at 1000 s each pay for it.
             long picked = DateTime.UtcNow.AddSeconds(1500 - 300 * 60).Ticks;
@@ -168,7 +177,7 @@ namespace Tests
         {
             Player player = StartHost("Uprooter");
             Hotbar(player, "GW_SeedRaspberry", 1, 1);
-            Pickable planted = PlantRaspberry(player);
+            Pickable planted = PlantRaspberry(player, Front);
             // The build menu of the cultivator shows how to uproot.
             Key(KeyCode.Mouse1);
             Transform hint = Hud.instance.m_buildUi.transform.Find("Groundwork_CultivatorMenuHint/Action");
@@ -315,21 +324,15 @@ namespace Tests
         public void FertilizingAPlantTheServerOwnsHandsItToTheClientFirst()
         {
             Vector3 spot = new Vector3(100f, 0f, 100f), front = spot + Vector3.forward * 2f;
-            game.JoinServer("Keeper");
-            Player player = Player.m_localPlayer;
-            player.transform.position = spot;
+            Player player = JoinAt("Keeper", spot);
             Engine.Run(3);
             Hotbar(player, "GW_SeedRaspberry", 1, 1);
-            Select(player, "Cultivator", "Pickable_Raspberry");
-            Key(KeyCode.Mouse0);
-            Assert.NotNull(Near<Pickable>("Pickable_Raspberry", front));
+            PlantRaspberry(player, front);
             Engine.RunUntil(() => false, 1);
             // Leaving hands the planted forage to the server.
             GameStart.Stop();
 
-            game.JoinServer("Keeper");
-            player = Player.m_localPlayer;
-            player.transform.position = spot;
+            player = JoinAt("Keeper", spot);
             Pickable plant = null;
             Assert.True(Engine.RunUntil(() => (plant = Near<Pickable>("Pickable_Raspberry", front)) != null, 10));
             ZDO zdo = plant.GetComponent<ZNetView>().GetZDO();
@@ -386,9 +389,7 @@ namespace Tests
         public void CropMaturingOnAClientDepletesGroundWhoseTerrainTheServerOwns()
         {
             Vector3 spot = new Vector3(200f, 0f, 200f), front = spot + Vector3.forward * 2f;
-            game.JoinServer("Tiller");
-            Player player = Player.m_localPlayer;
-            player.transform.position = spot;
+            Player player = JoinAt("Tiller", spot);
             Engine.Run(3);
             Select(player, "Cultivator", "cultivate");
             Key(KeyCode.Mouse0);
@@ -397,9 +398,7 @@ namespace Tests
             // Leaving hands the zone's terrain to the server.
             GameStart.Stop();
 
-            game.JoinServer("Tiller");
-            player = Player.m_localPlayer;
-            player.transform.position = spot;
+            player = JoinAt("Tiller", spot);
             Heightmap map = null;
             Assert.True(Engine.RunUntil(() => (map = Heightmap.FindHeightmap(front)) != null && map.IsCultivated(front), 10));
             Assert.False(TerrainComp.FindTerrainCompiler(front).IsOwner());
@@ -417,14 +416,10 @@ namespace Tests
         public void ForageAClientUprootsGivesItsSeedBackFromTheServer()
         {
             Vector3 spot = new Vector3(-100f, 0f, 100f), front = spot + Vector3.forward * 2f;
-            game.JoinServer("Weeder");
-            Player player = Player.m_localPlayer;
-            player.transform.position = spot;
+            Player player = JoinAt("Weeder", spot);
             Engine.Run(3);
             Hotbar(player, "GW_SeedRaspberry", 1, 1);
-            Select(player, "Cultivator", "Pickable_Raspberry");
-            Key(KeyCode.Mouse0);
-            Assert.NotNull(Near<Pickable>("Pickable_Raspberry", front));
+            PlantRaspberry(player, front);
             Engine.RunUntil(() => false, 1);
             Key(KeyCode.Mouse2);
             Assert.Null(Near<Pickable>("Pickable_Raspberry", front));

@@ -31,7 +31,7 @@ namespace Tests
             float frame = Engine.FrameSeconds;
             try
             {
-                GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester", "Pilot" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester", "PilotSieges");
                 Assert.True(Engine.RunUntil(() => Player.m_localPlayer != null && ZoneSystem.instance.LocationsGenerated, 20));
                 Engine.FrameSeconds = 0.5f;
                 // An Ulfhednar village for the tribute: their riders sent at the nearest village, left to take it.

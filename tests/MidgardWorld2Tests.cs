@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using MidgardPlus;
 using MidgardPlus.Content;
 using UnityEngine;
@@ -15,8 +16,8 @@ namespace Tests
     public partial class MidgardWorldTests
     {
         /// <summary>A host of a world of its own name, not waiting for its locations.</summary>
-        private static void QuickHost() =>
-            GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester", "World" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        private static void QuickHost([CallerMemberName] string test = null) =>
+            GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester", test);
 
         /// <summary>A longship of the game's prefab, afloat near the player, and the rig the mod gave it.</summary>
         private static ShipKitRig Longship()
@@ -525,7 +526,7 @@ namespace Tests
             Set(Factions.Enabled, true);
             Set(FactionBook.More, true);
             Set(Diplomacy.Enabled, true);
-            string world = "Pilot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string world = "PilotTreaties";
             string Fly(string suite)
             {
                 GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester", world);

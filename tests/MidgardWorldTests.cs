@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using MidgardPlus;
 using MidgardPlus.Content;
@@ -51,9 +52,9 @@ namespace Tests
         }
 
         /// <summary>A host of a world of its own name, run until its locations have their spots.</summary>
-        private static string Host(string world = null, Action before = null)
+        private static string Host(string world = null, Action before = null, [CallerMemberName] string test = null)
         {
-            world ??= "World" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            world ??= test;
             GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Tester", world);
             before?.Invoke();
             Assert.True(Engine.RunUntil(() => ZoneSystem.instance != null && ZoneSystem.instance.LocationsGenerated, 20), "the world got no locations");

@@ -192,6 +192,19 @@ namespace CuisineDriver
 
         private static int CountLogs(string text) { lock (Logs) return Logs.Count(l => l.Contains(text)); }
 
+        /// <summary>cuisine-brush's stroke: the Fertilized soil, its brush widened twice (reported), placed at the point.
+        /// Its steps are yielded by the scenario itself, so that an error in them is reported as the scenario's.</summary>
+        private static IEnumerable<object> FertilizedStroke(Vector3 a)
+        {
+            Report("cells.active", Get(Gw("CuisineCells"), "Active"));
+            Bag("RottenMeat", 10);
+            yield return Select("Cultivator", "VC_Soil_Fertilized");
+            Piece fertilized = PieceOf("Cultivator", "VC_Soil_Fertilized");
+            yield return Tap(KeyCode.KeypadPlus, 2);
+            Report("brush.radius", Call(Gw("TerrainToolRangeSystem"), "CurrentRadius", fertilized));
+            yield return Place(a);
+        }
+
         // ---- scenarios ----
 
         /// <summary>cuisine-soil-costs, as a client: the server's file rules the soil costs and brush ranges until the world ends.</summary>
@@ -225,15 +238,9 @@ namespace CuisineDriver
         /// <summary>cuisine-brush, marker soils: the marker takes the centre and radius of the stroke actually made.</summary>
         private static IEnumerator Brush()
         {
-            Report("cells.active", Get(Gw("CuisineCells"), "Active"));
-            Bag("RottenMeat", 10);
-            yield return Select("Cultivator", "VC_Soil_Fertilized");
-            Piece fertilized = PieceOf("Cultivator", "VC_Soil_Fertilized");
             // Without a server file the brush cannot be reshaped: the keys leave it at Cuisine's radius.
-            yield return Tap(KeyCode.KeypadPlus, 2);
-            Report("brush.radius", Call(Gw("TerrainToolRangeSystem"), "CurrentRadius", fertilized));
             Vector3 a = new Vector3(0.5f, 0f, -8f);
-            yield return Place(a);
+            foreach (object step in FertilizedStroke(a)) yield return step;
             List<ZDO> markers = Markers();
             Report("markers", markers.Count);
             Report("marker.at", markers.Count == 1 ? markers[0].GetPosition().x.ToString("0.##", CultureInfo.InvariantCulture) + "," + markers[0].GetPosition().z.ToString("0.##", CultureInfo.InvariantCulture) : "-");
@@ -251,14 +258,8 @@ namespace CuisineDriver
         /// <summary>cuisine-brush, in a world that keeps marker soils, on the host whose file allows reshaping: a widened stroke.</summary>
         private static IEnumerator BrushWide()
         {
-            Report("cells.active", Get(Gw("CuisineCells"), "Active"));
-            Bag("RottenMeat", 10);
-            yield return Select("Cultivator", "VC_Soil_Fertilized");
-            Piece fertilized = PieceOf("Cultivator", "VC_Soil_Fertilized");
-            yield return Tap(KeyCode.KeypadPlus, 2);
-            Report("brush.radius", Call(Gw("TerrainToolRangeSystem"), "CurrentRadius", fertilized));
             Vector3 a = new Vector3(0.5f, 0f, -8f);
-            yield return Place(a);
+            foreach (object step in FertilizedStroke(a)) yield return step;
             List<ZDO> markers = Markers();
             Report("markers", markers.Count);
             Report("marker.radius", markers.Count == 1 ? markers[0].GetFloat("VC_SoilRadius".GetStableHashCode()) : -1f);

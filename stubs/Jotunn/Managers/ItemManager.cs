@@ -14,32 +14,12 @@ namespace Jotunn.Managers
         private readonly List<CustomItem> _items = new List<CustomItem>();
         private readonly List<CustomStatusEffect> _effects = new List<CustomStatusEffect>();
 
-        public static ItemManager Instance
-        {
-            get
-            {
-                if (_instance == null)
-                {
-                    _instance = new ItemManager();
-                    PrefabManager.OnVanillaPrefabsAvailable += _instance.RegisterAll;
-                }
-                return _instance;
-            }
-        }
+        public static ItemManager Instance => CustomRegistry.Instance(ref _instance, m => m.RegisterAll);
 
         public static event Action OnItemsRegistered;
 
-        public bool AddItem(CustomItem item)
-        {
-            if (item?.ItemDrop == null || _items.Any(i => i.ItemPrefab.name == item.ItemPrefab.name)) return false;
-            _items.Add(item);
-            if (ObjectDB.instance != null && ZNetScene.instance != null)
-            {
-                Register(item);
-                OnItemsRegistered?.Invoke();
-            }
-            return true;
-        }
+        public bool AddItem(CustomItem item) =>
+            CustomRegistry.Add(_items, item, item?.ItemDrop != null, i => i.ItemPrefab.name, Register, () => OnItemsRegistered?.Invoke());
 
         public bool AddStatusEffect(CustomStatusEffect effect)
         {
@@ -66,9 +46,8 @@ namespace Jotunn.Managers
             if (custom.Recipe?.Recipe != null)
             {
                 Recipe recipe = custom.Recipe.Recipe;
-                recipe.m_resources = custom.Config.Requirements.Select(r => r.GetRequirement()).Where(r => r != null).ToArray();
-                if (!string.IsNullOrEmpty(custom.Config.CraftingStation))
-                    recipe.m_craftingStation = PrefabManager.Instance.GetPrefab(custom.Config.CraftingStation)?.GetComponent<CraftingStation>();
+                recipe.m_resources = CustomRegistry.Resources(custom.Config.Requirements);
+                CustomRegistry.SetStation(ref recipe.m_craftingStation, custom.Config.CraftingStation);
                 if (!db.m_recipes.Contains(recipe)) db.m_recipes.Add(recipe);
             }
             db.UpdateRegisters();

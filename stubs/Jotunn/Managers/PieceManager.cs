@@ -13,33 +13,13 @@ namespace Jotunn.Managers
         private static PieceManager _instance;
         private readonly List<CustomPiece> _pieces = new List<CustomPiece>();
 
-        public static PieceManager Instance
-        {
-            get
-            {
-                if (_instance == null)
-                {
-                    _instance = new PieceManager();
-                    PrefabManager.OnVanillaPrefabsAvailable += _instance.RegisterAll;
-                }
-                return _instance;
-            }
-        }
+        public static PieceManager Instance => CustomRegistry.Instance(ref _instance, m => m.RegisterAll);
 
         public static event Action OnPiecesRegistered;
 
         /// <summary>Adds a custom piece; false when it has no Piece or one of that name was added before.</summary>
-        public bool AddPiece(CustomPiece piece)
-        {
-            if (piece?.Piece == null || _pieces.Any(p => p.PiecePrefab.name == piece.PiecePrefab.name)) return false;
-            _pieces.Add(piece);
-            if (ZNetScene.instance != null && ObjectDB.instance != null)
-            {
-                Register(piece);
-                OnPiecesRegistered?.Invoke();
-            }
-            return true;
-        }
+        public bool AddPiece(CustomPiece piece) =>
+            CustomRegistry.Add(_pieces, piece, piece?.Piece != null, p => p.PiecePrefab.name, Register, () => OnPiecesRegistered?.Invoke());
 
         public CustomPiece GetPiece(string name) => _pieces.FirstOrDefault(p => p.PiecePrefab.name == name);
 
@@ -54,9 +34,8 @@ namespace Jotunn.Managers
             PrefabManager.Register(custom.PiecePrefab);
             Piece piece = custom.Piece;
             if (custom.Config.Requirements != null)
-                piece.m_resources = custom.Config.Requirements.Select(r => r.GetRequirement()).Where(r => r != null).ToArray();
-            if (!string.IsNullOrEmpty(custom.Config.CraftingStation))
-                piece.m_craftingStation = PrefabManager.Instance.GetPrefab(custom.Config.CraftingStation)?.GetComponent<CraftingStation>();
+                piece.m_resources = CustomRegistry.Resources(custom.Config.Requirements);
+            CustomRegistry.SetStation(ref piece.m_craftingStation, custom.Config.CraftingStation);
             if (!string.IsNullOrEmpty(custom.Config.Category) && Enum.TryParse(custom.Config.Category, out Piece.PieceCategory category))
                 piece.m_category = category;
             PieceTable table = FindTable(custom.PieceTable);
