@@ -94,11 +94,15 @@ namespace Tests
         }
 
         /// <summary>Joins the dedicated server as a client with a local player.</summary>
+        /// <summary>The game time at which the last JoinServer connected.</summary>
+        public float JoinedAt;
+
         public void JoinServer(string player)
         {
             EnsureServer();
             GameStart.Start(GameStart.Role.Client, Port, player);
             Assert.True(Engine.RunUntil(() => ZNet.instance.GetServerPeer() != null, 20), "client did not connect");
+            JoinedAt = Time.time;
             // The plugins see the connection from their next Update on.
             Engine.Run(2);
         }

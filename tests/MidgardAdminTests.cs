@@ -480,7 +480,10 @@ namespace Tests
                 OpenPanel();
                 Click("Server");
                 Click("Leaderboard");
-                Assert.True(Engine.RunUntil(() => Panel.GetComponentsInChildren<Text>().Any(t => t.text.Contains(".  Runa")), 10), All());
+                // The kill travels to the server on its own; a board asked for before it lands is refreshed, as a player would.
+                bool Shown() => Panel.GetComponentsInChildren<Text>().Any(t => t.text.Contains(".  Runa"));
+                for (int i = 0; i < 10 && !Engine.RunUntil(Shown, 1); i++) Click("Refresh");
+                Assert.True(Shown(), All());
                 Text name = Panel.GetComponentsInChildren<Text>().First(t => t.text.Contains(".  Runa"));
                 Assert.Equal("1", name.transform.parent.GetComponentsInChildren<Text>().Select(t => t.text).ToList()[1]);
             }

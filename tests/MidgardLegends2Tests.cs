@@ -111,40 +111,49 @@ namespace Tests
                 mesh.triangles = new[] { 6, 7, 8, 9, 3, 0 };
                 mesh.RecalculateBounds();
 
-                ItemDrop.ItemData shield = Wield("animus_skjoldr");
-                Player me = Player.m_localPlayer;
-                GameObject model = new GameObject("skjoldr");
-                model.transform.SetParent(me.transform, false);
-                model.AddComponent<MeshFilter>().sharedMesh = mesh;
-                AnimusSkjoldr.Dress(SupporterLegendaries.Of(shield), model);
+                // The wolf's model stands in the legendary for its bundle's, then the admin's verb gives the shield and it is held.
+                MeshFilter model = ObjectDB.instance.GetItemPrefab("MP_Legend_AnimusSkjoldr").transform.Find(AnimusSkjoldr.Model).GetComponent<MeshFilter>();
+                Mesh blank = model.sharedMesh;
+                model.sharedMesh = mesh;
+                try
+                {
+                    Wield("animus_skjoldr");
+                    Player me = Player.m_localPlayer;
+                    Engine.Run(3);
+                    SkjoldrEyes eyes = Assert.Single(me.GetComponentsInChildren<SkjoldrEyes>());
+                    Assert.Equal(2, eyes.Glows.Length);
+                    Assert.Equal(-0.3f, eyes.Glows[0].transform.localPosition.x, 3);
+                    Assert.Equal(0.3f, eyes.Glows[1].transform.localPosition.x, 3);
+                    Assert.Equal(3, eyes.Rim.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
 
-                SkjoldrEyes eyes = model.GetComponentInChildren<SkjoldrEyes>();
-                Assert.Equal(2, eyes.Glows.Length);
-                Assert.Equal(-0.3f, eyes.Glows[0].transform.localPosition.x, 3);
-                Assert.Equal(0.3f, eyes.Glows[1].transform.localPosition.x, 3);
-                Assert.Equal(3, eyes.Rim.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+                    // Dormant and ungrown: dull eyes, no lamp, no rim.
+                    float dull = eyes.Glows[0].transform.localScale.x;
+                    Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.DullSize, dull, 4);
+                    Assert.Equal(0f, eyes.Lamp.intensity);
+                    Assert.False(eyes.Rim.enabled);
 
-                // Dormant and ungrown: dull eyes, no lamp, no rim.
-                Engine.Run(2);
-                float dull = eyes.Glows[0].transform.localScale.x;
-                Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.DullSize, dull, 4);
-                Assert.Equal(0f, eyes.Lamp.intensity);
-                Assert.False(eyes.Rim.enabled);
+                    // A boss felled by its holder wakes it; each boss after is worth 60 of its 160 kills.
+                    void Fell()
+                    {
+                        Character boss = Spawn("Greydwarf", me.transform.position + Vector3.forward * 2f);
+                        boss.m_boss = true;
+                        Strike(boss, 1000f, me);
+                        Engine.Run(2);
+                    }
+                    Fell();
+                    Assert.True(Said("Animus Skjoldr has woken!"));
+                    Fell();
+                    Fell();
+                    Assert.True(eyes.Glows[0].transform.localScale.x > dull);
+                    Assert.True(eyes.Lamp.intensity > 0f);
+                    Assert.False(eyes.Rim.enabled);
 
-                Assert.Same(shield, AnimusSkjoldr.Carried(me));
-                // The console verbs work on the weapon in hand; a shield is woken and grown through the same code.
-                Assert.True(LegendWaking.Wake(me, shield));
-                LegendGrowth.Set(shield, 0.6f);
-                Engine.Run(2);
-                Assert.True(eyes.Glows[0].transform.localScale.x > dull);
-                Assert.True(eyes.Lamp.intensity > 0f);
-                Assert.False(eyes.Rim.enabled);
-
-                LegendGrowth.Set(shield, 1f);
-                Engine.Run(2);
-                Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.BrightSize, eyes.Glows[0].transform.localScale.x, 4);
-                Assert.Equal(AnimusSkjoldr.BrightLamp, eyes.Lamp.intensity, 3);
-                Assert.True(eyes.Rim.enabled);
+                    Fell();
+                    Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.BrightSize, eyes.Glows[0].transform.localScale.x, 4);
+                    Assert.Equal(AnimusSkjoldr.BrightLamp, eyes.Lamp.intensity, 3);
+                    Assert.True(eyes.Rim.enabled);
+                }
+                finally { model.sharedMesh = blank; }
             }
             finally { GameStart.Stop(); }
         }

@@ -26,11 +26,10 @@ namespace Tests
         public void SkillSnapshotGoesTenSecondsAfterJoiningThenEveryMinute()
         {
             game.JoinServer("Skald");
-            float joined = Time.time;
             Player.m_localPlayer.GetSkills().GetSkill(Skills.SkillType.Swords).m_level = 12f;
             string line = game.RunUntilServer(l => l.Contains("PRILETIA_SkillSnapshot_v1 from Skald"));
             Assert.NotNull(line);
-            Assert.InRange(Time.time - joined, 10f, 11f);
+            Assert.InRange(Time.time - game.JoinedAt, 10f, 11f);
             JToken sword = Payload(line)["skills"].Single(s => (int)s["type"] == (int)Skills.SkillType.Swords);
             Assert.Equal(12f, (float)sword["level"]);
 

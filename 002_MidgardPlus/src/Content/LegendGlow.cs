@@ -278,6 +278,8 @@ internal static class LegendGlow
             hand.Level = level;
         }
 
+        // A held look freshly made in the hand is a model of its own: the Skjoldr's eyes are set on it before it is scanned.
+        if (hand.Host != host) AnimusSkjoldr.Dress(legend, host);
         Keep(hand, host, shine, OwnGlow.Contains(legend.Prefab), due);
     }
 
