@@ -7,8 +7,6 @@ public partial class Humanoid
     private ItemDrop.ItemData m_trinketItem;
     private GameObject m_trinketInstance;
 
-    public ItemDrop.ItemData GetTrinketItem() => m_trinketItem;
-
     private void EquipTrinket(ItemDrop.ItemData item)
     {
         if (m_trinketItem != null) UnequipTrinket();

@@ -3,8 +3,6 @@ public partial class Humanoid
 {
     private ItemDrop.ItemData m_utilityItem;
 
-    public ItemDrop.ItemData GetUtilityItem() => m_utilityItem;
-
     private void EquipUtility(ItemDrop.ItemData item)
     {
         if (m_utilityItem != null) m_utilityItem.m_equipped = false;

@@ -383,19 +383,25 @@ internal static partial class AdminPanel
         foreach (var group in Groups)
         {
             Header(_content, Loc.T(group.Key));
-            RectTransform row = null;
-            for (int i = 0; i < group.Value.Length; i++)
-            {
-                if (i % 4 == 0) row = Row(_content, 40f);
-                CommandButton(row, group.Value[i]);
-            }
-            for (int i = group.Value.Length % 4; i > 0 && i < 4; i++) Spacer(row);
+            CommandGrid(group.Value);
             if (GroupVerbs.TryGetValue(group.Key, out var verbs))
                 Note(_content, Loc.T("panel_typed_verbs", string.Join(", ", verbs)));
             if (group.Key == "panel_group_time") WeatherRow(_content);
             if (group.Key == "panel_group_midgardplus")
                 Note(_content, Loc.T("panel_typed_verbs", string.Join(", ", OursTyped.Select(c => c.Text.Trim()))));
         }
+    }
+
+    // Command buttons four across, the last row filled out with spacers.
+    private static void CommandGrid(IList<Command> commands)
+    {
+        RectTransform row = null;
+        for (int i = 0; i < commands.Count; i++)
+        {
+            if (i % 4 == 0) row = Row(_content, 40f);
+            CommandButton(row, commands[i]);
+        }
+        for (int i = commands.Count % 4; i > 0 && i < 4; i++) Spacer(row);
     }
 
     // "midgardplus <verb> ..." lines: the verbs this mod takes. "legend" has its handler; the other

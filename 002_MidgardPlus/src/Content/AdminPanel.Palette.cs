@@ -45,12 +45,6 @@ internal static partial class AdminPanel
         var found = AllCommands().Where(c => Loc.T(c.Label).IndexOf(typed, StringComparison.OrdinalIgnoreCase) >= 0
             || c.Text.IndexOf(typed, StringComparison.OrdinalIgnoreCase) >= 0).Take(FoundShown).ToList();
         Header(_content, Loc.T("palette_found", found.Count));
-        RectTransform row = null;
-        for (int i = 0; i < found.Count; i++)
-        {
-            if (i % 4 == 0) row = Row(_content, 40f);
-            CommandButton(row, found[i]);
-        }
-        for (int i = found.Count % 4; i > 0 && i < 4; i++) Spacer(row);
+        CommandGrid(found);
     }
 }

@@ -88,7 +88,7 @@ namespace MidgardPlus.Content
         {
             worth = 0;
             boxes = 0;
-            foreach (Container box in UnityEngine.Object.FindObjectsOfType<Container>())
+            foreach (Container box in ContainerRegistry.Live())
             {
                 if (box == null || box.GetInventory() == null || Vector3.Distance(box.transform.position, at) > 30f)
                 {

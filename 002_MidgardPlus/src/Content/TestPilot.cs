@@ -21,9 +21,6 @@ namespace MidgardPlus.Content
 
         public static Dictionary<string, Func<TestPilot, IEnumerator>> Suites = new Dictionary<string, Func<TestPilot, IEnumerator>>();
 
-        /// <summary>Every check this session's pilots made, in order.</summary>
-        internal static readonly List<Check> Done = new List<Check>();
-
         // The console command comes with the suite table, which the start fills.
         static TestPilot()
         {
@@ -76,7 +73,6 @@ namespace MidgardPlus.Content
                 }
                 yield return steps.Current;
             }
-            Done.Add(c);
             Plugin.Log.LogInfo("Test pilot " + suite + ", " + name + ": " + c.Outcome +
                 string.Concat(c.Data.Select(kv => " | " + kv.Key + "=" + kv.Value)));
         }

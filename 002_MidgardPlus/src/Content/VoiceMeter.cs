@@ -27,6 +27,7 @@ namespace MidgardPlus.Content
             AudioClip voice = ProximityVoice.Recording(device);
             if (voice != null && voice != _clip)
             {
+                Stop();
                 _clip = voice;
                 _own = false;
                 _device = device;
