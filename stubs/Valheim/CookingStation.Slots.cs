@@ -1,5 +1,5 @@
 // Stand-in for the game's CookingStation at work: its slots live in the ZDO ("slot"+i the item's prefab name,
-// "slotstatus"+i 0 cooking, 1 done; the cooking seconds under "slottime"+i, as this ZDO keeps one value a key),
+// "slotstatus"+i 0 cooking, 1 done; the cooking seconds under the same "slot"+i as a float),
 // its fuel in s_fuel. The routed RPCs add fuel, put a raw item in a free slot and set a slot's look; the owner
 // cooks a slot while the station is heated (fuel, or a fire lit beside it) until its conversion's time has
 // passed, when the slot holds the cooked item. Use takes the first done item out.
@@ -34,7 +34,7 @@ public partial class CookingStation : Interactable, Hoverable
         {
             if (zdo.GetString("slot" + i, "") != "") continue;
             zdo.Set("slot" + i, itemName);
-            zdo.Set("slottime" + i, 0f);
+            zdo.Set("slot" + i, 0f);
             zdo.Set("slotstatus" + i, 0);
             m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetSlotVisual", i, itemName);
             return;
@@ -75,8 +75,8 @@ public partial class CookingStation : Interactable, Hoverable
             ItemConversion conversion = ConversionOf(item);
             if (conversion == null) continue;
             cooking = true;
-            float time = zdo.GetFloat("slottime" + i, 0f) + Time.deltaTime;
-            zdo.Set("slottime" + i, time);
+            float time = zdo.GetFloat("slot" + i, 0f) + Time.deltaTime;
+            zdo.Set("slot" + i, time);
             if (time < conversion.m_cookTime) continue;
             zdo.Set("slot" + i, conversion.m_to.gameObject.name);
             zdo.Set("slotstatus" + i, 1);

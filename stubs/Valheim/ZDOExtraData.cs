@@ -23,16 +23,16 @@ public partial class ZDO
 
     public Vector2s GetSector() => ZoneSystem.GetZone(m_position);
 
-    internal bool HasValue(ZDOExtraData.Type type, int hash) => m_values.TryGetValue(hash, out object v) && type switch
+    internal bool HasValue(ZDOExtraData.Type type, int hash) => m_values.ContainsKey((type switch
     {
-        ZDOExtraData.Type.Float => v is float,
-        ZDOExtraData.Type.Vec3 => v is UnityEngine.Vector3,
-        ZDOExtraData.Type.Quat => v is UnityEngine.Quaternion,
-        ZDOExtraData.Type.Int => v is int,
-        ZDOExtraData.Type.Long => v is long,
-        ZDOExtraData.Type.String => v is string,
-        _ => v is byte[],
-    };
+        ZDOExtraData.Type.Float => typeof(float),
+        ZDOExtraData.Type.Vec3 => typeof(UnityEngine.Vector3),
+        ZDOExtraData.Type.Quat => typeof(UnityEngine.Quaternion),
+        ZDOExtraData.Type.Int => typeof(int),
+        ZDOExtraData.Type.Long => typeof(long),
+        ZDOExtraData.Type.String => typeof(string),
+        _ => typeof(byte[]),
+    }, hash));
 }
 
 public partial class ZNetView : UnityEngine.MonoBehaviour

@@ -233,9 +233,9 @@ public partial class ZDO
         pkg.Write(m_position);
         pkg.Write(m_rotation);
         pkg.Write(m_values.Count);
-        foreach (KeyValuePair<int, object> value in m_values)
+        foreach (KeyValuePair<(Type, int), object> value in m_values)
         {
-            pkg.Write(value.Key);
+            pkg.Write(value.Key.Item2);
             switch (value.Value)
             {
                 case int i: pkg.Write((byte)0); pkg.Write(i); break;
@@ -264,7 +264,7 @@ public partial class ZDO
         for (int i = 0; i < count; i++)
         {
             int key = pkg.ReadInt();
-            zdo.m_values[key] = pkg.ReadByte() switch
+            object value = pkg.ReadByte() switch
             {
                 0 => pkg.ReadInt(),
                 1 => pkg.ReadSingle(),
@@ -275,6 +275,7 @@ public partial class ZDO
                 6 => (object)pkg.ReadByteArray(),
                 _ => throw new NotSupportedException("ZDO value tag"),
             };
+            zdo.m_values[(value.GetType(), key)] = value;
         }
         return zdo;
     }
@@ -289,6 +290,6 @@ public partial class ZDO
         m_position = other.m_position;
         m_rotation = other.m_rotation;
         m_values.Clear();
-        foreach (KeyValuePair<int, object> value in other.m_values) m_values[value.Key] = value.Value;
+        foreach (KeyValuePair<(Type, int), object> value in other.m_values) m_values[value.Key] = value.Value;
     }
 }

@@ -31,7 +31,8 @@ public partial class ZDO
     private Quaternion m_rotation = Quaternion.identity;
     public uint DataRevision { get; private set; }
     public ushort OwnerRevision { get; private set; }
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    // One value per name and type, as the game keeps a map per type: "slot0" may hold a string and a float.
+    private readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
 
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
@@ -49,8 +50,8 @@ public partial class ZDO
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) { m_rotation = rot; DataRevision++; }
 
-    private void SetValue(int hash, object v) { m_values[hash] = v; DataRevision++; }
-    private T GetValue<T>(int hash, T def) => m_values.TryGetValue(hash, out object v) && v is T t ? t : def;
+    private void SetValue(int hash, object v) { m_values[(v.GetType(), hash)] = v; DataRevision++; }
+    private T GetValue<T>(int hash, T def) => m_values.TryGetValue((typeof(T), hash), out object v) ? (T)v : def;
     public void Set(string name, int v) => Set(name.GetStableHashCode(), v);
     public void Set(int hash, int v) => SetValue(hash, v);
     public void Set(string name, float v) => SetValue(name.GetStableHashCode(), v);
@@ -85,9 +86,9 @@ public partial class ZDO
     public byte[] GetByteArray(string name, byte[] def = null) => GetValue(name.GetStableHashCode(), def);
     public byte[] GetByteArray(int hash, byte[] def = null) => GetValue(hash, def);
     public ZDOID GetZDOID(string name) => new ZDOID(GetLong(name + "_u"), (uint)GetLong(name + "_i"));
-    public bool RemoveInt(int hash) => m_values.Remove(hash);
-    public bool RemoveFloat(int hash) => m_values.Remove(hash);
-    public bool RemoveLong(int hash) => m_values.Remove(hash);
+    public bool RemoveInt(int hash) => m_values.Remove((typeof(int), hash));
+    public bool RemoveFloat(int hash) => m_values.Remove((typeof(float), hash));
+    public bool RemoveLong(int hash) => m_values.Remove((typeof(long), hash));
 }
 
 public partial class ZDOMan
