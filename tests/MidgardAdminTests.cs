@@ -240,6 +240,36 @@ namespace Tests
         }
 
         [Fact]
+        public void MicrophonePickerEndsItsOwnRecordingWhenTheVoiceChatRecordsTheNewDevice()
+        {
+            Host();
+            try
+            {
+                Set(ProximityVoice.Enabled, true);
+                ProximityVoice.Device.Value = "Stand-in microphone";
+                OpenPanel();
+                Click("Game settings");
+                Click("Settings");
+                Type("Search every mod's settings", "Voice microphone device");
+                Assert.True(Microphone.IsRecording("Stand-in microphone"));
+                // The voice chat is switched on as the player picks the headset: it records that device.
+                ProximityVoice.UseMicrophone.Value = true;
+                Click("Stand-in microphone");
+                Assert.True(Microphone.IsRecording("Stand-in headset"));
+                Assert.False(Microphone.IsRecording("Stand-in microphone"));
+                // The panel keeps its search for the next session: left empty, as found.
+                Type("Search every mod's settings", "");
+            }
+            finally
+            {
+                ProximityVoice.UseMicrophone.Value = false;
+                ProximityVoice.Device.Value = "";
+                Set(ProximityVoice.Enabled, false);
+                Leave();
+            }
+        }
+
+        [Fact]
         public void CommandButtonsToggleCheatsOnThePlayerAndAreRecorded()
         {
             Host();
@@ -481,11 +511,9 @@ namespace Tests
                 Click("Server");
                 Click("Leaderboard");
                 // The kill travels to the server on its own; a board asked for before it lands is refreshed, as a player would.
-                bool Shown() => Panel.GetComponentsInChildren<Text>().Any(t => t.text.Contains(".  Runa"));
-                for (int i = 0; i < 10 && !Engine.RunUntil(Shown, 1); i++) Click("Refresh");
-                Assert.True(Shown(), All());
-                Text name = Panel.GetComponentsInChildren<Text>().First(t => t.text.Contains(".  Runa"));
-                Assert.Equal("1", name.transform.parent.GetComponentsInChildren<Text>().Select(t => t.text).ToList()[1]);
+                string Kills() => Panel.GetComponentsInChildren<Text>().FirstOrDefault(t => t.text.Contains(".  Runa"))?.transform.parent.GetComponentsInChildren<Text>().Select(t => t.text).ToList()[1];
+                for (int i = 0; i < 10 && !Engine.RunUntil(() => Kills() == "1", 1); i++) Click("Refresh");
+                Assert.True(Kills() == "1", All());
             }
             finally { Leave(); }
         }

@@ -379,6 +379,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ClosingAWorldForgetsItsTierStateSoTheNextWorldIsGivenItsOwnSizes()
+        {
+            using (new Villages())
+            {
+                Set(VillageTiers.Enabled, true);
+                Host("ResetA");
+                Assert.NotEmpty(Sites("MP_VillageHamlet"));
+                GameStart.Stop();
+                // World B's tiered kinds start at no count; they get theirs only if A's synced state was forgotten.
+                int before = game.Logs.Count;
+                Host("ResetB");
+                Assert.NotEmpty(Sites("MP_VillageHamlet"));
+                Assert.Contains(game.Logs.Skip(before), l => l.Contains("Village tiers on: new land gets hamlets"));
+            }
+        }
+
+        [Fact]
         public void WetLandIsTurnedDownWhileVillagesArePlacedAndTheReportSaysWhy()
         {
             using (new Villages())
