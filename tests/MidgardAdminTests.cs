@@ -235,6 +235,12 @@ namespace Tests
                 Input.Tap(KeyCode.F7);
                 Engine.Run(1);
                 Assert.False(Microphone.IsRecording(""));
+                // Opened again, the panel keeps its search: the meter records again.
+                OpenPanel();
+                Click("Game settings");
+                Click("Settings");
+                Assert.True(Microphone.IsRecording(""));
+                Type("Search every mod's settings", "");
             }
             finally { Leave(); }
         }

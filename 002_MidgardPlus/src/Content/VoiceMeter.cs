@@ -20,6 +20,8 @@ namespace MidgardPlus.Content
         private string _device;
         private bool _own;
         private int _readAt;
+        // The meter whose own recording runs on each device: a meter going away ends only its own, not a newer one's.
+        private static readonly Dictionary<string, VoiceMeter> Recorders = new Dictionary<string, VoiceMeter>();
 
         private void Update()
         {
@@ -38,6 +40,7 @@ namespace MidgardPlus.Content
                 Stop();
                 _clip = Microphone.Start(device, true, 1, ProximityVoice.Rate);
                 _own = _clip != null;
+                if (_own) Recorders[device] = this;
                 _device = device;
                 _readAt = 0;
             }
@@ -57,10 +60,15 @@ namespace MidgardPlus.Content
 
         private void OnDestroy() => Stop();
 
-        // A recording the meter started ends with it, unless the voice chat has taken the device since.
+        // A recording the meter started ends with it, unless the voice chat has taken the device since
+        // or a newer meter records it.
         private void Stop()
         {
-            if (_own && ProximityVoice.Recording(_device) == null) Microphone.End(_device);
+            if (_own && Recorders.TryGetValue(_device, out VoiceMeter recorder) && recorder == this)
+            {
+                Recorders.Remove(_device);
+                if (ProximityVoice.Recording(_device) == null) Microphone.End(_device);
+            }
             _clip = null;
             _own = false;
         }
