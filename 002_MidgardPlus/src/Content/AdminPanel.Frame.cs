@@ -135,14 +135,7 @@ internal static partial class AdminPanel
         _panel = null;
         _body = null;
         _status = null;
-        _content = null;
-        _modList = null;
-        _entryList = null;
-        _entryScroll = null;
-        _chipRow = null;
-        _describeBox = null;
-        _weatherButton = null;
-        _pickedText = null;
+        ForgetPage();
         _navButtons = null;
         _leafButtons = null;
         _leafRow = null;
@@ -217,12 +210,9 @@ internal static partial class AdminPanel
         Hold();
     }
 
-    internal static void ShowTab()
+    // The page's own parts, made anew by each page that shows them.
+    private static void ForgetPage()
     {
-        if (_panel == null || _body == null) return;
-        ClosePicker();
-        if (_captureDone != null || _captureCancel != null) EndCapture(null);
-        Clear(_body);
         _content = null;
         _modList = null;
         _entryList = null;
@@ -233,6 +223,15 @@ internal static partial class AdminPanel
         _pickedText = null;
         _amount = null;
         _level = null;
+    }
+
+    internal static void ShowTab()
+    {
+        if (_panel == null || _body == null) return;
+        ClosePicker();
+        if (_captureDone != null || _captureCancel != null) EndCapture(null);
+        Clear(_body);
+        ForgetPage();
         PaintNav();
 
         // Players not on "Admin panel Steam IDs" see why, where the tabs would be.
