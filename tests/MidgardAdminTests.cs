@@ -30,7 +30,7 @@ namespace Tests
 
         private static void Leave()
         {
-            if (Panel != null) Input.Tap(KeyCode.F7);
+            if (Panel != null) Input.Tap(KeyCode.F6);
             Engine.Run(1);
             foreach (GameObject go in Made) if (go != null) UnityEngine.Object.DestroyImmediate(go);
             Made.Clear();
@@ -52,7 +52,7 @@ namespace Tests
 
         private static void OpenPanel()
         {
-            if (Panel == null) Input.Tap(KeyCode.F7);
+            if (Panel == null) Input.Tap(KeyCode.F6);
             Engine.Run(1);
             Assert.NotNull(Panel);
         }
@@ -137,7 +137,7 @@ namespace Tests
             try
             {
                 Assert.Null(Panel);
-                Input.Tap(KeyCode.F7);
+                Input.Tap(KeyCode.F6);
                 Engine.Run(1);
                 Assert.NotNull(Panel);
                 Assert.True(GUIManager.IsInputBlocked);
@@ -164,7 +164,7 @@ namespace Tests
                 RectTransform frame = (RectTransform)Panel.transform;
                 Assert.Equal(new Vector2(1100f, 760f), frame.sizeDelta);
 
-                Input.Tap(KeyCode.F7);
+                Input.Tap(KeyCode.F6);
                 Engine.Run(1);
                 Assert.Null(Panel);
                 Assert.False(GUIManager.IsInputBlocked);
@@ -232,7 +232,7 @@ namespace Tests
                 Assert.Equal(0.5f, level.anchorMax.x, 3);
                 Engine.Run(1);
                 Assert.Equal(0f, level.anchorMax.x);
-                Input.Tap(KeyCode.F7);
+                Input.Tap(KeyCode.F6);
                 Engine.Run(1);
                 Assert.False(Microphone.IsRecording(""));
                 // Opened again, the panel keeps its search: the meter records again.
@@ -792,7 +792,7 @@ namespace Tests
                 line.text = "fly high";
                 Engine.RunSeconds(0.5f);
                 Assert.Contains("Buttons that match (0)", Texts());
-                // Closed by its button: F7 would also open the other mod's window that the key opens.
+                // Closed by its button.
                 line.DeactivateInputField();
                 Click("Close");
                 Assert.Null(Panel);

@@ -133,10 +133,6 @@ namespace Tests
         [Fact]
         public void SettingsPanelTogglesRebindsAndSaves()
         {
-            // MidgardPlus opens its admin panel on F7 too; a player with both mods moves that key.
-            ConfigEntry<BepInEx.Configuration.KeyboardShortcut> adminKey = Chainloader.PluginInfos["midgardplus"].Instance.Config
-                .Bind("1 - Quality of Life", "Admin panel key", new BepInEx.Configuration.KeyboardShortcut(KeyCode.F7), "");
-            adminKey.Value = BepInEx.Configuration.KeyboardShortcut.Empty;
             GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Host");
             Engine.Run(2);
             Transform entries = Menu.instance.menuEntriesParent;
@@ -148,6 +144,8 @@ namespace Tests
             Engine.Run(1);
             GameObject panel = GUIManager.CustomGUIFront.transform.Find("PRILETIA_SagaPhotoPanel").gameObject;
             Assert.True(panel.activeSelf);
+            // F7 is this menu's alone: MidgardPlus's panel has a key of its own.
+            Assert.Null(GUIManager.CustomGUIFront.transform.Find("MidgardPlusAdmin"));
             Assert.True(GUIManager.IsInputBlocked);
             Button[] buttons = panel.GetComponentsInChildren<Button>(true);
             Text status = panel.GetComponentsInChildren<Text>(true).Single(t => t.text.StartsWith("Valgene gemmes"));
@@ -186,7 +184,6 @@ namespace Tests
             Assert.False(GUIManager.IsInputBlocked);
             enabled.Value = was;
             key.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F10);
-            adminKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F7);
             GameStart.Stop();
         }
 

@@ -13,7 +13,7 @@ namespace MidgardPlus
         /// </summary>
         private void BindAdmin()
         {
-            AdminPanel.PanelKey = Config.Bind(SecQoL, "Admin panel key", new KeyboardShortcut(KeyCode.F7), "Admin panel key. Opens and closes the MidgardPlus panel: the guide, the server's board, the settings of every mod, and the admin tools. Empty turns the key off.");
+            AdminPanel.PanelKey = Config.Bind(SecQoL, "Admin panel key", new KeyboardShortcut(KeyCode.F6), "Admin panel key. Opens and closes the MidgardPlus panel: the guide, the server's board, the settings of every mod, and the admin tools. Empty turns the key off.");
             AdminPanel.SearchKey = Config.Bind(SecQoL, "Command search key", new KeyboardShortcut(KeyCode.None), "Command search key. Opens the panel on its commands. Empty turns the key off.");
             AdminTools.RemoteDevcommands = Bind(SecQoL, "Admin devcommands", true, "An admin playing on a server they do not host counts as having cheats on, so the panel's commands and the console's cheat commands work for them. This is a server setting.");
             AdminTools.ConsoleCommands = Bind(SecQoL, "Admin console commands", true, "The console takes midgardplus followed by one of the admin panel's verbs. This is a server setting.");

@@ -50,14 +50,14 @@ namespace MidgardPlus
             Features.ResetGround = Bind(SecBuild, "Reset ground on the hoe", false, "A hoe piece that puts the ground back the way the world made it and clears the paint where you use it. This is a server setting.");
 
             ChestNames.Enabled = Bind("8 - Containers", "Chest names", false, "Name a chest with a key; storage routes send items to it by its name as they do to a sign. This is a server setting.");
-            ChestNames.Key = Config.Bind("8 - Containers", "Chest name key", new KeyboardShortcut(KeyCode.None), "Chest name key. Empty turns the key off.");
+            ChestNames.Key = Config.Bind("8 - Containers", "Chest name key", new KeyboardShortcut(KeyCode.None), "Press it while you look at a chest someone built, and that you may open, to give it a name of up to 32 letters. Only works when Chest names is on. Empty turns the key off.");
             TidyHouseChestsKey = Config.Bind("8 - Containers", "Tidy house chests key", new KeyboardShortcut(KeyCode.None), "Tidy house chests key. With House chests on, puts what lies in the labelled chests within the quick-stack range into the chests their labels call for. Empty turns the key off.");
             ChestLock.Enabled = Bind("8 - Containers", "Chest lock", false, "Lock a chest you built with a key, so machines leave it alone. This is a server setting.");
-            ChestLock.Key = Config.Bind("8 - Containers", "Chest lock key", new KeyboardShortcut(KeyCode.None), "Chest lock key. Empty turns the key off.");
+            ChestLock.Key = Config.Bind("8 - Containers", "Chest lock key", new KeyboardShortcut(KeyCode.None), "Press it while you look at a chest you built to lock it, or to open it again. Only works when Chest lock is on. Empty turns the key off.");
             ChestFill.FillFromTop = Bind("8 - Containers", "Chests fill from the top", false, "New items land in a chest's top row first. This is a server setting.");
 
             HammerCopy.Enabled = Bind(SecBuild, "Hammer copy", false, "A key over a placed piece picks the same piece and turn in your hammer. This is a server setting.");
-            HammerCopy.Key = Config.Bind(SecBuild, "Hammer copy key", new KeyboardShortcut(KeyCode.None), "Hammer copy key. Empty turns the key off.");
+            HammerCopy.Key = Config.Bind(SecBuild, "Hammer copy key", new KeyboardShortcut(KeyCode.None), "Press it while building, looking at a placed piece, to pick the same piece, turned the same way, in your hammer. Only works when Hammer copy is on. Empty turns the key off.");
             MapPinNames.Enabled = Own(Config.Bind(SecQoL, "Map pin names switch", false, "A switch on the large map that hides and shows pin names. Your own option; it follows the server while the server controls player options."), false);
 
             StationRules.Ranges = Bind(SecCraft, "Station chest range", "", "How far each kind of station reaches for chests, like kiln:15, smelter:20. Empty keeps one range for all. This is a server setting.");
