@@ -10,7 +10,7 @@ namespace Tests
 {
     /// <summary>Groundwork's farming jobs, run from its start as the host loads it: a host with a local player.</summary>
     [Collection("game")]
-    public class GroundworkTests
+    public partial class GroundworkTests
     {
         private static readonly string[] Seeds =
         {

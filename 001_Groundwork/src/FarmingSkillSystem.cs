@@ -57,9 +57,12 @@ internal static class FarmingSkillSystem
         return pickable.m_respawnTimeMinutes > 0f && !ScytheHarvestSystem.IsCultivatedPickable(pickable);
     }
 
-    /// <summary>Seconds a picked pickable respawns after: its respawn minutes, slowed by a stored Path of Valheiman rate.</summary>
+    /// <summary>
+    /// Seconds a picked pickable respawns after: its respawn minutes, shortened by a stored Path of
+    /// Valheiman rate as PoV's own backdating of the picked time would have.
+    /// </summary>
     private static double RespawnSeconds(Pickable pickable, ZDO zdo) =>
-        pickable.m_respawnTimeMinutes * 60.0 * (zdo != null ? PathOfValheimanCompatSystem.RespawnRate(zdo) : 1f);
+        pickable.m_respawnTimeMinutes * 60.0 / (zdo != null ? PathOfValheimanCompatSystem.RespawnRate(zdo) : 1f);
 
     /// <summary>
     /// False for pickables that never respawn. For a prefab or an unnetworked pickable the timing has
@@ -144,6 +147,51 @@ internal static class FarmingSkillSystem
             if (!__result || __state == 0) return;
             float level = character is Player player ? player.GetSkills().GetSkillLevel(Skills.SkillType.Farming) : 0f;
             CultivationSeedSystem.OnHarvest(__instance, __state, PathOfValheimanCompatSystem.IsPresent, level);
+        }
+    }
+
+    /// <summary>Chance of a bonus yield: in proportion to the farming level, reaching the maximum at level 100.</summary>
+    internal static float BonusYieldChance(float maxChanceAtLevel100, float level) =>
+        Mathf.Clamp01(maxChanceAtLevel100 * Mathf.Clamp01(level / 100f));
+
+    /// <summary>
+    /// Harvesting a pickable whose growth YAML entry has BonusYield on gives BonusAmount more of its
+    /// item, with a chance that rises with the picker's farming level to MaxChanceAtLevel100.
+    /// </summary>
+    [HarmonyPatch(typeof(Pickable), nameof(Pickable.Interact), new[] { typeof(Humanoid), typeof(bool), typeof(bool) })]
+    private static class BonusYield
+    {
+        private static void Prefix(Pickable __instance, out bool __state) => __state = !__instance.GetPicked();
+
+        private static void Postfix(Pickable __instance, Humanoid character, bool __result, bool __state)
+        {
+            if (!__result || !__state || !(character is Player player) || !__instance.m_itemPrefab ||
+                !GrowthOverrideSystem.TryGetPickableFarming(Utils.GetPrefabName(__instance.gameObject), out PickableFarmingOverride farming) ||
+                farming.BonusYield != true || !(farming.BonusAmount > 0)) return;
+            float chance = BonusYieldChance(farming.MaxChanceAtLevel100 ?? 0f, player.GetSkills().GetSkillLevel(Skills.SkillType.Farming));
+            if (!(chance > 0f) || (chance < 1f && UnityEngine.Random.value >= chance)) return;
+            GameAccess.Drop(__instance, __instance.m_itemPrefab, __instance.m_amount, farming.BonusAmount.Value);
+        }
+    }
+
+    /// <summary>
+    /// A pickable regrows by the Path of Valheiman rate stored at its pick, as PoV's own backdating of
+    /// the picked time would have made it; once it has regrown the rate is cleared.
+    /// </summary>
+    [HarmonyPatch(typeof(Pickable), "UpdateRespawn")]
+    private static class WildRegrowth
+    {
+        private static void Prefix(Pickable __instance, out (float Minutes, bool Picked) __state)
+        {
+            __state = (__instance.m_respawnTimeMinutes, __instance.GetPicked());
+            ZNetView view = GameAccess.PickableView(__instance);
+            if (view && view.IsValid()) __instance.m_respawnTimeMinutes /= PathOfValheimanCompatSystem.RespawnRate(view.GetZDO());
+        }
+
+        private static void Finalizer(Pickable __instance, (float Minutes, bool Picked) __state)
+        {
+            __instance.m_respawnTimeMinutes = __state.Minutes;
+            if (__state.Picked && !__instance.GetPicked()) PathOfValheimanCompatSystem.ResetRespawnRate(__instance);
         }
     }
 }

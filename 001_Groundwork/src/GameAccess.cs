@@ -27,6 +27,8 @@ internal static class GameAccess
         AccessTools.MethodDelegate<Func<Plant, double>>(AccessTools.DeclaredMethod(typeof(Plant), "TimeSincePlanted", Type.EmptyTypes));
     private static readonly Func<Plant, float> GrowTimeCall =
         AccessTools.MethodDelegate<Func<Plant, float>>(AccessTools.DeclaredMethod(typeof(Plant), "GetGrowTime", Type.EmptyTypes));
+    private static readonly Action<Pickable, GameObject, int, int> DropCall =
+        AccessTools.MethodDelegate<Action<Pickable, GameObject, int, int>>(AccessTools.DeclaredMethod(typeof(Pickable), "Drop", new[] { typeof(GameObject), typeof(int), typeof(int) }));
 
     /// <summary>When set, nothing is marked cheated.</summary>
     internal static bool BypassCheatChecks { get; set; }
@@ -39,6 +41,8 @@ internal static class GameAccess
     internal static ItemDrop.ItemData RightItem(Player player) => RightItemRef(player);
     internal static double TimeSincePlanted(Plant plant) => TimeSincePlantedCall(plant);
     internal static float GrowTime(Plant plant) => GrowTimeCall(plant);
+    /// <summary>The pickable drops a stack of the item; offset lifts it above the stacks dropped before.</summary>
+    internal static void Drop(Pickable pickable, GameObject item, int offset, int stack) => DropCall(pickable, item, offset, stack);
 
     internal static void SetCheated(ZDO zdo, bool cheated)
     {

@@ -32,6 +32,7 @@ internal static class GroundworkLocalization
         ["groundwork_fertilizer_tooltip"] = "Fertilizer · {0} per item\nAim at a growing plant or regrowing forage and press this item's hotbar key. Uses only what is needed from this stack.",
         ["groundwork_cost_or"] = "or",
         ["groundwork_brush_radius"] = "Brush radius {0} m",
+        ["groundwork_crop_growth"] = "Grows in {0}",
     };
 
     /// <summary>Gives the game's localization the $groundwork_* words, so item names and descriptions resolve.</summary>

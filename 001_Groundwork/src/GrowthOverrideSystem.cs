@@ -114,4 +114,16 @@ internal static class GrowthOverrideSystem
 
     internal static bool IsBiomeAllowed(Heightmap.Biome mask, Heightmap map, Vector3 position) =>
         (Heightmap.FindBiome(position) & mask) != 0;
+
+    /// <summary>
+    /// A plant with biomes here may stand only in them, unless Cuisine's soil at the spot frees it from
+    /// its biome (for a plant whose biome Cuisine's growth rules hand to the soil).
+    /// </summary>
+    internal static bool AllowsBiome(Plant plant, Vector3 position)
+    {
+        if (!TryGetPlantRule(plant, out PlantRule rule) || !rule.HasBiomeOverride ||
+            IsBiomeAllowed(rule.BiomeMask, Heightmap.FindHeightmap(position), position)) return true;
+        string prefab = Utils.GetPrefabName(plant.gameObject);
+        return ValheimCuisineCompat.HasSoilControlledBiomes(prefab) && ValheimCuisineCompat.IgnoresBiome(position, prefab);
+    }
 }
