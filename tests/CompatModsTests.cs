@@ -24,11 +24,11 @@ namespace Tests
             "Could not remove the inactive PoV seed hook",
         };
 
-        private static IEnumerable<string> Off(ScenarioRun run) => run.Lines.Where(l => IntegrationOff.Any(l.Contains));
+        internal static IEnumerable<string> Off(ScenarioRun run) => run.Lines.Where(l => IntegrationOff.Any(l.Contains));
 
         /// <summary>Runs a host with the mods (and the driver) in its plugins folder until the scenario is done.</summary>
         /// <summary>Files are written under the child's BepInEx config folder first, by their relative path.</summary>
-        private static ScenarioRun Host(string scenario, string[] mods, params (string file, string text)[] configs)
+        internal static ScenarioRun Host(string scenario, string[] mods, params (string file, string text)[] configs)
         {
             string root = ChildHost.NewRoot("compat", mods.Append("CompatDriver"), configs);
             try

@@ -44,7 +44,7 @@ namespace Tests
         private static ChildHost Start(string role, string root, int port, string scenario = null, string player = null) =>
             ChildHost.Start(role, root, port, player, scenario != null ? new[] { ("CUISINE_SCENARIO", scenario) } : new (string, string)[0]);
 
-        private static IEnumerable<string> Off(IEnumerable<string> lines) => lines.Where(l => l.Contains("Warning") && IntegrationOff.Any(l.Contains));
+        internal static IEnumerable<string> Off(IEnumerable<string> lines) => lines.Where(l => l.Contains("Warning") && IntegrationOff.Any(l.Contains));
 
         /// <summary>A dedicated server (without Cuisine) and a client with Cuisine and the driver: the client keeps marker soils.</summary>
         private static ScenarioRun MarkerClient(string scenario, params (string file, string text)[] serverConfigs)
@@ -66,7 +66,7 @@ namespace Tests
         }
 
         /// <summary>A host (server and player in one) with Cuisine and the driver: the world picks cell soils.</summary>
-        private static ScenarioRun CellHost(string scenario)
+        internal static ScenarioRun CellHost(string scenario)
         {
             ScenarioRun run = Host(true, scenario);
             Assert.Empty(Off(run.Lines));

@@ -17,6 +17,8 @@ internal static class MassPlantingSystem
     private static readonly AccessTools.FieldRef<Player, Player.PlacementStatus> PlacementStatus =
         AccessTools.FieldRefAccess<Player, Player.PlacementStatus>("m_placementStatus");
 
+    /// <summary>The player whose build input is placing the selected piece.</summary>
+    private static Player placing;
     /// <summary>The player whose placement runs inside a material request, and the crop it made.</summary>
     private static Player planting;
     private static GameObject placed;
@@ -104,13 +106,30 @@ internal static class MassPlantingSystem
         return made;
     }
 
-    /// <summary>A crop placed with shared materials is placed inside the material request that pays it.</summary>
+    /// <summary>The player's own placing of the selected piece (the build click).</summary>
+    [HarmonyPatch(typeof(Player), nameof(Player.TryPlacePiece))]
+    private static class BuildInput
+    {
+        private static void Prefix(Player __instance, out Player __state)
+        {
+            __state = placing;
+            placing = __instance;
+        }
+
+        private static void Finalizer(Player __state) => placing = __state;
+    }
+
+    /// <summary>
+    /// A crop the player places (or Path of Valheiman replants for them) with shared materials is
+    /// placed inside the material request that pays it.
+    /// </summary>
     [HarmonyPatch(typeof(Player), nameof(Player.PlacePiece))]
     private static class Place
     {
         private static bool Prefix(Player __instance, Piece piece, Vector3 pos, Quaternion __2, bool __3, bool __4, ref bool __result)
         {
-            if (planting != null || !UsesSharedMaterials(__instance, piece)) return true;
+            if (planting != null || (__instance != placing && __instance != PathOfValheimanCompatSystem.ReplantPlayer) ||
+                !UsesSharedMaterials(__instance, piece)) return true;
             __result = PlantThroughRequest(__instance, piece, pos, __2, __3, __4);
             return false;
         }

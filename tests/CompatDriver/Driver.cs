@@ -19,7 +19,7 @@ namespace CompatDriver
 {
     [BepInPlugin("tests.compatdriver", "Compat driver", "1.0.0")]
     [BepInDependency("groundwork", BepInDependency.DependencyFlags.SoftDependency)]
-    public sealed class Driver : BaseUnityPlugin
+    public sealed partial class Driver : BaseUnityPlugin
     {
         private readonly List<string> logs = new List<string>();
         private bool started;
@@ -48,6 +48,9 @@ namespace CompatDriver
                 "terrain-cost" => TerrainCost(),
                 "pov" => PathOfValheiman(),
                 "terrain-alt" => TerrainAlternatives(),
+                "pov-regrowth" => WildRegrowth(),
+                "pov-hives" => HiveRates(),
+                "craftfrom-plant" => PlantFromChest(),
                 _ => Idle(),
             };
             while (true)

@@ -20,7 +20,7 @@ namespace CuisineDriver
     [BepInPlugin("tests.cuisinedriver", "Cuisine driver", "1.0.0")]
     [BepInDependency("groundwork", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("BrariTo.ValheimCuisine", BepInDependency.DependencyFlags.SoftDependency)]
-    public sealed class Driver : BaseUnityPlugin
+    public sealed partial class Driver : BaseUnityPlugin
     {
         private static readonly List<string> Logs = new List<string>();
         private static readonly int MarkerHash = "VC_SoilMarker".GetStableHashCode();
@@ -79,6 +79,7 @@ namespace CuisineDriver
                 "cells-client" => CellsClient(),
                 "cell-overlay" => CellOverlay(),
                 "marker-overlay" => MarkerOverlay(),
+                "planting-rules" => PlantingRules(),
                 _ => Idle(),
             };
             while (true)
