@@ -46,6 +46,11 @@ namespace Tests
             // A forage planted so is marked for its seed's refund at once.
             Assert.Equal(("True", "True", "0"), (run["raspberry.placed"], run["raspberry.paid_seed"], run["raspberry.chest"]));
 
+            // Path of Valheiman's replant for the player is paid from the chest the same way.
+            run = CompatModsTests.Host("craftfrom-plant", new[] { "CraftFrom", "PathOfValheiman" });
+            Assert.Empty(CompatModsTests.Off(run));
+            Assert.Equal(("1", "0"), (run["replant.saplings"], run["replant.chest"]));
+
             // Without CraftFrom the chest's seed plants nothing.
             run = CompatModsTests.Host("craftfrom-plant", Array.Empty<string>());
             Assert.Equal(("False", "1"), (run["carrot.placed"], run["carrot.chest"]));

@@ -459,11 +459,18 @@ namespace Tests
             Engine.Run(1);
             bush.SetPicked(true);
             Assert.Equal("", bush.GetHoverText());
-            With(Plugin.ShowGrowTimers, true, () =>
+            // Groundwork's own crop hover hint (on by default) adds a line of its own: off while 002's timers are read.
+            var groundworkHints = Groundwork.GroundworkPlugin.Settings.Tools.CropHoverHints;
+            groundworkHints.Value = Groundwork.CropHoverHintMode.Off;
+            try
             {
-                Assert.Equal("$piece_sapling_carrot ( $piece_plant_healthy )\nReady in 1h 06m", carrot.GetHoverText());
-                Assert.Equal("$item_raspberries\nRegrows in 1h 40m", bush.GetHoverText());
-            });
+                With(Plugin.ShowGrowTimers, true, () =>
+                {
+                    Assert.Equal("$piece_sapling_carrot ( $piece_plant_healthy )\nReady in 1h 06m", carrot.GetHoverText());
+                    Assert.Equal("$item_raspberries\nRegrows in 1h 40m", bush.GetHoverText());
+                });
+            }
+            finally { groundworkHints.Value = Groundwork.CropHoverHintMode.On; }
 
             // A wild animal being tamed: its progress under its name.
             Tameable wolf = Spawn<Tameable>("Wolf", new Vector3(20f, 0f, 0f), typeof(Character));

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Linq;
+using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 
@@ -99,6 +100,20 @@ namespace CompatDriver
                 && p.GetComponent<ZNetView>().GetZDO() != null && Vector3.Distance(p.transform.position, player.transform.position + player.transform.forward * 2f) < 0.5f);
             Report("raspberry.paid_seed", planted != null && planted.GetComponent<ZNetView>().GetZDO().GetInt("Groundwork.Cultivation.PaidSeed".GetStableHashCode()) == "GW_SeedRaspberry".GetStableHashCode());
             Report("raspberry.chest", chest.GetInventory().CountItems(Item("GW_SeedRaspberry").m_itemData.m_shared.m_name, -1, true));
+
+            // Path of Valheiman's replant of a harvested crop is the player's planting too: its seed comes from the chest.
+            const string pov = "treextr.pathofvalheiman";
+            if (!Chainloader.PluginInfos.ContainsKey(pov)) yield break;
+            player.SetPlaceMode(null);
+            Setting(pov, "Tree", "Replant", 1f);
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CarrotSeeds"), 1);
+            Pickable crop = Spawn<Pickable>("Pickable_Carrot", player.transform.position + Vector3.left * 10f);
+            yield return null;
+            int saplings = UnityEngine.Object.FindObjectsOfType<Plant>().Count(p => p.GetComponent<ZNetView>().GetZDO() != null);
+            crop.Interact(player, false, false);
+            yield return null;
+            Report("replant.saplings", UnityEngine.Object.FindObjectsOfType<Plant>().Count(p => p.GetComponent<ZNetView>().GetZDO() != null) - saplings);
+            Report("replant.chest", chest.GetInventory().CountItems(Item("CarrotSeeds").m_itemData.m_shared.m_name, -1, true));
         }
     }
 }
