@@ -23,6 +23,7 @@ namespace Tests
         public void TheTestPilotsSiegeSuitePasses()
         {
             Set(Sieges.Enabled, true);
+            Set(Sieges.Wealth, true);
             Set(Village.Enabled, true);
             Set(Factions.Enabled, true);
             Set(FactionBook.More, true);
@@ -64,6 +65,7 @@ namespace Tests
                 Engine.FrameSeconds = frame;
                 GameStart.Stop();
                 Set(Sieges.Enabled, false);
+                Set(Sieges.Wealth, false);
                 Set(Village.Enabled, false);
                 Set(Factions.Enabled, false);
                 Set(FactionBook.More, false);

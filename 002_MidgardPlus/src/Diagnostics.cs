@@ -31,6 +31,10 @@ namespace MidgardPlus
                     {
                         return new List<string> { "Upgraded sieges is off." };
                     }
+                    if (!Sieges.WealthOn)
+                    {
+                        return new List<string> { "Sieges grow with your wealth is off." };
+                    }
                     int threat = Sieges.Threat(me.transform.position, out int worth, out int boxes);
                     return new List<string> { "Siege threat here: " + threat + " of 100, from " + worth + " coins' worth in " + boxes + " container(s)." };
                 case "raid":

@@ -144,9 +144,10 @@ public partial class Player : Humanoid
             return false;
         }
         ItemDrop.ItemData tool = m_rightItem;
-        // The piece goes where the ghost stands (patches may have moved it after the game posed it).
+        // The piece goes where the ghost stands, turned as it is (patches may have moved it after the game posed it).
         Vector3 at = m_placementGhost != null ? m_placementGhost.transform.position : PlacementPoint();
-        if (!PlacePiece(piece, at, transform.rotation, true, false)) return false;
+        Quaternion turn = m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation;
+        if (!PlacePiece(piece, at, turn, true, false)) return false;
         if (!NoCostCheat()) ConsumeResources(piece.m_resources, 0, -1, 1);
         UseStamina(stamina);
         if (tool != null && tool.m_shared.m_useDurability) tool.m_durability -= GetPlaceDurability(tool);

@@ -37,6 +37,13 @@ namespace MidgardPlus.Content
 
         public static string Name(int faction) { return Valid(faction) ? Loc.T("faction_" + faction) : ""; }
 
+        /// <summary>The faction's name at the head of a sentence: its first letter made a capital ("The Ulfhednar").</summary>
+        public static string Title(int faction)
+        {
+            string name = Name(faction);
+            return name.Length == 0 ? name : char.ToUpperInvariant(name[0]) + name.Substring(1);
+        }
+
         /// <summary>A faction from a word a player typed: its number, or a word of its name; 0 when none fits.</summary>
         public static int Parse(string word)
         {

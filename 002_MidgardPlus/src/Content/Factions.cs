@@ -66,7 +66,7 @@ namespace MidgardPlus.Content
             for (int i = 0; i < count + (champion ? 1 : 0); i++)
             {
                 bool lead = champion && i == count;
-                string name = VillageTiers.Foe(site, lead) ?? (lead ? list[list.Length - 1] : list[i % Mathf.Max(1, list.Length - 1)]);
+                string name = VillageTiers.Foe(site, lead) ?? (lead ? VillageTiers.ChampionOf(site) : list[i % Mathf.Max(1, list.Length - 1)]);
                 GameObject prefab = ZNetScene.instance.GetPrefab(name);
                 if (prefab == null)
                 {
@@ -95,7 +95,26 @@ namespace MidgardPlus.Content
                 each?.Invoke(fighter);
             }
         }
-        public static bool IsCreature(ZDOID p0) {  return default; }
+        /// <summary>
+        /// Whether a creature is one the factions keep track of: a fighter one of this machine's garrisons put on the
+        /// ground, or any character whose ZDO carries the side it fights for.
+        /// </summary>
+        public static bool IsCreature(ZDOID id)
+        {
+            if (id.IsNone())
+            {
+                return false;
+            }
+            foreach (List<ZDOID> posted in Garrisons.Values)
+            {
+                if (posted.Contains(id))
+                {
+                    return true;
+                }
+            }
+            ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
+            return zdo != null && zdo.GetInt(SideKey, 0) != 0;
+        }
         /// <summary>
         /// Friendly unless the player struck a Hearthguard within the forgive minutes, or is sworn to a side the
         /// Hearthguard are at war with.

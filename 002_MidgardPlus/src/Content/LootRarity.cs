@@ -10,6 +10,10 @@ namespace MidgardPlus.Content
 {
     internal static partial class LootRarity
     {
-        public static bool On;
+        /// <summary>"Loot rarity".</summary>
+        internal static Synced<bool> Enabled;
+
+        /// <summary>Whether a won settlement assault leaves rarer spoils beside its chest.</summary>
+        public static bool On => Enabled is { Value: true };
     }
 }

@@ -10,9 +10,15 @@ namespace MidgardPlus.Content
 {
     internal static partial class Quiver
     {
+        /// <summary>"Ammo quiver bar": the player's own switch for the quiver's order.</summary>
+        internal static PlayerOption<bool> Bar;
+
+        /// <summary>Whether the quiver's order is used: the ammo switch steps through it in place of the names' order.</summary>
+        public static bool On => Bar != null && Bar.Value;
+
         /// <summary>
-        /// The kinds of ammo for the weapon in the quiver's order, one stack of each. The quiver bar itself is
-        /// not in this code (On stays false), so its order is the bag's: row by row.
+        /// The kinds of ammo for the weapon in the quiver's order, one stack of each. The quiver bar itself (its
+        /// slots and keys) is not in this code, so its order is the bag's: row by row.
         /// </summary>
         public static List<ItemDrop.ItemData> Kinds(Player player, ItemDrop.ItemData weapon)
         {
@@ -31,6 +37,5 @@ namespace MidgardPlus.Content
             }
             return kinds;
         }
-        public static bool On;
     }
 }

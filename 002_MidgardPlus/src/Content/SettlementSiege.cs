@@ -336,7 +336,7 @@ namespace MidgardPlus.Content
             int level = VillageLife.LevelOf(place);
             _pending = new Run { Place = place, Assault = false, War = true, Attackers = faction, Defenders = defenders, Level = level, Tier = Tier(level) };
             system.SetRandomEventByName(RaidName, place.Centre);
-            Plugin.Log.LogInfo("The " + FactionBook.Name(faction) + " set out against the village at " + Mathf.RoundToInt(place.Centre.x) + ", " + Mathf.RoundToInt(place.Centre.z) + ", held by " + FactionBook.Name(defenders) + " at level " + level + ".");
+            Plugin.Log.LogInfo(FactionBook.Title(faction) + " set out against the village at " + Mathf.RoundToInt(place.Centre.x) + ", " + Mathf.RoundToInt(place.Centre.z) + ", held by " + FactionBook.Name(defenders) + " at level " + level + ".");
             return "";
         }
 

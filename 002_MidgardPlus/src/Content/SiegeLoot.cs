@@ -58,6 +58,35 @@ namespace MidgardPlus.Content
             }
             return true;
         }
-        public static bool Rare(Vector3 chestAt, int lootTier, int p2, int p3) {  return default; }
+
+        /// <summary>
+        /// The rarity drops of a won assault: count things, at most max, one rarity step above the chest's spoils (the
+        /// next loot tier's own goods, in turn, never coins), each left on the ground at the chest's spot. False when
+        /// none could be left.
+        /// </summary>
+        public static bool Rare(Vector3 chestAt, int lootTier, int count, int max)
+        {
+            if (ObjectDB.instance == null)
+            {
+                return false;
+            }
+            List<GameObject> pool = new List<GameObject>();
+            foreach (string name in Tiers[Mathf.Clamp(lootTier + 1, 0, Tiers.Length - 1)])
+            {
+                GameObject prefab = name != "Coins" ? ObjectDB.instance.GetItemPrefab(name) : null;
+                if (prefab != null && prefab.GetComponent<ItemDrop>() != null)
+                {
+                    pool.Add(prefab);
+                }
+            }
+            int left = 0;
+            for (int i = 0; i < Mathf.Min(count, max) && pool.Count > 0; i++)
+            {
+                GameObject made = UnityEngine.Object.Instantiate(pool[i % pool.Count], chestAt + new Vector3(0.6f * (i - 1), 0.5f, -0.8f), Quaternion.identity);
+                ItemDrop.OnCreateNew(made);
+                left++;
+            }
+            return left > 0;
+        }
     }
 }

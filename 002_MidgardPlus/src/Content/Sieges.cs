@@ -15,6 +15,14 @@ namespace MidgardPlus.Content
 
         public static bool On => Enabled is { Value: true };
 
+        /// <summary>"Sieges grow with your wealth", "Wealth siege strength" and "Wealth siege cap".</summary>
+        internal static Synced<bool> Wealth;
+        internal static Synced<float> WealthStrength;
+        internal static Synced<int> WealthCap;
+
+        /// <summary>Whether a base's wealth draws sieges: the mod's sieges and their growth with wealth are on.</summary>
+        public static bool WealthOn => On && Wealth is { Value: true };
+
         private static readonly string[] BossKeys = { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader" };
 
         /// <summary>A raid on a base: the game's random event that a faction's raiders come with.</summary>
@@ -66,7 +74,7 @@ namespace MidgardPlus.Content
                 }
             });
             Player.m_localPlayer?.Message(MessageHud.MessageType.Center, FactionBook.Name(faction) + " march on you with " + sent + " raiders.");
-            Plugin.Log.LogInfo("The " + FactionBook.Name(faction) + " raid the base at " + Mathf.RoundToInt(at.x) + ", " + Mathf.RoundToInt(at.z) + " at strength " + strength + " with " + sent + " fighter(s).");
+            Plugin.Log.LogInfo(FactionBook.Title(faction) + " raid the base at " + Mathf.RoundToInt(at.x) + ", " + Mathf.RoundToInt(at.z) + " at strength " + strength + " with " + sent + " fighter(s).");
             return "";
         }
 
@@ -81,8 +89,8 @@ namespace MidgardPlus.Content
         }
 
         /// <summary>
-        /// How much a base draws sieges, from 0 to 100: a point for each 100 coins' worth kept in the containers within
-        /// 30 m (coins at one each, other items at their value).
+        /// How much a base draws sieges, from 0 to 100: "Wealth siege strength" points for each 100 coins' worth kept in
+        /// the containers within 30 m (coins at one each, other items at their value), at most "Wealth siege cap".
         /// </summary>
         internal static int Threat(Vector3 at, out int worth, out int boxes)
         {
@@ -100,7 +108,9 @@ namespace MidgardPlus.Content
                     worth += (item.m_shared.m_name == "$item_coins" ? 1 : item.m_shared.m_value) * item.m_stack;
                 }
             }
-            return Mathf.Clamp(worth / 100, 0, 100);
+            float strength = WealthStrength != null ? WealthStrength.Value : 1f;
+            int cap = WealthCap != null ? Mathf.Clamp(WealthCap.Value, 0, 100) : 100;
+            return Mathf.Clamp(Mathf.FloorToInt(worth / 100 * strength), 0, cap);
         }
 
         /// <summary>How many of the game's bosses this world has beaten, by its global keys.</summary>

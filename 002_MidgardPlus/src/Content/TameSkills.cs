@@ -71,7 +71,12 @@ namespace MidgardPlus.Content
             return 1f + strength * TameSkillsMath.Clamp(sheet.Skill[i], 0f, 100f) / 100f;
         }
 
-        public static string Label(Character character) {  return default; }
+        /// <summary>The skill line a tame's label carries: the short form of its sheet, or empty while it has none rolled.</summary>
+        public static string Label(Character character)
+        {
+            Sheet sheet = On && character != null ? Of(character) : null;
+            return sheet == null ? "" : TameWindow.Short(sheet);
+        }
         public static string NameOf(Character tame) { return tame.GetHoverName(); }
 
         /// <summary>The tame's sheet, or null while it has none rolled.</summary>
@@ -92,7 +97,23 @@ namespace MidgardPlus.Content
         public static bool On => Enabled != null && Enabled.Value;
 
         public static string SkillName(int i) { return Loc.T("tameskills_" + Names[i]); }
-        public static object TraitTag(Character character) {  return default; }
+        /// <summary>The trait words written after a tame's name on its label, each in its trait's colour; empty without traits.</summary>
+        public static string TraitTag(Character character)
+        {
+            Sheet sheet = On && character != null ? Of(character) : null;
+            if (sheet == null) { return ""; }
+            StringBuilder tag = new StringBuilder();
+            for (int i = 0; i < TameSkillsMath.TraitList.Length; i++)
+            {
+                if ((sheet.Traits & TameSkillsMath.TraitList[i]) == 0) { continue; }
+                tag.Append(" <color=#").Append(ColorUtility.ToHtmlStringRGB(TamePreview.TraitColours[i])).Append('>')
+                    .Append(Loc.T("tameskills_trait_" + TraitWords[i])).Append("</color>");
+            }
+            return tag.ToString();
+        }
+
+        /// <summary>The trait words' keys, in the order of TameSkillsMath.TraitList.</summary>
+        private static readonly string[] TraitWords = { "swift", "tough", "tireless", "mighty" };
 
         public static ZDO Zdo(Character tame)
         {

@@ -28,13 +28,14 @@ namespace MidgardPlus.Content
         /// <summary>Whether the village's dressing is not the one it should have.</summary>
         public static bool Stale(VillageLife.Place place)
         {
-            return place != null && place.DressSig != SignatureOf(place);
+            return place != null && (place.DressSig != SignatureOf(place) || WallsOwed(place));
         }
 
         /// <summary>Brings the dressing up to date: the old one comes down, the tier's own goes up, marked with the signature.</summary>
         public static void Apply(VillageLife.Place place, Vector3 origin, float yaw, List<ZDO> dressed, List<ZDO> walls)
         {
             int sig = SignatureOf(place);
+            Wall(place, origin, yaw, walls);
             if (place == null || place.DressSig == sig)
             {
                 return;
