@@ -295,7 +295,7 @@ namespace Tests
                 Assert.True(Engine.RunUntil(() => Minimap.instance.GetAllPins().Any(p => p.m_type == Minimap.PinType.Icon3 && p.m_name == "the village"), 10), "no first-village pin");
                 Assert.Equal(start, Minimap.instance.GetAllPins().Single(p => p.m_type == Minimap.PinType.Icon3).m_pos);
                 Assert.Equal(start, Compass.Markers["village-start"].Where);
-                Assert.Contains(game.Logs, l => l.Contains("The first the village sits at " + Mathf.RoundToInt(start.x)));
+                Assert.Contains(game.Logs, l => l.Contains("The first village sits at " + Mathf.RoundToInt(start.x)));
                 GameStart.Stop();
                 Assert.False(Compass.Markers.ContainsKey("village-start"));
             }

@@ -111,7 +111,7 @@ namespace MidgardPlus.Content
                     _looked = true;
                     _where = where;
                     Plugin.Log.LogInfo(
-                        $"The first {Loc.T("village_name")} sits at {Mathf.RoundToInt(where.x)}, " +
+                        $"The first village sits at {Mathf.RoundToInt(where.x)}, " +
                         $"{Mathf.RoundToInt(where.z)}, and is marked on the map and compass.");
                     return true;
                 }
@@ -132,14 +132,14 @@ namespace MidgardPlus.Content
                 Plugin.Log.LogWarning(
                     $"This world was made with Village near the start on, but no " +
                     $"flat meadows clearing was found near where you wake, so there is no first " +
-                    $"{Loc.T("village_name")} in it. Nothing else is affected and Hugin says so in " +
+                    $"village in it. Nothing else is affected and Hugin says so in " +
                     $"game.");
             }
             else
             {
                 Plugin.Log.LogInfo(
                     $"This world was made before Village near the start, or with " +
-                    $"it off, so no first {Loc.T("village_name")} was laid out. Run genloc once in " +
+                    $"it off, so no first village was laid out. Run genloc once in " +
                     $"the console with devcommands on to put one into ground nobody has explored yet.");
             }
             return false;
