@@ -52,8 +52,7 @@ public partial class CookingStation : Interactable, Hoverable
         foreach (Collider hit in Physics.OverlapSphere(transform.position, 1.5f, ~0))
         {
             Fireplace fire = hit.GetComponentInParent<Fireplace>();
-            ZNetView view = fire != null ? fire.GetComponent<ZNetView>() : null;
-            if (view != null && view.IsValid() && view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > 0f) return true;
+            if (fire != null && fire.IsBurning()) return true;
         }
         return false;
     }

@@ -1,6 +1,6 @@
 // Stand-in for the game's building piece prefabs named in content.json ("buildings"): a networked piece on the piece
-// layer with a box, its hammer name, and a fireplace (its most fuel), a door or a smelter where the row says so. Their looks are
-// blank.
+// layer with a box, its hammer name (and whether it may not stand on wood), and a fireplace (its most fuel and its fuel
+// item), a door or a smelter where the row says so. Their looks are blank.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -15,8 +15,16 @@ public static partial class GameContent
             GameObject go = Prefab((string)row["name"], "piece");
             go.AddComponent<ZNetView>().m_persistent = true;
             go.AddComponent<BoxCollider>();
-            go.AddComponent<Piece>().m_name = (string)row["m_name"] ?? go.name;
-            if (row["maxFuel"] != null) go.AddComponent<Fireplace>().m_maxFuel = (float)row["maxFuel"];
+            Piece piece = go.AddComponent<Piece>();
+            piece.m_name = (string)row["m_name"] ?? go.name;
+            piece.m_notOnWood = (bool?)row["notOnWood"] ?? false;
+            if (row["maxFuel"] != null)
+            {
+                Fireplace fire = go.AddComponent<Fireplace>();
+                fire.m_name = piece.m_name;
+                fire.m_maxFuel = (float)row["maxFuel"];
+                if (row["fuel"] != null) fire.m_fuelItem = Item((string)row["fuel"]).GetComponent<ItemDrop>();
+            }
             if ((bool?)row["door"] == true) go.AddComponent<Door>();
             if (row["conversions"] != null) AddSmelter(go, row);
             s_prefabs.Add(go);

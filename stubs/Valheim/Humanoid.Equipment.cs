@@ -1,5 +1,5 @@
-// Stand-in for the game's Humanoid equipment: the item held in the right hand (ammo, shield, trinket and utility
-// items to their own slots), the hovered object, and
+// Stand-in for the game's Humanoid equipment: the item held in the right hand (ammo, shield, trinket, utility and
+// armour items to their own slots), the hovered object, and
 // the interact animation (recorded: the stand-in has no animator).
 using System;
 using System.Collections.Generic;
@@ -25,6 +25,7 @@ public partial class Humanoid : Character
             return true;
         }
         if (item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility && m_inventory.ContainsItem(item)) { EquipUtility(item); return true; }
+        if (IsArmour(item) && m_inventory.ContainsItem(item)) { EquipArmour(item); return true; }
         if (item == null || !m_inventory.ContainsItem(item) || !item.IsEquipable()) return false;
         // A hand item is not taken out while swimming.
         if (IsSwimming() && !IsOnGround() && item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool) return false;
@@ -46,6 +47,7 @@ public partial class Humanoid : Character
     public virtual void UnequipItem(ItemDrop.ItemData item)
     {
         if (item != null && item == m_trinketItem) { UnequipTrinket(); return; }
+        if (UnequipArmour(item)) return;
         if (item != null && item == m_utilityItem) { item.m_equipped = false; m_utilityItem = null; return; }
         if (item != null && item == m_leftItem)
         {

@@ -63,5 +63,4 @@ public partial class ItemDrop
     public bool IsPiece() => GetComponent<Piece>() != null;
     public static void OnCreateNew(ItemDrop drop, bool p1 = default) => CheatUtils.MarkNew(drop, p1);
     public static void OnCreateNew(GameObject go) { ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null; if (drop != null) OnCreateNew(drop); }
-    public static void SaveToZDO(ItemDrop.ItemData itemData, ZDO p1) {  }
 }

@@ -58,8 +58,8 @@ public partial class Player : Humanoid
     public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (!base.EquipItem(item)) return false;
-        // A worn trinket or utility item leaves the hands, and building, as they are.
-        if (item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Trinket or ItemDrop.ItemData.ItemType.Utility) return true;
+        // A worn trinket, utility item or armour leaves the hands, and building, as they are.
+        if (item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Trinket or ItemDrop.ItemData.ItemType.Utility || IsArmour(item)) return true;
         SetPlaceMode(item.m_shared.m_buildPieces);
         return true;
     }

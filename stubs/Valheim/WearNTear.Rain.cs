@@ -6,7 +6,11 @@ public partial class WearNTear
 {
     private float m_rainTimer;
 
-    private void Update() => UpdateWear(Time.time);
+    private void Update()
+    {
+        UpdateWear(Time.time);
+        UpdateSupport(Time.time);
+    }
 
     public void UpdateWear(float time)
     {

@@ -10,7 +10,7 @@ namespace MidgardPlus.Content
 {
     internal static partial class PackCollectors
     {
-        public static void Register() {  }
-        public static void Tick() { }
+        public static void Register() { Collectors.Register(); HiddenPieces.Register(); }
+        public static void Tick() { Collectors.Tick(); HiddenPieces.Tick(); }
     }
 }

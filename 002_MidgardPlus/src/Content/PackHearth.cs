@@ -10,7 +10,7 @@ namespace MidgardPlus.Content
 {
     internal static partial class PackHearth
     {
-        public static void Register() {  }
-        public static void Tick() { }
+        public static void Register() { HearthFloor.Register(); }
+        public static void Tick() { HearthStands.Tick(); }
     }
 }
