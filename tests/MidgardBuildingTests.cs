@@ -218,11 +218,13 @@ namespace Tests
                 // Into the public chest beside it, never the private one, while its setting is on.
                 Container mine = Chest(plains + new Vector3(1, 0, 0), me.GetPlayerID());
                 mine.m_privacy = Container.PrivacySetting.Private;
-                Container shared = Chest(plains + new Vector3(0, 0, 2), me.GetPlayerID());
                 Set(Collectors.FillChests, true);
                 Later(2);
-                Assert.Equal(new[] { 0, 2, 0 }, new[] { mine.GetInventory().CountItems("$item_tar"), shared.GetInventory().CountItems("$item_tar"), tarZdo.GetInt(Collectors.HeldKey) });
+                Container shared = Chest(plains + new Vector3(0, 0, 2), me.GetPlayerID());
+                Later(2);
+                Assert.Equal(new[] { 0, 2, 2 }, new[] { mine.GetInventory().CountItems("$item_tar"), shared.GetInventory().CountItems("$item_tar"), tarZdo.GetInt(Collectors.HeldKey) });
                 Set(Collectors.FillChests, false);
+                Assert.True(tar.Interact(me, false, false));
 
                 // Without its tar pit, or switched off, it gathers nothing.
                 Object.DestroyImmediate(pit.gameObject);

@@ -6,7 +6,6 @@ using UnityEngine;
 
 public partial class Fireplace : Interactable
 {
-    public string m_name = "";
     public ItemDrop m_fuelItem;
     public float m_secPerFuel = 60f;
     public bool m_canTurnOff;

@@ -21,7 +21,6 @@ public static partial class GameContent
             if (row["maxFuel"] != null)
             {
                 Fireplace fire = go.AddComponent<Fireplace>();
-                fire.m_name = piece.m_name;
                 fire.m_maxFuel = (float)row["maxFuel"];
                 if (row["fuel"] != null) fire.m_fuelItem = Item((string)row["fuel"]).GetComponent<ItemDrop>();
             }

@@ -6,21 +6,17 @@ using UnityEngine;
 
 public partial class ItemStand : MonoBehaviour
 {
-    public string m_name = "";
     public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
 
     public string GetAttachedItem() => GetComponent<ZNetView>() is ZNetView view && view.IsValid() ? view.GetZDO().GetString("item", "") : "";
-    public bool HaveAttachment() => GetAttachedItem() != "";
     public bool CanAttach(ItemDrop.ItemData item) => m_supportedTypes.Count == 0 || m_supportedTypes.Contains(item.m_shared.m_itemType);
 }
 
 public partial class ArmorStand : MonoBehaviour
 {
-    public string m_name = "";
     public List<ArmorStandSlot> m_slots = new List<ArmorStandSlot>();
 
     public string GetAttachedItem(int index) => GetComponent<ZNetView>() is ZNetView view && view.IsValid() ? view.GetZDO().GetString(index + "_item", "") : "";
-    public bool HaveAttachment(int index) => GetAttachedItem(index) != "";
 
     public partial class ArmorStandSlot
     {

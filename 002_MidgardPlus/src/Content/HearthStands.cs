@@ -55,13 +55,13 @@ namespace MidgardPlus.Content
                 {
                     ItemDrop.ItemData.ItemType[] kinds = Worn.Where(armour.m_slots[i].m_supportedTypes.Contains).ToArray();
                     if (kinds.Length > 0)
-                        places.Add(new Place { Index = i, Give = equipped.FirstOrDefault(e => kinds.Contains(e.m_shared.m_itemType)), Take = Load(view.GetZDO(), i) });
+                        places.Add(new Place { Index = i, Give = equipped.FirstOrDefault(e => kinds.Contains(e.m_shared.m_itemType)), Take = Load(armour.GetAttachedItem(i), view.GetZDO(), i) });
                 }
             else
             {
                 ItemDrop.ItemData hand = player.GetRightItem() ?? equipped.FirstOrDefault(e => Held.Contains(e.m_shared.m_itemType));
                 if (hand != null && (!Held.Contains(hand.m_shared.m_itemType) || !rack.CanAttach(hand))) hand = null;
-                places.Add(new Place { Index = -1, Give = hand, Take = Load(view.GetZDO(), -1) });
+                places.Add(new Place { Index = -1, Give = hand, Take = Load(rack.GetAttachedItem(), view.GetZDO(), -1) });
             }
             places.RemoveAll(p => p.Give == null && p.Take == null);
             if (places.Count == 0) return;
@@ -92,10 +92,9 @@ namespace MidgardPlus.Content
             player.Message(MessageHud.MessageType.Center, Loc.T("hearth_swap_done"));
         }
 
-        /// <summary>What a stand (index -1) or an armour stand's slot holds, as a whole item with its quality and custom data; null when empty.</summary>
-        private static ItemDrop.ItemData Load(ZDO zdo, int index)
+        /// <summary>The item a stand (index -1) or an armour stand's slot holds, whole, with its quality and custom data; null when empty.</summary>
+        private static ItemDrop.ItemData Load(string name, ZDO zdo, int index)
         {
-            string name = zdo.GetString(index < 0 ? "item" : index + "_item", "");
             GameObject prefab = name.Length > 0 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
             if (prefab == null) return null;
             ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();

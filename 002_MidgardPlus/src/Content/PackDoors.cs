@@ -128,7 +128,7 @@ namespace MidgardPlus.Content
 
             private bool MayOpen(Character who, Door door, PlateSettings s)
             {
-                if (who is Player player && s.Strangers && On(PlateStrangers)) return true;
+                if (who is Player && s.Strangers && On(PlateStrangers)) return true;
                 return WardLetsIn(door.transform.position, who is Player stepper ? stepper.GetPlayerID() : Builder);
             }
 
