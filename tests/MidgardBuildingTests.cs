@@ -455,11 +455,18 @@ namespace Tests
                 Assert.All(pieces, p => Assert.True(p.m_enabled));
 
                 drops.m_drops.Add(trophy);
-                TrophyDisplays.Display rack = Place<TrophyDisplays.Display>("MP_TrophyRack", new Vector3(0, 0, 10));
-                me.GetInventory().AddItem(Prefab("TrophyDeer"), 5);
+                TrophyDisplays.Display rack = Place<TrophyDisplays.Display>("MP_TrophyRack", me.transform.position + me.transform.forward * 2f);
                 me.GetInventory().AddItem(Prefab("SwordIron"), 1);
                 Assert.False(rack.UseItem(me, me.GetInventory().GetItem("$item_sword_iron")));
-                Assert.Equal(new[] { true, true, true, true, false }, Enumerable.Range(0, 5).Select(_ => rack.UseItem(me, me.GetInventory().GetItem("$item_trophy_deer"))));
+                // The first from the hotbar while looking at the rack, the rest straight on.
+                ItemDrop.ItemData trophies = Prefab("TrophyDeer").GetComponent<ItemDrop>().m_itemData.Clone();
+                trophies.m_dropPrefab = Prefab("TrophyDeer");
+                trophies.m_stack = 5;
+                Assert.True(me.GetInventory().AddItem(trophies, new Vector2i(0, 0)));
+                Engine.Run(1);
+                me.UseHotbarItem(1);
+                Assert.Equal(4, me.GetInventory().CountItems("$item_trophy_deer"));
+                Assert.Equal(new[] { true, true, true, false }, Enumerable.Range(0, 4).Select(_ => rack.UseItem(me, me.GetInventory().GetItem("$item_trophy_deer"))));
                 Assert.Equal(1, me.GetInventory().CountItems("$item_trophy_deer"));
                 string day = EnvMan.instance.GetDay().ToString();
                 Assert.Contains(Localization.instance.Localize("$enemy_greyling") + ", put up by Tester on day " + day, rack.GetHoverText());
