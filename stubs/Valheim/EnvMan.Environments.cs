@@ -10,6 +10,6 @@ public partial class EnvMan
         new EnvSetup { m_name = "Misty", m_windMin = 0.1f, m_windMax = 0.3f },
         new EnvSetup { m_name = "Rain", m_windMin = 0.5f, m_windMax = 1f, m_isWet = true },
         new EnvSetup { m_name = "ThunderStorm", m_windMin = 0.8f, m_windMax = 1f, m_isWet = true },
-        new EnvSetup { m_name = "SnowStorm", m_windMin = 0.8f, m_windMax = 1f },
+        new EnvSetup { m_name = "SnowStorm", m_windMin = 0.8f, m_windMax = 1f, m_psystems = new[] { SnowFlakes() } },
     };
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's EnvMan weather in a frame: the current weather (the one m_debugEnv names, else the
-// first) sets the scene's fog colour and density each frame.
+// first) sets the scene's fog colour and density and its particles each frame.
 using UnityEngine;
 
 public partial class EnvMan
@@ -9,8 +9,6 @@ public partial class EnvMan
     private void UpdateEnvironment(float dt)
     {
         EnvSetup env = m_environments.Find(e => e.m_name == m_debugEnv) ?? (m_environments.Count > 0 ? m_environments[0] : null);
-        if (env == null) return;
-        RenderSettings.fogColor = env.m_fogColor;
-        RenderSettings.fogDensity = env.m_fogDensity;
+        if (env != null) SetEnv(env, dt);
     }
 }

@@ -19,11 +19,11 @@ public partial class EnvMan
     public string m_debugEnv;
     public float m_debugTime;
     public bool m_debugTimeOfDay;
-    /// <summary>The network clock moves on to the next morning (a quarter into the next day).</summary>
+    /// <summary>The network clock moves on to the next morning.</summary>
     public void SkipToMorning()
     {
         if (ZNet.instance == null) return;
         double now = ZNet.instance.GetTimeSeconds();
-        ZNet.instance.SetNetTime((GetDay(now) + 1) * (double)m_dayLengthSec + m_dayLengthSec * 0.25);
+        ZNet.instance.SetNetTime(GetMorningStartSec(GetDay(now - GetMorningStartSec(0)) + 1));
     }
 }

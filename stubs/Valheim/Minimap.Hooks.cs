@@ -5,8 +5,13 @@ using UnityEngine;
 
 public partial class Minimap
 {
-    /// <summary>Each frame the land round the local player is explored.</summary>
-    public void Update() { if (Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius); }
+    /// <summary>Each frame the land round the local player is explored, and the location and ping pins follow.</summary>
+    public void Update()
+    {
+        if (Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
+        UpdateLocationPins(Time.deltaTime);
+        UpdatePingPins();
+    }
     public void OnMapLeftClick() { }
     public void OnMapDblClick() { }
     public void Reset() { }

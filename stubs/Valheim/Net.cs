@@ -158,6 +158,8 @@ public interface ISocket
     void Send(ZPackage pkg);
     ZPackage Recv();
     void Close();
+    int GetSendQueueSize();
+    void GetAndResetStats(out int totalSent, out int totalRecv);
     string GetEndPointString();
     string GetHostName();
 }
@@ -168,7 +170,6 @@ public partial class ZSocket : ISocket
     private readonly TcpClient m_client;
     private readonly NetworkStream m_stream;
     private readonly ConcurrentQueue<ZPackage> m_received = new ConcurrentQueue<ZPackage>();
-    private readonly object m_sendLock = new object();
     private volatile bool m_connected = true;
 
     public ZSocket(TcpClient client)
@@ -177,6 +178,8 @@ public partial class ZSocket : ISocket
         m_client.NoDelay = true;
         m_stream = client.GetStream();
         new Thread(ReadLoop) { IsBackground = true, Name = "ZSocket reader" }.Start();
+        m_writer = new Thread(WriteLoop) { IsBackground = true, Name = "ZSocket writer" };
+        m_writer.Start();
     }
 
     public static ZSocket Connect(string host, int port)
@@ -198,6 +201,7 @@ public partial class ZSocket : ISocket
                 int length = reader.ReadInt32();
                 byte[] data = reader.ReadBytes(length);
                 if (data.Length < length) break;
+                Interlocked.Add(ref m_totalRecv, length + 4);
                 m_received.Enqueue(new ZPackage(data));
             }
         }
@@ -206,22 +210,23 @@ public partial class ZSocket : ISocket
     }
 
     public bool IsConnected() => m_connected || !m_received.IsEmpty;
+    /// <summary>Queues the package; the writer thread sends it (GetSendQueueSize counts what still waits).</summary>
     public void Send(ZPackage pkg)
     {
-        if (!m_connected) return;
+        if (!m_connected || m_outgoing.IsAddingCompleted) return;
         byte[] data = pkg.GetArray();
-        try
-        {
-            lock (m_sendLock)
-            {
-                m_stream.Write(BitConverter.GetBytes(data.Length), 0, 4);
-                m_stream.Write(data, 0, data.Length);
-            }
-        }
-        catch (Exception) { m_connected = false; }
+        Interlocked.Add(ref m_queued, data.Length + 4);
+        m_outgoing.Add(data);
     }
     public ZPackage Recv() => m_received.TryDequeue(out ZPackage p) ? p : null;
-    public void Close() { m_connected = false; try { m_client.Close(); } catch (Exception) { } }
+    /// <summary>Sends what is queued (for a second at most), then closes.</summary>
+    public void Close()
+    {
+        m_outgoing.CompleteAdding();
+        if (Thread.CurrentThread != m_writer) m_writer.Join(1000);
+        m_connected = false;
+        try { m_client.Close(); } catch (Exception) { }
+    }
     public string GetHostName() => m_announcedHost ?? (m_client.Client.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString() ?? "closed";
     public string GetEndPointString() => m_client.Client.RemoteEndPoint?.ToString() ?? "closed";
 }
@@ -403,6 +408,13 @@ public partial class ZNet : MonoBehaviour
             if (m_bannedList.Contains(peer.m_socket.GetHostName()))
             {
                 Debug.Log("ZNet: banned peer " + peer.m_socket.GetHostName() + " turned away");
+                rpc.Invoke("Disconnect");
+                Disconnect(peer);
+                return;
+            }
+            if (GetNrOfPlayers() > m_serverPlayerLimit)
+            {
+                Debug.Log("ZNet: the server is full, " + peer.m_playerName + " turned away");
                 rpc.Invoke("Disconnect");
                 Disconnect(peer);
                 return;

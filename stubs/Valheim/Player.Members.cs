@@ -56,7 +56,7 @@ public partial class Player
     public bool HaveEitr(float cost = 0f) => m_eitr >= cost;
     public void Heal(float hp, bool showText) => SetHealth(Mathf.Min(GetMaxHealth(), GetHealth() + hp));
     public bool InAttack() {  return default; }
-    public bool InBed() {  return default; }
+    public bool InBed() => m_attachedToBed && IsAttached();
     public bool InGhostMode() => m_ghostMode;
     public override bool InGodMode() => m_godMode;
     public bool InIntro() {  return default; }

@@ -11,5 +11,5 @@ public partial class Talker
 
 public partial class Talker
 {
-    public enum Type { Whisper, Normal, Shout }
+    public enum Type { Whisper, Normal, Shout, Ping }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's Vagon (a cart) being pulled: using it hitches the character to it, using it
 // again lets go.
-public partial class Vagon
+public partial class Vagon : Interactable
 {
     private Character m_attachedTo;
 
@@ -12,4 +12,6 @@ public partial class Vagon
         m_attachedTo = m_attachedTo == character ? null : character;
         return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

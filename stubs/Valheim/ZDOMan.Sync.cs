@@ -1,6 +1,7 @@
-// Stand-in for the game's ZDO sync between peers. Every frame the server sends each client the ZDOs
-// that changed since it last sent them, and a client sends the server the changes of the ZDOs it owns
-// (FlushClientObjects); a forced send goes out whoever owns the ZDO. An incoming ZDO is taken when its
+// Stand-in for the game's ZDO sync between peers. Twenty times a second the server sends each client the ZDOs
+// that changed since it last sent them, and a client sends the server the changes of the ZDOs it owns, each send
+// as much as the connection's send queue has room for (FlushClientObjects sends all); a forced send goes out
+// whoever owns the ZDO. An incoming ZDO is taken when its
 // owner revision is newer, or equal with newer data; its object is made from the scene's prefab. The
 // owner's destroys go out in batches (SendDestroyed); each peer then handles them (HandleDestroyedZDO).
 // A client tells the server which ZDO is its character. When a client leaves, the server takes its
@@ -20,6 +21,7 @@ public partial class ZDOMan
     private readonly HashSet<(long peer, ZDOID id)> m_forceSendPeer = new HashSet<(long, ZDOID)>();
     private readonly Dictionary<ZDOID, (ushort owner, uint data)> m_clientSent = new Dictionary<ZDOID, (ushort, uint)>();
     private ZDOID m_sentCharacter = ZDOID.None;
+    private float m_sendTimer;
     private bool m_hooked;
 
     private static bool IsServer => ZNet.instance == null || ZNet.instance.IsServer();
@@ -73,12 +75,15 @@ public partial class ZDOMan
             foreach (ZNetView view in ZNetScene.instance.Instances())
                 if (view != null && view.GetZDO() != null && view.IsOwner() && view.GetZDO().GetPosition() != view.transform.position)
                     view.GetZDO().SetPosition(view.transform.position);
-        if (IsServer) SendToClients();
-        else
+        // The world's changes go out twenty times a second.
+        m_sendTimer += Time.deltaTime;
+        if (m_sendTimer > 0.05f)
         {
-            SendCharacter();
-            FlushClientObjects();
+            m_sendTimer = 0f;
+            if (IsServer) SendToClients();
+            else SendClientObjects(false);
         }
+        if (!IsServer) SendCharacter();
         SendDestroyed();
     }
 
@@ -97,21 +102,26 @@ public partial class ZDOMan
         {
             ZNetPeer peer = entry.Key;
             if (!peer.IsReady()) continue;
-            List<ZDO> changed = new List<ZDO>();
+            foreach (ZDOID id in m_forceSendAll) m_forceSendPeer.Add((peer.m_uid, id));
+            List<ZDO> forced = new List<ZDO>(), changed = new List<ZDO>();
             foreach (ZDO zdo in m_objectsByID.Values)
             {
-                bool forced = m_forceSendAll.Contains(zdo.m_uid) || m_forceSendPeer.Contains((peer.m_uid, zdo.m_uid));
-                if (forced || !entry.Value.TryGetValue(zdo.m_uid, out var sent) || sent != (zdo.OwnerRevision, zdo.DataRevision))
-                    changed.Add(zdo);
+                if (m_forceSendPeer.Contains((peer.m_uid, zdo.m_uid))) forced.Add(zdo);
+                else if (!entry.Value.TryGetValue(zdo.m_uid, out var sent) || sent != (zdo.OwnerRevision, zdo.DataRevision)) changed.Add(zdo);
             }
-            Send(peer, changed, entry.Value);
+            forced.AddRange(changed);
+            int count = SendZDOs(peer, forced, entry.Value, false);
+            for (int i = 0; i < count; i++) m_forceSendPeer.Remove((peer.m_uid, forced[i].m_uid));
         }
         m_forceSendAll.Clear();
-        m_forceSendPeer.Clear();
     }
 
-    /// <summary>A client's send: its owned ZDOs that changed (queued here), and the forced ones, to the server.</summary>
-    public void FlushClientObjects()
+    /// <summary>A client's send now: all its owned ZDOs that changed, and the forced ones, to the server.</summary>
+    public void FlushClientObjects() => SendClientObjects(true);
+
+    /// <summary>A client's send: its owned ZDOs that changed (queued here), and the forced ones, to the server, as many as
+    /// the connection's queue takes (all of them when flushing).</summary>
+    private void SendClientObjects(bool flush)
     {
         ZNetPeer server = ZNet.instance?.GetServerPeer();
         foreach (ZDO zdo in m_objectsByID.Values)
@@ -119,29 +129,47 @@ public partial class ZDOMan
                 m_clientChangeQueue.Add(zdo.m_uid);
         if (server == null || !m_peerSent.TryGetValue(server, out var serverSent)) return;
         List<ZDO> changed = new List<ZDO>();
-        foreach (ZDOID id in m_clientChangeQueue.Concat(m_forceSendAll).Concat(m_forceSendPeer.Select(f => f.id)).Distinct())
+        foreach (ZDOID id in m_forceSendAll.Concat(m_forceSendPeer.Select(f => f.id)).Concat(m_clientChangeQueue).Distinct())
         {
             ZDO zdo = GetZDO(id);
             if (zdo != null) changed.Add(zdo);
         }
-        m_clientChangeQueue.Clear();
-        m_forceSendAll.Clear();
-        m_forceSendPeer.Clear();
-        Send(server, changed, serverSent);
-        foreach (ZDO zdo in changed) m_clientSent[zdo.m_uid] = (zdo.OwnerRevision, zdo.DataRevision);
+        int count = SendZDOs(server, changed, serverSent, flush);
+        for (int i = 0; i < count; i++)
+        {
+            ZDOID id = changed[i].m_uid;
+            m_clientSent[id] = (changed[i].OwnerRevision, changed[i].DataRevision);
+            m_clientChangeQueue.Remove(id);
+            m_forceSendAll.Remove(id);
+            m_forceSendPeer.RemoveWhere(f => f.id == id);
+        }
     }
 
-    private static void Send(ZNetPeer peer, List<ZDO> zdos, Dictionary<ZDOID, (ushort, uint)> sent)
+    /// <summary>
+    /// Sends the ZDOs in order in one package, as many as fit in what the connection's send queue has left of its
+    /// 10 KB (none while less than 2 KB is left), at least one; a flush sends them all. Returns how many went.
+    /// </summary>
+    private static int SendZDOs(ZNetPeer peer, List<ZDO> zdos, Dictionary<ZDOID, (ushort, uint)> sent, bool flush)
     {
-        if (zdos.Count == 0) return;
+        if (zdos.Count == 0) return 0;
+        int queued = peer.m_socket.GetSendQueueSize();
+        if (!flush && queued > 10240) return 0;
+        int room = 10240 - queued;
+        if (!flush && room < 2048) return 0;
         ZPackage pkg = new ZPackage();
-        pkg.Write(zdos.Count);
+        pkg.Write(0);
+        int count = 0;
         foreach (ZDO zdo in zdos)
         {
+            if (!flush && count > 0 && pkg.Size() > room) break;
             zdo.Serialize(pkg);
             sent[zdo.m_uid] = (zdo.OwnerRevision, zdo.DataRevision);
+            count++;
         }
+        pkg.SetPos(0);
+        pkg.Write(count);
         peer.m_rpc.Invoke("ZDOData", pkg);
+        return count;
     }
 
     private void RPC_ZDOData(ZNetPeer peer, ZPackage pkg)

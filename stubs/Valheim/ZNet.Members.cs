@@ -31,9 +31,9 @@ public partial class ZNet
         }
     }
     public ZDOID LocalPlayerCharacterID;
-    /// <summary>Stand-in: how many times the world was saved; the stand-in keeps no world file.</summary>
+    /// <summary>Stand-in: how many times the world was saved.</summary>
     public int m_saveCount;
-    public void SaveWorldAndPlayerProfiles() { m_saveCount++; Debug.Log("ZNet: world and player profiles saved"); }
+    public void SaveWorldAndPlayerProfiles() { m_saveCount++; SaveWorld(false); Debug.Log("ZNet: world and player profiles saved"); }
     public void SetNetTime(double target) => m_timeOffset = target - (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
     public static World World;
 }
