@@ -289,6 +289,44 @@ namespace Tests
             finally { Leave(); StopServer(server); ChildHost.Delete(root); }
         }
 
+        [Fact]
+        public void ServerMapShareHandsExploredLandOnUnlessAPlayerKeepsTheirMap()
+        {
+            // The game's own: maps are only shared at cartography tables, so no shared map is kept.
+            string hosted = Path.Combine(Application.persistentDataPath, "worlds_local", "StandInWorld.mapshare");
+            File.Delete(hosted);
+            Host();
+            try { Engine.Run(400); Assert.False(File.Exists(hosted)); }
+            finally { Leave(); }
+
+            int port = Game.FreePort();
+            Process server = OwnServer(port, "[6 - World]\nServer map share = Everyone\n", new ConcurrentQueue<string>());
+            string kept = Path.Combine(game.Root, "server-" + port, "save", "worlds_local", "StandInWorld.mapshare");
+            string root = ChildHost.NewRoot("midgard-map", new[] { "GroupsDriver" });
+            MapShare.KeepMine.Value = true;
+            try
+            {
+                // Bob explores round the start; Alice, far away, keeps her map to herself: nothing of hers goes, nothing comes.
+                using ChildHost bob = ChildHost.Start("client", root, port, "Bob");
+                Assert.True(bob.WaitFor("READY id=", 30), string.Join("\n", bob.Lines));
+                string bobId = bob.Lines.First(l => l.StartsWith("READY id=")).Substring("READY id=".Length);
+                bool Holds(string player) => File.Exists(kept) && File.ReadAllLines(kept).Any(l => l.StartsWith(player + "|"));
+                GameStart.Start(GameStart.Role.Client, port, "Alice");
+                Player.m_localPlayer.transform.position = new Vector3(4000, 0, 4000);
+                Assert.True(Engine.RunUntil(() => ZNet.instance.GetServerPeer() != null && MapShare.Mode.Value == "Everyone" && Holds(bobId), 30), "Bob's land never reached the server:\n" + string.Join("\n", bob.Lines));
+                string aliceId = Player.m_localPlayer.GetPlayerID().ToString();
+                Engine.RunUntil(() => false, 8);
+                Assert.False(Minimap.instance.IsExplored(Vector3.zero));
+                Assert.False(Holds(aliceId));
+
+                // Turned off: Bob's land shows on her map as shared, and hers is kept on the server.
+                MapShare.KeepMine.Value = false;
+                Assert.True(Engine.RunUntil(() => Minimap.instance.IsExplored(Vector3.zero) && Holds(aliceId), 30), "the land was not shared");
+                Assert.True(Minimap.instance.IsExplored(new Vector3(4000, 0, 4000)));
+            }
+            finally { MapShare.KeepMine.Value = false; Leave(); StopServer(server); ChildHost.Delete(root); }
+        }
+
         /// <summary>Players knocking at a server, as the game's client does its handshake; whether each was let in.</summary>
         private static List<bool> Knock(int port, int players, List<ZRpc> connections)
         {

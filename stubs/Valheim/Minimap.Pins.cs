@@ -37,7 +37,8 @@ public partial class Minimap
     /// <summary>The whole map explored at once.</summary>
     public void ExploreAll() => m_exploredAll = true;
 
-    private bool IsExplored(Vector3 worldPos) => m_exploredAll || m_explored.Contains(Cell(worldPos));
+    /// <summary>Explored by this player, or by others as a shared map showed it.</summary>
+    public bool IsExplored(Vector3 worldPos) => m_exploredAll || m_explored.Contains(Cell(worldPos)) || m_exploredOthers.Contains(Cell(worldPos));
 
     private static Vector2Int Cell(Vector3 p) => new Vector2Int(Mathf.FloorToInt(p.x / ExploreCell), Mathf.FloorToInt(p.z / ExploreCell));
 }

@@ -11,6 +11,7 @@ namespace MidgardPlus.Content
     internal static partial class PackMap
     {
         public static void Register() {  }
-        public static void Tick() { }
+        /// <summary>The map pack's tick: the server map share.</summary>
+        public static void Tick() => MapShare.Tick();
     }
 }
