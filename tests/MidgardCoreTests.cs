@@ -181,7 +181,7 @@ namespace Tests
         public void LocalChangeIsReappliedOverFramesWithATimingLine()
         {
             GameStart.Start(GameStart.Role.Host, Game.FreePort(), "Changer");
-            Timing.On = true;
+            Plugin.DetailedLog.Entry.Value = true;
             try
             {
                 Engine.Run(2);
@@ -191,7 +191,7 @@ namespace Tests
             }
             finally
             {
-                Timing.On = false;
+                Plugin.DetailedLog.Entry.Value = false;
                 Plugin.SquareGroundTools.Entry.Value = false;
                 GameStart.Stop();
             }

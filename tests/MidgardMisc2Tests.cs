@@ -469,8 +469,8 @@ namespace Tests
         public void TheEnchantingWindowIsDrivenAfterEachPlayerUpdateWhileEnchantingIsOn()
         {
             Host();
-            bool timing = Timing.On;
-            Timing.On = true;
+            bool timing = Plugin.DetailedLog.Entry.Value;
+            Plugin.DetailedLog.Entry.Value = true;
             try
             {
                 string Driven() => Timing.Report().FirstOrDefault(l => l.StartsWith("The enchanting window after Player.Update:"));
@@ -481,7 +481,7 @@ namespace Tests
                 Engine.Run(3);
                 Assert.NotEqual(before, Driven());
             }
-            finally { Enchanting.On = false; Timing.On = timing; Leave(); }
+            finally { Enchanting.On = false; Plugin.DetailedLog.Entry.Value = timing; Leave(); }
         }
     }
 }

@@ -579,7 +579,7 @@ namespace Tests
         {
             using (new Villages())
             {
-                Timing.On = true;
+                Plugin.DetailedLog.Entry.Value = true;
                 try
                 {
                     Host();
@@ -588,7 +588,7 @@ namespace Tests
                     Assert.Contains(report, l => l.StartsWith("Placing locations in new land (the game's own work and every hook on it): ") && l.Contains(" ms over "));
                     Assert.Contains(report, l => l.StartsWith("Village site check after ZNet.Update: "));
                 }
-                finally { Timing.On = false; }
+                finally { Plugin.DetailedLog.Entry.Value = false; }
             }
         }
 

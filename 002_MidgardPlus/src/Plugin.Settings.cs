@@ -165,7 +165,7 @@ namespace MidgardPlus
             CropsNeedRoom = Bind(SecCraft, "Crops need room to be planted", false, "Crops need room to be planted. This is a server setting.");
             CrouchHeight = Range(SecPlayer, "Crouch height", 1f, 0.5f, 1f, "Crouch height. This is a server setting.");
             DayLengthSeconds = Range(SecWorld, "Day length in seconds", 0, 0, 7200, "Day length in seconds. This is a server setting.");
-            DetailedLog = Bind(SecQoL, "Detailed log", false, "Detailed log. This is a server setting.");
+            DetailedLog = Bind(SecQoL, "Detailed log", false, "Detailed log. More lines in the log about what the mod does, and how long its parts take: a Timing line for each step that held the game, such as re-applying changed settings. This is a server setting.");
             DiscordOnlineMinutes = Range("9 - Discord", "Post who is online every N minutes", 0, 0, 1440, "Post who is online every N minutes. This is a server setting.");
             DiscordServerName = Bind("9 - Discord", "Discord server name", "", "Discord server name. This is a server setting.");
             DiscordWebhookUrl = Config.Bind("9 - Discord", "Discord webhook URL", "", "Discord webhook URL. The Discord webhook the server posts to. It is kept on this machine and never sent to anyone.");

@@ -10,8 +10,8 @@ namespace MidgardPlus
     /// </summary>
     public static class Timing
     {
-        /// <summary>Whether timing is measured and logged.</summary>
-        public static bool On;
+        /// <summary>Whether timing is measured and logged: while "Detailed log" is on.</summary>
+        public static bool On => Plugin.DetailedLog != null && Plugin.DetailedLog.Value;
 
         /// <summary>A step that takes longer than this many milliseconds is logged by <see cref="Check"/>.</summary>
         private const double SlowMs = 5.0;

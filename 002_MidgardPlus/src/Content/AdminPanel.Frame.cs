@@ -67,6 +67,11 @@ internal static partial class AdminPanel
             return;
         }
         bool typing = Typing();
+        if (_diplo != null && !typing && ControllerUi.CancelPressed())
+        {
+            CloseDiplomacy();
+            return;
+        }
         if (_panel == null)
         {
             if (!typing && PanelKey != null && PanelKey.Value.IsDown()) Open(_tab);
@@ -100,7 +105,7 @@ internal static partial class AdminPanel
     // Game input is held while any of the panel's windows is open, and given back with the last.
     internal static void Hold()
     {
-        bool want = _panel != null || _barr != null || _lout != null;
+        bool want = _panel != null || _barr != null || _lout != null || _diplo != null;
         if (want == _holding) return;
         _holding = want;
         GUIManager.BlockInput(want);

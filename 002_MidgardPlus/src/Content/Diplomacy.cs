@@ -242,6 +242,7 @@ namespace MidgardPlus.Content
                 row.Will[Pact] = row.Standing - Need[Pact];
                 Mine[f] = row;
             }
+            DiplomacyPanel.Arrived();
         }
 
         private static Deal DealOf(string key, int faction, bool make)

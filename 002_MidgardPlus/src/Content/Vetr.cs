@@ -11,7 +11,16 @@ namespace MidgardPlus.Content
     internal static partial class Vetr
     {
         public static Keepsake[] All = new Keepsake[0];
-        public static bool Complete(HashSet<string> seen) {  return default; }
+        /// <summary>Whether every keepsake of the season has been found.</summary>
+        public static bool Complete(HashSet<string> seen)
+        {
+            if (seen == null || All.Length == 0) return false;
+            foreach (Keepsake keepsake in All)
+            {
+                if (!seen.Contains(keepsake.Short)) return false;
+            }
+            return true;
+        }
         public static bool On;
         public static void Register() {  }
         public static bool SeasonOn;
