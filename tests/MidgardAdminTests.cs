@@ -927,7 +927,7 @@ namespace Tests
                 Engine.RunSeconds(1f);
                 Assert.Contains("Sigrun", Texts(window));
 
-                CompanionLoadout.On = true;
+                CompanionGear.Setting.Entry.Value = true;
                 Click("Gear", window);
                 Assert.Null(Window("MidgardPlusBarracks"));
                 GameObject gear = Window("MidgardPlusLoadout");
@@ -935,7 +935,7 @@ namespace Tests
                 Assert.Contains("Worn", Texts(gear));
                 Click("Back to the barracks", gear);
                 Assert.NotNull(Window("MidgardPlusBarracks"));
-                CompanionLoadout.On = false;
+                CompanionGear.Setting.Entry.Value = false;
 
                 // Dismissing takes two presses; walking off closes the window.
                 window = Window("MidgardPlusBarracks");
@@ -950,7 +950,7 @@ namespace Tests
                 Engine.Run(2);
                 Assert.Null(Window("MidgardPlusBarracks"));
             }
-            finally { CompanionLoadout.On = false; Leave(); }
+            finally { CompanionGear.Setting.Entry.Value = false; Leave(); }
         }
     }
 }

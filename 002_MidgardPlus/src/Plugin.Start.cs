@@ -106,6 +106,7 @@ namespace MidgardPlus
             BindPatches2();
             BindBossBalance();
             BindWorld2();
+            BindDiscordPosts();
             if (hadFile)
             {
                 List<string> moved = ConfigSync.StartMissingAtVanilla(onDisk);

@@ -16,6 +16,7 @@ namespace MidgardPlus.Content
         public static char Mode(Character loutBody) {  return default; }
 
         public static bool NoWeapons(Character character) {  return default; }
-        public static bool On;
+        /// <summary>The gear window opens while "Companion gear" is on.</summary>
+        public static bool On => CompanionGear.On;
     }
 }

@@ -97,6 +97,8 @@ namespace MidgardPlus.Content
             string kind = package.ReadString();
             string what = package.ReadString();
             string other = package.ReadString();
+            DiscordPosts.Tell(kind, peer.m_playerName, what, other);
+            if (!On) return;
             if (kind == "death") Add(peer.m_playerName, kind, what);
             else if (kind == "kill" || kind == "boss" || kind == "pvp") Add(peer.m_playerName, kind, what);
             if (kind == "death" && !string.IsNullOrEmpty(other)) Add(other, "pvp", peer.m_playerName);
@@ -105,11 +107,13 @@ namespace MidgardPlus.Content
         /// <summary>One thing that happened to a player: counted here on the server, sent to it from a client.</summary>
         internal static void Count(string player, string kind, string what, string other = "")
         {
-            if (string.IsNullOrEmpty(player) || !On) return;
+            if (string.IsNullOrEmpty(player) || !On && !DiscordPosts.Wants(kind)) return;
             ZNet net = ZNet.instance;
             if (net == null) return;
             if (net.IsServer())
             {
+                DiscordPosts.Tell(kind, player, what, other);
+                if (!On) return;
                 Add(player, kind, what);
                 if (kind == "death" && !string.IsNullOrEmpty(other)) Add(other, "pvp", player);
                 return;
