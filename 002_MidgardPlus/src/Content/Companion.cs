@@ -147,6 +147,11 @@ namespace MidgardPlus.Content
                 owner.Message(MessageHud.MessageType.Center, Loc.T("compa_off"));
                 return null;
             }
+            if (!CompanionBarracks.Room(owner))
+            {
+                owner.Message(MessageHud.MessageType.Center, Loc.T("barr_no_room"));
+                return null;
+            }
 
             Vector3 spot = SpotBeside(owner.transform, 0);
             GameObject go = UnityEngine.Object.Instantiate(_prefab, spot, FacingFrom(spot, owner.transform));

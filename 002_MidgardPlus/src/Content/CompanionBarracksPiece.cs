@@ -6,7 +6,7 @@ namespace MidgardPlus.Content
     /// The barracks house piece: using it opens the barracks window on the companions of whoever
     /// used it. It stands while its object is alive and not broken down.
     /// </summary>
-    internal partial class CompanionBarracksPiece : MonoBehaviour, Hoverable
+    internal partial class CompanionBarracksPiece : MonoBehaviour, Hoverable, Interactable
     {
         private ZNetView _nview;
         private WearNTear _wear;
@@ -30,5 +30,7 @@ namespace MidgardPlus.Content
             AdminPanel.OpenBarracks(this);
             return true;
         }
+
+        public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     }
 }

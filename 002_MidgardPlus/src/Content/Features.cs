@@ -19,7 +19,11 @@ namespace MidgardPlus.Content
         private static bool _following;
 
         public static void TrackChest(CustomPiece piece) => Track(piece, () => ReinforcedChest != null && ReinforcedChest.Value);
-        public static void TrackFeeder(CustomPiece piece) {  }
+        /// <summary>The companion feeder: in the hammer while companions are on.</summary>
+        public static void TrackFeeder(CustomPiece piece) => TrackWithCompanions(piece);
+
+        /// <summary>A companions' piece, in the hammer while "Companions" is on.</summary>
+        internal static void TrackWithCompanions(CustomPiece piece) => Track(piece, () => Plugin.CompanionsEnabled != null && Plugin.CompanionsEnabled.Value);
         public static void TrackResetGround(CustomPiece piece) => Track(piece, () => ResetGround != null && ResetGround.Value);
 
         private static void Track(CustomPiece piece, Func<bool> on)
