@@ -107,6 +107,7 @@ namespace MidgardPlus
             BindBossBalance();
             BindWorld2();
             BindDiscordPosts();
+            BindNewSkills();
             if (hadFile)
             {
                 List<string> moved = ConfigSync.StartMissingAtVanilla(onDisk);
