@@ -172,6 +172,7 @@ namespace MidgardPlus.Content
             {
                 ai.SetFollowTarget(owner.gameObject);
             }
+            CompanionLevels.GiveKept(owner, role, body);
             Plugin.Log.LogInfo("A " + role.ToString().ToLowerInvariant() + " companion came to " + owner.GetPlayerName() + "'s side.");
             return body;
         }

@@ -57,6 +57,7 @@ namespace MidgardPlus.Content
             ZRoutedRpc.instance.Register<ZPackage>(AskRpc, OnAsk);
             ZRoutedRpc.instance.Register<ZPackage>(ListRpc, OnList);
             ZRoutedRpc.instance.Register<ZPackage>(OrderRpc, OnOrder);
+            ZRoutedRpc.instance.Register<ZPackage>(CompanionLevels.KeptRpc, CompanionLevels.OnKept);
         }
 
         /// <summary>The local player's company, asked of the server; the answer goes to the barracks window.</summary>

@@ -167,9 +167,7 @@ namespace MidgardPlus.Content
             }
         }
 
-        // Gear by level and keeping gear over death belong to the gear feature, not held here.
+        // Gear by level belongs to the gear feature, not held here.
         public static void Dress(Character character, Humanoid humanoid, Container bag, Role role) { }
-
-        public static void SaveGear(ZNetView nview, Container bag, Humanoid humanoid) { }
     }
 }
