@@ -181,7 +181,7 @@ namespace MidgardPlus
             FireNeedsOpenSpace = Range(SecCraft, "Fire needs open space above", 1f, 0f, 5f, "Fire needs open space above. This is a server setting.");
             FreeBuilding = Bind(SecBuild, "Free building", false, "Free building. This is a server setting.");
             GathererChestRange = Range("0 - Features", "Gatherer chest range", 10f, 0f, 100f, "Gatherer chest range. This is a server setting.");
-            GathererCombatStrength = Range("0 - Features", "Gatherer combat strength", 1f, 0f, 5f, "Gatherer combat strength. This is a server setting.");
+            GathererCombatStrength = Range("0 - Features", "Gatherer combat strength", 1f, 0f, 5f, "Gatherer combat strength. How hard companions other than warriors hit, as a share of their full blow: 0.5 is half. It counts from 0.1 to 1. This is a server setting.");
             GathererReach = Range("0 - Features", "Gatherer reach", 10f, 0f, 100f, "Gatherer reach. This is a server setting.");
             GodModeExtras = Bind(SecQoL, "God mode extras", false, "God mode extras. This is a server setting.");
             GroundCollectDelay = Range("8 - Containers", "Chest collect delay", 1f, 0f, 60f, "Chest collect delay. This is a server setting.");

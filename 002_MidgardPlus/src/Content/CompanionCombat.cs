@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace MidgardPlus.Content
@@ -38,10 +39,35 @@ namespace MidgardPlus.Content
             return string.IsNullOrEmpty(ammo) || humanoid.GetInventory().GetAmmoItem(ammo, null) != null;
         }
 
+        // Each companion's combat strength as its last gear check set it.
+        private static readonly Dictionary<Character, float> Strengths = new Dictionary<Character, float>();
+
+        /// <summary>Every 4 s: the strength the companion fights at, its stored strength times its role's (gatherer combat strength for a non-warrior).</summary>
+        public static void EnsureUsable(Character character, Humanoid humanoid, float strength)
+        {
+            if (character == null)
+            {
+                return;
+            }
+            if (!Strengths.ContainsKey(character))
+            {
+                foreach (Character gone in new List<Character>(Strengths.Keys))
+                {
+                    if (gone == null) Strengths.Remove(gone);
+                }
+            }
+            Strengths[character] = Mathf.Clamp01(strength);
+        }
+
+        /// <summary>The share of its blows' damage a companion deals; 1 for any other attacker.</summary>
+        internal static float StrengthOf(Character attacker)
+        {
+            return attacker != null && Strengths.TryGetValue(attacker, out float strength) ? strength : 1f;
+        }
+
         // The bag-to-hand handling of weapons (sidearm, quiver, the body's own weapons, what it
         // cannot show) belongs to the gear feature, not held here.
         public static void ClearUnshowable(Container bag, Humanoid humanoid) { }
-        public static void EnsureUsable(Character character, Humanoid humanoid, float strength) { }
         public static void KeepSidearm(Container bag, Humanoid humanoid) { }
         public static void RestoreNativeWeapons(Humanoid humanoid) { }
         public static void StashNativeWeapons(Container bag, Humanoid humanoid) { }

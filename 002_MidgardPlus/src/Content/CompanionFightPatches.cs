@@ -68,9 +68,10 @@ namespace MidgardPlus.Content
             if (attacker == null || attacker == __instance)
                 return;
 
-            // A hit by a companion is only logged; it never calls the others in.
+            // A hit by a companion lands at its strength and is logged; it never calls the others in.
             if (CompanionFight.IsCompanion(attacker))
             {
+                hit.ApplyModifier(CompanionCombat.StrengthOf(attacker));
                 CompanionFight.Log(CompanionFight.Named(attacker) + " hit " + CompanionFight.Named(__instance) + " for " + hit.GetTotalDamage().ToString("0") + ".");
                 return;
             }

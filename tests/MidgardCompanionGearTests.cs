@@ -1,11 +1,12 @@
 using System.Linq;
+using MidgardPlus;
 using MidgardPlus.Content;
 using UnityEngine;
 using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: a fallen companion's gear kept for the next one its horn calls.</summary>
+    /// <summary>002 MidgardPlus, issue 17: a fallen companion's gear kept for the next one its horn calls, and the strength a companion hits at.</summary>
     public partial class MidgardCompanionsTests
     {
         [Fact]
@@ -42,6 +43,39 @@ namespace Tests
                 Assert.Empty(third.GetComponent<Container>().GetInventory().GetAllItems());
             }
             finally { CompanionLevels.KeepGear.Entry.Value = false; }
+        }
+    
+
+        [Fact]
+        public void AGathererHitsAtTheGathererCombatStrengthAndAWarriorInFull()
+        {
+            Player player = StartHost("Marshal");
+            Plugin.GathererCombatStrength.Entry.Value = 0.5f;
+            try
+            {
+                Character gatherer = Blow(player, "MP_GathererHorn").Body;
+                player.GetInventory().RemoveItem(player.GetInventory().GetItemAt(0, 0));
+                Character warrior = Blow(player).Body;
+                Character dummy = Spawn("Troll", player.transform.position + Vector3.forward * 100f);
+                // The strength is set at the companions' next gear check, every 4 s.
+                Engine.RunSeconds(5f);
+                float Hit(Character by)
+                {
+                    float before = dummy.GetHealth();
+                    HitData hit = new HitData();
+                    hit.m_damage.m_slash = 10f;
+                    hit.SetAttacker(by);
+                    dummy.Damage(hit);
+                    return before - dummy.GetHealth();
+                }
+                Assert.Equal(5f, Hit(gatherer), 3);
+                Assert.Equal(10f, Hit(warrior), 3);
+                // Set above 1 it counts as 1.
+                Plugin.GathererCombatStrength.Entry.Value = 3f;
+                Engine.RunSeconds(5f);
+                Assert.Equal(10f, Hit(gatherer), 3);
+            }
+            finally { Plugin.GathererCombatStrength.Entry.Value = 1f; }
         }
     }
 }
