@@ -26,10 +26,10 @@ namespace MidgardPlus
             Content.MountSize.Growth = Bind("0 - Features", "Mount growth with level", false, "Mount growth with level. With Mount size on, a mount grows a little more at each riding level. This is a server setting.");
             Content.MountsBySize.Setting = Bind("0 - Features", "Ride any tame big enough", false, "Ride any tame big enough. A tame of a kind MidgardPlus does not saddle takes the wolf saddle when it is tall enough. This is a server setting.");
             Content.MountsBySize.MinSize = Range("0 - Features", "Ride any tame minimum size", 1.5f, 0f, 10f, "Ride any tame minimum size. How tall, in metres, a tame must stand to take a saddle. This is a server setting.");
-            Content.Mounts.StaminaDrain = Range("0 - Features", "Mount stamina drain multiplier", 1f, 0.1f, 5f, "Mount stamina drain multiplier. How fast a ridden mount tires. This is a server setting.");
+            Content.Mounts.StaminaDrain = Range("0 - Features", "Mount stamina drain multiplier", 1f, 0.1f, 5f, "Mount stamina drain multiplier. How fast a ridden mount tires at a run or swimming: 2 is twice as fast, 0.5 half as fast. This is a server setting.");
             Content.CompanionBarracks.Needed = Bind("0 - Features", "Companions need a barracks", false, "Companions need a barracks. A horn calls a companion only while the barracks you built have room for it: each Companion barracks houses Companions per barracks of yours. Off, no barracks is needed, and the barracks only gives orders. This is a server setting.");
             Content.CompanionBarracks.PerHouse = Range("0 - Features", "Companions per barracks", 3, 1, 20, "Companions per barracks. How many companions each barracks you built houses, with Companions need a barracks on. This is a server setting.");
-            Content.Mounts.FedRegen = Range("0 - Features", "Fed mount stamina regen multiplier", 1f, 0.1f, 5f, "Fed mount stamina regen multiplier. How fast a fed mount gets its stamina back. This is a server setting.");
+            Content.Mounts.FedRegen = Range("0 - Features", "Fed mount stamina regen multiplier", 1f, 0.1f, 5f, "Fed mount stamina regen multiplier. How fast a fed mount gets its stamina back: 2 is twice as fast. A hungry mount keeps its own slow pace. This is a server setting.");
         }
     }
 }

@@ -25,7 +25,11 @@ public partial class Sadle : Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    private void UseStamina(float v) => m_stamina = Mathf.Max(0f, GetStamina() - v);
+    private void UseStamina(float v)
+    {
+        m_stamina = Mathf.Max(0f, GetStamina() - v);
+        m_staminaUsedAt = Time.time;
+    }
 
     private void FixedUpdate()
     {

@@ -16,10 +16,10 @@ public partial class Sadle
     public float m_maxStamina;
     public object m_maxUseRange;
     public object m_mountIcon;
-    public object m_runStaminaDrain;
-    public object m_staminaRegen;
-    public object m_staminaRegenHungry;
-    public object m_swimStaminaDrain;
+    public float m_runStaminaDrain;
+    public float m_staminaRegen;
+    public float m_staminaRegenHungry;
+    public float m_swimStaminaDrain;
 }
 
 public partial class Sadle

@@ -743,6 +743,9 @@ namespace MidgardPlus.Content
 				View = view,
 				Kind = kind,
 				BaseStamina = kind.Stamina > 0f ? kind.Stamina : tame.m_saddle.m_maxStamina,
+				BaseRunDrain = tame.m_saddle.m_runStaminaDrain,
+				BaseSwimDrain = tame.m_saddle.m_swimStaminaDrain,
+				BaseRegen = tame.m_saddle.m_staminaRegen,
 				Id = tame.gameObject.GetInstanceID()
 			};
 
@@ -921,6 +924,11 @@ namespace MidgardPlus.Content
 			bool on = Enabled;
 			MountSize.Fit(rideable);
 			rideable.Saddle.m_maxStamina = on ? rideable.BaseStamina * StaminaFactor(rideable) : rideable.BaseStamina;
+			// "Mount stamina drain multiplier" and "Fed mount stamina regen multiplier" scale the saddle's own.
+			float drain = on && StaminaDrain != null ? StaminaDrain.Value : 1f;
+			rideable.Saddle.m_runStaminaDrain = rideable.BaseRunDrain * drain;
+			rideable.Saddle.m_swimStaminaDrain = rideable.BaseSwimDrain * drain;
+			rideable.Saddle.m_staminaRegen = rideable.BaseRegen * (on && FedRegen != null ? FedRegen.Value : 1f);
 
 			bool mine = on && player.GetDoodadController() as Sadle == rideable.Saddle && rideable.View.IsOwner();
 

@@ -11,6 +11,8 @@ namespace MidgardPlus.Content
     internal partial class Rideable
     {
         public float BaseStamina;
+        /// <summary>The saddle's own run and swim drain and fed regen, before the settings scale them.</summary>
+        public float BaseRunDrain, BaseSwimDrain, BaseRegen;
         public Character Body;
         public int Id;
         public object JumpForce;

@@ -1,0 +1,50 @@
+using MidgardPlus;
+using MidgardPlus.Content;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>002 MidgardPlus, issue 17: a ridden mount's stamina drain and a fed mount's regen by their settings.</summary>
+    public partial class MidgardCompanionsTests
+    {
+        [Fact]
+        public void AMountTiresByTheDrainMultiplierAndAFedOneRecoversByTheRegenMultiplier()
+        {
+            Player player = StartMountHost("Courier");
+            Mounts.StaminaDrain.Entry.Value = 2f;
+            Mounts.FedRegen.Entry.Value = 3f;
+            try
+            {
+                Tameable tame = TameWolf(player, new Vector3(2f, 0f, 0f));
+                tame.m_fedDuration = 10000;
+                tame.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
+                Assert.True(tame.UseItem(player, Saddle(player, 1)));
+                Engine.Run(2);
+                Sadle sadle = tame.m_saddle;
+                Assert.True(sadle.Interact(player, false, false));
+                Engine.RunSeconds(0.6f);
+
+                // The wolf saddle uses 3 a second at a run: twice that here.
+                float before = sadle.GetStamina();
+                Input.Press(KeyCode.LeftShift);
+                Input.Press(KeyCode.W);
+                Engine.RunSeconds(2f);
+                Input.Release(KeyCode.W);
+                Input.Release(KeyCode.LeftShift);
+                Assert.InRange(before - sadle.GetStamina(), 11.5f, 12.5f);
+
+                // Fed, it gets 1.5 a second back once a second has passed: three times that here.
+                Engine.RunSeconds(1.5f);
+                float rested = sadle.GetStamina();
+                Engine.RunSeconds(1f);
+                Assert.InRange(sadle.GetStamina() - rested, 4.3f, 4.7f);
+            }
+            finally
+            {
+                Mounts.StaminaDrain.Entry.Value = 1f;
+                Mounts.FedRegen.Entry.Value = 1f;
+            }
+        }
+    }
+}
