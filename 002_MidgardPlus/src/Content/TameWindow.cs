@@ -260,7 +260,8 @@ namespace MidgardPlus.Content
                 // one. For value 37.42, points is 37 and the line shows 42 percent of the way to
                 // 38. At 100 the max text is shown instead.
                 Nexts[i].text = points >= 100f ? Loc.T("tamewin_max") : Loc.T("tamewin_next", Mathf.FloorToInt((value - points) * 100f), points + 1);
-                Gives[i].text = Loc.T(Effects[i], TameSkillsMath.Percent(TameSkills.Factor(sheet, i)));
+                // With "Long tame skill text" each line says in full what the skill gives.
+                Gives[i].text = Loc.T(Long ? Effects[i] + "_long" : Effects[i], TameSkillsMath.Percent(TameSkills.Factor(sheet, i)));
                 // The track is 180 wide and the fill is inset by one unit on each side, so 178 is
                 // the full width. A value of 50 gives a bar 89 wide.
                 Fills[i].sizeDelta = new Vector2(Mathf.Max(0f, 178f * value / 100f), Fills[i].sizeDelta.y);

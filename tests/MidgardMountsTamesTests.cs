@@ -1,3 +1,4 @@
+using System.Linq;
 using MidgardPlus;
 using MidgardPlus.Content;
 using UnityEngine;
@@ -5,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: a ridden mount's stamina drain and a fed mount's regen by their settings.</summary>
+    /// <summary>002 MidgardPlus, issue 17: a ridden mount's stamina drain and a fed mount's regen by their settings, and the tame window's long text.</summary>
     public partial class MidgardCompanionsTests
     {
         [Fact]
@@ -45,6 +46,32 @@ namespace Tests
                 Mounts.StaminaDrain.Entry.Value = 1f;
                 Mounts.FedRegen.Entry.Value = 1f;
             }
+        }
+    
+
+        [Fact]
+        public void WithLongTameSkillTextTheTameWindowSaysInFullWhatEachSkillGives()
+        {
+            Player player = StartMountHost("Herder");
+            TameWindow.Key.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.K);
+            TameSkills.Enabled.Entry.BoxedValue = true;
+            try
+            {
+                Tameable tame = TameWolf(player, new Vector3(0f, 0f, 2f));
+                Engine.Run(2);
+                Input.Tap(KeyCode.K);
+                Engine.Run(2);
+                Assert.True(TameWindow.IsOpen);
+                string[] Texts() => Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text).ToArray();
+                Assert.Contains(Texts(), t => t.EndsWith(" carrying"));
+                Assert.DoesNotContain(Texts(), t => t.EndsWith(" more as a mount"));
+
+                TameWindow.LongText.Value = true;
+                Engine.RunSeconds(0.6f);
+                Assert.Contains(Texts(), t => t.StartsWith("carries ") && t.EndsWith(" more as a mount"));
+                Assert.Contains(Texts(), t => t.EndsWith(" more health than its kind"));
+            }
+            finally { TameWindow.LongText.Value = false; }
         }
     }
 }
