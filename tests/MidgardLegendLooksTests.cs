@@ -7,7 +7,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: Dainsleif's cut drawn as a line and its slit on a foe.</summary>
+    /// <summary>002 MidgardPlus, issue 17: Dainsleif's cut drawn as a line and its slit on a foe; an add-on's part scale on the charge bar.</summary>
     public partial class MidgardLegendsTests
     {
         [Fact]
@@ -37,6 +37,39 @@ namespace Tests
                 Assert.DoesNotContain(Object.FindObjectsOfType<LineRenderer>(), l => l.name == DainsleifLooks.SlitName);
             }
             finally { GameStart.Stop(); }
+        }
+    
+
+        [Fact]
+        public void AnAddonsBarPartScaleOfAFractionFillsTheBarWithTheRestCarriedFromHitToHit()
+        {
+            Func<Player, ItemDrop.ItemData, string, float> rule = (player, item, part) => part == "bar" && SupporterLegendaries.Of(item)?.Id == "trajans_hrodvitnir" ? 0.4f : 1f;
+            Host();
+            MidgardPlus.Api.PowerApi.Scaling += rule;
+            try
+            {
+                Set(LegendWaking.StartDormant, false);
+                Wield("trajans_hrodvitnir");
+                LegendCharge.Spend();
+                Player me = Player.m_localPlayer;
+                Character foe = Spawn("Greydwarf", me.transform.position + Vector3.forward * 3f);
+                // 0.4 a hit: nothing, nothing, then one point.
+                Strike(foe, 1f, me);
+                Strike(foe, 1f, me);
+                Assert.Equal(0, LegendCharge.Held);
+                Strike(foe, 1f, me);
+                Assert.Equal(1, LegendCharge.Held);
+                Strike(foe, 1f, me);
+                Strike(foe, 1f, me);
+                Assert.Equal(2, LegendCharge.Held);
+            }
+            finally
+            {
+                MidgardPlus.Api.PowerApi.Scaling -= rule;
+                LegendCharge.Spend();
+                LegendWaking.StartDormant.Entry.Value = true;
+                GameStart.Stop();
+            }
         }
     }
 }

@@ -28,8 +28,31 @@ namespace MidgardPlus.Api
             return Content.LegendCasts.Free(player, spec, target, point);
         }
 
-        /// <summary>How strongly a part of an item's power works for this player; 1 unless an add-on changes it.</summary>
-        public static float PartScale(Player player, ItemDrop.ItemData item, string part) => 1f;
+        /// <summary>
+        /// An add-on's rule for how strongly a part of an item's power works for a player: the player, the item, the
+        /// part ("bar" for the charge bar's fills, "cast" for a cast's damage); what it gives multiplies the part.
+        /// </summary>
+        public static event Func<Player, ItemDrop.ItemData, string, float> Scaling;
+
+        /// <summary>How strongly a part of an item's power works for this player: the product of the add-ons' rules, never below 0; 1 with none.</summary>
+        public static float PartScale(Player player, ItemDrop.ItemData item, string part)
+        {
+            Func<Player, ItemDrop.ItemData, string, float> rules = Scaling;
+            if (rules == null) return 1f;
+            float scale = 1f;
+            foreach (Func<Player, ItemDrop.ItemData, string, float> rule in rules.GetInvocationList())
+            {
+                try
+                {
+                    scale *= Mathf.Max(0f, rule(player, item, part));
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Log?.LogWarning("An add-on failed on a MidgardPlus part scale: " + ex.Message);
+                }
+            }
+            return scale;
+        }
 
         /// <summary>Whether a cast may hit a creature: never its caster, other players only when the cast hits players.</summary>
         public static bool CanHit(Player player, Character target, bool hitPlayers)
