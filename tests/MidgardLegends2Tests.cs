@@ -93,67 +93,45 @@ namespace Tests
             Host("Legend2");
             try
             {
-                // The shipped model is a blank placeholder: no eyes in it, so none are set, and it says so.
-                Assert.Contains(game.Logs, l => l.Contains("MP_Legend_AnimusSkjoldr found no wolf eyes in its model"));
-
-                // A model of the wolf: two eyes mapped into the eye patch, a plate whose red marks one rim triangle.
-                var mesh = new Mesh { name = AnimusSkjoldr.Model + "_mine", isReadable = true };
-                mesh.vertices = new[]
-                {
-                    new Vector3(-0.31f, 0.5f, 0f), new Vector3(-0.29f, 0.5f, 0f), new Vector3(-0.3f, 0.52f, 0f),
-                    new Vector3(0.29f, 0.5f, 0f), new Vector3(0.31f, 0.5f, 0f), new Vector3(0.3f, 0.52f, 0f),
-                    new Vector3(-1f, -1f, 0f), new Vector3(1f, -1f, 0f), new Vector3(0f, 1f, 0f), new Vector3(0f, -1.2f, 0f),
-                };
-                Vector2 eye = new Vector2(0.53f, 0.78f), plate = new Vector2(0.1f, 0.1f);
-                mesh.uv = new[] { eye, eye, eye, eye, eye, eye, plate, plate, plate, plate };
-                mesh.colors = Enumerable.Repeat(Color.black, 10).ToArray();
-                mesh.colors[6] = mesh.colors[7] = mesh.colors[8] = Color.red;
-                mesh.triangles = new[] { 6, 7, 8, 9, 3, 0 };
-                mesh.RecalculateBounds();
-
-                // The wolf's model stands in the legendary for its bundle's, then the admin's verb gives the shield and it is held.
+                // The shipped model is a blank placeholder that carries the wolf's eyes in its eye patch and a rim marked in red.
+                Assert.DoesNotContain(game.Logs, l => l.Contains("MP_Legend_AnimusSkjoldr found no wolf eyes in its model"));
                 MeshFilter model = ObjectDB.instance.GetItemPrefab("MP_Legend_AnimusSkjoldr").transform.Find(AnimusSkjoldr.Model).GetComponent<MeshFilter>();
-                Mesh blank = model.sharedMesh;
-                model.sharedMesh = mesh;
-                try
+                Assert.Same(model, AnimusSkjoldr.Face(model.transform.parent.gameObject));
+                Wield("animus_skjoldr");
+                Player me = Player.m_localPlayer;
+                Engine.Run(3);
+                SkjoldrEyes eyes = Assert.Single(me.GetComponentsInChildren<SkjoldrEyes>());
+                Assert.Equal(2, eyes.Glows.Length);
+                Assert.Equal(-0.12f, eyes.Glows[0].transform.localPosition.x, 3);
+                Assert.Equal(0.12f, eyes.Glows[1].transform.localPosition.x, 3);
+                Assert.Equal(16 * 3, eyes.Rim.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+
+                // Dormant and ungrown: dull eyes, no lamp, no rim.
+                float dull = eyes.Glows[0].transform.localScale.x;
+                Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.DullSize, dull, 4);
+                Assert.Equal(0f, eyes.Lamp.intensity);
+                Assert.False(eyes.Rim.enabled);
+
+                // A boss felled by its holder wakes it; each boss after is worth 60 of its 160 kills.
+                void Fell()
                 {
-                    Wield("animus_skjoldr");
-                    Player me = Player.m_localPlayer;
-                    Engine.Run(3);
-                    SkjoldrEyes eyes = Assert.Single(me.GetComponentsInChildren<SkjoldrEyes>());
-                    Assert.Equal(2, eyes.Glows.Length);
-                    Assert.Equal(-0.3f, eyes.Glows[0].transform.localPosition.x, 3);
-                    Assert.Equal(0.3f, eyes.Glows[1].transform.localPosition.x, 3);
-                    Assert.Equal(3, eyes.Rim.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
-
-                    // Dormant and ungrown: dull eyes, no lamp, no rim.
-                    float dull = eyes.Glows[0].transform.localScale.x;
-                    Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.DullSize, dull, 4);
-                    Assert.Equal(0f, eyes.Lamp.intensity);
-                    Assert.False(eyes.Rim.enabled);
-
-                    // A boss felled by its holder wakes it; each boss after is worth 60 of its 160 kills.
-                    void Fell()
-                    {
-                        Character boss = Spawn("Greydwarf", me.transform.position + Vector3.forward * 2f);
-                        boss.m_boss = true;
-                        Strike(boss, 1000f, me);
-                        Engine.Run(2);
-                    }
-                    Fell();
-                    Assert.True(Said("Animus Skjoldr has woken!"));
-                    Fell();
-                    Fell();
-                    Assert.True(eyes.Glows[0].transform.localScale.x > dull);
-                    Assert.True(eyes.Lamp.intensity > 0f);
-                    Assert.False(eyes.Rim.enabled);
-
-                    Fell();
-                    Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.BrightSize, eyes.Glows[0].transform.localScale.x, 4);
-                    Assert.Equal(AnimusSkjoldr.BrightLamp, eyes.Lamp.intensity, 3);
-                    Assert.True(eyes.Rim.enabled);
+                    Character boss = Spawn("Greydwarf", me.transform.position + Vector3.forward * 2f);
+                    boss.m_boss = true;
+                    Strike(boss, 1000f, me);
+                    Engine.Run(2);
                 }
-                finally { model.sharedMesh = blank; }
+                Fell();
+                Assert.True(Said("Animus Skjoldr has woken!"));
+                Fell();
+                Fell();
+                Assert.True(eyes.Glows[0].transform.localScale.x > dull);
+                Assert.True(eyes.Lamp.intensity > 0f);
+                Assert.False(eyes.Rim.enabled);
+
+                Fell();
+                Assert.Equal(eyes.Sizes[0] * AnimusSkjoldr.BrightSize, eyes.Glows[0].transform.localScale.x, 4);
+                Assert.Equal(AnimusSkjoldr.BrightLamp, eyes.Lamp.intensity, 3);
+                Assert.True(eyes.Rim.enabled);
             }
             finally { GameStart.Stop(); }
         }

@@ -258,7 +258,8 @@ namespace MidgardPlus.Content
 
         /// <summary>
         /// Puts a legend's own model from its bundle on the item, turned by its <see cref="Legend.ModelTurn"/>.
-        /// The bundle is not shipped, so the model is a blank placeholder mesh of its own name.
+        /// The bundle is not shipped, so the model is a blank placeholder of its own name: the part's placeholder
+        /// model where it ships one (the Skjoldr's carries its eyes and rim), else an empty mesh.
         /// </summary>
         private static void Shape(GameObject made, Legend legend)
         {
@@ -269,7 +270,7 @@ namespace MidgardPlus.Content
             string key = (legend.ModelBundle ?? "") + "/" + legend.Model;
             if (!Models.TryGetValue(key, out Mesh mesh))
             {
-                mesh = new Mesh { name = legend.Model, isReadable = true };
+                mesh = PlaceholderModels.Read(legend.Model) ?? new Mesh { name = legend.Model, isReadable = true };
                 Models[key] = mesh;
             }
             GameObject model = new GameObject(legend.Model);
