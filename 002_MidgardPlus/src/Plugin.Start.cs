@@ -107,6 +107,8 @@ namespace MidgardPlus
             BindBossBalance();
             BindWorld2();
             BindSieges();
+            BindDiscordPosts();
+            BindNewSkills();
             if (hadFile)
             {
                 List<string> moved = ConfigSync.StartMissingAtVanilla(onDisk);

@@ -57,6 +57,7 @@ namespace MidgardPlus.Content
             ZRoutedRpc.instance.Register<ZPackage>(AskRpc, OnAsk);
             ZRoutedRpc.instance.Register<ZPackage>(ListRpc, OnList);
             ZRoutedRpc.instance.Register<ZPackage>(OrderRpc, OnOrder);
+            ZRoutedRpc.instance.Register<ZPackage>(CompanionLevels.KeptRpc, CompanionLevels.OnKept);
         }
 
         /// <summary>The local player's company, asked of the server; the answer goes to the barracks window.</summary>
@@ -146,6 +147,9 @@ namespace MidgardPlus.Content
             }
             if (Fallen.TryGetValue(owner, out List<Row> gone)) listing.Rows.AddRange(gone);
             listing.Owned = listing.Rows.Count(r => r.State == 0);
+            listing.Needed = NeedsHouse;
+            listing.Houses = HousesOf(sender);
+            listing.Cap = listing.Houses * (PerHouse != null ? PerHouse.Value : 1);
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, ListRpc, Write(listing));
         }
 
