@@ -48,9 +48,6 @@ namespace Tests
             finally
             {
                 AdminPanel.CloseDiplomacy();
-                // F7 opened 003's saga photo settings beside the panel: a second press closes them, and the panel it opens again is closed.
-                Input.Tap(KeyCode.F7);
-                Engine.Run(1);
                 AdminPanel.Close();
                 Leave();
                 Set(Factions.Enabled, false);
