@@ -206,6 +206,8 @@ namespace MidgardPlus
             Try(Patches.GroundToolPatches.Init, "square ground tools");
             Try(Content.PilotSieges.Register, "siege test commands");
             Try(Content.VillageLife.RegisterCommand, "village command");
+            Try(Content.ItemTuning.Init, "stack sizes and weights by kind");
+            Try(Content.RecipeTuning.Init, "recipe changes");
         }
 
         private static void Try(Action start, string what)

@@ -12,5 +12,7 @@ public partial class Container
     }
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
     public string GetHoverName() => Localization.instance.Localize(m_name);
-    public void AddDefaultItems() { }
+    public DropTable m_defaultItems = new DropTable();
+    /// <summary>Fills the chest with a roll of its default items.</summary>
+    public void AddDefaultItems() { foreach (ItemDrop.ItemData item in m_defaultItems.GetDropListItems()) GetInventory().AddItem(item); }
 }

@@ -1,0 +1,169 @@
+using System;
+using Object = UnityEngine.Object;
+using System.Collections.Generic;
+using System.Linq;
+using MidgardPlus;
+using MidgardPlus.Content;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>002 MidgardPlus, issue 19: trade, loot, item, recipe, creature and skill settings, run from the plugin's start.</summary>
+    public partial class MidgardMiscTests
+    {
+        private static int Lying(string item, Vector3 near) => Object.FindObjectsOfType<ItemDrop>()
+            .Where(d => d.m_itemData.m_shared.m_name == item && d.GetComponent<ZNetView>().IsValid() && Vector3.Distance(d.transform.position, near) < 3f).Sum(d => d.m_itemData.m_stack);
+
+        private static ItemDrop.ItemData.SharedData Shared(string item) => ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared;
+
+        private static DropTable.DropData Roll(string item, int stack) => new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab(item), m_stackMin = stack, m_stackMax = stack, m_weight = 1f };
+
+        [Fact]
+        public void LootMultipliersScaleAnimalsBossesFoundChestsAndOreAndLeaveTheRest()
+        {
+            Host();
+            Player me = Player.m_localPlayer;
+            Set(LootMultipliers.AnimalLoot, 2f);
+            Set(LootMultipliers.BossLoot, 0.5f);
+            Set(LootMultipliers.ChestLoot, 3f);
+            Set(LootMultipliers.OreYield, 2.5f);
+            try
+            {
+                int Kill(Vector3 at, Action<Character> make)
+                {
+                    Character greyling = Object.Instantiate(Prefab("Greyling"), at, Quaternion.identity).GetComponent<Character>();
+                    make(greyling);
+                    Engine.Run(1);
+                    HitData hit = new HitData(1000f);
+                    hit.SetAttacker(me);
+                    greyling.Damage(hit);
+                    Engine.Run(5);
+                    return Lying("$item_resin", at);
+                }
+                // A monster drops the game's 2 resin; an animal twice that; a boss half.
+                Assert.Equal(2, Kill(new Vector3(30, 0, 0), c => { }));
+                Assert.Equal(4, Kill(new Vector3(40, 0, 0), c => c.m_faction = Character.Faction.AnimalsVeg));
+                Assert.Equal(1, Kill(new Vector3(50, 0, 0), c => c.m_boss = true));
+
+                // A chest the world made fills once: its stacks three times, up to a full stack; gear stays one.
+                int most = Shared("Coins").m_maxStackSize;
+                Container chest = Spawn<Container>("TreasureChest_meadows", new Vector3(60, 0, 0));
+                chest.m_defaultItems = new DropTable { m_drops = { Roll("Resin", 5), Roll("Coins", most / 2), Roll("SwordBronze", 1) }, m_dropMin = 3, m_dropMax = 3, m_oneOfEach = true };
+                Engine.Run(5);
+                Inventory found = chest.GetInventory();
+                Assert.Equal(new[] { 15, most, 1 }, new[] { found.CountItems("$item_resin"), found.CountItems("$item_coins"), found.CountItems("$item_sword_bronze") });
+
+                // A copper rock mined out: its ore two and a half times, rounded; its stone as it was.
+                MineRock5 rock = Spawn<MineRock5>("rock4_copper", new Vector3(70, 0, 0));
+                rock.m_dropItems = new DropTable { m_drops = { Roll("CopperOre", 3), Roll("Stone", 2) }, m_dropMin = 2, m_dropMax = 2, m_oneOfEach = true };
+                rock.Damage(new HitData { m_damage = new HitData.DamageTypes { m_pickaxe = 500f } });
+                Engine.Run(5);
+                Assert.Equal(8, Lying("$item_copperore", new Vector3(70, 0, 0)));
+                Assert.Equal(2, Lying("$item_stone", new Vector3(70, 0, 0)));
+
+                // At 1 the game's own loot.
+                foreach (Synced<float> s in new[] { LootMultipliers.AnimalLoot, LootMultipliers.BossLoot }) Set(s, 1f);
+                Assert.Equal(2, Kill(new Vector3(80, 0, 0), c => c.m_boss = true));
+            }
+            finally { foreach (Synced<float> s in new[] { LootMultipliers.AnimalLoot, LootMultipliers.BossLoot, LootMultipliers.ChestLoot, LootMultipliers.OreYield }) Set(s, 1f); Leave(); }
+        }
+
+        [Fact]
+        public void StackAndWeightByKindTakeTheMostExactEntryNeverStackGearAndPutTheGameBackWhenCleared()
+        {
+            Host();
+            // The game's sizes as this process has them (MoreStacks multiplies them too).
+            int wood = Shared("Wood").m_maxStackSize, stone = Shared("Stone").m_maxStackSize, arrows = Shared("ArrowWood").m_maxStackSize;
+            try
+            {
+                Set(ItemTuning.StackByKind, "materials:2, Wood:5, everything:3, ore:nonsense");
+                Set(ItemTuning.WeightByKind, "ore:0.5, CopperOre:0");
+                Engine.Run(5);
+                Assert.Equal(new[] { wood * 5, stone * 2, arrows * 3, 1 }, new[] { Shared("Wood").m_maxStackSize, Shared("Stone").m_maxStackSize, Shared("ArrowWood").m_maxStackSize, Shared("SwordBronze").m_maxStackSize });
+                Assert.Equal(new[] { 0f, 5f, 2f }, new[] { Shared("CopperOre").m_weight, Shared("TinOre").m_weight, Shared("Wood").m_weight });
+                Assert.Contains(game.Logs, l => l.Contains("Stack size by kind: could not read \"ore:nonsense\""));
+                // A bag of 100 wood in one slot now weighs what 100 wood weigh.
+                Player.m_localPlayer.GetInventory().AddItem("Wood", 100, 1, 0, 0L, "");
+                Assert.Equal(1, Player.m_localPlayer.GetInventory().GetAllItems().Count(i => i.m_shared.m_name == "$item_wood"));
+
+                Set(ItemTuning.StackByKind, "");
+                Set(ItemTuning.WeightByKind, "");
+                Engine.Run(5);
+                Assert.Equal(new[] { wood, stone, arrows }, new[] { Shared("Wood").m_maxStackSize, Shared("Stone").m_maxStackSize, Shared("ArrowWood").m_maxStackSize });
+                Assert.Equal(10f, Shared("CopperOre").m_weight);
+            }
+            finally { Set(ItemTuning.StackByKind, ""); Set(ItemTuning.WeightByKind, ""); Leave(); }
+        }
+
+        [Fact]
+        public void RecipeChangesSetYieldCostStationAndOffAndClearingPutsTheRecipeBack()
+        {
+            Host();
+            Player me = Player.m_localPlayer;
+            Recipe bronze = ScriptableObject.CreateInstance<Recipe>();
+            bronze.m_item = ObjectDB.instance.GetItemPrefab("Bronze").GetComponent<ItemDrop>();
+            Piece.Requirement[] own = { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>(), m_amount = 2 } };
+            bronze.m_resources = own;
+            ObjectDB.instance.m_recipes.Add(bronze);
+            try
+            {
+                Set(RecipeTuning.RecipeChanges, "Bronze x3: Copper 1, Tin 1+2 @ workbench 2; Nothing x2: Wood 1");
+                Engine.Run(5);
+                Assert.Equal(3, bronze.m_amount);
+                Assert.Equal(new[] { "Copper 1+0", "Tin 1+2" }, bronze.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount + "+" + r.m_amountPerLevel));
+                Assert.Equal("$piece_workbench", bronze.m_craftingStation.m_name);
+                Assert.Equal(2, bronze.m_minStationLevel);
+                Assert.Contains(game.Logs, l => l.Contains("Recipe changes: could not use Nothing x2: Wood 1"));
+
+                // Made from the bag with no station: one copper gives three bronze.
+                Set(RecipeTuning.RecipeChanges, "Bronze x3: Copper 1 @ none");
+                Engine.Run(5);
+                me.GetInventory().AddItem("Copper", 1, 1, 0, 0L, "");
+                InventoryGui.instance.Show();
+                InventoryGui.instance.UpdateRecipeList();
+                Assert.Contains(bronze, InventoryGui.instance.m_availableRecipes);
+                InventoryGui.instance.m_selectedRecipe = bronze;
+                InventoryGui.instance.OnCraftPressed();
+                Engine.RunSeconds(3f);
+                Assert.Equal(3, me.GetInventory().CountItems("$item_bronze"));
+                Assert.Equal(0, me.GetInventory().CountItems("$item_copper"));
+
+                Set(RecipeTuning.RecipeChanges, "Bronze: off");
+                Engine.Run(5);
+                InventoryGui.instance.UpdateRecipeList();
+                Assert.DoesNotContain(bronze, InventoryGui.instance.m_availableRecipes);
+
+                Set(RecipeTuning.RecipeChanges, "");
+                Engine.Run(5);
+                Assert.True(bronze.m_enabled);
+                Assert.Equal(1, bronze.m_amount);
+                Assert.Same(own, bronze.m_resources);
+                Assert.Null(bronze.m_craftingStation);
+            }
+            finally { Set(RecipeTuning.RecipeChanges, ""); InventoryGui.instance?.Hide(); ObjectDB.instance?.m_recipes.Remove(bronze); Leave(); }
+        }
+
+        [Fact]
+        public void SkillsStopAtTheCapForTheBossesBeatenAndKeepALevelAlreadyAbove()
+        {
+            Host();
+            Skills skills = Player.m_localPlayer.GetSkills();
+            float Raised(Skills.SkillType type) { for (int i = 0; i < 200; i++) skills.RaiseSkill(type, 10f); return skills.GetSkillLevel(type); }
+            try
+            {
+                Set(SkillCaps.CapsByBoss, "3, 5");
+                Engine.Run(5);
+                Assert.Equal(3f, Raised(Skills.SkillType.Swords));
+                skills.GetSkill(Skills.SkillType.Axes).m_level = 40f;
+                Assert.Equal(40f, Raised(Skills.SkillType.Axes));
+                ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+                Assert.Equal(5f, Raised(Skills.SkillType.Swords));
+                // Past the end of the list skills are free again.
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                Assert.True(Raised(Skills.SkillType.Swords) > 5f);
+            }
+            finally { Set(SkillCaps.CapsByBoss, ""); ZoneSystem.instance?.RemoveGlobalKey("defeated_eikthyr"); ZoneSystem.instance?.RemoveGlobalKey("defeated_gdking"); Leave(); }
+        }
+    }
+}
