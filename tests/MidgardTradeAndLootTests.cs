@@ -165,5 +165,65 @@ namespace Tests
             }
             finally { Set(SkillCaps.CapsByBoss, ""); ZoneSystem.instance?.RemoveGlobalKey("defeated_eikthyr"); ZoneSystem.instance?.RemoveGlobalKey("defeated_gdking"); Leave(); }
         }
+
+        [Fact]
+        public void SpawnsRollStarsOnToTheLimitsThereGrowAndShowThemAndEarlyBiomesHoldLaterSpawnsBack()
+        {
+            Host();
+            SpawnSystem spawner = Spawn<SpawnSystem>("spawner", Vector3.zero);
+            SpawnSystem.SpawnData greylings = new SpawnSystem.SpawnData { m_prefab = Prefab("Greyling"), m_levelUpChance = 100f, m_spawnInterval = 0f, m_maxSpawned = 100 };
+            spawner.m_spawners.Add(greylings);
+            HashSet<Character> seen = new HashSet<Character>(Object.FindObjectsOfType<Character>());
+            Character Next()
+            {
+                Engine.RunSeconds(1.2f);
+                // The last one made, when the spawner looked twice.
+                List<Character> made = Object.FindObjectsOfType<Character>().Where(c => seen.Add(c) && c.name.StartsWith("Greyling")).ToList();
+                Made.AddRange(made.Select(c => c.gameObject));
+                return made.LastOrDefault();
+            }
+            try
+            {
+                // The game stops at two stars, and so does the default.
+                Assert.Equal(3, Next().GetLevel());
+                Set(StarLevels.MostStars, 5);
+                Set(StarLevels.SizePerStar, 0.1f);
+                Character big = Next();
+                Assert.Equal(6, big.GetLevel());
+                Assert.Equal(1.3f, big.transform.localScale.x, 3);
+                Assert.EndsWith("<color=#FFD700>+3</color>", big.GetHoverName());
+                Set(StarLevels.MostStarsByBiome, "Plains:8, meadows:4");
+                Assert.Equal(5, Next().GetLevel());
+                // With the bosses: two stars and one more for each boss down.
+                Set(StarLevels.FollowBosses, true);
+                Assert.Equal(3, Next().GetLevel());
+                ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+                Assert.Equal(4, Next().GetLevel());
+                // A creature that cannot reach two stars is left to the game.
+                greylings.m_maxLevel = 2;
+                Assert.Equal(2, Next().GetLevel());
+                Assert.Equal(2, greylings.m_maxLevel);
+
+                // A spawn that waits for Bonemass stays out of the Meadows, within the safe radius only.
+                greylings.m_requiredGlobalKey = "defeated_bonemass";
+                ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
+                Assert.NotNull(Next());
+                Set(EarlyBiomes.Enabled, true);
+                Assert.Null(Next());
+                greylings.m_requiredGlobalKey = "defeated_eikthyr";
+                Assert.NotNull(Next());
+                greylings.m_requiredGlobalKey = "defeated_bonemass";
+                Set(EarlyBiomes.Radius, 100);
+                Player.m_localPlayer.transform.position = new Vector3(500, 0, 0);
+                Assert.NotNull(Next());
+            }
+            finally
+            {
+                Set(StarLevels.MostStars, 2); Set(StarLevels.SizePerStar, 0f); Set(StarLevels.MostStarsByBiome, ""); Set(StarLevels.FollowBosses, false);
+                Set(EarlyBiomes.Enabled, false); Set(EarlyBiomes.Radius, 0);
+                foreach (string key in new[] { "defeated_eikthyr", "defeated_bonemass" }) ZoneSystem.instance?.RemoveGlobalKey(key);
+                Leave();
+            }
+        }
     }
 }

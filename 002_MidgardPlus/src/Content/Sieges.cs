@@ -15,7 +15,7 @@ namespace MidgardPlus.Content
 
         public static bool On => Enabled is { Value: true };
 
-        private static readonly string[] BossKeys = { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader" };
+        internal static readonly string[] BossKeys = { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader" };
 
         /// <summary>A raid on a base: the game's random event that a faction's raiders come with.</summary>
         internal const string RaidName = "mp_siege_raid";
