@@ -5,6 +5,7 @@ using System.Linq;
 using MidgardPlus;
 using MidgardPlus.Content;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Tests
@@ -222,6 +223,78 @@ namespace Tests
                 Set(StarLevels.MostStars, 2); Set(StarLevels.SizePerStar, 0f); Set(StarLevels.MostStarsByBiome, ""); Set(StarLevels.FollowBosses, false);
                 Set(EarlyBiomes.Enabled, false); Set(EarlyBiomes.Radius, 0);
                 foreach (string key in new[] { "defeated_eikthyr", "defeated_bonemass" }) ZoneSystem.instance?.RemoveGlobalKey(key);
+                Leave();
+            }
+        }
+
+        [Fact]
+        public void TradersShelveExtraAndBossLockedGoodsKeepWhatYouSoldForYouAndMendForCoin()
+        {
+            Host();
+            Player me = Player.m_localPlayer;
+            Inventory bag = me.GetInventory();
+            StoreGui shop = StoreGui.instance;
+            Trader haldor = Spawn<Trader>("Haldor", new Vector3(5, 0, 0));
+            haldor.m_items.Add(new Trader.TradeItem { m_prefab = Prefab("Wishbone").GetComponent<ItemDrop>(), m_stack = 1, m_price = 100 });
+            haldor.m_items.Add(new Trader.TradeItem { m_prefab = Prefab("Resin").GetComponent<ItemDrop>(), m_stack = 10, m_price = 5 });
+            string[] Goods() => haldor.GetAvailableItems().Select(g => g.m_prefab.name + " " + g.m_stack + "@" + g.m_price).ToArray();
+            int Coins() => bag.CountItems("$item_coins");
+            ItemDrop.ItemData sword = null;
+            try
+            {
+                Set(TraderLedger.ExtraGoods, "Haldor:Wood:50:25, All:Stone:10:5, Hildir:Resin:1:1, haldor:BlackMetal:10:300:Yagluth, Haldor:Nothing:1:1");
+                Set(TraderLedger.BossLocks, "Resin:Elder");
+                Assert.Equal(new[] { "Wishbone 1@100", "Wood 50@25", "Stone 10@5" }, Goods());
+                ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+                ZoneSystem.instance.SetGlobalKey("defeated_goblinking");
+                Assert.Equal(new[] { "Wishbone 1@100", "Resin 10@5", "Wood 50@25", "Stone 10@5", "BlackMetal 10@300" }, Goods());
+                bag.AddItem("Coins", 25, 1, 0, 0L, "");
+                shop.Show(haldor);
+                shop.SelectItem(2);
+                shop.OnBuyItem();
+                Assert.Equal(new[] { 50, 0 }, new[] { bag.CountItems("$item_wood"), Coins() });
+
+                // What you sold waits on the shelf, the very piece at what it fetched, until its time is up.
+                Set(TraderLedger.BuybackMinutes, 1);
+                sword = bag.AddItem("SwordBronze", 1, 2, 0, 0L, "");
+                sword.m_durability = 50f;
+                shop.SelectSellItem(sword, 40);
+                shop.OnSellItem();
+                Assert.Equal("SwordBronze 1@40", Goods().Last());
+                shop.SelectItem(Goods().Length - 1);
+                shop.OnBuyItem();
+                sword = bag.GetAllItems().Single(i => i.m_shared.m_name == "$item_sword_bronze");
+                Assert.Equal(new[] { 0f, 2f, 50f }, new[] { Coins(), sword.m_quality, sword.m_durability });
+                Assert.DoesNotContain("SwordBronze 1@40", Goods());
+                shop.SelectSellItem(sword, 40);
+                shop.OnSellItem();
+                Assert.Contains("SwordBronze 1@40", Goods());
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 61.0);
+                Assert.DoesNotContain("SwordBronze 1@40", Goods());
+
+                // The Mend button: worn gear first, each piece its quality times the coins, as far as the purse goes.
+                Button Mend() => shop.m_rootPanel.GetComponentsInChildren<Button>(true).Single(b => b.GetComponentInChildren<Text>(true).text == "Mend");
+                shop.Show(haldor);
+                Assert.False(Mend().gameObject.activeSelf);
+                Set(TraderLedger.RepairCoins, 10);
+                shop.Show(haldor);
+                Assert.True(Mend().gameObject.activeSelf);
+                ItemDrop.ItemData hoe = bag.AddItem("Hoe", 1, 1, 0, 0L, ""), axe = bag.AddItem("AxeBronze", 1, 1, 0, 0L, ""), blade = bag.AddItem("SwordBronze", 1, 2, 0, 0L, "");
+                foreach (ItemDrop.ItemData worn in new[] { hoe, axe, blade }) { worn.m_shared.m_useDurability = true; worn.m_durability = 1f; }
+                Assert.True(me.EquipItem(blade));
+                bag.RemoveItem("$item_coins", Coins());
+                bag.AddItem("Coins", 35, 1, 0, 0L, "");
+                Mend().onClick.Invoke();
+                Assert.Equal(new[] { blade.GetMaxDurability(), hoe.GetMaxDurability(), 1f }, new[] { blade.m_durability, hoe.m_durability, axe.m_durability });
+                Assert.Equal(5, Coins());
+                Assert.Equal("Mended 2 of 3 for 30 coins.", LastMessage());
+            }
+            finally
+            {
+                Set(TraderLedger.ExtraGoods, ""); Set(TraderLedger.BossLocks, ""); Set(TraderLedger.BuybackMinutes, 0); Set(TraderLedger.RepairCoins, 0);
+                foreach (string item in new[] { "Hoe", "AxeBronze", "SwordBronze" }) Shared(item).m_useDurability = false;
+                foreach (string key in new[] { "defeated_gdking", "defeated_goblinking" }) ZoneSystem.instance?.RemoveGlobalKey(key);
+                shop?.Hide();
                 Leave();
             }
         }

@@ -12,15 +12,15 @@ public partial class StoreGui : MonoBehaviour
     private ItemDrop.ItemData m_sellItem;
     private int m_sellPrice;
 
-    private void Awake() => instance = this;
+    private void Awake() { instance = this; BuildPanel(); }
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public void Show(Trader trader) { m_trader = trader; m_selectedItem = null; }
-    public void Hide() { m_trader = null; m_selectedItem = null; }
+    public void Show(Trader trader) { m_trader = trader; m_selectedItem = null; m_rootPanel.SetActive(true); }
+    public void Hide() { m_trader = null; m_selectedItem = null; m_rootPanel.SetActive(false); }
     public bool IsVisible() => m_trader != null;
 
     /// <summary>Picks one of the trader's goods.</summary>
-    public void SelectItem(int index) => m_selectedItem = m_trader != null && index >= 0 && index < m_trader.m_items.Count ? m_trader.m_items[index] : null;
+    public void SelectItem(int index) { List<Trader.TradeItem> goods = m_trader?.GetAvailableItems(); m_selectedItem = goods != null && index >= 0 && index < goods.Count ? goods[index] : null; }
 
     /// <summary>Picks an item of the player's bag to sell, at a price.</summary>
     public void SelectSellItem(ItemDrop.ItemData item, int price) { m_sellItem = item; m_sellPrice = price; }
