@@ -298,5 +298,77 @@ namespace Tests
                 Leave();
             }
         }
+
+        [Fact]
+        public void DroppedItemsVanishOnTheirOwnClockStayInSafePlacesTidyIntoChestsAndTombstonesOnlyGive()
+        {
+            Host();
+            Player me = Player.m_localPlayer;
+            Inventory bag = me.GetInventory();
+            // A drop lying this long already, far from the player; then one look of its owner.
+            ItemDrop Lain(string item, float x, double minutes, long crafter = 0L)
+            {
+                ItemDrop drop = Place<ItemDrop>(item, new Vector3(x, 0, 100));
+                drop.m_itemData.m_crafterID = crafter;
+                Engine.Run(1);
+                drop.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, DateTime.UtcNow.AddMinutes(-minutes).Ticks);
+                return drop;
+            }
+            void Look() => Engine.RunSeconds(11f);
+            try
+            {
+                // The game's hour.
+                ItemDrop young = Lain("Wood", 0, 59), old = Lain("Wood", 10, 61);
+                Look();
+                Assert.True(young != null && old == null);
+                Set(DroppedItems.VanishMinutes, 30);
+                ItemDrop half = Lain("Wood", 20, 31);
+                Look();
+                Assert.True(half == null && young == null);
+                Set(DroppedItems.VanishMinutes, 0);
+                ItemDrop kept = Lain("Wood", 30, 6000);
+                Look();
+                Assert.NotNull(kept);
+
+                // Safe places: crafted gear anywhere, near a grave, inside a ward; the rest still goes.
+                Set(DroppedItems.VanishMinutes, 30);
+                Set(DroppedItems.SafePlaces, true);
+                Container grave = Spawn<TombStone>("Player_tombstone", new Vector3(60, 0, 100)).gameObject.AddComponent<Container>();
+                Spawn<PrivateArea>("guard_stone", new Vector3(200, 0, 100));
+                ItemDrop crafted = Lain("SwordBronze", 100, 31, me.GetPlayerID()), found = Lain("SwordBronze", 110, 31), byGrave = Lain("Wood", 70, 31), warded = Lain("Wood", 210, 31);
+                Look();
+                Assert.Equal(new[] { true, false, true, true }, new[] { crafted != null, found != null, byGrave != null, warded != null });
+
+                // Into a chest within 10 m, the whole stack, instead of vanishing.
+                Set(DroppedItems.IntoChests, true);
+                Container chest = Chest(new Vector3(300, 0, 100), me.GetPlayerID());
+                ItemDrop resin = Lain("Resin", 305, 31);
+                resin.m_itemData.m_stack = 7;
+                Look();
+                Assert.True(resin == null);
+                Assert.Equal(7, chest.GetInventory().CountItems("$item_resin"));
+
+                // A tombstone only gives: nothing goes in by dragging, quick moving or placing stacks; taking out works.
+                Set(TombLock.OnlyGive, true);
+                grave.GetInventory().AddItem("Resin", 5, 1, 0, 0L, "");
+                bag.AddItem("Resin", 3, 1, 0, 0L, "");
+                ItemDrop.ItemData mine = bag.GetAllItems().First(i => i.m_shared.m_name == "$item_resin");
+                InventoryGui.instance.Show(grave);
+                Assert.False(grave.GetInventory().MoveItemToThis(bag, mine));
+                Assert.False(grave.GetInventory().MoveItemToThis(bag, mine, 1, 4, 1));
+                InventoryGui.instance.OnStackAll();
+                Assert.Equal(new[] { 5, 3 }, new[] { grave.GetInventory().CountItems("$item_resin"), bag.CountItems("$item_resin") });
+                Assert.True(bag.MoveItemToThis(grave.GetInventory(), grave.GetInventory().GetAllItems()[0]));
+                Assert.Equal(8, bag.CountItems("$item_resin"));
+                Set(TombLock.OnlyGive, false);
+                Assert.True(grave.GetInventory().MoveItemToThis(bag, bag.GetAllItems().First(i => i.m_shared.m_name == "$item_resin")));
+            }
+            finally
+            {
+                Set(DroppedItems.VanishMinutes, 60); Set(DroppedItems.SafePlaces, false); Set(DroppedItems.IntoChests, false); Set(TombLock.OnlyGive, false);
+                InventoryGui.instance?.Hide();
+                Leave();
+            }
+        }
     }
 }

@@ -17,6 +17,8 @@ public partial class Inventory
         item.m_stack = Mathf.Min(stack, item.m_shared.m_maxStackSize);
         item.m_quality = quality;
         item.m_variant = variant;
+        item.m_crafterID = crafterID;
+        item.m_crafterName = crafterName;
         int count = m_inventory.Count;
         int[] stacks = m_inventory.Select(i => i.m_stack).ToArray();
         if (!AddItem(item)) return null;

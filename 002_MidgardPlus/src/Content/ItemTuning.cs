@@ -78,7 +78,7 @@ namespace MidgardPlus.Content
         }
 
         /// <summary>Weapons, armour and tools.</summary>
-        private static bool NeverStacks(ItemDrop.ItemData item) => item.IsEquipable() || item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Helmet
+        internal static bool NeverStacks(ItemDrop.ItemData item) => item.IsEquipable() || item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Helmet
             or ItemDrop.ItemData.ItemType.Chest or ItemDrop.ItemData.ItemType.Legs or ItemDrop.ItemData.ItemType.Shoulder
             or ItemDrop.ItemData.ItemType.Utility or ItemDrop.ItemData.ItemType.Hands;
 
