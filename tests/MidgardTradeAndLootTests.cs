@@ -370,5 +370,60 @@ namespace Tests
                 Leave();
             }
         }
+
+        [Fact]
+        public void ASpearOrArrowStrikingByAFishInTheWaterCatchesItAsFarAsTheFishingSkillReaches()
+        {
+            Host();
+            Player me = Player.m_localPlayer;
+            Skills skills = me.GetSkills();
+            Fish Swimming(float x, int quality)
+            {
+                GameObject go = new GameObject("Fish1");
+                Made.Add(go);
+                go.SetActive(false);
+                go.transform.position = new Vector3(x, ZoneSystem.instance.m_waterLevel - 1f, 0f);
+                go.AddComponent<ZNetView>();
+                ItemDrop item = go.AddComponent<ItemDrop>();
+                item.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$animal_fish1", m_itemType = ItemDrop.ItemData.ItemType.Fish };
+                item.m_itemData.m_quality = quality;
+                item.m_itemData.m_dropPrefab = go;
+                Fish fish = go.AddComponent<Fish>();
+                go.SetActive(true);
+                return fish;
+            }
+            bool Caught(string weapon, Fish fish, float off)
+            {
+                Projectile shot = Spawn<Projectile>("arrow", me.transform.position);
+                shot.Setup(me, Vector3.forward, 0f, new HitData(), Prefab(weapon).GetComponent<ItemDrop>().m_itemData.Clone(), null);
+                shot.OnHit(null, fish.transform.position + new Vector3(off, 0f, 0f), true);
+                Engine.Run(2);
+                return fish == null;
+            }
+            try
+            {
+                skills.GetSkill(Skills.SkillType.Fishing).m_level = 50f;
+                Assert.False(Caught("BowFineWood", Swimming(10, 1), 1f));
+                Set(Spearfishing.Enabled, true);
+                Assert.False(Caught("SwordBronze", Swimming(12, 1), 0f));
+                // At Fishing 50 the strike reaches 1.25 m and a small fish is sure.
+                Assert.False(Caught("BowFineWood", Swimming(14, 1), 1.5f));
+                Assert.True(Caught("BowFineWood", Swimming(16, 1), 1f));
+                Assert.Equal(1, me.GetInventory().CountItems("$animal_fish1"));
+                Assert.True(skills.GetSkill(Skills.SkillType.Fishing).m_accumulator > 0f && skills.GetSkillLevel(Skills.SkillType.Bows) + skills.GetSkill(Skills.SkillType.Bows).m_accumulator > 0f);
+                // A big fish slips away; at Fishing 0 the strike reaches half a metre.
+                Assert.False(Caught("BowFineWood", Swimming(18, 11), 0f));
+                Assert.Equal("The fish slipped away.", MessageHud.instance.m_shown.Last().text);
+                skills.GetSkill(Skills.SkillType.Fishing).m_level = 0f;
+                Assert.False(Caught("BowFineWood", Swimming(20, 1), 1f));
+
+                // With the bag full it lands at the thrower's feet.
+                skills.GetSkill(Skills.SkillType.Fishing).m_level = 50f;
+                while (me.GetInventory().HaveEmptySlot()) me.GetInventory().AddItem("SwordBronze", 1, 1, 0, 0L, "");
+                Assert.True(Caught("BowFineWood", Swimming(22, 1), 0f));
+                Assert.Equal(1, Lying("$animal_fish1", me.transform.position));
+            }
+            finally { Set(Spearfishing.Enabled, false); Leave(); }
+        }
     }
 }
