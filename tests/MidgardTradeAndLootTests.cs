@@ -425,5 +425,58 @@ namespace Tests
             }
             finally { Set(Spearfishing.Enabled, false); Leave(); }
         }
+
+        [Fact]
+        public void TheGroundUnderfootChangesSpeedStaminaJumpCarryAndCartsByStrengthAndRainMakesMud()
+        {
+            Host();
+            Player me = Player.m_localPlayer;
+            me.m_waterLevel = -100f;
+            SEMan effects = me.GetSEMan();
+            float[] Moves(Vector3 at)
+            {
+                me.transform.position = at;
+                Engine.RunSeconds(0.6f);
+                float speed = 5f, drain = 10f;
+                Vector3 jump = Vector3.up * 10f;
+                effects.ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+                effects.ModifyRunStaminaDrain(10f, ref drain, Vector3.forward);
+                effects.ApplyStatusEffectJumpMods(ref jump);
+                return new[] { (float)System.Math.Round(speed, 3), (float)System.Math.Round(drain, 3), (float)System.Math.Round(jump.y, 3), me.GetMaxCarryWeight() };
+            }
+            try
+            {
+                // A dirt path the hoe lays in front of the player.
+                Equip(me, "Hoe");
+                PieceTable hoe = me.GetBuildTool();
+                me.SetSelectedPiece(hoe.m_pieces.FindIndex(p => p.name == "path"));
+                Input.Tap(KeyCode.Mouse0); Engine.Run(2);
+                Vector3 path = me.transform.position + me.transform.forward * me.m_placeDistance;
+                Assert.Equal(new[] { 5f, 10f, 10f, 300f }, Moves(path));
+                Set(GroundEffects.Strength, 2f);
+                Assert.Equal(new[] { 6f, 6f, 10f, 400f }, Moves(path));
+                // A cart on the path weighs less than on the grass beside it.
+                Vagon cart = Spawn<Vagon>("Cart", path);
+                cart.m_body = cart.gameObject.AddComponent<Rigidbody>();
+                Engine.Run(2);
+                Assert.Equal(12f, cart.m_body.mass, 3);
+                cart.transform.position = path + new Vector3(0f, 0f, 8f);
+                Engine.Run(2);
+                Assert.Equal(20f, cart.m_body.mass, 3);
+                // Rain turns the dirt to mud.
+                EnvMan.instance.m_debugEnv = "Rain";
+                Assert.Equal(new[] { 3.5f, 16f, 4f, 300f }, Moves(path));
+                EnvMan.instance.m_debugEnv = "";
+                // A wooden floor, the mountain's snow, the Deep North's deep snow, the grass of the Meadows.
+                WearNTear floor = Spawn<WearNTear>("wood_floor", new Vector3(40f, -0.5f, 40f));
+                floor.gameObject.AddComponent<BoxCollider>();
+                floor.gameObject.layer = LayerMask.NameToLayer("piece");
+                Assert.Equal(new[] { 5.5f, 10f, 10f, 300f }, Moves(new Vector3(40f, 0f, 40f)));
+                Assert.Equal(new[] { 4f, 14f, 6f, 300f }, Moves(new Vector3(3500f, 0f, 0f)));
+                Assert.Equal(new[] { 3f, 18f, 2f, 300f }, Moves(new Vector3(0f, 0f, 9500f)));
+                Assert.Equal(new[] { 5f, 10f, 10f, 300f }, Moves(new Vector3(60f, 0f, 60f)));
+            }
+            finally { Set(GroundEffects.Strength, 0f); if (EnvMan.instance != null) EnvMan.instance.m_debugEnv = ""; Leave(); }
+        }
     }
 }

@@ -321,7 +321,8 @@ public partial class Plugin
         Content.VillageLife.ClientTick,
         Content.VillageMarker.Tick,
         Content.SettlementSiege.ServerTick,
-        Content.SettlementSiege.KeyTick
+        Content.SettlementSiege.KeyTick,
+        Content.GroundEffects.Tick
     };
 
     private static readonly Action StepAsideCheck = StepAside.Check;

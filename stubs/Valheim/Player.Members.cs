@@ -46,7 +46,7 @@ public partial class Player
     public Piece GetHoveringPiece() => InPlaceMode() && m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
     /// <summary>Where the player looks: the way it faces (the camera looks the same way).</summary>
     public Vector3 GetLookDir() => transform.forward;
-    public float GetMaxCarryWeight() => m_maxCarryWeight;
+    public float GetMaxCarryWeight() { float limit = m_maxCarryWeight; GetSEMan().ModifyMaxCarryWeight(m_maxCarryWeight, ref limit); return limit; }
     public float GetMaxEitr() => m_maxEitr;
     public float GetMaxStamina() => m_maxStamina;
     /// <summary>How much of a blow the player's skill lets through: from 0.4 untrained up to whole at the top level.</summary>
