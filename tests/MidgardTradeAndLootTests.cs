@@ -478,5 +478,65 @@ namespace Tests
             }
             finally { Set(GroundEffects.Strength, 0f); if (EnvMan.instance != null) EnvMan.instance.m_debugEnv = ""; Leave(); }
         }
+
+        [Fact]
+        public void TheTrainingYardTeachesHitsAndBlocksUpToItsCapLessAsABoutGoesOnNotWhileIdleAndSumsUpTheBout()
+        {
+            Host();
+            Player me = Player.m_localPlayer;
+            Skills skills = me.GetSkills();
+            Skills.Skill swords = skills.GetSkill(Skills.SkillType.Swords);
+            Character dummy = Spawn<Character>("TrainingDummy", me.transform.position + me.transform.forward * 2f);
+            dummy.m_faction = Character.Faction.TrainingDummy;
+            dummy.SetHealth(1e9f);
+            Equip(me, "SwordIron");
+            float Strike()
+            {
+                float level = swords.m_level, was = swords.m_accumulator;
+                HitData hit = new HitData(10f);
+                hit.SetAttacker(me);
+                dummy.Damage(hit);
+                Engine.Run(1);
+                return (swords.m_level - level) * 1000f + swords.m_accumulator - was;
+            }
+            try
+            {
+                Assert.Equal(0f, Strike());
+                Set(TrainingYard.SkillCap, 3);
+                Set(TrainingYard.XpMultiplier, 3f);
+                Engine.Run(2);
+                for (int i = 0; i < 40; i++) Strike();
+                Assert.Equal(3f, swords.m_level);
+                Assert.Equal(0f, Strike());
+                Text counter = Hud.instance.m_rootObject.GetComponentsInChildren<Text>(true).Single(t => t.name == "MP_TrainingCounter");
+                Assert.EndsWith(" damage per second", counter.text);
+                // Ten seconds without a hit end the bout with its summary.
+                Engine.RunSeconds(11f);
+                Assert.Equal("Training: 41 hits, 410 damage per second, Swords +3.", LastMessage());
+                Assert.True(counter == null);
+
+                // A fresh bout teaches at the yard's pace, the fifty-first hit half that.
+                Set(TrainingYard.SkillCap, 50);
+                swords.m_level = 40f;
+                swords.m_accumulator = 0f;
+                Assert.Equal(3f, Strike(), 3);
+                for (int i = 0; i < 49; i++) Strike();
+                Assert.Equal(1.5f, Strike(), 3);
+                // A minute standing still, and the dummy teaches nothing until the player moves (the new bout's second hit).
+                Engine.RunSeconds(61f);
+                Assert.Equal(0f, Strike());
+                me.transform.position += Vector3.right * 0.5f;
+                Engine.Run(1);
+                Assert.Equal(3f / 1.02f, Strike(), 3);
+
+                // Blocking with the dummy close in front teaches blocking.
+                me.transform.position = dummy.transform.position - me.transform.forward * 2f;
+                Input.Press(KeyCode.Mouse1);
+                Engine.RunSeconds(2.5f);
+                Input.Release(KeyCode.Mouse1);
+                Assert.True(skills.GetSkillLevel(Skills.SkillType.Blocking) + skills.GetSkill(Skills.SkillType.Blocking).m_accumulator > 0f);
+            }
+            finally { Input.Release(KeyCode.Mouse1); Set(TrainingYard.SkillCap, 0); Set(TrainingYard.XpMultiplier, 1f); Leave(); }
+        }
     }
 }

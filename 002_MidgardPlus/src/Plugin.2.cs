@@ -322,7 +322,8 @@ public partial class Plugin
         Content.VillageMarker.Tick,
         Content.SettlementSiege.ServerTick,
         Content.SettlementSiege.KeyTick,
-        Content.GroundEffects.Tick
+        Content.GroundEffects.Tick,
+        Content.TrainingYard.Tick
     };
 
     private static readonly Action StepAsideCheck = StepAside.Check;

@@ -60,7 +60,8 @@ public partial class Player
     public bool InGhostMode() => m_ghostMode;
     public override bool InGodMode() => m_godMode;
     public bool InIntro() {  return default; }
-    public bool IsBlocking() {  return default; }
+    /// <summary>The local player blocks while the block button is held, outside build mode.</summary>
+    public bool IsBlocking() => TakeInput() && !InPlaceMode() && ZInput.GetButton("Block");
     public override bool IsCrouching() => m_crouchToggled;
     public bool IsEncumbered() => GetInventory().GetTotalWeight() > GetMaxCarryWeight();
     public bool IsFlying() => m_debugFly;

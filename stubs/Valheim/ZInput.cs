@@ -13,6 +13,7 @@ public partial class ZInput
     private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>(StringComparer.Ordinal)
     {
         ["Attack"] = KeyCode.Mouse0,
+        ["Block"] = KeyCode.Mouse1,
         ["Remove"] = KeyCode.Mouse2,
         ["BuildMenu"] = KeyCode.Mouse1,
         ["Use"] = KeyCode.E,
