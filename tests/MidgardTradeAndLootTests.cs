@@ -538,5 +538,70 @@ namespace Tests
             }
             finally { Input.Release(KeyCode.Mouse1); Set(TrainingYard.SkillCap, 0); Set(TrainingYard.XpMultiplier, 1f); Leave(); }
         }
+
+        [Fact]
+        public void ALeviathanThatLeftOrWasMinedOutRisesAgainWhereItLayOnceNobodyHasBeenNearForItsDays()
+        {
+            Host();
+            Player me = Player.m_localPlayer;
+            Leviathan Lying(string name, float x) => Object.Instantiate(Prefab(name), new Vector3(x, 0f, 600f), Quaternion.Euler(0f, 90f, 0f)).GetComponent<Leviathan>();
+            Leviathan[] Risen(string name) => Object.FindObjectsOfType<Leviathan>().Where(l => Utils.GetPrefabName(l.gameObject) == name).ToArray();
+            void DaysPass(float days)
+            {
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + days * EnvMan.instance.m_dayLengthSec);
+                Engine.RunSeconds(6f);
+            }
+            try
+            {
+                // Off: one that leaves stays gone.
+                Leviathan gone = Lying("Leviathan", 500f);
+                Engine.Run(2);
+                gone.Leave();
+                Engine.Run(2);
+                Set(LeviathanReturn.Enabled, true);
+                Set(WorldRecovery.PlaceDays, "LeviathanLava=2");
+                Leviathan sea = Lying("Leviathan", 600f), lava = Lying("LeviathanLava", 700f);
+                Engine.Run(2);
+                sea.GetComponent<MineRock5>().Damage(new HitData { m_damage = new HitData.DamageTypes { m_pickaxe = 1000f } });
+                lava.Leave();
+                Engine.Run(2);
+                Assert.Empty(Object.FindObjectsOfType<Leviathan>());
+                Assert.True(System.IO.File.Exists(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "midgardplus-leviathans-" + ZNet.instance.GetWorldName() + ".txt")));
+
+                // A day on, the sea's rises where it lay, whole; the lava's waits its two days.
+                DaysPass(1.1f);
+                Leviathan back = Assert.Single(Risen("Leviathan"));
+                Assert.Equal(new Vector3(600f, 0f, 600f), back.transform.position);
+                Assert.Equal(90f, back.transform.eulerAngles.y, 2);
+                Assert.Equal(500f, back.GetComponent<MineRock5>().m_health);
+                Assert.Empty(Risen("LeviathanLava"));
+                // Never under what a player built within 30 m; once it is gone, up it comes.
+                Piece dock = Spawn<Piece>("wood_pole2", new Vector3(720f, 0f, 600f));
+                dock.SetCreator(me.GetPlayerID());
+                DaysPass(2f);
+                Assert.Empty(Risen("LeviathanLava"));
+                Object.DestroyImmediate(dock.gameObject);
+                Engine.RunSeconds(6f);
+                Assert.Single(Risen("LeviathanLava"));
+
+                // A player near keeps the days from passing; the wait starts once they are away.
+                back.Leave();
+                Engine.Run(2);
+                me.transform.position = new Vector3(650f, 0f, 600f);
+                DaysPass(2f);
+                Assert.Empty(Risen("Leviathan"));
+                me.transform.position = Vector3.zero;
+                Engine.RunSeconds(6f);
+                Assert.Empty(Risen("Leviathan"));
+                DaysPass(1.1f);
+                Assert.Single(Risen("Leviathan"));
+            }
+            finally
+            {
+                Set(LeviathanReturn.Enabled, false); Set(WorldRecovery.PlaceDays, "");
+                foreach (Leviathan l in Object.FindObjectsOfType<Leviathan>()) Made.Add(l.gameObject);
+                Leave();
+            }
+        }
     }
 }

@@ -323,7 +323,8 @@ public partial class Plugin
         Content.SettlementSiege.ServerTick,
         Content.SettlementSiege.KeyTick,
         Content.GroundEffects.Tick,
-        Content.TrainingYard.Tick
+        Content.TrainingYard.Tick,
+        Content.LeviathanReturn.Tick
     };
 
     private static readonly Action StepAsideCheck = StepAside.Check;

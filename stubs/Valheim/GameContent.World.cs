@@ -1,6 +1,6 @@
 // Stand-in for the game's world content, built from content.json beside the items: items lie in the
-// world with a body and a box; pickables (the item they give, respawn minutes; forage sits on the
-// "item" layer and is not kept when its zone unloads), build pieces (requirements, a sapling's plant,
+// world with a body and a box; leviathans (a rock to mine that can leave); pickables (the item they give,
+// respawn minutes; forage sits on the "item" layer and is not kept when its zone unloads), build pieces (requirements, a sapling's plant,
 // a tool stroke's terrain settings), the build tools' piece tables, the zone ground with its heightmap,
 // the terrain compiler and the player prefab.
 using System;
@@ -50,6 +50,15 @@ public static partial class GameContent
             pickable.m_respawnTimeMinutes = (float?)row["respawnMinutes"] ?? 0f;
             // What grows back hides its crop when picked; a one-off crop has nothing left to hide.
             if (pickable.m_respawnTimeMinutes > 0f) pickable.m_hideWhenPicked = visual;
+            s_prefabs.Add(go);
+        }
+        foreach (JObject row in data["leviathans"]?.Cast<JObject>() ?? Enumerable.Empty<JObject>())
+        {
+            GameObject go = Prefab((string)row["name"], "static_solid");
+            go.AddComponent<ZNetView>().m_persistent = true;
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<MineRock5>().m_health = (float)row["health"];
+            go.AddComponent<Leviathan>();
             s_prefabs.Add(go);
         }
         Dictionary<string, GameObject> pieces = new Dictionary<string, GameObject>();

@@ -129,6 +129,7 @@ public partial class ZNetView : MonoBehaviour
         {
             string prefabName = Utils.GetPrefabName(gameObject);
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefabName.GetStableHashCode());
+            m_zdo.SetRotation(transform.rotation);
             m_zdo.Persistent = m_persistent;
         }
         ZNetScene.instance?.AddInstance(m_zdo, this);
