@@ -240,6 +240,8 @@ namespace Tests
             string[] Goods() => haldor.GetAvailableItems().Select(g => g.m_prefab.name + " " + g.m_stack + "@" + g.m_price).ToArray();
             int Coins() => bag.CountItems("$item_coins");
             ItemDrop.ItemData sword = null;
+            string[] gear = { "Hoe", "AxeBronze", "SwordBronze" };
+            bool[] wears = gear.Select(g => Shared(g).m_useDurability).ToArray();
             try
             {
                 Set(TraderLedger.ExtraGoods, "Haldor:Wood:50:25, All:Stone:10:5, Hildir:Resin:1:1, haldor:BlackMetal:10:300:Yagluth, Haldor:Nothing:1:1");
@@ -292,7 +294,7 @@ namespace Tests
             finally
             {
                 Set(TraderLedger.ExtraGoods, ""); Set(TraderLedger.BossLocks, ""); Set(TraderLedger.BuybackMinutes, 0); Set(TraderLedger.RepairCoins, 0);
-                foreach (string item in new[] { "Hoe", "AxeBronze", "SwordBronze" }) Shared(item).m_useDurability = false;
+                for (int i = 0; i < gear.Length; i++) Shared(gear[i]).m_useDurability = wears[i];
                 foreach (string key in new[] { "defeated_gdking", "defeated_goblinking" }) ZoneSystem.instance?.RemoveGlobalKey(key);
                 shop?.Hide();
                 Leave();

@@ -1,6 +1,6 @@
 // Stand-in for the game's ItemDrop clearing itself away: its owner looks every 10 seconds, and a drop that has lain
 // for an hour vanishes, unless it is a placed piece, lies inside a player base or a player is within 25 m (the
-// stand-in's world has no tar to be stuck in).
+// stand-in's world has no tar to be stuck in). Also an item's maker, and whether any player is within a range.
 using UnityEngine;
 
 public partial class ItemDrop

@@ -18,8 +18,14 @@ namespace MidgardPlus.Content
         public static Synced<string> StackByKind;
         public static Synced<string> WeightByKind;
 
-        /// <summary>The game's own stack size and weight of each item, kept from before the first change.</summary>
-        private static readonly Dictionary<ItemDrop.ItemData.SharedData, KeyValuePair<int, float>> Own = new Dictionary<ItemDrop.ItemData.SharedData, KeyValuePair<int, float>>();
+        /// <summary>An item's own stack size and weight, and what was last written over them.</summary>
+        private sealed class Kept
+        {
+            internal int Stack, WroteStack;
+            internal float Weight, WroteWeight;
+        }
+
+        private static readonly Dictionary<ItemDrop.ItemData.SharedData, Kept> Own = new Dictionary<ItemDrop.ItemData.SharedData, Kept>();
 
         private static readonly HashSet<string> Told = new HashSet<string>();
 
@@ -56,14 +62,17 @@ namespace MidgardPlus.Content
                     continue;
                 }
                 ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
-                if (!Own.TryGetValue(shared, out KeyValuePair<int, float> own))
+                if (!Own.TryGetValue(shared, out Kept own))
                 {
                     if (stacks.Count == 0 && weights.Count == 0) continue;
-                    Own[shared] = own = new KeyValuePair<int, float>(shared.m_maxStackSize, shared.m_weight);
+                    Own[shared] = own = new Kept { Stack = shared.m_maxStackSize, WroteStack = shared.m_maxStackSize, Weight = shared.m_weight, WroteWeight = shared.m_weight };
                 }
+                // A size or weight changed since (by another mod's multiplier) is the item's own from now on.
+                if (shared.m_maxStackSize != own.WroteStack) own.Stack = shared.m_maxStackSize;
+                if (shared.m_weight != own.WroteWeight) own.Weight = shared.m_weight;
                 List<string> kinds = Kinds(prefab.name, drop.m_itemData);
-                shared.m_maxStackSize = !NeverStacks(drop.m_itemData) && Find(stacks, kinds, out float n) ? Mathf.Max(1, Mathf.RoundToInt(own.Key * n)) : own.Key;
-                shared.m_weight = Find(weights, kinds, out n) ? own.Value * n : own.Value;
+                shared.m_maxStackSize = own.WroteStack = !NeverStacks(drop.m_itemData) && Find(stacks, kinds, out float n) ? Mathf.Max(1, Mathf.RoundToInt(own.Stack * n)) : own.Stack;
+                shared.m_weight = own.WroteWeight = Find(weights, kinds, out n) ? own.Weight * n : own.Weight;
             }
         }
 
