@@ -321,7 +321,10 @@ public partial class Plugin
         Content.VillageLife.ClientTick,
         Content.VillageMarker.Tick,
         Content.SettlementSiege.ServerTick,
-        Content.SettlementSiege.KeyTick
+        Content.SettlementSiege.KeyTick,
+        Content.GroundEffects.Tick,
+        Content.TrainingYard.Tick,
+        Content.LeviathanReturn.Tick
     };
 
     private static readonly Action StepAsideCheck = StepAside.Check;

@@ -23,7 +23,7 @@ namespace MidgardPlus.Content
         /// <summary>Whether a base's wealth draws sieges: the mod's sieges and their growth with wealth are on.</summary>
         public static bool WealthOn => On && Wealth is { Value: true };
 
-        private static readonly string[] BossKeys = { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader" };
+        internal static readonly string[] BossKeys = { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader" };
 
         /// <summary>A raid on a base: the game's random event that a faction's raiders come with.</summary>
         internal const string RaidName = "mp_siege_raid";
