@@ -861,6 +861,10 @@ namespace Tests
             barrel.m_name = "$piece_fermenter";
             barrel.m_fermentationDuration = 1.0;
             barrel.m_conversion.Add(new Fermenter.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("Raspberry").GetComponent<ItemDrop>(), m_to = ObjectDB.instance.GetItemPrefab("Blueberries").GetComponent<ItemDrop>(), m_producedItems = 2 });
+            // Under a roof: the cook fills only a covered barrel.
+            GameObject roof = new GameObject("roof") { layer = LayerMask.NameToLayer("piece") };
+            roof.transform.position = go.transform.position + new Vector3(0f, 3f, 0f);
+            roof.AddComponent<BoxCollider>().size = new Vector3(12f, 0.2f, 12f);
             chest.GetInventory().AddItem(Stack("Raspberry", 1));
             Engine.Run(2);
 

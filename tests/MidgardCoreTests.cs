@@ -137,14 +137,14 @@ namespace Tests
             // A file from an earlier version: it holds the enchant keys on the old clashing binding and lacks
             // every newer setting, such as "Server controls player options".
             int port = Game.FreePort();
-            string config = "[6 - World]\nEnchant reroll key = LeftControl\nEnchant raise key = LeftShift + LeftControl\n";
+            string config = "[6 - World]\nEnchant reroll key = LeftControl\nEnchant raise key = LeftControl + LeftShift\n";
             using Child host = new Child("server", port, config, frames: 50);
             Assert.True(host.WaitForExit(60000));
             Assert.Contains(host.Lines, l => l.Contains("The enchant reroll key was still Left Ctrl") && l.Contains("moved to R"));
             Assert.Contains(host.Lines, l => l.Contains("The enchant raise key was still Left Ctrl and Left Shift"));
             string file = File.ReadAllText(Path.Combine(host.Root, "config", "midgardplus.cfg"));
             Assert.Contains("Enchant reroll key = R", file);
-            Assert.Contains("Enchant raise key = LeftShift + R", file);
+            Assert.Contains("Enchant raise key = R + LeftShift", file);
             Assert.Contains("Underwater diving = false", file);
         }
 

@@ -606,8 +606,8 @@ namespace Tests
                 StoreGui.instance.Show(trader);
                 for (int i = 0; i < 12; i++)
                 {
-                    bag.AddItem("Wood", 1, 1, 0, 0L, "", false, false);
-                    StoreGui.instance.SelectSellItem(bag.GetAllItems().Single(w => w.m_shared.m_name == "$item_wood"), 2);
+                    bag.AddItem("Amber", 1, 1, 0, 0L, "", false, false);
+                    StoreGui.instance.SelectSellItem(bag.GetAllItems().Single(w => w.m_shared.m_name == "$item_amber"));
                     StoreGui.instance.OnSellItem();
                 }
                 Assert.Equal(24, bag.CountItems("$item_coins"));
@@ -617,7 +617,7 @@ namespace Tests
                 Assert.Equal("1", saved[9]);
 
                 // A sale that does not go through (nothing picked) is no trade.
-                StoreGui.instance.SelectSellItem(null, 2);
+                StoreGui.instance.SelectSellItem(null);
                 StoreGui.instance.OnSellItem();
                 Assert.Equal(24, bag.CountItems("$item_coins"));
             }

@@ -171,7 +171,7 @@ namespace Tests
             Engine.Run(1);
             Input.Release(KeyCode.LeftControl);
             Engine.Run(1);
-            Assert.Equal("LeftControl + F9", key.Value.ToString());
+            Assert.Equal("F9 + LeftControl", key.Value.ToString());
             Assert.Equal("Gemt. Dine valg er opdateret.", status.text);
 
             buttons[1].onClick.Invoke();

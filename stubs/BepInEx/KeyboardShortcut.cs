@@ -30,15 +30,15 @@ namespace BepInEx.Configuration
         /// <summary>True on the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
-        /// <summary>"LeftControl + F10": the modifiers, then the main key; "None" for no key.</summary>
-        public string Serialize() => string.Join(" + ", Modifiers.Append(MainKey));
+        /// <summary>"F10 + LeftControl": the main key, then the modifiers; "None" for no key.</summary>
+        public string Serialize() => string.Join(" + ", Modifiers.Prepend(MainKey));
 
         /// <summary>Reads the Serialize form; empty text or "None" is Empty. An unknown key name throws FormatException.</summary>
         public static KeyboardShortcut Deserialize(string str)
         {
             if (string.IsNullOrWhiteSpace(str)) return Empty;
             KeyCode[] keys = str.Split('+').Select(part => Key(part.Trim())).ToArray();
-            return new KeyboardShortcut(keys[keys.Length - 1], keys.Take(keys.Length - 1).ToArray());
+            return new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
 
         private static KeyCode Key(string name)

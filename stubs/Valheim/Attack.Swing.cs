@@ -1,5 +1,5 @@
-// Stand-in for the game's Attack in progress: the swinging character and weapon, the swing's time, and the
-// melee hit: a hit on something whose type is in m_resetChainIfHit ends the combo chain.
+// Stand-in for the game's Attack in progress: the swinging character and weapon, the swing's time (its trigger comes
+// halfway through, Attack.Trigger.cs), and the melee hit: a hit on something whose type is in m_resetChainIfHit ends the combo chain.
 using UnityEngine;
 
 public partial class Attack
@@ -20,10 +20,15 @@ public partial class Attack
         return true;
     }
 
-    /// <summary>One step of the swing: it runs on its character.</summary>
+    /// <summary>One step of the swing: it runs on its character, and halfway through it triggers.</summary>
     public void Update(float dt)
     {
         m_time += dt;
         if (m_character.IsDead()) m_time = 0f;
+        if (!m_triggered && m_time >= TriggerSeconds)
+        {
+            m_triggered = true;
+            OnAttackTrigger();
+        }
     }
 }

@@ -18,7 +18,6 @@ public partial class Character
 
     /// <summary>A hit arriving at the owner: applied.</summary>
     public void RPC_Damage(long sender, HitData hit) => ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
-    public bool AddStaggerDamage() => default;
     /// <summary>Creatures have no hover text of their own (a tame one's comes from Tameable).</summary>
     public string GetHoverText() => "";
 }

@@ -35,7 +35,8 @@ public partial class Character
     public float m_turnSpeed;
     public float m_walkSpeed;
     public void Message(MessageHud.MessageType p0, string text, int p2 = default, object p3 = default, bool p4 = default) { if (this == Player.m_localPlayer) MessageHud.instance?.ShowMessage(p0, text, p2); }
-    public void RaiseSkill(Skills.SkillType farming, float p1) {  }
+    /// <summary>A player's skill rises (a creature has none).</summary>
+    public void RaiseSkill(Skills.SkillType farming, float p1) { if (this is Player player) player.GetSkills()?.RaiseSkill(farming, p1); }
     public void SetLevel(int level) => m_level = level;
     public void SetMaxHealth(float p0) { m_health = p0; if (GetHealth() > p0) SetHealth(p0); }
     public void SetWalk(bool p0) {  }

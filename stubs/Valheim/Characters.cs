@@ -79,6 +79,7 @@ public partial class Character : MonoBehaviour
         m_lastHit = hit;
         float damage = hit.GetTotalDamage();
         m_hp -= damage;
+        AddStaggerDamage(damage * hit.m_staggerMultiplier, hit.m_dir);
         if (m_hp <= 0f && !m_dead)
         {
             m_dead = true;

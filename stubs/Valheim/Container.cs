@@ -20,4 +20,11 @@ public partial class Container
     public object m_wagon;
     public int m_width;
     public enum PrivacySetting { Private, Group, Public }
+    /// <summary>Whether the player may open it: a private chest only its builder, any other anyone.</summary>
+    private bool CheckAccess(long playerID)
+    {
+        if (m_privacy != PrivacySetting.Private) return true;
+        Piece piece = GetComponent<Piece>();
+        return piece != null && piece.GetCreator() == playerID;
+    }
 }

@@ -1,12 +1,21 @@
-// Stand-in for the game's Fermenter under the use key: a done barrel is tapped, its brew dropped above it.
-// Its roof is fixed when it is made (roofed, not exposed): the stand-in has no cover check.
+// Stand-in for the game's Fermenter under the use key: a done barrel is tapped, its brew dropped above it. Every two
+// seconds it looks at the cover above it: it has a roof when something solid is straight above, and it is exposed
+// while less than half of the sky around is covered.
 using System;
 using UnityEngine;
 
 public partial class Fermenter : Interactable
 {
-    private bool m_hasRoof = true;
-    private bool m_exposed = false;
+    private bool m_hasRoof;
+    private bool m_exposed = true;
+    private float m_coverCheckAt = -1f;
+
+    private void Update()
+    {
+        if (m_coverCheckAt >= 0f && Time.time < m_coverCheckAt) return;
+        m_coverCheckAt = Time.time + 2f;
+        m_exposed = Cover.Over(transform.position, out m_hasRoof) < 0.5f;
+    }
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {

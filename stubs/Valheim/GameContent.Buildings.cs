@@ -1,6 +1,6 @@
 // Stand-in for the game's building piece prefabs named in content.json ("buildings"): a networked piece on the piece
-// layer with a box, its hammer name, and a fireplace (its most fuel), a door or a smelter where the row says so. Their looks are
-// blank.
+// layer with a box, its hammer name, and a fireplace (its most fuel), a door or a smelter where the row says so, and its
+// named parts. Their looks are blank.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -19,6 +19,7 @@ public static partial class GameContent
             if (row["maxFuel"] != null) go.AddComponent<Fireplace>().m_maxFuel = (float)row["maxFuel"];
             if ((bool?)row["door"] == true) go.AddComponent<Door>();
             if (row["conversions"] != null) AddSmelter(go, row);
+            Parts(go.transform, row["children"] as JArray, null);
             s_prefabs.Add(go);
         }
     }

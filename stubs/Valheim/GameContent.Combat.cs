@@ -1,5 +1,5 @@
 // Stand-in for the game's combat content named in content.json ("combat"): weapons' and ammunition's
-// fighting numbers (skill, damage, block, ammo type, primary and secondary attack), projectile prefabs,
+// fighting numbers (skill, damage, block, ammo type, primary and secondary attack with its animation), projectile prefabs,
 // effect prefabs (blank looks and sounds), the drops of creatures (a CharacterDrop on their prefab) and
 // loot chests (a Container that fills itself once). All looks are blank placeholders.
 using System;
@@ -77,6 +77,7 @@ public static partial class GameContent
         return new Attack
         {
             m_attackStamina = (float?)row["stamina"] ?? 0f,
+            m_attackAnimation = (string)row["animation"] ?? "",
             m_bowDraw = (bool?)row["bowDraw"] ?? false,
             m_drawAnimationState = (string)row["drawAnimationState"],
             m_attackProjectile = projectile != null ? s_prefabs.First(p => p.name == projectile) : null,

@@ -1,7 +1,7 @@
 // Stand-in for the game's longship prefab named in content.json ("ships") and the fittings built with child parts
 // ("fittings"): a networked body on the vehicle layer with its mass, health, Ship (its sail force, the mast it names)
 // and a hold (a child Container of the given size); under it the named child parts, each with a blank renderer
-// (a material of its own), a box, a light (with the row's range and intensity) or a particle system where the row says so, and inactive where it says so.
+// (a material of its own), a blank box mesh of the row's size, a box, a light (with the row's range and intensity) or a particle system where the row says so, and inactive where it says so.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -50,6 +50,13 @@ public static partial class GameContent
             GameObject part = new GameObject((string)row["name"]);
             part.transform.SetParent(parent, false);
             if ((bool?)row["renderer"] == true) ((Renderer)part.AddComponent<MeshRenderer>()).sharedMaterial = new Material(Shader.Find("Standard"));
+            if (row["mesh"] is JArray size)
+            {
+                // A model: a blank box mesh of the given size, standing on the part's origin.
+                Vector3 extent = new Vector3((float)size[0], (float)size[1], (float)size[2]);
+                part.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = part.name, bounds = new Bounds(new Vector3(0f, extent.y / 2f, 0f), extent) };
+                ((Renderer)part.AddComponent<MeshRenderer>()).sharedMaterial = new Material(Shader.Find("Standard"));
+            }
             if ((bool?)row["collider"] == true) part.AddComponent<BoxCollider>();
             if ((bool?)row["light"] == true)
             {

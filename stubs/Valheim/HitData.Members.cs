@@ -27,6 +27,6 @@ public partial class HitData
     public bool m_ranged;
     public object m_skill;
     public float m_skillRaiseAmount;
-    public float m_staggerMultiplier;
+    public float m_staggerMultiplier = 1f;
     public int m_statusEffectHash;
 }

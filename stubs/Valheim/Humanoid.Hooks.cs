@@ -12,6 +12,8 @@ public partial class Humanoid
     {
         if (m_currentAttack != null) m_currentAttack.Update(fixedDeltaTime);
     }
+    /// <summary>The engine's fixed step runs the character's own (the player's runs it from Player.FixedUpdate).</summary>
+    private void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
     public void Start() { }
     /// <summary>While swimming the hand item is put away (it stays in the bag).</summary>
     public void UpdateEquipment()

@@ -7,5 +7,5 @@ public partial interface IProjectile { }
 
 public partial interface IProjectile
 {
-    void Setup(Player player, Vector3 p1, float p2, HitData p3, ItemDrop.ItemData item, object p5);
+    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
 }

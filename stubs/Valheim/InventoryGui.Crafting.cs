@@ -1,6 +1,7 @@
 // Stand-in for the game's InventoryGui at a crafting station: the open state, the recipe list, the craft
-// timer (a craft takes m_craftDuration seconds of frames, then uses the materials and adds the item) and
-// repairing worn items at the station that can mend them.
+// timer (a craft takes m_craftDuration seconds of frames, then uses the materials, or for a recipe that needs only one
+// of them the first one held, and adds the item) and
+// repairing worn items at the station that can mend them; while a container is open its panel is updated each frame.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -20,7 +21,9 @@ public partial class InventoryGui
 
     private void Update()
     {
-        if (m_visible && Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
+        if (!m_visible || Player.m_localPlayer == null) return;
+        UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
+        if (m_currentContainer != null) UpdateContainer();
     }
 
     public bool IsRepairEnabled() => m_repairEnabled;
@@ -53,9 +56,21 @@ public partial class InventoryGui
         Recipe recipe = m_craftRecipe;
         if (recipe == null || player == null) return;
         if (!player.NoCostCheat() && !player.HaveRequirements(recipe, false, 1, 1)) return;
-        if (!player.GetInventory().CanAddItem(recipe.m_item.gameObject, recipe.m_amount)) return;
-        if (!player.NoCostCheat()) player.ConsumeResources(recipe.m_resources, 1, -1, 1);
-        player.GetInventory().AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        int made = recipe.m_amount;
+        if (recipe.m_requireOnlyOneIngredient && !player.NoCostCheat())
+        {
+            // Only the first ingredient held is used, and it makes its extra too.
+            ItemDrop.ItemData single = player.GetFirstRequiredItem(player.GetInventory(), recipe, 1, out int need, out int extra, 1);
+            if (single == null || !player.GetInventory().CanAddItem(recipe.m_item.gameObject, made + extra)) return;
+            player.GetInventory().RemoveItem(single.m_shared.m_name, need, single.m_quality);
+            made += extra;
+        }
+        else
+        {
+            if (!player.GetInventory().CanAddItem(recipe.m_item.gameObject, made)) return;
+            if (!player.NoCostCheat()) player.ConsumeResources(recipe.m_resources, 1, -1, 1);
+        }
+        player.GetInventory().AddItem(recipe.m_item.gameObject, made);
         Game.instance?.GetPlayerProfile().IncrementStatItemCraft(recipe.m_item.gameObject.name);
     }
 

@@ -5,8 +5,19 @@ using UnityEngine;
 
 public partial class InventoryGui
 {
-    public void UpdateContainer() { }
-    public void Awake() => instance = this;
+    /// <summary>While a container is open, the panel's title is its name.</summary>
+    public void UpdateContainer()
+    {
+        if (m_currentContainer == null || m_containerName == null) return;
+        m_containerName.text = Localization.instance.Localize(m_currentContainer.m_name);
+    }
+    public void Awake()
+    {
+        instance = this;
+        GameObject title = new GameObject("ContainerName", typeof(RectTransform));
+        title.transform.SetParent(transform, false);
+        m_containerName = title.AddComponent<TMPro.TextMeshProUGUI>();
+    }
     public void OnRepairPressed()
     {
         RepairOneItem();

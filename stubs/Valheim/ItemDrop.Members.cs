@@ -25,6 +25,7 @@ public partial class ItemDrop
             public float m_foodRegen;
             public Attack m_secondaryAttack;
             public Skills.SkillType m_skillType;
+            public float m_swimStaminaModifier;
             public float m_timedBlockBonus;
         }
     }

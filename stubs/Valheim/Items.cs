@@ -127,6 +127,7 @@ public static partial class GameContent
             shared.m_maxStackSize = (int)item["m_maxStackSize"];
             shared.m_weight = (float)item["m_weight"];
             shared.m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>((string)item["m_itemType"]);
+            shared.m_value = (int?)item["m_value"] ?? 0;
             drop.m_itemData.m_dropPrefab = go;
             s_items.Add(go);
         }

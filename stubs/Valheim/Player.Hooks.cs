@@ -5,10 +5,11 @@ using UnityEngine;
 
 public partial class Player
 {
-    public void OnSpawned() { }
+    private bool m_spawned;
+    public void OnSpawned() => m_spawned = true;
     public void SetControls(bool secondaryAttack, bool secondaryAttackHold) { }
     public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
-    public void FixedUpdate() { UpdateCrouch(); UpdateMotion(Time.fixedDeltaTime); UpdateDraw(Time.fixedDeltaTime); }
+    public void FixedUpdate() { UpdateCrouch(); UpdateMotion(Time.fixedDeltaTime); UpdateDraw(Time.fixedDeltaTime); CustomFixedUpdate(Time.fixedDeltaTime); }
     /// <summary>Consumables can be eaten (the stand-in keeps no per-food limits).</summary>
     public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false) => item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable;
     /// <summary>An equipped item is taken out of the hand, any other is equipped.</summary>
@@ -45,16 +46,41 @@ public partial class Player
         Message(MessageHud.MessageType.TopLeft, hovered.m_name + " $msg_repaired");
     }
     /// <summary>Whether the bag holds each requirement of the recipe for that many crafts at that quality.</summary>
+    /// <summary>Whether the bag holds every ingredient, or for a recipe that needs only one of them, any one.</summary>
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount)
     {
+        bool any = false;
         foreach (Piece.Requirement req in piece.m_resources ?? new Piece.Requirement[0])
         {
             if (req?.m_resItem == null) continue;
-            if (GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(qualityLevel) * amount) return false;
+            bool enough = GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) >= req.GetAmount(qualityLevel) * amount;
+            if (!enough && !piece.m_requireOnlyOneIngredient) return false;
+            any |= enough;
         }
-        return true;
+        return !piece.m_requireOnlyOneIngredient || any;
     }
-    public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, int amount, int extraAmount, int craftMultiplier) => default;
+    /// <summary>
+    /// For a recipe that needs only one of its ingredients: the first ingredient the inventory holds enough of, in one
+    /// quality, with the amount the craft takes and the extra it makes; null (and no amounts) when none is held.
+    /// </summary>
+    public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount, int craftMultiplier)
+    {
+        amount = extraAmount = 0;
+        foreach (Piece.Requirement req in recipe.m_resources ?? new Piece.Requirement[0])
+        {
+            if (req?.m_resItem == null) continue;
+            ItemDrop.ItemData.SharedData shared = req.m_resItem.m_itemData.m_shared;
+            int need = req.GetAmount(qualityLevel) * craftMultiplier;
+            for (int quality = 0; quality <= shared.m_maxQuality; quality++)
+            {
+                if (inventory.CountItems(shared.m_name, quality) < need) continue;
+                amount = need;
+                extraAmount = req.m_extraAmountOnlyOneIngredient;
+                return inventory.GetItem(shared.m_name, quality);
+            }
+        }
+        return null;
+    }
     /// <summary>The foods set the maximums; every 10 s their regen heals, scaled by the status effects.</summary>
     public void UpdateFood(float dt, bool forceUpdate)
     {

@@ -17,7 +17,7 @@ public partial class Player
         return HaveRequirementItems(recipe, discover, qualityLevel, amount);
     }
     public void AddEitr(float v) => m_eitr = Mathf.Min(GetMaxEitr(), m_eitr + v);
-    public void ClearFood() {  }
+    public void ClearFood() => m_foods.Clear();
     public Vector3 GetAimDir(Vector3 p0) => GetLookDir();
     public static List<Player> GetAllPlayers() => new List<Player>(UnityEngine.Object.FindObjectsOfType<Player>());
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
@@ -39,7 +39,13 @@ public partial class Player
     public float GetEitr() => m_eitr;
     public float GetEquipmentAttackStaminaModifier() {  return default; }
     public float GetEquipmentHomeItemModifier() {  return default; }
-    public float GetEquipmentSwimStaminaModifier() {  return default; }
+    /// <summary>The worn items' swim stamina modifiers, summed.</summary>
+    public float GetEquipmentSwimStaminaModifier()
+    {
+        float sum = 0f;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) if (item.m_equipped) sum += item.m_shared.m_swimStaminaModifier;
+        return sum;
+    }
     public List<Player.Food> GetFoods() => m_foods;
     public Vector3 GetHeadPoint() => GetEyePoint();
     /// <summary>In build mode, the piece the player looks at.</summary>
@@ -55,11 +61,11 @@ public partial class Player
     public float GetSkillFactor(object skillType) => m_skills != null ? m_skills.GetSkillFactor((Skills.SkillType)skillType) : 0f;
     public bool HaveEitr(float cost = 0f) => m_eitr >= cost;
     public void Heal(float hp, bool showText) => SetHealth(Mathf.Min(GetMaxHealth(), GetHealth() + hp));
-    public bool InAttack() {  return default; }
     public bool InBed() {  return default; }
     public bool InGhostMode() => m_ghostMode;
     public override bool InGodMode() => m_godMode;
-    public bool InIntro() {  return default; }
+    /// <summary>The player is in its intro from its making until it has spawned in the world.</summary>
+    public bool InIntro() => !m_spawned;
     public bool IsBlocking() {  return default; }
     public override bool IsCrouching() => m_crouchToggled;
     public bool IsEncumbered() => GetInventory().GetTotalWeight() > GetMaxCarryWeight();
@@ -68,7 +74,6 @@ public partial class Player
     public bool IsRecipeKnown(string item) => m_knownRecipes.Contains(item);
     public bool IsRiding() => m_doodadController is Sadle;
     public bool IsRunning() {  return default; }
-    public bool IsStaggering() {  return default; }
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public Transform m_eye;
     public float m_maxPlaceDistance = 5f;
@@ -77,7 +82,7 @@ public partial class Player
     public float m_swimStaminaDrainMaxSkill;
     public float m_swimStaminaDrainMinSkill;
     public bool PlacementCostDisabled;
-    public void RaiseSkill(object packhorse, float p1) {  }
+    public void RaiseSkill(object packhorse, float p1) => RaiseSkill((Skills.SkillType)packhorse, p1);
     public void SetGhostMode(bool ghost) => m_ghostMode = ghost;
     public void SetGodMode(bool god) => m_godMode = god;
     public void ToggleDebugFly() => m_debugFly = !m_debugFly;

@@ -25,7 +25,7 @@ public partial class Projectile
     public bool m_hitOwner;
     public EffectList m_hitWaterEffects;
     public bool m_noDamageFriendly;
-    public object m_onHit;
+    public OnProjectileHit m_onHit;
     public bool m_onlyStopOnTerrain;
     public float m_raiseSkillAmount;
     public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();

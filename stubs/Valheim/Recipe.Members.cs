@@ -5,12 +5,18 @@ using UnityEngine;
 
 public partial class Recipe
 {
-    /// <summary>How many one craft makes; quality is the level crafted; the single ingredient is left empty (the stand-in has no one-of recipes picked).</summary>
+    /// <summary>
+    /// How many one craft makes; quality is the level crafted. For a recipe that needs only one of its ingredients, the
+    /// local player's first one held (and how many it takes) is picked, and its extra is made too.
+    /// </summary>
     public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
     {
         need = quality;
         singleReqItem = null;
-        return m_amount * craftMultiplier;
+        int extra = 0;
+        Player player = Player.m_localPlayer;
+        if (m_requireOnlyOneIngredient && player != null) singleReqItem = player.GetFirstRequiredItem(player.GetInventory(), this, quality, out need, out extra, craftMultiplier);
+        return (m_amount + extra) * craftMultiplier;
     }
     public CraftingStation m_craftingStation;
     public int m_minStationLevel;

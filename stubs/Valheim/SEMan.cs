@@ -1,4 +1,4 @@
-// Stand-in for the game's SEMan: a character's status effects, which scale its regen.
+// Stand-in for the game's SEMan: a character's status effects, which scale its regen and its swim stamina use.
 using System.Collections.Generic;
 
 public partial class SEMan
@@ -21,5 +21,8 @@ public partial class SEMan
 public partial class SEMan
 {
     public void ModifyAttackStaminaUsage(float cost, ref float cost1, bool p2) {  }
-    public void ModifySwimStaminaUsage(float drain, ref float drain1, bool p2) {  }
+    public void ModifySwimStaminaUsage(float drain, ref float drain1, bool p2)
+    {
+        foreach (StatusEffect effect in m_statusEffects) effect.ModifySwimStaminaUsage(drain, ref drain1);
+    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's SE_Stats: a status effect that changes speed, stamina regen and run drain.
+// Stand-in for the game's SE_Stats: a status effect that changes speed, stamina regen, run drain and swim stamina use.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -18,4 +18,6 @@ public partial class SE_Stats
     public object m_tooltip;
     public override void ModifyHealthRegen(ref float regenMultiplier) => regenMultiplier *= m_healthRegenMultiplier;
     public override void ModifyEitrRegen(ref float eitrMultiplier) => eitrMultiplier *= m_eitrRegenMultiplier;
+    public float m_swimStaminaUseModifier;
+    public override void ModifySwimStaminaUsage(float baseStaminaUse, ref float staminaUse) => staminaUse += baseStaminaUse * m_swimStaminaUseModifier;
 }

@@ -11,4 +11,5 @@ public partial class StatusEffect
     public int NameHash() => name.GetStableHashCode();
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
     public virtual void ModifyEitrRegen(ref float eitrMultiplier) { }
+    public virtual void ModifySwimStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's StoreGui: the shop of the trader the player talks to. A good is picked, and buying it takes
-// its price in coins from the player's bag and puts the stack in; selling gives an item back for coins.
+// its price in coins from the player's bag and puts the stack in; the trader buys an item of value for its value in
+// coins, the whole stack.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -10,7 +11,6 @@ public partial class StoreGui : MonoBehaviour
     private Trader m_trader;
     private Trader.TradeItem m_selectedItem;
     private ItemDrop.ItemData m_sellItem;
-    private int m_sellPrice;
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -22,8 +22,8 @@ public partial class StoreGui : MonoBehaviour
     /// <summary>Picks one of the trader's goods.</summary>
     public void SelectItem(int index) => m_selectedItem = m_trader != null && index >= 0 && index < m_trader.m_items.Count ? m_trader.m_items[index] : null;
 
-    /// <summary>Picks an item of the player's bag to sell, at a price.</summary>
-    public void SelectSellItem(ItemDrop.ItemData item, int price) { m_sellItem = item; m_sellPrice = price; }
+    /// <summary>Picks an item of the player's bag to sell.</summary>
+    public void SelectSellItem(ItemDrop.ItemData item) => m_sellItem = item;
 
     /// <summary>The buy and sell buttons.</summary>
     public void OnBuyItem() => BuyItem();
@@ -42,13 +42,15 @@ public partial class StoreGui : MonoBehaviour
         bag.RemoveItem(CoinName(), m_selectedItem.m_price);
     }
 
-    /// <summary>Sells the picked item for its price in coins.</summary>
+    /// <summary>Sells the picked item, when it has a value, for its value times its stack in coins.</summary>
     private void SellItem()
     {
         Player player = Player.m_localPlayer;
-        if (player == null || m_sellItem == null || !player.GetInventory().ContainsItem(m_sellItem)) return;
+        if (player == null || m_trader == null || m_sellItem == null || !player.GetInventory().ContainsItem(m_sellItem)) return;
+        int price = m_sellItem.m_shared.m_value * m_sellItem.m_stack;
+        if (price <= 0) return;
         player.GetInventory().RemoveItem(m_sellItem);
-        player.GetInventory().AddItem("Coins", m_sellPrice, 1, 0, 0L, "", false, false);
+        player.GetInventory().AddItem("Coins", price, 1, 0, 0L, "", false, false);
         m_sellItem = null;
     }
 }

@@ -7,8 +7,16 @@ public partial class WearNTear
 {
     public static List<WearNTear> GetAllInstances() => s_allInstances;
     public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 1f;
-    /// <summary>Rain falls on the piece (the stand-in's pieces have nothing over them).</summary>
-    public bool IsWet() => EnvMan.instance != null && EnvMan.instance.IsWet();
+    /// <summary>Rain falls on the piece: the weather is wet and nothing solid is straight above it (looked at every two seconds).</summary>
+    public bool IsWet() => EnvMan.instance != null && EnvMan.instance.IsWet() && !HaveRoof();
+    private bool m_haveRoof;
+    private float m_roofCheckAt = -1f;
+    private bool HaveRoof()
+    {
+        if (m_roofCheckAt >= 0f && Time.time < m_roofCheckAt) return m_haveRoof;
+        m_roofCheckAt = Time.time + 2f;
+        return m_haveRoof = Cover.Roofed(transform.position);
+    }
     public GameObject m_broken;
     public WearNTear.MaterialType m_materialType;
     public GameObject m_new;

@@ -1,5 +1,6 @@
 // Stand-in for the game's ZDO sync between peers. Every frame the server sends each client the ZDOs
-// that changed since it last sent them, and a client sends the server the changes of the ZDOs it owns
+// that changed since it last sent them (a joining client's first batch goes out even when empty, so the client knows
+// the server's data has come), and a client sends the server the changes of the ZDOs it owns
 // (FlushClientObjects); a forced send goes out whoever owns the ZDO. An incoming ZDO is taken when its
 // owner revision is newer, or equal with newer data; its object is made from the scene's prefab. The
 // owner's destroys go out in batches (SendDestroyed); each peer then handles them (HandleDestroyedZDO).
@@ -21,6 +22,10 @@ public partial class ZDOMan
     private readonly Dictionary<ZDOID, (ushort owner, uint data)> m_clientSent = new Dictionary<ZDOID, (ushort, uint)>();
     private ZDOID m_sentCharacter = ZDOID.None;
     private bool m_hooked;
+    /// <summary>Server: the clients sent their first batch (the world as it stands when they join, sent even when empty).</summary>
+    private readonly HashSet<ZNetPeer> m_welcomed = new HashSet<ZNetPeer>();
+    /// <summary>Client: the server's first batch has arrived, and with it all the server sent before.</summary>
+    internal bool m_haveServerData;
 
     private static bool IsServer => ZNet.instance == null || ZNet.instance.IsServer();
 
@@ -44,6 +49,7 @@ public partial class ZDOMan
 
     internal void RemovePeer(ZNetPeer peer)
     {
+        m_welcomed.Remove(peer);
         if (!m_peerSent.Remove(peer) || !IsServer || peer.m_uid == 0) return;
         foreach (ZDO zdo in m_objectsByID.Values.Where(z => z.GetOwner() == peer.m_uid).ToList())
         {
@@ -104,7 +110,7 @@ public partial class ZDOMan
                 if (forced || !entry.Value.TryGetValue(zdo.m_uid, out var sent) || sent != (zdo.OwnerRevision, zdo.DataRevision))
                     changed.Add(zdo);
             }
-            Send(peer, changed, entry.Value);
+            Send(peer, changed, entry.Value, m_welcomed.Add(peer));
         }
         m_forceSendAll.Clear();
         m_forceSendPeer.Clear();
@@ -131,9 +137,9 @@ public partial class ZDOMan
         foreach (ZDO zdo in changed) m_clientSent[zdo.m_uid] = (zdo.OwnerRevision, zdo.DataRevision);
     }
 
-    private static void Send(ZNetPeer peer, List<ZDO> zdos, Dictionary<ZDOID, (ushort, uint)> sent)
+    private static void Send(ZNetPeer peer, List<ZDO> zdos, Dictionary<ZDOID, (ushort, uint)> sent, bool evenEmpty = false)
     {
-        if (zdos.Count == 0) return;
+        if (zdos.Count == 0 && !evenEmpty) return;
         ZPackage pkg = new ZPackage();
         pkg.Write(zdos.Count);
         foreach (ZDO zdo in zdos)
@@ -146,6 +152,7 @@ public partial class ZDOMan
 
     private void RPC_ZDOData(ZNetPeer peer, ZPackage pkg)
     {
+        if (peer.m_server) m_haveServerData = true;
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
