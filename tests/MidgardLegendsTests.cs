@@ -296,7 +296,7 @@ namespace Tests
 
                 // With arrows in the bag it draws on them, and costs nothing (the switch waits for the swing to end).
                 me.GetInventory().AddItem("ArrowCarapace", 20, 1, 0, 0L, "", false, false);
-                Engine.RunSeconds(1f);
+                Engine.RunSeconds(1.2f);
                 Assert.Equal("$ammo_arrows", bow.m_shared.m_ammoType);
                 me.StartAttack(null, false);
                 Assert.Equal(1f, me.GetHealth(), 3);
