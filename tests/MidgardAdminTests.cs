@@ -15,7 +15,7 @@ namespace Tests
 {
     /// <summary>002 MidgardPlus, issue 8: the admin panel and its tools, run from the plugin's start.</summary>
     [Collection("game")]
-    public class MidgardAdminTests
+    public partial class MidgardAdminTests
     {
         private readonly Game game;
         public MidgardAdminTests(Game game) { this.game = game; }

@@ -203,11 +203,16 @@ namespace UnityEngine
             foreach (Component c in source.components)
             {
                 if (c.destroyed) continue;
-                Component copy = (Component)c.CloneShallow();
+                // A script is copied as the engine serializes it; the engine's own components whole.
+                Component copy = Serialization.IsScript(c.GetType()) ? (Component)Serialization.CopyScript(c) : null;
+                if (copy == null)
+                {
+                    copy = (Component)c.CloneShallow();
+                    CopyCollections(copy);
+                }
                 copy.owner = go;
                 copy.destroyed = false;
                 if (copy is MonoBehaviour mb) { mb.awoken = false; mb.started = false; }
-                CopyCollections(copy);
                 go.components.Add(copy);
                 map[c] = copy;
                 if (c is Transform t)
@@ -227,9 +232,9 @@ namespace UnityEngine
             return go;
         }
 
-        // Lists, arrays, dictionaries and sets of the copy are copied too, so a clone never shares a
-        // mutable collection with its original (as Unity's serialised copy does); so are the plain
-        // [Serializable] class objects it holds, member by member.
+        // Lists, arrays, dictionaries and sets of a copied engine component are copied too, so a clone never
+        // shares a mutable collection with its original; so are the plain [Serializable] class objects it
+        // holds, member by member. (A script is copied by Serialization.)
         private static void CopyCollections(object copy, int depth = 0)
         {
             for (Type t = copy.GetType(); t != null && t != typeof(Component) && t != typeof(object); t = t.BaseType)

@@ -72,7 +72,7 @@ namespace UnityEngine
             GameObject sourceGo = original as GameObject ?? (original as Component)?.gameObject;
             if (sourceGo == null)
             {
-                Object copy = original.CloneShallow();
+                Object copy = (Serialization.IsScript(original.GetType()) ? Serialization.CopyScript(original) : null) ?? original.CloneShallow();
                 copy.name = original.name + "(Clone)";
                 return copy;
             }

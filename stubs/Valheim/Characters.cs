@@ -96,7 +96,8 @@ public partial class Character : MonoBehaviour
 
 public partial class Humanoid : Character
 {
-    public Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    /// <summary>Its own bag: not serialized, so each copy of a creature starts with a new one.</summary>
+    protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
     public Inventory GetInventory() => m_inventory;
 }
 

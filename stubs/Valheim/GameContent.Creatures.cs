@@ -26,9 +26,9 @@ public static partial class GameContent
             ai.m_viewRange = (float)row["viewRange"];
             if (row["animator"] is JObject animator)
             {
-                ZSyncAnimation anim = go.AddComponent<ZSyncAnimation>();
-                foreach (string name in animator["bools"]?.Values<string>() ?? Enumerable.Empty<string>())
-                    anim.m_parameters[name] = AnimatorControllerParameterType.Bool;
+                go.AddComponent<ZSyncAnimation>();
+                go.AddComponent<Animator>().parameters = (animator["bools"]?.Values<string>() ?? Enumerable.Empty<string>())
+                    .Select(name => new AnimatorControllerParameter { name = name, type = AnimatorControllerParameterType.Bool }).ToArray();
             }
             if (row["tameable"] is JObject tame)
             {
