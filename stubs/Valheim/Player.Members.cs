@@ -82,7 +82,7 @@ public partial class Player
     public float m_swimStaminaDrainMaxSkill;
     public float m_swimStaminaDrainMinSkill;
     public bool PlacementCostDisabled;
-    public void RaiseSkill(object packhorse, float p1) => RaiseSkill((Skills.SkillType)packhorse, p1);
+    public void RaiseSkill(object packhorse, float p1) => m_skills?.RaiseSkill((Skills.SkillType)packhorse, p1);
     public void SetGhostMode(bool ghost) => m_ghostMode = ghost;
     public void SetGodMode(bool god) => m_godMode = god;
     public void ToggleDebugFly() => m_debugFly = !m_debugFly;
