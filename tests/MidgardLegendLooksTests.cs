@@ -30,7 +30,7 @@ namespace Tests
                 Assert.All(cut.GetComponentsInChildren<MeshRenderer>(true), r => Assert.False(r.enabled));
 
                 // The cut strikes the foe: a slit of its size across the flight, gone in a moment.
-                ((Action<Collider, Vector3, bool>)cut.m_onHit)(foe.GetComponentInChildren<Collider>(), foe.transform.position, false);
+                cut.m_onHit(foe.GetComponentInChildren<Collider>(), foe.transform.position, false);
                 LineRenderer slit = Object.FindObjectsOfType<LineRenderer>().Single(l => l.name == DainsleifLooks.SlitName);
                 Assert.Equal(halo, slit.endColor);
                 Engine.RunSeconds(0.5f);

@@ -260,7 +260,8 @@ namespace Tests
                 Set(TraderLedger.BuybackMinutes, 1);
                 sword = bag.AddItem("SwordBronze", 1, 2, 0, 0L, "");
                 sword.m_durability = 50f;
-                shop.SelectSellItem(sword, 40);
+                sword.m_shared.m_value = 40; // sold as an item of value: the trader pays its value
+                shop.SelectSellItem(sword);
                 shop.OnSellItem();
                 Assert.Equal("SwordBronze 1@40", Goods().Last());
                 shop.SelectItem(Goods().Length - 1);
@@ -268,7 +269,7 @@ namespace Tests
                 sword = bag.GetAllItems().Single(i => i.m_shared.m_name == "$item_sword_bronze");
                 Assert.Equal(new[] { 0f, 2f, 50f }, new[] { Coins(), sword.m_quality, sword.m_durability });
                 Assert.DoesNotContain("SwordBronze 1@40", Goods());
-                shop.SelectSellItem(sword, 40);
+                shop.SelectSellItem(sword);
                 shop.OnSellItem();
                 Assert.Contains("SwordBronze 1@40", Goods());
                 ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 61.0);
@@ -295,6 +296,7 @@ namespace Tests
             {
                 Set(TraderLedger.ExtraGoods, ""); Set(TraderLedger.BossLocks, ""); Set(TraderLedger.BuybackMinutes, 0); Set(TraderLedger.RepairCoins, 0);
                 for (int i = 0; i < gear.Length; i++) Shared(gear[i]).m_useDurability = wears[i];
+                Shared("SwordBronze").m_value = 0;
                 foreach (string key in new[] { "defeated_gdking", "defeated_goblinking" }) ZoneSystem.instance?.RemoveGlobalKey(key);
                 shop?.Hide();
                 Leave();

@@ -1,5 +1,6 @@
 // Stand-in for the game's ZDO sync between peers. Twenty times a second the server sends each client the ZDOs
-// that changed since it last sent them, and a client sends the server the changes of the ZDOs it owns, each send
+// that changed since it last sent them (a joining client's first batch goes out even when empty, so the client knows
+// the server's data has come), and a client sends the server the changes of the ZDOs it owns, each send
 // as much as the connection's send queue has room for (FlushClientObjects sends all); a forced send goes out
 // whoever owns the ZDO. An incoming ZDO is taken when its
 // owner revision is newer, or equal with newer data; its object is made from the scene's prefab. The
@@ -23,6 +24,10 @@ public partial class ZDOMan
     private ZDOID m_sentCharacter = ZDOID.None;
     private float m_sendTimer;
     private bool m_hooked;
+    /// <summary>Server: the clients sent their first batch (the world as it stands when they join, sent even when empty).</summary>
+    private readonly HashSet<ZNetPeer> m_welcomed = new HashSet<ZNetPeer>();
+    /// <summary>Client: the server's first batch has arrived, and with it all the server sent before.</summary>
+    internal bool m_haveServerData;
 
     private static bool IsServer => ZNet.instance == null || ZNet.instance.IsServer();
 
@@ -46,6 +51,7 @@ public partial class ZDOMan
 
     internal void RemovePeer(ZNetPeer peer)
     {
+        m_welcomed.Remove(peer);
         if (!m_peerSent.Remove(peer) || !IsServer || peer.m_uid == 0) return;
         foreach (ZDO zdo in m_objectsByID.Values.Where(z => z.GetOwner() == peer.m_uid).ToList())
         {
@@ -110,7 +116,9 @@ public partial class ZDOMan
                 else if (!entry.Value.TryGetValue(zdo.m_uid, out var sent) || sent != (zdo.OwnerRevision, zdo.DataRevision)) changed.Add(zdo);
             }
             forced.AddRange(changed);
-            int count = SendZDOs(peer, forced, entry.Value, false);
+            bool first = !m_welcomed.Contains(peer);
+            int count = SendZDOs(peer, forced, entry.Value, false, first);
+            if (first && (count > 0 || forced.Count == 0)) m_welcomed.Add(peer);
             for (int i = 0; i < count; i++) m_forceSendPeer.Remove((peer.m_uid, forced[i].m_uid));
         }
         m_forceSendAll.Clear();
@@ -147,15 +155,16 @@ public partial class ZDOMan
 
     /// <summary>
     /// Sends the ZDOs in order in one package, as many as fit in what the connection's send queue has left of its
-    /// 10 KB (none while less than 2 KB is left), at least one; a flush sends them all. Returns how many went.
+    /// 10 KB (none while less than 2 KB is left), at least one; a flush sends them all, and a first batch goes out even
+    /// when empty. Returns how many went.
     /// </summary>
-    private static int SendZDOs(ZNetPeer peer, List<ZDO> zdos, Dictionary<ZDOID, (ushort, uint)> sent, bool flush)
+    private static int SendZDOs(ZNetPeer peer, List<ZDO> zdos, Dictionary<ZDOID, (ushort, uint)> sent, bool flush, bool evenEmpty = false)
     {
-        if (zdos.Count == 0) return 0;
+        if (zdos.Count == 0 && !evenEmpty) return 0;
         int queued = peer.m_socket.GetSendQueueSize();
-        if (!flush && queued > 10240) return 0;
+        if (!flush && zdos.Count > 0 && queued > 10240) return 0;
         int room = 10240 - queued;
-        if (!flush && room < 2048) return 0;
+        if (!flush && zdos.Count > 0 && room < 2048) return 0;
         ZPackage pkg = new ZPackage();
         pkg.Write(0);
         int count = 0;
@@ -174,6 +183,7 @@ public partial class ZDOMan
 
     private void RPC_ZDOData(ZNetPeer peer, ZPackage pkg)
     {
+        if (peer.m_server) m_haveServerData = true;
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
