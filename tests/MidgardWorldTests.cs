@@ -342,6 +342,8 @@ namespace Tests
                     Assert.Equal(10, chest.GetInventory().CountItems("$item_coins"));
                     // The fighter's fame (3 at a level 0 village) and reputation with the Hearthguard are kept for the world.
                     Assert.Equal("Tester|3|5|0|0|0|0|0", File.ReadAllText(Path.Combine(Paths.ConfigPath, "midgardplus-fame-" + world + ".txt")).Trim());
+                    // The panel's factions page shows them as the server answers the player.
+                    Assert.True(Engine.RunUntil(() => FactionMarkers.FamePoints == 3 && FactionMarkers.HearthguardReputation == 5, 12), "fame not heard");
                 }
                 finally
                 {

@@ -214,6 +214,9 @@ namespace MidgardPlus.Content
                 rows.Write(deal.PactUntil);
                 rows.Write(deal.WarUntil);
             }
+            (int fame, int reputation) = Fame.Of(key);
+            rows.Write(fame);
+            rows.Write(reputation);
             if (sender == ZNet.GetUID())
             {
                 OnRows(sender, new ZPackage(rows.GetArray()));
@@ -242,6 +245,8 @@ namespace MidgardPlus.Content
                 row.Will[Pact] = row.Standing - Need[Pact];
                 Mine[f] = row;
             }
+            FactionMarkers.FamePoints = pkg.ReadInt();
+            FactionMarkers.HearthguardReputation = pkg.ReadInt();
             DiplomacyPanel.Arrived();
         }
 

@@ -10,8 +10,21 @@ namespace MidgardPlus.Content
 {
     internal static partial class FactionMarkers
     {
+        /// <summary>The local player's fame and reputation (the Hearthguard's standing), as the server last answered.</summary>
         public static int FamePoints;
         public static int HearthguardReputation;
-        public static void Tick() { }
+        private static float _nextAsk;
+
+        /// <summary>While factions are on, asks the server for the local player's rows every ten seconds; the answer
+        /// brings the fame and reputation the factions page shows.</summary>
+        public static void Tick()
+        {
+            if (!Factions.On || Player.m_localPlayer == null || Time.time < _nextAsk)
+            {
+                return;
+            }
+            _nextAsk = Time.time + 10f;
+            Diplomacy.Ask();
+        }
     }
 }

@@ -60,6 +60,13 @@ namespace MidgardPlus.Content
             return FactionBook.Valid(faction) && personKey != null && People.TryGetValue(personKey, out Record record) ? record.Standing[faction] : 0;
         }
 
+        /// <summary>A person's fame and reputation; 0 for one never heard of.</summary>
+        public static (int fame, int reputation) Of(string personKey)
+        {
+            EnsureLoaded();
+            return personKey != null && People.TryGetValue(personKey, out Record record) ? (record.Fame, record.Reputation) : (0, 0);
+        }
+
         private static Record RecordOf(string personKey)
         {
             // Standing is also what the treaties trade in, so it is kept while diplomacy is on.
