@@ -38,7 +38,7 @@ public partial class Chat
 
     private void RPC_ChatMessage(long sender, Vector3 position, int type, string name, string text)
     {
-        if ((Talker.Type)type != Talker.Type.Ping) return;
+        if ((Talker.Type)type != Talker.Type.Ping) { OnNewChatMessage(sender, position, (Talker.Type)type, name, text); return; }
         m_worldTexts.RemoveAll(t => t.m_talkerID == sender && t.m_type == Talker.Type.Ping);
         m_worldTexts.Add(new WorldTextInstance { m_talkerID = sender, m_position = position, m_type = Talker.Type.Ping, m_name = name, m_text = text });
     }

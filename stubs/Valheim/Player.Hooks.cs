@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial class Player
 {
-    public void OnSpawned() { }
+    public void OnSpawned() => Arrive();
     public void SetControls(bool secondaryAttack, bool secondaryAttackHold) { }
     public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
     public void FixedUpdate() { UpdateCrouch(); UpdateMotion(Time.fixedDeltaTime); UpdateDraw(Time.fixedDeltaTime); }

@@ -25,11 +25,12 @@ public partial class Tutorial
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    /// <summary>Shows the text of that name; false when there is none.</summary>
+    /// <summary>Shows the text of that name; false when there is none, or while the game's settings turn tutorials off
+    /// (PlayerPrefs "TutorialsEnabled" 0).</summary>
     public bool ShowText(string name, bool force)
     {
         TutorialText text = m_texts.Find(t => t.m_name == name);
-        if (text == null) return false;
+        if (text == null || PlayerPrefs.GetInt("TutorialsEnabled", 1) == 0) return false;
         m_shown.Add(text);
         return true;
     }

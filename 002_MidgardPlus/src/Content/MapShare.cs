@@ -12,7 +12,7 @@ namespace MidgardPlus.Content
     /// "Server map share": what each player explores goes to the server, which keeps it in its own file beside the world
     /// save and hands it back, as land explored by others, to the players it shares with (everyone, their guild, their
     /// party, or both) when they join and as they play; it only adds to maps. "Keep my map to myself" keeps a player's
-    /// land from being sent and lets nothing shared in.
+    /// land (and markers) from being sent and lets nothing shared in.
     /// </summary>
     internal static partial class MapShare
     {
@@ -50,6 +50,7 @@ namespace MidgardPlus.Content
             if (_registeredOn != ZRoutedRpc.instance) Start();
             if (!On || Time.time < _next) return;
             _next = Time.time + Every;
+            MarkersOut();
             Player me = Player.m_localPlayer;
             List<Vector2Int> fresh = me != null && Minimap.instance != null && !Mine ? Explored(Minimap.instance).Where(Sent.Add).ToList() : new List<Vector2Int>();
             if (!ZNet.instance.IsServer())
@@ -74,13 +75,20 @@ namespace MidgardPlus.Content
             }
             // A player who left, or keeps their map, is given everything again when they come back or share again.
             HashSet<long> here = new HashSet<long>();
-            if (me != null && here.Add(me.GetPlayerID())) Give(me.GetPlayerID(), ZNet.GetUID());
+            if (me != null && here.Add(me.GetPlayerID()))
+            {
+                Give(me.GetPlayerID(), ZNet.GetUID());
+                GiveMarkers(me.GetPlayerID(), ZNet.GetUID(), LocalAuthor);
+            }
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             {
                 long player = Parties.WhoSent(peer.m_uid);
-                if (here.Add(player)) Give(player, peer.m_uid);
+                if (!here.Add(player)) continue;
+                Give(player, peer.m_uid);
+                GiveMarkers(player, peer.m_uid, peer.m_socket.GetHostName());
             }
             foreach (long gone in Given.Keys.Where(p => !here.Contains(p) || Keeping.Contains(p)).ToList()) Given.Remove(gone);
+            foreach (long gone in GivenMarkers.Keys.Where(p => !here.Contains(p) || Keeping.Contains(p)).ToList()) GivenMarkers.Remove(gone);
         }
 
         /// <summary>A new session: its calls, and on a server the shared land kept for its world.</summary>
@@ -96,6 +104,7 @@ namespace MidgardPlus.Content
             Sent.Clear();
             _told = false;
             _next = 0f;
+            StartMarkers();
             if (!ZNet.instance.IsServer() || !File.Exists(FilePath)) return;
             foreach (string line in File.ReadAllLines(FilePath))
             {

@@ -54,15 +54,21 @@ namespace MidgardPlus.Content
             Player me = Player.m_localPlayer;
             if (rule == "As in the game" || me == null || ZRoutedRpc.instance == null || ZDOMan.instance == null) return true;
             if (rule == "Off") return false;
+            ToGroup(me, position, Talker.Type.Ping, "");
+            return false;
+        }
+
+        /// <summary>A chat message of the player's to themselves and their party and guild members only.</summary>
+        private static void ToGroup(Player me, Vector3 position, Talker.Type type, string text)
+        {
             long mine = me.GetPlayerID();
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.GetUID(), "ChatMessage", position, (int)Talker.Type.Ping, me.GetPlayerName(), "");
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.GetUID(), "ChatMessage", position, (int)type, me.GetPlayerName(), text);
             foreach (ZDO body in ZDOMan.instance.AllZDOs())
             {
                 long other = body.GetPrefab() == PlayerPrefab ? body.GetLong(ZDOVars.s_playerID, 0L) : 0L;
                 if (other == 0L || other == mine || !Parties.Together(mine, other) && !Guilds.InGuild(other, Guilds.MyGuildId)) continue;
-                ZRoutedRpc.instance.InvokeRoutedRPC(body.GetOwner(), "ChatMessage", position, (int)Talker.Type.Ping, me.GetPlayerName(), "");
+                ZRoutedRpc.instance.InvokeRoutedRPC(body.GetOwner(), "ChatMessage", position, (int)type, me.GetPlayerName(), text);
             }
-            return false;
         }
     }
 }

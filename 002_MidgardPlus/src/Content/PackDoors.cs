@@ -33,11 +33,13 @@ namespace MidgardPlus.Content
             GameObject prefab = Features.AddBlank(PlateName, new Vector3(1f, 0.05f, 1f), WearNTear.MaterialType.Wood, "pressure_plate",
                 PieceCategories.Misc, CraftingStations.Workbench, () => On(Plates), ("Wood", 2));
             if (prefab != null) prefab.AddComponent<Plate>();
+            RegisterLift();
         }
 
-        /// <summary>Five times a second, each plate this machine owns works its doors.</summary>
+        /// <summary>Each frame the lifts glide; five times a second, each plate this machine owns works its doors and calls lifts.</summary>
         public static void Tick()
         {
+            GlideLifts();
             if (!On(Plates) || Time.time < _next) return;
             _next = Time.time + 0.2f;
             foreach (Plate plate in UnityEngine.Object.FindObjectsOfType<Plate>()) plate.Run(Time.time);
@@ -126,10 +128,10 @@ namespace MidgardPlus.Content
                     ? s.Companions && CompanionSense.OwnerId(c.GetComponent<ZNetView>()) == Builder
                     : s.Tames && c.IsTamed()));
 
-            private bool MayOpen(Character who, Door door, PlateSettings s)
+            private bool MayOpen(Character who, Vector3 at, PlateSettings s)
             {
                 if (who is Player && s.Strangers && On(PlateStrangers)) return true;
-                return WardLetsIn(door.transform.position, who is Player stepper ? stepper.GetPlayerID() : Builder);
+                return WardLetsIn(at, who is Player stepper ? stepper.GetPlayerID() : Builder);
             }
 
             internal void Run(float now)
@@ -145,6 +147,7 @@ namespace MidgardPlus.Content
                 _was = who != null;
                 bool pressed = who != null ? now - _stepAt >= s.Delay : _pressed && now - _lastSeen < s.Hold;
                 if (s.Toggle && pressed && !_pressed) _latched = !_latched;
+                if (pressed && !_pressed) CallLifts(transform.position, who, s, MayOpen);
                 _pressed = pressed;
                 bool open = (s.Toggle ? _latched : pressed) != s.Open;
                 foreach (Door door in UnityEngine.Object.FindObjectsOfType<Door>())
@@ -152,7 +155,7 @@ namespace MidgardPlus.Content
                     ZNetView view = door.GetComponent<ZNetView>();
                     if (view == null || !view.IsValid() || Vector3.Distance(door.transform.position, transform.position) > s.Reach) continue;
                     int state = view.GetZDO().GetInt(ZDOVars.s_state, 0);
-                    if (open && state == 0 && door.m_keyItem == null && !_opened.Contains(door) && MayOpen(who, door, s))
+                    if (open && state == 0 && door.m_keyItem == null && !_opened.Contains(door) && MayOpen(who, door.transform.position, s))
                     {
                         // The door swings away from the plate.
                         view.InvokeRPC("UseDoor", Vector3.Dot(door.transform.forward, door.transform.position - transform.position) >= 0f);
