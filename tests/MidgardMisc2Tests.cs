@@ -437,6 +437,8 @@ namespace Tests
                 Rock("Resin", new Vector3(-20, 0, 0));
                 Rock("CopperOre", new Vector3(45, 0, 0));
                 List<Minimap.PinData> pins = (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Minimap.instance);
+                // The player's arrival shout leaves the map first.
+                Engine.RunSeconds(6f);
                 int before = pins.Count;
                 Engine.RunSeconds(4f);
                 Assert.Equal(before, pins.Count);

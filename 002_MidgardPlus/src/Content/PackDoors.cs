@@ -107,7 +107,8 @@ namespace MidgardPlus.Content
         /// they close again once it has been left alone for its hold time; in toggle mode each step flips them; with
         /// doors that start open it is the other way round. It never opens a door that needs a key, nor one behind a
         /// ward the one who stepped could not open (a stranger can, where the builder allowed strangers and the server
-        /// lets plates do so). It only closes the doors it opened. Use opens its settings to players the ward lets in.
+        /// lets plates do so). It only closes the doors it opened, and a step calls the lifts beside it to its floor. Use
+        /// opens its settings to players the ward lets in.
         /// </summary>
         internal sealed class Plate : MonoBehaviour, Interactable, Hoverable, TextReceiver
         {
