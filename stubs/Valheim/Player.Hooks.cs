@@ -6,7 +6,7 @@ using UnityEngine;
 public partial class Player
 {
     private bool m_spawned;
-    public void OnSpawned() => m_spawned = true;
+    public void OnSpawned() { m_spawned = true; Arrive(); }
     public void SetControls(bool secondaryAttack, bool secondaryAttackHold) { }
     public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
     public void FixedUpdate() { UpdateCrouch(); UpdateMotion(Time.fixedDeltaTime); UpdateDraw(Time.fixedDeltaTime); CustomFixedUpdate(Time.fixedDeltaTime); }
