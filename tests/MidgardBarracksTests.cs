@@ -60,5 +60,37 @@ namespace Tests
                 CompanionBarracks.PerHouse.Entry.Value = (int)CompanionBarracks.PerHouse.Entry.DefaultValue;
             }
         }
+
+        [Fact]
+        public void ACompanionThatFallsOnAClientIsListedFallenInTheBarracksOfTheServer()
+        {
+            string root = ChildHost.NewRoot("fallen", new string[0], ("midgardplus.cfg", "[0 - Features]\nCompanions = true\n"));
+            int port = Game.FreePort();
+            using ChildHost server = ChildHost.Start("server", root, port);
+            try
+            {
+                Assert.True(server.WaitFor("Started as server", 30), string.Join("\n", server.Lines));
+                GameStart.Start(GameStart.Role.Client, port, "Warden");
+                Assert.True(Engine.RunUntil(() => Player.m_localPlayer != null && Plugin.CompanionsEnabled.Value, 20));
+                Player player = Player.m_localPlayer;
+                CompanionBehaviour companion = Blow(player);
+                Assert.NotNull(companion);
+                // The companion is this client's: it dies here, and the server hears of it.
+                companion.GetComponent<Character>().Damage(new HitData(100000f));
+                Engine.Run(5);
+
+                player.GetInventory().AddItem(Stack("Wood", 20));
+                player.GetInventory().AddItem(Stack("Stone", 10));
+                Build<CompanionBarracksPiece>(player, CompanionBarracks.PrefabName);
+                Engine.Run(2);
+                Input.Tap(KeyCode.E);
+                Engine.Run(2);
+                GameObject window = GUIManager.CustomGUIFront.transform.Cast<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == "MidgardPlusBarracks");
+                Assert.NotNull(window);
+                Assert.True(Engine.RunUntil(() => window.GetComponentsInChildren<Text>().Any(t => t.text.Contains("fell on day")), 8),
+                    string.Join(" | ", window.GetComponentsInChildren<Text>().Select(t => t.text)));
+            }
+            finally { AdminPanel.CloseBarracks(); GameStart.Stop(); }
+        }
     }
 }

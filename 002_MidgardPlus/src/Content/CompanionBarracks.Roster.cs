@@ -15,6 +15,7 @@ namespace MidgardPlus.Content
         internal const string AskRpc = "MidgardPlus_BarracksAsk";
         internal const string ListRpc = "MidgardPlus_BarracksList";
         internal const string OrderRpc = "MidgardPlus_BarracksOrder";
+        internal const string GoneRpc = "MidgardPlus_BarracksGone";
         private const string CompanionGroup = "MidgardPlusCompanion";
 
         // Companions reported fallen, by owner, until forgotten.
@@ -57,6 +58,7 @@ namespace MidgardPlus.Content
             ZRoutedRpc.instance.Register<ZPackage>(AskRpc, OnAsk);
             ZRoutedRpc.instance.Register<ZPackage>(ListRpc, OnList);
             ZRoutedRpc.instance.Register<ZPackage>(OrderRpc, OnOrder);
+            ZRoutedRpc.instance.Register<ZPackage>(GoneRpc, OnGone);
             ZRoutedRpc.instance.Register<ZPackage>(CompanionLevels.KeptRpc, CompanionLevels.OnKept);
         }
 
@@ -87,24 +89,41 @@ namespace MidgardPlus.Content
             ZRoutedRpc.instance.InvokeRoutedRPC(net.IsServer() ? ZNet.GetUID() : ZRoutedRpc.instance.GetServerPeerID(), OrderRpc, package);
         }
 
-        /// <summary>A companion that died (or was dismissed, which forgets him) where he was simulated.</summary>
+        /// <summary>A companion that died (or was dismissed, which forgets him) where he was simulated; a client tells
+        /// the server, which keeps the fallen.</summary>
         public static void ReportGone(ZDO zdo, Character character, bool died)
         {
-            if (zdo == null || ZNet.instance == null || !ZNet.instance.IsServer()) return;
+            if (zdo == null || ZNet.instance == null || ZRoutedRpc.instance == null) return;
             string owner = zdo.GetString("MP_Owner", "");
             if (owner.Length == 0) return;
+            ZPackage package = new ZPackage();
+            package.Write(owner);
+            package.Write(zdo.m_uid.ToString());
+            package.Write(died);
+            package.Write(zdo.GetString(CompanionBehaviour.NameKey, character != null ? character.m_name : ""));
+            package.Write(zdo.GetInt("MP_CompanionRole", 0));
+            package.Write(zdo.GetPosition());
+            if (ZNet.instance.IsServer()) OnGone(ZNet.GetUID(), package);
+            else ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), GoneRpc, package);
+        }
+
+        private static void OnGone(long sender, ZPackage package)
+        {
+            if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
+            package.SetPos(0);
+            string owner = package.ReadString(), uid = package.ReadString();
+            bool died = package.ReadBool();
             if (!Fallen.TryGetValue(owner, out List<Row> gone)) Fallen[owner] = gone = new List<Row>();
-            string uid = zdo.m_uid.ToString();
             gone.RemoveAll(r => r.Uid == uid);
             if (!died) return;
             gone.Add(new Row
             {
                 Uid = uid,
-                Name = Shown(zdo.GetString(CompanionBehaviour.NameKey, character != null ? character.m_name : "")),
-                Role = zdo.GetInt("MP_CompanionRole", 0),
+                Name = Shown(package.ReadString()),
+                Role = package.ReadInt(),
                 State = 1,
                 Day = EnvMan.instance != null ? EnvMan.instance.GetDay() : 0,
-                At = zdo.GetPosition(),
+                At = package.ReadVector3(),
             });
         }
 
