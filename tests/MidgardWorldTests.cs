@@ -157,12 +157,14 @@ namespace Tests
         {
             string world;
             Vector3 centre;
+            int today;
             using (new Villages())
             {
                 world = Host();
                 centre = Sites("MP_VillageStart")[0].m_position;
                 GoTo(centre);
                 Run("villages grow");
+                today = EnvMan.instance.GetDay();
             }
 
             string file = RecordFile(world);
@@ -172,7 +174,6 @@ namespace Tests
             Assert.Equal(new[] { "v", Mathf.RoundToInt(centre.x).ToString(), Mathf.RoundToInt(centre.z).ToString(), "0", "3" }, parts.Take(5));
 
             // The record is the world's own: another world starts with none. Seven days ago it was last counted.
-            int today = (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 1200);
             parts[5] = (today - 7).ToString();
             File.WriteAllText(file, string.Join("|", parts) + "\nc|3|somewhere\nw|12\n");
             using (new Villages())

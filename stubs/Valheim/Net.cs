@@ -333,6 +333,7 @@ public partial class ZNet : MonoBehaviour
         if (m_isServer)
         {
             m_worldUID = m_worldName.GetStableHashCode() * 1000003L + m_serverPort;
+            StartClock();
             if (m_openServer)
             {
                 m_listener = new TcpListener(IPAddress.Loopback, m_serverPort);
@@ -373,6 +374,7 @@ public partial class ZNet : MonoBehaviour
             peer.m_rpc.Update();
             if (!peer.m_socket.IsConnected()) Disconnect(peer);
         }
+        if (IsServer()) SendNetTime();
     }
 
     private void OnNewConnection(ZNetPeer peer)
@@ -381,6 +383,7 @@ public partial class ZNet : MonoBehaviour
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
         peer.m_rpc.Register("Disconnect", RPC_Disconnect);
         peer.m_rpc.Register<ZPackage>("AdminList", RPC_AdminList);
+        peer.m_rpc.Register<double>("NetTime", RPC_NetTime);
     }
 
     private void SendPeerInfo(ZRpc rpc)
@@ -420,6 +423,7 @@ public partial class ZNet : MonoBehaviour
                 return;
             }
             SendPeerInfo(rpc);
+            SendNetTime(peer);
             Debug.Log("ZNet: peer " + peer.m_playerName + " (" + peer.m_uid + ") joined");
         }
         else m_worldUID = world;
