@@ -36,7 +36,8 @@ namespace Tests
             {
                 Engine.Run(2);
                 sapling.m_needCultivatedGround = false;
-                // 1000.5 s of growth remain: shown rounded up, in the part's time format.
+                // 1000.5 s of growth remain (in a world older than that crop): shown rounded up, in the part's time format.
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 6000);
                 double planted = sapling.GetGrowTime() - 1000.5;
                 sapling.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_plantTime, ZNet.instance.GetTime().AddSeconds(-planted).Ticks);
                 sapling.UpdateHealth(sapling.TimeSincePlanted());

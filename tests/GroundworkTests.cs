@@ -159,7 +159,8 @@ namespace Tests
             Pickable planted = PlantRaspberry(player, Front);
             ZDO zdo = planted.GetComponent<ZNetView>().GetZDO();
             // 1500 s of regrowth remain: two items at 1000 s each pay for it.
-            long picked = DateTime.UtcNow.AddSeconds(1500 - 300 * 60).Ticks;
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 300 * 60);
+            long picked = ZNet.instance.GetTime().AddSeconds(1500 - 300 * 60).Ticks;
             zdo.Set(ZDOVars.s_pickedTime, picked);
             Key(KeyCode.Alpha3);
             Assert.Equal(3, fertilizer.m_stack);
@@ -217,8 +218,9 @@ namespace Tests
                 Key(KeyCode.Mouse0);
                 Plant sapling = Near<Plant>("sapling_carrot", Front);
                 Assert.NotNull(sapling);
-                // The sapling was planted long enough ago to be ripe at its next check.
-                sapling.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_plantTime, DateTime.UtcNow.AddSeconds(-6000).Ticks);
+                // The sapling was planted long enough ago to be ripe at its next check, in a world that old.
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 12000);
+                sapling.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_plantTime, ZNet.instance.GetTime().AddSeconds(-6000).Ticks);
                 Engine.RunSeconds(11f);
                 Engine.Run(3);
                 Assert.NotNull(Near<Pickable>("Pickable_Carrot", Front));
@@ -232,7 +234,7 @@ namespace Tests
                 Hotbar(player, "CarrotSeeds", 1, 1);
                 player.transform.position += new Vector3(0f, 0f, 1f);
                 Key(KeyCode.Mouse0);
-                Near<Plant>("sapling_carrot", next).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_plantTime, DateTime.UtcNow.AddSeconds(-6000).Ticks);
+                Near<Plant>("sapling_carrot", next).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_plantTime, ZNet.instance.GetTime().AddSeconds(-6000).Ticks);
                 Engine.RunSeconds(11f);
                 Engine.Run(3);
                 Assert.False(map.IsCultivated(next));
@@ -338,12 +340,13 @@ namespace Tests
             ZDO zdo = plant.GetComponent<ZNetView>().GetZDO();
             Assert.False(zdo.IsOwner());
             long picked = zdo.GetLong(ZDOVars.s_pickedTime);
-            ItemDrop.ItemData fertilizer = Hotbar(player, "Pukeberries", 5, 2);
+            // One item, 1000 s: less than the server's young world has run.
+            ItemDrop.ItemData fertilizer = Hotbar(player, "Pukeberries", 1, 2);
             Engine.Run(3);
             Key(KeyCode.Alpha3);
             Assert.True(Engine.RunUntil(() => !player.GetInventory().ContainsItem(fertilizer), 10), "the fertilizer was not applied");
             Assert.True(zdo.IsOwner());
-            Assert.Equal(picked - 5000 * TimeSpan.TicksPerSecond, zdo.GetLong(ZDOVars.s_pickedTime));
+            Assert.Equal(picked - 1000 * TimeSpan.TicksPerSecond, zdo.GetLong(ZDOVars.s_pickedTime));
             GameStart.Stop();
         }
 
@@ -405,7 +408,9 @@ namespace Tests
             Hotbar(player, "CarrotSeeds", 1, 1);
             Select(player, "Cultivator", "sapling_carrot");
             Key(KeyCode.Mouse0);
-            Near<Plant>("sapling_carrot", front).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_plantTime, DateTime.UtcNow.AddSeconds(-6000).Ticks);
+            // The server's world is younger than the crop's grow time: the grow time is cut so it ripens at its next check.
+            Plant sapling = Near<Plant>("sapling_carrot", front);
+            sapling.m_growTime = sapling.m_growTimeMax = 1f;
             Engine.RunSeconds(11f);
             Assert.True(Engine.RunUntil(() => !map.IsCultivated(front), 10), "the server did not deplete the soil");
             Assert.True(map.IsCultivated(front + Vector3.forward));

@@ -117,9 +117,9 @@ namespace Tests
                 me.SetGodMode(true);
                 Assert.True(Opens(theirs));
                 me.SetGodMode(false);
-                // Thirty minutes after the death it opens to anyone.
+                // Thirty minutes after the death it opens to anyone: this one fell at the clock's start, a day and a half before the world's.
                 TombStone old = Grave(new Vector3(14, 0, 10), Outsider, "Outsider");
-                old.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_timeOfDeath, ZNet.instance.GetTime().AddMinutes(-31).Ticks);
+                old.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_timeOfDeath, 1L);
                 Assert.True(Opens(old));
                 Assert.DoesNotContain("Locked", old.GetHoverText());
 

@@ -309,13 +309,14 @@ namespace Tests
             Host();
             Player me = Player.m_localPlayer;
             Inventory bag = me.GetInventory();
-            // A drop lying this long already, far from the player; then one look of its owner.
+            // A world days old, where a drop can have lain this long already, far from the player; then one look of its owner.
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 7000 * 60);
             ItemDrop Lain(string item, float x, double minutes, long crafter = 0L)
             {
                 ItemDrop drop = Place<ItemDrop>(item, new Vector3(x, 0, 100));
                 drop.m_itemData.m_crafterID = crafter;
                 Engine.Run(1);
-                drop.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, DateTime.UtcNow.AddMinutes(-minutes).Ticks);
+                drop.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().AddMinutes(-minutes).Ticks);
                 return drop;
             }
             void Look() => Engine.RunSeconds(11f);

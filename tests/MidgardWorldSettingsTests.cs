@@ -156,6 +156,13 @@ namespace Tests
                 AltUse();
                 Assert.Equal(me.GetPlayerID(), bed.GetOwner());
                 Assert.True(global::Game.instance.GetPlayerProfile().HaveCustomSpawnPoint());
+                // Sleep waits for the night the day shows: the clock's 0.2 shows morning, 0.1 night (and then wants a fire).
+                DayAt(0.2);
+                AltUse();
+                Assert.Equal("$msg_cantsleep", LastMessage());
+                DayAt(0.1);
+                AltUse();
+                Assert.Equal("$msg_bednofire", LastMessage());
                 Ward(new Vector3(20, 0, 20), Stranger);
                 Vagon cart = Built<Vagon>("Cart", new Vector3(22, 0, 20), Stranger);
                 me.Interact(cart.gameObject, false, false);
@@ -164,7 +171,7 @@ namespace Tests
             }
             finally { Leave(); }
 
-            Process server = JoinOwnServer("[2 - Player]\nSleep without setting spawn = true\nSleep only in unclaimed beds = true\n\n[6 - World]\nWards guard boats and carts = true\nMonster damage in wards = 0.5\n",
+            Process server = JoinOwnServer("[2 - Player]\nSleep without setting spawn = true\nSleep only in unclaimed beds = true\n\n[6 - World]\nWards guard boats and carts = true\nMonster damage in wards = 0.5\nNight length percent = 60\n",
                 "Sleeper", () => BedRest.SleepWithoutSpawn.Value && WardGuard.Rides.Value, out _);
             try
             {
@@ -194,6 +201,16 @@ namespace Tests
                 Assert.True(me.InBed());
                 Assert.Equal(0L, bed.GetOwner());
                 Assert.False(global::Game.instance.GetPlayerProfile().HaveCustomSpawnPoint());
+                // With night 60 percent, the clock's 0.72 is night already and 0.35 morning.
+                void GetUp() { me.AttachStop(); me.transform.position = Vector3.zero; }
+                GetUp();
+                DayAt(0.72);
+                AltUse();
+                Assert.True(me.InBed());
+                GetUp();
+                DayAt(0.35);
+                AltUse();
+                Assert.Equal("$msg_cantsleep", LastMessage());
 
                 // Inside the stranger's ward: their cart and boat stay put, the player's own cart goes; outside, any boat.
                 Ward(new Vector3(20, 0, 20), Stranger);
@@ -294,7 +311,7 @@ namespace Tests
         {
             // The game's own: maps are only shared at cartography tables, so no shared map is kept.
             string hosted = Path.Combine(Application.persistentDataPath, "worlds_local", "StandInWorld.mapshare");
-            File.Delete(hosted);
+            if (File.Exists(hosted)) File.Delete(hosted);
             Host();
             try { Engine.Run(400); Assert.False(File.Exists(hosted)); }
             finally { Leave(); }

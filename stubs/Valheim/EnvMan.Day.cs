@@ -5,9 +5,10 @@ using System;
 
 public partial class EnvMan
 {
-    /// <summary>The day's fraction, with night over its first and last quarter.</summary>
+    /// <summary>The day's fraction, with night over its first and last quarter: the debug time while it is set.</summary>
     public float GetDayFraction()
     {
+        if (m_debugTimeOfDay) return m_debugTime;
         double now = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0;
         long length = Math.Max(1L, m_dayLengthSec);
         return RescaleDayFraction((float)(now % length / length));

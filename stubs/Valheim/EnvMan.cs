@@ -1,4 +1,4 @@
-// Stand-in for the game's EnvMan: the day's length, the day and the time of day on the network clock (or the debug time), and night.
+// Stand-in for the game's EnvMan: the day's length, the day on the network clock, and night by the day's fraction (EnvMan.Day.cs).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -8,11 +8,11 @@ public partial class EnvMan : MonoBehaviour { }
 public partial class EnvMan
 {
     public static EnvMan instance;
-    /// <summary>Night: the time of day before the morning (a quarter into the day) or after the evening (three quarters).</summary>
+    /// <summary>Night: the day's fraction is before the morning (a quarter into the day) or after the evening (three quarters).</summary>
     public static bool IsNight()
     {
         if (instance == null) return false;
-        float fraction = instance.DayFraction();
+        float fraction = instance.GetDayFraction();
         return fraction < 0.25f || fraction > 0.75f;
     }
     public long m_dayLengthSec = 1200;
@@ -22,14 +22,6 @@ public partial class EnvMan
 {
     public int GetDay(double time) => (int)Math.Floor(time / Math.Max(1L, m_dayLengthSec));
     public int GetDay() => GetDay(ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0);
-    /// <summary>The time of day, 0 to 1 from midnight: the debug time while it is set, else the network clock's place in its day.</summary>
-    private float DayFraction()
-    {
-        if (m_debugTimeOfDay) return m_debugTime;
-        double time = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0;
-        long day = Math.Max(1L, m_dayLengthSec);
-        return (float)((time % day + day) % day / day);
-    }
     public string m_debugEnv;
     public float m_debugTime;
     public bool m_debugTimeOfDay;

@@ -330,10 +330,10 @@ public partial class ZNet : MonoBehaviour
         instance = this;
         m_uid = NewUID();
         m_dedicated = m_isServer && Player.m_localPlayer == null && SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
+        StartClock();
         if (m_isServer)
         {
             m_worldUID = m_worldName.GetStableHashCode() * 1000003L + m_serverPort;
-            StartClock();
             if (m_openServer)
             {
                 m_listener = new TcpListener(IPAddress.Loopback, m_serverPort);

@@ -1,6 +1,7 @@
 // Stand-in for the game's network time: the server's world clock, which starts at midday of the world's first day
 // (the stand-in keeps no saved world time) and runs with this machine's clock; the server sends it to each peer as it
-// joins and every second after, and a client takes it. Also whether the world failed to load.
+// joins and every second after, and a client takes it (its own clock starts where a world's does till then). GetTime
+// is that clock as a date. Also whether the world failed to load.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,13 +10,13 @@ public partial class ZNet : MonoBehaviour
 {
     public static bool m_loadError;
 
-    public DateTime GetTime() => DateTime.UtcNow;
+    public DateTime GetTime() => new DateTime((long)(GetTimeSeconds() * TimeSpan.TicksPerSecond));
     /// <summary>How far SetNetTime moved the world's clock from this machine's.</summary>
     private double m_timeOffset;
     public double GetTimeSeconds() => (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds + m_timeOffset;
     private float m_timeSentAt;
 
-    /// <summary>Server: the world's clock starts at midday of its first day.</summary>
+    /// <summary>The world's clock starts at midday of its first day.</summary>
     private void StartClock() => SetNetTime((EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1200) * 1.5);
 
     /// <summary>Server: the clock to one peer, or to every ready peer once a second.</summary>

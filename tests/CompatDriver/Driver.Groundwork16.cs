@@ -17,6 +17,8 @@ namespace CompatDriver
             const string pov = "treextr.pathofvalheiman";
             Player player = Player.m_localPlayer;
             Vector3 at = player.transform.position + Vector3.forward * 2f;
+            // A world some hours old, so the picks can lie hours back.
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 5 * 3600);
             Setting(pov, "Tree", "WildRegrowth", 0.5f);
             Pickable fast = Spawn<Pickable>("Pickable_Blueberry", at);
             Pickable plain = Spawn<Pickable>("Pickable_Blueberry", at + Vector3.right * 10f);

@@ -285,8 +285,8 @@ namespace CuisineDriver
             Report("plant", plant != null);
             if (plant == null) yield break;
             Report("plant.soil", plant.GetComponent<ZNetView>().GetZDO().GetInt("VC_SoilIndex".GetStableHashCode()));
-            // The crop's time has come: it grows on its next check.
-            plant.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_plantTime, ZNet.instance.GetTime().AddSeconds(-6000).Ticks);
+            // The crop's time has come (the world is younger than its grow time, so the grow time is cut): it grows on its next check.
+            plant.m_growTime = plant.m_growTimeMax = 1f;
             yield return Until(() => !plant, 15f);
             Report("grown", !plant);
             yield return Until(() => !Cultivated(a), 5f);
