@@ -129,8 +129,8 @@ public partial class Player : Humanoid
     public void SetLocalPlayer() => m_localPlayer = this;
     public void SetPlayerName(string name) => m_playerName = name;
     public string GetPlayerName() => m_playerName;
-    /// <summary>The local player's id is its session's; another player's is what its ZDO holds.</summary>
-    public long GetPlayerID() => this != m_localPlayer && m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) != 0L ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : ZNet.GetUID();
+    /// <summary>The local player's id is its character's (the profile's); another player's is what its ZDO holds.</summary>
+    public long GetPlayerID() => this != m_localPlayer && m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) != 0L ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L;
     public override bool IsPlayer() => true;
     public Skills GetSkills() => m_skills;
     public override bool IsTeleporting() => m_teleporting;

@@ -1,9 +1,11 @@
-// Stand-in for the game's session objects: Game (the player profile), PlayerProfile, Localization,
+// Stand-in for the game's session objects: Game (the player profile), PlayerProfile (a character: its name and its
+// own id, kept in the character's save characters_local/<name>.fch), Localization,
 // Menu (the pause menu), MessageHud (records and prints the messages shown), and GameStart, the
 // stand-in's own way in (not the game's API) that the host calls to start a dedicated server, a
 // client of one, or a host with a local player, the way the game's start menu would.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -13,8 +15,20 @@ public partial class PlayerProfile
 {
     private readonly string m_playerName;
     public readonly Dictionary<string, float> m_itemCraftStats = new Dictionary<string, float>();
+    private long m_playerID;
     public PlayerProfile(string playerName) { m_playerName = playerName; }
     public string GetName() => m_playerName;
+    /// <summary>The character's own id, the same from one session to the next: read from its save, made at random when it has none.</summary>
+    public long GetPlayerID()
+    {
+        if (m_playerID != 0L) return m_playerID;
+        string path = Path.Combine(Application.persistentDataPath, "characters_local", m_playerName + ".fch");
+        if (File.Exists(path)) return m_playerID = long.Parse(File.ReadAllText(path));
+        m_playerID = ZNet.NewUID();
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, m_playerID.ToString());
+        return m_playerID;
+    }
     public void IncrementStatItemCraft(string prefabName, float amount = 1f, bool cheated = false)
     {
         m_itemCraftStats.TryGetValue(prefabName, out float n);
@@ -173,7 +187,8 @@ public static partial class GameStart
         {
             GameObject playerGo = new GameObject("Player");
             playerGo.transform.SetParent(s_gameRoot.transform, false);
-            playerGo.AddComponent<ZNetView>();
+            // As the player prefab's, the player's view is not persistent: a world save does not keep the player.
+            playerGo.AddComponent<ZNetView>().GetZDO().Persistent = false;
             Player.AddBody(playerGo);
             Player player = playerGo.AddComponent<Player>();
             player.SetPlayerName(playerName);

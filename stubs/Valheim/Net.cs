@@ -352,7 +352,7 @@ public partial class ZNet : MonoBehaviour
         }
     }
 
-    private static long NewUID() { byte[] b = new byte[8]; System.Security.Cryptography.RandomNumberGenerator.Fill(b); return Math.Abs(BitConverter.ToInt64(b, 0) >> 1) + 1; }
+    internal static long NewUID() { byte[] b = new byte[8]; System.Security.Cryptography.RandomNumberGenerator.Fill(b); return Math.Abs(BitConverter.ToInt64(b, 0) >> 1) + 1; }
 
     private void OnAccept(IAsyncResult ar)
     {

@@ -167,7 +167,7 @@ namespace MidgardPlus.Content
             if (Fallen.TryGetValue(owner, out List<Row> gone)) listing.Rows.AddRange(gone);
             listing.Owned = listing.Rows.Count(r => r.State == 0);
             listing.Needed = NeedsHouse;
-            listing.Houses = HousesOf(sender);
+            listing.Houses = HousesOf(Parties.WhoSent(sender));
             listing.Cap = listing.Houses * (PerHouse != null ? PerHouse.Value : 1);
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, ListRpc, Write(listing));
         }

@@ -14,6 +14,7 @@ namespace MidgardPlus.Content
     /// party, or both) when they join and as they play; it only adds to maps. "Keep my map to myself" keeps a player's
     /// land (and markers) from being sent and lets nothing shared in.
     /// </summary>
+    [HarmonyPatch]
     internal static partial class MapShare
     {
         public static ConfigEntry<bool> KeepMine;
@@ -89,6 +90,15 @@ namespace MidgardPlus.Content
             }
             foreach (long gone in Given.Keys.Where(p => !here.Contains(p) || Keeping.Contains(p)).ToList()) Given.Remove(gone);
             foreach (long gone in GivenMarkers.Keys.Where(p => !here.Contains(p) || Keeping.Contains(p)).ToList()) GivenMarkers.Remove(gone);
+        }
+
+        /// <summary>Server: a player who leaves is given everything again when they come back, however soon.</summary>
+        [HarmonyPrefix, HarmonyPatch(typeof(ZNet), nameof(ZNet.Disconnect))]
+        private static void Left(ZNetPeer peer)
+        {
+            long player = Parties.WhoSent(peer.m_uid);
+            Given.Remove(player);
+            GivenMarkers.Remove(player);
         }
 
         /// <summary>A new session: its calls, and on a server the shared land kept for its world.</summary>
