@@ -1,6 +1,7 @@
 // The host example: loads the plugins the way the mod loader does (BepInEx stand-in's Chainloader),
 // starts the game as a dedicated server, a client of one, or a host with a local player, over
-// loopback TCP, and runs frames until stopped (Ctrl+C, "quit" on standard input) or a frame count.
+// loopback TCP, and runs frames until stopped (Ctrl+C, "quit" on standard input) or a frame count; as it quits, a
+// server or a host saves its world, as the game does, and finds it again at the next start with the same root and world.
 //
 //   dotnet run --project host -- --role server|client|host [--port 2456] [--player NAME]
 //                                [--world NAME] [--frames N] [--root DIR]
@@ -58,6 +59,7 @@ internal static class Program
             if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
         }
 
+        ZNet.instance?.SaveWorld(true);
         GameStart.Stop();
         Engine.Frame();
         System.Console.WriteLine("Stopped");

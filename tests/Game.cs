@@ -35,6 +35,7 @@ namespace Tests
         public Game()
         {
             Paths.SetRoot(Path.Combine(Root, "client"));
+            Application.persistentDataPath = Path.Combine(Root, "client", "save");
             BepInEx.Logging.ManualLogSource.Logged += (source, level, text) => Logs.Enqueue(source + ": " + text);
             Plugins = Chainloader.LoadFrom(AppContext.BaseDirectory);
         }

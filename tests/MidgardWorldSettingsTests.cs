@@ -294,7 +294,7 @@ namespace Tests
         {
             // The game's own: maps are only shared at cartography tables, so no shared map is kept.
             string hosted = Path.Combine(Application.persistentDataPath, "worlds_local", "StandInWorld.mapshare");
-            File.Delete(hosted);
+            if (File.Exists(hosted)) File.Delete(hosted);
             Host();
             try { Engine.Run(400); Assert.False(File.Exists(hosted)); }
             finally { Leave(); }
@@ -441,10 +441,11 @@ namespace Tests
                 Assert.Contains(game.Logs, l => l.Contains("copying the data of " + all + " objects for the " + written + " it writes"));
                 Set(HearthSave.Smooth, true);
                 ZNet.instance.SaveWorldAndPlayerProfiles();
-                Assert.Equal(gameSave, File.ReadAllBytes(file));
+                // The same file after the world's clock.
+                Assert.Equal(gameSave.Skip(8), File.ReadAllBytes(file).Skip(8));
                 Assert.Contains(game.Logs, l => l.Contains("The world save held the game for") && l.Contains("copying the data of " + written + " objects for the " + written + " it writes"));
             }
-            finally { Set(HearthSave.Smooth, false); Set(Plugin.DetailedLog, false); Leave(); }
+            finally { Set(HearthSave.Smooth, false); Set(Plugin.DetailedLog, false); Leave(); File.Delete(Path.Combine(Application.persistentDataPath, "worlds_local", ZNet.m_worldName + ".db")); }
         }
 
         [Fact]

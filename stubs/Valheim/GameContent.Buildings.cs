@@ -1,6 +1,6 @@
 // Stand-in for the game's building piece prefabs named in content.json ("buildings"): a networked piece on the piece
 // layer with a box, its hammer name (and whether it may not stand on wood), and a fireplace (its most fuel and its fuel
-// item), a door or a smelter where the row says so, and its named parts. Their looks are blank.
+// item), a door, a ward or a smelter where the row says so, and its named parts. Their looks are blank.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -25,6 +25,7 @@ public static partial class GameContent
                 if (row["fuel"] != null) fire.m_fuelItem = Item((string)row["fuel"]).GetComponent<ItemDrop>();
             }
             if ((bool?)row["door"] == true) go.AddComponent<Door>();
+            if ((bool?)row["ward"] == true) go.AddComponent<PrivateArea>();
             if (row["conversions"] != null) AddSmelter(go, row);
             Parts(go.transform, row["children"] as JArray, null);
             s_prefabs.Add(go);

@@ -270,8 +270,14 @@ public partial class ZDO
         pkg.Write(m_persistent);
         pkg.Write(m_position);
         pkg.Write(m_rotation);
-        pkg.Write(m_values.Count);
-        foreach (KeyValuePair<(Type, int), object> value in m_values)
+        WriteValues(pkg, m_values);
+    }
+
+    /// <summary>The values, each with its key and a tag of its type.</summary>
+    internal static void WriteValues(ZPackage pkg, IReadOnlyCollection<KeyValuePair<(Type, int), object>> values)
+    {
+        pkg.Write(values.Count);
+        foreach (KeyValuePair<(Type, int), object> value in values)
         {
             pkg.Write(value.Key.Item2);
             switch (value.Value)
@@ -298,6 +304,13 @@ public partial class ZDO
         zdo.m_persistent = pkg.ReadBool();
         zdo.m_position = pkg.ReadVector3();
         zdo.m_rotation = pkg.ReadQuaternion();
+        zdo.ReadValues(pkg);
+        return zdo;
+    }
+
+    /// <summary>Reads back the values WriteValues wrote.</summary>
+    private void ReadValues(ZPackage pkg)
+    {
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
@@ -313,9 +326,8 @@ public partial class ZDO
                 6 => (object)pkg.ReadByteArray(),
                 _ => throw new NotSupportedException("ZDO value tag"),
             };
-            zdo.m_values[(value.GetType(), key)] = value;
+            m_values[(value.GetType(), key)] = value;
         }
-        return zdo;
     }
 
     internal void CopyFrom(ZDO other)

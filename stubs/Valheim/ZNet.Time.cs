@@ -1,6 +1,6 @@
 // Stand-in for the game's network time: the server's world clock, which starts at midday of the world's first day
-// (the stand-in keeps no saved world time) and runs with this machine's clock; the server sends it to each peer as it
-// joins and every second after, and a client takes it. Also whether the world failed to load.
+// (or goes on from the time in the world's save, ZNet.Save.cs) and runs with this machine's clock; the server sends
+// it to each peer as it joins and every second after, and a client takes it. Also whether the world failed to load.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

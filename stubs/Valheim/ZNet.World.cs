@@ -1,5 +1,5 @@
-// Stand-in for the game's ZNet world start: on its first frame a server loads its world. The stand-in
-// keeps no world saves, so a world starts without objects; loading it marks it loaded and names it (ZNet.World).
+// Stand-in for the game's ZNet world start: on its first frame a server loads its world: it reads back the world's
+// save when there is one (ZNet.Save.cs), or starts without objects, then marks it loaded and names it (ZNet.World).
 using System;
 using UnityEngine;
 
@@ -15,6 +15,7 @@ public partial class ZNet : MonoBehaviour
     public void ServerLoadWorld()
     {
         m_loadError = false;
+        LoadWorld();
         m_worldLoaded = true;
         World = new World { m_name = m_worldName };
     }

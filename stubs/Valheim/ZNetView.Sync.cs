@@ -1,6 +1,6 @@
 // Stand-in for the game's ZNetView creation controls: a view made while init is disabled gets no ZDO
-// (placement ghosts), a view made for a ZDO that arrived from another peer takes that ZDO, and the
-// owner's Destroy destroys the object with its ZDO.
+// (placement ghosts), a view made for a ZDO that arrived from another peer or from the world's save takes that ZDO,
+// and the owner's Destroy destroys the object with its ZDO.
 using System;
 using UnityEngine;
 
@@ -24,7 +24,7 @@ public partial class ZNetScene : MonoBehaviour
 
     internal System.Collections.Generic.IEnumerable<ZNetView> Instances() => new System.Collections.Generic.List<ZNetView>(m_instances.Values);
 
-    /// <summary>Makes the object of a ZDO that arrived from another peer; false for an unknown prefab.</summary>
+    /// <summary>Makes the object of a ZDO that arrived from another peer or from the world's save; false for an unknown prefab.</summary>
     internal bool CreateObject(ZDO zdo)
     {
         GameObject prefab = GetPrefab(zdo.GetPrefab());

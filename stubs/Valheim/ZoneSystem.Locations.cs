@@ -1,10 +1,12 @@
 // Stand-in for the game's ZoneSystem location placing: the locations a world is given (m_locations) get their spots
-// when a server first runs its world (GenerateLocations, each location through GenerateLocationsTimeSliced), and an
-// instance is put up when the ground of its zone is made (PlaceLocations). The stand-in keeps no world save, so a world
-// started again finds the same spots from the same seed.
+// when a server runs its world (GenerateLocations, each location through GenerateLocationsTimeSliced; a world started
+// again finds the same spots from the same seed), and an instance is put up when the ground of its zone is first made
+// (PlaceLocations). The world's save keeps the zones whose content was made, so a world started again does not put up
+// their locations twice.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using UnityEngine;
 
 public partial class ZoneSystem
@@ -36,6 +38,17 @@ public partial class ZoneSystem
     }
 
     private bool IsZoneGenerated(Vector2s zoneID) => m_generatedZones.Contains(zoneID);
+
+    internal void SaveZones(BinaryWriter writer)
+    {
+        writer.Write(m_generatedZones.Count);
+        foreach (Vector2s zone in m_generatedZones) { writer.Write(zone.x); writer.Write(zone.y); }
+    }
+
+    internal void LoadZones(BinaryReader reader)
+    {
+        for (int count = reader.ReadInt32(); count > 0; count--) m_generatedZones.Add(new Vector2s(reader.ReadInt16(), reader.ReadInt16()));
+    }
 
     /// <summary>Where the location of that name stands, put up or not (its icon shows always).</summary>
     public bool GetLocationIcon(string name, out Vector3 pos)

@@ -56,7 +56,7 @@ public partial class ZoneSystem : MonoBehaviour
                 CreateZone(new Vector2s((short)x, (short)y));
     }
 
-    /// <summary>Makes the zone's ground if it is not there yet.</summary>
+    /// <summary>Makes the zone's ground if it is not there yet, and the first time its content (its locations).</summary>
     public void CreateZone(Vector2s zone)
     {
         if (m_zones.TryGetValue(zone, out GameObject existing) && existing != null) return;
@@ -64,7 +64,6 @@ public partial class ZoneSystem : MonoBehaviour
         ground.name = "Zone " + zone;
         ground.transform.SetParent(transform, true);
         m_zones[zone] = ground;
-        m_generatedZones.Add(zone);
-        PlaceLocations(zone);
+        if (m_generatedZones.Add(zone)) PlaceLocations(zone);
     }
 }
