@@ -1328,6 +1328,11 @@ namespace Tests
 
             With(Plugin.WorldSaveIntervalMinutes, 45, () => Assert.Equal(2700f, global::Game.m_saveInterval));
             With(Plugin.WorldSaveIntervalMinutes, 30, () => Assert.Equal(1800f, global::Game.m_saveInterval));
+            // Every minute: the host saves its world once in its next 61 seconds.
+            int saves = ZNet.instance.m_saveCount;
+            With(Plugin.WorldSaveIntervalMinutes, 1, () => Engine.RunSeconds(61f));
+            Assert.Equal(saves + 1, ZNet.instance.m_saveCount);
+            System.IO.File.Delete(System.IO.Path.Combine(Application.persistentDataPath, "worlds_local", ZNet.m_worldName + ".db"));
             Stop();
         }
 

@@ -209,8 +209,10 @@ namespace Tests
                 Assert.True(me.InBed());
                 GetUp();
                 DayAt(0.35);
+                int shown = MessageHud.instance.m_shown.Count;
                 AltUse();
-                Assert.Equal("$msg_cantsleep", LastMessage());
+                Assert.False(me.InBed());
+                Assert.Contains(MessageHud.instance.m_shown.Skip(shown), m => m.text == "$msg_cantsleep");
 
                 // Inside the stranger's ward: their cart and boat stay put, the player's own cart goes; outside, any boat.
                 Ward(new Vector3(20, 0, 20), Stranger);

@@ -12,6 +12,7 @@ public partial class Game
 
     private void Update()
     {
+        UpdateSaving(Time.deltaTime);
         if (!m_spawnOnJoin || Player.m_localPlayer == null || ZNet.instance == null || ZNet.instance.GetServerPeer() == null) return;
         if (ZDOMan.instance == null || !ZDOMan.instance.m_haveServerData) return;
         m_spawnOnJoin = false;
