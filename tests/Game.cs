@@ -40,6 +40,9 @@ namespace Tests
             Plugins = Chainloader.LoadFrom(AppContext.BaseDirectory);
         }
 
+        /// <summary>The in-process game's save of the world of that name.</summary>
+        public static string SavedWorld(string world) => Path.Combine(Application.persistentDataPath, "worlds_local", world + ".db");
+
         public static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);

@@ -408,7 +408,7 @@ namespace Tests
                 Assert.Equal(saves + 1, ZNet.instance.m_saveCount);
                 Assert.True(Said("The world is saved."));
             }
-            finally { Leave(); File.Delete(Path.Combine(Application.persistentDataPath, "worlds_local", ZNet.m_worldName + ".db")); }
+            finally { Leave(); File.Delete(Game.SavedWorld(ZNet.m_worldName)); }
         }
 
         [Fact]

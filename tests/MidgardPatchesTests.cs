@@ -1332,7 +1332,7 @@ namespace Tests
             int saves = ZNet.instance.m_saveCount;
             With(Plugin.WorldSaveIntervalMinutes, 1, () => Engine.RunSeconds(61f));
             Assert.Equal(saves + 1, ZNet.instance.m_saveCount);
-            System.IO.File.Delete(System.IO.Path.Combine(Application.persistentDataPath, "worlds_local", ZNet.m_worldName + ".db"));
+            System.IO.File.Delete(Game.SavedWorld(ZNet.m_worldName));
             Stop();
         }
 

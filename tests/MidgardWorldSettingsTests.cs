@@ -454,7 +454,7 @@ namespace Tests
                     zdo.Set("name", "thing " + i);
                 }
                 int all = ZDOMan.instance.AllZDOs().Count(), written = ZDOMan.instance.AllZDOs().Count(z => z.Persistent);
-                string file = Path.Combine(Application.persistentDataPath, "worlds_local", ZNet.m_worldName + ".db");
+                string file = Game.SavedWorld(ZNet.m_worldName);
                 ZNet.instance.SaveWorldAndPlayerProfiles();
                 byte[] gameSave = File.ReadAllBytes(file);
                 Assert.Contains(game.Logs, l => l.Contains("copying the data of " + all + " objects for the " + written + " it writes"));
@@ -464,7 +464,7 @@ namespace Tests
                 Assert.Equal(gameSave.Skip(8), File.ReadAllBytes(file).Skip(8));
                 Assert.Contains(game.Logs, l => l.Contains("The world save held the game for") && l.Contains("copying the data of " + written + " objects for the " + written + " it writes"));
             }
-            finally { Set(HearthSave.Smooth, false); Set(Plugin.DetailedLog, false); Leave(); File.Delete(Path.Combine(Application.persistentDataPath, "worlds_local", ZNet.m_worldName + ".db")); }
+            finally { Set(HearthSave.Smooth, false); Set(Plugin.DetailedLog, false); Leave(); File.Delete(Game.SavedWorld(ZNet.m_worldName)); }
         }
 
         [Fact]

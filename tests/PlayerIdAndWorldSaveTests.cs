@@ -62,7 +62,7 @@ namespace Tests
             finally
             {
                 GameStart.Stop();
-                File.Delete(Path.Combine(Application.persistentDataPath, "worlds_local", World + ".db"));
+                File.Delete(Game.SavedWorld(World));
             }
         }
     }
