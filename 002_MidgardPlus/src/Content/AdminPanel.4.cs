@@ -180,7 +180,7 @@ internal static partial class AdminPanel
             });
             read = () => pending[0];
         }
-        else if (type.IsEnum && !type.IsDefined(typeof(FlagsAttribute), false))
+        else if (type.IsEnum && type != typeof(KeyCode) && !type.IsDefined(typeof(FlagsAttribute), false))
         {
             var pick = MakeButton(card, pending[0], false, null, false);
             Sized(pick, 0f, 36f, 1f);
