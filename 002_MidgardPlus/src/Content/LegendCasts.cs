@@ -438,14 +438,14 @@ namespace MidgardPlus.Content
             way = look;
             break;
 
-          // Comes down from above the target, the struck point or a spot
-          // ahead of the wielder.
+          // A shot comes down from above the target, the struck point or a
+          // spot ahead of the wielder; anything else is laid at that spot.
           case "sky":
             Vector3 sky = target != null ? target.transform.position :
                           (point != Vector3.zero ? point : player.transform.position + look * Mathf.Max(6f, cast.Range));
 
-            at  = sky + Vector3.up * cast.Height;
-            way = Vector3.down;
+            at  = found.Mode == Mode.Shot ? sky + Vector3.up * cast.Height : sky;
+            way = found.Mode == Mode.Shot ? Vector3.down : look;
             break;
         }
 
