@@ -433,6 +433,15 @@ namespace Tests
                 ZDO zdo = me.GetComponent<ZNetView>().GetZDO();
                 Engine.RunSeconds(0.6f);
                 Assert.Equal(0.08f, zdo.GetFloat("MP_LegendGlowR", -1f), 2);
+                // A lamp in the blade dims with it, and each rebuilt look scans it from its built strength.
+                Light lamp = HarmonyLib.Traverse.Create(me.GetVisEquipment()).Field<GameObject>("m_rightItemInstance").Value.AddComponent<Light>();
+                lamp.intensity = 2f;
+                for (int rebuilt = 0; rebuilt < 2; rebuilt++)
+                {
+                    HeldLooks.Version++;
+                    Engine.RunSeconds(0.3f);
+                    Assert.Equal(0.16f, lamp.intensity, 3);
+                }
                 Console("midgardplus legend grow 100");
                 Engine.RunSeconds(0.6f);
                 Assert.Equal(1f, zdo.GetFloat("MP_LegendGlowR", -1f), 2);

@@ -78,6 +78,11 @@ internal static class LegendGlow
 
         internal void Forget()
         {
+            // Lamps and particles are put back at their built strength before they are let go,
+            // so a later scan reads them undimmed.
+            for (var i = 0; i < Lamps.Count; i++) if (Lamps[i] != null) Lamps[i].intensity = LampBase[i];
+            for (var i = 0; i < Puffs.Count; i++)
+                if (Puffs[i] != null) { var em = Puffs[i].emission; em.rateOverTimeMultiplier = PuffBase[i]; }
             Host = null;
             Shine = -1f;
             Built = -1;
@@ -474,7 +479,13 @@ internal static class LegendGlow
                 LegendLit.Read(player, LeftRead));
         }
         foreach (var kv in Others) if (!kv.Value.Alive) Gone.Add(kv.Key);
-        for (var i = 0; i < Gone.Count; i++) Others.Remove(Gone[i]);
+        for (var i = 0; i < Gone.Count; i++)
+        {
+            var gone = Others[Gone[i]];
+            gone.Right.Forget();
+            gone.Left.Forget();
+            Others.Remove(Gone[i]);
+        }
         Gone.Clear();
     }
 
