@@ -217,7 +217,7 @@ internal static class ZdoSweep
             var hash = obj.GetPrefab();
             for (var j = 0; j < hashes.Length; j++)
             {
-                if (hash == hashes[j])
+                if (hash == hashes[j] && !found.Contains(obj))
                 {
                     found.Add(obj);
                     break;
