@@ -7,7 +7,7 @@ namespace MidgardPlus
     public partial class Plugin
     {
         /// <summary>Binds the settings of the rest of the Patches slice's own classes: dual wielding and the world grid.</summary>
-        private void BindPatches2()
+        private void BindDualWieldAndGrid()
         {
             DualWield.Enabled = Bind("0 - Features", "Dual wielding", false, "Hold the off-hand key while equipping a one-handed weapon, with a weapon already in your right hand, and it goes to your left hand; your swings then alternate between the hands. This is a server setting.");
             DualWield.OffHandKey = Config.Bind("0 - Features", "Off-hand key", new KeyboardShortcut(KeyCode.LeftAlt), "Hold it while equipping a weapon to put it in the left hand.");

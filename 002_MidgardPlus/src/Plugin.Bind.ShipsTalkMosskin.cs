@@ -10,7 +10,7 @@ namespace MidgardPlus
         /// Binds the settings of the rest of the world slice: the longship upgrades and the surtling boost, the
         /// village folk's talk, and the Mosskin boss the boss director stages.
         /// </summary>
-        private void BindWorld2()
+        private void BindShipsTalkMosskin()
         {
             const string sec = "10 - Sailing";
             ShipKit.Enabled = Bind(sec, "Longship upgrades", false, "A post by a longship's mast sells it fittings one by one: a tent, a trader lantern, shields, dyed sails, a mast that lowers, a deck brazier, then barrels and crates that each add a row to its hold. E at the post buys the next, Shift+E lowers or raises the mast; once all are fitted E dyes the sails. A wrecked longship leaves what its fittings cost. This is a server setting.");

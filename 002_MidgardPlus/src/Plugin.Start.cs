@@ -103,9 +103,9 @@ namespace MidgardPlus
             BindAdmin();
             BindCompanions();
             BindPatches();
-            BindPatches2();
+            BindDualWieldAndGrid();
             BindBossBalance();
-            BindWorld2();
+            BindShipsTalkMosskin();
             BindSieges();
             BindDiscordPosts();
             BindNewSkills();
