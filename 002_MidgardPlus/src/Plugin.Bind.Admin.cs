@@ -7,7 +7,7 @@ namespace MidgardPlus
     public partial class Plugin
     {
         /// <summary>
-        /// Binds the settings the admin panel and its tools read (the admin slice): the keys that open
+        /// Binds the settings the admin panel and its tools read: the keys that open
         /// the panel, the console switches, the map teleport, the leaderboard, the credits and the
         /// settings the radial menu lets players change.
         /// </summary>

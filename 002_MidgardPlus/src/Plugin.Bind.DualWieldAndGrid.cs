@@ -6,7 +6,7 @@ namespace MidgardPlus
 {
     public partial class Plugin
     {
-        /// <summary>Binds the settings of the rest of the Patches slice's own classes: dual wielding and the world grid.</summary>
+        /// <summary>Binds the settings of dual wielding and the world grid.</summary>
         private void BindDualWieldAndGrid()
         {
             DualWield.Enabled = Bind("0 - Features", "Dual wielding", false, "Hold the off-hand key while equipping a one-handed weapon, with a weapon already in your right hand, and it goes to your left hand; your swings then alternate between the hands. This is a server setting.");

@@ -11,7 +11,7 @@ namespace MidgardPlus
 
         /// <summary>
         /// Binds the settings held by the chest, storage, map, label, lantern, ground-tool and
-        /// trait classes (the Content files of the misc slice).
+        /// trait classes.
         /// </summary>
         private void BindMisc()
         {

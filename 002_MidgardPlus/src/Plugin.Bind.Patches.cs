@@ -7,7 +7,7 @@ namespace MidgardPlus
     public partial class Plugin
     {
         /// <summary>
-        /// Binds the settings of the Patches slice's own classes that nothing else binds: what floats,
+        /// Binds the settings of the classes that nothing else binds: what floats,
         /// the container sizes and how long the Hearthguard hold a strike.
         /// </summary>
         private void BindPatches()

@@ -7,7 +7,7 @@ namespace MidgardPlus
     public partial class Plugin
     {
         /// <summary>
-        /// Binds the settings of the rest of the world slice: the longship upgrades and the surtling boost, the
+        /// Binds the settings of the longship upgrades and the surtling boost, the
         /// village folk's talk, and the Mosskin boss the boss director stages.
         /// </summary>
         private void BindShipsTalkMosskin()

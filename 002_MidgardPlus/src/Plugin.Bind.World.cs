@@ -7,7 +7,7 @@ namespace MidgardPlus
     public partial class Plugin
     {
         /// <summary>
-        /// Binds the settings of the world slice: the villages and their growth and tiers, the settlement sieges,
+        /// Binds the settings of the world: the villages and their growth and tiers, the settlement sieges,
         /// the cinematic boss fights, the Mosskin's music and the places put into old worlds.
         /// </summary>
         private void BindWorld()
