@@ -260,12 +260,12 @@ internal static class ZdoSweep
                 {
                     if (sector[i] is not { } obj)
                         continue;
-                    var hash2 = obj.GetPrefab();
+                    var objectHash = obj.GetPrefab();
                     // An object goes to one list only; if both hashes are the same, only the first
                     // list gets it.
-                    if (hash2 == hash)
+                    if (objectHash == hash)
                         found.Add(obj);
-                    else if (hash2 == otherHash)
+                    else if (objectHash == otherHash)
                         otherFound.Add(obj);
                 }
                 looked += count;
@@ -283,8 +283,8 @@ internal static class ZdoSweep
 
         // A copy of the index, so reading the second prefab leaves the first search's position
         // alone.
-        var o2 = index;
-        world.GetAllZDOsWithPrefabIterative(other, otherFound, ref o2);
+        var otherIndex = index;
+        world.GetAllZDOsWithPrefabIterative(other, otherFound, ref otherIndex);
         return world.GetAllZDOsWithPrefabIterative(prefab, found, ref index);
     }
 }

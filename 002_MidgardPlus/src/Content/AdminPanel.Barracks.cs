@@ -369,16 +369,16 @@ internal static partial class AdminPanel
             if (r == 4 && !(Plugin.HealerCompanion != null && Plugin.HealerCompanion.Value) && row.Role != 4) continue;
             // The for loop shares one r across all its passes, so each button needs its own copy;
             // capturing r itself would give every button the value 5 once the loop ends.
-            int role0 = r;
+            int choice = r;
             SmallButton(role, Loc.T("compb_role_" + (Role)r), 120f, row.Role == r,
                 delegate
                 {
                     // Clicking the role he already has sends nothing.
-                    if (row.Role == role0) return;
+                    if (row.Role == choice) return;
                     // The invariant culture keeps the role number's text free of locale
                     // formatting.
-                    Order(row, 5, role0.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                        Loc.T("barr_told_role", row.Name, Loc.T("compb_role_" + (Role)role0)));
+                    Order(row, 5, choice.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                        Loc.T("barr_told_role", row.Name, Loc.T("compb_role_" + (Role)choice)));
                 });
         }
         Spacer(role);

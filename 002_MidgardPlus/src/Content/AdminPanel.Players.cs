@@ -228,7 +228,7 @@ internal static class AdminPlayers
         if (target == null) return Loc.T("tabs_bad_id");
 
         ZNetPeer peer = FindPeer(target);
-        string who2 = peer != null ? peer.m_playerName + " (" + target + ")" : target;
+        string whom = peer != null ? peer.m_playerName + " (" + target + ")" : target;
         // Adds the online player's own host name when one is found, and otherwise the id exactly
         // as typed.
         string account = peer != null ? peer.m_socket.GetHostName() : target;
@@ -237,14 +237,14 @@ internal static class AdminPlayers
         switch (action)
         {
             case "admin":
-                if (ContainsId(net, admins, target)) return Loc.T("tabs_already_admin", who2);
+                if (ContainsId(net, admins, target)) return Loc.T("tabs_already_admin", whom);
                 admins.Add(account);
                 Resend(net);
-                Plugin.Log.LogInfo("Admin " + who + " made " + who2 + " an admin.");
-                return Loc.T("tabs_now_admin", who2);
+                Plugin.Log.LogInfo("Admin " + who + " made " + whom + " an admin.");
+                return Loc.T("tabs_now_admin", whom);
             case "unadmin":
                 List<string> had = Matching(admins, target);
-                if (had.Count == 0) return Loc.T("tabs_not_on_admin_list", who2);
+                if (had.Count == 0) return Loc.T("tabs_not_on_admin_list", whom);
                 // Refused only when you are removing yourself and every entry on the list matches
                 // you. For example, two entries that are both your id in different forms give 2 <=
                 // 2, which would leave the list empty.
@@ -253,35 +253,35 @@ internal static class AdminPlayers
                 // the list.
                 foreach (string name in had) admins.Remove(name);
                 Resend(net);
-                Plugin.Log.LogInfo("Admin " + who + " took " + who2 + " off the admin list.");
-                return Loc.T("tabs_not_admin_anymore", who2);
+                Plugin.Log.LogInfo("Admin " + who + " took " + whom + " off the admin list.");
+                return Loc.T("tabs_not_admin_anymore", whom);
             case "kick":
                 // The self and host checks come before the online check, so these refusals apply
                 // whether or not the target is online.
                 if (self) return Loc.T("tabs_kick_self");
                 if (IsHost(target)) return Loc.T("tabs_kick_host");
-                if (peer == null) return Loc.T("tabs_not_online", who2);
+                if (peer == null) return Loc.T("tabs_not_online", whom);
                 net.Kick(peer.m_socket.GetHostName());
-                Plugin.Log.LogInfo("Admin " + who + " kicked " + who2 + ".");
-                return Loc.T("tabs_kicked", who2);
+                Plugin.Log.LogInfo("Admin " + who + " kicked " + whom + ".");
+                return Loc.T("tabs_kicked", whom);
             case "ban":
                 if (self) return Loc.T("tabs_ban_self");
                 if (IsHost(target)) return Loc.T("tabs_ban_host");
-                if (ContainsId(net, banned, target)) return Loc.T("tabs_already_banned", who2);
+                if (ContainsId(net, banned, target)) return Loc.T("tabs_already_banned", whom);
                 // An offline id can still be banned. The kick happens only when the player is
                 // connected.
                 banned.Add(account);
                 if (peer != null) net.Kick(peer.m_socket.GetHostName());
-                Plugin.Log.LogInfo("Admin " + who + " banned " + who2 + ".");
-                return Loc.T("tabs_banned_done", who2);
+                Plugin.Log.LogInfo("Admin " + who + " banned " + whom + ".");
+                return Loc.T("tabs_banned_done", whom);
             case "unban":
                 // The banned list isn't sent to players here, because only the admin list goes
                 // through Resend.
                 List<string> was = Matching(banned, target);
-                if (was.Count == 0) return Loc.T("tabs_not_banned", who2);
+                if (was.Count == 0) return Loc.T("tabs_not_banned", whom);
                 foreach (string name in was) banned.Remove(name);
-                Plugin.Log.LogInfo("Admin " + who + " unbanned " + who2 + ".");
-                return Loc.T("tabs_unbanned", who2);
+                Plugin.Log.LogInfo("Admin " + who + " unbanned " + whom + ".");
+                return Loc.T("tabs_unbanned", whom);
         }
         return Loc.T("tabs_unknown_action");
     }

@@ -526,9 +526,9 @@ namespace MidgardPlus.Patches
             foreach (KeyValuePair<string, int> total in wanted)
             {
                 // Counted in itemQuality alone, because the game pays in that quality.
-                int short1 = total.Value - inventory.CountItems(total.Key, itemQuality);  // the pay's own number
-                if (short1 <= 0) continue;
-                int moved = PullQuality(position, total.Key, itemQuality, short1, inventory);
+                int shortfall = total.Value - inventory.CountItems(total.Key, itemQuality);  // the pay's own number
+                if (shortfall <= 0) continue;
+                int moved = PullQuality(position, total.Key, itemQuality, shortfall, inventory);
                 if (moved > 0) Plugin.Log.LogInfo("Took " + moved + " " + Shown(total.Key) + " from chests nearby.");
             }
         }
