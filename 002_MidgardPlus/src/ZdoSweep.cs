@@ -24,7 +24,7 @@ internal static class ZdoSweep
     /// The same half millisecond as BudgetMs, in stopwatch ticks; at a frequency of 10,000,000
     /// ticks a second that is 5,000 ticks.
     /// </summary>
-    private static readonly long BudgetTicks = (long)(Stopwatch.Frequency * 0.5 / 1000.0);
+    private static readonly long BudgetTicks = (long)(Stopwatch.Frequency * BudgetMs / 1000.0);
     /// <summary>
     /// Null when the field cannot be reached, and every sweep then falls back to the game's own
     /// prefab iteration.

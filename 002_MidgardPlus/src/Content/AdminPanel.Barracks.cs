@@ -401,7 +401,7 @@ internal static partial class AdminPanel
         {
             // Dismissing takes two clicks within 4 seconds: the first only relabels the button,
             // and the second within the window sends the order.
-            if (Time.unscaledTime - _barrDismissAt > 4f)
+            if (Time.unscaledTime - _barrDismissAt > ConfirmSeconds)
             {
                 _barrDismissAt = Time.unscaledTime;
                 SetText(_barrDismiss, Loc.T("barr_dismiss_sure"));
@@ -450,7 +450,7 @@ internal static partial class AdminPanel
         // The 7 m limit must match the reopen check in CloseLoadout. A larger reopen range would
         // open the barracks only for this tick to close it again.
         if (me == null || me.IsDead() || _barrHouse == null || !_barrHouse.Standing
-            || !CompanionBarracks.On || Vector3.Distance(me.transform.position, _barrHouse.transform.position) > 7f)
+            || !CompanionBarracks.On || Vector3.Distance(me.transform.position, _barrHouse.transform.position) > BarrReach)
         {
             CloseBarracks();
             return;
@@ -460,7 +460,7 @@ internal static partial class AdminPanel
         if (ControllerUi.CancelPressed() && !Typing()) { CloseBarracks(); return; }
         // The check for a value above zero skips the disarmed -100 state. After 4 seconds an armed
         // button goes back to its plain label.
-        if (_barrDismiss != null && _barrDismissAt > 0f && Time.unscaledTime - _barrDismissAt > 4f)
+        if (_barrDismiss != null && _barrDismissAt > 0f && Time.unscaledTime - _barrDismissAt > ConfirmSeconds)
         {
             _barrDismissAt = -100f;
             SetText(_barrDismiss, Loc.T("barr_dismiss"));
@@ -526,7 +526,7 @@ internal static partial class AdminPanel
         Hold();
         Player me = Player.m_localPlayer;
         if (reopen && home != null && home.Standing && me != null
-            && Vector3.Distance(me.transform.position, home.transform.position) <= 7f)
+            && Vector3.Distance(me.transform.position, home.transform.position) <= BarrReach)
             OpenBarracks(home);
     }
 

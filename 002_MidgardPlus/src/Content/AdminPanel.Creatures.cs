@@ -173,9 +173,9 @@ namespace MidgardPlus.Content {
             }
             // Only the first 150 matches get rows. With 400 matches, the note reports the count
             // and 150 rows follow.
-            if (matches.Count > 150)
-                Note(_content, Loc.Plural("panel_too_many", matches.Count, 150));
-            foreach (SpawnInfo info in matches.Take(150)) {
+            if (matches.Count > ListLimit)
+                Note(_content, Loc.Plural("panel_too_many", matches.Count, ListLimit));
+            foreach (SpawnInfo info in matches.Take(ListLimit)) {
                 string prefab = info.Prefab;
                 // Captured now; _spawnIndex is rebuilt, never changed under a live row.
                 string label = info.Name;
@@ -357,7 +357,7 @@ namespace MidgardPlus.Content {
                 float high = WeatherWindHigh != null ? WeatherWindHigh(setup) : 0f;
                 names.Add(new WeatherChoice {
                     Name = key,
-                    Waves = Mathf.Clamp(low, WindFloor, 1f) * 2f + Mathf.Clamp(high, WindFloor, 1f),
+                    Waves = Mathf.Clamp(low, WindFloor, WindCeiling) * 2f + Mathf.Clamp(high, WindFloor, WindCeiling),
                     Raw = Mathf.Min(low, 1000f) * 2f + Mathf.Min(high, 1000f)
                 });
             }

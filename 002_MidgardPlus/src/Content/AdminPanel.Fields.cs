@@ -62,7 +62,7 @@ namespace MidgardPlus.Content
         /// How many setting rows are drawn at the start. A larger value means more UI objects are
         /// built per refresh.
         /// </summary>
-        private static int _settingShown = 60;
+        private static int _settingShown = SettingPage;
         /// <summary>
         /// A long key mapped to a list of longs. A list allows several entries per key, so repeated
         /// requests from one sender can be counted.
@@ -331,7 +331,7 @@ namespace MidgardPlus.Content
         /// <summary>
         /// Default panel size in pixels, 1100 by 760.
         /// </summary>
-        private static Vector2 _size = new Vector2(1100f, 760f);
+        private static Vector2 _size = new Vector2(Width, Height);
 
         /// <summary>
         /// Each row is laid out as: [0] a feature slug, [1] the config section it belongs under,

@@ -231,14 +231,14 @@ namespace MidgardPlus.Content
             // A sender already past eight in the window is dropped without any answer and without
             // being recorded. Only the ninth request is answered "too many", so a flood gets one
             // refusal message instead of one per request.
-            if (times.Count > 8)
+            if (times.Count > RequestsPerWindow)
             {
                 return false;
             }
             times.Add(now);
             // Requests one to eight in the window pass. The ninth is recorded and then refused, so
             // it keeps counting until it ages out of the window.
-            if (times.Count > 8)
+            if (times.Count > RequestsPerWindow)
             {
                 Refuse(sender, Loc.T("rest_admin_too_many"), "too many settings requests, ignoring more for a few seconds");
                 return false;

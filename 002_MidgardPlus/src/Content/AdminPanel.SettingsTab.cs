@@ -26,7 +26,7 @@ internal static partial class AdminPanel
         search.onValueChanged.AddListener(value =>
         {
             _settingSearch = value ?? "";
-            _settingShown = 60;
+            _settingShown = SettingPage;
             // Deferred through Later, unlike the toggles, which refill at once.
             Later(() => FillSettings(GUIManager.Instance));
         });
@@ -36,7 +36,7 @@ internal static partial class AdminPanel
         clearedButton.onClick.AddListener(() =>
         {
             _changedOnly = !_changedOnly;
-            _settingShown = 60;
+            _settingShown = SettingPage;
             SetActive(clearedButton, _changedOnly);
             // Told only to a connected client turning the filter on.
             if (_changedOnly && ZNet.instance != null && !ZNet.instance.IsServer())
@@ -52,7 +52,7 @@ internal static partial class AdminPanel
         onButton.onClick.AddListener(() =>
         {
             _onlyOn = !_onlyOn;
-            _settingShown = 60;
+            _settingShown = SettingPage;
             SetActive(onButton, _onlyOn);
             FillSettings(GUIManager.Instance);
         });
@@ -188,7 +188,7 @@ internal static partial class AdminPanel
             {
                 _mod = guid;
                 _settingSearch = "";
-                _settingShown = 60;
+                _settingShown = SettingPage;
                 ShowTab();
             });
             Sized(button, -1f, 50f, 1f);
