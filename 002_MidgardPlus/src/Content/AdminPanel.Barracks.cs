@@ -43,7 +43,7 @@ internal static partial class AdminPanel
     {
         RectTransform t = NewRect("Sides", parent);
         HorizontalLayoutGroup h = t.gameObject.AddComponent<HorizontalLayoutGroup>();
-        h.spacing = LoutReach;
+        h.spacing = 14f;
         h.childControlWidth = true;
         h.childControlHeight = true;
         h.childForceExpandWidth = false;

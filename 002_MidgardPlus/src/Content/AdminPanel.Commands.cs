@@ -786,7 +786,7 @@ internal static partial class AdminPanel
         _picker = full.gameObject;
 
         // A veil behind it closes it on a press outside the list.
-        _picker.AddComponent<Image>().color = new Color(0f, 0f, 0f, HoverHold);
+        _picker.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.25f);
         var veil = _picker.AddComponent<Button>();
         veil.transition = Selectable.Transition.None;
         veil.onClick.AddListener(ClosePicker);

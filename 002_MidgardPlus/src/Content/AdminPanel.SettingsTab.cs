@@ -197,7 +197,7 @@ internal static partial class AdminPanel
             Stretch(look.Label.rectTransform, 12f, 6f, 10f, 0f);
 
             string how = Loc.Plural(searching ? "panel_mod_found" : _changedOnly ? "panel_mod_changed" : "panel_mod_settings", shown);
-            Text version = Label(button.transform, info.Version + "  ·  " + how, FoundShown, Muted, TextAnchor.LowerLeft);
+            Text version = Label(button.transform, info.Version + "  ·  " + how, 12, Muted, TextAnchor.LowerLeft);
             Stretch(version.rectTransform, 12f, 0f, 10f, 6f);
             look.Sub = version;
             look.Paint();
