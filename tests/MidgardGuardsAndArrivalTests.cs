@@ -80,8 +80,10 @@ namespace Tests
             try
             {
                 Player me = Player.m_localPlayer;
+                // The server's settings notice may come after the refusal, so it is looked for among the messages since the tries.
+                int shown = MessageHud.instance.m_shown.Count;
                 Assert.Equal(new[] { false, false, false, false, false }, Tries(me));
-                Assert.Equal("$msg_privatezone", LastMessage());
+                Assert.Contains(MessageHud.instance.m_shown.Skip(shown), m => m.text == "$msg_privatezone");
                 // A workbench the player built inside the same ward stays theirs; outside any ward everything works.
                 CraftingStation mine = Built<CraftingStation>("piece_workbench", ward + new Vector3(-6, 0, 0), me.GetPlayerID());
                 me.Interact(mine.gameObject, false, false);
