@@ -289,7 +289,7 @@ namespace MidgardPlus.Content
 
             // A boss copy is recognised by the name the prefab was copied under:
             // anything else is not one.
-            string name = ((UnityEngine.Object)__instance.gameObject).name;
+            string name = __instance.gameObject.name;
 
             // Only prefabs copied under the MP_ prefix are considered, which keeps the profile
             // lookup off every ordinary creature.

@@ -50,7 +50,7 @@ namespace MidgardPlus.Content
             {
                 GameObject piece = new GameObject(part);
                 piece.transform.SetParent(own.transform, false);
-                ((Renderer)piece.AddComponent<MeshRenderer>()).sharedMaterial = new Material(Shader.Find("Standard"));
+                piece.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             }
 
             Animator animator = own.AddComponent<Animator>();

@@ -47,7 +47,7 @@ namespace MidgardPlus.Content
                 }
 
                 Renderer drawn = copy.AddComponent<MeshRenderer>();
-                drawn.sharedMaterial = ((Renderer)r).sharedMaterial;
+                drawn.sharedMaterial = r.sharedMaterial;
                 drawn.enabled = true;
             }
         }
