@@ -806,7 +806,7 @@ internal class CompanionBehaviour : MonoBehaviour
 
             // Besides being buried or far away: no closer for a while and not moving, outside a fight.
             bool giveUp = Time.time - _recallProgressAt > (gap >= limit ? 3f : 8f);
-            bool stuck = Time.time - _lastMovedAt > 6f;
+            bool stuck = Time.time - _lastMovedAt > StuckSeconds;
 
             // Buried or far is moved at once. Otherwise it needs all of these: a gap over 8 m, no
             // progress, no movement for 6 s, and no fight.
@@ -2644,7 +2644,7 @@ internal class CompanionBehaviour : MonoBehaviour
         }
 
         // Six seconds without a new best distance counts as stuck.
-        return Time.time - _errandProgressAt > 6f;
+        return Time.time - _errandProgressAt > StuckSeconds;
     }
 
     // One note a minute, so a gatherer out of usable work says so without filling the log.

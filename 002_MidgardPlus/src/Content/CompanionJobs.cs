@@ -138,7 +138,7 @@ internal static class CompanionJobs
             if (Read(view.GetZDO(), out Vector3 at) != JobKind.Cook) continue;
             // This is KitchenRadius squared, 64, compared against the squared distance so no root
             // is taken.
-            if ((at - pos).sqrMagnitude <= 8f * 8f) return true;
+            if ((at - pos).sqrMagnitude <= KitchenRadius * KitchenRadius) return true;
         }
         return false;
     }
@@ -217,7 +217,7 @@ internal static class CompanionJobs
     {
         // The hit buffer is shared and holds 256; past that, further colliders in the sphere are
         // never seen. Triggers count too, as some pieces are only trigger colliders.
-        int count = Physics.OverlapSphereNonAlloc(at, 3f, Hits, PieceMask, QueryTriggerInteraction.Collide);
+        int count = Physics.OverlapSphereNonAlloc(at, AnchorSearch, Hits, PieceMask, QueryTriggerInteraction.Collide);
         for (int i = 0; i < count; i++)
         {
             Collider hit = Hits[i];

@@ -798,7 +798,7 @@ namespace MidgardPlus.Content
             {
                 float along = i / 26f;
                 float angle = (along - 0.5f) * 2.35f;
-                float swell = Mathf.Sin(3.1415927f * Mathf.Clamp01(0.04f + along * 0.92f));
+                float swell = Mathf.Sin(Mathf.PI * Mathf.Clamp01(0.04f + along * 0.92f));
                 float inner = 0.66f + 0.33999997f * (1f - swell);
                 vertices[i * 2] = new Vector3(Mathf.Sin(angle) * 1f, Mathf.Cos(angle) * 1f, 0f);
                 vertices[i * 2 + 1] = new Vector3(Mathf.Sin(angle) * inner, Mathf.Cos(angle) * inner, 0f);
