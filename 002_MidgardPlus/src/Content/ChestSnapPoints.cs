@@ -69,7 +69,7 @@ internal static class ChestSnapPoints {
             GameObject prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab(name);
             // Only points marked with the chest owner are taken off, so snap points the game gave
             // are left alone.
-            if (prefab != null) { taken += AddedSnapPoint.Strip(prefab, "chest"); }
+            if (prefab != null) { taken += AddedSnapPoint.Strip(prefab, AddedSnapPoint.Chest); }
         }
         return taken;
     }
@@ -99,7 +99,7 @@ internal static class ChestSnapPoints {
                         + (x == min.x ? "Left" : "Right") + (z == min.z ? "Back" : "Front")) {
                         tag = Tag,
                     };
-                    corner.AddComponent<AddedSnapPoint>().Owner = "chest";
+                    corner.AddComponent<AddedSnapPoint>().Owner = AddedSnapPoint.Chest;
                     corner.transform.SetParent(root, false);
                     corner.transform.localPosition = new Vector3(x, y, z);
                     added++;

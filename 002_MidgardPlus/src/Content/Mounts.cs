@@ -519,7 +519,7 @@ namespace MidgardPlus.Content
 
 			if (!rideable.View.GetZDO().GetBool(ZDOVars.s_haveSaddleHash))
 			{
-				rideable.View.InvokeRPC("MP_MountTier", Mathf.Clamp(item.m_quality, 1, Mathf.Max(1, rideable.Kind.MaxTier)));
+				rideable.View.InvokeRPC(TierRpc, Mathf.Clamp(item.m_quality, 1, Mathf.Max(1, rideable.Kind.MaxTier)));
 			}
 
 			return false;
@@ -732,7 +732,7 @@ namespace MidgardPlus.Content
 				return;
 			}
 
-			view.Register<int>("MP_MountTier", delegate(long sender, int tier) { RPC_Tier(view, tier); });
+			view.Register<int>(TierRpc, delegate(long sender, int tier) { RPC_Tier(view, tier); });
 			Character body = tame.GetComponent<Character>();
 
 			Rideable rideable = new Rideable
