@@ -503,22 +503,22 @@ namespace MidgardPlus.Content
             int bestRoom = -1;
             foreach (Container chest in chests)
             {
-                Inventory inv2 = chest.GetInventory();
-                if (inv2 == null || StorageRoutes.Labelled(chest))
+                Inventory chestInventory = chest.GetInventory();
+                if (chestInventory == null || StorageRoutes.Labelled(chest))
                 {
                     continue;
                 }
                 int room = 0;
                 foreach (ItemDrop.ItemData item in take)
                 {
-                    if (!inv2.CanAddItem(item))
+                    if (!chestInventory.CanAddItem(item))
                     {
                         continue;
                     }
                     // A chest already holding the same item scores 3 for it, otherwise 1; for
                     // example two acceptable items, one matched, score 4 against 2 for an empty
                     // chest.
-                    room += inv2.CountItems(item.m_shared.m_name) > 0 ? 3 : 1;
+                    room += chestInventory.CountItems(item.m_shared.m_name) > 0 ? 3 : 1;
                 }
                 if (room > bestRoom && room > 0)
                 {

@@ -101,8 +101,8 @@ namespace MidgardPlus.Content
                     breath.Made = TrajansHrodvitnir.BuildWolf(legend, breath);
                     TrajansHrodvitnir.BuildBreath(breath);
                     return breath.Made != null ? ", and a wolf of fire on a full bar" : "";
-                case FireName name1:
-                    TrajansHrodvitnir.BuildEmber(name1);
+                case FireName fireName:
+                    TrajansHrodvitnir.BuildEmber(fireName);
                     return ", and a name written in fire";
                 default: return "";
             }

@@ -269,7 +269,7 @@ internal static class PilotSieges
             .Cast<Match>().FirstOrDefault();
         c.Put("ulfhednar_name", name);
         if (hit == null) { c.Skip("no " + name + " village in the villages list to pay tribute in"); yield break; }
-        var home2 = PilotKit.Me.transform.position;
+        var home = PilotKit.Me.transform.position;
         var village = new Vector3(float.Parse(hit.Groups[1].Value, CultureInfo.InvariantCulture),
             0f, float.Parse(hit.Groups[2].Value, CultureInfo.InvariantCulture));
         // The village is reached 2 m above terrain height so the teleport does not land
@@ -277,14 +277,14 @@ internal static class PilotSieges
         village.y = WorldGenerator.instance.GetHeight(village.x, village.z) + 2f;
         yield return Go(village);
         // The standing is read again right before paying, since the three dawns may have moved it.
-        int before2 = StandingOf(Ulfhednar);
+        int beforeTribute = StandingOf(Ulfhednar);
         yield return Say(c, "tribute", 3f, "siege", "tribute");
         yield return Standings(c, "standings_after_tribute");
-        int after2 = StandingOf(Ulfhednar);
-        c.Put("tribute_standing", before2 + " -> " + after2);
-        c.Expect(after2 > before2, "tribute did not raise the standing");
+        int afterTribute = StandingOf(Ulfhednar);
+        c.Put("tribute_standing", beforeTribute + " -> " + afterTribute);
+        c.Expect(afterTribute > beforeTribute, "tribute did not raise the standing");
         // Returns to where the player stood before the trip so later tests start from the base.
-        yield return Go(home2);
+        yield return Go(home);
     }
 
     // The treaties: a tribute limit of two a day, a trade agreement that lowers prices, a pact
@@ -313,25 +313,25 @@ internal static class PilotSieges
         PilotKit.Give("Coins", 999);
         PilotKit.Give("Coins", 999);
         yield return Standings(c, "start");
-        int gifts0 = Diplomacy.Of(ulf)?.GiftsLeft ?? -1;
-        int st0 = StandingOf(ulf);
+        int giftsBefore = Diplomacy.Of(ulf)?.GiftsLeft ?? -1;
+        int standingBefore = StandingOf(ulf);
         Diplomacy.Act(ulf, Tribute, 0);
         yield return new WaitForSeconds(1.5f);
         Diplomacy.Act(ulf, Tribute, 0);
         yield return new WaitForSeconds(1.5f);
         yield return Standings(c, "after_two_gifts");
-        int gifts1 = Diplomacy.Of(ulf)?.GiftsLeft ?? -1;
-        c.Put("gifts_left", gifts0 + " -> " + gifts1);
-        c.Put("standing_after_gifts", st0 + " -> " + StandingOf(ulf));
+        int giftsAfter = Diplomacy.Of(ulf)?.GiftsLeft ?? -1;
+        c.Put("gifts_left", giftsBefore + " -> " + giftsAfter);
+        c.Put("standing_after_gifts", standingBefore + " -> " + StandingOf(ulf));
         // The daily limit is two tributes, so two paid gifts must leave zero.
-        c.Expect(gifts1 == 0, "two window tributes left " + gifts1 + " for today");
+        c.Expect(giftsAfter == 0, "two window tributes left " + giftsAfter + " for today");
         c.Put("siege_tributes_left", SiegeScale.TributesLeft(Fame.KeyOf(me), ulf));
-        int st2 = StandingOf(ulf);
+        int standingBeforeThird = StandingOf(ulf);
         Diplomacy.Act(ulf, Tribute, 0);
         yield return new WaitForSeconds(2f);
         yield return Standings(c, "after_third_gift");
         // A third tribute on the same day must not change the standing.
-        c.Expect(StandingOf(ulf) == st2, "a third tribute in a day still raised standing");
+        c.Expect(StandingOf(ulf) == standingBeforeThird, "a third tribute in a day still raised standing");
         // on the server, top both standings up before the agreements
         if (ZNet.instance.IsServer() && StandingOf(ulf) < 15)
         {
@@ -339,22 +339,22 @@ internal static class PilotSieges
             Fame.AwardStanding(Fame.KeyOf(me), sea, 15);
         }
         // trade: the agreement is signed and the trader's prices come down
-        float buy0 = 1f, sell0 = 1f;
-        Diplomacy.TradeTerms(ZNet.GetUID(), ulf, ref buy0, ref sell0);
+        float buyBefore = 1f, sellBefore = 1f;
+        Diplomacy.TradeTerms(ZNet.GetUID(), ulf, ref buyBefore, ref sellBefore);
         Diplomacy.Act(ulf, Trade, 0);
         yield return new WaitForSeconds(2f);
         yield return Standings(c, "after_trade");
-        float buy1 = 1f, sell1 = 1f;
-        Diplomacy.TradeTerms(ZNet.GetUID(), ulf, ref buy1, ref sell1);
+        float buyAfter = 1f, sellAfter = 1f;
+        Diplomacy.TradeTerms(ZNet.GetUID(), ulf, ref buyAfter, ref sellAfter);
         c.Put("trade_until", Diplomacy.Of(ulf)?.TradeUntil);
-        c.Put("buy_scale", buy0 + " -> " + buy1);
-        c.Put("sell_scale", sell0 + " -> " + sell1);
+        c.Put("buy_scale", buyBefore + " -> " + buyAfter);
+        c.Put("sell_scale", sellBefore + " -> " + sellAfter);
         int traded = Diplomacy.Of(ulf)?.TradeUntil ?? -1;
         c.Expect(traded >= VillageLife.Today(), "the trade agreement was not signed");
         // Only the server checks the price change, expecting the buy scale to fall by 0.15, within
         // 0.01.
         if (ZNet.instance.IsServer())
-            c.Expect(Mathf.Abs(buy0 - buy1 - 0.15f) < 0.01f,
+            c.Expect(Mathf.Abs(buyBefore - buyAfter - 0.15f) < 0.01f,
                 "trade did not drop buy prices by 15%");
         // pact, then break it: a marked wolf is an enemy before the pact, stops being one while
         // it holds, and striking it down under the pact is the betrayal the faction answers
@@ -396,11 +396,11 @@ internal static class PilotSieges
         Diplomacy.Act(sea, Trade, 0);
         yield return new WaitForSeconds(2f);
         yield return Standings(c, "after_sea_trade");
-        int traded2 = Diplomacy.Of(sea)?.TradeUntil ?? -1;
-        c.Put("sea_trade_until", traded2);
+        int seaTraded = Diplomacy.Of(sea)?.TradeUntil ?? -1;
+        c.Put("sea_trade_until", seaTraded);
         // The file holds exactly two lines, the Saekonungar trade-until day then the Ulfhednar
         // war-until day, with -1 for a missing row; Check reads them back by index in that order.
-        File.WriteAllText(Persist(t), traded2 + "\n" + (Diplomacy.Of(ulf)?.WarUntil ?? -1));
+        File.WriteAllText(Persist(t), seaTraded + "\n" + (Diplomacy.Of(ulf)?.WarUntil ?? -1));
     }
 
     // run after a restart: the saved agreements must still stand

@@ -342,12 +342,12 @@ namespace MidgardPlus.Content
       Vector2 topCentre = new(0.5f, 1f);
       GameObject label = ui.CreateText(text, _panel!.transform, topCentre, topCentre, position,
         font, size, colour, true, Color.black, width, 36f, false);
-      Text? text2 = label != null ? label.GetComponent<Text>() : null;
-      if (text2 != null)
+      Text? labelText = label != null ? label.GetComponent<Text>() : null;
+      if (labelText != null)
       {
-        text2.alignment = anchor;
-        text2.horizontalOverflow = HorizontalWrapMode.Wrap;
-        text2.verticalOverflow = VerticalWrapMode.Truncate;
+        labelText.alignment = anchor;
+        labelText.horizontalOverflow = HorizontalWrapMode.Wrap;
+        labelText.verticalOverflow = VerticalWrapMode.Truncate;
       }
     }
 

@@ -102,9 +102,9 @@ namespace MidgardPlus.Content
 
                 // The title sits at the bottom edge, over the painting, outlined so
                 // it reads against the painting's mid-tones.
-                var go2 = new GameObject("Title", typeof(RectTransform));
-                go2.layer = go.layer;
-                var title = (RectTransform)go2.transform;
+                var titleObject = new GameObject("Title", typeof(RectTransform));
+                titleObject.layer = go.layer;
+                var title = (RectTransform)titleObject.transform;
                 // The title is parented to the full-screen rect, not the stage, so it does not
                 // breathe or drift with the painting.
                 title.SetParent(rect, false);
@@ -114,7 +114,7 @@ namespace MidgardPlus.Content
                 title.sizeDelta = new Vector2(900, 90);
                 title.anchoredPosition = new Vector2(0, 24);
                 // the name — the bigger line — on top, the quieter line below it
-                var layout = go2.AddComponent<VerticalLayoutGroup>();
+                var layout = titleObject.AddComponent<VerticalLayoutGroup>();
                 layout.childAlignment = TextAnchor.LowerCenter;
                 layout.childControlHeight = true;
                 layout.childControlWidth = true;
