@@ -13,7 +13,7 @@ namespace MidgardPlus.Content
     {
         /// <summary>An item a companion could take in hand: a weapon or a shield.</summary>
         public static bool Fits(ItemDrop.ItemData it) { return CompanionGear.Wearable(it); }
-        public static char Mode(Character loutBody) {  return default; }
+        public static char Mode(Character companion) {  return default; }
 
         public static bool NoWeapons(Character character) {  return default; }
         /// <summary>The gear window opens while "Companion gear" is on.</summary>

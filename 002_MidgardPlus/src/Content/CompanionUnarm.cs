@@ -10,6 +10,6 @@ namespace MidgardPlus.Content
 {
     internal static partial class CompanionUnarm
     {
-        public static char State(Character loutBody) {  return default; }
+        public static char State(Character companion) {  return default; }
     }
 }

@@ -37,17 +37,17 @@ namespace MidgardPlus.Content
         }
 
         /// <summary>A slit across the cut's flight where it struck a foe of that size, gone in a moment.</summary>
-        public static void Slit(Vector3 point, Vector3 aim, Color tone, float p3)
+        public static void Slit(Vector3 point, Vector3 aim, Color tone, float size)
         {
             Vector3 across = Vector3.Cross(aim, Vector3.up);
             if (across.sqrMagnitude < 0.0001f)
             {
                 across = Vector3.right;
             }
-            across = across.normalized * (p3 * 0.5f);
+            across = across.normalized * (size * 0.5f);
             GameObject holder = new GameObject(SlitName);
             holder.transform.position = point;
-            LineRenderer line = Line(holder, tone, SlitWidth * p3);
+            LineRenderer line = Line(holder, tone, SlitWidth * size);
             line.useWorldSpace = true;
             line.SetPositions(new[] { point - across, point + across });
             Object.Destroy(holder, SlitLasts);

@@ -63,21 +63,21 @@ namespace MidgardPlus.Content
         }
 
         /// <summary>A "/guild ..." line: shown at once or asked of the server.</summary>
-        public static void Run(string[] p0)
+        public static void Run(string[] args)
         {
             if (!On)
             {
                 Groups.Say("guild_off");
                 return;
             }
-            if (p0.Length == 0)
+            if (args.Length == 0)
             {
                 GroupTable.Group mine = Mine();
                 if (mine == null) Groups.Say("guild_none");
                 else Groups.Say("guild_info", mine.Name, string.Join(", ", mine.Names.Values));
                 return;
             }
-            Groups.Ask(AskRpc, p0);
+            Groups.Ask(AskRpc, args);
         }
 
         /// <summary>The guild and party calls, once for each session.</summary>

@@ -63,17 +63,17 @@ namespace MidgardPlus.Content
         public static bool On => Enabled != null && Enabled.Value;
 
         /// <summary>The device as the settings show it: its name, or the default one for an empty setting.</summary>
-        public static string DeviceShown(string p0)
+        public static string DeviceShown(string device)
         {
-            return string.IsNullOrEmpty(p0) ? Loc.T("voice_device_default") : p0;
+            return string.IsNullOrEmpty(device) ? Loc.T("voice_device_default") : device;
         }
 
         /// <summary>The device after this one: the default first, then each microphone the machine has, round again.</summary>
-        public static string Cycle(string p0)
+        public static string Cycle(string device)
         {
             List<string> all = new List<string> { "" };
             all.AddRange(Microphone.devices);
-            int at = all.IndexOf(p0 ?? "");
+            int at = all.IndexOf(device ?? "");
             return all[(at + 1) % all.Count];
         }
 
