@@ -800,9 +800,9 @@ internal class CompanionBehaviour : MonoBehaviour
             // Far means beyond twice the recall distance, but never less than 80 m. Example: a
             // limit of 30 m gives 80 m, and a limit of 50 m gives 100 m.
             bool far = gap > Mathf.Max(limit * 2f, 80f);
-            // Despite its name, this is true while the companion is alerted or has a target; a
-            // stuck companion is not moved out of a fight.
-            bool idle = _ai.IsAlerted() || _ai.GetTargetCreature() != null;
+            // True while the companion is alerted or has a target; a stuck companion is not moved
+            // out of a fight.
+            bool fighting = _ai.IsAlerted() || _ai.GetTargetCreature() != null;
 
             // Besides being buried or far away: no closer for a while and not moving, outside a fight.
             bool giveUp = Time.time - _recallProgressAt > (gap >= limit ? 3f : 8f);
@@ -810,7 +810,7 @@ internal class CompanionBehaviour : MonoBehaviour
 
             // Buried or far is moved at once. Otherwise it needs all of these: a gap over 8 m, no
             // progress, no movement for 6 s, and no fight.
-            if (buried || far || (gap > 8f && giveUp && stuck && !idle))
+            if (buried || far || (gap > 8f && giveUp && stuck && !fighting))
             {
                 Vector3 side = Companion.SpotBeside(follow.transform, 0);
                 // The log line is skipped for a far companion, since that jump is routine rather

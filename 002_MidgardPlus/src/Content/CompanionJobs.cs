@@ -172,8 +172,8 @@ internal static class CompanionJobs
         if (go.GetComponentInParent<Fermenter>() is Fermenter vat) { anchor = vat; return JobKind.Cook; }
         // A cauldron is a CraftingStation, not a CookingStation, so it is told apart by its piece
         // name token; a renamed token would leave it a plain crafting station.
-        if (go.GetComponentInParent<CraftingStation>() is CraftingStation wicht && IsCauldron(wicht))
-        { anchor = wicht; return JobKind.Cook; }
+        if (go.GetComponentInParent<CraftingStation>() is CraftingStation cauldron && IsCauldron(cauldron))
+        { anchor = cauldron; return JobKind.Cook; }
         return JobKind.None;
     }
 

@@ -303,7 +303,7 @@ namespace MidgardPlus.Content
                 Set("Moving", go);
             }
             }
-            finally { Timing.Add(Tm, t); }
+            finally { Timing.Add(UpdateTiming, t); }
         }
 
         internal void Swing()
@@ -340,6 +340,6 @@ namespace MidgardPlus.Content
         }
 
         // Fixed once, before anything runs.
-        private static readonly int Tm = Timing.Part("MosskinLife.Update, every one of them");
+        private static readonly int UpdateTiming = Timing.Part("MosskinLife.Update, every one of them");
     }
 }
