@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    public sealed class GroundworkCompat2Tests
+    public sealed class GroundworkFarmingCompatTests
     {
         /// <summary>Job 4: a wild forage regrows by PoV's stored rate; the rate goes once it has regrown.</summary>
         [Fact]
