@@ -1,5 +1,5 @@
-// 001_Groundwork with the stand-ins of the other mods it reaches by reflection (issue 4, jobs 1-3 and
-// 8): Plantations, CraftFrom (zenritor, contract 1), CraftFrom (sighsorry), AzuCraftyBoxes and Path
+// 001_Groundwork with the stand-ins of the other mods it reaches by reflection: Plantations, CraftFrom
+// (zenritor, contract 1), CraftFrom (sighsorry), AzuCraftyBoxes and Path
 // of Valheiman. Plugins load once per process, so each run is a child host (role host) with the mod's
 // DLL in its <root>/plugins, beside the CompatDriver plugin that plays the scenario and prints
 // "RESULT key=value" lines.
@@ -70,7 +70,7 @@ namespace Tests
             Assert.Equal("GW_SeedRaspberryx1", run["raspberry.cost"]);
         }
 
-        /// <summary>Job 1, plantations-seed.</summary>
+        /// <summary>plantations-seed.</summary>
         [Fact]
         public void Plantations_seed_replaces_Groundworks_while_its_drop_is_on()
         {
@@ -95,7 +95,7 @@ namespace Tests
             Assert.Equal("PL_SeedRaspberryx1", run["raspberry.cost"]);
         }
 
-        /// <summary>Job 2, craftfrom-planting.</summary>
+        /// <summary>craftfrom-planting.</summary>
         [Fact]
         public void CraftFrom_counts_and_charges_planting_through_its_contract()
         {
@@ -133,7 +133,7 @@ namespace Tests
             Assert.Equal("True", run["request.refused"]);
         }
 
-        /// <summary>Job 3, terrain-cost-providers: sighsorry's CraftFrom.</summary>
+        /// <summary>terrain-cost-providers: sighsorry's CraftFrom.</summary>
         [Fact]
         public void CraftFrom_sighsorry_stock_counts_in_terrain_quotes()
         {
@@ -147,7 +147,7 @@ namespace Tests
             Assert.Equal("True", run["piece.resources.kept"]);
         }
 
-        /// <summary>Job 3, terrain-cost-providers: AzuCraftyBoxes, with its prevent, exclusion and leave-in-box rules.</summary>
+        /// <summary>terrain-cost-providers: AzuCraftyBoxes, with its prevent, exclusion and leave-in-box rules.</summary>
         [Fact]
         public void AzuCraftyBoxes_stock_counts_in_terrain_quotes_by_its_rules()
         {
@@ -173,7 +173,7 @@ namespace Tests
 
         private const string AlternativeRaise = "Hoe:\n  raise: { cost: { Wood: 3, Stone: 3, or: true } }\n";
 
-        /// <summary>Job 3 end to end: "Wood or Stone" with only Stone in a chest picks the Stone row, builds and pays from the chest.</summary>
+        /// <summary>End to end: "Wood or Stone" with only Stone in a chest picks the Stone row, builds and pays from the chest.</summary>
         [Theory]
         [InlineData("CraftFromSighsorry")]
         [InlineData("AzuCraftyBoxes")]
@@ -198,7 +198,7 @@ namespace Tests
             Assert.Equal(("False", "False"), (run["have"], run["chest.paid"]));
         }
 
-        /// <summary>Job 3, terrain-cost-providers: Path of Valheiman's building discount.</summary>
+        /// <summary>terrain-cost-providers: Path of Valheiman's building discount.</summary>
         [Fact]
         public void Path_of_Valheiman_discount_lowers_terrain_quotes()
         {
@@ -211,7 +211,7 @@ namespace Tests
             Assert.Equal("4", run["bill.after"]);
         }
 
-        /// <summary>Job 8: pov-seed-handoff, pov-planting, pov-growth-gather and pov-hives with Groundwork.</summary>
+        /// <summary>pov-seed-handoff, pov-planting, pov-growth-gather and pov-hives with Groundwork.</summary>
         [Fact]
         public void Path_of_Valheiman_yields_seeds_planting_growth_and_hives_to_Groundwork()
         {

@@ -1,4 +1,4 @@
-// 001_Groundwork with the ValheimCuisine stand-in (issue 4, jobs 4-7). Plugins load once per process, so
+// 001_Groundwork with the ValheimCuisine stand-in. Plugins load once per process, so
 // each run is a child host: a dedicated server, and a host or client with the stand-in's DLL and the
 // CuisineDriver plugin in its <root>/plugins; the driver plays the scenario and prints "RESULT key=value"
 // lines. Marker soils are what a client with Cuisine uses under a server without it; cell soils are
@@ -85,7 +85,7 @@ namespace Tests
             finally { ChildHost.Delete(root); }
         }
 
-        /// <summary>Job 4, cuisine-soil-costs.</summary>
+        /// <summary>cuisine-soil-costs.</summary>
         [Fact]
         public void Server_writes_reads_and_syncs_soil_costs_and_world_end_restores_Cuisines_own()
         {
@@ -129,7 +129,7 @@ namespace Tests
             finally { ChildHost.Delete(serverRoot, clientRoot); }
         }
 
-        /// <summary>Job 5, cuisine-brush.</summary>
+        /// <summary>cuisine-brush.</summary>
         [Fact]
         public void Soil_marker_takes_the_centre_and_radius_of_the_stroke()
         {
@@ -158,7 +158,7 @@ namespace Tests
             Assert.Equal("VC_Soil_Fertilized", wide["soil.3.5"]);
         }
 
-        /// <summary>Job 5, cuisine-soil-depletion.</summary>
+        /// <summary>cuisine-soil-depletion.</summary>
         [Fact]
         public void Crop_maturing_on_soil_paints_it_spent_and_keeps_its_marker_until_retilled()
         {
@@ -177,7 +177,7 @@ namespace Tests
             Assert.Equal("none", run["b.soil.retilled"]);
         }
 
-        /// <summary>Job 5, cuisine-predicates; and without Cuisine, 001 stays quiet and answers as if all ground were plain.</summary>
+        /// <summary>cuisine-predicates; and without Cuisine, 001 stays quiet and answers as if all ground were plain.</summary>
         [Fact]
         public void Planting_predicates_answer_from_the_soil_and_stay_open_without_Cuisine()
         {
@@ -206,7 +206,7 @@ namespace Tests
             Assert.Equal("False", without["ignores.toadstool.plain"]);
         }
 
-        /// <summary>Job 6, cuisine-cells.</summary>
+        /// <summary>cuisine-cells.</summary>
         [Fact]
         public void Cell_soils_are_chosen_synced_stored_per_vertex_and_legacy_markers_imported_once()
         {
@@ -247,7 +247,7 @@ namespace Tests
             finally { ChildHost.Delete(hostRoot, clientRoot); }
         }
 
-        /// <summary>Job 7, cuisine-cell-overlay.</summary>
+        /// <summary>cuisine-cell-overlay.</summary>
         [Fact]
         public void Cell_overlay_has_a_mesh_per_soil_kind_rebuilt_from_the_cells()
         {
@@ -261,7 +261,7 @@ namespace Tests
             Assert.Equal("0", run["layers.overlay.off"]);
         }
 
-        /// <summary>Job 7, cuisine-marker-overlay.</summary>
+        /// <summary>cuisine-marker-overlay.</summary>
         [Fact]
         public void Marker_overlay_is_fitted_to_the_cultivated_terrain_and_refitted()
         {

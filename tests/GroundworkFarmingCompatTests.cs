@@ -1,4 +1,4 @@
-// Issue 16, jobs 4-7 of 001_Groundwork with the mod stand-ins dropped into a child host's plugins
+// 001_Groundwork with the mod stand-ins dropped into a child host's plugins
 // (CompatModsTests.Host, CuisineTests.CellHost): Path of Valheiman's wild regrowth and hive rates, planting paid
 // through CraftFrom, Cuisine's soils in the planting rules.
 using System;
@@ -8,7 +8,7 @@ namespace Tests
 {
     public sealed class GroundworkFarmingCompatTests
     {
-        /// <summary>Job 4: a wild forage regrows by PoV's stored rate; the rate goes once it has regrown.</summary>
+        /// <summary>A wild forage regrows by PoV's stored rate; the rate goes once it has regrown.</summary>
         [Fact]
         public void Path_of_Valheiman_wild_regrowth_rate_speeds_the_respawn()
         {
@@ -21,7 +21,7 @@ namespace Tests
             Assert.Equal("1", run["rate.after"]);
         }
 
-        /// <summary>Job 5: a hive holds PoV's raised capacity and makes honey at its hive speed.</summary>
+        /// <summary>A hive holds PoV's raised capacity and makes honey at its hive speed.</summary>
         [Fact]
         public void Path_of_Valheiman_hive_stats_set_the_hives_capacity_and_speed()
         {
@@ -34,7 +34,7 @@ namespace Tests
             Assert.Equal("4", run["own.capacity"]);
         }
 
-        /// <summary>Job 6: with CraftFrom, a crop is planted for a seed in a chest nearby, paid through one request.</summary>
+        /// <summary>With CraftFrom, a crop is planted for a seed in a chest nearby, paid through one request.</summary>
         [Fact]
         public void CraftFrom_pays_a_crop_planted_with_the_seed_in_a_chest()
         {
@@ -56,7 +56,7 @@ namespace Tests
             Assert.Equal(("False", "1"), (run["carrot.placed"], run["carrot.chest"]));
         }
 
-        /// <summary>Job 7: the planting rules consult Cuisine: a soil-bound plant only on its soil, which frees it from the YAML's biomes.</summary>
+        /// <summary>The planting rules consult Cuisine: a soil-bound plant only on its soil, which frees it from the YAML's biomes.</summary>
         [Fact]
         public void Cuisine_soils_rule_planting_beside_the_growth_yamls_biomes()
         {

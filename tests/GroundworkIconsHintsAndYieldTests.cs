@@ -1,4 +1,4 @@
-// Issue 16, jobs 1-3 of 001_Groundwork in this process, as the host loads it: the cultivation piece
+// 001_Groundwork in this process, as the host loads it: the cultivation piece
 // icons, the crop hover hints and the growth YAML's bonus yield.
 using System;
 using System.Linq;

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 8: the admin panel and its tools, run from the plugin's start.</summary>
+    /// <summary>002 MidgardPlus: the admin panel and its tools, run from the plugin's start.</summary>
     [Collection("game")]
     public partial class MidgardAdminTests
     {

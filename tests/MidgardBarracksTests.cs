@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: the barracks built from the hammer, its room for companions and its window.</summary>
+    /// <summary>002 MidgardPlus: the barracks built from the hammer, its room for companions and its window.</summary>
     public partial class MidgardCompanionsTests
     {
         [Fact]

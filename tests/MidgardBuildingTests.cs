@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 21: build guard, support by material, collectors, hidden pieces, hearth and stands, trophies, plates.</summary>
+    /// <summary>002 MidgardPlus: build guard, support by material, collectors, hidden pieces, hearth and stands, trophies, plates.</summary>
     public partial class MidgardMiscTests
     {
         /// <summary>What one blow of ten takes off the piece.</summary>

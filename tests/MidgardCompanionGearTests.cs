@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: a fallen companion's gear kept for the next one its horn calls, and the strength a companion hits at.</summary>
+    /// <summary>002 MidgardPlus: a fallen companion's gear kept for the next one its horn calls, and the strength a companion hits at.</summary>
     public partial class MidgardCompanionsTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: the factions tab with the NPC factions on, and the diplomacy window it opens.</summary>
+    /// <summary>002 MidgardPlus: the factions tab with the NPC factions on, and the diplomacy window it opens.</summary>
     public partial class MidgardAdminTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: the Discord feed's posts as things happen, from a dedicated server.</summary>
+    /// <summary>002 MidgardPlus: the Discord feed's posts as things happen, from a dedicated server.</summary>
     public partial class MidgardCoreTests
     {
         [Fact]

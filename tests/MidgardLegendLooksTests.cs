@@ -7,7 +7,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: Dainsleif's cut drawn as a line and its slit on a foe; an add-on's part scale on the charge bar.</summary>
+    /// <summary>002 MidgardPlus: Dainsleif's cut drawn as a line and its slit on a foe; an add-on's part scale on the charge bar.</summary>
     public partial class MidgardLegendsTests
     {
         [Fact]

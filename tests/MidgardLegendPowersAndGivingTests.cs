@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 10 (the rest): storm, rumours, skjoldr, fire name, chain and the give to a player elsewhere, run from the plugin's start.</summary>
+    /// <summary>002 MidgardPlus: storm, rumours, skjoldr, fire name, chain and the give to a player elsewhere, run from the plugin's start.</summary>
     public partial class MidgardLegendsTests
     {
         /// <summary>Holds the attack button (the bow's draw) for that long, then lets go.</summary>

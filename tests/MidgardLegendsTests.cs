@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 10: the supporter legendaries and their powers, run from the plugin's start.</summary>
+    /// <summary>002 MidgardPlus: the supporter legendaries and their powers, run from the plugin's start.</summary>
     [Collection("game")]
     public partial class MidgardLegendsTests
     {

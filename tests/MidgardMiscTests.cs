@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 7: chests, storage, map, labels, lanterns, ground tools, traits, run from the plugin's start.</summary>
+    /// <summary>002 MidgardPlus: chests, storage, map, labels, lanterns, ground tools, traits, run from the plugin's start.</summary>
     [Collection("game")]
     public partial class MidgardMiscTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: a ridden mount's stamina drain and a fed mount's regen by their settings, and the tame window's long text.</summary>
+    /// <summary>002 MidgardPlus: a ridden mount's stamina drain and a fed mount's regen by their settings, and the tame window's long text.</summary>
     public partial class MidgardCompanionsTests
     {
         [Fact]

@@ -1,4 +1,4 @@
-// 002_MidgardPlus's patch report (issue 5, patch-report): another mod in the same game breaks a method
+// 002_MidgardPlus's patch report: another mod in the same game breaks a method
 // MidgardPlus hooks. Plugins load once per process, so the run is a child host (role server) with the
 // HookBreaker driver in its <root>/plugins; it breaks Humanoid.EquipBestWeapon, which only
 // CompanionBowPatches hooks.

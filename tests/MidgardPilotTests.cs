@@ -1,4 +1,4 @@
-// Tests of 002_MidgardPlus's test pilot (issue 11), run through the plugin as the host loads it: its siege suite,
+// Tests of 002_MidgardPlus's test pilot, run through the plugin as the host loads it: its siege suite,
 // whose siege answers come from the mod's diagnostics and whose raid ends with the game's stopevent.
 using System;
 using System.Collections.Generic;

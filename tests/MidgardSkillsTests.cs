@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 17: the mod's own skills, Breathing under water.</summary>
+    /// <summary>002 MidgardPlus: the mod's own skills, Breathing under water.</summary>
     public partial class MidgardCoreTests
     {
         [Fact]

@@ -1,4 +1,4 @@
-// Tests of 002_MidgardPlus's own members that issue 18 filled in (patches, chests, tools), run through the plugin as
+// Tests of 002_MidgardPlus's own members (patches, chests, tools), run through the plugin as
 // the host loads it: the station's side of its queue, the tame skill line and trait tag, the factions' creatures kept
 // from traits, the hammer copy's tilt, the quiver's order and a chest open on another machine.
 using System.Linq;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 7 (the rest): hammer copy, map pin names, chest snap points, run from the plugin's start.</summary>
+    /// <summary>002 MidgardPlus: hammer copy, map pin names, chest snap points, run from the plugin's start.</summary>
     public partial class MidgardMiscTests
     {
         [Fact]

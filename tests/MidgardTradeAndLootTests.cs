@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>002 MidgardPlus, issue 19: trade, loot, item, recipe, creature and skill settings, run from the plugin's start.</summary>
+    /// <summary>002 MidgardPlus: trade, loot, item, recipe, creature and skill settings, run from the plugin's start.</summary>
     public partial class MidgardMiscTests
     {
         private static int Lying(string item, Vector3 near) => Object.FindObjectsOfType<ItemDrop>()

@@ -1,4 +1,4 @@
-// Tests of 002_MidgardPlus's own members that issue 18 filled in (villages and sieges), run through the plugin as the
+// Tests of 002_MidgardPlus's own members (villages and sieges), run through the plugin as the
 // host loads it: the faction war's verbs, capitals, war day and list; a won assault's rarity drops and the points of
 // those who fought it; a stronghold's walls and its defenders' share; the siege threat that follows a base's wealth.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Tests of 002 MidgardPlus, issue 20: the world, server, map, rest and ward settings, tried from the plugins' start with
+// Tests of 002 MidgardPlus: the world, server, map, rest and ward settings, tried from the plugins' start with
 // the game's own values first, then with a dedicated server's values where the setting is a server's.
 using System;
 using System.Collections.Concurrent;

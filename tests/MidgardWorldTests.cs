@@ -1,4 +1,4 @@
-// Tests of 002_MidgardPlus's world slice (issue 11), run through the plugin as the host loads it: the villages the
+// Tests of 002_MidgardPlus's world slice, run through the plugin as the host loads it: the villages the
 // world is given, found, built, grown, saved per world and steered by the villages command; their news and map
 // pins; the settlement sieges' horn and the Ashen start; the resets when a world closes.
 using System;

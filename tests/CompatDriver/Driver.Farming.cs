@@ -1,4 +1,4 @@
-// Test helper for tests/GroundworkFarmingCompatTests.cs: the CompatDriver's scenarios for issue 16's jobs 4-6
+// Test helper for tests/GroundworkFarmingCompatTests.cs: the CompatDriver's scenarios
 // (Path of Valheiman's wild regrowth and hive rates, planting paid through CraftFrom).
 using System;
 using System.Collections;

@@ -1,4 +1,4 @@
-// Test helper for tests/GroundworkFarmingCompatTests.cs: the CuisineDriver's scenario for issue 16's job 7
+// Test helper for tests/GroundworkFarmingCompatTests.cs: the CuisineDriver's scenario
 // (Groundwork's planting rules consult Cuisine's soils).
 using System;
 using System.Collections;
