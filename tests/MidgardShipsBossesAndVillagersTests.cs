@@ -1,4 +1,4 @@
-// Tests of the rest of 002_MidgardPlus's world slice, run through the plugin as the host loads it: the
+// More tests of 002_MidgardPlus's world features, run through the plugin as the host loads it: the
 // longship's fittings (their looks, the bigger hold, the surtling boost and the post that sells them); the boss
 // director's cues and stages; the Mosskin's body, swing, ragdoll and music; the village news that pays coins;
 // the village folk's lore.

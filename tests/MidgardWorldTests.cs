@@ -1,4 +1,4 @@
-// Tests of 002_MidgardPlus's world slice, run through the plugin as the host loads it: the villages the
+// Tests of 002_MidgardPlus's world features, run through the plugin as the host loads it: the villages the
 // world is given, found, built, grown, saved per world and steered by the villages command; their news and map
 // pins; the settlement sieges' horn and the Ashen start; the resets when a world closes.
 using System;
@@ -26,7 +26,7 @@ namespace Tests
 
         private static void Set<T>(Synced<T> setting, T value) => setting.Entry.Value = value;
 
-        /// <summary>Villages on with growth (3 days a level), the rest of the slice at its defaults.</summary>
+        /// <summary>Villages on with growth (3 days a level), the other world settings at their defaults.</summary>
         private sealed class Villages : IDisposable
         {
             public Villages(bool growth = true)
