@@ -142,7 +142,7 @@ internal static class CuisineCellPaint
         if (current?.Stroke is null || !(weight > 0) || current.Kind != 0 && (Color32)after is not {g: > 127}) return;
         Color32 old = before;
         // Passes whether the old mask held exactly the byte colour (153, 127, 1).
-        current.Stroke.Paint(index, current.Kind, current.PlainCultivate, old is {r: (byte)153, g: (byte)127, b: 1});
+        current.Stroke.Paint(index, current.Kind, current.PlainCultivate, old is {r: 153, g: 127, b: 1});
     }
     internal static bool CallsPaintHelper(CodeInstruction i, string name) => i.opcode == OpCodes.Call && i.operand is MethodInfo { DeclaringType: {} d } m && d == typeof(TerrainComp) && m.Name.StartsWith($"<PaintCleared>g__{name}|", System.StringComparison.Ordinal);
     internal static bool LoadsLocal(CodeInstruction i) => i.IsLdloc();

@@ -97,7 +97,7 @@ internal static class FertilizerSystem
     /// </summary>
     internal static Component HoverTarget(Player player)
     {
-        var hover = ((Humanoid)player).GetHoverObject();
+        var hover = player.GetHoverObject();
         if (!hover) return null;
         var plant = hover.GetComponentInParent<Plant>();
         if (plant) return plant;
@@ -109,8 +109,8 @@ internal static class FertilizerSystem
     }
 
     internal static bool CanReach(Player player, Component target) =>
-        !((Character)player).IsDead() && !((Character)player).IsTeleporting() &&
-        !((Character)player).InCutscene() &&
+        !player.IsDead() && !player.IsTeleporting() &&
+        !player.InCutscene() &&
         Vector3.Distance(player.transform.position, target.transform.position) <= player.m_maxInteractDistance &&
         PrivateArea.CheckAccess(target.transform.position, 0f, false, false);
 
@@ -165,7 +165,7 @@ internal static class FertilizerSystem
     internal static bool UseHotbar(Player player, int index)
     {
         if (!Enabled || player != Player.m_localPlayer || index is < 1 or > 8) return true;
-        var slot = ((Humanoid)player).GetInventory().GetItemAt(index - 1, 0);
+        var slot = player.GetInventory().GetItemAt(index - 1, 0);
         if (!TryGetSeconds(slot, out var seconds)) return true;
         var target = HoverTarget(player);
         if (!target) return true;
@@ -188,7 +188,7 @@ internal static class FertilizerSystem
     internal static void Apply(Player player, Component target, ZNetView view, ItemDrop.ItemData item,
         int index)
     {
-        var inventory = ((Humanoid)player).GetInventory();
+        var inventory = player.GetInventory();
         // Everything is rechecked because this can run later, after ownership arrives, when the
         // slot, stack or distance may have changed.
         if (applying || !view.IsValid() || !view.IsOwner() || inventory.GetItemAt(index - 1, 0) != item ||

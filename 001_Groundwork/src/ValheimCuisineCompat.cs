@@ -427,7 +427,7 @@ internal static class ValheimCuisineCompat
             return false;
         try
         {
-            Type patch = ((MethodInfo)ignoreBiome.Method).DeclaringType;
+            Type patch = ignoreBiome.Method.DeclaringType;
             Type soil = patch.Assembly.GetType("ValheimCuisine.SoilDefinition");
             if (soil == null)
                 return false;

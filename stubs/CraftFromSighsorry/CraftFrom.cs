@@ -46,7 +46,7 @@ namespace CraftFrom
             if (requirement?.m_resItem == null) return false;
             string name = requirement.m_resItem.m_itemData.m_shared.m_name;
             needed = requirement.GetAmount(0);
-            long stock = (long)player.GetInventory().CountItems(name, -1, true) + Containers.Count(player, name);
+            long stock = player.GetInventory().CountItems(name, -1, true) + Containers.Count(player, name);
             available = (int)Math.Min(int.MaxValue, stock);
             affordable = player.NoCostCheat() || available >= needed;
             return true;

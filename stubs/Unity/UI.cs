@@ -20,7 +20,7 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
         public virtual bool raycastTarget { get; set; } = true;
         /// <summary>The GameObject's RectTransform; a plain Transform is swapped for one, as UI objects need it.</summary>
-        public RectTransform rectTransform => (RectTransform)gameObject.AddComponent<RectTransform>();
+        public RectTransform rectTransform => gameObject.AddComponent<RectTransform>();
         public Canvas canvas => GetComponentInParent<Canvas>(true);
     }
 

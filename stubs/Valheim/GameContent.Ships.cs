@@ -49,13 +49,13 @@ public static partial class GameContent
         {
             GameObject part = new GameObject((string)row["name"]);
             part.transform.SetParent(parent, false);
-            if ((bool?)row["renderer"] == true) ((Renderer)part.AddComponent<MeshRenderer>()).sharedMaterial = new Material(Shader.Find("Standard"));
+            if ((bool?)row["renderer"] == true) part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             if (row["mesh"] is JArray size)
             {
                 // A model: a blank box mesh of the given size, standing on the part's origin.
                 Vector3 extent = new Vector3((float)size[0], (float)size[1], (float)size[2]);
                 part.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = part.name, bounds = new Bounds(new Vector3(0f, extent.y / 2f, 0f), extent) };
-                ((Renderer)part.AddComponent<MeshRenderer>()).sharedMaterial = new Material(Shader.Find("Standard"));
+                part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             }
             if ((bool?)row["collider"] == true) part.AddComponent<BoxCollider>();
             if ((bool?)row["light"] == true)

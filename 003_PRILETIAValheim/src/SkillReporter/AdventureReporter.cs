@@ -120,7 +120,7 @@ public sealed class AdventureReporter : MonoBehaviour {
         // Labels of 1 to 100 characters, at most 64 distinct; each count is capped at 10000.
         if (label.Length == 0 || label.Length > 100 || (_crafted.Count >= 64 && !_crafted.ContainsKey(label))) return;
         _crafted.TryGetValue(label, out int current);
-        _crafted[label] = (int)Math.Min(10000, current + (int)Math.Min(10000f, amount));
+        _crafted[label] = Math.Min(10000, current + (int)Math.Min(10000f, amount));
     }
 
     private void Death(Player player, HitData hit) {
@@ -130,7 +130,7 @@ public sealed class AdventureReporter : MonoBehaviour {
         _lastDeath = now;
         string type = hit?.m_hitType.ToString() ?? "Undefined";
         _deaths.TryGetValue(type, out int count);
-        _deaths[type] = (int)Math.Min(100, count + 1);
+        _deaths[type] = Math.Min(100, count + 1);
     }
 
     private void OnDestroy() {
