@@ -33,7 +33,7 @@ internal static class CuisineCellRenderer
                 var soil = cells[x + column + (z + row) * (Tile.m_width + 1)];
                 // Values of 0 or 128 and up count as no soil, as do corners whose paint-mask green
                 // is .5 or less.
-                if (soil == 0 || soil >= 128 || Tile.GetPaintMask(x + column, z + row).g <= .5f) continue;
+                if (soil == 0 || soil >= CuisineCells.Spent || Tile.GetPaintMask(x + column, z + row).g <= .5f) continue;
                 var bit = 1 << (column + 2 * row);
                 bed |= bit;
                 if (soil == kind) value |= bit;
@@ -134,7 +134,7 @@ internal static class CuisineCellRenderer
             for (var column = 0; column < size; column++)
             {
                 var kind = cells[row * size + column];
-                if (kind == 0 || kind >= 128) continue;
+                if (kind == 0 || kind >= CuisineCells.Spent) continue;
                 // A vertex touches the quads on both sides of it, so its rectangle spans one quad
                 // each way, clamped to 0..width. Width 64 and vertex (0, 5) give RectInt(0, 4, 1,
                 // 2).

@@ -110,7 +110,7 @@ internal static class CuisineSoilOverlay
     }
 
     private static bool Supported(float radius) =>
-        radius is >= 1f and <= 8f;
+        radius is >= 1f and <= ValheimCuisineCompat.MaxBrushRadius;
 
     private static void Track(Component __instance, GameObject ____overlay)
     {

@@ -722,7 +722,7 @@ internal static class ValheimCuisineCompat
             // Cuisine's soil radius, within 1 to 8.
             bool land = soilPrefabName != null && terrainRadius != null
                 && terrainRadius.m_paintCleared && terrainRadius.m_paintType == TerrainModifier.PaintType.Cultivate
-                && Mathf.Approximately(radius, terrainRadius.m_paintRadius) && radius >= 1f && radius <= 8f;
+                && Mathf.Approximately(radius, terrainRadius.m_paintRadius) && radius >= 1f && radius <= MaxBrushRadius;
             if (!land && !override_) continue;
             // Range stays on unless the YAML explicitly disables it. Reshaping needs it explicitly
             // enabled; otherwise min, max and default all equal the soil radius.
