@@ -53,7 +53,7 @@ namespace Groundwork
             // Discount binding is independent of the stock provider and is skipped when that
             // plugin or its type is absent.
             if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(
-                    "treextr.pathofvalheiman", out BepInEx.PluginInfo pot)
+                    PathOfValheimanCompatSystem.PluginGuid, out BepInEx.PluginInfo pot)
                 || pot.Instance.GetType().Assembly.GetType("PassiveTree.BuildingEconomy") is not Type
                     buildingEconomy)
             {
@@ -76,7 +76,7 @@ namespace Groundwork
                 // Discount delegates are bound only when that plugin's own "Have" prefix is
                 // already on HaveRequirements. Otherwise this returns without them.
                 bool first = patches == null || !patches.Prefixes.Any(
-                    patch => patch.owner == "treextr.pathofvalheiman"
+                    patch => patch.owner == PathOfValheimanCompatSystem.PluginGuid
                         && patch.PatchMethod.DeclaringType == hook);
                 if (first)
                 {

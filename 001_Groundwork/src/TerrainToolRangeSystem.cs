@@ -278,7 +278,7 @@ namespace Groundwork
         {
             // Runs between the two other plugins' patches named by these ids.
             [HarmonyAfter("sighsorry.CraftFrom.Building")]
-            [HarmonyBefore("treextr.pathofvalheiman")]
+            [HarmonyBefore(PathOfValheimanCompatSystem.PluginGuid)]
             private static void Prefix(Player __instance, Piece piece, Player.RequirementMode mode, out Piece.Requirement[] __state)
             {
                 __state = null;
@@ -311,7 +311,7 @@ namespace Groundwork
                 return;
             }
 
-            [HarmonyAfter("Azumatt.AzuCraftyBoxes")]
+            [HarmonyAfter(TerrainCostProviders.AzuGuid)]
             private static void Postfix(Player __instance, Piece piece, Player.RequirementMode mode, ref bool __result)
             {
                 if (!__result || __instance != Player.m_localPlayer)
@@ -331,7 +331,7 @@ namespace Groundwork
                 }
             }
 
-            [HarmonyAfter("treextr.pathofvalheiman")]
+            [HarmonyAfter(PathOfValheimanCompatSystem.PluginGuid)]
             private static void Finalizer(Piece piece, Piece.Requirement[] __state)
             {
                 // Only undo a swap that Prefix made.
