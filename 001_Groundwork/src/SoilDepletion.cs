@@ -59,7 +59,7 @@ if (!Enabled || !forage.GetPicked() || !CultivationSystem.RequiresSoilForRegrowt
 
 Vector3 position = forage.transform.position;
 Heightmap map = Heightmap.FindHeightmap(position);
-return !(bool)map || !map.IsCultivated(position);
+return !map || !map.IsCultivated(position);
 }
 
 internal static void Connect(ZNetPeer peer)
@@ -115,13 +115,13 @@ if (!Enabled || !__instance.m_needCultivatedGround) return;
 
 ZNetView view = GameAccess.PlantView(__instance);
 // The ZDO is captured before Grow runs, because Grow destroys the plant.
-if ((bool)view && view.IsValid() && view.IsOwner()) __state = view.GetZDO();
+if (view && view.IsValid() && view.IsOwner()) __state = view.GetZDO();
 }
 
 private static void Postfix(GameObject __result, ZDO __state, bool __runOriginal)
 {
 // A false __runOriginal means another prefix skipped Grow. A null result means nothing grew.
-if (__runOriginal && (bool)__result && __state != null) Report(__state, 0L);
+if (__runOriginal && __result && __state != null) Report(__state, 0L);
 }
 }
 
@@ -134,7 +134,7 @@ __state = null;
 if (!Enabled || !__instance.GetPicked() || __instance.GetEnabled != 1) return;
 
 ZNetView view = GameAccess.PickableView(__instance);
-if ((bool)view && view.IsValid() && view.IsOwner() && CultivationSystem.RequiresSoilForRegrowth(__instance)) __state = view.GetZDO();
+if (view && view.IsValid() && view.IsOwner() && CultivationSystem.RequiresSoilForRegrowth(__instance)) __state = view.GetZDO();
 }
 
 private static void Postfix(Pickable __instance, ZDO __state, bool __runOriginal)
@@ -181,7 +181,7 @@ try
 Vector3 position = source.GetPosition();
 Heightmap map = Heightmap.FindHeightmap(position);
 int radius = Radius;
-if (radius < 0 || !(bool)map || !map.IsCultivated(position)) return;
+if (radius < 0 || !map || !map.IsCultivated(position)) return;
 
 FindMaps(position, map.m_scale, radius);
 foreach (Heightmap candidate in Maps)
@@ -191,7 +191,7 @@ if (!OverlapsFootprint(candidate, position, radius, out _, out _)) continue;
 // The owner of the zone's terrain compiler applies the paint. A client sends to the server, and
 // the server sends to that owner.
 ZNetView owner = candidate.GetAndCreateTerrainCompiler().GetComponent<ZNetView>();
-if (!(bool)owner || !owner.IsValid() || !owner.HasOwner()) continue;
+if (!owner || !owner.IsValid() || !owner.HasOwner()) continue;
 
 if (owner.IsOwner())
 {
@@ -286,7 +286,7 @@ return;
 }
 
 GameObject instance = ZNetScene.instance.FindInstance(source.m_uid);
-if (!(bool)instance || !instance.TryGetComponent(out Pickable forage) || forage.GetPicked() ||
+if (!instance || !instance.TryGetComponent(out Pickable forage) || forage.GetPicked() ||
 forage.GetEnabled != 1) return;
 
 // One depletion per regrowth cycle per pickable, even if several overlapping maps report it. The

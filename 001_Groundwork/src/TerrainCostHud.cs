@@ -48,7 +48,7 @@ namespace Groundwork
             RectTransform row = (RectTransform)slots[0].transform.parent;
             // Rebuild when the native row is a different object, for example after the HUD is
             // recreated. Clear destroys the old host first.
-            if (!(bool)instance || !(bool)instance.native
+            if (!instance || !instance.native
                 || instance.native.transform != row)
             {
                 Clear();
