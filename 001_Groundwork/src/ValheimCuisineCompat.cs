@@ -38,7 +38,7 @@ internal static class ValheimCuisineCompat
             var soil = game.GetType("ValheimCuisine.SoilDefinition", true);
             var active = AccessTools.DeclaredField(markers, "Active")?.GetValue(null) as IList;
             var plain = AccessTools.DeclaredMethod(soils, "IsVanillaCultivate", new[] { typeof(string) });
-            var totalCheck = AccessTools.DeclaredMethod(markers, "CheckStillCultivated", Type.EmptyTypes);
+            var check = AccessTools.DeclaredMethod(markers, "CheckStillCultivated", Type.EmptyTypes);
             var remove = AccessTools.DeclaredMethod(markers, "Remove", Type.EmptyTypes);
             var covered = AccessTools.DeclaredMethod(markers, "RemoveCovered", new[] { typeof(Vector3), typeof(float) });
             var create = AccessTools.DeclaredMethod(markers, "Create", new[] { soil, typeof(Vector3), typeof(float) });
@@ -53,8 +53,8 @@ internal static class ValheimCuisineCompat
             if (
                 active == null || plain == null || !plain.IsStatic || plain.ReturnType != typeof(bool)
                 || AccessTools.DeclaredField(markers, "_notCultivatedChecks")?.FieldType != typeof(int)
-                || totalCheck == null || remove == null || covered == null || create == null || markerAt == null
-                || !Calls(totalCheck, game, cultivated) || !Calls(totalCheck, game, destroy)
+                || check == null || remove == null || covered == null || create == null || markerAt == null
+                || !Calls(check, game, cultivated) || !Calls(check, game, destroy)
                 || !Calls(remove, game, destroy) || !Calls(covered, game, remove)
                 || !Calls(create, game, covered) || !Calls(markerAt, game, cultivated)
                 || placePatches is null || !placePatches.Postfixes.Any(
@@ -74,7 +74,7 @@ internal static class ValheimCuisineCompat
                 installed.Add((target, method));
             }
             // Resets the not-cultivated counter for markers whose centre is still spent.
-            Hook(totalCheck, nameof(PreserveSpentCenter));
+            Hook(check, nameof(PreserveSpentCenter));
             Hook(remove, nameof(PreserveRetilledMarker));
             // Clearing retill for the whole Create call lets a newly placed soil remove every
             // marker it covers. Only a plain re-till protects markers.
@@ -187,9 +187,9 @@ internal static class ValheimCuisineCompat
             ZNetView view = marker.GetComponent<ZNetView>();
             if (!view || !view.IsValid())
                 continue;
-            ZDO fixed_ = view.GetZDO();
+            ZDO zdo = view.GetZDO();
             // A marker whose ZDO lacks a radius is treated as covering 3.
-            float coverage = fixed_.GetFloat(RadiusKey, 3f);
+            float coverage = zdo.GetFloat(RadiusKey, 3f);
             if (!stroke)
             {
                 // Without a stroke, keep the marker when its centre is spent. Also keep it when
@@ -211,7 +211,7 @@ internal static class ValheimCuisineCompat
                 if (!TouchesSpentSoil(stroke, sample, maps, at, coverage))
                     continue;
             }
-            (pending.Keep ??= new()).Add(fixed_.m_uid);
+            (pending.Keep ??= new()).Add(zdo.m_uid);
         }
     }
 
@@ -716,13 +716,13 @@ internal static class ValheimCuisineCompat
             ConfigEntry<string> cost = CostSettings[prefab];
             Rules.TryGetValue(cost, out NormalizedTerrainToolConfig yaml);
             bool override_ = yaml?.HasCostOverride == true && AppliedCosts.Contains(cost);
-            TerrainOp.Settings terrainRadius = piece.GetComponent<TerrainOp>()?.m_settings;
+            TerrainOp.Settings settings = piece.GetComponent<TerrainOp>()?.m_settings;
             float radius = soilRadius?.Invoke() ?? 0f;
             // Range control applies only when the soil's stroke clears and cultivates with exactly
             // Cuisine's soil radius, within 1 to 8.
-            bool land = soilPrefabName != null && terrainRadius != null
-                && terrainRadius.m_paintCleared && terrainRadius.m_paintType == TerrainModifier.PaintType.Cultivate
-                && Mathf.Approximately(radius, terrainRadius.m_paintRadius) && radius >= 1f && radius <= MaxBrushRadius;
+            bool land = soilPrefabName != null && settings != null
+                && settings.m_paintCleared && settings.m_paintType == TerrainModifier.PaintType.Cultivate
+                && Mathf.Approximately(radius, settings.m_paintRadius) && radius >= 1f && radius <= MaxBrushRadius;
             if (!land && !override_) continue;
             // Range stays on unless the YAML explicitly disables it. Reshaping needs it explicitly
             // enabled; otherwise min, max and default all equal the soil radius.
@@ -744,7 +744,7 @@ internal static class ValheimCuisineCompat
                 MaterialCostFactor = Factor(yaml?.MaterialCostFactor),
                 StaminaCostFactor = Factor(yaml?.StaminaCostFactor),
                 DurabilityFactor = Factor(yaml?.DurabilityFactor),
-            }, piece, radius, piece.m_resources, land ? terrainRadius : null);
+            }, piece, radius, piece.m_resources, land ? settings : null);
         }
     }
     private static float Bound(float value, float fallback)
@@ -761,12 +761,12 @@ internal static class ValheimCuisineCompat
     internal static void EndWorld()
     {
         // Refresh Cuisine only if something may have been applied, so its native costs come back.
-        bool lineage = inWorld || Rules.Count > 0;
+        bool applied = inWorld || Rules.Count > 0;
         inWorld = false;
         Rules.Clear();
         AppliedCosts.Clear();
         TerrainToolRangeSystem.ClearCuisineRules(true);
-        if (lineage && ObjectDB.instance) nativeRefresh?.Invoke(false);
+        if (applied && ObjectDB.instance) nativeRefresh?.Invoke(false);
     }
 
     private static void ShutdownCosts()
