@@ -299,11 +299,11 @@ namespace Groundwork
             var allowed = new[] { typeof(Player), typeof(GameObject), typeof(Pickable), typeof(int), typeof(Vector3?), typeof(bool) };
             if (!parameters.SequenceEqual(allowed) && !parameters.SequenceEqual(allowed.Append(typeof(ItemDrop.ItemData))))
                 throw new InvalidOperationException("PoV's bonus drop signature changed.");
-            var equality = AccessTools.DeclaredMethod(typeof(UnityEngine.Object), "op_Inequality");
+            var inequality = AccessTools.DeclaredMethod(typeof(UnityEngine.Object), "op_Inequality");
             // The branch may contain exactly these five calls, so gating it cannot suppress any
             // other call.
             if (!code.Skip(chance + 3).Take(tail - chance - 3).Where(c => c.opcode.FlowControl == FlowControl.Call).Select(c => c.operand)
-                .SequenceEqual(new object[] { equality, AccessTools.PropertyGetter(typeof(UnityEngine.Object), "name"), seedFor, equality, bonus }))
+                .SequenceEqual(new object[] { inequality, AccessTools.PropertyGetter(typeof(UnityEngine.Object), "name"), seedFor, inequality, bonus }))
                 throw new InvalidOperationException("PoV's Cuttings branch contains additional or changed calls.");
             // Inserts ldarg.0 and a call to AllowPovCuttings ahead of the brfalse, so the bool
             // from StatSet.Has(Cuttings) and the Pickable both go into the helper, and its result
@@ -333,13 +333,13 @@ namespace Groundwork
                 && f.DeclaringType?.FullName=="PassiveTree.Plugin" && f.Name=="WildSowingEnabled"
                 && f.FieldType==typeof(BepInEx.Configuration.ConfigEntry<bool>));
             var getter=AccessTools.PropertyGetter(typeof(BepInEx.Configuration.ConfigEntry<bool>),"Value");
-            int read2=SingleMatch(code,c=>c.Calls(getter));
+            int value=SingleMatch(code,c=>c.Calls(getter));
             // The Value getter must follow the field load directly so the inserted call wraps
             // exactly that value.
-            if(read2!=read+1) throw new InvalidOperationException("PoV Wild sowing configuration read changed.");
+            if(value!=read+1) throw new InvalidOperationException("PoV Wild sowing configuration read changed.");
             // PoV then sees enabled && !UsesCultivation, so it stops syncing its own table while
             // Groundwork owns cultivation.
-            code.Insert(read2+1,new CodeInstruction(OpCodes.Call,Helper(nameof(AllowPovWildSowing))));
+            code.Insert(value+1,new CodeInstruction(OpCodes.Call,Helper(nameof(AllowPovWildSowing))));
             return code;
         }
         private static void UseGroundworkPlanting(ref bool __result)
