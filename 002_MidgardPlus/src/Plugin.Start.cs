@@ -102,7 +102,7 @@ namespace MidgardPlus
             BindWorld();
             BindAdmin();
             BindCompanions();
-            BindPatches();
+            BindGroupsVoiceAndContainers();
             BindDualWieldAndGrid();
             BindBossBalance();
             BindShipsTalkMosskin();

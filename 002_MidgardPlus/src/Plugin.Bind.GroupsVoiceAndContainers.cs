@@ -7,10 +7,10 @@ namespace MidgardPlus
     public partial class Plugin
     {
         /// <summary>
-        /// Binds the settings of the classes that nothing else binds: what floats,
-        /// the container sizes and how long the Hearthguard hold a strike.
+        /// Binds the settings of the classes that nothing else binds: parties, guilds and factions,
+        /// proximity voice, flashbangs, what floats, the container sizes and how long the Hearthguard hold a strike.
         /// </summary>
-        private void BindPatches()
+        private void BindGroupsVoiceAndContainers()
         {
             Flashbang.Enabled = Bind("0 - Features", "Flashbangs", false, "Adds the flashbang, a bomb you throw that hurts no one: where it lands it goes off in a blinding flash that dazes every creature close by, so it stands still and loses track of you for a few seconds. Off, flashbangs that are thrown land as duds. This is a server setting.");
             Flashbang.Strength = Range("0 - Features", "Flashbang strength", 1f, 0.25f, 3f, "How far the flash reaches: 1 dazes everything within 8 metres, 2 within 16. This is a server setting.");
